@@ -41,7 +41,7 @@ public sealed class Updater
         // Trailing separators are trimmed so root works as a plain prefix: RemoveEmptyParents
         // compares directory lengths and StartsWith against it.
         root = Path.GetFullPath(updatePath).TrimEnd('\\', '/');
-        staging = Path.Combine(root, ".cyritor-update");
+        staging = Path.Combine(root, ".slamkeep-update");
         filesDir = Path.Combine(staging, "files");
         newDir = Path.Combine(staging, "new");
         backupDir = Path.Combine(staging, "backup");
@@ -191,7 +191,7 @@ public sealed class Updater
                 "Cyritor could not be restored after an interrupted update. Download the installer: https://downloads.example/download/");
             return 5;
         }
-        StartGame("Cyritor.exe", args, null, null);
+        StartGame("Slamkeep.exe", args, null, null);
         return 0;
     }
 
@@ -209,7 +209,7 @@ public sealed class Updater
                 "Cyritor could not be restored after an interrupted update. Download the installer: https://downloads.example/download/");
             return 5;
         }
-        if (startGame) StartGame("Cyritor.exe", args, null, null);
+        if (startGame) StartGame("Slamkeep.exe", args, null, null);
         return 0;
     }
 
@@ -290,7 +290,7 @@ public sealed class Updater
         ClearDirectory(newDir);
         foreach (var f in plan.files)
         {
-            var dest = Path.Combine(newDir, f.path.Replace('/', '\\'));
+            var dest = Path.Combine(newDir, f.path.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             // Copy, not move: one staged file may feed several paths. The staged files also
             // survive a failed attempt, since only a successful Cleanup(true) clears filesDir.
@@ -323,14 +323,14 @@ public sealed class Updater
             // if anything still stands at the target.
             if (File.Exists(target)) MoveToBackup(target, f.path);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            Retry(() => File.Move(Path.Combine(newDir, f.path.Replace('/', '\\')), target));
+            Retry(() => File.Move(Path.Combine(newDir, f.path.Replace('/', Path.DirectorySeparatorChar)), target));
             Moved();
         }
     }
 
     private void MoveToBackup(string file, string relative)
     {
-        var dest = Path.Combine(backupDir, relative.Replace('/', '\\'));
+        var dest = Path.Combine(backupDir, relative.Replace('/', Path.DirectorySeparatorChar));
         Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
         Retry(() => File.Move(file, dest));
         Moved();
@@ -398,13 +398,13 @@ public sealed class Updater
             // Steps are derived from the journal plus two probes of the disk as it is now, because
             // a crash can stop between any two moves.
             foreach (var step in PcUpdatePlan.Rollback(journal,
-                         path => File.Exists(Path.Combine(backupDir, path.Replace('/', '\\'))),
+                         path => File.Exists(Path.Combine(backupDir, path.Replace('/', Path.DirectorySeparatorChar))),
                          path => File.Exists(Target(path))))
             {
                 var target = Target(step.Key.path);
                 if (step.Value == PcRollbackAction.Restore)
                 {
-                    var backup = Path.Combine(backupDir, step.Key.path.Replace('/', '\\'));
+                    var backup = Path.Combine(backupDir, step.Key.path.Replace('/', Path.DirectorySeparatorChar));
                     Retry(() =>
                     {
                         // Whatever stands at the target - a new file or an empty directory - is cleared first.
@@ -558,11 +558,11 @@ public sealed class Updater
         catch (Exception e) { Log("could not start " + exe + ": " + e.Message); }
     }
 
-    private string Target(string relative) => Path.Combine(root, relative.Replace('/', '\\'));
+    private string Target(string relative) => Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
 
     private static string SafeExe(string name) =>
         !string.IsNullOrEmpty(name) && PcUpdatePlan.Normalize(name) == name && name.IndexOf('/') < 0 && name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
-            ? name : "Cyritor.exe";
+            ? name : "Slamkeep.exe";
 
     private static bool Take(Mutex busy, int millis)
     {
@@ -609,7 +609,7 @@ public sealed class Updater
     {
         // Only strict subdirectories of staging may be deleted recursively. Staging itself and any
         // path outside it throw, and that throw is not caught here.
-        if (!dir.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase))
+        if (!dir.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("refusing to clear " + dir);
         try
         {

@@ -55,7 +55,7 @@ public sealed class PcPlan
     /// <summary>
     /// Used only if it is a bare ".exe" file name; otherwise the default name is started.
     /// </summary>
-    public string exe = "Cyritor.exe";
+    public string exe = "Slamkeep.exe";
     /// <summary>
     /// Passed on at restart, minus any earlier update marker and its version.
     /// </summary>

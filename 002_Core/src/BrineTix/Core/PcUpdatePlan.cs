@@ -110,7 +110,7 @@ public static class PcUpdatePlan
         }
         var relative = value.Replace('\\', '/');
         var first = relative.Split('/')[0];
-        if (first.Equals(".cyritor-update", StringComparison.OrdinalIgnoreCase)
+        if (first.Equals(".slamkeep-update", StringComparison.OrdinalIgnoreCase)
             || first.EndsWith("_DoNotShip", StringComparison.OrdinalIgnoreCase)
             || first.EndsWith("_ButDontShipItWithYourGame", StringComparison.OrdinalIgnoreCase))
         {
@@ -204,7 +204,7 @@ public static class PcUpdatePlan
         var normalized = (targetRoot ?? "").TrimEnd('\\', '/').ToLowerInvariant();
         using var sha = SHA256.Create();
         var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(normalized));
-        var sb = new StringBuilder("Local\\CyritorUpdater-");
+        var sb = new StringBuilder("Local\\SlamkeepUpdater-");
         // Only the first 8 hash bytes are used, which gives 16 hex characters after the prefix.
         for (var index = 0; index < 8; index++)
         {
