@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using BrineTix.Core;
-using BrineTix.Gameplay;
 
 namespace BrineTix
 {

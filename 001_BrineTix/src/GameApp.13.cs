@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using BrineTix.Core;
-using BrineTix.Core.Balance;
+using static BrineTix.Core.Balance;
 using BrineTix.Localization;
 using UnityEngine;
 using UnityEngine.UI;

@@ -417,12 +417,6 @@ namespace BrineTix
             return null;
         }
 
-        /// <summary>
-        /// Only one of index, order or owner is set per entry. Index stays -1 and order and owner
-        /// stay 0 otherwise.
-        /// </summary>
-        sealed class BackpackEntry { public int index = -1; public long order; public long owner; public string id; }
-
         // Every held item: the loose inventory, the pending equip orders
         // taken from it, then every equipped item in team order.
         System.Collections.Generic.List<BackpackEntry> BackpackEntries()

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using BrineTix.Core;
 using BrineTix.Localization;
-using BrineTix.Online;
 
 namespace BrineTix
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using BrineTix.Core;
-using BrineTix.Core.Balance;
+using static BrineTix.Core.Balance;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;

@@ -175,7 +175,7 @@ namespace BrineTix.Content
             var url = Addressables.ResourceManager.TransformInternalId(info.HashLocation);
             var (remote, failure) = await FetchText(url, CheckSeconds);
             var check = ContentCatalogPolicy.Check(remote, CurrentHash);
-            if (check == CatalogCheck.Unreadable)
+            if (check == CatalogCheck.Offline)
             {
                 // The hash answer is the only evidence: a failure keeps the
                 // verified cache and never fails launch or readiness.

@@ -1,35 +1,5 @@
 namespace BrineTix.Content
 {
-    public enum CatalogCheck
-    {
-        /// <summary>
-        /// Offline is 0, so an unassigned check result reads as Offline.
-        /// </summary>
-        Offline,
-        UpToDate,
-        Update
-    }
-
-    public enum ContentJobState
-    {
-        Queued,
-        Running,
-        Waiting,
-        Done,
-        Failed,
-        Cancelled
-    }
-
-    public enum ContentWait
-    {
-        None,
-        Offline,
-        MobileData,
-        Retry,
-        Busy,
-        Paused
-    }
-
     public enum MobileDataChoice
     {
         /// <summary>
@@ -91,16 +61,5 @@ namespace BrineTix.Content
         Offline,
         Failed,
         Paused
-    }
-
-    public enum SkinContentState
-    {
-        BuiltIn,
-        Ready,
-        Loading,
-        Downloading,
-        Waiting,
-        Failed,
-        Unknown
     }
 }

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BrineTix.Core;
-using BrineTix.Effects;
 using BrineTix.Localization;
 using UnityEngine;
 using UnityEngine.AddressableAssets;

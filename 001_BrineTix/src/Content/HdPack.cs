@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using BrineTix.Core;
-using BrineTix.Effects;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Object = UnityEngine.Object;

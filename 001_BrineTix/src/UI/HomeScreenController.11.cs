@@ -1,11 +1,7 @@
 using System;
 using System.Linq;
-using BrineTix.App;
-using BrineTix.Audio;
 using BrineTix.Core;
 using BrineTix.Localization;
-using BrineTix.Net;
-using BrineTix.Runtime;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using BrineTix.Core;
-using BrineTix.CoreBridge;
 using BrineTix.Localization;
-using BrineTix.Tutorial;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;

@@ -3,12 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
-using BrineTix.Game;
-using BrineTix.Gameplay;
-using BrineTix.Data;
-using BrineTix.Simulation;
-using BrineTix.Audio;
-using BrineTix.Effects;
 using BrineTix.Localization;
 
 namespace BrineTix.UI

@@ -4,8 +4,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using BrineTix.Core;
-using BrineTix.Data;
-using BrineTix.Audio;
 using BrineTix.Localization;
 
 namespace BrineTix.UI

@@ -5,12 +5,8 @@ namespace BrineTix.UI
     using System.Globalization;
     using System.Linq;
     using System.Text;
-    using BrineTix.Config;
     using BrineTix.Core;
-    using BrineTix.Data;
-    using BrineTix.Gameplay;
     using BrineTix.Localization;
-    using BrineTix.Targeting;
     using UnityEngine;
     using UnityEngine.UIElements;
     using Button = UnityEngine.UIElements.Button;

@@ -3,7 +3,6 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using BrineTix.Localization;
-using BrineTix.Data;
 
 namespace BrineTix.UI {
 public sealed partial class HomeScreenController : MonoBehaviour

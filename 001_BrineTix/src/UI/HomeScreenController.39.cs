@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BrineTix.Content;
 using BrineTix.Core;
-using BrineTix.Data;
 using BrineTix.Localization;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrineTix.Core;
-using BrineTix.Authentication;
 using BrineTix.Localization;
-using BrineTix.Status;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -9,21 +9,15 @@ using System.Runtime.CompilerServices;
 
 using System.Text.RegularExpressions;
 
-using BrineTix.AI;
 
 using BrineTix.Core;
 
-using BrineTix.Core.Config;
 
 using BrineTix.Localization;
 
-using BrineTix.Match;
 
-using BrineTix.UI.UiToolkit;
 
-using BrineTix.UI.UiToolkit.Diagnostics;
 
-using BrineTix.Units;
 
 using UnityEngine;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BrineTix.Localization;
-using BrineTix.Audio;
 using BrineTix.Core;
 using UnityEngine;
 using UnityEngine.UIElements;

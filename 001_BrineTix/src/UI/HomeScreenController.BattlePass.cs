@@ -1,5 +1,4 @@
 using System;
-using BrineTix.Audio;
 using BrineTix.Core;
 using BrineTix.Localization;
 using UnityEngine;

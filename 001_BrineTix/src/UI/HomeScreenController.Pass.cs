@@ -6,10 +6,7 @@ namespace BrineTix.UI {
     using UnityEngine.SceneManagement;
     using UnityEngine.UIElements;
     using BrineTix.Core;
-    using BrineTix.Data;
     using BrineTix.Localization;
-    using BrineTix.UI.Overlay;
-    using BrineTix.UI.Overlays;
 
     public sealed partial class HomeScreenController {
     void RefreshPass() {

@@ -19,18 +19,6 @@ namespace BrineTix.UI
         /// </summary>
         private const string AllAchievements = "all";
 
-        /// <summary>
-        /// Each entry is the suffix of a button named "achievementsTab_" plus the entry. Renaming
-        /// or adding an entry needs a matching element in the layout, or the Click binding for it
-        /// finds no button.
-        /// </summary>
-        private static readonly string[] AchievementTabs =
-        {
-            AllAchievements,
-            "matches",
-            "progression",
-            "special"
-        };
 
         /// <summary>
         /// Set only by ShowAchievementsPage and cleared only by HideAchievements, together with the
@@ -39,11 +27,6 @@ namespace BrineTix.UI
         private bool achievementsOpen;
         private bool phoneNoticeWatched;
 
-        /// <summary>
-        /// Static, so entries are shared by every instance of this component and outlive any one of
-        /// them.
-        /// </summary>
-        private static readonly Dictionary<int, Texture2D> arenaArt = new();
         private Texture2D shownArenaArt;
         private VisualElement arenaArtWatch;
 
@@ -75,7 +58,6 @@ namespace BrineTix.UI
         private VisualElement chatLayer;
         private VisualElement chatPanel;
         private ScrollView chatScroll;
-        private static readonly string[] ChatViews;
         private long chatMenuMessage;
         private long chatHoldMessage;
         private bool chatJumpEnd;
@@ -86,10 +68,7 @@ namespace BrineTix.UI
         private Vector2 chatHoldPosition;
         private int chatFeedTail;
         private ChatFeedCursor chatFeedCursor;
-        private static readonly string[] ChatPopups;
 
-        private static readonly Color[] QualityColors;
-        private static readonly Color[] RarityColors;
         private const float IntroSeconds = 0.7f;
         private const float PulseSeconds = 0.36f;
         private const float BurstSeconds = 0.6f;
@@ -158,10 +137,8 @@ namespace BrineTix.UI
         private bool eventBuying;
         private float eventReloadAt;
         private bool eventGoalRewardOpen;
-        private static readonly Regex EventDot;
         private string eventDetailWhole;
 
-        private static readonly string[] FriendsTabs;
         private bool friendConfirm;
         private bool friendsBusy;
         private bool friendSearching;
@@ -193,10 +170,7 @@ namespace BrineTix.UI
         private const string CodeHiddenPreference = "group.codeHidden";
         private int groupArenaDraft;
         private float groupQueuedAt;
-        private VisualElement groupRelicTip;
-        private Button groupRelicTipAnchor;
         private bool groupWasOnline;
-        private static readonly string[] GroupChatPopups;
         private VisualElement groupChatBox;
         private VisualElement groupChatList;
         private ScrollView groupChatScrollView;
@@ -221,8 +195,6 @@ namespace BrineTix.UI
         private float groupAcceptCancelUntil;
 
         private const string GuardianSheet = "UI/Toolkit/Home/GuardianLevel";
-        private static readonly (string, string, bool)[] GuardianLockTargets;
-        private static readonly Dictionary<string, (string, string, string[], string[])> GuardianCardParts;
         private Button guardianShield;
         private Label guardianShieldNumber;
         private Label guardianProfileLine;
@@ -273,9 +245,7 @@ namespace BrineTix.UI
         private const string WithAIPreference = "home.withAI";
         private const string DifficultyPreference = "home.difficulty";
         private const string CapacityPreference = "home.roomCapacity";
-        private static readonly string[] storedModes;
         private bool joiningCode;
-        private static readonly string[] MusicThemes;
         private static AchievementDocument musicAchievements;
         private bool assignedShowing;
         private Action assignedAction;
@@ -395,7 +365,6 @@ namespace BrineTix.UI
         private List<Button> navItems;
         private Button navShown;
 
-        private static readonly string[] PhoneFramedDialogs;
         private VisualElement phoneChatBody;
         private VisualElement phoneChatHint;
         private VisualElement phoneChatMenuDivider;
@@ -439,7 +408,6 @@ namespace BrineTix.UI
         private bool phoneFragmentsPending;
         private int phoneFragmentsRetries;
         private string phoneFragmentsDecided;
-        private static readonly string[] PhoneCompactDialogs;
 
         private const string PhoneEventSheet = "UI/Toolkit/Phone/PhoneEvent";
         private ScrollView phoneEventScroll;
@@ -463,12 +431,9 @@ namespace BrineTix.UI
         private bool phoneEventFitPending;
         private const float PhoneEventStageLeast = 84f;
         private const float PhoneEventStageMost = 230f;
-        private static readonly HashSet<Label> phoneEventRibbons;
         private bool phoneEventTyping;
         private const float PhoneEventTypingGrace = 0.35f;
         private const float PhoneEventTypingGap = 8f;
-        private static readonly string[] PhoneEventChestTiers;
-        private static readonly HashSet<TextElement> phoneEventFitTexts;
 
         private VisualElement phoneFriendsUid;
         private Label phoneFriendsUidValue;
@@ -500,16 +465,6 @@ namespace BrineTix.UI
         private VisualElement playPanelForPill;
         private Label phoneGroupPillTitle;
         private Label phoneGroupPillStatus;
-        /// <summary>
-        /// A ConditionalWeakTable keeps no strong reference to its keys, so an entry goes away with
-        /// its element and needs no manual removal.
-        /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, StrongBox<string>> phoneGroupStatusTwo;
-        /// <summary>
-        /// Same weak keying as above. Memos are dropped together with the element they were
-        /// measured for.
-        /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<VisualElement, PhoneFitMemo> phoneFitMemo;
 
         private VisualElement phoneMenu;
         private VisualElement phoneMenuShade;
@@ -540,25 +495,8 @@ namespace BrineTix.UI
         private VisualElement phoneModesSoloThumb;
         private VisualElement phoneModesGroupThumb;
         private VisualElement phoneModesBotRow;
-        private static readonly string[] PhoneModesCategories;
-        private static readonly Dictionary<string, (string, string)> PhoneModesTabKeys;
-        private static readonly Dictionary<int, string> PhoneModesFormatTitles;
-        private static readonly Dictionary<int, string> PhoneModesTrainingLines;
-        private static readonly string[] PhoneModesLevelKeys;
-        /// <summary>
-        /// Weakly keyed by text element, so remembered wrapping does not keep removed elements
-        /// alive.
-        /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextElement, object> phoneCjkWrapped;
         private const int PhoneCjkLongestJa = 12;
         private const int PhoneCjkLongestZh = 8;
-        /// <summary>
-        /// Weakly keyed like the other per-element tables. State for a discarded element is dropped
-        /// with it.
-        /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextElement, PhoneCjkFitState> phoneCjkFit;
-        private static readonly HashSet<TextElement> phoneCjkFitPending;
-        private static readonly HashSet<Label> phoneModesFitPending;
         private VisualElement phoneModesTraining;
         private int phoneModesTrainingFitLevel;
         private string phoneModesTrainingFitKey;
@@ -566,7 +504,6 @@ namespace BrineTix.UI
         private bool phoneModesTrainingChipsTight;
         private bool phoneModesTrainingFitOff;
         private const int PhoneModesTrainingFitSteps = 3;
-        private static readonly HashSet<VisualElement> phoneModesArenaPending;
 
         private VisualElement phonePassCard;
         private ScrollView phonePassScroll;
@@ -575,9 +512,6 @@ namespace BrineTix.UI
         private const string PhonePassUpgradePanel = "phonePassUpgradePanel";
         private int phonePassStill;
 
-        private static readonly string[] PhoneProfileTabs;
-        private static readonly string[] PhoneEditTabs;
-        private VisualElement phoneProfile;
         private VisualElement phoneViewTabs;
         private VisualElement phoneEditTabsRow;
         private VisualElement phoneCardUid;
@@ -586,27 +520,13 @@ namespace BrineTix.UI
         private VisualElement phoneOverviewHeading;
         private VisualElement phoneMatchesList;
         private VisualElement phoneSeasonsHost;
-        private VisualElement phoneAchievementsList;
-        private VisualElement phoneAchievementsFill;
         private Label phoneCardHeading;
         private Label phoneEditLabel;
-        private Label phoneAchievementsCount;
-        private Label phoneAchievementsReady;
-        private Label phoneAchievementsPercent;
-        private Label phoneAchievementsStatus;
         private Button phoneProfileEditButton;
-        private Button phoneAchievementsRetry;
         private Button phoneEmotesEdit;
         private int phoneMatchesPlayers;
         private bool phoneProfileEdit;
 
-        private VisualElement phoneQuestsSummary;
-        private VisualElement phoneQuestsDiamonds;
-        private VisualElement phoneQuestsNormClaim;
-        private Label phoneQuestsNormCrystals;
-        private PassDoneMark phoneQuestsNormDone;
-        private static readonly Color PhoneQuestsGlowLeft;
-        private static readonly Color PhoneQuestsGlowRight;
 
         private ScrollView shopTabsScroll;
         private VisualElement shopOddsPhone;
@@ -625,7 +545,6 @@ namespace BrineTix.UI
         private string shopItemShown;
         private string phoneShopLinkKey;
         private bool phoneShopConfirmStyled;
-        private static readonly (string, string, string)[] PhoneShopTabDefs;
         private const float PhoneShopTabFont = 20f;
         private const float PhoneShopTabGap = 6f;
         private const float PhoneShopStageLeast = 110f;
@@ -643,13 +562,6 @@ namespace BrineTix.UI
         private const float PhoneShopNameFloor = 13f;
         private const float PhoneShopNameSpread = 4f;
         private const float PhoneShopNameSlack = 2f;
-        private static readonly HashSet<Label> phoneShopFitPending;
-        /// <summary>
-        /// Counts fit attempts per label without holding the label alive. A StrongBox lets the
-        /// count be updated in place.
-        /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Label, StrongBox<int>> phoneShopFitTries;
-        private static readonly string[] PhoneShopFootnoteKeys;
         private bool phoneShopStagePending;
 
         private static bool playUpdateChecked;
@@ -663,13 +575,11 @@ namespace BrineTix.UI
         private ProfileAppearance previewAppearance;
         private FriendProfileReply viewedProfile;
 
-        private static readonly string[] QuestTabs;
         private bool questsOpen;
         private int seasonEndNumber;
         private bool seasonAutoExpanded;
         private const int SeasonAutoBudget = 180;
 
-        private static readonly string[] ShopTabs;
         private bool shopOpen;
         private bool shopOddsCollapsed;
         private bool shopBuying;

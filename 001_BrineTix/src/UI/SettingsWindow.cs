@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BrineTix.Account;
 using BrineTix.Content;
 using BrineTix.Core;
 using BrineTix.Localization;
