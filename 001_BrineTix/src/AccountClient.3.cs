@@ -189,6 +189,12 @@ namespace BrineTix
             get{var e=Ready?Event:null;return e!=null&&(e.status==EventActive||e.status==EventShopOnly);}
         }
         public bool EventLoading{get;private set;}
+        /// <summary>Event coins are exchanged in whole lots of the exchange offer's price.</summary>
+        public static int EventLot(RiftEventState e)
+            =>(int)Math.Max(1,Math.Min(int.MaxValue,e?.offers?.Find(o=>o.category==EventExchange)?.price??1));
+        /// <summary>The largest spend that goes through unconfirmed: the shop's 1000 coins, never more
+        /// than the balance.</summary>
+        public static long ConfirmBelow(long balance)=>Math.Max(0,Math.Min(balance,1000L));
 
         void NoteEvent(RiftEventState state=null)
         {
@@ -343,7 +349,7 @@ namespace BrineTix
             if(Array.IndexOf(FeedbackCategories,category)<0||text.Length<3||text.Length>FeedbackMaxText)
             {completed(FeedbackOutcome.Invalid);return;}
             if(string.IsNullOrEmpty(Endpoint)||string.IsNullOrEmpty(credentials.token))
-            {completed(NeedsSignIn||!HasNickname?FeedbackOutcome.NeedsLogin:FeedbackOutcome.Failed);return;}
+            {completed(NeedsSignIn||!HasNickname?FeedbackOutcome.SignIn:FeedbackOutcome.Offline);return;}
             var request=new FeedbackRequest{category=category,text=text,
                 log=attachLog?RuntimeLogBuffer.Snapshot(FeedbackLogBytes):"",
                 device=CollectDevice(screen,attachLog)};
@@ -360,9 +366,9 @@ namespace BrineTix
             feedbackSending=true;long status=0;
             yield return Http("/api/feedback",request,(body,code)=>{status=code;});
             feedbackSending=false;
-            var outcome=status==200?FeedbackOutcome.Sent:status==429?FeedbackOutcome.Throttled
+            var outcome=status==200?FeedbackOutcome.Sent:status==429?FeedbackOutcome.RateLimited
                 :status==400||status==413?FeedbackOutcome.Invalid
-                :status==401||status==409?FeedbackOutcome.NeedsLogin:FeedbackOutcome.Failed;
+                :status==401||status==409?FeedbackOutcome.SignIn:FeedbackOutcome.Offline;
             // Новый отзыв должен получить новый requestId.
             if(outcome==FeedbackOutcome.Sent){feedbackRequestId="";lastFeedbackKey="";}
             completed(outcome);

@@ -34,9 +34,9 @@ namespace BrineTix
 
         private static T[] Of<T>(T[] items) { return items ?? Array.Empty<T>(); }
         /// <summary>Награда этого исхода.</summary>
-        public static GuardianRewardInfo[] Rewards(GuardianLevelGain gain) { return Of(gain == null ? null : gain.rewards); }
+        public static GuardianRewardInfo[] Rewards(GuardianLevelCell gain) { return Of(gain == null ? null : gain.rewards); }
         /// <summary>Открытия этого исхода.</summary>
-        public static GuardianUnlockInfo[] Unlocks(GuardianLevelGain gain) { return Of(gain == null ? null : gain.unlocks); }
+        public static GuardianUnlockInfo[] Unlocks(GuardianLevelCell gain) { return Of(gain == null ? null : gain.unlocks); }
 
         /// <summary>Progression is an online account service. Whether it is enabled is the server's decision, so the client
         /// follows the server's capabilities instead of shipping its own switch.</summary>

@@ -318,7 +318,7 @@ namespace BrineTix
         public void Initialize()
         {
             var asset = Resources.Load<TextAsset>("AccountEnvironment");
-            var environment = asset ? JsonUtility.FromJson<AccountEnvironment>(asset.text) : new AccountEnvironment();
+            var environment = asset ? JsonUtility.FromJson<ContentEnvironment>(asset.text) : new ContentEnvironment();
             // The editor uses editorUrl. Debug builds use testUrl when it is set. Everything else
             // uses productionUrl.
             var endpoint = Application.isEditor ? environment.editorUrl

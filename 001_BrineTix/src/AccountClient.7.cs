@@ -1,3 +1,5 @@
+// A level gained in a match is a ladder cell; its callers keep the name they were written with.
+global using GuardianLevelGain = BrineTix.GuardianLevelCell;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -625,6 +627,33 @@ namespace BrineTix
         }
     }
 
+    /// <summary>
+    /// The kept session of each server (AccountCredentials as JSON), one file per storage key under
+    /// the persistent data path. Read gives "{}" when nothing is kept; a failing disk throws to the
+    /// caller, which reports it.
+    /// </summary>
+    internal static class AccountCredentialStore
+    {
+        private static string Folder => System.IO.Path.Combine(Application.persistentDataPath, "accounts");
+
+        private static string FileOf(string key) => System.IO.Path.Combine(Folder, key + ".json");
+
+        public static string Read(string key)
+        {
+            var path = FileOf(key);
+            return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "{}";
+        }
+
+        public static void Write(string key, string json)
+        {
+            System.IO.Directory.CreateDirectory(Folder);
+            var path = FileOf(key);
+            // Written aside and then moved over, so a cut-off write never leaves half a session.
+            System.IO.File.WriteAllText(path + ".tmp", json);
+            System.IO.File.Move(path + ".tmp", path, true);
+        }
+    }
+
     [Serializable]
     internal sealed class DeletionRequest
     {
@@ -1029,6 +1058,8 @@ namespace BrineTix
     public sealed class GuardianLevelCell
     {
         public int level;
+        /// <summary>The star of the cycle past the last level, 0 on the ladder itself.</summary>
+        public int star;
         public long xp;
         public bool reached;
         public bool granted;

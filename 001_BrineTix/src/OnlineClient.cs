@@ -164,4 +164,13 @@ namespace BrineTix
             socket?.Dispose();
         }
     }
+
+    /// <summary>
+    /// Reads the binary frames of one match connection. A binary frame carries the same JSON
+    /// message as a text frame, as its UTF-8 bytes.
+    /// </summary>
+    public sealed class StateStreamDecoder
+    {
+        public string Decode(byte[] frame) => System.Text.Encoding.UTF8.GetString(frame);
+    }
 }

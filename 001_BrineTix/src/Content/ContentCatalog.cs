@@ -275,7 +275,7 @@ namespace BrineTix.Content
             // policy decides which of them must be fetched again.
             foreach (var code in ContentCatalogPolicy.Requeue(installedLocales, ContentPacks.LocaleInstalled, "en"))
             {
-                var relocale = ContentDownloader.Instance.Enqueue("locale:" + code, ContentPacks.LocaleBundles(code), crucial: true, userRequested: true);
+                var relocale = ContentDownloader.Instance.Enqueue("locale:" + code, ContentPacks.LocaleBundles(code), background: true, allowMobileData: true);
                 // A job that already exists may be paused, and a re-queued locale must run, so it
                 // is resumed.
                 if (relocale.Paused) ContentDownloader.Instance.Resume(relocale);
@@ -286,7 +286,7 @@ namespace BrineTix.Content
             // it, some bundles are now missing and HD is downloadable.
             if (hdInstalled && Located("HD") && !ContentCache.AllPresent(hdBundles) && HdTextures.Downloadable)
             {
-                ContentDownloader.Instance.Enqueue("hd:pack", hdBundles, crucial: true, userRequested: ContentPacks.MobileData == MobileDataChoice.Allow, visualOnly: false);
+                ContentDownloader.Instance.Enqueue("hd:pack", hdBundles, background: true, allowMobileData: ContentPacks.MobileData == MobileDataChoice.Allow);
                 Requeued.Add("hd");
             }
             var previewsRequeued = 0;
@@ -405,26 +405,26 @@ namespace BrineTix.Content
                 // new catalog no longer lists, or whose bundles are already cached, are skipped
                 // too.
                 if (code == "en" || !probe.Locales.TryGetValue(code, out var bundles) || ContentCache.AllPresent(bundles)) continue;
-                ContentDownloader.Instance.Enqueue("update:locale:" + code, bundles, crucial: true, userRequested: true);
+                ContentDownloader.Instance.Enqueue("update:locale:" + code, bundles, background: true, allowMobileData: true);
                 Requeued.Add(code);
             }
             if (hdInstalled && probe.Hd.Count > 0 && !ContentCache.AllPresent(probe.Hd) && HdTextures.Downloadable)
             {
-                ContentDownloader.Instance.Enqueue("update:hd", probe.Hd, crucial: true, userRequested: mobileAllowed, visualOnly: false);
+                ContentDownloader.Instance.Enqueue("update:hd", probe.Hd, background: true, allowMobileData: mobileAllowed);
                 Requeued.Add("hd");
             }
             var previews = 0;
             foreach (var address in previewsBefore)
             {
                 if (!probe.Previews.TryGetValue(address, out var bundles) || ContentCache.AllPresent(bundles)) continue;
-                ContentDownloader.Instance.Enqueue("update:preview:" + address, bundles, crucial: true, userRequested: mobileAllowed);
+                ContentDownloader.Instance.Enqueue("update:preview:" + address, bundles, background: true, allowMobileData: mobileAllowed);
                 previews++;
             }
             var music = 0;
             foreach (var address in musicBefore)
             {
                 if (!probe.Music.TryGetValue(address, out var bundles) || ContentCache.AllPresent(bundles)) continue;
-                ContentDownloader.Instance.Enqueue("update:music:" + address, bundles, crucial: true, userRequested: mobileAllowed);
+                ContentDownloader.Instance.Enqueue("update:music:" + address, bundles, background: true, allowMobileData: mobileAllowed);
                 music++;
             }
             Log("prepared update: changed packs: languages [" + string.Join(", ", Requeued.FindAll(x => x != "hd")) + "]" + (Requeued.Contains("hd") ? ", HD" : "") + ", preview models " + previews + ", music " + music + " (queued in the background)");
@@ -432,7 +432,7 @@ namespace BrineTix.Content
             // wait for them is bounded.
             if (probe.Core.Count > 0 && !ContentCache.AllPresent(probe.Core))
             {
-                var core = ContentDownloader.Instance.Enqueue(CoreJobId, probe.Core, crucial: false, userRequested: true);
+                var core = ContentDownloader.Instance.Enqueue(CoreJobId, probe.Core, background: false, allowMobileData: true);
                 if (core.Paused) ContentDownloader.Instance.Resume(core);
                 // The wait ends after 20 s at most. The job is not cancelled and continues in the
                 // background.
@@ -596,7 +596,7 @@ namespace BrineTix.Content
             if (ContentCache.AllPresent(core)) { Log("core bundles present (" + core.Count + ")"); return; }
             if (!download) { Log("core bundles missing (" + ContentPacks.FormatSize(missing) + " MB), no download now"); return; }
             Log("core bundles: downloading " + core.Count + " (" + ContentPacks.FormatSize(missing) + " MB)");
-            var job = ContentDownloader.Instance.Enqueue(CoreJobId, core, crucial: false, userRequested: true, visualOnly: false);
+            var job = ContentDownloader.Instance.Enqueue(CoreJobId, core, background: false, allowMobileData: true);
             if (job.Paused) ContentDownloader.Instance.Resume(job);
             await Task.WhenAny(job.Completion, Task.Delay(20000));
             Log(job.State == ContentJobState.Done ? "core bundles downloaded" : "core bundles: " + job.State + " " + job.Error + " (continues in the background)");

@@ -437,7 +437,7 @@ namespace BrineTix.Content
             }
             if (!ContentCache.AllPresent(Bundles(id)))
             {
-                var job = ContentDownloader.Instance.Enqueue(JobId(id), Bundles(id), explicitRequest: false,
+                var job = ContentDownloader.Instance.Enqueue(JobId(id), Bundles(id), background: false,
                     ContentPacks.MobileAllowed, false, false);
                 // A paused job is resumed, because the player is waiting for this skin.
                 if (job.Paused) ContentDownloader.Instance.Resume(job);
@@ -594,7 +594,7 @@ namespace BrineTix.Content
             progress = job.Progress;
             if (job.State == ContentJobState.Failed) return SkinContentState.Failed;
             // Any wait reason other than None is shown as Waiting, with the job's progress kept.
-            return job.Wait == JobWait.None ? SkinContentState.Downloading : SkinContentState.Waiting;
+            return job.Wait == ContentWait.None ? SkinContentState.Downloading : SkinContentState.Waiting;
         }
     }
 

@@ -432,13 +432,13 @@ namespace BrineTix.Content
             var downloader = ContentDownloader.Instance;
             // ContentDownloadPolicy decides from the wanted flag whether the job may use mobile
             // data and whether it starts paused.
-            var wanted = ContentDownloadPolicy.MusicWanted(asked, musicAudible: !asked);
+            var wanted = ContentDownloadPolicy.MusicWanted(asked, slotTrack: !asked);
             var job = downloader.Enqueue(
                 MusicJobId(address), MusicBundles(address),
                 background: !asked,
                 allowMobileData: ContentDownloadPolicy.MusicAllowsMobile(wanted, MobileAllowed),
                 paused: ContentDownloadPolicy.MusicStartsPaused(wanted, MusicPaused),
-                user: !asked);
+                first: !asked);
             // The track is marked wanted whether the job is new or already existed.
             wantedMusic.Add(job.Id);
             if (job.Paused)

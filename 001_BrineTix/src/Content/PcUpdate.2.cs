@@ -559,7 +559,7 @@ namespace BrineTix.Content
                 // ends the install as failed.
                 long before = -1;
                 while (true) {
-                    Job = ContentDownloader.Instance.Enqueue("pc-update", downloads, quietWhenComplete: false, queue: true, emitTelemetry: false);
+                    Job = ContentDownloader.Instance.Enqueue("pc-update", downloads, background: false, allowMobileData: true, paused: false);
                     Job.Changed += JobChanged;
                     Notify();
                     if (before < 0) before = Job.DoneBytes;
