@@ -22,8 +22,8 @@ public sealed class ElionRootsVisual : MonoBehaviour {
         v.feet = hero.transform.position;
         v.map = road;
         v.tint = tint;
-        v.rune = FxMesh.Strip(UltFx.Object("Rune circle", v.transform), RunePairs, order: 10);
-        v.glyphs = FxMesh.Quads(UltFx.Object("Rune leaves", v.transform), Glyphs + 1, order: 2);
+        v.rune = FxMesh.Strip(UltFx.Object("Rune circle", v.transform), RunePairs, shape: 10);
+        v.glyphs = FxMesh.Quads(UltFx.Object("Rune leaves", v.transform), Glyphs + 1, shape: 2);
         v.wave = FxMesh.Strip(UltFx.Object("Root wave", v.transform), WavePairs);
         return v;
     }
@@ -117,8 +117,8 @@ public sealed class NoxSoulVisual : MonoBehaviour {
         // gone later.
         v.hero = hero; v.target = target; v.at = point; v.heroAt = hero.transform.position + Vector3.up * hero.visualHeight * 0.6f;
         v.tint = tint;
-        v.skull = FxMesh.Quads(UltFx.Object("Skull sigil", v.transform), 2, order: 6);
-        v.wisp = FxMesh.Quads(UltFx.Object("Soul wisp", v.transform), Trail + 2, order: 1);
+        v.skull = FxMesh.Quads(UltFx.Object("Skull sigil", v.transform), 2, shape: 6);
+        v.wisp = FxMesh.Quads(UltFx.Object("Soul wisp", v.transform), Trail + 2, shape: 1);
         // With no positive damage no labels are made. The number branch in LateUpdate is then
         // skipped entirely.
         if (damage > 0f) {

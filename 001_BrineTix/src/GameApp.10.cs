@@ -33,6 +33,17 @@ namespace BrineTix
             // group.
             return shown.OrderByDescending(q => q.completed).ThenByDescending(IsPriorityQuest).ToArray();
         }
+        /// <summary>Weekly and season quests are the priority ones: they run longer than the daily ones.</summary>
+        static bool IsPriorityQuest(QuestDeltaInfo q)
+            => q.kind == BrineTix.Core.QuestRules.Weekly || q.kind == BrineTix.Core.QuestRules.Season;
+
+        /// <summary>
+        /// A row is tall, with room for two lines, when the title would not fit its 288-wide column
+        /// on one line at size 16: past about 32 characters.
+        /// </summary>
+        static bool QuestRowIsTall(QuestDeltaInfo q)
+            => RiftText.Content("quest." + q.id, "title", q.title).Length > 32;
+
         private string GuardianReasonText(GuardianXpResult g)
         {
             switch (g.reason)

@@ -223,10 +223,10 @@ namespace BrineTix
         private Graphic BuffIcon(string id, string name, Transform parent, float x, float y, float size)
         {
             // Any id that is not item, alliance or aura uses the skill asset. Both alliance and
-            // unknown ids fall back to ArrowDown.
+            // unknown ids fall back to the down arrow, ArrowIn.
             var asset = id == "item" ? "stat-item-buff" : id == "alliance" ? "stat-alliance-buff"
                 : id == "aura" ? "stat-aura-buff" : "stat-skill-buff";
-            var fallback = id == "item" ? HeroPanelIcon.Symbol.Shield : id == "aura" ? HeroPanelIcon.Symbol.Plus : HeroPanelIcon.Symbol.ArrowDown;
+            var fallback = id == "item" ? HeroPanelIcon.Symbol.Shield : id == "aura" ? HeroPanelIcon.Symbol.Plus : HeroPanelIcon.Symbol.ArrowIn;
             return CardIcon(name, parent, asset, fallback, x, y, size, size, CardSilver);
         }
 

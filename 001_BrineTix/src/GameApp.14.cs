@@ -223,6 +223,7 @@ namespace BrineTix {
       account.Initialize();
       AccountClient.FeedbackMatch = FeedbackMatchContext;
       ErrorReporter.ScreenContext = ErrorScreenContext;
+      gameObject.AddComponent<ErrorReporterPump>();
       // Home is rebuilt on account change only if home is showing and no modal is open.
       account.Changed += () => { if (home && !modal) BuildHome(); };
       InitializeGroup();

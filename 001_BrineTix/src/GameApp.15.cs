@@ -440,6 +440,21 @@ namespace BrineTix
             BookCopy(panel, RiftText.Get("content.ui.odds_note"), 0, 179, width, HintFont, BookMuted).name = "Book item odds note";
         }
 
+        // A column heading of the odds table, level with the fallback dots at 44 to 56. It does not
+        // wrap, so its preferred width tells whether it fits the column.
+        Text OddsHeader(Transform parent, string text, float x, float width, Color color, TextAnchor align)
+        {
+            Text header = HudText(parent, text, x, 38, width, 24, HintFont, color, align);
+            header.horizontalOverflow = HorizontalWrapMode.Overflow;
+            return header;
+        }
+
+        // One cell of an odds row; rows are 22 apart.
+        Text OddsCell(Transform parent, string text, float x, float y, float width, int size, Color color, TextAnchor align)
+        {
+            return HudText(parent, text, x, y, width, 22, size, color, align);
+        }
+
         string BookItemIntro(BrineTix.Core.ItemDef item)
         {
             // Consumables get one intro whatever their id.

@@ -153,7 +153,7 @@ namespace BrineTix
                 int rewardRow = 0;
                 foreach (var (label, value, colour) in rows)
                 {
-                    ResultText(window, label, 140, rowY, 560, 30, 21, Muted, alignment: TextAnchor.MiddleLeft);
+                    ResultText(window, label, 140, rowY, 560, 30, 21, Muted, align: TextAnchor.MiddleLeft);
                     // rewardRow counts every row; riftCoinRow stays −1 when there is no rift row,
                     // so it never matches.
                     bool riftRow = rewardRow++ == riftCoinRow;

@@ -142,12 +142,12 @@ namespace BrineTix
             // The finish is chosen from the button name, so renaming a button changes its look.
             // The lock finish reflects the frozen state at build time.
             surface.finish = gold ? TavernButtonSurface.Finish.Gold
-                : name.StartsWith("Tavern buy") ? TavernButtonSurface.Finish.Buy
-                : name == "Tavern refresh" ? TavernButtonSurface.Finish.Refresh
+                : name.StartsWith("Tavern buy") ? TavernButtonSurface.Finish.Sold
+                : name == "Tavern refresh" ? TavernButtonSurface.Finish.Blue
                 : name == "Tavern freeze" ? (Me.tavernFrozen
-                    ? TavernButtonSurface.Finish.FrozenLock
-                    : TavernButtonSurface.Finish.OpenLock)
-                : TavernButtonSurface.Finish.Panel;
+                    ? TavernButtonSurface.Finish.Locked
+                    : TavernButtonSurface.Finish.Red)
+                : TavernButtonSurface.Finish.Bronze;
             var button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = surface;
             button.interactable = enabled;

@@ -47,7 +47,7 @@ void BuildPauseAction(RectTransform overlay)
     var r = HudBox("Pause action", overlay, -78f, -(DockReservedHeight + 206f), BarHeight, BarHeight, Color.clear, Vector2.right);
     r.GetComponent<Image>().raycastTarget = false;
     var button = CardButton("Training pause", r, 0f, 0f, BarHeight, BarHeight, Color.clear, ToggleTrainingPause);
-    CardSymbol("Pause symbol", button.transform, IsTrainingPaused ? HeroPanelIcon.Symbol.Play : HeroPanelIcon.Symbol.Pause, 0f, 0f, BarHeight, BarHeight, Gold);
+    CardSymbol("Pause symbol", button.transform, IsTrainingPaused ? HeroPanelIcon.Symbol.PlayCircle : HeroPanelIcon.Symbol.PauseCircle, 0f, 0f, BarHeight, BarHeight, Gold);
     TouchArea(button, 92f, 68f, -15f, 0f);
     KeyHint(button.transform, HotkeyAction.Pause, -6f, RelicTipPadding);
 }

@@ -309,7 +309,7 @@ namespace BrineTix
             profileTraining = null; trainingSaved = true;
             mapIndex = 0;
             // Fixed seed, so the scripted battle plays the same every time.
-            simulation = new Simulation(TutorialSeed, mapIndex, tutorial: true);
+            simulation = new Simulation(TutorialSeed, mapIndex, training: true);
             // Ник с главного экрана; без него — «Вы».
             var me = simulation.AddPlayer("you", account?.HasNickname == true ? account.Nickname : "Вы", false,
                 BotDifficulty.Low);

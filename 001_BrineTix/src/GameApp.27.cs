@@ -443,6 +443,34 @@ namespace BrineTix
             linkSilent = false;
         }
 
+        /// <summary>
+        /// The link watchdog, run every frame. A battle link that brings no message for
+        /// LinkSilenceSeconds is silent, and a resume is asked for on the next frame; a resume
+        /// left unanswered is asked again after ResumeRetrySeconds. linkLostSince holds when the
+        /// outage began, and -1 while the link is sound.
+        /// </summary>
+        private void WatchBattleLink()
+        {
+            // Only an open battle is watched; a finished match may fall quiet.
+            if (!InNetworkBattle || state.phase == "ended")
+            {
+                linkSilent = false;
+                linkLostSince = -1;
+                return;
+            }
+            float now = Time.unscaledTime, silence = now - lastStateAt;
+            if (!LinkLost && silence < LinkSilenceSeconds)
+            {
+                linkLostSince = -1;
+                return;
+            }
+            if (linkLostSince < 0) linkLostSince = now;
+            // A reconnect already scheduled, after a local link error, is left to Update.
+            if (nextReconnect > 0 || silence < (resumePending ? ResumeRetrySeconds : LinkSilenceSeconds)) return;
+            linkSilent = true;
+            nextReconnect = now;
+        }
+
         // Команда в потерянном сеансе не имеет куда деться.
         private void RefuseWithoutLink()
         {

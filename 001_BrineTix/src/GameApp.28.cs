@@ -452,7 +452,7 @@ namespace BrineTix
             foreach (var sprite in battleSprites.Values) Destroy(sprite);
         }
 
-        private RectTransform Rect(string name, Transform parent, float x, float y, float w, float h)
+        private RectTransform LayoutRect(string name, Transform parent, float x, float y, float w, float h)
         {
             var rt = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
             rt.SetParent(parent, false);
@@ -481,7 +481,7 @@ namespace BrineTix
         }
         private Text Label(Transform parent, string text, float x, float y, float w, float h, int size = 22, Color? color = null, TextAnchor align = TextAnchor.MiddleLeft)
         {
-            var t = Rect("Text", parent, x, y, w, h).gameObject.AddComponent<RiftUGUIText>();
+            var t = LayoutRect("Text", parent, x, y, w, h).gameObject.AddComponent<RiftUGUIText>();
             t.font = font;
             LocalizedUGUIFont.Attach(t);
             // Labels ignore raycasts so they never block taps on what lies under them; extra lines

@@ -163,7 +163,7 @@ namespace BrineTix
         }
         void PortraitUI(Transform parent, HeroDef d, float x, float y, float w, float h)
         {
-            var rect = Rect("Portrait " + d.id, parent, x, y, w, h);
+            var rect = LayoutRect("Portrait " + d.id, parent, x, y, w, h);
             HeroPortrait("Portrait image " + d.id, rect, d);
         }
         void Slot(int slot)
@@ -254,7 +254,7 @@ namespace BrineTix
                 () => { Send(new Command { type = "sellitem", index = index }); CloseModal(); });
         }
 
-        UnityEngine.UI.InputField Input(Transform parent, string value, float x, float y, float w)
+        UnityEngine.UI.InputField InputBox(Transform parent, string value, float x, float y, float w)
         {
             var rect = Box(parent, x, y, w, 57, Panel, "Panel");
             var input = rect.gameObject.AddComponent<InputField>();

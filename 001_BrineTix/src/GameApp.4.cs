@@ -194,7 +194,7 @@ namespace BrineTix
 
         void TavernPortrait(Transform parent, HeroDef hero, float x, float y)
         {
-            var bounds = Rect("Tavern portrait bounds " + hero.id, parent, x, y, HeroArtworkLayout.TavernSize.x, HeroArtworkLayout.TavernSize.y);
+            var bounds = LayoutRect("Tavern portrait bounds " + hero.id, parent, x, y, HeroArtworkLayout.TavernSize.x, HeroArtworkLayout.TavernSize.y);
             Artwork("Tavern artwork " + hero.id, bounds, TavernArtwork(hero, ViewSkin(hero)), null, 0f);
         }
 

@@ -206,6 +206,26 @@ namespace BrineTix
             return (scroll, content);
         }
 
+        // The arrows show only while the content is wider than its viewport, and each one dims at
+        // its own end of the list; a swipe or an arrow updates both as the list moves.
+        void ArrowsOverflow(ScrollRect scroll, Button left, Button right)
+        {
+            void Arrow(Button arrow, bool shown, bool open)
+            {
+                arrow.gameObject.SetActive(shown);
+                arrow.interactable = open;
+                arrow.GetComponentInChildren<Text>().color = open ? Gold : new Color(Gold.r, Gold.g, Gold.b, 0.3f);
+            }
+            void Refresh(Vector2 position)
+            {
+                bool overflow = scroll.content.rect.width > scroll.viewport.rect.width + 1f;
+                Arrow(left, overflow, position.x > 0.001f);
+                Arrow(right, overflow, position.x < 0.999f);
+            }
+            scroll.onValueChanged.AddListener(Refresh);
+            Refresh(scroll.normalizedPosition);
+        }
+
         void BuildBackpackHeroes()
         {
             // Ordered by bench, then slot. This is the same order the item list uses for equipped

@@ -457,6 +457,17 @@ namespace BrineTix {
             contentCheckClock = Stopwatch.StartNew();
             ReleaseLocalizationAfterCheck();
         }
+        // Releases the held texts as soon as the catalog check is over, which can be before the
+        // bounded wait in WaitForContentCheck ends; a failed check releases them too.
+        private async void ReleaseLocalizationAfterCheck() {
+            try {
+                await ContentPacks.ReadyAsync();
+                ContentCheckSeconds = contentCheckClock.Elapsed.TotalSeconds;
+                ReleaseLocalization("content check, " + ContentCheckSeconds.ToString("0.00") + " s");
+            } catch (Exception error) {
+                UnityEngine.Debug.LogException(error);
+            }
+        }
         private void ReleaseLocalization(string why) {
             // Only the first release acts, so several release paths can call this.
             if (!RiftText.Held) {
@@ -476,9 +487,9 @@ namespace BrineTix {
             // Waits at least 1.5 s unless the hold is released sooner, and keeps waiting up to 4.5
             // s while the catalog is still updating. For example, a catalog still updating at 2 s
             // keeps the wait going until it changes state or 4.5 s pass.
-            while (RiftText.Held && (waited.Elapsed.TotalSeconds < 1.5
+            while (RiftText.Held && (waited.Elapsed.TotalSeconds < ContentCheckWaitSeconds
                                      || (ContentCatalog.Status == ContentCatalog.State.Updating
-                                         && waited.Elapsed.TotalSeconds < 4.5))) {
+                                         && waited.Elapsed.TotalSeconds < ContentUpdateWaitSeconds))) {
                 yield return null;
             }
             LocalizationWaitSeconds = waited.Elapsed.TotalSeconds;

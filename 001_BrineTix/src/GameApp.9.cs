@@ -99,10 +99,10 @@ namespace BrineTix
         {
             if (view.vector != null)
             {
-                view.vector.symbol = direction == DamageArrow.Left ? HeroPanelIcon.Symbol.Left
-                    : direction == DamageArrow.Right ? HeroPanelIcon.Symbol.Right
-                    : direction == DamageArrow.Down ? HeroPanelIcon.Symbol.Down
-                    : direction == DamageArrow.Up ? HeroPanelIcon.Symbol.Up : HeroPanelIcon.Symbol.Both;
+                view.vector.symbol = direction == DamageArrow.Left ? HeroPanelIcon.Symbol.ChevronLeft
+                    : direction == DamageArrow.Right ? HeroPanelIcon.Symbol.ChevronRight
+                    : direction == DamageArrow.Down ? HeroPanelIcon.Symbol.SortDown
+                    : direction == DamageArrow.Up ? HeroPanelIcon.Symbol.SortUp : HeroPanelIcon.Symbol.SortBoth;
                 // Inactive vector arrows drop to 0.25 alpha, while inactive pictures use 0.3.
                 view.vector.color = active ? Gold : new Color(Gold.r, Gold.g, Gold.b, 0.25f);
                 view.vector.SetVerticesDirty();

@@ -509,8 +509,7 @@ namespace BrineTix
                 if (!TutorialActive)
                 {
                     // The range guide wins over the hint pill. The pill shows only when nothing is
-                    // selected, and its dismiss button only appears outside the ready window with
-                    // no pending move.
+                    // selected, and it has no dismiss button.
                     if (selected < 0 && rangeHeroUid >= 0 &&
                         movingUid < 0) BuildRangeGuide(overlay);
                     else if (selected < 0 && (readyWindow || movingUid >= 0))
@@ -527,8 +526,7 @@ namespace BrineTix
                                         ? RiftText.Get("battle.placement.hero")
                                         : RiftText.Get(FreePlacementMap
                                             ? "battle.placement.drag_cell"
-                                            : "battle.placement.drag"),
-                            showDismiss: movingUid < 0 && !readyWindow);
+                                            : "battle.placement.drag"));
                 }
                 BuildPauseAction(overlay);
                 // A pending move replaces the wave action with a cancel button. Cancelling also
@@ -668,7 +666,7 @@ namespace BrineTix
             shown = text ?? "";
             return string.IsNullOrEmpty(text) ? null :
                 name == "Battle error" ? ErrorPill(name, noticeLayer, text) :
-                HintPill(name, noticeLayer, text, showDismiss: false);
+                HintPill(name, noticeLayer, text);
         }
 
         private float? AugmentNoticeTop()

@@ -485,5 +485,98 @@ namespace BrineTix
             CardSymbol("Tooltip pointer", heroAbilityTooltip, HeroPanelIcon.Symbol.TooltipPointer,
                 -10f, pointerY - 10f, 12f, RelicTipPadding, panelColor).raycastTarget = true;
         }
+
+        /// <summary>The colour of the stat icons and labels, set before the stat rows are built.</summary>
+        Color statSilver;
+
+        /// <summary>
+        /// One stat line beside the portrait, in the lane from 160 to 378: the icon, the label, and
+        /// the value with its bonus in green. Rows start level with the portrait and sit 30 apart,
+        /// so the four end above the buff row.
+        /// </summary>
+        void StatRow(string label, float value, float bonus, string icon, HeroPanelIcon.Symbol symbol, int row,
+            string suffix = "")
+        {
+            float y = TopCameraPitch + row * 30f;
+            CardIcon("Stat icon " + icon, heroPanel, icon, symbol, 160f, y + 2f, 24f, 24f, statSilver);
+            Text name = HudText(heroPanel, label, 192f, y, 96f, 28f, 16, statSilver, TextAnchor.MiddleLeft);
+            name.name = "Stat label " + icon;
+            name.resizeTextForBestFit = true;
+            name.resizeTextMinSize = 11; name.resizeTextMaxSize = 16;
+            string amount = value.ToString("0.##", CardCulture) + suffix;
+            if (bonus > 0) amount += " <color=#7CE6B2>+" + bonus.ToString("0.##", CardCulture) + "</color>";
+            Text shown = HudText(heroPanel, amount, 288f, y, 90f, 28f, 19, White, TextAnchor.MiddleRight);
+            shown.name = "Stat value " + icon;
+            shown.resizeTextForBestFit = true;
+            shown.resizeTextMinSize = 12; shown.resizeTextMaxSize = 19;
+        }
+
+        /// <summary>
+        /// One of the three skill tiles in the ability section, 110 wide from x: the skill's art,
+        /// shaded with a lock below its unlock stars, over the skill's kind. A tap opens its
+        /// tooltip, or closes it when it is already open.
+        /// </summary>
+        void AbilityTile(SkillSlot slot, float x)
+        {
+            Hero hero = ViewedPlayer?.heroes.Find(h => h.uid == selected);
+            if (hero == null) return;
+            HeroDef definition = Catalog.Hero(hero.id);
+            int view = (int)slot;
+            bool open = heroAbilityView == view;
+            bool locked = hero.stars < SkillPresentation.UnlockStars(definition, slot);
+            Button tile = ModernButton("Hero ability " + SkillPart(slot), heroPanel, x, AbilityTilesTop, 110f,
+                AbilityTilesHeight, () =>
+                {
+                    // An ability view replaces the buff view and the alliance card tip.
+                    heroAbilityView = open ? -1 : view;
+                    heroBuffView = "";
+                    if (allianceTipCard) CloseAllianceTip();
+                    Inspect(selected);
+                }, open ? Gold : SurfaceLineFaint, 8f);
+            if (open) tile.GetComponent<HeroCardSurface>().stroke = 1.5f;
+            RectTransform art = CardRect("Hero ability artwork", tile.transform, 27f, 8f, 56f, 56f);
+            AbilityArtwork(art, definition, slot);
+            if (locked)
+            {
+                HudBox("Hero ability locked shade", art, 0f, 0f, 56f, 56f, new Color(0, 0, 0, 0.42f))
+                    .GetComponent<Image>().raycastTarget = false;
+                CardSymbol("Hero ability lock", art, HeroPanelIcon.Symbol.Lock, 17f, 14f, 22f, 28f, Muted);
+            }
+            Text label = HudText(tile.transform, SkillLabel(slot), 4f, 68f, 102f, 30f, 15,
+                open ? Gold : locked ? Muted : CardSilver, TextAnchor.MiddleCenter);
+            label.name = "Hero ability label";
+            label.resizeTextForBestFit = true;
+            label.resizeTextMinSize = 10; label.resizeTextMaxSize = 15;
+        }
+
+        /// <summary>
+        /// Opens one buff source's tooltip (or, with BuffSummaryView, the summary of all), or
+        /// closes it when it is already open. A buff view replaces the ability view and the
+        /// alliance card tip.
+        /// </summary>
+        void InspectHeroBuff(string id)
+        {
+            heroBuffView = heroBuffView == id ? "" : id;
+            heroAbilityView = -1;
+            if (allianceTipCard) CloseAllianceTip();
+            Inspect(selected);
+        }
+
+        void InspectHeroBuffSummary() => InspectHeroBuff(BuffSummaryView);
+
+        /// <summary>Expands the equipped item's full description, or folds it back.</summary>
+        void InspectHeroItem()
+        {
+            heroItemDescription = !heroItemDescription;
+            Inspect(selected);
+        }
+
+        /// <summary>The sell button: sells the inspected hero, whose panel then closes.</summary>
+        void HeroSell()
+        {
+            int uid = selected;
+            CloseHeroPanel();
+            Send(new Command { type = "sell", uid = uid });
+        }
     }
 }

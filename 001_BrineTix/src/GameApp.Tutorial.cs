@@ -504,6 +504,34 @@ namespace BrineTix
                 tutorialDialog.SetAsLastSibling();
         }
 
+        /// <summary>
+        /// Fills the plate from the frame and places it: at the frame's own place when it names
+        /// one, else centred above the dock, or along the top when the frame prefers it or a hole
+        /// lies under the lower spot. A frame with no text hides the plate.
+        /// </summary>
+        private void PaintTutorialPlate(TutorialFrame frame)
+        {
+            tutorialPlate.gameObject.SetActive(frame.text != "");
+            if (frame.text == "")
+                return;
+            tutorialPlateName.text = RiftText.Get("tutorial.bran_title");
+            tutorialPlateCount.text = frame.count;
+            tutorialPlateText.text = frame.text;
+            tutorialPlateFooter.text = frame.footer;
+            FitTutorialPlateText();
+            tutorialPlateClose.gameObject.SetActive(frame.closable);
+            tutorialPlate.localScale = Vector3.one * frame.plateScale;
+            // The spots are in layer space, y up from the bottom, sized like the scaled plate.
+            var size = new Vector2(660f, 168f) * frame.plateScale;
+            var low = new Rect((TutorialWidth - size.x) * 0.5f, DockReservedHeight + 12f, size.x, size.y);
+            var high = new Rect((TutorialWidth - size.x) * 0.5f, TutorialHeight - 24f - size.y, size.x, size.y);
+            bool Clear(Rect spot) => !frame.holes.Any(h => Grow(h, 6f).Overlaps(spot));
+            var place = frame.place ?? (frame.preferTop ? (Clear(high) || !Clear(low) ? high : low)
+                : Clear(low) || !Clear(high) ? low : high);
+            // The plate hangs from its top-left corner, measured down from the layer's top.
+            tutorialPlate.anchoredPosition = new Vector2(place.xMin, place.yMax - TutorialHeight);
+        }
+
         private void HideTutorialLayer()
         {
             if (!tutorialRoot)

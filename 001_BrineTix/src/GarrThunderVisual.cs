@@ -37,7 +37,7 @@ public sealed class GarrThunderVisual : MonoBehaviour {
         // k shortens the bolt timings when crowded, clamped to 0.6 to 1. A step of 0.03 gives
         // 0.03/0.045 ≈ 0.67.
         v.k = crowd > 1 ? Mathf.Clamp(ThunderRoll.StepFor(crowd) / 0.045f, 0.6f, 1f) : 1f;
-        v.sparks = FxMesh.Quads(UltFx.Object("Strike sparks", v.transform), Mathf.Max(1, v.bolts.Count * SparkPer), order: 1);
+        v.sparks = FxMesh.Quads(UltFx.Object("Strike sparks", v.transform), Mathf.Max(1, v.bolts.Count * SparkPer), shape: 1);
         float last = 0.08f; foreach (var x in v.bolts) last = Mathf.Max(last, x.at);
         // Lifetime covers the latest strike plus the longest of bolt, ring and spark tails, plus
         // 0.02 s of slack.

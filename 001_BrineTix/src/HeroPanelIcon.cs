@@ -15,7 +15,7 @@ namespace BrineTix
             Heart, Sword, Speed, Range, Trash, Coin, Star, Lock, TooltipPointer,
             Diamond, EmptyItem, Unlock, PauseCircle, PlayCircle, BookOutline,
             Close, Refresh, ChevronLeft, ChevronRight, SortBoth, SortUp, SortDown,
-            ArrowIn, ArrowOut, Hourglass, DashedRing,
+            ArrowIn, ArrowOut, Hourglass, DashedRing, Shield, Plus, StopRing,
         }
 
         public Symbol symbol;
@@ -283,6 +283,21 @@ namespace BrineTix
                     Polygon(color, points);
                     break;
                 }
+                // Shield: a pointed heater shield with a dark inset and a bright core.
+                case Symbol.Shield:
+                    Polygon(color, new[] { P(0.12f,0.1f), P(0.88f,0.1f), P(0.86f,0.5f), P(0.5f,0.95f), P(0.14f,0.5f) });
+                    Polygon(new Color(0.035f,0.12f,0.16f,color.a), new[] { P(0.24f,0.2f), P(0.76f,0.2f), P(0.75f,0.48f), P(0.5f,0.8f), P(0.25f,0.48f) });
+                    Polygon(color, new[] { P(0.5f,0.3f), P(0.62f,0.45f), P(0.5f,0.66f), P(0.38f,0.45f) });
+                    break;
+                case Symbol.Plus:
+                    Line(P(0.5f,0.12f), P(0.5f,0.88f), 0.2f, color);
+                    Line(P(0.12f,0.5f), P(0.88f,0.5f), 0.2f, color);
+                    break;
+                // A ring struck through: the order that stops an item being worn.
+                case Symbol.StopRing:
+                    Ring(0.4f, 0.12f, color);
+                    Line(P(0.22f,0.22f), P(0.78f,0.78f), 0.12f, color);
+                    break;
                 case Symbol.TooltipPointer:
                     Polygon(color, new[] { P(1,0), P(0,0.5f), P(1,1) });
                     // This is declared without braces, so its scope is the whole switch, and

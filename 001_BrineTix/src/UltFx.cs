@@ -38,7 +38,7 @@ namespace BrineTix
         /// <summary>
         /// pairs must be at least 2, since t divides by pairs − 1.
         /// </summary>
-        public static FxMesh Strip(GameObject g, int pairs, float shape)
+        public static FxMesh Strip(GameObject g, int pairs, float shape = UltFx.Band)
         {
             var m = new FxMesh(g, pairs * 2);
             var tris = new int[(pairs - 1) * 6];
@@ -67,7 +67,7 @@ namespace BrineTix
         /// Per quad the vertex order is bottom-left, bottom-right, top-left, top-right, matching
         /// Quad below.
         /// </summary>
-        public static FxMesh Quads(GameObject g, int count, float shape)
+        public static FxMesh Quads(GameObject g, int count, float shape = UltFx.Disc)
         {
             var m = new FxMesh(g, count * 4);
             var tris = new int[count * 6];
