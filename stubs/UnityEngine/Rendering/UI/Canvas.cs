@@ -1,0 +1,531 @@
+// Stand-in for Unity's canvases: Canvas, CanvasGroup, CanvasRenderer and RectTransformUtility (UnityEngine), and
+// CanvasScaler and GraphicRaycaster from the UGUI package (com.unity.ugui). A screen-space overlay canvas spans
+// the screen, so its RectTransforms' world corners are screen pixels. Once a frame, before rendering, the
+// dirty graphics rebuild and Canvas.willRenderCanvases fires. The player's `screen` and `click` commands read
+// and press the canvases from here.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace UnityEngine
+{
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
+    [Flags]
+    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
+
+    [RequireComponent(typeof(RectTransform))]
+    [DisallowMultipleComponent]
+    public sealed partial class Canvas : Behaviour
+    {
+        public delegate void WillRenderCanvases();
+        public static event WillRenderCanvases preWillRenderCanvases;
+        public static event WillRenderCanvases willRenderCanvases;
+
+        private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
+        private float m_ScaleFactor = 1f;
+
+        public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; SyncRoot(); } }
+        public float scaleFactor { get => m_ScaleFactor; set { if (value <= 0f || m_ScaleFactor == value) return; m_ScaleFactor = value; SyncRoot(); } }
+        public Camera worldCamera { get; set; }
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public float planeDistance { get; set; } = 100f;
+        public bool pixelPerfect { get; set; }
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float normalizedSortingGridSize { get; set; } = 0.1f;
+        public int targetDisplay { get; set; }
+        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
+        public bool vertexColorAlwaysGammaSpace { get; set; }
+        public bool isRootCanvas => !transform.parent || !transform.parent.GetComponentInParent<Canvas>();
+        public Canvas rootCanvas
+        {
+            get
+            {
+                var root = this;
+                for (var t = transform.parent; t != null; t = t.parent)
+                {
+                    var c = t.GetComponent<Canvas>();
+                    if (c) root = c;
+                }
+                return root;
+            }
+        }
+        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
+        public int renderOrder => Array.IndexOf(ActiveCanvases(), this);
+        public int cachedSortingLayerValue => sortingLayerID;
+
+        public static Material GetDefaultCanvasMaterial() => Graphic.defaultGraphicMaterial;
+        public static Material GetETC1SupportedCanvasMaterial() => Graphic.defaultGraphicMaterial;
+
+        /// <summary>A root overlay canvas is driven to cover the screen: centred, screen size over the scale factor, scaled by it.</summary>
+        internal void SyncRoot()
+        {
+            if (m_RenderMode != RenderMode.ScreenSpaceOverlay || !isRootCanvas || !(transform is RectTransform rt)) return;
+            float w = Screen.width, h = Screen.height, s = m_ScaleFactor;
+            var size = new Vector2(w / s, h / s);
+            if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
+            if (rt.anchorMax != Vector2.zero) rt.anchorMax = Vector2.zero;
+            if (rt.pivot != new Vector2(0.5f, 0.5f)) rt.pivot = new Vector2(0.5f, 0.5f);
+            if (rt.sizeDelta != size) rt.sizeDelta = size;
+            if (rt.localScale != new Vector3(s, s, s)) rt.localScale = new Vector3(s, s, s);
+            if (rt.rotation != Quaternion.identity) rt.rotation = Quaternion.identity;
+            if (rt.position != new Vector3(w / 2f, h / 2f, 0f)) rt.position = new Vector3(w / 2f, h / 2f, 0f);
+        }
+
+        /// <summary>Enabled canvases on active objects, back to front: lower sorting order first.</summary>
+        internal static Canvas[] ActiveCanvases()
+        {
+            var list = new List<Canvas>();
+            foreach (var c in FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID)) if (c.isActiveAndEnabled) list.Add(c);
+            var ordered = list.ToArray();
+            Array.Sort(ordered, (a, b) => a.sortingOrder != b.sortingOrder ? a.sortingOrder.CompareTo(b.sortingOrder) : list.IndexOf(a).CompareTo(list.IndexOf(b)));
+            return ordered;
+        }
+
+        private static bool s_Updating;
+
+        /// <summary>What Unity does before it renders the canvases: the dirty layouts and graphics rebuild, then willRenderCanvases.</summary>
+        public static void ForceUpdateCanvases()
+        {
+            if (s_Updating) return;
+            s_Updating = true;
+            try
+            {
+                preWillRenderCanvases?.Invoke();
+                foreach (var c in ActiveCanvases()) c.SyncRoot();
+                CanvasUpdateRegistry.PerformUpdate();
+                willRenderCanvases?.Invoke();
+            }
+            finally { s_Updating = false; }
+        }
+
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterPlayerHooks()
+        {
+            StandIn.PlayerHooks.Frame.Add(() => { CanvasRenderer.StepFades(); ForceUpdateCanvases(); });
+            StandIn.PlayerHooks.Screen.Add(CanvasScreen.Print);
+            StandIn.PlayerHooks.Click.Add(CanvasScreen.Click);
+        }
+    }
+
+    /// <summary>The player's view of the canvases: visible texts and buttons, and clicks by name or label.</summary>
+    internal static class CanvasScreen
+    {
+        static readonly Regex RichTag = new Regex(@"</?(b|i|color|size|material|quad)(=[^>]*)?>");
+
+        internal static string Plain(string s) => RichTag.Replace(s ?? "", "").Replace("\n", " ").Trim();
+
+        /// <summary>Shown: active, with some alpha left after the canvas groups above it.</summary>
+        static bool Visible(Transform t)
+        {
+            if (!t.gameObject.activeInHierarchy) return false;
+            for (var p = t; p != null; p = p.parent)
+            {
+                var g = p.GetComponent<CanvasGroup>();
+                if (g && g.enabled && g.alpha <= 0f) return false;
+                if (g && g.enabled && g.ignoreParentGroups) break;
+            }
+            return true;
+        }
+
+        static string Label(Selectable s)
+        {
+            foreach (var t in s.GetComponentsInChildren<Text>())
+            {
+                if (t.enabled && Plain(t.text).Length > 0) return Plain(t.text);
+            }
+            return "";
+        }
+
+        internal static void Print(TextWriter w)
+        {
+            Canvas.ForceUpdateCanvases();
+            foreach (var canvas in Canvas.ActiveCanvases())
+            {
+                if (!canvas.isRootCanvas) continue;
+                w.WriteLine("canvas " + canvas.name);
+                Walk(canvas.transform, 1, w, null);
+            }
+        }
+
+        static void Walk(Transform t, int depth, TextWriter w, Selectable labelOf)
+        {
+            for (int i = 0; i < t.childCount; i++)
+            {
+                var child = t.GetChild(i);
+                if (!Visible(child)) continue;
+                var pad = new string(' ', depth * 2);
+                var selectable = child.GetComponent<Selectable>();
+                var text = child.GetComponent<Text>();
+                var input = child.GetComponent<InputField>();
+                var next = labelOf;
+                int childDepth = depth;
+                if (selectable && selectable.enabled)
+                {
+                    string kind = selectable is Button ? "button" : selectable is InputField ? "field" : selectable is Scrollbar ? "scrollbar" : "selectable";
+                    string value = input ? " = \"" + input.text + "\"" : "";
+                    w.WriteLine(pad + kind + " " + child.name + (input ? "" : " \"" + Label(selectable) + "\"") + value + (selectable.IsInteractable() ? "" : " (disabled)"));
+                    next = selectable;
+                    childDepth++;
+                }
+                else if (text && text.enabled && text.color.a > 0f && Plain(text.text).Length > 0 && (labelOf == null || Label(labelOf) != Plain(text.text)) && !(labelOf is InputField))
+                {
+                    w.WriteLine(pad + "text \"" + Plain(text.text) + "\"");
+                }
+                Walk(child, childDepth, w, next);
+            }
+        }
+
+        /// <summary>The front-most active, interactable button named NAME or labelled TEXT; else a click handler on an object named NAME.</summary>
+        internal static bool Click(string target)
+        {
+            Canvas.ForceUpdateCanvases();
+            var canvases = Canvas.ActiveCanvases();
+            Array.Reverse(canvases);
+            GameObject handler = null;
+            foreach (var canvas in canvases)
+            {
+                var buttons = canvas.GetComponentsInChildren<Button>();
+                for (int i = buttons.Length - 1; i >= 0; i--)
+                {
+                    var b = buttons[i];
+                    if (!b.IsActive() || !b.IsInteractable() || !Visible(b.transform)) continue;
+                    if (b.name == target || Label(b) == target || Plain(target) == Label(b))
+                    {
+                        Press(b.gameObject);
+                        return true;
+                    }
+                }
+                if (handler) continue;
+                var all = canvas.GetComponentsInChildren<Transform>();
+                for (int i = all.Length - 1; i >= 0 && !handler; i--)
+                {
+                    if (all[i].name == target && Visible(all[i])) handler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(all[i].gameObject);
+                }
+            }
+            if (!handler) return false;
+            Press(handler);
+            return true;
+        }
+
+        static void Press(GameObject go)
+        {
+            var system = EventSystem.current;
+            var data = new PointerEventData(system) { pointerId = PointerInputModule.kMouseLeftId, eligibleForClick = true, clickCount = 1, clickTime = Time.unscaledTime };
+            var corners = new Vector3[4];
+            ((RectTransform)go.transform).GetWorldCorners(corners);
+            data.position = data.pressPosition = (corners[0] + corners[2]) / 2f;
+            data.pointerPress = data.pointerClick = data.rawPointerPress = go;
+            ExecuteEvents.Execute(go, data, ExecuteEvents.pointerClickHandler);
+        }
+    }
+
+    public sealed partial class CanvasGroup : Behaviour, ICanvasRaycastFilter
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+        public bool ignoreParentGroups { get; set; }
+        public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
+    }
+
+    /// <summary>Holds what a graphic hands to the renderer: mesh, materials, texture, colour, clipping, culling.</summary>
+    public sealed partial class CanvasRenderer : Component
+    {
+        private Color m_Color = Color.white;
+        private readonly List<Material> m_Materials = new List<Material>();
+        private Mesh m_Mesh;
+        private Texture m_Texture;
+        private Rect m_ClipRect;
+
+        public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; }
+        public bool hasMoved => false;
+        public bool hasPopInstruction { get; set; }
+        public bool hasRectClipping { get; private set; }
+        public Vector2 clippingSoftness { get; set; }
+        public int absoluteDepth => -1;
+        public int relativeDepth => -1;
+        public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); if (m_Materials.Count > value) m_Materials.RemoveRange(value, m_Materials.Count - value); } }
+        public int popMaterialCount { get; set; }
+
+        public void SetColor(Color color) => m_Color = color;
+        public Color GetColor() => m_Color;
+        public void SetAlpha(float alpha) => m_Color.a = alpha;
+        public float GetAlpha() => m_Color.a;
+        public float GetInheritedAlpha()
+        {
+            float a = m_Color.a;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g && g.enabled) { a *= g.alpha; if (g.ignoreParentGroups) break; }
+            }
+            return a;
+        }
+        public void SetMesh(Mesh mesh)
+        {
+            if (!m_Mesh) m_Mesh = new Mesh { name = "CanvasRenderer mesh", hideFlags = HideFlags.HideAndDontSave };
+            m_Mesh.Clear();
+            if (!mesh) return;
+            m_Mesh.SetVertices(mesh.vertices);
+            m_Mesh.colors32 = mesh.colors32;
+            m_Mesh.uv = mesh.uv;
+            m_Mesh.triangles = mesh.triangles;
+        }
+        public Mesh GetMesh() => m_Mesh;
+        public void SetMaterial(Material material, int index) { if (materialCount <= index) materialCount = index + 1; m_Materials[index] = material; }
+        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
+        public Material GetMaterial() => GetMaterial(0);
+        public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
+        public void SetTexture(Texture texture) => m_Texture = texture;
+        public void SetAlphaTexture(Texture texture) { }
+        public void EnableRectClipping(Rect rect) { m_ClipRect = rect; hasRectClipping = true; }
+        public void DisableRectClipping() => hasRectClipping = false;
+        public void Clear() { if (m_Mesh) m_Mesh.Clear(); m_Materials.Clear(); m_Texture = null; }
+
+        static readonly List<(CanvasRenderer r, Color from, Color to, float duration, float start, bool unscaled)> s_Fades = new List<(CanvasRenderer, Color, Color, float, float, bool)>();
+
+        /// <summary>A colour tween as Graphic.CrossFadeColor runs it; no duration, or an inactive object, sets the colour at once.</summary>
+        internal void Fade(Color from, Color to, float duration, bool ignoreTimeScale)
+        {
+            s_Fades.RemoveAll(f => f.r == this);
+            if (duration <= 0f || !gameObject.activeInHierarchy) { SetColor(to); return; }
+            s_Fades.Add((this, from, to, duration, ignoreTimeScale ? Time.unscaledTime : Time.time, ignoreTimeScale));
+        }
+
+        internal static void StepFades()
+        {
+            for (int i = s_Fades.Count - 1; i >= 0; i--)
+            {
+                var f = s_Fades[i];
+                if (!f.r) { s_Fades.RemoveAt(i); continue; }
+                float t = Mathf.Clamp01(((f.unscaled ? Time.unscaledTime : Time.time) - f.start) / f.duration);
+                f.r.SetColor(Color.Lerp(f.from, f.to, t));
+                if (t >= 1f) s_Fades.RemoveAt(i);
+            }
+        }
+    }
+
+    /// <summary>Screen points against RectTransforms: a ray from the camera (or straight into an overlay canvas) meets the rect's plane.</summary>
+    public sealed partial class RectTransformUtility
+    {
+        private RectTransformUtility() { }
+
+        public static Ray ScreenPointToRay(Camera cam, Vector2 screenPos)
+        {
+            if (cam != null) return cam.ScreenPointToRay(screenPos);
+            Vector3 pos = screenPos;
+            pos.z -= 100f;
+            return new Ray(pos, Vector3.forward);
+        }
+
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam == null ? new Vector2(worldPoint.x, worldPoint.y) : (Vector2)cam.WorldToScreenPoint(worldPoint);
+
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = Vector2.zero;
+            var ray = ScreenPointToRay(cam, screenPoint);
+            var normal = (rect.rotation * Vector3.back).normalized;
+            float dot = Vector3.Dot(normal, ray.direction);
+            if (Mathf.Abs(dot) < 1e-6f) return false;
+            float distance = Vector3.Dot(normal, rect.position - ray.origin) / dot;
+            worldPoint = ray.GetPoint(distance);
+            return true;
+        }
+
+        public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
+        {
+            localPoint = Vector2.zero;
+            if (!ScreenPointToWorldPointInRectangle(rect, screenPoint, cam, out var world)) return false;
+            localPoint = rect.InverseTransformPoint(world);
+            return true;
+        }
+
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) => RectangleContainsScreenPoint(rect, screenPoint, cam, Vector4.zero);
+
+        /// <summary>Padding is left, bottom, right, top, shrinking the rect.</summary>
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam, Vector4 offset)
+        {
+            if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out var p)) return false;
+            var r = rect.rect;
+            return p.x >= r.xMin + offset.x && p.x <= r.xMax - offset.z && p.y >= r.yMin + offset.y && p.y <= r.yMax - offset.w;
+        }
+
+        /// <summary>Rounds the point to whole screen pixels of the canvas, back in the element's space.</summary>
+        public static Vector2 PixelAdjustPoint(Vector2 point, Transform elementTransform, Canvas canvas)
+        {
+            var world = elementTransform.TransformPoint(point);
+            var screen = new Vector3(Mathf.Round(world.x), Mathf.Round(world.y), world.z);
+            if (canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay && canvas.worldCamera)
+            {
+                var s = canvas.worldCamera.WorldToScreenPoint(world);
+                screen = canvas.worldCamera.ScreenToWorldPoint(new Vector3(Mathf.Round(s.x), Mathf.Round(s.y), s.z));
+            }
+            return elementTransform.InverseTransformPoint(screen);
+        }
+
+        public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas)
+        {
+            var r = rectTransform.rect;
+            var min = PixelAdjustPoint(r.min, rectTransform, canvas);
+            var max = PixelAdjustPoint(r.max, rectTransform, canvas);
+            return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
+        }
+
+        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
+        {
+            var corners = new Vector3[4];
+            var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
+            var max = -min;
+            foreach (var rt in child.GetComponentsInChildren<RectTransform>())
+            {
+                rt.GetWorldCorners(corners);
+                foreach (var c in corners)
+                {
+                    var p = root.InverseTransformPoint(c);
+                    min = Vector3.Min(min, p);
+                    max = Vector3.Max(max, p);
+                }
+            }
+            if (min.x > max.x) return new Bounds(Vector3.zero, Vector3.zero);
+            var b = new Bounds(min, Vector3.zero);
+            b.Encapsulate(max);
+            return b;
+        }
+
+        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
+    }
+}
+
+namespace UnityEngine.UI
+{
+    [RequireComponent(typeof(Canvas))]
+    [ExecuteAlways]
+    [DisallowMultipleComponent]
+    public partial class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
+        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
+
+        public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
+        public float referencePixelsPerUnit { get; set; } = 100f;
+        public float scaleFactor { get; set; } = 1f;
+        public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
+        public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
+        public float matchWidthOrHeight { get; set; }
+        public Unit physicalUnit { get; set; } = Unit.Points;
+        public float fallbackScreenDPI { get; set; } = 96f;
+        public float defaultSpriteDPI { get; set; } = 96f;
+        public float dynamicPixelsPerUnit { get; set; } = 1f;
+
+        protected override void OnEnable() { base.OnEnable(); Handle(); }
+        protected virtual void Update() => Handle();
+
+        /// <summary>Unity's rule for the canvas scale factor from the screen size and the chosen mode.</summary>
+        protected virtual void Handle()
+        {
+            var canvas = GetComponent<Canvas>();
+            if (!canvas || !canvas.isRootCanvas) return;
+            if (canvas.renderMode == RenderMode.WorldSpace) { canvas.scaleFactor = dynamicPixelsPerUnit; canvas.referencePixelsPerUnit = referencePixelsPerUnit; return; }
+            float scale = scaleFactor;
+            if (uiScaleMode == ScaleMode.ScaleWithScreenSize)
+            {
+                float w = Screen.width, h = Screen.height;
+                switch (screenMatchMode)
+                {
+                    case ScreenMatchMode.MatchWidthOrHeight:
+                        float logWidth = Mathf.Log(w / referenceResolution.x, 2), logHeight = Mathf.Log(h / referenceResolution.y, 2);
+                        scale = Mathf.Pow(2, Mathf.Lerp(logWidth, logHeight, matchWidthOrHeight));
+                        break;
+                    case ScreenMatchMode.Expand:
+                        scale = Mathf.Min(w / referenceResolution.x, h / referenceResolution.y);
+                        break;
+                    case ScreenMatchMode.Shrink:
+                        scale = Mathf.Max(w / referenceResolution.x, h / referenceResolution.y);
+                        break;
+                }
+            }
+            else if (uiScaleMode == ScaleMode.ConstantPhysicalSize)
+            {
+                float dpi = Screen.dpi > 0f ? Screen.dpi : fallbackScreenDPI;
+                float target = physicalUnit == Unit.Centimeters ? 2.54f : physicalUnit == Unit.Millimeters ? 25.4f : physicalUnit == Unit.Inches ? 1f : physicalUnit == Unit.Points ? 72f : 6f;
+                scale = dpi / target;
+            }
+            if (scale > 0f) canvas.scaleFactor = scale;
+            canvas.referencePixelsPerUnit = uiScaleMode == ScaleMode.ConstantPhysicalSize ? referencePixelsPerUnit * defaultSpriteDPI / 72f : referencePixelsPerUnit;
+        }
+    }
+
+    /// <summary>Hits the canvas's graphics under a screen point, front-most (last drawn) first.</summary>
+    [RequireComponent(typeof(Canvas))]
+    public partial class GraphicRaycaster : BaseRaycaster
+    {
+        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
+        public bool ignoreReversedGraphics { get; set; } = true;
+        public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
+        public LayerMask blockingMask { get; set; } = -1;
+
+        private Canvas canvas => GetComponent<Canvas>();
+        public override int sortOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.sortingOrder : base.sortOrderPriority;
+        public override int renderOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.rootCanvas.renderOrder : base.renderOrderPriority;
+        public override Camera eventCamera
+        {
+            get
+            {
+                var c = canvas;
+                if (!c || c.renderMode == RenderMode.ScreenSpaceOverlay || (c.renderMode == RenderMode.ScreenSpaceCamera && c.worldCamera == null)) return null;
+                return c.worldCamera != null ? c.worldCamera : Camera.main;
+            }
+        }
+
+        public override void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList)
+        {
+            var c = canvas;
+            if (!c || !c.isActiveAndEnabled) return;
+            c.SyncRoot();
+            var cam = eventCamera;
+            var position = eventData.position;
+            if (cam == null ? position.x < 0 || position.y < 0 || position.x > Screen.width || position.y > Screen.height
+                : !cam.pixelRect.Contains(position)) return;
+            var graphics = c.GetComponentsInChildren<Graphic>();
+            var hits = new List<(Graphic g, int depth)>();
+            for (int i = 0; i < graphics.Length; i++)
+            {
+                var g = graphics[i];
+                if (g.canvas != c || !g.raycastTarget || !g.isActiveAndEnabled || g.canvasRenderer.cull) continue;
+                if (!RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, position, cam, g.raycastPadding)) continue;
+                if (cam != null && cam.WorldToScreenPoint(g.rectTransform.position).z > cam.farClipPlane) continue;
+                if (g.Raycast(position, cam)) hits.Add((g, i));
+            }
+            hits.Sort((a, b) => b.depth.CompareTo(a.depth));
+            foreach (var (g, depth) in hits)
+            {
+                var t = g.transform;
+                var forward = t.rotation * Vector3.forward;
+                if (ignoreReversedGraphics && Vector3.Dot(cam == null ? Vector3.forward : cam.transform.rotation * Vector3.forward, forward) <= 0f) continue;
+                float distance = 0f;
+                if (cam != null)
+                {
+                    distance = Vector3.Dot(forward, t.position - cam.transform.position) / Vector3.Dot(forward, cam.ScreenPointToRay(position).direction);
+                    if (distance < 0f) continue;
+                }
+                resultAppendList.Add(new RaycastResult
+                {
+                    gameObject = g.gameObject, module = this, distance = distance, screenPosition = position,
+                    index = resultAppendList.Count, depth = depth, sortingLayer = c.sortingLayerID, sortingOrder = c.sortingOrder,
+                    worldPosition = cam == null ? new Vector3(position.x, position.y, t.position.z) : cam.ScreenPointToRay(position).GetPoint(distance),
+                    worldNormal = -forward,
+                });
+            }
+        }
+    }
+}

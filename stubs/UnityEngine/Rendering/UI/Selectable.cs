@@ -1,0 +1,324 @@
+// Stand-in for Unity's UGUI package (com.unity.ugui), UnityEngine.UI: the selectable controls (Selectable,
+// Button, Scrollbar, InputField, and the Slider and Dropdown types) with Unity's state tints and events.
+using System;
+using System.Collections.Generic;
+using UnityEngine.EventSystems;
+using UnityEngine.Events;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public partial struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = new Color32(255, 255, 255, 255), highlightedColor = new Color32(245, 245, 245, 255),
+            pressedColor = new Color32(200, 200, 200, 255), selectedColor = new Color32(245, 245, 245, 255),
+            disabledColor = new Color32(200, 200, 200, 128), colorMultiplier = 1f, fadeDuration = 0.1f,
+        };
+    }
+
+    [Serializable]
+    public partial struct Navigation
+    {
+        [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public Mode mode { get; set; }
+        public bool wrapAround { get; set; }
+        public Selectable selectOnUp { get; set; }
+        public Selectable selectOnDown { get; set; }
+        public Selectable selectOnLeft { get; set; }
+        public Selectable selectOnRight { get; set; }
+        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
+    }
+
+    /// <summary>Interactable state from itself and the canvas groups above it; pointer and selection move it between normal, highlighted, pressed, selected and disabled, tinting the target graphic.</summary>
+    [DisallowMultipleComponent]
+    public partial class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+
+        private bool m_Interactable = true;
+        private Graphic m_TargetGraphic;
+        private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        private Navigation m_Navigation = Navigation.defaultNavigation;
+        private Transition m_Transition = Transition.ColorTint;
+        private bool isPointerInside, isPointerDown, hasSelection;
+
+        public bool interactable
+        {
+            get => m_Interactable;
+            set
+            {
+                if (m_Interactable == value) return;
+                m_Interactable = value;
+                if (!value && EventSystem.current && EventSystem.current.currentSelectedGameObject == gameObject) EventSystem.current.SetSelectedGameObject(null);
+                OnSetProperty();
+            }
+        }
+        public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; OnSetProperty(); } }
+        public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
+        public ColorBlock colors { get => m_Colors; set { m_Colors = value; OnSetProperty(); } }
+        public Navigation navigation { get => m_Navigation; set { m_Navigation = value; OnSetProperty(); } }
+        public Transition transition { get => m_Transition; set { m_Transition = value; OnSetProperty(); } }
+
+        public virtual bool IsInteractable()
+        {
+            if (!m_Interactable) return false;
+            for (var t = transform; t != null; t = t.parent)
+            {
+                var g = t.GetComponent<CanvasGroup>();
+                if (g && g.enabled)
+                {
+                    if (!g.interactable) return false;
+                    if (g.ignoreParentGroups) break;
+                }
+            }
+            return true;
+        }
+
+        protected SelectionState currentSelectionState
+        {
+            get
+            {
+                if (!IsInteractable()) return SelectionState.Disabled;
+                if (isPointerDown) return SelectionState.Pressed;
+                if (hasSelection) return SelectionState.Selected;
+                if (isPointerInside) return SelectionState.Highlighted;
+                return SelectionState.Normal;
+            }
+        }
+
+        private void OnSetProperty() { if (isActiveAndEnabled) DoStateTransition(currentSelectionState, false); }
+
+        protected override void Awake() { base.Awake(); if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
+        protected override void OnEnable() { base.OnEnable(); if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); DoStateTransition(currentSelectionState, true); }
+        protected override void OnDisable() { isPointerInside = isPointerDown = hasSelection = false; DoStateTransition(SelectionState.Normal, true); base.OnDisable(); }
+        protected override void OnCanvasGroupChanged() => OnSetProperty();
+
+        protected virtual void DoStateTransition(SelectionState state, bool instant)
+        {
+            if (m_Transition != Transition.ColorTint || m_TargetGraphic == null) return;
+            var c = state == SelectionState.Pressed ? m_Colors.pressedColor : state == SelectionState.Highlighted ? m_Colors.highlightedColor
+                : state == SelectionState.Selected ? m_Colors.selectedColor : state == SelectionState.Disabled ? m_Colors.disabledColor : m_Colors.normalColor;
+            m_TargetGraphic.CrossFadeColor(c * m_Colors.colorMultiplier, instant ? 0f : m_Colors.fadeDuration, true, true);
+        }
+
+        public virtual void Select()
+        {
+            if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;
+            EventSystem.current.SetSelectedGameObject(gameObject);
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            if (IsInteractable() && navigation.mode != Navigation.Mode.None && EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject, eventData);
+            isPointerDown = true;
+            OnSetProperty();
+        }
+
+        public virtual void OnPointerUp(PointerEventData eventData) { if (eventData.button != PointerEventData.InputButton.Left) return; isPointerDown = false; OnSetProperty(); }
+        public virtual void OnPointerEnter(PointerEventData eventData) { isPointerInside = true; OnSetProperty(); }
+        public virtual void OnPointerExit(PointerEventData eventData) { isPointerInside = false; OnSetProperty(); }
+        public virtual void OnSelect(BaseEventData eventData) { hasSelection = true; OnSetProperty(); }
+        public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; OnSetProperty(); }
+    }
+
+    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
+
+        private void Press()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            m_OnClick.Invoke();
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button != PointerEventData.InputButton.Left) return;
+            Press();
+        }
+
+        public virtual void OnSubmit(BaseEventData eventData) => Press();
+    }
+
+    /// <summary>Its handle covers the part of the track that size gives, at the place value gives; dragging the handle sets value.</summary>
+    public partial class Scrollbar : Selectable, IBeginDragHandler, IDragHandler, IInitializePotentialDragHandler
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public class ScrollEvent : UnityEvent<float> { }
+
+        private RectTransform m_HandleRect;
+        private Direction m_Direction;
+        private float m_Value, m_Size = 0.2f;
+        private int m_NumberOfSteps;
+        private Vector2 m_Offset;
+        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
+        public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
+        public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
+        public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
+        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
+        public float value
+        {
+            get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value;
+            set => Set(value, true);
+        }
+        public virtual void SetValueWithoutNotify(float input) => Set(input, false);
+
+        private int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
+        private bool reverse => m_Direction == Direction.RightToLeft || m_Direction == Direction.TopToBottom;
+
+        private void Set(float input, bool sendCallback)
+        {
+            float before = value;
+            m_Value = Mathf.Clamp01(input);
+            if (before == value) return;
+            UpdateVisuals();
+            if (sendCallback) onValueChanged.Invoke(value);
+        }
+
+        private void UpdateVisuals()
+        {
+            if (!m_HandleRect) return;
+            Vector2 min = Vector2.zero, max = Vector2.one;
+            float movement = Mathf.Clamp01(value) * (1 - size);
+            if (reverse) { min[axis] = 1 - movement - size; max[axis] = 1 - movement; }
+            else { min[axis] = movement; max[axis] = movement + size; }
+            m_HandleRect.anchorMin = min;
+            m_HandleRect.anchorMax = max;
+        }
+
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData) => eventData.useDragThreshold = false;
+
+        public virtual void OnBeginDrag(PointerEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable() || !m_HandleRect) return;
+            m_Offset = Vector2.zero;
+            if (RectTransformUtility.RectangleContainsScreenPoint(m_HandleRect, eventData.pointerPressRaycast.screenPosition, eventData.enterEventCamera)
+                && RectTransformUtility.ScreenPointToLocalPointInRectangle(m_HandleRect, eventData.pointerPressRaycast.screenPosition, eventData.pressEventCamera, out var local))
+                m_Offset = local - m_HandleRect.rect.center;
+        }
+
+        public virtual void OnDrag(PointerEventData eventData)
+        {
+            if (!IsActive() || !IsInteractable() || !m_HandleRect || !(m_HandleRect.parent is RectTransform area)) return;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, eventData.pressEventCamera, out var local)) return;
+            var r = area.rect;
+            var handleCorner = local - m_Offset - r.position - (m_HandleRect.rect.size - m_HandleRect.sizeDelta) * 0.5f;
+            float remaining = (axis == 0 ? r.width : r.height) * (1 - size);
+            if (remaining <= 0) return;
+            float v = (axis == 0 ? handleCorner.x : handleCorner.y) / remaining;
+            value = reverse ? 1f - v : v;
+        }
+    }
+
+    /// <summary>A text field: its text (cut to the character limit) shows in its text component; a selected field has the focus, and losing it ends the edit.</summary>
+    public partial class InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    {
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+        [Serializable] public class EndEditEvent : UnityEvent<string> { }
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
+
+        private string m_Text = "";
+        private Text m_TextComponent;
+        private int m_CharacterLimit;
+        public Graphic placeholder { get; set; }
+        public LineType lineType { get; set; }
+        public ContentType contentType { get; set; }
+        public bool readOnly { get; set; }
+        public bool isFocused { get; private set; }
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public EndEditEvent onEndEdit { get; set; } = new EndEditEvent();
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public OnValidateInput onValidateInput { get; set; }
+        public bool multiLine => lineType != LineType.SingleLine;
+        public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
+        public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
+        public string text { get => m_Text; set => SetText(value, true); }
+        public void SetTextWithoutNotify(string input) => SetText(input, false);
+
+        private void SetText(string value, bool sendCallback)
+        {
+            value ??= "";
+            if (!multiLine) value = value.Replace("\n", "").Replace("\r", "");
+            if (onValidateInput != null)
+            {
+                var sb = new System.Text.StringBuilder();
+                foreach (char c in value) { char v = onValidateInput(sb.ToString(), sb.Length, c); if (v != 0) sb.Append(v); }
+                value = sb.ToString();
+            }
+            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
+            if (m_Text == value) { UpdateLabel(); return; }
+            m_Text = value;
+            UpdateLabel();
+            if (sendCallback) onValueChanged.Invoke(m_Text);
+        }
+
+        private void UpdateLabel()
+        {
+            if (placeholder) placeholder.enabled = m_Text.Length == 0;
+            if (m_TextComponent) m_TextComponent.text = contentType == ContentType.Password || contentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
+        }
+
+        public void ActivateInputField() { if (!isActiveAndEnabled || readOnly) return; isFocused = true; }
+
+        public void DeactivateInputField()
+        {
+            if (!isFocused) return;
+            isFocused = false;
+            onEndEdit.Invoke(m_Text);
+        }
+
+        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
+        public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
+        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable() && !isFocused) ActivateInputField(); else if (isFocused) { onSubmit.Invoke(m_Text); DeactivateInputField(); } }
+        protected override void OnDisable() { DeactivateInputField(); base.OnDisable(); }
+
+        /// <summary>The player's `type NAME TEXT` on a field: focus it, set the text, end the edit.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterType()
+        {
+            StandIn.PlayerHooks.Type.Add((name, value) =>
+            {
+                foreach (var field in FindObjectsByType<InputField>(FindObjectsSortMode.InstanceID))
+                {
+                    if (field.name != name || !field.IsActive() || !field.IsInteractable()) continue;
+                    field.Select();
+                    field.ActivateInputField();
+                    field.text = value;
+                    field.DeactivateInputField();
+                    return true;
+                }
+                return false;
+            });
+        }
+    }
+
+    public partial class Slider : Selectable { }
+
+    public partial class Dropdown : Selectable
+    {
+        [Serializable]
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(Sprite image) { this.image = image; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        [Serializable] public class DropdownEvent : UnityEvent<int> { }
+    }
+}
