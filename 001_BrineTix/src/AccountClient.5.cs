@@ -676,7 +676,7 @@ namespace BrineTix
             StartCoroutine(LoadShopRoutine(complete));
         }
 
-        private IEnumerator LoadShopRoutine(Action<string> complete)
+        private IEnumerator LoadShopRoutine(Action<string> complete = null)
         {
             ShopLoading = true;
             BrineTix.Core.ShopState state = null;

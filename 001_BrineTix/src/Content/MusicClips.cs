@@ -230,7 +230,7 @@ namespace BrineTix.Content
             entry.state = job.State == ContentJobState.Failed ? MusicClipState.Failed
                         : job.State == ContentJobState.Done ? MusicClipState.Loading
                         : job.Paused ? MusicClipState.Paused
-                        : job.Wait == ContentWait.MobileData ? MusicClipState.Waiting
+                        : job.Wait == ContentWait.MobileData ? MusicClipState.WaitingWifi
                         : job.Wait == ContentWait.Offline ? MusicClipState.Offline
                         : MusicClipState.Downloading;
             // докачка завершена: сразу же проверим снова и загрузим клип
