@@ -121,6 +121,16 @@ namespace BrineTix.UI
             Run(Mode.Tween);
         }
 
+        /// <summary>
+        /// Jump a horizontal ScrollView to a position within its range. A DragScroll attached to it
+        /// adopts the new offset as one the base made.
+        /// </summary>
+        public static void ScrollTo(ScrollView scroll, float target)
+        {
+            float max = scroll.horizontalScroller == null ? 0f : Mathf.Max(0f, scroll.horizontalScroller.highValue);
+            scroll.scrollOffset = new Vector2(Mathf.Clamp(target, 0f, max), scroll.scrollOffset.y);
+        }
+
         /// <summary>Animate to the far end.</summary>
         public void ScrollToEnd() => AnimateTo(Max);
 

@@ -59,7 +59,11 @@ namespace BrineTix.UI {
 		/// only when a matching event stack is found.
 		/// </summary>
 		void BuyEventOffer(RiftEventOffer o,int qty,string name){if(eventBuying)return;eventBuying=true;RefreshEvent();account.BuyEventItem(o,qty,(r,error)=>{eventBuying=false;if(error=="Нет ответа сервера. Проверьте баланс: покупка могла пройти."){RefreshAccount();GameAudio.Play("ui_error");ShowMessage(name,RiftText.Get("menu.event.shop"),RiftText.Error(error));return;}if(error=="Связь прерывалась, но покупка прошла. Баланс обновлён."){eventQuantity=1;eventExchange=-1;RefreshAccount();GameAudio.Play("ui_purchase");ShowNotice(error);return;}if(error!=null){ShowError(error);RefreshAccount();return;}eventQuantity=1;eventExchange=-1;RefreshAccount();GameAudio.Play("ui_purchase");if(o.category=="chest"){var stack=CollectionCatalog.Stacks(account.Progress,o.reward).FirstOrDefault(s=>s.source=="event"&&s.rewardLevel==o.arena);ShowMessage(name,RiftText.Get("menu.shop.sfe0f83a924"),RiftText.Get("menu.shop.sb5fbf71ac7",qty>1?RiftText.Get("menu.shop.s444799aafa")+qty+RiftText.Get("menu.shop.sf377ecaaaa"):RiftText.Get("menu.shop.s028b8c335d")),()=>{CloseDialog();if(stack!=null)OpenChestSeries(stack,qty);},qty>1?RiftText.Get("menu.shop.s0891ce816f",qty):RiftText.Get("menu.shop.s5a2ec4ad7f"),false);}else if(o.category=="coins"){ShowNotice(RiftText.Get("menu.shop.s74fec3d8ab",Number(qty*o.rate)));}else ShowNotice(RiftText.Get("menu.shop.s3ed13bec4d",name));});}
-        void TickEvent(){TickEventTimer(false);PhoneEventTick();TickEventGoalReward();}
+        /// <summary>
+        /// Forced after the order changes: the timer redraws at once and the detail follows the
+        /// new amount.
+        /// </summary>
+        void TickEvent(bool force=false){TickEventTimer(force);if(force)RefreshEventDetail();PhoneEventTick();TickEventGoalReward();}
 		/// <summary>
 		/// Only treasurer quests get an icon. The golden variant falls back to the plain head, then
 		/// the profile avatar. Null means no texture loaded.

@@ -32,6 +32,7 @@ namespace BrineTix.UI
             {
                 var friend = f;
                 var row = FriendRow(f, true);
+                row.userData = f;
                 var body = row.Q<VisualElement>("friendRow");
                 body.AddToClassList("is-clickable");
                 body.EnableInClassList("is-open", f.uid == friendMenuUid);
@@ -227,6 +228,19 @@ namespace BrineTix.UI
                 else Find<Label>("addFriendError").text = Err(error);
             });
         }
+        // The menu is open as a menu, not as the remove confirmation.
+        bool eventFriendMenuOpen => friendMenuUid != "" && !friendConfirm;
+        // The user data of the row that opened the menu, and of the menu's plates.
+        FriendInfo friendMenuButton => account.Friends?.friends.FirstOrDefault(f => f.uid == friendMenuUid);
+        /// <summary>
+        /// An ID is ten characters with no spaces, so spaces and line breaks from a paste are
+        /// dropped and anything past ten characters is cut.
+        /// </summary>
+        void FormatFriendUid(RiftInput field, string value)
+        {
+            string uid = new string((value ?? "").Where(c => !char.IsWhiteSpace(c)).Take(10).ToArray());
+            if (uid != value) field.SetValueWithoutNotify(uid);
+        }
         void OpenFriendMenu(string uid, Vector2 position)
         {
             // A click on the row whose menu was just dismissed is swallowed once instead of
@@ -260,6 +274,9 @@ namespace BrineTix.UI
             // until PlaceFriendMenu moves it.
             if (open && friendConfirm && confirm.ClassListContains("is-hidden"))
                 confirm.style.visibility = Visibility.Hidden;
+            // The plates carry their friend as the row does, so a press inside either is no
+            // press outside.
+            menu.userData = confirm.userData = friend;
             menu.EnableInClassList("is-hidden", !open || friendConfirm);
             confirm.EnableInClassList("is-hidden", !open || !friendConfirm);
             Find<VisualElement>("friendsList").Query<VisualElement>("friendRow").ForEach(body =>
@@ -298,6 +315,36 @@ namespace BrineTix.UI
                 Mathf.Max(6f, content.contentContainer.layout.width - width - 6f));
             plate.style.top = y;
             plate.style.visibility = Visibility.Visible;
+        }
+        void SetFriendFilter(string filter)
+        {
+            // AllAchievements lists every friend; any other filter those online or in battle.
+            friendsFilter = filter;
+            CloseFriendMenu();
+            RefreshFriends();
+        }
+        // The list reads the search field itself, so a new query only rebuilds it.
+        void SetFriendSearch(string query) => RefreshFriendList();
+        /// <summary>
+        /// An empty query matches everyone; otherwise the nickname contains it, case ignored.
+        /// </summary>
+        static bool InNameSearch(FriendInfo f, string query)
+            => query == "" || (f.nickname ?? "").IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0;
+        void OpenFriendChat()
+        {
+            // The chat takes the place of the friends panel, open on this friend's dialog.
+            string uid = friendMenuUid;
+            if (uid == "") return;
+            CloseFriendMenu();
+            OpenChatWith(uid);
+        }
+        void InviteFriend() => InviteFriendToGroup(friendMenuUid);
+        void AskRemoveFriend()
+        {
+            // The menu gives way to the remove confirmation for the same friend.
+            if (friendMenuUid == "" || friendsBusy) return;
+            friendConfirm = true;
+            RefreshFriendMenu();
         }
         void RemoveFriend()
         {

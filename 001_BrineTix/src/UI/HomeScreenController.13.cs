@@ -360,11 +360,11 @@ namespace BrineTix.UI
             Click("groupReasonAbuse", () => ReportGroupLine("abuse"));
             Click("groupReasonSpam", () => ReportGroupLine("spam"));
             Click("groupReasonOther", () => ReportGroupLine("other"));
-            Click("groupReasonCancel", CloseGroupChatPopups);
+            Click("groupReasonCancel", () => CloseGroupChatPopups());
             Click("groupReportedBlock", () => BlockGroupAuthor(groupChatReportUid));
-            Click("groupReportedSkip", CloseGroupChatPopups);
+            Click("groupReportedSkip", () => CloseGroupChatPopups());
             Click("groupBlockYes", () => BlockGroupAuthor(groupChatMenuUid));
-            Click("groupBlockNo", CloseGroupChatPopups);
+            Click("groupBlockNo", () => CloseGroupChatPopups());
             groupChatField.RegisterValueChangedCallback(evt =>
             {
                 var stripped = AccountClient.StripChatEmoji(evt.newValue);

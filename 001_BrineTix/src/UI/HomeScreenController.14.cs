@@ -72,10 +72,10 @@ namespace BrineTix.UI
         {
             int count = groupChatField.value?.Length ?? 0;
             var label = Find<Label>("groupChatCounter");
-            label.text = $"{count}/{ShareImage.GroupChatBudget}";
+            label.text = $"{count}/{AccountClient.ChatMaxLength}";
             // The counter appears only within 50 characters of the budget. With a budget of 200,
             // it shows from 151 on.
-            label.EnableInClassList("is-hidden", count <= ShareImage.GroupChatBudget - 50);
+            label.EnableInClassList("is-hidden", count <= AccountClient.ChatMaxLength - 50);
         }
 
         private void SendGroupChatText()
@@ -478,8 +478,8 @@ namespace BrineTix.UI
 
             // Anyone not explicitly offline is listed as online, ordered by status and then by
             // name.
-            var online = friends.Where(f => f.online != false && InNameSearch(f, query)).OrderBy(f => FriendStatusOrder(f.status)).ThenBy(f => f.nickname, StringComparer.CurrentCultureIgnoreCase).ToArray();
-            var offline = friends.Where(f => f.online == false && InNameSearch(f, query)).OrderBy(f => f.nickname, StringComparer.CurrentCultureIgnoreCase).ToArray();
+            var online = friends.Where(f => f.status != "offline" && InNameSearch(f, query)).OrderBy(f => FriendStatusOrder(f.status)).ThenBy(f => f.nickname, StringComparer.CurrentCultureIgnoreCase).ToArray();
+            var offline = friends.Where(f => f.status == "offline" && InNameSearch(f, query)).OrderBy(f => f.nickname, StringComparer.CurrentCultureIgnoreCase).ToArray();
             Find<Label>("groupOnlineTitle").text = RiftText.Get("menu.groupinvite.sfaa34060f2", online.Length);
             Find<Label>("groupOfflineTitle").text = RiftText.Get("menu.groupinvite.saefffc2c36", offline.Length);
             bool noFriends = loaded && friends.Length == 0;

@@ -362,6 +362,26 @@ namespace BrineTix.UI
 
         /// <summary>The star cycle past the level cap: one more node at the end of the road,
         /// with the cycle rewards and requirement.</summary>
+        /// <summary>
+        /// The range bar under the guardian lane. position is the lane's scroll offset plus one; the
+        /// level cells stand Pitch apart after a Lead, as CentreLane places them. The thumb, one
+        /// level wide, stands where the first level in view stands among all of them; the caption
+        /// reads that level out of total, marked while it is the guardian's own.
+        /// </summary>
+        static class LaneRange
+        {
+            const float Lead = 28f, Pitch = 220f - 28f;
+            public static void setup(VisualElement thumb, Label caption, float position, int total, int current)
+            {
+                if (total <= 0 || float.IsNaN(position)) return;
+                int first = Mathf.Clamp(1 + Mathf.FloorToInt(Mathf.Max(0f, position - 1f - Lead) / Pitch), 1, total);
+                thumb.style.width = Length.Percent(100f / total);
+                thumb.style.left = Length.Percent(100f * (first - 1) / total);
+                caption.text = first + " / " + total;
+                caption.EnableInClassList("is-current", first == current);
+            }
+        }
+
         VisualElement GuardianStarCell(GuardianLadderInfo ladder)
         {
             VisualElement wrap = GBox("guardian-cell");

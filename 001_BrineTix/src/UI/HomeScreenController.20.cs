@@ -127,7 +127,7 @@ namespace BrineTix.UI
                 // remaining slots as upcoming. Characters beyond the third are ignored, and
                 // anything other than W or L is upcoming.
                 char c = i < results.Length ? results[i] : '-';
-                var kind = c == 'W' ? SeriesMark.Kind.Win : c == 'L' ? SeriesMark.Kind.Loss : SeriesMark.Kind.Upcoming;
+                var kind = c == 'W' ? SeriesMark.Kind.Win : c == 'L' ? SeriesMark.Kind.Loss : SeriesMark.Kind.Ahead;
                 var slot = PhoneDailyBox("phone-daily-slot");
                 slot.AddToClassList(kind == SeriesMark.Kind.Loss ? "is-loss" : kind == SeriesMark.Kind.Win ? "is-win" : "is-ahead");
                 slot.Add(new SeriesMark(kind));

@@ -387,6 +387,12 @@ namespace BrineTix.UI
         }
 
         /// <summary>
+        /// The number a badge shows: 0 when it is missing or hidden, and 99 for "99+".
+        /// </summary>
+        private static int PhoneBadgeCount(Label badge)
+            => badge == null || badge.ClassListContains("is-hidden") || !int.TryParse(badge.text.TrimEnd('+'), out int count) ? 0 : count;
+
+        /// <summary>
         /// Returns false when there is no pass card.
         /// </summary>
         private bool PassTileOff() => root.Q<Button>("passCard")?.ClassListContains("pass-card-off") == true;

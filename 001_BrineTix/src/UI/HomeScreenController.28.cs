@@ -217,7 +217,7 @@ namespace BrineTix.UI
                         }
                         else
                         {
-                            tabArt = new PhoneModeGlyph { kind = category == "private" ? PhoneModeGlyph.KindPrivate : PhoneModeGlyph.KindTraining };
+                            tabArt = new PhoneModeGlyph { kind = category == "private" ? PhoneModeGlyph.ShieldKey : PhoneModeGlyph.Dummy };
                         }
                         tabArt.name = prefix + "Tab" + pascal + "Art";
                         tabArt.AddToClassList("phone-modes-tab-emblem");
@@ -432,7 +432,7 @@ namespace BrineTix.UI
             }
             void Rewrap(string value)
             {
-                string wrapped = PhoneCjkWrapText(value);
+                string wrapped = PhoneCjkPhrases(value);
                 // Setting text sends a change event back into OnChange. This check ends that round
                 // once the text is already in wrapped form.
                 if (string.Equals(wrapped, label.text, StringComparison.Ordinal))

@@ -50,7 +50,7 @@ namespace BrineTix.UI
             LocalizeValue("chatPeerStatus", peerStatus == "online" ? "friends.status.online_lower"
                 : peerStatus == "battle" ? "friends.status.in_battle_lower" : "friends.status.offline_lower");
             Find<Button>("chatPeerProfile").EnableInClassList("is-hidden", friend == null);
-            RefreshGroupInviteButton(Find<Button>("chatPeerInvite"), Find<Label>("chatPeerInviteLabel"), friend, inChat: true);
+            RefreshGroupInviteButton(Find<Button>("chatPeerInvite"), Find<Label>("chatPeerInviteLabel"), friend, pressable: true);
             PhoneChatDialogHeading(friend);
             string muted = account.ChatMutedUntil;
             // The order decides which note wins: not a friend first, then a mute, then being

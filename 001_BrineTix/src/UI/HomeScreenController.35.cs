@@ -204,7 +204,7 @@ namespace BrineTix.UI
         Click("chooseFrame", () => ShowCosmetics("frame"));
         Click("chooseBanner", () => ShowCosmetics("banner"));
         Click("chooseTitle", () => ShowCosmetics("title"));
-        Click("profileAchievements", OpenAchievements);
+        Click("profileAchievements", () => OpenAchievements(AllAchievements));
         Click("copyProfileUid", () => GUIUtility.systemCopyBuffer = ProfileUid);
         Click("profileBackToFriends", BackToFriends);
         Click("applyCosmetic", ApplyCosmetic);
@@ -217,8 +217,25 @@ namespace BrineTix.UI
 
         // Any press outside the open nickname menu closes it.
         root.RegisterCallback<PointerDownEvent>(ev => { if (nicknameMenu != null && !nicknameMenu.worldBound.Contains(ev.position)) CloseNicknameMenu(); });
-        Find<RiftInput>("newNickname").RegisterValueChangedCallback(ev => UpdateRenameState());
-        Find<Label>("playerRankCheck").RegisterCallback<ClickEvent>(_ => { if (rankCheckLine != "") UiSounds.Play(UiSound.MatchOver); });
+        Find<RiftInput>("newNickname").RegisterValueChangedCallback(ev => RefreshRename());
+        Find<Label>("playerRankCheck").RegisterCallback<ClickEvent>(_ => { if (rankCheckLine != "") GameAudio.Play("defeat"); });
+        }
+
+        // The profile page follows its width as the achievements page does: under PassSideMinPage
+        // its panels take the narrow layout.
+        private void SizeStage()
+        {
+            var page = Find<VisualElement>("profilePage");
+            page.EnableInClassList("profile-narrow", page.layout.width < PassSideMinPage);
+        }
+
+        // A menu over the nickname, open while set; a press outside it closes it.
+        private VisualElement nicknameMenu;
+
+        private void CloseNicknameMenu()
+        {
+            nicknameMenu?.RemoveFromHierarchy();
+            nicknameMenu = null;
         }
 
         public void ShowProfile()
@@ -413,6 +430,46 @@ namespace BrineTix.UI
                 case "checking": return RiftText.Get("menu.profile.s150f59720c", c.played, c.matches);
                 default: return "";
             }
+        }
+
+        // The mode button steps all, casual, ranked and round again.
+        private static string NextMode(string mode) => mode == "all" ? "casual" : mode == "casual" ? "ranked" : "all";
+
+        private void SetStatisticsMode(string mode, bool refresh = true)
+        {
+            statisticsMode = mode;
+            Find<Button>("statisticsAll").EnableInClassList("is-selected", mode == "all");
+            Find<Button>("statisticsCasual").EnableInClassList("is-selected", mode == "casual");
+            Find<Button>("statisticsRanked").EnableInClassList("is-selected", mode == "ranked");
+            Find<Button>("statisticsMode").text = PhoneModeText(mode);
+            // Bind only marks the buttons; the page draws itself when it opens.
+            if (refresh) RefreshProfile();
+        }
+
+        /// <summary>
+        /// One statistics row: the icon named by accent under UI/Profile/Stats, the value, its title
+        /// and a detail line, hidden when empty. The rating card (accent 7) closes the list and is
+        /// marked last.
+        /// </summary>
+        private static VisualElement StatisticCard(string accent, string title, int value, string detail)
+        {
+            var card = new VisualElement { pickingMode = PickingMode.Ignore };
+            card.AddToClassList("stat-card");
+            card.EnableInClassList("is-last", accent == "7");
+            var art = new Image { vectorImage = Resources.Load<VectorImage>("UI/Profile/Stats/" + accent), scaleMode = ScaleMode.ScaleToFit, pickingMode = PickingMode.Ignore };
+            art.AddToClassList("stat-icon");
+            card.Add(art);
+            var number = new Label(value.ToString("N0", RiftText.Culture)) { pickingMode = PickingMode.Ignore };
+            number.AddToClassList("stat-value");
+            card.Add(number);
+            var caption = new Label(title) { pickingMode = PickingMode.Ignore };
+            caption.AddToClassList("stat-title");
+            card.Add(caption);
+            var line = new Label(detail) { pickingMode = PickingMode.Ignore };
+            line.AddToClassList("stat-detail");
+            line.EnableInClassList("is-hidden", string.IsNullOrEmpty(detail));
+            card.Add(line);
+            return card;
         }
 
         private void RefreshStatistics()

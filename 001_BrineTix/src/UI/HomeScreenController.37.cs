@@ -247,6 +247,14 @@ namespace BrineTix.UI
             Find<Button>("navShop").RemoveFromClassList("is-selected");
         }
 
+        void SelectShopOffer(ShopOffer offer)
+        {
+            // Another listing stops the music preview and starts again from one.
+            if (shopSelection != offer.id) { GameMusic.StopPreview(); shopQuantity = 1; }
+            shopSelection = offer.id;
+            RefreshShop();
+        }
+
         void SelectShopTab(string tab)
         {
             GameMusic.StopPreview();
@@ -310,6 +318,10 @@ namespace BrineTix.UI
             // Categories that ShopRules does not treat as cosmetics get no description.
             return ShopRules.Cosmetic(offer.category, offer.id) is { } c ? CosmeticDescription(c) : "";
         }
+
+        // A picture by its resource path; a bare name, such as "chest-rare", is one of the home
+        // screen's under UI/Home.
+        static Texture2D AchievementArt(string path) => Resources.Load<Texture2D>(path.Contains("/") ? path : "UI/Home/" + path);
 
         CollectionEntry ShopEntry(ShopOffer offer)
         {
@@ -378,7 +390,7 @@ namespace BrineTix.UI
                 // For example, a chest with count 3 and price 1200 reads "<type> ×3 • 1,200" in an
                 // English culture.
                 var count = offer.kind == "chest" && offer.count > 1 ? " ×" + offer.count : "";
-                view.Q<Label>("shopCardMeta").text = type + count + " • " + ShopRules.price(offer).ToString("N0");
+                view.Q<Label>("shopCardMeta").text = type + count + " • " + offer.price.ToString("N0");
                 void ApplyRarity(VisualElement el) => RarityStyle.Apply(el, offer.rarity);
                 var card = new Button(() => SelectShopOffer(offer)) { focusable = false };
                 card.Add(view);

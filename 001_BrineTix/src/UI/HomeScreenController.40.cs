@@ -39,7 +39,7 @@ namespace BrineTix.UI
             mode = "training";
             withAI = true;
             trainingFormat = TrainingFormat;
-            difficulty = (int)Core.BotDifficulty.Easy;
+            difficulty = (int)Core.BotDifficulty.Low;
             SaveModeChoice();
             RefreshSelection();
             var play = root?.Q<Button>("playButton");
@@ -487,7 +487,7 @@ namespace BrineTix.UI
             if (cancel) no.Focus();
         }
 
-        void ShowDialog(string panel, string title, string subtitle)
+        void ShowDialog(string panel, string title, string subtitle = "")
         {
             if (settingsWindow != null && settingsWindow.IsOpen) settingsWindow.Close();
             // Focus is captured only when no dialog is open. Chained dialogs then return to the

@@ -193,6 +193,20 @@ namespace BrineTix.UI
             });
         }
 
+        /// <summary>
+        /// A seat the server still holds becomes the stored battle session, with the time the server
+        /// leaves to rejoin (or the client's own window), and is resumed when this check takes it.
+        /// The empty endpoint keeps the current server, the one that answered.
+        /// </summary>
+        private void TakeServerSeat(AccountClient.ActiveMatchSeat seat, bool take)
+        {
+            if (seat == null || !isActiveAndEnabled) return;
+            if (seat.secondsLeft > 0)
+                BattleSession.Save(seat.code, seat.token, "", seat.mode, DateTimeOffset.UtcNow.AddSeconds(seat.secondsLeft));
+            else BattleSession.Save(seat.code, seat.token, "", seat.mode);
+            if (take) BattleSession.RequestResume();
+        }
+
         // The next check asks the server again.
         public void RecheckServerSeat()
         {
@@ -437,8 +451,8 @@ namespace BrineTix.UI
 
         private readonly StringBuilder groupInviteKey = new StringBuilder();
 
-        private readonly List<(VisualElement, string, Button, Label, Label)> guardianLocks =
-            new List<(VisualElement, string, Button, Label, Label)>();
+        private readonly List<(VisualElement slot, string gate, Button box, Label caption, Label fresh)> guardianLocks =
+            new List<(VisualElement slot, string gate, Button box, Label caption, Label fresh)>();
 
         private string guardianPickerFocus = "";
 
@@ -521,8 +535,8 @@ namespace BrineTix.UI
 
         private readonly Dictionary<string, VisualElement> phonePanes = new Dictionary<string, VisualElement>();
 
-        private readonly List<(Label, Func<string>, VisualElement, Button)> phoneFilters =
-            new List<(Label, Func<string>, VisualElement, Button)>();
+        private readonly List<(Label label, Func<string> caption, VisualElement list, Button button)> phoneFilters =
+            new List<(Label label, Func<string> caption, VisualElement list, Button button)>();
 
         private string phoneProfileTab = "overview";
 
@@ -649,8 +663,8 @@ namespace BrineTix.UI
             ("groupCatRanked", "ranked", true),
         };
 
-        private static readonly Dictionary<string, (string, string, string[], string[])> GuardianCardParts =
-            new Dictionary<string, (string, string, string[], string[])>
+        private static readonly Dictionary<string, (string dim, string dim2, string[] hide, string[] hideAll)> GuardianCardParts =
+            new Dictionary<string, (string dim, string dim2, string[] hide, string[] hideAll)>
             {
                 { "dailyCard", ("loc_homescreen_home_daily_chest", null,
                     new[] { "dailySubtitle", "dailyNote", "dailyStrip", "dailyReady" }, new string[0]) },
@@ -753,7 +767,7 @@ namespace BrineTix.UI
 
         private static readonly Color PhoneQuestsGlowRight = new Color(0.25882354f, 0.19215687f, 0.08627451f);
 
-        private static readonly (string, string, string)[] PhoneShopTabDefs =
+        private static readonly (string id, string icon, string key)[] PhoneShopTabDefs =
         {
             ("featured", "star", "shop.tab.featured_short"),
             ("chests", "chest-painted", "shop.chests"),

@@ -359,7 +359,7 @@ namespace BrineTix.UI
             // If the mobile-data question was closed some other way (another dialog or message
             // replaced it), restore the cancel label and record Deny while still NotChosen, so the
             // question is not asked again.
-            if (askingMobile && (dialog != "messagePanel" || messageAction != askAction)) { askingMobile = false; Find<Button>("messageCancel").text = RiftText.Get("common.cancel"); if (ContentPacks.MobileData == MobileDataChoice.NotChosen) ContentPacks.MobileData = MobileDataChoice.Deny; }
+            if (askingMobile && (dialog != "messagePanel" || messageAction != askAction)) { askingMobile = false; Find<Button>("messageCancel").text = RiftText.Get("common.cancel"); if (ContentPacks.MobileData == MobileDataChoice.Unset) ContentPacks.MobileData = MobileDataChoice.Deny; }
             AskMobileOnce(complete);
         }
 
@@ -368,7 +368,7 @@ namespace BrineTix.UI
             long skinBytes = SkinContent.MissingBytes();
             // Asked only when something is missing, nothing else is open, the screen is active and
             // no choice was made yet.
-            if ((complete && skinBytes <= 0) || askingMobile || dialog != "" || !gameObject.activeInHierarchy || ContentPacks.MobileData != MobileDataChoice.NotChosen) return;
+            if ((complete && skinBytes <= 0) || askingMobile || dialog != "" || !gameObject.activeInHierarchy || ContentPacks.MobileData != MobileDataChoice.Unset) return;
             if (ContentDownloader.Network != NetworkReachability.ReachableViaCarrierDataNetwork) return;
             long bytes = ContentPacks.PreviewMissingBytes() + skinBytes;
             long music = ContentPacks.MusicMissingBytes();

@@ -51,7 +51,7 @@ namespace BrineTix.UI
                     : paused ? RiftDownloadBar.Phase.Paused
                     : wait != ContentWait.None || asksData ? RiftDownloadBar.Phase.Waiting
                     : RiftDownloadBar.Phase.Downloading,
-                activity: !installed, statusText: null);
+                !installed);
             var mobileButton = Find<Button>("downloadsMobile");
             mobileButton.text = RiftText.Get("content.downloads.allow_mobile");
             return asksData;
@@ -94,7 +94,7 @@ namespace BrineTix.UI
                     : paused ? RiftDownloadBar.Phase.Paused
                     : wait != ContentWait.None || asksData ? RiftDownloadBar.Phase.Waiting
                     : RiftDownloadBar.Phase.Downloading,
-                activity: !installed, statusText: null);
+                !installed);
             return asksData;
         }
         private static string WaitingLanguage()
@@ -190,7 +190,7 @@ namespace BrineTix.UI
             }
             SetText(Find<Label>("downloadsLanguageText"), text);
             languageBar.Show(title, done, total, live?.BytesPerSecond ?? 0, live?.SecondsLeft ?? -1,
-                phase, activity: !installed, statusText);
+                phase, !installed, statusText);
             // The switch action appears only once the pack is installed and stays disabled during
             // a switch.
             action.EnableInClassList("is-hidden", !installed);
@@ -271,13 +271,13 @@ namespace BrineTix.UI
             RiftInput exchangeAmount = null;
             Click("eventBack", ShowHomePage);
             Click("eventInfo", ShowEventRules);
-            Click("eventMinus", () => eventQuantity = Mathf.Max(EventQuantityMin, eventQuantity - EventStep()));
-            Click("eventPlus", () => eventQuantity = Mathf.Min(EventQuantityMax, eventQuantity + EventStep()));
+            Click("eventMinus", () => { eventQuantity = Mathf.Max(EventQuantityMin, eventQuantity - EventStep()); RefreshEventDetail(); });
+            Click("eventPlus", () => { eventQuantity = Mathf.Min(EventQuantityMax, eventQuantity + EventStep()); RefreshEventDetail(); });
             Click("eventExchangeAll", () =>
             {
                 var event_ = account.Event;
                 if (event_ == null) return;
-                long balance = account.Coins;
+                long balance = event_.riftCoins;
                 int lot = AccountClient.EventLot(event_);
                 // Rounds the balance down to a whole number of lots, e.g. 1234 coins with a lot of
                 // 100 gives 1200; below one lot nothing changes.
@@ -288,20 +288,25 @@ namespace BrineTix.UI
                 int exchange = exchangeAmount.value.Trim().Length > 0 ? exchangeAmount.CleanValue() : 0;
                 exchangeAmount.SetValueWithoutNotify(all.ToString());
                 exchangeAmount.MarkDirtyRepaint();
-                TickEvent(true);
                 // An entry at or under the confirmation threshold takes the full amount at once.
                 // With the popup already open the quantity is only capped. Otherwise the popup is
                 // asked to confirm the big amount.
                 if (exchange <= AccountClient.ConfirmBelow(balance))
-                    eventQuantity = all;
+                    eventExchange = all;
                 else if (ControlsPopup.Visible)
                     eventQuantity = Mathf.Min(EventQuantityMax, all);
                 else
                     ControlsPopup.ConfirmBig(all);
+                TickEvent(true);
             });
             Click("eventBuy", BuyEventSelected);
             exchangeAmount = Find<RiftInput>("eventExchangeAmount");
-            exchangeAmount.RegisterValueChangedCallback(_ => TickEvent());
+            // A typed amount is the exchange; an empty field is the whole balance again.
+            exchangeAmount.RegisterValueChangedCallback(_ =>
+            {
+                eventExchange = exchangeAmount.value.Trim().Length > 0 ? exchangeAmount.CleanValue() : -1;
+                TickEvent(true);
+            });
         }
         private void EventCardClicked()
         {
@@ -377,6 +382,44 @@ namespace BrineTix.UI
             DateTime.TryParse(stamp, System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal
                 | System.Globalization.DateTimeStyles.AssumeUniversal, out at);
+        // The order's stepper runs from one to EventQuantityMax, EventStep a press; the order itself
+        // then holds the quantity to the stock and the balance.
+        private const int EventQuantityMin = 1;
+        private const int EventQuantityMax = 99;
+        // With Shift held the stepper moves ten at a time.
+        private static int EventStep() => Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? 10 : 1;
+        // The widest an event shop card grows. A lone wide exchange card keeps the difference to a
+        // cosmetics column as its right margin, so both rows end together.
+        private const float EventMaxWidth = 220f;
+        /// <summary>
+        /// The text's width at the ribbon's full size, PhoneCollectionTabFont: measured at the
+        /// label's current size and scaled, so a label already shrunk still measures whole.
+        /// </summary>
+        private static float EventTextWidth(TextElement label, string text) =>
+            label.MeasureTextSize(text, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x
+            * PhoneCollectionTabFont / label.resolvedStyle.fontSize;
+        private EventExchangeConfirm controlsPopup;
+        // Asked before a big typed exchange amount gives way to the whole balance.
+        private EventExchangeConfirm ControlsPopup => controlsPopup ??= new EventExchangeConfirm(this);
+        private sealed class EventExchangeConfirm
+        {
+            private readonly HomeScreenController home;
+            private Action agree;
+            public EventExchangeConfirm(HomeScreenController home) { this.home = home; }
+            // Open while the message panel still holds this confirmation.
+            public bool Visible => agree != null && home.dialog == "messagePanel" && home.messageAction == agree;
+            public void ConfirmBig(int amount)
+            {
+                var offer = home.account.Event?.offers.FirstOrDefault(o => o.id == home.eventSelection);
+                if (offer == null) return;
+                // The field keeps the typed amount until the player agrees.
+                if (home.eventExchange >= 0)
+                    home.Find<RiftInput>("eventExchangeAmount").SetValueWithoutNotify(home.eventExchange.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                agree = () => { home.CloseDialog(); home.eventExchange = amount; home.TickEvent(true); };
+                home.ShowMessage(EventOfferName(offer), RiftText.Get("menu.confirm.spend"),
+                    RiftText.Get("menu.event.confirm_exchange", amount, amount / Math.Max(1, offer.price) * offer.rate), agree, RiftText.Get("common.ok"), true);
+            }
+        }
         private static void FitEventHeading(Label label, string text, float width, float size, float min)
         {
             label.text = text;

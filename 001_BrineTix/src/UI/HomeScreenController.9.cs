@@ -486,6 +486,21 @@ namespace BrineTix.UI
             label.schedule.Execute(() => ApplyDotBreak(label)).ExecuteLater(150);
         }
 
+        /// <summary>One check of the detail name against its width: the " · " joins become line
+        /// breaks while the whole name does not fit on one line.</summary>
+        private void ApplyDotBreak(Label label)
+        {
+            string whole = eventDetailWhole;
+            var parent = label.parent;
+            if (label.panel == null || parent == null || string.IsNullOrEmpty(whole)) return;
+            float width = parent.contentRect.width - label.resolvedStyle.marginLeft - label.resolvedStyle.marginRight;
+            float oneLine = label.MeasureTextSize(whole, 0f, MeasureMode.Undefined, 0f, MeasureMode.Undefined).x;
+            // Until layout settles (NaN, or under 10 px) the text stays as it is.
+            if (float.IsNaN(width) || width < 10f || float.IsNaN(oneLine) || oneLine < 1f) return;
+            string next = oneLine <= width + 0.5f ? whole : EventDot.Replace(whole, "\n");
+            if (label.text != next) label.text = next;
+        }
+
         /// <summary>Any name that carries the " · " join wraps at that join when the
         /// text does not fit on one line.</summary>
         private static void EventDotBreak(Label label, bool phoneToo = false)

@@ -272,7 +272,7 @@ namespace BrineTix.UI
         };
 
         // Полное название награды с количеством на языке интерфейса.
-        private static string PassRewardName(string type, string id, long amount, long coins, int arena) => type switch
+        private static string PassRewardName(string type, string id, long amount, long coins = 0, int arena = 0) => type switch
         {
             "coins" => PhoneAmounts(RiftText.Get("menu.amount.coins", coins)),
             "crystals" => PhoneAmounts(RiftText.Get("menu.amount.crystals", amount)),

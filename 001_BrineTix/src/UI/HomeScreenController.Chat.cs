@@ -379,7 +379,7 @@ namespace BrineTix.UI
             chatOlderRetryAt = 0f;
             chatHoldAt = -1f;
             ChatThread loaded = account.ChatThreadWith(uid);
-            if (loaded == null || !loaded.loaded) account.LoadChatHistory(uid);
+            if (loaded == null || !loaded.loaded) account.LoadChatHistory(uid, false);
             account.RefreshFriends();
             ShowChatView("dialog");
         }
@@ -391,7 +391,7 @@ namespace BrineTix.UI
             chatHoldAt = -1f;
             chatOlderLoading = false;
             chatJumpEnd = false;
-            account.ChatViewing("");
+            account.ChatViewing("", false);
             ResetChatFeed();
             chatPanel.style.bottom = StyleKeyword.Null;
         }

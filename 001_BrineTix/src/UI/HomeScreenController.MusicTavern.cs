@@ -222,7 +222,7 @@ namespace BrineTix.UI
             var state = GameMusic.TrackState(id, out float progress);
             // These states report nothing and do not count as fetching. A track that is still
             // Loading therefore shows as playing.
-            if (state == MusicClipState.NotLoaded || state == MusicClipState.Loading || state == MusicClipState.Missing) return "";
+            if (state == MusicClipState.Ready || state == MusicClipState.Loading || state == MusicClipState.Missing) return "";
             fetching = true;
             // Failed and Offline both count as fetching, so the row keeps its download icon in
             // either state.
@@ -336,7 +336,7 @@ namespace BrineTix.UI
             if (pcUpdate.State != PcUpdateState.Available || pcUpdate.Required)
             {
                 // failed, up to date or required: nothing to offer here
-                if (!pcUpdate.Busy && pcUpdate.State != PcUpdateState.NotChecked) pcUpdateOffered = true;
+                if (!pcUpdate.Busy && pcUpdate.State != PcUpdateState.Idle) pcUpdateOffered = true;
                 return;
             }
             // not over an open settings window

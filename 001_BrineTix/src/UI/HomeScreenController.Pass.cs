@@ -202,6 +202,12 @@ namespace BrineTix.UI {
             }).StartingIn(60);
         } else track.scrollOffset = keep;
     }
+    // A paid track's own perks: its bonus levels and its XP bonus, each only when it has one.
+    static IEnumerable<string> ave(BattlePassAccess access) {
+        if (access == null) yield break;
+        if (access.bonusLevels > 0) yield return RiftText.Get("menu.battlepass.bonus_levels", access.bonusLevels);
+        if (access.xpBonusPercent > 0) yield return RiftText.Get("menu.battlepass.xp_bonus_short", access.xpBonusPercent);
+    }
     static string PassDate(string iso) {
         // Dates are parsed as UTC. An unparseable value is shown as the raw string.
         return DateTime.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,

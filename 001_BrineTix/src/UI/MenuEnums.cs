@@ -63,6 +63,7 @@ namespace BrineTix.UI
         Login,
         Menu,
         Training,
-        OnlineMatch
+        OnlineMatch,
+        Shop
     }
 }

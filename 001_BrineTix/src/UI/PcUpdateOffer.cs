@@ -35,8 +35,8 @@ namespace BrineTix.UI
             title.AddToClassList("localization-language-title");
             card.Add(title);
 
-            panel = new PcUpdatePanel(failureAllowsLater: false, close: Close);
-            panel.RetryCheck = () => PcUpdate.Instance.Check();
+            panel = new PcUpdatePanel(required: false, laterClicked: Close);
+            panel.RetryCheck = () => { var account = AccountClient.Current; PcUpdate.Instance.Check(false, account?.ServerApiVersion ?? 0, account?.ServerRulesKey ?? "", account?.ServerMapVersion ?? ""); };
             card.Add(panel);
 
             scope = new LocalizedUIToolkitScope(this);

@@ -167,7 +167,7 @@ namespace BrineTix.UI
                 // Paused wins over Waiting.
                 var phase = job.Paused ? RiftDownloadBar.Phase.Paused
                     : job.State == ContentJobState.Waiting ? RiftDownloadBar.Phase.Waiting
-                    : RiftDownloadBar.Phase.Active;
+                    : RiftDownloadBar.Phase.Downloading;
                 bar.Show(RiftText.Get("update.pc.downloading"), job.DoneBytes, job.TotalBytes, job.BytesPerSecond, job.SecondsLeft, phase, true);
             }
 

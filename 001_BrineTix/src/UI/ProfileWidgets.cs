@@ -14,6 +14,10 @@ namespace BrineTix.UI
         /// The sprites are shared by every instance, one per emblem index, and built on first use.
         /// </summary>
         static readonly Sprite[] sprites = new Sprite[8];
+        /// <summary>
+        /// The crossed blades of a match, and the rift crest of ranked play and its seasons.
+        /// </summary>
+        public const int Crossed = 0, Rift = 5;
         readonly Image artwork;
         int selected;
 

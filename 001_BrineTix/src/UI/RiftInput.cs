@@ -23,6 +23,18 @@ namespace BrineTix.UI
             // the keyboard watcher registers when the field attaches to a panel, not at construction
             RegisterCallback<AttachToPanelEvent>(evt => KeyboardLift.Watch(evt.destinationPanel));
         }
+
+        /// <summary>
+        /// The digits of the text read as a number, any other character skipped: "1 200" gives
+        /// 1200. No digits give 0, and a number past int.MaxValue stops there.
+        /// </summary>
+        public int CleanValue()
+        {
+            long number = 0;
+            foreach (char c in value ?? "")
+                if (c >= '0' && c <= '9' && (number = number * 10 + (c - '0')) > int.MaxValue) return int.MaxValue;
+            return (int)number;
+        }
     }
 
     // Shifts the popup or page that holds the focused field up, so the field stays above the
