@@ -19,7 +19,8 @@
 //   bundle and that bundle's "dependencies" (bundle names), whose locations carry AssetBundleRequestOptions (name, crc,
 //   size, hash). A bundle loads from the path ResourceManager.TransformInternalId gives: a file, or a URL fetched into
 //   memory. The asset is found in the bundle by its address (see AssetBundle.cs for the bundle file).
-// - An asset without "bundle", or a key that no catalog knows, loads through Resources.Load with the key as the path.
+// - An asset without "bundle", or a key that no catalog knows (under any type), loads through Resources.Load with the
+//   key as the path (LoadAssetsAsync: Resources.LoadAll).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -216,7 +217,7 @@ namespace UnityEngine.AddressableAssets
                 {
                     if (locations.Count == 0)
                     {
-                        if (key is string path && path.Length > 0 && typeof(Object).IsAssignableFrom(typeof(TObject)))
+                        if (Locate(key, null).Count == 0 && key is string path && path.Length > 0 && typeof(Object).IsAssignableFrom(typeof(TObject)))
                             foreach (var asset in Resources.LoadAll(path, typeof(TObject))) results.Add((TObject)(object)asset);
                         if (results.Count == 0) throw new InvalidKeyException(key, typeof(TObject));
                     }
@@ -246,6 +247,7 @@ namespace UnityEngine.AddressableAssets
 
         static async Task<object> Load(IResourceLocation location, object key, Type type, List<string> used)
         {
+            if (location == null && Locate(key, null).Count > 0) throw new InvalidKeyException(key, type);
             if (location == null || !location.HasDependencies)
             {
                 string path = location?.InternalId ?? key as string;
