@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UIElements;
+using MeasureMode = UnityEngine.UIElements.VisualElement.MeasureMode;
 using Object = UnityEngine.Object;
 
 namespace BrineTix.UI

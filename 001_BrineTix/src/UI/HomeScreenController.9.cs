@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.SocialPlatforms;
 using UnityEngine.UIElements;
+using MeasureMode = UnityEngine.UIElements.VisualElement.MeasureMode;
 
 namespace BrineTix.UI
 {

@@ -75,7 +75,7 @@ namespace BrineTix.UI
                 // Inserted at index 0 so the sheen is drawn before, and therefore under, the tab's
                 // icon and label.
                 tabButton.Insert(0, tabSheen);
-                tabButton.Q<Label>(null, null)?.RegisterCallback<GeometryChangedEvent>(_ => PhoneCollectionFitTabs());
+                tabButton.Q<Label>()?.RegisterCallback<GeometryChangedEvent>(_ => PhoneCollectionFitTabs());
                 collectionTabsScroll.Add(tabButton);
             }
             tabs.Add(collectionTabsScroll);
