@@ -301,10 +301,10 @@ namespace BrineTix.UI
             });
             Click("eventBuy", BuyEventSelected);
             exchangeAmount = Find<RiftInput>("eventExchangeAmount");
-            // A typed amount is the exchange; an empty field is the whole balance again.
+            // What is typed is the exchange; an empty field asks for an amount.
             exchangeAmount.RegisterValueChangedCallback(_ =>
             {
-                eventExchange = exchangeAmount.value.Trim().Length > 0 ? exchangeAmount.CleanValue() : -1;
+                eventExchange = exchangeAmount.CleanValue();
                 TickEvent(true);
             });
         }
