@@ -363,7 +363,7 @@ namespace UnityEngine.UIElements
         public override void SetValueWithoutNotify(string newValue)
         {
             base.SetValueWithoutNotify(newValue);
-            shown.text = formatSelectedValueCallback != null ? formatSelectedValueCallback(newValue) : newValue;
+            ((INotifyValueChanged<string>)shown).SetValueWithoutNotify(formatSelectedValueCallback != null ? formatSelectedValueCallback(newValue) : newValue);
         }
 
         void ShowMenu()

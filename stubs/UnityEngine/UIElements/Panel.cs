@@ -63,6 +63,27 @@ namespace UnityEngine.UIElements
             visualTree = new VisualElement { name = settings.name + "-root", pickingMode = PickingMode.Ignore };
             visualTree.AddToClassList("unity-panel");
             visualTree.SetPanel(this);
+            Resize();
+        }
+
+        /// <summary>The root's size: the screen in panel units, after the settings' scale mode.</summary>
+        void Resize()
+        {
+            float scale = settings.scale;
+            if (settings.scaleMode == PanelScaleMode.ScaleWithScreenSize && settings.referenceResolution.x > 0 && settings.referenceResolution.y > 0)
+            {
+                float w = Screen.width / (float)settings.referenceResolution.x, h = Screen.height / (float)settings.referenceResolution.y;
+                scale = settings.screenMatchMode switch
+                {
+                    PanelScreenMatchMode.Shrink => Math.Min(w, h),
+                    PanelScreenMatchMode.Expand => Math.Max(w, h),
+                    _ => MathF.Pow(2, Mathf.Lerp(MathF.Log2(w), MathF.Log2(h), settings.match)),
+                };
+            }
+            if (scale <= 0) scale = 1;
+            float width = Screen.width / scale, height = Screen.height / scale;
+            if (visualTree.style.width.value.value != width) visualTree.style.width = width;
+            if (visualTree.style.height.value.value != height) visualTree.style.height = height;
         }
 
         internal static Panel For(PanelSettings settings)
@@ -96,8 +117,7 @@ namespace UnityEngine.UIElements
         /// <summary>The panel's frame: screen size, geometry changes, custom styles, repaints.</summary>
         void Tick()
         {
-            visualTree.style.width = Screen.width;
-            visualTree.style.height = Screen.height;
+            Resize();
             foreach (var e in pending.ToArray())
             {
                 pending.Remove(e);
@@ -208,8 +228,9 @@ namespace UnityEngine.UIElements
         static string Plain(string text) => text == null ? null : Regex.Replace(text, "<[^>]*>", "").Replace("\r", "").Replace("\n", "\\n").Trim();
         static bool Clickable(VisualElement e) => e is Button || e.Listens(typeof(ClickEvent), typeof(PointerDownEvent), typeof(PointerUpEvent), typeof(MouseDownEvent), typeof(MouseUpEvent));
 
-        /// <summary>`screen`: each shown panel's visible tree; an element is listed when it has a name,
-        /// a text or a value, or can be clicked; the others only hold their children's place.</summary>
+        /// <summary>`screen`: each shown panel's visible tree; an element is listed when it has a name
+        /// (other than Unity's own unity-* parts), a text or a value, or can be clicked; the others
+        /// only hold their children's place.</summary>
         static void Print(TextWriter output)
         {
             foreach (var panel in Shown)
@@ -231,12 +252,13 @@ namespace UnityEngine.UIElements
             if (Hidden(e)) return;
             var text = Plain(e.ShownText);
             var value = Plain(e.ShownValue);
-            bool listed = !string.IsNullOrEmpty(e.name) || !string.IsNullOrEmpty(text) || value != null || Clickable(e);
+            bool named = !string.IsNullOrEmpty(e.name) && !e.name.StartsWith("unity-");
+            bool listed = named || !string.IsNullOrEmpty(text) || value != null || Clickable(e);
             if (listed)
             {
                 if (text?.Length > 300) text = text.Substring(0, 300) + "...";
                 output.WriteLine(new string(' ', depth * 2) + e.GetType().Name
-                    + (string.IsNullOrEmpty(e.name) ? "" : " #" + e.name)
+                    + (named ? " #" + e.name : "")
                     + (string.IsNullOrEmpty(text) ? "" : " \"" + text + "\"")
                     + (value == null ? "" : " = " + value)
                     + (e.enabledInHierarchy ? "" : " [disabled]"));

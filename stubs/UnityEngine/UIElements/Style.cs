@@ -425,7 +425,8 @@ namespace UnityEngine.UIElements
 
     /// <summary>The resolved style: the inline value, else the winning style sheet declaration,
     /// else the parent's value for inherited properties, else Unity's initial value. Lengths in
-    /// percent resolve against the parent's resolved size; auto is 0 (there is no layout).</summary>
+    /// percent resolve against the parent's resolved size; auto is 0 (there is no layout), but a
+    /// document's root and a scroll view's viewport and content take their parent's size.</summary>
     internal sealed partial class ResolvedStyle : IResolvedStyle
     {
         static readonly HashSet<string> Inherited = new HashSet<string> { "color", "fontSize", "unityFont", "unityFontDefinition", "visibility", "whiteSpace" };
@@ -466,7 +467,7 @@ namespace UnityEngine.UIElements
         public DisplayStyle display => Value(DisplayStyle.Flex);
         public FlexDirection flexDirection => Value(FlexDirection.Column);
         public float fontSize => Computed(e, "fontSize") == null ? 12 : Px();
-        public float height => Math.Max(Px("minHeight"), Px());
+        public float height => e.fill && Computed(e, "height") == null ? e.hierarchy.parent?.resolvedStyle.height ?? 0 : Math.Max(Px("minHeight"), Px());
         public float left => Px();
         public float marginBottom => Px();
         public float marginLeft => Px();
@@ -485,6 +486,6 @@ namespace UnityEngine.UIElements
         public FontDefinition unityFontDefinition => Value(default(FontDefinition));
         public Visibility visibility => Value(Visibility.Visible);
         public WhiteSpace whiteSpace => Value(WhiteSpace.Normal);
-        public float width => Math.Max(Px("minWidth"), Px());
+        public float width => e.fill && Computed(e, "width") == null ? e.hierarchy.parent?.resolvedStyle.width ?? 0 : Math.Max(Px("minWidth"), Px());
     }
 }

@@ -207,8 +207,7 @@ namespace UnityEngine.UIElements
             {
                 var r = resolvedStyle;
                 var p = physicalParent?.resolvedStyle;
-                float w = fill && ResolvedStyle.Computed(this, "width") == null ? p?.width ?? 0 : r.width;
-                float h = fill && ResolvedStyle.Computed(this, "height") == null ? p?.height ?? 0 : r.height;
+                float w = r.width, h = r.height;
                 float x = ResolvedStyle.Computed(this, "left") == null && ResolvedStyle.Computed(this, "right") != null && p != null ? p.width - r.right - w - r.marginRight : r.left + r.marginLeft;
                 float y = ResolvedStyle.Computed(this, "top") == null && ResolvedStyle.Computed(this, "bottom") != null && p != null ? p.height - r.bottom - h - r.marginBottom : r.top + r.marginTop;
                 return new Rect(x, y, w, h);
