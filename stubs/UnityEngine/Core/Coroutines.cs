@@ -28,7 +28,7 @@ namespace UnityEngine
     public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
         double m_Until = -1;
-        public float waitTime { get; set; }
+        readonly float waitTime;
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
@@ -40,7 +40,6 @@ namespace UnityEngine
                 return false;
             }
         }
-        public override void Reset() => m_Until = -1;
     }
 
     public sealed partial class WaitUntil : CustomYieldInstruction
@@ -74,8 +73,6 @@ namespace UnityEngine
         bool m_Done;
         public bool isDone => m_Done;
         public float progress { get; protected set; }
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
         /// <summary>Runs on completion; added after completion, it runs at once.</summary>
         public event Action<AsyncOperation> completed
         {

@@ -8,20 +8,13 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
-    public enum TouchType { Direct, Indirect, Stylus }
 
     public partial struct Touch
     {
         public int fingerId { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 rawPosition { get; set; }
         public Vector2 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int tapCount { get; set; }
         public TouchPhase phase { get; set; }
-        public TouchType type { get; set; }
-        public float pressure { get; set; }
-        public float radius { get; set; }
     }
 
     public static partial class Input
@@ -32,34 +25,16 @@ namespace UnityEngine
         static Vector3 s_MousePosition;
 
         public static Vector3 mousePosition => s_MousePosition;
-        public static Vector2 mouseScrollDelta => Vector2.zero;
-        public static bool mousePresent => true;
-        public static bool touchSupported => false;
-        public static bool multiTouchEnabled { get; set; } = true;
-        public static bool simulateMouseWithTouches { get; set; } = true;
         public static int touchCount => s_Touches.Count;
-        public static Touch[] touches => s_Touches.ToArray();
         public static Touch GetTouch(int index) => s_Touches[index];
-        public static bool anyKey => s_Held.Count > 0 || s_Mouse.Any(b => b);
         public static bool anyKeyDown => s_Down.Count > 0 || s_MouseDown.Any(b => b);
-        public static string inputString { get; private set; } = "";
-        public static string compositionString => "";
-        public static IMECompositionMode imeCompositionMode { get; set; }
-        public static Vector2 compositionCursorPos { get; set; }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
-        public static bool GetKey(string name) => Enum.TryParse<KeyCode>(name, true, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => Enum.TryParse<KeyCode>(name, true, out var k) && GetKeyDown(k);
         public static bool GetMouseButton(int button) => button >= 0 && button < 3 && s_Mouse[button];
         public static bool GetMouseButtonDown(int button) => button >= 0 && button < 3 && s_MouseDown[button];
         public static bool GetMouseButtonUp(int button) => button >= 0 && button < 3 && s_MouseUp[button];
-        public static float GetAxis(string axisName) => 0f;
-        public static float GetAxisRaw(string axisName) => 0f;
-        public static bool GetButton(string buttonName) => false;
-        public static bool GetButtonDown(string buttonName) => false;
-        public static void ResetInputAxes() { s_Held.Clear(); s_Down.Clear(); }
 
         /// <summary>The key command: down (and held) for the next frame, up on the frame after.</summary>
         internal static void PressKey(KeyCode key) { lock (s_Pressed) s_Pressed.Add(key); }
@@ -69,7 +44,6 @@ namespace UnityEngine
             s_Up.Clear(); s_Up.UnionWith(s_Held); s_Held.Clear(); s_Down.Clear();
             lock (s_Pressed) { s_Down.UnionWith(s_Pressed); s_Pressed.Clear(); }
             s_Held.UnionWith(s_Down); s_Up.ExceptWith(s_Held);
-            inputString = new string(s_Down.Select(KeyChar).Where(c => c != '\0').ToArray());
             Array.Clear(s_MouseDown); Array.Clear(s_MouseUp);
             if (step is PointerStep p)
             {
@@ -80,19 +54,8 @@ namespace UnityEngine
             }
         }
         internal static void EndFrame() { }
-
-        static char KeyChar(KeyCode k) => k switch
-        {
-            >= KeyCode.A and <= KeyCode.Z => (char)k,
-            >= KeyCode.Alpha0 and <= KeyCode.Alpha9 => (char)k,
-            KeyCode.Space => ' ',
-            KeyCode.Return or KeyCode.KeypadEnter => '\n',
-            KeyCode.Backspace => '\b',
-            _ => '\0'
-        };
     }
 
-    public enum IMECompositionMode { Auto, On, Off }
 
     public enum KeyCode
     {
@@ -112,4 +75,31 @@ namespace UnityEngine
         AltGr = 313, Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
+}
+
+namespace UnityEngine
+{
+    /// <summary>The mouse cursor (the game names it; a headless player shows none).</summary>
+    public static partial class Cursor { }
+
+    /// <summary>The on-screen keyboard of touch platforms; the Windows player has none.</summary>
+    public partial class TouchScreenKeyboard
+    {
+        public static bool isSupported => false;
+        public static bool visible => false;
+        public static Rect area => Rect.zero;
+    }
+
+    public partial class GUIUtility
+    {
+        static string s_CopyBuffer = "";
+        /// <summary>The clipboard, kept by the player.</summary>
+        public static string systemCopyBuffer { get => s_CopyBuffer; set => s_CopyBuffer = value ?? ""; }
+    }
+}
+
+namespace UnityEngine.SocialPlatforms
+{
+    // The game imports this namespace; the player has no social platform.
+    public enum TimeScope { Today, Week, AllTime }
 }

@@ -30,7 +30,7 @@ namespace UnityEngine.StandIn
             {
                 if (s_Cache.TryGetValue((type, name), out var m)) return m;
                 for (var t = type; m == null && t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject); t = t.BaseType)
-                    m = t.GetMethods(Flags).FirstOrDefault(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethod);
+                    m = t.GetMethods(Flags).Where(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethod).OrderBy(x => x.GetParameters().Length).FirstOrDefault();
                 return s_Cache[(type, name)] = m;
             }
         }
@@ -46,11 +46,6 @@ namespace UnityEngine.StandIn
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, target as Object); }
             return null;
         }
-
-        internal static void Send(Component c, string name, object arg)
-        {
-            if (c is MonoBehaviour && Object.Alive(c)) Call(c, name, arg);
-        }
     }
 
     /// <summary>The registry of live objects and the frame of the player loop.</summary>
@@ -63,15 +58,10 @@ namespace UnityEngine.StandIn
         static readonly List<Timer> s_Timers = new List<Timer>();
         static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
 
-        internal sealed class Timer { internal double at; internal float repeat; internal Action action; internal bool cancelled; }
+        sealed class Timer { internal double at; internal Action action; }
 
-        /// <summary>Runs <paramref name="action"/> after <paramref name="seconds"/> of scaled time, then every <paramref name="repeat"/> seconds if that is >= 0.</summary>
-        internal static Timer After(float seconds, Action action, float repeat = -1)
-        {
-            var t = new Timer { at = Time.timeAsDouble + Math.Max(0, seconds), repeat = repeat, action = action };
-            s_Timers.Add(t);
-            return t;
-        }
+        /// <summary>Runs <paramref name="action"/> after <paramref name="seconds"/> of scaled time (Destroy with a delay).</summary>
+        internal static void After(float seconds, Action action) => s_Timers.Add(new Timer { at = Time.timeAsDouble + Math.Max(0, seconds), action = action });
 
         static int OrderOf(Type t)
         {
@@ -179,7 +169,6 @@ namespace UnityEngine.StandIn
             if (c is MonoBehaviour mb)
             {
                 Coroutines.Stop(mb, _ => true);
-                mb.CancelInvoke();
                 if (mb.m_Awoken) Messages.Call(mb, "OnDestroy");
                 s_Behaviours.Remove(mb);
             }
@@ -210,14 +199,13 @@ namespace UnityEngine.StandIn
             double now = Time.timeAsDouble;
             foreach (var t in s_Timers.ToArray())
             {
-                if (t.cancelled) { s_Timers.Remove(t); continue; }
                 if (now < t.at) continue;
-                if (t.repeat < 0) s_Timers.Remove(t); else t.at = now + Math.Max(t.repeat, 0.0001);
+                s_Timers.Remove(t);
                 try { t.action(); } catch (Exception e) { Debug.LogException(e); }
             }
         }
 
-        /// <summary>One frame: Start, Update, timers and Invoke, coroutines, main-thread continuations, LateUpdate,
+        /// <summary>One frame: Start, Update, delayed destroys, coroutines, main-thread continuations, LateUpdate,
         /// PlayerHooks.Frame, end-of-frame coroutines, then the destroys of the frame.</summary>
         internal static void Frame()
         {
@@ -283,7 +271,7 @@ namespace UnityEngine.StandIn
 
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, hideFlags = src.hideFlags, isStatic = src.isStatic };
+            var go = new GameObject(src.name) { tag = src.tag, layer = src.layer, hideFlags = src.hideFlags };
             go.m_WasActive = false;
             go.SetActiveRaw(src.activeSelf);
             if (src.transform is RectTransform) go.m_Transform = Transform.Promote(go.m_Transform);

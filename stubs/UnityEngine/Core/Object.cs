@@ -14,7 +14,13 @@ namespace UnityEngine
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+
+    public partial class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+        public UnityException(string message, Exception innerException) : base(message, innerException) { }
+    }
 
     /// <summary>Base of all engine objects. A destroyed object compares equal to null and converts to false.</summary>
     public partial class Object
@@ -83,9 +89,6 @@ namespace UnityEngine
         }
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
         public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
     }
 
     public partial class GameObject : Object
@@ -96,7 +99,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_WasActive;
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -136,7 +138,7 @@ namespace UnityEngine
             }
             if (type.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(type) != null) return null;
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var rt in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var rt in new[] { req.m_Type0, req.m_Type1 })
                     if (rt != null && GetComponent(rt) == null && !rt.IsAbstract) AddComponent(rt);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
@@ -181,25 +183,6 @@ namespace UnityEngine
                 foreach (var g in ch.m_GameObject.Descendants(includeInactive)) yield return g;
         }
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var c in m_Components.ToArray()) Messages.Send(c, methodName, value);
-        }
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in Descendants(false)) g.SendMessage(methodName, value, options);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var g in Loop.s_GameObjects)
-                if (g.activeInHierarchy && (name.Contains('/') ? PathOf(g).EndsWith(name.TrimStart('/')) && (!name.StartsWith("/") || PathOf(g) == name.TrimStart('/')) : g.name == name)) return g;
-            return null;
-        }
-        static string PathOf(GameObject g) => g.m_Transform.m_Parent == null ? g.name : PathOf(g.m_Transform.m_Parent.m_GameObject) + "/" + g.name;
-        public static GameObject FindWithTag(string tag) => Loop.s_GameObjects.FirstOrDefault(g => g.activeInHierarchy && g.tag == tag);
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Loop.s_GameObjects.Where(g => g.activeInHierarchy && g.tag == tag).ToArray();
 
         /// <summary>A GameObject with a MeshFilter, MeshRenderer and the primitive's collider (types from the rendering part, found by name).</summary>
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -241,8 +224,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type, bool includeInactive = false) => m_GameObject.GetComponentInParent(type, includeInactive);
         public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.SendMessage(methodName, value, options);
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) => m_GameObject.BroadcastMessage(methodName, value, options);
     }
 
     public partial class Behaviour : Component
@@ -258,10 +239,6 @@ namespace UnityEngine
 
     public partial class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal readonly Dictionary<string, List<Loop.Timer>> m_Invokes = new Dictionary<string, List<Loop.Timer>>();
-        public bool useGUILayout { get; set; } = true;
-        public bool didStart => m_Started;
-        public bool didAwake => m_Awoken;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -273,35 +250,11 @@ namespace UnityEngine
             }
             return Coroutines.Start(this, routine);
         }
-        public Coroutine StartCoroutine(string methodName, object value = null)
-        {
-            var m = Messages.Find(GetType(), methodName);
-            return m == null ? null : StartCoroutine((IEnumerator)m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }));
-        }
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, c => c == routine);
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, c => c.m_Routine == routine);
         public void StopCoroutine(string methodName) => Coroutines.Stop(this, c => c.m_Method == methodName);
         public void StopAllCoroutines() => Coroutines.Stop(this, c => true);
 
-        /// <summary>Calls the named method after <paramref name="time"/> seconds (scaled time).</summary>
-        public void Invoke(string methodName, float time) => InvokeRepeating(methodName, time, -1);
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            if (!m_Invokes.TryGetValue(methodName, out var list)) m_Invokes[methodName] = list = new List<Loop.Timer>();
-            Loop.Timer timer = null;
-            timer = Loop.After(time, () =>
-            {
-                if (!this) return;
-                if (repeatRate < 0) list.Remove(timer);
-                if (isActiveAndEnabled || repeatRate < 0) Messages.Send(this, methodName, null);
-            }, repeatRate);
-            list.Add(timer);
-        }
-        public void CancelInvoke() { foreach (var l in m_Invokes.Values) { foreach (var t in l) t.cancelled = true; l.Clear(); } }
-        public void CancelInvoke(string methodName) { if (m_Invokes.TryGetValue(methodName, out var l)) { foreach (var t in l) t.cancelled = true; l.Clear(); } }
-        public bool IsInvoking() => m_Invokes.Values.Any(l => l.Count > 0);
-        public bool IsInvoking(string methodName) => m_Invokes.TryGetValue(methodName, out var l) && l.Count > 0;
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class ScriptableObject : Object
@@ -314,11 +267,6 @@ namespace UnityEngine
             Messages.Call(so, "Awake");
             Messages.Call(so, "OnEnable");
             return so;
-        }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            var t = Loop.FindType(className);
-            return t == null ? null : CreateInstance(t);
         }
     }
 

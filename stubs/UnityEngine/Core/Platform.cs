@@ -20,12 +20,9 @@ namespace UnityEngine
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, WSAPlayerX86 = 18, WSAPlayerX64 = 19, WSAPlayerARM = 20, PS4 = 25, XboxOne = 27, tvOS = 31, Switch = 32, PS5 = 44, LinuxServer = 43, WindowsServer = 42 }
     public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
     public enum LogType { Error, Assert, Warning, Log, Exception }
-    public enum DeviceType { Unknown, Handheld, Console, Desktop }
-    public enum OperatingSystemFamily { Other, MacOSX, Windows, Linux }
     public enum ScreenOrientation { Unknown = 0, Portrait = 1, PortraitUpsideDown = 2, LandscapeLeft = 3, LandscapeRight = 4, AutoRotation = 5, Landscape = 3 }
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public enum SystemLanguage { Afrikaans, Arabic, Basque, Belarusian, Bulgarian, Catalan, Chinese, Czech, Danish, Dutch, English, Estonian, Faroese, Finnish, French, German, Greek, Hebrew, Hungarian = 18, Icelandic, Indonesian, Italian, Japanese, Korean, Latvian, Lithuanian, Norwegian, Polish, Portuguese, Romanian, Russian, SerboCroatian, Slovak, Slovenian, Spanish, Swedish, Thai, Turkish, Ukrainian, Vietnamese, ChineseSimplified, ChineseTraditional, Unknown, Hindi }
     public static class SleepTimeout { public const int NeverSleep = -1; public const int SystemSetting = -2; }
+    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
     public static partial class Time
     {
@@ -35,20 +32,14 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float time => (float)s_Time;
         public static double timeAsDouble => s_Time;
         public static float unscaledTime => (float)s_UnscaledTime;
         public static double unscaledTimeAsDouble => s_UnscaledTime;
-        public static float timeSinceLevelLoad => (float)s_Time;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = Math.Max(0f, value); }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime => (float)s_Time;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static bool inFixedTimeStep => false;
+        const float maximumDeltaTime = 1f / 3f;
         /// <summary>When above zero, each frame advances time by exactly this much (frame capture).</summary>
         public static float captureDeltaTime { get; set; }
         public static int captureFramerate { get => captureDeltaTime > 0 ? (int)Math.Round(1 / captureDeltaTime) : 0; set => captureDeltaTime = value > 0 ? 1f / value : 0; }
@@ -74,36 +65,20 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static event LogCallback logMessageReceivedThreaded;
         public static event Action quitting;
-        public static event Func<bool> wantsToQuit;
-        public static event Action<bool> focusChanged;
         internal static int s_ExitCode;
         static string s_Persistent;
 
         static Assembly Game => Assembly.GetEntryAssembly() ?? typeof(Application).Assembly;
         public static string productName => Game.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? Game.GetName().Name;
         public static string companyName => Game.GetCustomAttribute<AssemblyCompanyAttribute>()?.Company ?? Game.GetName().Name;
-        public static string identifier => "com." + companyName.Replace(" ", "") + "." + productName.Replace(" ", "");
         /// <summary>The game's Version build property, less any "+build" suffix.</summary>
         public static string version => (Game.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "1.0.0").Split('+')[0];
-        public static string unityVersion => "6000.0.0f1";
-        public static string buildGUID => "";
-        public static string installerName => "";
-        public static string absoluteURL => "";
-        public static bool genuine => true;
-        public static bool genuineCheckAvailable => false;
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => false;
-        public static bool isFocused => true;
         public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
         public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.BelowNormal;
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
-        public static SystemLanguage systemLanguage
-            => Enum.TryParse<SystemLanguage>(CultureInfo.CurrentUICulture.Parent.EnglishName.Split(' ')[0], out var l) ? l : CultureInfo.CurrentUICulture.Name.Length == 0 ? SystemLanguage.English : SystemLanguage.Unknown;
 
         /// <summary>UNITY_PERSISTENT_DATA_PATH, else a folder under the user's local application data named for the product.</summary>
         public static string persistentDataPath
@@ -119,15 +94,11 @@ namespace UnityEngine
         }
         /// <summary>The player's data folder: &lt;product&gt;_Data beside the executable.</summary>
         public static string dataPath => Path.Combine(AppContext.BaseDirectory, productName + "_Data");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath { get { var p = Path.Combine(Path.GetTempPath(), companyName, productName); Directory.CreateDirectory(p); return p; } }
-        public static string consoleLogPath => "";
 
         /// <summary>Ends the loop after the current frame; OnApplicationQuit and quitting run then.</summary>
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
         {
-            if (wantsToQuit != null && wantsToQuit.GetInvocationList().Cast<Func<bool>>().Any(f => !f())) return;
             s_ExitCode = exitCode;
             Player.s_Quit = true;
         }
@@ -136,19 +107,14 @@ namespace UnityEngine
             try { quitting?.Invoke(); } catch (Exception e) { Debug.LogException(e); }
         }
         public static void OpenURL(string url) => Debug.Log("OpenURL: " + url);
-        public static bool CanStreamedLevelBeLoaded(string levelName) => false;
-        public static bool HasUserAuthorization(UserAuthorization mode) => true;
 
         internal static void RaiseLog(string condition, string stack, LogType type)
         {
             try { logMessageReceivedThreaded?.Invoke(condition, stack, type); } catch { }
             if (MainThreadContext.IsMainThread) { try { logMessageReceived?.Invoke(condition, stack, type); } catch { } }
         }
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
     }
 
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
-    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
 
     public partial struct RefreshRate : IEquatable<RefreshRate>, IComparable<RefreshRate>
     {
@@ -163,7 +129,6 @@ namespace UnityEngine
     {
         public int width, height;
         public RefreshRate refreshRateRatio;
-        public int refreshRate { get => (int)Math.Round(refreshRateRatio.value); set => refreshRateRatio = new RefreshRate { numerator = (uint)value, denominator = 1 }; }
         public override string ToString() => $"{width} x {height} @ {refreshRateRatio}Hz";
     }
 
@@ -194,8 +159,6 @@ namespace UnityEngine
         public static int height => s_Height;
         public static float dpi => 96f;
         public static Rect safeArea => new Rect(0, 0, s_Width, s_Height);
-        public static Rect[] cutouts => Array.Empty<Rect>();
-        public static bool fullScreen { get => s_Mode != FullScreenMode.Windowed; set => s_Mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
         public static FullScreenMode fullScreenMode { get => s_Mode; set => s_Mode = value; }
         /// <summary>The desktop's resolution.</summary>
         public static Resolution currentResolution => s_Desktop;
@@ -214,63 +177,32 @@ namespace UnityEngine
         public static bool autorotateToLandscapeLeft { get; set; } = true;
         public static bool autorotateToLandscapeRight { get; set; } = true;
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static float brightness { get; set; } = 1f;
 
         public static void SetResolution(int width, int height, FullScreenMode mode, RefreshRate refreshRate) { s_Width = Math.Max(1, width); s_Height = Math.Max(1, height); s_Mode = mode; }
         public static void SetResolution(int width, int height, FullScreenMode mode) => SetResolution(width, height, mode, Hz60);
-        public static void SetResolution(int width, int height, FullScreenMode mode, int preferredRefreshRate) => SetResolution(width, height, mode, Hz60);
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed, Hz60);
-        public static void SetResolution(int width, int height, bool fullscreen, int preferredRefreshRate) => SetResolution(width, height, fullscreen);
     }
 
     public partial class Display
     {
         public static Display main { get; } = new Display();
-        public static Display[] displays { get; } = { main };
-        public static bool activeEditorGameViewTarget => false;
-        public bool active => true;
         public int systemWidth => Screen.currentResolution.width;
         public int systemHeight => Screen.currentResolution.height;
-        public int renderingWidth => Screen.width;
-        public int renderingHeight => Screen.height;
-        public void Activate() { }
-        public void Activate(int width, int height, RefreshRate refreshRate) => Screen.SetResolution(width, height, Screen.fullScreenMode, refreshRate);
     }
 
     public static partial class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
         public static string deviceModel => "PC";
-        public static string deviceName => Environment.MachineName;
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static string deviceUniqueIdentifier
-            => Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "/" + Environment.UserName))).ToLowerInvariant();
         public static string operatingSystem => System.Runtime.InteropServices.RuntimeInformation.OSDescription;
-        public static OperatingSystemFamily operatingSystemFamily
-            => OperatingSystem.IsWindows() ? OperatingSystemFamily.Windows : OperatingSystem.IsMacOS() ? OperatingSystemFamily.MacOSX : OperatingSystem.IsLinux() ? OperatingSystemFamily.Linux : OperatingSystemFamily.Other;
-        public static string processorType => System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int processorFrequency => 0;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         /// <summary>The headless player has no graphics device.</summary>
         public static string graphicsDeviceName => "Null Device";
-        public static string graphicsDeviceVendor => "";
-        public static string graphicsDeviceVersion => "NULL 1.0";
         public static int graphicsMemorySize => 0;
-        public static int graphicsShaderLevel => 50;
-        public static bool graphicsMultiThreaded => false;
-        public static int maxTextureSize => 16384;
-        public static bool supportsComputeShaders => false;
-        public static bool supportsInstancing => false;
-        public static float batteryLevel => -1f;
     }
 
     public static partial class Debug
     {
         static readonly object s_Lock = new object();
         public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
-        public static bool developerConsoleEnabled { get; set; }
 
         static void Write(LogType type, string message, string stack)
         {
@@ -288,32 +220,18 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, Text(message), "");
         public static void Log(object message, Object context) => Log(message);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogFormat(Object context, string format, params object[] args) => LogFormat(format, args);
         public static void LogWarning(object message) => Write(LogType.Warning, Text(message), "");
         public static void LogWarning(object message, Object context) => LogWarning(message);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogWarningFormat(Object context, string format, params object[] args) => LogWarningFormat(format, args);
         public static void LogError(object message) => Write(LogType.Error, Text(message), Stack());
         public static void LogError(object message, Object context) => LogError(message);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void LogErrorFormat(Object context, string format, params object[] args) => LogErrorFormat(format, args);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "");
         public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogAssertion(object message) => Write(LogType.Assert, Text(message), Stack());
-        public static void Assert(bool condition) { if (!condition) LogAssertion("Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) LogAssertion(message); }
-        public static void Assert(bool condition, string message) { if (!condition) LogAssertion(message); }
-        public static void Assert(bool condition, object message, Object context) { if (!condition) LogAssertion(message); }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true) { }
-        public static void Break() { }
     }
 
     /// <summary>Preferences kept in PlayerPrefs.json under the persistent data path; written on Save and at quit.</summary>
     public static partial class PlayerPrefs
     {
-        sealed class Store { public Dictionary<string, int> ints = new(); public Dictionary<string, float> floats = new(); public Dictionary<string, string> strings = new(); }
+        sealed class Store { public Dictionary<string, int> ints = new(); public Dictionary<string, string> strings = new(); }
         static Store s_Store;
         static bool s_Dirty;
         static readonly object s_Lock = new object();
@@ -331,16 +249,13 @@ namespace UnityEngine
         }
         static readonly JsonSerializerOptions Options = new JsonSerializerOptions { IncludeFields = true, WriteIndented = true };
 
-        static void Remove(string key) { Data.ints.Remove(key); Data.floats.Remove(key); Data.strings.Remove(key); }
+        static void Remove(string key) { Data.ints.Remove(key); Data.strings.Remove(key); }
         public static void SetInt(string key, int value) { lock (s_Lock) { Remove(key); Data.ints[key] = value; s_Dirty = true; } }
-        public static void SetFloat(string key, float value) { lock (s_Lock) { Remove(key); Data.floats[key] = value; s_Dirty = true; } }
         public static void SetString(string key, string value) { lock (s_Lock) { Remove(key); Data.strings[key] = value ?? ""; s_Dirty = true; } }
         public static int GetInt(string key, int defaultValue = 0) { lock (s_Lock) return Data.ints.TryGetValue(key, out var v) ? v : defaultValue; }
-        public static float GetFloat(string key, float defaultValue = 0f) { lock (s_Lock) return Data.floats.TryGetValue(key, out var v) ? v : defaultValue; }
         public static string GetString(string key, string defaultValue = "") { lock (s_Lock) return Data.strings.TryGetValue(key, out var v) ? v : defaultValue; }
-        public static bool HasKey(string key) { lock (s_Lock) return Data.ints.ContainsKey(key) || Data.floats.ContainsKey(key) || Data.strings.ContainsKey(key); }
+        public static bool HasKey(string key) { lock (s_Lock) return Data.ints.ContainsKey(key) || Data.strings.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (s_Lock) { Remove(key); s_Dirty = true; } }
-        public static void DeleteAll() { lock (s_Lock) { s_Store = new Store(); s_Dirty = true; } }
         public static void Save()
         {
             lock (s_Lock)

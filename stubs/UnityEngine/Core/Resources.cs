@@ -141,7 +141,6 @@ namespace UnityEngine
         }
 
         public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static void UnloadAsset(Object assetToUnload) { foreach (var l in s_Loaded.Values) l.Remove(assetToUnload); }
 
         // --- prefabs ---
 
