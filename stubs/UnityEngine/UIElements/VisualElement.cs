@@ -57,6 +57,7 @@ namespace UnityEngine.UIElements
         string elementName;
         internal bool fill;
         internal bool repaint = true;
+        internal readonly List<Scheduler.Item> scheduled = new List<Scheduler.Item>();
 
         public VisualElement() { inlineStyle = new InlineStyle(this); }
 
@@ -168,7 +169,12 @@ namespace UnityEngine.UIElements
                 var focus = previous.focusController;
                 if (focus.focusedElement is VisualElement f && subtree.Contains(f)) focus.SwitchFocus(null);
                 foreach (var e in subtree) { using var evt = DetachFromPanelEvent.GetPooled(previous, next); e.SendEvent(evt); }
-                foreach (var e in subtree) ((Panel)previous).Forget(e);
+                foreach (var e in subtree)
+                {
+                    ((Panel)previous).Forget(e);
+                    Scheduler.Detached(e);
+                    foreach (var id in PointerCaptureHelper.captures.Where(c => c.Value == e).Select(c => c.Key).ToList()) PointerCaptureHelper.ReleasePointer(id);
+                }
             }
             foreach (var e in subtree) e.panel = next;
             Restyle();
@@ -177,6 +183,7 @@ namespace UnityEngine.UIElements
                 {
                     e.repaint = true;
                     ((Panel)next).Dirty(e);
+                    Scheduler.Attached(e);
                     using var evt = AttachToPanelEvent.GetPooled(previous, next);
                     e.SendEvent(evt);
                 }
@@ -333,7 +340,7 @@ namespace UnityEngine.UIElements
     /// when Every was set, else once.</summary>
     internal sealed class Scheduler : IVisualElementScheduler
     {
-        internal static readonly List<Item> items = new List<Item>();
+        static readonly List<Item> running = new List<Item>();
         internal static long Now => (long)(Time.realtimeSinceStartupAsDouble * 1000);
         readonly VisualElement owner;
         internal Scheduler(VisualElement owner) { this.owner = owner; }
@@ -344,10 +351,9 @@ namespace UnityEngine.UIElements
         internal static void Tick()
         {
             long now = Now;
-            foreach (var item in items.ToArray())
+            foreach (var item in running.ToArray())
             {
-                if (!item.isActive) continue;
-                if (item.element.panel == null) { item.start = now; continue; }
+                if (!item.isActive || item.element.panel == null) continue;
                 if (item.until != null && item.until()) { item.Pause(); continue; }
                 if (now - item.start < item.delay) continue;
                 var state = new TimerState { start = item.start, now = now };
@@ -359,6 +365,14 @@ namespace UnityEngine.UIElements
             }
         }
 
+        /// <summary>An element's items run while it is on a panel; their delay starts again when it comes back.</summary>
+        internal static void Attached(VisualElement e)
+        {
+            foreach (var item in e.scheduled) if (!running.Contains(item)) { item.start = Now; running.Add(item); }
+        }
+
+        internal static void Detached(VisualElement e) { foreach (var item in e.scheduled) running.Remove(item); }
+
         internal sealed class Item : IVisualElementScheduledItem
         {
             internal readonly Action<TimerState> action;
@@ -368,8 +382,14 @@ namespace UnityEngine.UIElements
             public VisualElement element { get; }
             public bool isActive { get; private set; }
             internal Item(VisualElement element, Action<TimerState> action) { this.element = element; this.action = action; }
-            public void Resume() { start = first = Now; if (!isActive) { isActive = true; items.Add(this); } }
-            public void Pause() { if (isActive) { isActive = false; items.Remove(this); } }
+            public void Resume()
+            {
+                start = first = Now;
+                isActive = true;
+                if (!element.scheduled.Contains(this)) element.scheduled.Add(this);
+                if (element.panel != null && !running.Contains(this)) running.Add(this);
+            }
+            public void Pause() { isActive = false; element.scheduled.Remove(this); running.Remove(this); }
             public void ExecuteLater(long delayMs) { Resume(); delay = delayMs; }
             public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
             public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; repeat = true; return this; }
