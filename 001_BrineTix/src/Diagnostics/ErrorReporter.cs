@@ -95,7 +95,7 @@ namespace BrineTix.Diagnostics
     /// </summary>
     public static class ErrorReporter
     {
-        public const string SettingsResource = "ErrorReportingSettings";
+        private const string SettingsResource = "ErrorReportingSettings";
         private const int MaxReports = 50;
         private const int LogBytes = 8000;
         private const double BeatSeconds = 5;
