@@ -53,7 +53,6 @@ namespace UnityEngine
                 foreach (var h in PlayerHooks.Pointer.ToArray()) { try { h(p); } catch (Exception e) { Debug.LogException(e); } }
             }
         }
-        internal static void EndFrame() { }
     }
 
 

@@ -2,7 +2,8 @@
 // Instantiate shares. Serialized: public or [SerializeField] instance fields (not properties, not [NonSerialized],
 // not readonly) of primitive, string, enum, UnityEngine.Object, [Serializable] class or struct (the engine's math
 // structs included), or one-dimensional arrays and List<T> of those; no dictionaries. Enums are numbers; missing
-// keys keep the initial values; a field named @event is "event". An Object reference is written as
+// keys keep the initial values; a field named @event is "event". For the engine's own types a key may also name a public
+// settable property. An Object reference is written as
 // {"instanceID":N}; when read, a string names a Resources path (a stand-in extension for data files).
 using System;
 using System.Collections;
@@ -196,8 +197,18 @@ namespace UnityEngine.StandIn
         /// <paramref name="resolve"/> turns a string into an Object for an Object-typed field (default: Resources.Load).</summary>
         internal static void ReadInto(object target, JsonElement e, Func<string, Type, Object> resolve)
         {
-            foreach (var f in Fields(target.GetType()))
+            var t = target.GetType();
+            var fields = Fields(t);
+            foreach (var f in fields)
                 if (e.TryGetProperty(f.Name, out var v)) f.SetValue(target, ReadValue(v, f.FieldType, f.GetValue(target), resolve));
+            if (!IsEngine(t)) return;
+            // The engine's own types keep their state natively in Unity: a key may also name a public settable property.
+            foreach (var p in e.EnumerateObject())
+            {
+                if (fields.Any(f => f.Name == p.Name)) continue;
+                var pi = t.GetProperties(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(x => x.Name == p.Name && x.CanWrite && x.GetIndexParameters().Length == 0);
+                if (pi != null && IsSerializable(pi.PropertyType)) pi.SetValue(target, ReadValue(p.Value, pi.PropertyType, pi.CanRead ? pi.GetValue(target) : null, resolve));
+            }
         }
 
         static object ReadValue(JsonElement e, Type t, object existing, Func<string, Type, Object> resolve)

@@ -26,7 +26,7 @@ namespace UnityEngine
 
     public static partial class Time
     {
-        static readonly Stopwatch s_Clock = new Stopwatch();
+        static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         static double s_LastFrame, s_Time, s_UnscaledTime;
         static float s_TimeScale = 1f;
         public static int frameCount { get; private set; }
@@ -44,7 +44,7 @@ namespace UnityEngine
         public static float captureDeltaTime { get; set; }
         public static int captureFramerate { get => captureDeltaTime > 0 ? (int)Math.Round(1 / captureDeltaTime) : 0; set => captureDeltaTime = value > 0 ? 1f / value : 0; }
 
-        internal static void Begin() { if (!s_Clock.IsRunning) s_Clock.Start(); s_LastFrame = 0; }
+        internal static void Begin() => s_LastFrame = realtimeSinceStartupAsDouble;
         internal static void NextFrame()
         {
             double now = realtimeSinceStartupAsDouble, real = now - s_LastFrame;

@@ -96,8 +96,7 @@ namespace UnityEngine.StandIn
                 double frameStart = Time.realtimeSinceStartupAsDouble;
                 Time.NextFrame();
                 Input.BeginFrame(s_PointerSteps.Count > 0 ? s_PointerSteps.Dequeue() : (PointerStep?)null);
-                Loop.Frame();
-                Input.EndFrame();
+                try { Loop.Frame(); } catch (Exception e) { Debug.LogException(e); }
                 if (s_Quit) break;
                 if (s_PointerSteps.Count == 0 && Time.realtimeSinceStartupAsDouble >= s_WaitUntil) NextCommand();
                 int fps = Application.targetFrameRate > 0 ? Math.Min(Application.targetFrameRate, 60) : 60;

@@ -4,8 +4,8 @@
 //   - GameObject: a .prefab file (format below), built once as a prefab asset (no messages until instantiated);
 //   - ScriptableObject subclasses: a .json (or .asset) file of their serialized fields as JsonUtility writes them;
 //   - TextAsset: any file, its text and bytes;
-//   - Texture, Texture2D, Sprite, Font, Material, Shader, Mesh, AudioClip: a blank placeholder named for the path
-//     (art is not shipped); any other type: null.
+//   - no file: Texture, Texture2D, Sprite, Font, Material, Shader, Mesh, AudioClip, and GameObject (a model): a blank
+//     placeholder named for the path (art is not shipped); any other type: null.
 // Each asset is loaded once; later loads return the same object.
 //
 // Prefab file (.prefab), a JSON object:
@@ -13,7 +13,8 @@
 //     "rect": false,                                   (true: the object has a RectTransform)
 //     "transform": { "localPosition": {"x":0,"y":0,"z":0}, "localEulerAngles": {...}, "localScale": {...},
 //                    "anchorMin": {...}, "anchorMax": {...}, "anchoredPosition": {...}, "sizeDelta": {...}, "pivot": {...} },
-//     "components": [ { "type": "Full.Type.Name", "enabled": true, "fields": { serialized fields as JsonUtility reads them } } ],
+//     "components": [ { "type": "Full.Type.Name", "enabled": true, "fields": { serialized fields as JsonUtility reads them;
+//                       for the engine's own components also public settable properties, e.g. "color" } } ],
 //     "children": [ { ...the same form... } ] }
 // Every key but "name" may be left out. In "fields", an Object-typed value is a string: "./A/B" ("." the root) names
 // an object of this prefab by its path from the root (the GameObject, or its component of the field's type); any
@@ -88,7 +89,8 @@ namespace UnityEngine
             }
             if (type.IsAssignableFrom(typeof(TextAsset)) && (file = FindFile(path)) != null)
                 return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileNameWithoutExtension(file) };
-            return Placeholder(type, path.Substring(path.LastIndexOf('/') + 1));
+            var name = path.Substring(path.LastIndexOf('/') + 1);
+            return type == typeof(GameObject) ? AssetObject(name, false) : Placeholder(type, name);
         }
 
         static int Depth(Type t) { int d = 0; for (; t != null; t = t.BaseType) d++; return d; }
@@ -165,10 +167,7 @@ namespace UnityEngine
         static GameObject BuildNode(JsonElement e, Transform parent, List<(Component, JsonElement)> pending)
         {
             string Str(string k, string d) => e.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : d;
-            bool rect = e.TryGetProperty("rect", out var r) && r.ValueKind == JsonValueKind.True;
-            var go = new GameObject(Str("name", "GameObject"), rect ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
-            Loop.s_GameObjects.Remove(go);
-            go.m_IsAsset = true; go.m_WasActive = false;
+            var go = AssetObject(Str("name", "GameObject"), e.TryGetProperty("rect", out var r) && r.ValueKind == JsonValueKind.True);
             go.tag = Str("tag", "Untagged");
             if (e.TryGetProperty("layer", out var layer) && layer.ValueKind == JsonValueKind.Number) go.layer = layer.GetInt32();
             if (e.TryGetProperty("active", out var act) && act.ValueKind == JsonValueKind.False) go.SetActiveRaw(false);
@@ -186,6 +185,15 @@ namespace UnityEngine
                 }
             if (e.TryGetProperty("children", out var children) && children.ValueKind == JsonValueKind.Array)
                 foreach (var ch in children.EnumerateArray()) BuildNode(ch, go.transform, pending);
+            return go;
+        }
+
+        /// <summary>A GameObject of a prefab asset: outside the scene, no messages until it is instantiated.</summary>
+        static GameObject AssetObject(string name, bool rect)
+        {
+            var go = new GameObject(name, rect ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
+            Loop.s_GameObjects.Remove(go);
+            go.m_IsAsset = true; go.m_WasActive = false;
             return go;
         }
 
