@@ -204,8 +204,8 @@ namespace BrineTix.Core {
                 var a = path[i - 1];
                 var b = path[i];
                 if (!GridMaps.Adjacent(a, b, width, height)) continue;
-                var aside = b.x > a.x ? RoadConnections.Right : b.x < a.x ? RoadConnections.Left : b.z > a.z ? RoadConnections.Up : RoadConnections.Down;
-                var bside = b.x > a.x ? RoadConnections.Left : b.x < a.x ? RoadConnections.Right : b.z > a.z ? RoadConnections.Down : RoadConnections.Up;
+                var aside = b.x > a.x ? RoadConnections.East : b.x < a.x ? RoadConnections.West : b.z > a.z ? RoadConnections.North : RoadConnections.South;
+                var bside = b.x > a.x ? RoadConnections.West : b.x < a.x ? RoadConnections.East : b.z > a.z ? RoadConnections.South : RoadConnections.North;
                 result[new GridCell((int)a.x, (int)a.z)] |= aside;
                 result[new GridCell((int)b.x, (int)b.z)] |= bside;
             }

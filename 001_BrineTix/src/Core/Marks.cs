@@ -287,6 +287,42 @@ namespace BrineTix.Core
             return h.bench ? 0 : DestroyerRate(p, h) + PairRate(p, h) + Augments.Rate(p, h);
         }
 
+        /// <summary>
+        /// Null classes or pairs are allowed and read as empty. Each class needs ascending
+        /// thresholds from 1 and a power and extra value per threshold, since Step indexes them.
+        /// </summary>
+        public static void Validate(BalanceDocument d)
+        {
+            var classes = d.classes ?? Array.Empty<ClassConfig>();
+            var pairs = d.pairs ?? Array.Empty<PairConfig>();
+            for (int i = 0; i < classes.Length; i++)
+            {
+                var c = classes[i]; string p = "classes[" + i + "]";
+                Require(c != null && Id(c.id), p + ".id");
+                Require(!string.IsNullOrWhiteSpace(c.name) && !string.IsNullOrWhiteSpace(c.bonusDescription), p + ".name/bonusDescription");
+                Require(c.color != null && c.color.Length == 6 && c.color.All(Uri.IsHexDigit), p + ".color (6 hex-символов)");
+                Require(ClassTypes.Contains(c.bonusType), p + ".bonusType");
+                Require(c.heroes != null && c.heroes.Length > 0 && c.heroes.All(h => d.heroes.Any(x => x.id == h)), p + ".heroes");
+                Require(c.thresholds != null && c.thresholds.Length > 0 && c.thresholds[0] >= 1 &&
+                    c.thresholds.Zip(c.thresholds.Skip(1), (a, b) => a < b).All(x => x), p + ".thresholds (по возрастанию от 1)");
+                Require(c.power != null && c.extra != null && c.power.Length >= c.thresholds.Length && c.extra.Length >= c.thresholds.Length &&
+                    c.power.Concat(c.extra).All(f => Finite(f) && f >= 0 && f <= 1000), p + ".power/extra");
+                Require(c.teamFromStep >= -1 && c.teamFromStep < c.thresholds.Length, p + ".teamFromStep");
+            }
+            Require(classes.Select(c => c.id).Distinct().Count() == classes.Length, "classes.id (дубликат)");
+            for (int i = 0; i < pairs.Length; i++)
+            {
+                var x = pairs[i]; string p = "pairs[" + i + "]";
+                Require(x != null && Id(x.id), p + ".id");
+                Require(!string.IsNullOrWhiteSpace(x.name) && !string.IsNullOrWhiteSpace(x.bonusDescription), p + ".name/bonusDescription");
+                Require(PairTypes.Contains(x.bonusType), p + ".bonusType");
+                Require(x.heroes != null && x.heroes.Length >= 2 && x.heroes.Distinct().Count() == x.heroes.Length &&
+                    x.heroes.All(h => d.heroes.Any(y => y.id == h)), p + ".heroes (два разных героя и больше)");
+                Require(Finite(x.power) && x.power >= 0 && x.power <= 1000 && Finite(x.extra) && x.extra >= 0 && x.extra <= 1000, p + ".power/extra");
+            }
+            Require(pairs.Select(x => x.id).Distinct().Count() == pairs.Length, "pairs.id (дубликат)");
+        }
+
         static void Require(bool ok, string path)
         {
             if (!ok) throw new ArgumentException("Каталог баланса: некорректное поле " + path);

@@ -152,6 +152,17 @@ namespace BrineTix.Core
             return System.Math.Min(RaceTopStep, count + bonus);
         }
 
+        /// <summary>
+        /// The race's alliance bonus at the tier its shown count reaches: 1, 2 and 4 heroes give
+        /// bonuses[0], [1] and [2]; none gives 0.
+        /// </summary>
+        public float Bonus(int race)
+        {
+            var shown = RaceShown(race, out _);
+            var tier = shown >= 4 ? 2 : shown >= 2 ? 1 : shown >= 1 ? 0 : -1;
+            return tier < 0 ? 0f : Balance.Data.races[race].bonuses[tier];
+        }
+
         public const int RaceTopStep = 4;
         public bool tavernFrozen, ready, bot, connected = true;
         public BotDifficulty botDifficulty;

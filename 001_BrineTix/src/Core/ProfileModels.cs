@@ -434,9 +434,9 @@ namespace BrineTix.Core
             // never changes it.
             if (!withAi && completedWaves > endlessWave) endlessWave = completedWaves;
             if (!withAi || !won) return;
-            if (difficulty == BotDifficulty.Easy) lowAiWins++;
+            if (difficulty == BotDifficulty.Low) lowAiWins++;
             else if (difficulty == BotDifficulty.Medium) mediumAiWins++;
-            else if (difficulty >= BotDifficulty.Hard) highAiWins++;
+            else if (difficulty >= BotDifficulty.High) highAiWins++;
         }
 
         public ProfileStatistics Statistics(string mode)
