@@ -190,6 +190,9 @@ namespace UnityEngine.StandIn
             {
                 if (b.m_Started || !b.m_OnEnabled || !Object.Alive(b)) continue;
                 b.m_Started = true;
+                // As in Unity, a starting object hears that the application has focus and is not paused.
+                Messages.Call(b, "OnApplicationFocus", true);
+                Messages.Call(b, "OnApplicationPause", false);
                 if (Messages.Call(b, "Start") is IEnumerator e && b.gameObject.activeInHierarchy) b.StartCoroutine(e);
             }
         }
