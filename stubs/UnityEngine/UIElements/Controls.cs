@@ -22,33 +22,18 @@ namespace UnityEngine.UIElements
     public partial interface ITextSelection
     {
         bool isSelectable { get; set; }
-        int cursorIndex { get; set; }
-        int selectIndex { get; set; }
-        void SelectAll();
-        void SelectNone();
-        void SelectRange(int cursorIndex, int selectionIndex);
-        bool HasSelection();
     }
 
     public partial interface ITextEdition
     {
         string placeholder { get; set; }
-        bool hidePlaceholderOnFocus { get; set; }
         bool isReadOnly { get; set; }
         int maxLength { get; set; }
     }
 
     internal sealed class TextSelection : ITextSelection
     {
-        readonly Func<string> text;
-        internal TextSelection(Func<string> text, bool selectable) { this.text = text; isSelectable = selectable; }
         public bool isSelectable { get; set; }
-        public int cursorIndex { get; set; }
-        public int selectIndex { get; set; }
-        public void SelectAll() { selectIndex = 0; cursorIndex = text()?.Length ?? 0; }
-        public void SelectNone() => selectIndex = cursorIndex;
-        public void SelectRange(int cursor, int selection) { cursorIndex = cursor; selectIndex = selection; }
-        public bool HasSelection() => cursorIndex != selectIndex;
     }
 
     public partial class TextElement : VisualElement, INotifyValueChanged<string>
@@ -58,10 +43,7 @@ namespace UnityEngine.UIElements
         public TextElement() { AddToClassList("unity-text-element"); }
         public virtual string text { get => ((INotifyValueChanged<string>)this).value; set => ((INotifyValueChanged<string>)this).value = value; }
         public bool enableRichText { get; set; } = true;
-        public bool parseEscapeSequences { get; set; }
-        public bool displayTooltipWhenElided { get; set; } = true;
-        public bool isElided => false;
-        public ITextSelection selection => textSelection ??= new TextSelection(() => text, false);
+        public ITextSelection selection => textSelection ??= new TextSelection();
 
         string INotifyValueChanged<string>.value
         {
@@ -116,7 +98,7 @@ namespace UnityEngine.UIElements
             AddToClassList("unity-button");
             focusable = true;
             clickable = new Clickable(clickEvent);
-            RegisterCallback<NavigationSubmitEvent>(e => clickHandler?.SimulateSingleClick(e));
+            RegisterCallback<NavigationSubmitEvent>(_ => clickHandler?.SimulateSingleClick());
         }
 
         public Clickable clickable
@@ -141,7 +123,6 @@ namespace UnityEngine.UIElements
         public ScaleMode scaleMode { get; set; } = ScaleMode.ScaleToFit;
         public Color tintColor { get; set; } = Color.white;
         public Rect uv { get; set; } = new Rect(0, 0, 1, 1);
-        public Rect sourceRect { get; set; }
     }
 
     public abstract partial class BaseField<TValueType> : VisualElement, INotifyValueChanged<TValueType>
@@ -166,8 +147,6 @@ namespace UnityEngine.UIElements
         }
 
         public virtual void SetValueWithoutNotify(TValueType newValue) { current = newValue; MarkDirtyRepaint(); }
-        public Label labelElement => labelPart;
-        public bool showMixedValue { get; set; }
 
         public string label
         {
@@ -190,31 +169,19 @@ namespace UnityEngine.UIElements
             readonly TextInputBaseField<TValueType> owner;
             internal Edition(TextInputBaseField<TValueType> owner) { this.owner = owner; }
             public string placeholder { get; set; }
-            public bool hidePlaceholderOnFocus { get; set; }
             public bool isReadOnly { get => owner.isReadOnly; set => owner.isReadOnly = value; }
             public int maxLength { get => owner.maxLength; set => owner.maxLength = value; }
         }
 
         ITextEdition edition;
-        ITextSelection selection;
         protected TextInputBaseField(string label, int maxLength) : base(label) { AddToClassList("unity-base-text-field"); this.maxLength = maxLength; }
         public int maxLength { get; set; }
         public bool isDelayed { get; set; }
         public bool isPasswordField { get; set; }
         public char maskChar { get; set; } = '*';
         public bool isReadOnly { get; set; }
-        public bool selectAllOnFocus { get; set; } = true;
-        public bool selectAllOnMouseUp { get; set; } = true;
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public ITextEdition textEdition => edition ??= new Edition(this);
-        public ITextSelection textSelection => selection ??= new TextSelection(() => value?.ToString(), true);
-        public int cursorIndex { get => textSelection.cursorIndex; set => textSelection.cursorIndex = value; }
-        public int selectIndex { get => textSelection.selectIndex; set => textSelection.selectIndex = value; }
-        public void SelectAll() => textSelection.SelectAll();
-        public void SelectNone() => textSelection.SelectNone();
-        public void SelectRange(int cursor, int selection) => textSelection.SelectRange(cursor, selection);
         internal override string ShownValue => isPasswordField ? new string(maskChar, base.ShownValue?.Length ?? 0) : base.ShownValue;
     }
 
@@ -265,8 +232,6 @@ namespace UnityEngine.UIElements
         public TValueType lowValue { get => low; set { low = value; SetValueWithoutNotify(this.value); } }
         public TValueType highValue { get => high; set { high = value; SetValueWithoutNotify(this.value); } }
         public float pageSize { get; set; }
-        public bool showInputField { get; set; }
-        public bool inverted { get; set; }
         public SliderDirection direction { get; set; }
 
         /// <summary>The value kept between the low and high values, as Unity's sliders do.</summary>
@@ -407,9 +372,7 @@ namespace UnityEngine.UIElements
         internal Func<float> range;
         public Scroller() { AddToClassList("unity-scroller"); }
         public event Action<float> valueChanged;
-        public float lowValue { get; set; }
         public float highValue { get => high ?? range?.Invoke() ?? 0; set => high = value; }
-        public SliderDirection direction { get; set; }
         public float value
         {
             get => current;
@@ -434,8 +397,8 @@ namespace UnityEngine.UIElements
             content.AddToClassList("unity-scroll-view__content-container");
             contentViewport.hierarchy.Add(content);
             hierarchy.Add(contentViewport);
-            horizontalScroller = new Scroller { direction = SliderDirection.Horizontal, range = () => Math.Max(0, content.layout.width - contentViewport.layout.width) };
-            verticalScroller = new Scroller { direction = SliderDirection.Vertical, range = () => Math.Max(0, content.layout.height - contentViewport.layout.height) };
+            horizontalScroller = new Scroller { range = () => Math.Max(0, content.layout.width - contentViewport.layout.width) };
+            verticalScroller = new Scroller { range = () => Math.Max(0, content.layout.height - contentViewport.layout.height) };
             hierarchy.Add(horizontalScroller);
             hierarchy.Add(verticalScroller);
             horizontalScroller.valueChanged += _ => Shift();
@@ -451,11 +414,7 @@ namespace UnityEngine.UIElements
         public ScrollerVisibility verticalScrollerVisibility { get; set; }
         public TouchScrollBehavior touchScrollBehavior { get; set; } = TouchScrollBehavior.Clamped;
         public NestedInteractionKind nestedInteractionKind { get; set; }
-        public float elasticity { get; set; } = 0.1f;
-        public float scrollDecelerationRate { get; set; } = 0.135f;
         public float mouseWheelScrollSize { get; set; } = 18;
-        public float horizontalPageSize { get; set; } = -1;
-        public float verticalPageSize { get; set; } = -1;
 
         public Vector2 scrollOffset
         {

@@ -12,11 +12,7 @@ namespace UnityEngine.UIElements
     public enum AddressMode { Wrap, Clamp, Mirror }
     public enum GradientType { Linear, Radial }
 
-    public partial class VectorImage : ScriptableObject
-    {
-        public float width { get; set; }
-        public float height { get; set; }
-    }
+    public partial class VectorImage : ScriptableObject { }
 
     public partial struct Vertex
     {
@@ -51,7 +47,6 @@ namespace UnityEngine.UIElements
         public FillGradient fillGradient { get; set; }
         public LineJoin lineJoin { get; set; }
         public LineCap lineCap { get; set; }
-        public float miterLimit { get; set; } = 10;
         public void BeginPath() { }
         public void ClosePath() { }
         public void MoveTo(Vector2 pos) { }
@@ -72,17 +67,12 @@ namespace UnityEngine.UIElements
         internal MeshWriteData(int vertexCount, int indexCount) { this.vertexCount = vertexCount; this.indexCount = indexCount; }
         public int vertexCount { get; }
         public int indexCount { get; }
-        public Rect uvRegion => new Rect(0, 0, 1, 1);
         public void SetNextVertex(Vertex vertex) { if (nextVertex++ >= vertexCount) throw new ArgumentOutOfRangeException(nameof(vertex), "More vertices than allocated"); }
         public void SetNextIndex(ushort index) { if (nextIndex++ >= indexCount) throw new ArgumentOutOfRangeException(nameof(index), "More indices than allocated"); }
-        public void SetAllVertices(Vertex[] vertices) { }
-        public void SetAllIndices(ushort[] indices) { }
     }
 
     public partial class MeshGenerationContext
     {
-        internal MeshGenerationContext(VisualElement element) { visualElement = element; }
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new Painter2D();
         public MeshWriteData Allocate(int vertexCount, int indexCount, Texture texture = null) => new MeshWriteData(vertexCount, indexCount);
     }

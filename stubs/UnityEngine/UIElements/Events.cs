@@ -1,8 +1,8 @@
 // Stand-in for Unity's UI Toolkit (UnityEngine.UIElements), not Unity: events and their dispatch.
 // Callbacks run as in Unity: trickle-down from the root to the target's parent, both phases at the
 // target, then bubble-up to the root; StopPropagation ends the walk after the current element,
-// StopImmediatePropagation at once; PreventDefault skips the target's default action. Input events
-// do not reach disabled elements; a callback that throws is logged and dispatch goes on.
+// StopImmediatePropagation at once. Input events do not reach disabled elements; a callback that
+// throws is logged and dispatch goes on.
 using System;
 using System.Collections.Generic;
 
@@ -10,17 +10,13 @@ namespace UnityEngine.UIElements
 {
     public enum TrickleDown { NoTrickleDown, TrickleDown }
     public enum PropagationPhase { None, TrickleDown, AtTarget, DefaultActionAtTarget, BubbleUp, DefaultAction }
-    [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
     public delegate void EventCallback<in TEventType>(TEventType evt);
-    public delegate void EventCallback<in TEventType, in TCallbackArgs>(TEventType evt, TCallbackArgs userArgs);
 
     public partial interface IEventHandler
     {
         void SendEvent(EventBase e);
         void HandleEvent(EventBase evt);
-        bool HasTrickleDownHandlers();
-        bool HasBubbleUpHandlers();
     }
 
     public abstract partial class CallbackEventHandler : IEventHandler
@@ -34,13 +30,7 @@ namespace UnityEngine.UIElements
         public void RegisterCallbackOnce<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
             => Register(typeof(TEventType), callback, e => callback((TEventType)e), useTrickleDown, true);
 
-        public void RegisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TUserArgsType userArgs, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-            => Register(typeof(TEventType), callback, e => callback((TEventType)e, userArgs), useTrickleDown, false);
-
         public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
-            => callbacks.RemoveAll(c => c.type == typeof(TEventType) && Equals(c.key, callback) && c.trickle == (useTrickleDown == TrickleDown.TrickleDown));
-
-        public void UnregisterCallback<TEventType, TUserArgsType>(EventCallback<TEventType, TUserArgsType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase<TEventType>, new()
             => callbacks.RemoveAll(c => c.type == typeof(TEventType) && Equals(c.key, callback) && c.trickle == (useTrickleDown == TrickleDown.TrickleDown));
 
         void Register(Type type, Delegate key, Action<EventBase> run, TrickleDown phase, bool once)
@@ -52,8 +42,6 @@ namespace UnityEngine.UIElements
         }
 
         internal bool Listens(params Type[] types) => callbacks.Exists(c => Array.IndexOf(types, c.type) >= 0);
-        public bool HasTrickleDownHandlers() => callbacks.Exists(c => c.trickle);
-        public bool HasBubbleUpHandlers() => callbacks.Exists(c => !c.trickle);
 
         /// <summary>Runs this element's callbacks for the event's current phase.</summary>
         public virtual void HandleEvent(EventBase evt)
@@ -69,9 +57,6 @@ namespace UnityEngine.UIElements
                 catch (Exception ex) { Debug.LogException(ex); }
             }
         }
-
-        /// <summary>The element's own reaction to an event that reached it (buttons, fields).</summary>
-        internal virtual void DefaultAction(EventBase evt) { }
 
         public void SendEvent(EventBase e)
         {
@@ -103,22 +88,14 @@ namespace UnityEngine.UIElements
             }
             if (e.bubbles) for (int i = path.Count - 1; i >= 0; i--) Run(path[i], PropagationPhase.BubbleUp);
             e.currentTarget = target;
-            e.propagationPhase = PropagationPhase.DefaultAction;
-            if (!e.isDefaultPrevented && Reaches(target))
-            {
-                try { target.DefaultAction(e); }
-                catch (Exception ex) { Debug.LogException(ex); }
-            }
             e.propagationPhase = PropagationPhase.None;
         }
     }
 
     public abstract partial class EventBase : IDisposable
     {
-        static long nextId;
         protected EventBase() { Init(); }
         public long timestamp { get; protected set; }
-        public virtual long eventTypeId => -1;
         public IEventHandler target { get; set; }
         public IEventHandler currentTarget { get; internal set; }
         public PropagationPhase propagationPhase { get; internal set; }
@@ -126,36 +103,27 @@ namespace UnityEngine.UIElements
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
-        public bool isDefaultPrevented { get; private set; }
         internal virtual bool reachesDisabled => true;
         public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
-        public void PreventDefault() => isDefaultPrevented = true;
         protected virtual void Init()
         {
             timestamp = Scheduler.Now;
             target = null; currentTarget = null; propagationPhase = PropagationPhase.None;
-            isPropagationStopped = isImmediatePropagationStopped = isDefaultPrevented = false;
+            isPropagationStopped = isImmediatePropagationStopped = false;
         }
         public virtual void Dispose() { }
-        internal static long NewTypeId() => ++nextId;
     }
 
     public abstract partial class EventBase<T> : EventBase where T : EventBase<T>, new()
     {
-        static readonly long typeId = NewTypeId();
-        public static long TypeId() => typeId;
-        public override long eventTypeId => typeId;
         public static T GetPooled() => new T();
-        public static T GetPooled(EventBase e) { var t = new T(); if (e != null) t.target = e.target; return t; }
     }
 
     public static partial class PointerType
     {
         public static readonly string mouse = "mouse";
         public static readonly string touch = "touch";
-        public static readonly string pen = "pen";
-        public static readonly string unknown = "";
     }
 
     public static partial class PointerId
@@ -166,39 +134,14 @@ namespace UnityEngine.UIElements
         public static readonly int touchPointerIdBase = 1;
     }
 
-    public partial interface IPointerEvent
-    {
-        int pointerId { get; }
-        string pointerType { get; }
-        bool isPrimary { get; }
-        int button { get; }
-        int pressedButtons { get; }
-        Vector3 position { get; }
-        Vector3 localPosition { get; }
-        Vector3 deltaPosition { get; }
-        int clickCount { get; }
-        EventModifiers modifiers { get; }
-    }
-
-    public abstract partial class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
+    public abstract partial class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
         public int pointerId { get; set; }
         public string pointerType { get; set; } = PointerType.mouse;
-        public bool isPrimary { get; set; } = true;
         public int button { get; set; }
         public int pressedButtons { get; set; }
         public Vector3 position { get; set; }
         public Vector3 localPosition => target is VisualElement v ? (Vector3)v.WorldToLocal(position) : position;
-        public Vector3 deltaPosition { get; set; }
-        public float deltaTime { get; set; }
-        public int clickCount { get; set; } = 1;
-        public float pressure { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
         internal override bool reachesDisabled => false;
 
         public static T GetPooled(Vector3 position, int pointerId = 0, int button = 0, int pressedButtons = 0, string pointerType = null)
@@ -214,57 +157,35 @@ namespace UnityEngine.UIElements
     public sealed partial class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
     public sealed partial class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed partial class PointerCancelEvent : PointerEventBase<PointerCancelEvent> { }
-    public sealed partial class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public PointerEnterEvent() { bubbles = tricklesDown = false; } }
-    public sealed partial class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public PointerLeaveEvent() { bubbles = tricklesDown = false; } }
     public sealed partial class ClickEvent : PointerEventBase<ClickEvent> { }
 
-    public abstract partial class PointerCaptureEventBase<T> : EventBase<T> where T : PointerCaptureEventBase<T>, new()
+    public sealed partial class PointerCaptureOutEvent : EventBase<PointerCaptureOutEvent>
     {
-        public IEventHandler relatedTarget { get; set; }
         public int pointerId { get; set; }
-        public static T GetPooled(IEventHandler target, IEventHandler relatedTarget, int pointerId) { var e = GetPooled(); e.target = target; e.relatedTarget = relatedTarget; e.pointerId = pointerId; return e; }
+        public static PointerCaptureOutEvent GetPooled(IEventHandler target, int pointerId) { var e = GetPooled(); e.target = target; e.pointerId = pointerId; return e; }
     }
-
-    public sealed partial class PointerCaptureEvent : PointerCaptureEventBase<PointerCaptureEvent> { }
-    public sealed partial class PointerCaptureOutEvent : PointerCaptureEventBase<PointerCaptureOutEvent> { }
 
     public abstract partial class MouseEventBase<T> : EventBase<T> where T : MouseEventBase<T>, new()
     {
         public int button { get; set; }
         public int pressedButtons { get; set; }
-        public int clickCount { get; set; } = 1;
         public Vector2 mousePosition { get; set; }
-        public Vector2 localMousePosition => target is VisualElement v ? v.WorldToLocal(mousePosition) : mousePosition;
-        public Vector2 mouseDelta { get; set; }
-        public EventModifiers modifiers { get; set; }
         internal override bool reachesDisabled => false;
     }
 
     public sealed partial class MouseDownEvent : MouseEventBase<MouseDownEvent> { }
-    public sealed partial class MouseUpEvent : MouseEventBase<MouseUpEvent> { }
-    public sealed partial class MouseMoveEvent : MouseEventBase<MouseMoveEvent> { }
     public sealed partial class WheelEvent : MouseEventBase<WheelEvent> { public Vector3 delta { get; set; } }
 
-    public abstract partial class KeyboardEventBase<T> : EventBase<T> where T : KeyboardEventBase<T>, new()
+    public sealed partial class KeyDownEvent : EventBase<KeyDownEvent>
     {
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public EventModifiers modifiers { get; set; }
-        public bool shiftKey => (modifiers & EventModifiers.Shift) != 0;
-        public bool ctrlKey => (modifiers & EventModifiers.Control) != 0;
-        public bool altKey => (modifiers & EventModifiers.Alt) != 0;
-        public bool commandKey => (modifiers & EventModifiers.Command) != 0;
-        public bool actionKey => ctrlKey || commandKey;
         internal override bool reachesDisabled => false;
-        public static T GetPooled(char c, KeyCode keyCode, EventModifiers modifiers) { var e = GetPooled(); e.character = c; e.keyCode = keyCode; e.modifiers = modifiers; return e; }
+        public static KeyDownEvent GetPooled(char c, KeyCode keyCode) { var e = GetPooled(); e.character = c; e.keyCode = keyCode; return e; }
     }
-
-    public sealed partial class KeyDownEvent : KeyboardEventBase<KeyDownEvent> { }
-    public sealed partial class KeyUpEvent : KeyboardEventBase<KeyUpEvent> { }
 
     public abstract partial class NavigationEventBase<T> : EventBase<T> where T : NavigationEventBase<T>, new()
     {
-        public EventModifiers modifiers { get; set; }
         internal override bool reachesDisabled => false;
     }
 
@@ -273,10 +194,10 @@ namespace UnityEngine.UIElements
         public enum Direction { None, Left, Up, Right, Down, Next, Previous }
         public Direction direction { get; private set; }
         public Vector2 move { get; private set; }
-        public static NavigationMoveEvent GetPooled(Direction direction, EventModifiers modifiers = EventModifiers.None)
+        public static NavigationMoveEvent GetPooled(Direction direction)
         {
             var e = GetPooled();
-            e.direction = direction; e.modifiers = modifiers;
+            e.direction = direction;
             e.move = direction switch { Direction.Left => Vector2.left, Direction.Right => Vector2.right, Direction.Up => Vector2.up, Direction.Down => Vector2.down, _ => Vector2.zero };
             return e;
         }
@@ -288,18 +209,13 @@ namespace UnityEngine.UIElements
     public abstract partial class FocusEventBase<T> : EventBase<T> where T : FocusEventBase<T>, new()
     {
         public Focusable relatedTarget { get; private set; }
-        public FocusController focusController => (target as Focusable)?.focusController;
         public static T GetPooled(IEventHandler target, Focusable relatedTarget) { var e = GetPooled(); e.target = target; e.relatedTarget = relatedTarget; return e; }
     }
 
     public sealed partial class FocusInEvent : FocusEventBase<FocusInEvent> { }
     public sealed partial class FocusOutEvent : FocusEventBase<FocusOutEvent> { }
-    public sealed partial class FocusEvent : FocusEventBase<FocusEvent> { public FocusEvent() { bubbles = false; } }
-    public sealed partial class BlurEvent : FocusEventBase<BlurEvent> { public BlurEvent() { bubbles = false; } }
 
-    public partial interface IChangeEvent { }
-
-    public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>, IChangeEvent
+    public partial class ChangeEvent<T> : EventBase<ChangeEvent<T>>
     {
         public T previousValue { get; protected set; }
         public T newValue { get; protected set; }
@@ -355,21 +271,15 @@ namespace UnityEngine.UIElements
     }
 
     // ---- pointer capture ----
-    public partial interface IPointerCaptureHandle { }
-
     public static partial class PointerCaptureHelper
     {
         internal static readonly Dictionary<int, IEventHandler> captures = new Dictionary<int, IEventHandler>();
         public static bool HasPointerCapture(this IEventHandler handler, int pointerId) => captures.TryGetValue(pointerId, out var h) && h == handler;
-        public static IEventHandler GetCapturingElement(this IPanel panel, int pointerId) => captures.TryGetValue(pointerId, out var h) && (h as VisualElement)?.panel == panel ? h : null;
-
         public static void CapturePointer(this IEventHandler handler, int pointerId)
         {
             if (HasPointerCapture(handler, pointerId)) return;
             ReleasePointer(pointerId);
             captures[pointerId] = handler;
-            using var e = PointerCaptureEvent.GetPooled(handler, null, pointerId);
-            handler.SendEvent(e);
         }
 
         public static void ReleasePointer(this IEventHandler handler, int pointerId) { if (HasPointerCapture(handler, pointerId)) ReleasePointer(pointerId); }
@@ -377,7 +287,7 @@ namespace UnityEngine.UIElements
         internal static void ReleasePointer(int pointerId)
         {
             if (!captures.Remove(pointerId, out var old)) return;
-            using var e = PointerCaptureOutEvent.GetPooled(old, null, pointerId);
+            using var e = PointerCaptureOutEvent.GetPooled(old, pointerId);
             old.SendEvent(e);
         }
     }
@@ -404,12 +314,9 @@ namespace UnityEngine.UIElements
     public partial class Clickable : Manipulator
     {
         int pressed = PointerId.invalidPointerId;
-        public event Action<EventBase> clickedWithEventInfo;
         public event Action clicked;
         public bool active => pressed != PointerId.invalidPointerId;
         public Clickable(Action handler) { clicked = handler; }
-        public Clickable(Action<EventBase> handler) { clickedWithEventInfo = handler; }
-        public Clickable(Action handler, long delay, long interval) : this(handler) { }
 
         protected override void RegisterCallbacksOnTarget()
         {
@@ -438,13 +345,12 @@ namespace UnityEngine.UIElements
             if (e.pointerId != pressed) return;
             pressed = PointerId.invalidPointerId;
             target.ReleasePointer(e.pointerId);
-            if (target.enabledInHierarchy) Invoke(e);
+            if (target.enabledInHierarchy) clicked?.Invoke();
             e.StopPropagation();
         }
 
         void OnCancel(PointerCancelEvent e) { if (e.pointerId == pressed) { pressed = PointerId.invalidPointerId; target.ReleasePointer(e.pointerId); } }
-        internal void SimulateSingleClick(EventBase e) => Invoke(e);
-        protected void Invoke(EventBase e) { clicked?.Invoke(); clickedWithEventInfo?.Invoke(e); }
+        internal void SimulateSingleClick() => clicked?.Invoke();
     }
 
     public static partial class VisualElementExtensions

@@ -14,7 +14,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine.UIElements
 {
-    public enum ContextType { Player, Editor }
     public enum PanelScaleMode { ConstantPixelSize, ConstantPhysicalSize, ScaleWithScreenSize }
     public enum PanelScreenMatchMode { MatchWidthOrHeight, Shrink, Expand }
 
@@ -22,7 +21,6 @@ namespace UnityEngine.UIElements
     {
         VisualElement visualTree { get; }
         FocusController focusController { get; }
-        ContextType contextType { get; }
     }
 
     public partial class PanelSettings : ScriptableObject
@@ -55,7 +53,6 @@ namespace UnityEngine.UIElements
 
         public VisualElement visualTree { get; }
         public FocusController focusController { get; } = new FocusController();
-        public ContextType contextType => ContextType.Player;
 
         Panel(PanelSettings settings)
         {
@@ -147,13 +144,12 @@ namespace UnityEngine.UIElements
                     e.SendEvent(evt);
                 }
             }
-            if (e.resolvedStyle.display == DisplayStyle.None) return;
             if (e.repaint)
             {
                 e.repaint = false;
                 if (e.generateVisualContent != null)
                 {
-                    try { e.generateVisualContent(new MeshGenerationContext(e)); }
+                    try { e.generateVisualContent(new MeshGenerationContext()); }
                     catch (Exception ex) { Debug.LogException(ex); }
                 }
             }
@@ -188,36 +184,32 @@ namespace UnityEngine.UIElements
             foreach (var p in panels.ToArray()) p.Tick();
         }
 
-        static readonly KeyCode[] AllKeys = (KeyCode[])Enum.GetValues(typeof(KeyCode));
+        static readonly KeyCode[] AllKeys = ((KeyCode[])Enum.GetValues(typeof(KeyCode))).Distinct().Where(k => k < KeyCode.Mouse0 || k > KeyCode.Mouse6).ToArray();
 
-        /// <summary>Key presses of this frame as KeyDown/KeyUp and navigation events, sent to the
-        /// focused element (else to the top panel's root).</summary>
+        /// <summary>Key presses of this frame as KeyDown and navigation events, sent to the focused
+        /// element (else to the top panel's root).</summary>
         static void Keys()
         {
-            if (!Input.anyKeyDown && !AllKeys.Any(Input.GetKeyUp)) return;
+            if (!Input.anyKeyDown) return;
             var shown = Shown.ToList();
             var panel = shown.LastOrDefault(p => p.focusController.focusedElement != null) ?? shown.LastOrDefault();
             if (panel == null) return;
             var target = (CallbackEventHandler)panel.focusController.focusedElement ?? panel.visualTree;
-            var modifiers = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
-                | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
-                | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
-            foreach (var key in AllKeys.Distinct())
+            bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
+            foreach (var key in AllKeys)
             {
-                if (key >= KeyCode.Mouse0 && key <= KeyCode.Mouse6) continue;
-                if (Input.GetKeyUp(key)) { using var up = KeyUpEvent.GetPooled('\0', key, modifiers); target.SendEvent(up); }
                 if (!Input.GetKeyDown(key)) continue;
                 char c = key >= KeyCode.A && key <= KeyCode.Z ? (char)('a' + (key - KeyCode.A)) : key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9 ? (char)('0' + (key - KeyCode.Alpha0)) : key == KeyCode.Space ? ' ' : '\0';
-                using (var down = KeyDownEvent.GetPooled(c, key, modifiers)) target.SendEvent(down);
+                using (var down = KeyDownEvent.GetPooled(c, key)) target.SendEvent(down);
                 EventBase nav = key switch
                 {
                     KeyCode.Return or KeyCode.KeypadEnter => NavigationSubmitEvent.GetPooled(),
                     KeyCode.Escape => NavigationCancelEvent.GetPooled(),
-                    KeyCode.LeftArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Left, modifiers),
-                    KeyCode.RightArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Right, modifiers),
-                    KeyCode.UpArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Up, modifiers),
-                    KeyCode.DownArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Down, modifiers),
-                    KeyCode.Tab => NavigationMoveEvent.GetPooled((modifiers & EventModifiers.Shift) != 0 ? NavigationMoveEvent.Direction.Previous : NavigationMoveEvent.Direction.Next, modifiers),
+                    KeyCode.LeftArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Left),
+                    KeyCode.RightArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Right),
+                    KeyCode.UpArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Up),
+                    KeyCode.DownArrow => NavigationMoveEvent.GetPooled(NavigationMoveEvent.Direction.Down),
+                    KeyCode.Tab => NavigationMoveEvent.GetPooled(shift ? NavigationMoveEvent.Direction.Previous : NavigationMoveEvent.Direction.Next),
                     _ => null,
                 };
                 if (nav != null) using (nav) target.SendEvent(nav);
@@ -226,7 +218,7 @@ namespace UnityEngine.UIElements
 
         static bool Hidden(VisualElement e) => e.resolvedStyle.display == DisplayStyle.None || e.resolvedStyle.visibility == Visibility.Hidden;
         static string Plain(string text) => text == null ? null : Regex.Replace(text, "<[^>]*>", "").Replace("\r", "").Replace("\n", "\\n").Trim();
-        static bool Clickable(VisualElement e) => e is Button || e.Listens(typeof(ClickEvent), typeof(PointerDownEvent), typeof(PointerUpEvent), typeof(MouseDownEvent), typeof(MouseUpEvent));
+        static bool Clickable(VisualElement e) => e is Button || e.Listens(typeof(ClickEvent), typeof(PointerDownEvent), typeof(PointerUpEvent), typeof(MouseDownEvent));
 
         /// <summary>`screen`: each shown panel's visible tree; an element is listed when it has a name
         /// (other than Unity's own unity-* parts), a text or a value, or can be clicked; the others
@@ -301,7 +293,6 @@ namespace UnityEngine.UIElements
                 using (var down = new MouseDownEvent { mousePosition = at, pressedButtons = 1 }) target.SendEvent(down);
                 var receiver = PointerCaptureHelper.captures.TryGetValue(id, out var captured) ? captured : target;
                 using (var up = PointerUpEvent.GetPooled(at, id, 0, 0)) receiver.SendEvent(up);
-                using (var up = new MouseUpEvent { mousePosition = at }) receiver.SendEvent(up);
                 PointerCaptureHelper.ReleasePointer(id);
                 using (var click = ClickEvent.GetPooled(at, id, 0, 0)) target.SendEvent(click);
                 return true;

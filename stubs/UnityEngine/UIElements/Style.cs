@@ -42,8 +42,6 @@ namespace UnityEngine.UIElements
         public static Length Percent(float value) => new Length(value, LengthUnit.Percent);
         public static Length Auto() => new Length { keyword = StyleKeyword.Auto };
         public static Length None() => new Length { keyword = StyleKeyword.None };
-        public bool IsAuto() => keyword == StyleKeyword.Auto;
-        public bool IsNone() => keyword == StyleKeyword.None;
         public static implicit operator Length(float value) => new Length(value);
         public static bool operator ==(Length a, Length b) => a.Equals(b);
         public static bool operator !=(Length a, Length b) => !a.Equals(b);
@@ -60,11 +58,6 @@ namespace UnityEngine.UIElements
         public Angle(float value) : this(value, AngleUnit.Degree) { }
         public Angle(float value, AngleUnit unit) { this.value = value; this.unit = unit; }
         public static Angle Degrees(float value) => new Angle(value, AngleUnit.Degree);
-        public static Angle Radians(float value) => new Angle(value, AngleUnit.Radian);
-        public static Angle Gradians(float value) => new Angle(value, AngleUnit.Gradian);
-        public static Angle Turns(float value) => new Angle(value, AngleUnit.Turn);
-        public float ToDegrees() => unit switch { AngleUnit.Radian => value * Mathf.Rad2Deg, AngleUnit.Gradian => value * 0.9f, AngleUnit.Turn => value * 360f, _ => value };
-        public float ToRadians() => ToDegrees() * Mathf.Deg2Rad;
         public static implicit operator Angle(float value) => new Angle(value);
         public static bool operator ==(Angle a, Angle b) => a.Equals(b);
         public static bool operator !=(Angle a, Angle b) => !a.Equals(b);
@@ -80,16 +73,12 @@ namespace UnityEngine.UIElements
         public float z { get; set; }
         public Translate(Length x, Length y, float z) { this.x = x; this.y = y; this.z = z; }
         public Translate(Length x, Length y) : this(x, y, 0) { }
-        public static Translate None() => default;
     }
 
     public partial struct Rotate
     {
         public Angle angle { get; set; }
-        public Vector3 axis { get; set; }
-        public Rotate(Angle angle) : this(angle, new Vector3(0, 0, 1)) { }
-        public Rotate(Angle angle, Vector3 axis) { this.angle = angle; this.axis = axis; }
-        public static Rotate None() => default;
+        public Rotate(Angle angle) { this.angle = angle; }
     }
 
     public partial struct Scale
@@ -97,7 +86,6 @@ namespace UnityEngine.UIElements
         public Vector3 value { get; set; }
         public Scale(Vector2 scale) { value = new Vector3(scale.x, scale.y, 1); }
         public Scale(Vector3 scale) { value = scale; }
-        public static Scale None() => new Scale(Vector3.one);
     }
 
     public partial struct Background
@@ -108,7 +96,6 @@ namespace UnityEngine.UIElements
         public static Background FromTexture2D(Texture2D t) => new Background { texture = t };
         public static Background FromSprite(Sprite s) => new Background { sprite = s };
         public static Background FromVectorImage(VectorImage v) => new Background { vectorImage = v };
-        public static implicit operator Background(Texture2D t) => FromTexture2D(t);
     }
 
     public partial struct BackgroundPosition
@@ -298,8 +285,6 @@ namespace UnityEngine.UIElements
         StyleLength marginLeft { get; set; }
         StyleLength marginRight { get; set; }
         StyleLength marginTop { get; set; }
-        StyleLength maxHeight { get; set; }
-        StyleLength maxWidth { get; set; }
         StyleLength minHeight { get; set; }
         StyleLength minWidth { get; set; }
         StyleFloat opacity { get; set; }
@@ -401,8 +386,6 @@ namespace UnityEngine.UIElements
         public StyleLength marginLeft { get => Get<StyleLength>(); set => Set(value); }
         public StyleLength marginRight { get => Get<StyleLength>(); set => Set(value); }
         public StyleLength marginTop { get => Get<StyleLength>(); set => Set(value); }
-        public StyleLength maxHeight { get => Get<StyleLength>(); set => Set(value); }
-        public StyleLength maxWidth { get => Get<StyleLength>(); set => Set(value); }
         public StyleLength minHeight { get => Get<StyleLength>(); set => Set(value); }
         public StyleLength minWidth { get => Get<StyleLength>(); set => Set(value); }
         public StyleFloat opacity { get => Get<StyleFloat>(); set => Set(value); }

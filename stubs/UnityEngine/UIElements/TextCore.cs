@@ -3,10 +3,7 @@
 // asset is a named placeholder that style definitions can refer to.
 namespace UnityEngine.TextCore.Text
 {
-    public partial class FontAsset : ScriptableObject
-    {
-        public Font sourceFontFile { get; set; }
-    }
+    public partial class FontAsset : ScriptableObject { }
 }
 
 namespace UnityEngine.UIElements.Experimental

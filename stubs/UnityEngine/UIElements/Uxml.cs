@@ -36,7 +36,6 @@ namespace UnityEngine.UIElements
         public TemplateContainer() : this(null) { }
         public TemplateContainer(string templateId) { this.templateId = templateId; AddToClassList("unity-template-container"); }
         public string templateId { get; }
-        public VisualTreeAsset templateSource { get; internal set; }
     }
 
     public partial class VisualTreeAsset : ScriptableObject
@@ -44,7 +43,7 @@ namespace UnityEngine.UIElements
         internal XElement document;
         internal string path;
 
-        public TemplateContainer Instantiate() { var c = new TemplateContainer(name) { templateSource = this }; CloneTree(c); return c; }
+        public TemplateContainer Instantiate() { var c = new TemplateContainer(name); CloneTree(c); return c; }
         public TemplateContainer CloneTree() => Instantiate();
 
         /// <summary>Adds the asset's elements (and its style sheets) to the target.</summary>

@@ -13,8 +13,6 @@ namespace UnityEngine.UIElements
     public partial class Focusable : CallbackEventHandler
     {
         public virtual bool focusable { get; set; }
-        public int tabIndex { get; set; }
-        public bool delegatesFocus { get; set; }
         public virtual bool canGrabFocus => focusable && this is VisualElement e && e.panel != null && e.enabledInHierarchy && e.visible;
         public virtual FocusController focusController => (this as VisualElement)?.panel?.focusController;
         public virtual void Focus() { if (canGrabFocus) focusController.SwitchFocus(this); }
@@ -25,23 +23,15 @@ namespace UnityEngine.UIElements
     {
         public Focusable focusedElement { get; private set; }
 
-        /// <summary>Moves the focus: FocusOut and Blur to the old element, then FocusIn and Focus to the new one.</summary>
+        /// <summary>Moves the focus: FocusOut to the old element, then FocusIn to the new one.</summary>
         internal void SwitchFocus(Focusable next)
         {
             var previous = focusedElement;
             if (previous == next) return;
-            if (previous != null)
-            {
-                using (var e = FocusOutEvent.GetPooled(previous, next)) previous.SendEvent(e);
-                using (var e = BlurEvent.GetPooled(previous, next)) previous.SendEvent(e);
-            }
+            if (previous != null) using (var e = FocusOutEvent.GetPooled(previous, next)) previous.SendEvent(e);
             focusedElement = next;
             VisualElement.Restyle();
-            if (next != null)
-            {
-                using (var e = FocusInEvent.GetPooled(next, previous)) next.SendEvent(e);
-                using (var e = FocusEvent.GetPooled(next, previous)) next.SendEvent(e);
-            }
+            if (next != null) using (var e = FocusInEvent.GetPooled(next, previous)) next.SendEvent(e);
         }
     }
 
@@ -64,7 +54,6 @@ namespace UnityEngine.UIElements
         public string name { get => elementName; set { elementName = value; Restyle(); } }
         public object userData { get; set; }
         public string tooltip { get; set; }
-        public string viewDataKey { get; set; }
         public PickingMode pickingMode { get; set; }
         public IStyle style => inlineStyle;
         public IResolvedStyle resolvedStyle => resolved ??= new ResolvedStyle(this);
@@ -102,11 +91,9 @@ namespace UnityEngine.UIElements
             hierarchy.Remove(child);
         }
 
-        public void RemoveAt(int index) => Remove(this[index]);
         public void Clear() { var host = contentContainer; if (host != this) host.Clear(); else hierarchy.Clear(); }
         public void RemoveFromHierarchy() => physicalParent?.hierarchy.Remove(this);
         public void BringToFront() { var p = physicalParent; if (p == null) return; p.children.Remove(this); p.children.Add(this); Restyle(); }
-        public void SendToBack() { var p = physicalParent; if (p == null) return; p.children.Remove(this); p.children.Insert(0, this); Restyle(); }
         public void Sort(Comparison<VisualElement> comparison) { var host = contentContainer; var sorted = host.children.OrderBy(c => c, Comparer<VisualElement>.Create(comparison)).ToList(); host.children.Clear(); host.children.AddRange(sorted); Restyle(); }
         public bool Contains(VisualElement child) { for (var e = child; e != null; e = e.physicalParent) if (e == this) return true; return false; }
         public T GetFirstAncestorOfType<T>() where T : class { for (var e = physicalParent; e != null; e = e.physicalParent) if (e is T t) return t; return null; }
@@ -120,7 +107,6 @@ namespace UnityEngine.UIElements
             public int childCount => owner.children.Count;
             public VisualElement this[int index] => owner.children[index];
             public IEnumerable<VisualElement> Children() => owner.children.ToArray();
-            public VisualElement ElementAt(int index) => owner.children[index];
             public int IndexOf(VisualElement child) => owner.children.IndexOf(child);
             public void Add(VisualElement child) => Insert(owner.children.Count, child);
 
@@ -152,9 +138,7 @@ namespace UnityEngine.UIElements
                 Restyle();
             }
 
-            public void RemoveAt(int index) => Remove(owner.children[index]);
             public void Clear() { foreach (var c in owner.children.ToArray()) Remove(c); }
-            public void Sort(Comparison<VisualElement> comparison) { owner.children.Sort(comparison); Restyle(); }
         }
 
         /// <summary>Attaches or detaches this subtree: AttachToPanelEvent after the panel is set, DetachFromPanelEvent before it is cleared.</summary>
@@ -196,9 +180,7 @@ namespace UnityEngine.UIElements
         public bool ClassListContains(string className) => classes.Contains(className);
         public void AddToClassList(string className) { if (!string.IsNullOrEmpty(className) && !classes.Contains(className)) { classes.Add(className); Restyle(); } }
         public void RemoveFromClassList(string className) { if (classes.Remove(className)) Restyle(); }
-        public void ClearClassList() { classes.Clear(); Restyle(); }
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
-        public void ToggleInClassList(string className) => EnableInClassList(className, !ClassListContains(className));
 
         // ---- enabled state ----
         public bool enabledSelf { get; private set; } = true;
@@ -231,7 +213,6 @@ namespace UnityEngine.UIElements
                 return new Rect(left, top, Math.Max(0, l.width - left - r.paddingRight - r.borderRightWidth), Math.Max(0, l.height - top - r.paddingBottom - r.borderBottomWidth));
             }
         }
-        public Rect paddingRect => new Rect(0, 0, layout.width, layout.height);
 
         public Rect worldBound
         {
@@ -250,7 +231,6 @@ namespace UnityEngine.UIElements
         public Rect LocalToWorld(Rect r) => new Rect(LocalToWorld(r.position), r.size);
         public Vector2 ChangeCoordinatesTo(VisualElement dest, Vector2 point) => dest.WorldToLocal(LocalToWorld(point));
         public Rect ChangeCoordinatesTo(VisualElement dest, Rect rect) => dest.WorldToLocal(LocalToWorld(rect));
-        public bool ContainsPoint(Vector2 localPoint) => new Rect(0, 0, layout.width, layout.height).Contains(localPoint);
 
         // ---- scheduler ----
         public IVisualElementScheduler schedule => new Scheduler(this);
@@ -278,10 +258,10 @@ namespace UnityEngine.UIElements
 
         public UQueryBuilder(VisualElement visualElement) : this(visualElement, null, null) { }
 
-        internal UQueryBuilder(VisualElement root, string name, string[] classes, Func<T, bool> filter = null)
+        internal UQueryBuilder(VisualElement root, string name, string[] classes)
         {
             this.root = root;
-            this.filter = e => (name == null || e.name == name) && (classes == null || classes.All(c => c == null || e.ClassListContains(c))) && (filter == null || filter(e));
+            filter = e => (name == null || e.name == name) && (classes == null || classes.All(c => c == null || e.ClassListContains(c)));
         }
 
         IEnumerable<T> All()
@@ -297,28 +277,15 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public UQueryBuilder<T> Where(Func<T, bool> predicate) { var f = filter; return new UQueryBuilder<T>(root, null, null, e => f(e) && predicate(e)); }
         public T First() => All().FirstOrDefault();
-        public T Last() => All().LastOrDefault();
-        public T AtIndex(int index) => All().ElementAtOrDefault(index);
         public List<T> ToList() => All().ToList();
-        public void ToList(List<T> results) => results.AddRange(All());
         public void ForEach(Action<T> action) { foreach (var e in All().ToList()) action(e); }
-        public List<TResult> ForEach<TResult>(Func<T, TResult> func) => All().ToList().Select(func).ToList();
         public IEnumerator<T> GetEnumerator() => All().ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial struct TimerState
-    {
-        public long start { get; set; }
-        public long now { get; set; }
-        public long deltaTime => now - start;
-    }
-
     public partial interface IVisualElementScheduler
     {
-        IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent);
         IVisualElementScheduledItem Execute(Action updateEvent);
     }
 
@@ -332,7 +299,6 @@ namespace UnityEngine.UIElements
         IVisualElementScheduledItem StartingIn(long delayMs);
         IVisualElementScheduledItem Every(long intervalMs);
         IVisualElementScheduledItem Until(Func<bool> stopCondition);
-        IVisualElementScheduledItem ForDuration(long durationMs);
     }
 
     /// <summary>Scheduled items, run once a frame by the player loop while their element is on a
@@ -345,8 +311,7 @@ namespace UnityEngine.UIElements
         readonly VisualElement owner;
         internal Scheduler(VisualElement owner) { this.owner = owner; }
 
-        public IVisualElementScheduledItem Execute(Action<TimerState> timerUpdateEvent) { var item = new Item(owner, timerUpdateEvent); item.Resume(); return item; }
-        public IVisualElementScheduledItem Execute(Action updateEvent) => Execute(_ => updateEvent());
+        public IVisualElementScheduledItem Execute(Action updateEvent) { var item = new Item(owner, updateEvent); item.Resume(); return item; }
 
         internal static void Tick()
         {
@@ -356,12 +321,11 @@ namespace UnityEngine.UIElements
                 if (!item.isActive || item.element.panel == null) continue;
                 if (item.until != null && item.until()) { item.Pause(); continue; }
                 if (now - item.start < item.delay) continue;
-                var state = new TimerState { start = item.start, now = now };
-                try { item.action(state); }
+                try { item.action(); }
                 catch (Exception ex) { Debug.LogException(ex); }
                 item.start = now;
                 item.delay = item.interval;
-                if (!item.repeat || (item.duration > 0 && now - item.first >= item.duration)) item.Pause();
+                if (!item.repeat) item.Pause();
             }
         }
 
@@ -375,16 +339,16 @@ namespace UnityEngine.UIElements
 
         internal sealed class Item : IVisualElementScheduledItem
         {
-            internal readonly Action<TimerState> action;
-            internal long start, first, delay, interval, duration;
+            internal readonly Action action;
+            internal long start, delay, interval;
             internal bool repeat;
             internal Func<bool> until;
             public VisualElement element { get; }
             public bool isActive { get; private set; }
-            internal Item(VisualElement element, Action<TimerState> action) { this.element = element; this.action = action; }
+            internal Item(VisualElement element, Action action) { this.element = element; this.action = action; }
             public void Resume()
             {
-                start = first = Now;
+                start = Now;
                 isActive = true;
                 if (!element.scheduled.Contains(this)) element.scheduled.Add(this);
                 if (element.panel != null && !running.Contains(this)) running.Add(this);
@@ -394,7 +358,6 @@ namespace UnityEngine.UIElements
             public IVisualElementScheduledItem StartingIn(long delayMs) { delay = delayMs; return this; }
             public IVisualElementScheduledItem Every(long intervalMs) { interval = intervalMs; repeat = true; return this; }
             public IVisualElementScheduledItem Until(Func<bool> stopCondition) { until = stopCondition; return this; }
-            public IVisualElementScheduledItem ForDuration(long durationMs) { duration = durationMs; repeat = true; return this; }
         }
     }
 }
