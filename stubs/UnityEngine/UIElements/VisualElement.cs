@@ -91,6 +91,7 @@ namespace UnityEngine.UIElements
             hierarchy.Remove(child);
         }
 
+        public void RemoveAt(int index) => Remove(this[index]);
         public void Clear() { var host = contentContainer; if (host != this) host.Clear(); else hierarchy.Clear(); }
         public void RemoveFromHierarchy() => physicalParent?.hierarchy.Remove(this);
         public void BringToFront() { var p = physicalParent; if (p == null) return; p.children.Remove(this); p.children.Add(this); Restyle(); }
