@@ -23,7 +23,6 @@ namespace UnityEngine
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
 
     public partial class Camera : Behaviour
     {
@@ -40,15 +39,9 @@ namespace UnityEngine
         public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
         public CameraType cameraType { get; set; } = CameraType.Game;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
-        public DepthTextureMode depthTextureMode { get; set; }
-        public int targetDisplay { get; set; }
 
         public static Camera main
         {
@@ -58,9 +51,7 @@ namespace UnityEngine
                 return null;
             }
         }
-        public static Camera current { get; private set; }
         public static Camera[] allCameras => Registry<Camera>.Live().ToArray();
-        public static int allCamerasCount => Registry<Camera>.Live().Count;
 
         private Vector2 TargetSize => targetTexture ? new Vector2(targetTexture.width, targetTexture.height) : new Vector2(Screen.width, Screen.height);
         public Rect pixelRect
@@ -70,10 +61,7 @@ namespace UnityEngine
         }
         public int pixelWidth => (int)pixelRect.width;
         public int pixelHeight => (int)pixelRect.height;
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect { get => m_Aspect > 0f ? m_Aspect : pixelHeight > 0 ? pixelRect.width / pixelRect.height : 1f; set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
 
         public Matrix4x4 projectionMatrix
         {
@@ -86,7 +74,6 @@ namespace UnityEngine
             }
             set => m_Projection = value;
         }
-        public void ResetProjectionMatrix() => m_Projection = null;
 
         /// <summary>World to camera space: the camera's unscaled transform inverted, z flipped so the camera looks down -z.</summary>
         public Matrix4x4 worldToCameraMatrix
@@ -94,7 +81,6 @@ namespace UnityEngine
             get => m_WorldToCamera ?? Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
             set => m_WorldToCamera = value;
         }
-        public void ResetWorldToCameraMatrix() => m_WorldToCamera = null;
         public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
 
         /// <summary>Screen pixels (x, y) and the distance in front of the camera (z).</summary>
@@ -115,7 +101,6 @@ namespace UnityEngine
         }
 
         public Vector3 ViewportToScreenPoint(Vector3 position) { var r = pixelRect; return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z); }
-        public Vector3 ScreenToViewportPoint(Vector3 position) { var r = pixelRect; return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z); }
 
         /// <summary>The near and far clip plane points under a screen point, in camera space.</summary>
         private void Unproject(Vector2 screen, out Vector3 near, out Vector3 far)
@@ -153,11 +138,8 @@ namespace UnityEngine
         /// <summary>There is no renderer: rendering announces the camera to the pipeline's listeners.</summary>
         public void Render()
         {
-            var previous = current;
-            current = this;
             RenderPipelineManager.BeginCamera(this);
             RenderPipelineManager.EndCamera(this);
-            current = previous;
         }
 
         [System.Runtime.CompilerServices.ModuleInitializer]
@@ -189,7 +171,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~IgnoreRaycastLayer;
         public const int AllLayers = ~0;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
 
         /// <summary>Colliders read their transforms at each query, so they are always in sync.</summary>
         public static void SyncTransforms() { }
@@ -200,12 +181,6 @@ namespace UnityEngine
             hitInfo = hits.Length > 0 ? hits[0] : default;
             return hits.Length > 0;
         }
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(ray, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         /// <summary>Every enabled collider on an active object in the mask that the ray enters within maxDistance, nearest first.</summary>
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -236,7 +211,6 @@ namespace UnityEngine
         public Collider() { Registry<Collider>.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
 
         /// <summary>The world-space box around the shape.</summary>
         public Bounds bounds => LocalBoundsToWorld(LocalBounds(), transform.localToWorldMatrix);
@@ -249,14 +223,6 @@ namespace UnityEngine
             var e = local.extents;
             for (int i = 0; i < 8; i++) b.Encapsulate(m.MultiplyPoint3x4(local.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
             return b;
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            bool ok = enabled && RaycastShape(ray.origin, ray.direction.normalized, out hitInfo) && hitInfo.distance <= maxDistance;
-            if (ok) hitInfo.collider = this; else hitInfo = default;
-            return ok;
         }
 
         /// <summary>The ray (unit direction) against the shape; a ray starting inside the shape does not hit it, as in Unity.</summary>
@@ -286,13 +252,6 @@ namespace UnityEngine
             var p = origin + dir * tmin;
             hit = new RaycastHit { point = p, distance = tmin, normal = (toLocal.transpose.MultiplyVector(n)).normalized };
             return true;
-        }
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            var local = transform.worldToLocalMatrix.MultiplyPoint3x4(position);
-            var b = LocalBounds();
-            return transform.localToWorldMatrix.MultiplyPoint3x4(Vector3.Max(b.min, Vector3.Min(b.max, local)));
         }
     }
 
@@ -383,7 +342,6 @@ namespace UnityEngine
     public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBounds() => sharedMesh ? sharedMesh.bounds : new Bounds();
     }
 }

@@ -27,16 +27,14 @@ namespace UnityEngine.Rendering
 
     public partial struct SubMeshDescriptor
     {
-        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
+        public SubMeshDescriptor(int indexStart, int indexCount)
         {
-            this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology;
-            baseVertex = firstVertex = vertexCount = 0; bounds = default;
+            this.indexStart = indexStart; this.indexCount = indexCount;
+            baseVertex = vertexCount = 0; bounds = default;
         }
         public int indexStart { get; set; }
         public int indexCount { get; set; }
-        public MeshTopology topology { get; set; }
         public int baseVertex { get; set; }
-        public int firstVertex { get; set; }
         public int vertexCount { get; set; }
         public Bounds bounds { get; set; }
     }
@@ -44,8 +42,6 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-
     public partial struct BoneWeight
     {
         public float weight0, weight1, weight2, weight3;
@@ -61,7 +57,6 @@ namespace UnityEngine
         private readonly List<(int[] indices, SubMeshDescriptor desc)> m_SubMeshes = new List<(int[], SubMeshDescriptor)> { (new int[0], new SubMeshDescriptor(0, 0)) };
         private Matrix4x4[] m_Bindposes = new Matrix4x4[0];
         private BoneWeight[] m_BoneWeights = new BoneWeight[0];
-        private readonly List<string> m_BlendShapes = new List<string>();
         private VertexAttributeDescriptor[] m_Layout = { new VertexAttributeDescriptor() };
         private byte[] m_VertexBuffer = new byte[0], m_IndexBuffer = new byte[0];
         private int m_VertexCount;
@@ -70,9 +65,8 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public bool isReadable { get; private set; } = true;
         public int vertexCount => m_VertexCount;
-        public int blendShapeCount => m_BlendShapes.Count;
-        public int GetBlendShapeIndex(string blendShapeName) => m_BlendShapes.IndexOf(blendShapeName);
-        public string GetBlendShapeName(int shapeIndex) => m_BlendShapes[shapeIndex];
+        /// <summary>-1: the stand-in's meshes (built in script or blank placeholders) carry no blend shapes.</summary>
+        public int GetBlendShapeIndex(string blendShapeName) => -1;
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => SetVertices(value); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = Copy(value); }
@@ -80,9 +74,6 @@ namespace UnityEngine
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = Copy(value); }
         public Color32[] colors32 { get => Array.ConvertAll(m_Colors, c => (Color32)c); set => m_Colors = value == null ? new Color[0] : Array.ConvertAll(value, c => (Color)c); }
         public Vector2[] uv { get => UV2(0); set => SetUVs(0, value); }
-        public Vector2[] uv2 { get => UV2(1); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => UV2(2); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => UV2(3); set => SetUVs(3, value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_Bindposes.Clone(); set => m_Bindposes = Copy(value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = Copy(value); }
 
@@ -115,50 +106,34 @@ namespace UnityEngine
             m_BoneWeights = new BoneWeight[0];
             m_VertexBuffer = new byte[0]; m_IndexBuffer = new byte[0];
             m_VertexCount = 0;
-            for (int i = 0; i < m_SubMeshes.Count; i++) m_SubMeshes[i] = (new int[0], new SubMeshDescriptor(0, 0, m_SubMeshes[i].desc.topology));
+            for (int i = 0; i < m_SubMeshes.Count; i++) m_SubMeshes[i] = (new int[0], new SubMeshDescriptor(0, 0));
             bounds = default;
         }
 
         public void SetVertices(Vector3[] inVertices) { m_Vertices = Copy(inVertices); m_VertexCount = m_Vertices.Length; }
         public void SetVertices(List<Vector3> inVertices) => SetVertices(inVertices?.ToArray());
-        public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
-        public void SetNormals(Vector3[] inNormals) => m_Normals = Copy(inNormals);
         public void SetNormals(List<Vector3> inNormals) => m_Normals = Copy(inNormals);
-        public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
-        public void SetTangents(Vector4[] inTangents) => m_Tangents = Copy(inTangents);
         public void SetTangents(List<Vector4> inTangents) => m_Tangents = Copy(inTangents);
-        public void SetColors(Color[] inColors) => m_Colors = Copy(inColors);
         public void SetColors(List<Color> inColors) => m_Colors = Copy(inColors);
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetColors(List<Color32> inColors) => colors32 = inColors?.ToArray();
-        public void GetColors(List<Color> colors) { colors.Clear(); colors.AddRange(m_Colors); }
 
-        public void SetUVs(int channel, Vector2[] uvs) => m_UVs[channel] = uvs == null ? null : Array.ConvertAll(uvs, v => (Vector4)v);
-        public void SetUVs(int channel, Vector3[] uvs) => m_UVs[channel] = uvs == null ? null : Array.ConvertAll(uvs, v => (Vector4)v);
-        public void SetUVs(int channel, Vector4[] uvs) => m_UVs[channel] = uvs == null ? null : (Vector4[])uvs.Clone();
+        private void SetUVs(int channel, Vector2[] uvs) => m_UVs[channel] = uvs == null ? null : Array.ConvertAll(uvs, v => (Vector4)v);
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); if (m_UVs[channel] != null) uvs.AddRange(m_UVs[channel]); }
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); uvs.AddRange(UV2(channel)); }
+        public void SetUVs(int channel, List<Vector3> uvs) => m_UVs[channel] = uvs?.ConvertAll(v => (Vector4)v).ToArray();
+        public void SetUVs(int channel, List<Vector4> uvs) => m_UVs[channel] = uvs?.ToArray();
 
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
-        public int[] GetTriangles(int submesh) => GetIndices(submesh);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
+        /// <summary>A triangle list for the sub-mesh, each index offset by baseVertex.</summary>
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
             if (submesh < 0 || submesh >= subMeshCount) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount.");
-            var list = Copy(indices);
+            var list = Copy(triangles);
             if (baseVertex != 0) for (int i = 0; i < list.Length; i++) list[i] += baseVertex;
-            m_SubMeshes[submesh] = (list, new SubMeshDescriptor(0, list.Length, topology) { baseVertex = baseVertex });
+            m_SubMeshes[submesh] = (list, new SubMeshDescriptor(0, list.Length) { baseVertex = baseVertex });
             if (calculateBounds) RecalculateBounds();
         }
 
-        public int[] GetIndices(int submesh) => (int[])m_SubMeshes[submesh].indices.Clone();
-        public MeshTopology GetTopology(int submesh) => m_SubMeshes[submesh].desc.topology;
-        public SubMeshDescriptor GetSubMesh(int index) => m_SubMeshes[index].desc;
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
+        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].indices.Clone();
 
         /// <summary>A sub-mesh over a range of the index buffer set by SetIndexBufferData.</summary>
         public void SetSubMesh(int index, SubMeshDescriptor desc, MeshUpdateFlags flags = MeshUpdateFlags.Default)
@@ -176,8 +151,6 @@ namespace UnityEngine
             m_Layout = (VertexAttributeDescriptor[])attributes.Clone();
             m_VertexBuffer = new byte[vertexCount * VertexStride()];
         }
-
-        public VertexAttributeDescriptor[] GetVertexAttributes() => (VertexAttributeDescriptor[])m_Layout.Clone();
 
         private int VertexStride()
         {
@@ -253,7 +226,6 @@ namespace UnityEngine
             var normals = new Vector3[m_Vertices.Length];
             foreach (var (indices, desc) in m_SubMeshes)
             {
-                if (desc.topology != MeshTopology.Triangles) continue;
                 for (int i = 0; i + 2 < indices.Length; i += 3)
                 {
                     int a = indices[i], b = indices[i + 1], c = indices[i + 2];
@@ -263,37 +235,6 @@ namespace UnityEngine
             }
             for (int i = 0; i < normals.Length; i++) normals[i] = normals[i].normalized;
             m_Normals = normals;
-        }
-
-        /// <summary>Tangents along the u direction of the first UV channel, as Unity computes them for normal mapping.</summary>
-        public void RecalculateTangents(MeshUpdateFlags flags = MeshUpdateFlags.Default)
-        {
-            var uv = m_UVs[0];
-            var tan = new Vector3[m_Vertices.Length];
-            var bit = new Vector3[m_Vertices.Length];
-            foreach (var (indices, desc) in m_SubMeshes)
-            {
-                for (int i = 0; uv != null && desc.topology == MeshTopology.Triangles && i + 2 < indices.Length; i += 3)
-                {
-                    int a = indices[i], b = indices[i + 1], c = indices[i + 2];
-                    Vector3 e1 = m_Vertices[b] - m_Vertices[a], e2 = m_Vertices[c] - m_Vertices[a];
-                    Vector2 d1 = (Vector2)uv[b] - (Vector2)uv[a], d2 = (Vector2)uv[c] - (Vector2)uv[a];
-                    float r = d1.x * d2.y - d2.x * d1.y;
-                    if (Mathf.Abs(r) < 1e-12f) continue;
-                    r = 1f / r;
-                    var t = (e1 * d2.y - e2 * d1.y) * r;
-                    var s = (e2 * d1.x - e1 * d2.x) * r;
-                    tan[a] += t; tan[b] += t; tan[c] += t;
-                    bit[a] += s; bit[b] += s; bit[c] += s;
-                }
-            }
-            m_Tangents = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < m_Tangents.Length; i++)
-            {
-                var n = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
-                var t = (tan[i] - n * Vector3.Dot(n, tan[i])).normalized;
-                m_Tangents[i] = new Vector4(t.x, t.y, t.z, Vector3.Dot(Vector3.Cross(n, t), bit[i]) < 0f ? -1f : 1f);
-            }
         }
 
         /// <summary>A hint for the GPU upload; there is none.</summary>
@@ -310,7 +251,6 @@ namespace UnityEngine
             m.m_Bindposes = Copy(m_Bindposes); m.m_BoneWeights = Copy(m_BoneWeights);
             m.m_Layout = Copy(m_Layout); m.m_VertexBuffer = Copy(m_VertexBuffer); m.m_IndexBuffer = Copy(m_IndexBuffer);
             m.m_VertexCount = m_VertexCount; m.indexFormat = indexFormat; m.bounds = bounds;
-            m.m_BlendShapes.Clear(); m.m_BlendShapes.AddRange(m_BlendShapes);
         }
 
         /// <summary>The built-in primitive meshes (Cube, Sphere, Capsule, Cylinder, Plane, Quad) with Unity's sizes.</summary>
@@ -394,23 +334,6 @@ namespace UnityEngine
 
     public sealed partial class MeshFilter : Component
     {
-        private Mesh m_Mesh;
-        private bool m_Owned;
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Owned = false; } }
-
-        /// <summary>Unity's instance: the first read copies the shared mesh, which this filter then owns.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Owned && m_Mesh) return m_Mesh;
-                var copy = new Mesh { name = m_Mesh ? m_Mesh.name + " Instance" : "" };
-                if (m_Mesh) m_Mesh.CopyTo(copy);
-                m_Mesh = copy;
-                m_Owned = true;
-                return copy;
-            }
-            set { m_Mesh = value; m_Owned = true; }
-        }
+        public Mesh sharedMesh { get; set; }
     }
 }

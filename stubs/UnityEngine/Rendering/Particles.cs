@@ -12,8 +12,6 @@ namespace UnityEngine
     public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Edge = 12 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
@@ -22,32 +20,22 @@ namespace UnityEngine
         {
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; curveMultiplier = 1f; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
-            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
             public ParticleSystemCurveMode mode { get; set; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
             public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-            public AnimationCurve curveMin { get; set; }
-            public AnimationCurve curveMax { get; set; }
+            public AnimationCurve curve { get; set; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public partial struct MinMaxGradient
         {
-            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
-            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
-            public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
-            public ParticleSystemGradientMode mode { get; set; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
-            public Color colorMin { get; set; }
-            public Color colorMax { get; set; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-            public Gradient gradientMin { get; set; }
-            public Gradient gradientMax { get; set; }
+            public MinMaxGradient(Color color) : this() { this.color = color; }
+            public MinMaxGradient(Gradient gradient) : this() { this.gradient = gradient; }
+            public Color color { get; set; }
+            public Gradient gradient { get; set; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
@@ -63,9 +51,6 @@ namespace UnityEngine
             public float startSize { get => m_StartSize; set { m_StartSize = value; m_Size = true; } }
             public Color32 startColor { get => m_StartColor; set { m_StartColor = value; m_Color = true; } }
             public float rotation { get; set; }
-            public Vector3 rotation3D { get; set; }
-            public float angularVelocity { get; set; }
-            public uint randomSeed { get; set; }
             public bool applyShapeToPosition { get; set; }
         }
 
@@ -77,23 +62,17 @@ namespace UnityEngine
             public int maxParticles { get; set; } = 1000;
             public ParticleSystemSimulationSpace simulationSpace { get; set; }
             public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
-            public MinMaxCurve startDelay { get; set; }
             public MinMaxCurve startLifetime { get; set; } = 5f;
             public MinMaxCurve startSpeed { get; set; } = 5f;
             public MinMaxCurve startSize { get; set; } = 1f;
-            public MinMaxCurve startRotation { get; set; }
-            public MinMaxGradient startColor { get; set; } = Color.white;
-            public MinMaxCurve gravityModifier { get; set; }
-            public float simulationSpeed { get; set; } = 1f;
-            public bool useUnscaledTime { get; set; }
         }
 
-        [Serializable] public sealed partial class EmissionModule { public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; public MinMaxCurve rateOverDistance { get; set; } }
-        [Serializable] public sealed partial class ShapeModule { public bool enabled { get; set; } = true; public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone; public float radius { get; set; } = 1f; public float angle { get; set; } = 25f; }
+        [Serializable] public sealed partial class EmissionModule { public bool enabled { get; set; } = true; public MinMaxCurve rateOverTime { get; set; } = 10f; }
+        [Serializable] public sealed partial class ShapeModule { public bool enabled { get; set; } = true; }
         [Serializable] public sealed partial class SizeOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve size { get; set; } = 1f; }
         [Serializable] public sealed partial class ColorOverLifetimeModule { public bool enabled { get; set; } public MinMaxGradient color { get; set; } = Color.white; }
-        [Serializable] public sealed partial class RotationOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } }
-        [Serializable] public sealed partial class VelocityOverLifetimeModule { public bool enabled { get; set; } public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } }
+        [Serializable] public sealed partial class RotationOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve z { get; set; } }
+        [Serializable] public sealed partial class VelocityOverLifetimeModule { public MinMaxCurve x { get; set; } public MinMaxCurve z { get; set; } }
         [Serializable] public sealed partial class ForceOverLifetimeModule { public bool enabled { get; set; } public ParticleSystemSimulationSpace space { get; set; } public MinMaxCurve x { get; set; } public MinMaxCurve y { get; set; } public MinMaxCurve z { get; set; } }
         [Serializable] public sealed partial class LimitVelocityOverLifetimeModule { public bool enabled { get; set; } public MinMaxCurve limit { get; set; } = 1f; public float drag { get; set; } }
         [Serializable] public sealed partial class NoiseModule
@@ -119,15 +98,11 @@ namespace UnityEngine
         public NoiseModule noise { get; } = new NoiseModule();
 
         private readonly List<float> m_Life = new List<float>();
-        private bool m_Playing, m_Emitting, m_Paused, m_WokeUp;
-        private float m_Pending;
+        private bool m_Playing, m_Emitting, m_WokeUp;
+        private float m_Pending, m_Time;
         private readonly System.Random m_Random = new System.Random();
-        public bool isPlaying => m_Playing && !m_Paused;
-        public bool isEmitting => m_Emitting && !m_Paused;
-        public bool isPaused => m_Paused;
-        public bool isStopped => !m_Playing && !m_Paused && m_Life.Count == 0;
+        public bool isPlaying => m_Playing;
         public int particleCount => m_Life.Count;
-        public float time { get; set; }
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
 
@@ -135,9 +110,8 @@ namespace UnityEngine
         {
             foreach (var s in Systems(withChildren))
             {
-                if (!s.m_Playing) s.time = 0f;
+                if (!s.m_Playing) s.m_Time = 0f;
                 s.m_WokeUp = s.m_Playing = s.m_Emitting = true;
-                s.m_Paused = false;
             }
         }
 
@@ -146,14 +120,12 @@ namespace UnityEngine
             foreach (var s in Systems(withChildren))
             {
                 s.m_WokeUp = true;
-                s.m_Playing = s.m_Emitting = s.m_Paused = false;
+                s.m_Playing = s.m_Emitting = false;
                 if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.m_Life.Clear();
             }
         }
 
-        public void Pause(bool withChildren = true) { foreach (var s in Systems(withChildren)) if (s.m_Playing) s.m_Paused = true; }
         public void Clear(bool withChildren = true) { foreach (var s in Systems(withChildren)) s.m_Life.Clear(); }
-        public bool IsAlive(bool withChildren = true) { foreach (var s in Systems(withChildren)) if (s.m_Emitting || s.m_Life.Count > 0) return true; return false; }
 
         public void Emit(int count) => Spawn(count, -1f);
         public void Emit(EmitParams emitParams, int count) => Spawn(count, emitParams.m_Lifetime ? emitParams.startLifetime : -1f);
@@ -168,11 +140,10 @@ namespace UnityEngine
         private void Step()
         {
             if (!m_WokeUp) { m_WokeUp = true; if (main.playOnAwake) Play(false); }
-            if (m_Paused) return;
-            float dt = (main.useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime) * main.simulationSpeed;
+            float dt = Time.deltaTime;
             for (int i = m_Life.Count - 1; i >= 0; i--) { m_Life[i] -= dt; if (m_Life[i] <= 0f) m_Life.RemoveAt(i); }
             if (!m_Playing) return;
-            time += dt;
+            m_Time += dt;
             if (m_Emitting && emission.enabled)
             {
                 m_Pending += Value(emission.rateOverTime) * dt;
@@ -180,7 +151,7 @@ namespace UnityEngine
                 m_Pending -= n;
                 Spawn(n, -1f);
             }
-            if (!main.loop && time >= main.duration)
+            if (!main.loop && m_Time >= main.duration)
             {
                 m_Emitting = false;
                 if (m_Life.Count == 0) m_Playing = false;
@@ -198,7 +169,5 @@ namespace UnityEngine
         public float lengthScale { get; set; } = 2f;
         public float cameraVelocityScale { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
-        public float minParticleSize { get; set; }
-        public Mesh mesh { get; set; }
     }
 }

@@ -45,7 +45,6 @@ namespace UnityEngine.Rendering
         public static implicit operator T(VolumeParameter<T> prop) => prop.value;
     }
 
-    public partial class BoolParameter : VolumeParameter<bool> { public BoolParameter(bool value, bool overrideState = false) : base(value, overrideState) { } }
     public partial class IntParameter : VolumeParameter<int> { public IntParameter(int value, bool overrideState = false) : base(value, overrideState) { } }
     public partial class FloatParameter : VolumeParameter<float> { public FloatParameter(float value, bool overrideState = false) : base(value, overrideState) { } }
     public partial class ColorParameter : VolumeParameter<Color> { public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { } }
@@ -91,7 +90,6 @@ namespace UnityEngine.Rendering
         }
 
         public bool Has<T>() where T : VolumeComponent => components.Exists(c => c is T);
-        public void Remove<T>() where T : VolumeComponent => components.RemoveAll(c => c is T);
 
         public bool TryGet<T>(out T component) where T : VolumeComponent
         {
@@ -102,27 +100,8 @@ namespace UnityEngine.Rendering
 
     public partial class Volume : MonoBehaviour
     {
-        private VolumeProfile m_Profile;
         public bool isGlobal { get; set; } = true;
-        public float weight { get; set; } = 1f;
-        public float priority { get; set; }
-        public float blendDistance { get; set; }
-        public VolumeProfile sharedProfile { get; set; }
-        /// <summary>Unity's instance: reading it copies the shared profile when there is no own profile yet.</summary>
-        public VolumeProfile profile
-        {
-            get
-            {
-                if (m_Profile == null && sharedProfile != null)
-                {
-                    m_Profile = ScriptableObject.CreateInstance<VolumeProfile>();
-                    foreach (var c in sharedProfile.components) m_Profile.components.Add(Instantiate(c));
-                }
-                return m_Profile;
-            }
-            set => m_Profile = value;
-        }
-        public bool HasInstantiatedProfile() => m_Profile != null;
+        public VolumeProfile profile { get; set; }
     }
 }
 
@@ -146,8 +125,6 @@ namespace UnityEngine.Rendering.Universal
     public enum BloomDownscaleMode { Half = 0, Quarter = 1 }
     public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
     public enum CameraOverrideOption { Off = 0, On = 1, UsePipelineSettings = 2 }
-    public enum CameraRenderType { Base = 0, Overlay = 1 }
-    public enum AntialiasingMode { None = 0, FastApproximateAntialiasing = 1, SubpixelMorphologicalAntiAliasing = 2 }
 
     public partial class DownscaleParameter : VolumeParameter<BloomDownscaleMode> { public DownscaleParameter(BloomDownscaleMode value, bool overrideState = false) : base(value, overrideState) { } }
     public partial class TonemappingModeParameter : VolumeParameter<TonemappingMode> { public TonemappingModeParameter(TonemappingMode value, bool overrideState = false) : base(value, overrideState) { } }
@@ -202,8 +179,6 @@ namespace UnityEngine.Rendering.Universal
         public int msaaSampleCount { get; set; } = 1;
         public float shadowDistance { get; set; } = 50f;
         public int mainLightShadowmapResolution { get; set; } = 2048;
-        public bool supportsHDR { get; set; } = true;
-        public int shadowCascadeCount { get; set; } = 1;
     }
 
     [DisallowMultipleComponent]
@@ -212,13 +187,8 @@ namespace UnityEngine.Rendering.Universal
     {
         public bool renderPostProcessing { get; set; }
         public bool renderShadows { get; set; } = true;
-        public CameraRenderType renderType { get; set; }
-        public AntialiasingMode antialiasing { get; set; }
         public CameraOverrideOption requiresDepthOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
         public CameraOverrideOption requiresColorOption { get; set; } = CameraOverrideOption.UsePipelineSettings;
-        public bool stopNaN { get; set; }
-        public bool dithering { get; set; }
-        public LayerMask volumeLayerMask { get; set; } = 1;
     }
 
     public static partial class CameraExtensions

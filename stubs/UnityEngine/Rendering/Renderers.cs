@@ -30,11 +30,10 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         private Material[] m_Materials = new Material[0];
-        private readonly bool[] m_Instanced = new bool[32];
+        private bool m_Instanced;
         private readonly Dictionary<int, PropertySheet> m_Blocks = new Dictionary<int, PropertySheet>();
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy && !forceRenderingOff;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -43,31 +42,20 @@ namespace UnityEngine
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
-        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; m_Instanced[0] = false; } }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); Array.Clear(m_Instanced, 0, m_Instanced.Length); } }
+        public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; m_Instanced = false; } }
+        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = value == null ? new Material[0] : (Material[])value.Clone(); m_Instanced = false; } }
 
         /// <summary>Unity's instance: the first read copies the shared material, which this renderer then owns.</summary>
-        public Material material { get => Instance(0); set => sharedMaterial = value; }
-        public Material[] materials
+        public Material material
         {
-            get { for (int i = 0; i < m_Materials.Length; i++) Instance(i); return (Material[])m_Materials.Clone(); }
-            set => sharedMaterials = value;
-        }
-
-        private Material Instance(int i)
-        {
-            if (m_Materials.Length <= i) return null;
-            if (!m_Instanced[i] && m_Materials[i])
+            get
             {
-                m_Materials[i] = new Material(m_Materials[i]) { name = m_Materials[i].name + " (Instance)" };
-                if (i < m_Instanced.Length) m_Instanced[i] = true;
+                if (m_Materials.Length == 0) return null;
+                if (!m_Instanced && m_Materials[0]) { m_Materials[0] = new Material(m_Materials[0]) { name = m_Materials[0].name + " (Instance)" }; m_Instanced = true; }
+                return m_Materials[0];
             }
-            return m_Materials[i];
+            set => sharedMaterial = value;
         }
 
         /// <summary>The block's values for all materials (index -1) or for one material; null removes them.</summary>
@@ -84,13 +72,11 @@ namespace UnityEngine
             dest.Clear();
             if (m_Blocks.TryGetValue(materialIndex, out var sheet)) dest.m_Properties.CopyFrom(sheet);
         }
-        public bool HasPropertyBlock() => m_Blocks.Count > 0;
 
         /// <summary>The world-space box: the local bounds carried through the transform.</summary>
         public Bounds bounds => Collider.LocalBoundsToWorld(localBounds, BoundsSpace);
         private Bounds? m_LocalBounds;
         public Bounds localBounds { get => m_LocalBounds ?? DefaultLocalBounds; set => m_LocalBounds = value; }
-        public void ResetLocalBounds() => m_LocalBounds = null;
         internal virtual Bounds DefaultLocalBounds => new Bounds();
         internal virtual Matrix4x4 BoundsSpace => transform.localToWorldMatrix;
     }
@@ -107,14 +93,11 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
         internal override Bounds DefaultLocalBounds => sharedMesh ? sharedMesh.bounds : new Bounds();
         internal override Matrix4x4 BoundsSpace => (rootBone ? rootBone : transform).localToWorldMatrix;
 
         public float GetBlendShapeWeight(int index) => m_BlendShapeWeights.TryGetValue(index, out var w) ? w : 0f;
         public void SetBlendShapeWeight(int index, float value) => m_BlendShapeWeights[index] = value;
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         /// <summary>The mesh skinned by the bones' current poses (linear blend of bone * bindpose), in this renderer's space; without scale unless useScale.</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
@@ -159,19 +142,13 @@ namespace UnityEngine
         public int positionCount { get => m_Positions.Count; set { while (m_Positions.Count < value) m_Positions.Add(Vector3.zero); if (value >= 0 && m_Positions.Count > value) m_Positions.RemoveRange(value, m_Positions.Count - value); } }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { m_Positions.Clear(); m_Positions.AddRange(positions); }
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, m_Positions.Count); m_Positions.CopyTo(0, positions, 0, n); return n; }
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
-        public LineTextureMode textureMode { get; set; }
         internal override Bounds DefaultLocalBounds => PointBounds(m_Positions, useWorldSpace ? transform.worldToLocalMatrix : Matrix4x4.identity);
 
         internal static Bounds PointBounds(IList<Vector3> points, Matrix4x4 toLocal)
@@ -191,22 +168,17 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool autodestruct { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public int positionCount => m_Points.Count;
         public void Clear() => m_Points.Clear();
         public void AddPosition(Vector3 position) => m_Points.Add((position, Time.time));
-        public void AddPositions(Vector3[] positions) { foreach (var p in positions) AddPosition(p); }
         public void SetPosition(int index, Vector3 position) => m_Points[index] = (position, m_Points[index].t);
-        public Vector3 GetPosition(int index) => m_Points[index].p;
         internal override Bounds DefaultLocalBounds => LineRenderer.PointBounds(m_Points.ConvertAll(x => x.p), transform.worldToLocalMatrix);
 
         private void Step()
@@ -227,14 +199,10 @@ namespace UnityEngine
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
         public int cullingMask { get; set; } = -1;
-        public float bounceIntensity { get; set; } = 1f;
     }
 
     public partial class ReflectionProbe : Behaviour
@@ -243,15 +211,11 @@ namespace UnityEngine
         public Texture customBakedTexture { get; set; }
         public int importance { get; set; } = 1;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
-        public float intensity { get; set; } = 1f;
     }
 
     public partial struct LOD
     {
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers) { this.screenRelativeTransitionHeight = screenRelativeTransitionHeight; this.renderers = renderers; fadeTransitionWidth = 0f; }
         public float screenRelativeTransitionHeight;
-        public float fadeTransitionWidth;
         public Renderer[] renderers;
     }
 
@@ -260,13 +224,10 @@ namespace UnityEngine
         private LOD[] m_LODs = new LOD[0];
         public bool enabled { get; set; } = true;
         public float size { get; set; } = 1f;
-        public Vector3 localReferencePoint { get; set; }
         public int lodCount => m_LODs.Length;
-        /// <summary>The forced level, -1 when the group picks by screen size.</summary>
-        public int forcedLevel { get; private set; } = -1;
         public LOD[] GetLODs() => (LOD[])m_LODs.Clone();
-        public void SetLODs(LOD[] lods) => m_LODs = (LOD[])lods.Clone();
-        public void ForceLOD(int index) => forcedLevel = index;
+        /// <summary>Pins the level to draw (-1: by screen size); nothing is drawn here.</summary>
+        public void ForceLOD(int index) { }
     }
 
     public static partial class RenderSettings
@@ -275,35 +236,20 @@ namespace UnityEngine
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f);
         public static Color ambientEquatorColor { get; set; } = new Color(0.114f, 0.125f, 0.133f);
         public static Color ambientGroundColor { get; set; } = new Color(0.047f, 0.043f, 0.035f);
-        public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
-        public static float ambientIntensity { get; set; } = 1f;
         public static bool fog { get; set; }
         public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f);
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
-        public static float fogEndDistance { get; set; } = 300f;
         public static Light sun { get; set; }
-        public static Material skybox { get; set; }
-        public static float reflectionIntensity { get; set; } = 1f;
     }
 
     public static partial class QualitySettings
     {
         public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.Enable;
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
-        public static float shadowDistance { get; set; } = 150f;
-        public static float lodBias { get; set; } = 1f;
-        public static int maximumLODLevel { get; set; }
-        public static int pixelLightCount { get; set; } = 4;
-        public static int GetQualityLevel() => s_Level;
-        public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => s_Level = index;
-        public static string[] names => new[] { "Low", "Medium", "High" };
-        static int s_Level = 2;
+
     }
 
-    public enum GradientMode { Blend = 0, Fixed = 1 }
     public partial struct GradientColorKey { public GradientColorKey(Color col, float time) { color = col; this.time = time; } public Color color; public float time; }
     public partial struct GradientAlphaKey { public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } public float alpha; public float time; }
 
@@ -311,7 +257,6 @@ namespace UnityEngine
     {
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode { get; set; }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = (GradientColorKey[])colorKeys.Clone(); this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone(); }
     }
 
@@ -319,22 +264,14 @@ namespace UnityEngine
     {
         public Keyframe(float time, float value) : this(time, value, 0f, 0f) { }
         public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
-        public float time { get; set; }
-        public float value { get; set; }
-        public float inTangent { get; set; }
-        public float outTangent { get; set; }
+        public float time, value, inTangent, outTangent;
     }
 
     public partial class AnimationCurve
     {
         public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
-        public AnimationCurve() : this(new Keyframe[0]) { }
         private Keyframe[] m_Keys;
         public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = value == null ? new Keyframe[0] : (Keyframe[])value.Clone(); }
-        public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
-        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
 
         /// <summary>A straight line between the two points; both tangents are its slope.</summary>
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)

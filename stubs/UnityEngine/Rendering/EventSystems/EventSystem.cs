@@ -31,11 +31,8 @@ namespace UnityEngine.EventSystems
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IDropHandler : IEventSystemHandler { void OnDrop(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
     public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
 
     public abstract partial class AbstractEventData
@@ -48,20 +45,12 @@ namespace UnityEngine.EventSystems
 
     public partial class BaseEventData : AbstractEventData
     {
-        private readonly EventSystem m_EventSystem;
-        public BaseEventData(EventSystem eventSystem) { m_EventSystem = eventSystem; }
-        public BaseInputModule currentInputModule => m_EventSystem ? m_EventSystem.currentInputModule : null;
-        public GameObject selectedObject
-        {
-            get => m_EventSystem ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
+        public BaseEventData(EventSystem eventSystem) { }
     }
 
     public partial class PointerEventData : BaseEventData
     {
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
-        public enum FramePressState { Pressed, Released, PressedAndReleased, NotChanged }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public GameObject pointerEnter { get; set; }
         public GameObject lastPress { get; private set; }
@@ -78,14 +67,12 @@ namespace UnityEngine.EventSystems
         public Vector2 pressPosition { get; set; }
         public float clickTime { get; set; }
         public int clickCount { get; set; }
-        public Vector2 scrollDelta { get; set; }
         public bool useDragThreshold { get; set; }
         public bool dragging { get; set; }
         public InputButton button { get; set; }
         public Camera enterEventCamera => pointerCurrentRaycast.module ? pointerCurrentRaycast.module.eventCamera : null;
         public Camera pressEventCamera => pointerPressRaycast.module ? pointerPressRaycast.module.eventCamera : null;
         public bool IsPointerMoving() => delta.sqrMagnitude > 0f;
-        public bool IsScrolling() => scrollDelta.sqrMagnitude > 0f;
 
         private GameObject m_PointerPress;
         public GameObject pointerPress
@@ -103,15 +90,9 @@ namespace UnityEngine.EventSystems
         public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
         public Vector3 worldPosition;
-        public Vector3 worldNormal;
         public Vector2 screenPosition;
-        public int displayIndex;
-        public bool isValid => module != null && gameObject != null;
-        public void Clear() => this = default;
-        public override string ToString() => gameObject ? gameObject.name : "";
     }
 
     public abstract partial class BaseRaycaster : UIBehaviour
@@ -188,11 +169,8 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IBeginDragHandler> beginDragHandler { get; } = (h, e) => h.OnBeginDrag((PointerEventData)e);
         public static EventFunction<IDragHandler> dragHandler { get; } = (h, e) => h.OnDrag((PointerEventData)e);
         public static EventFunction<IEndDragHandler> endDragHandler { get; } = (h, e) => h.OnEndDrag((PointerEventData)e);
-        public static EventFunction<IDropHandler> dropHandler { get; } = (h, e) => h.OnDrop((PointerEventData)e);
-        public static EventFunction<IScrollHandler> scrollHandler { get; } = (h, e) => h.OnScroll((PointerEventData)e);
         public static EventFunction<ISelectHandler> selectHandler { get; } = (h, e) => h.OnSelect(e);
         public static EventFunction<IDeselectHandler> deselectHandler { get; } = (h, e) => h.OnDeselect(e);
-        public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, e) => h.OnSubmit(e);
         public static EventFunction<ICancelHandler> cancelHandler { get; } = (h, e) => h.OnCancel(e);
     }
 
@@ -207,10 +185,8 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get; set; } = true;
         public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
         public bool alreadySelecting { get; private set; }
-        public bool isFocused => true;
         public BaseInputModule currentInputModule
         {
             get
@@ -283,8 +259,6 @@ namespace UnityEngine.EventSystems
     {
         protected List<RaycastResult> m_RaycastResultCache = new List<RaycastResult>();
         protected EventSystem eventSystem => GetComponent<EventSystem>();
-
-        public virtual void Process() { }
 
         protected static RaycastResult FindFirstRaycast(List<RaycastResult> candidates)
         {
@@ -392,8 +366,6 @@ namespace UnityEngine.EventSystems
                 var pointerClickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(currentOverGo);
                 if (data.pointerClick != null && data.pointerClick == pointerClickHandler && data.eligibleForClick)
                     ExecuteEvents.Execute(data.pointerClick, data, ExecuteEvents.pointerClickHandler);
-                else if (data.pointerDrag != null && data.dragging)
-                    ExecuteEvents.ExecuteHierarchy(currentOverGo, data, ExecuteEvents.dropHandler);
                 data.eligibleForClick = false;
                 data.pointerPress = null;
                 data.rawPointerPress = null;
@@ -428,24 +400,13 @@ namespace UnityEngine.EventSystems
 
     public partial class StandaloneInputModule : PointerInputModule
     {
-        public string horizontalAxis { get; set; } = "Horizontal";
-        public string verticalAxis { get; set; } = "Vertical";
-        public string submitButton { get; set; } = "Submit";
-        public string cancelButton { get; set; } = "Cancel";
-        public float inputActionsPerSecond { get; set; } = 10;
-        public float repeatDelay { get; set; } = 0.5f;
-
         /// <summary>Escape sends the cancel event to the selected object, as Unity's Cancel button does.</summary>
         protected virtual void Update()
         {
             var system = eventSystem;
-            if (!system || current != system || !system.sendNavigationEvents || system.currentSelectedGameObject == null) return;
-            var data = new BaseEventData(system);
-            if (Input.GetKeyDown(KeyCode.Escape)) ExecuteEvents.Execute(system.currentSelectedGameObject, data, ExecuteEvents.cancelHandler);
-            if (Input.GetKeyDown(KeyCode.Return)) ExecuteEvents.Execute(system.currentSelectedGameObject, data, ExecuteEvents.submitHandler);
+            if (!system || EventSystem.current != system || !system.sendNavigationEvents || system.currentSelectedGameObject == null) return;
+            if (Input.GetKeyDown(KeyCode.Escape)) ExecuteEvents.Execute(system.currentSelectedGameObject, new BaseEventData(system), ExecuteEvents.cancelHandler);
         }
-
-        private static EventSystem current => EventSystem.current;
     }
 
     public enum EventTriggerType
@@ -457,8 +418,8 @@ namespace UnityEngine.EventSystems
 
     /// <summary>Forwards each event it receives to the entries registered for that event type.</summary>
     public partial class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler,
-        IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IDropHandler, IScrollHandler,
-        ISelectHandler, IDeselectHandler, ISubmitHandler, ICancelHandler
+        IPointerClickHandler, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler,
+        ISelectHandler, IDeselectHandler, ICancelHandler
     {
         [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
 
@@ -489,11 +450,8 @@ namespace UnityEngine.EventSystems
         public virtual void OnBeginDrag(PointerEventData eventData) => Run(EventTriggerType.BeginDrag, eventData);
         public virtual void OnDrag(PointerEventData eventData) => Run(EventTriggerType.Drag, eventData);
         public virtual void OnEndDrag(PointerEventData eventData) => Run(EventTriggerType.EndDrag, eventData);
-        public virtual void OnDrop(PointerEventData eventData) => Run(EventTriggerType.Drop, eventData);
-        public virtual void OnScroll(PointerEventData eventData) => Run(EventTriggerType.Scroll, eventData);
         public virtual void OnSelect(BaseEventData eventData) => Run(EventTriggerType.Select, eventData);
         public virtual void OnDeselect(BaseEventData eventData) => Run(EventTriggerType.Deselect, eventData);
-        public virtual void OnSubmit(BaseEventData eventData) => Run(EventTriggerType.Submit, eventData);
         public virtual void OnCancel(BaseEventData eventData) => Run(EventTriggerType.Cancel, eventData);
     }
 }

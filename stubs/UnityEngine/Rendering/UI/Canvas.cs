@@ -14,17 +14,14 @@ namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
-    [Flags]
-    public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
     public sealed partial class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
-        public static event WillRenderCanvases preWillRenderCanvases;
         public static event WillRenderCanvases willRenderCanvases;
 
+        public Canvas() { Registry<Canvas>.Add(this); }
         private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
         private float m_ScaleFactor = 1f;
 
@@ -34,14 +31,8 @@ namespace UnityEngine
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public float planeDistance { get; set; } = 100f;
         public bool pixelPerfect { get; set; }
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public float normalizedSortingGridSize { get; set; } = 0.1f;
-        public int targetDisplay { get; set; }
-        public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
-        public bool vertexColorAlwaysGammaSpace { get; set; }
         public bool isRootCanvas => !transform.parent || !transform.parent.GetComponentInParent<Canvas>();
         public Canvas rootCanvas
         {
@@ -56,12 +47,7 @@ namespace UnityEngine
                 return root;
             }
         }
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
         public int renderOrder => Array.IndexOf(ActiveCanvases(), this);
-        public int cachedSortingLayerValue => sortingLayerID;
-
-        public static Material GetDefaultCanvasMaterial() => Graphic.defaultGraphicMaterial;
-        public static Material GetETC1SupportedCanvasMaterial() => Graphic.defaultGraphicMaterial;
 
         /// <summary>A root overlay canvas is driven to cover the screen: centred, screen size over the scale factor, scaled by it.</summary>
         internal void SyncRoot()
@@ -81,8 +67,7 @@ namespace UnityEngine
         /// <summary>Enabled canvases on active objects, back to front: lower sorting order first.</summary>
         internal static Canvas[] ActiveCanvases()
         {
-            var list = new List<Canvas>();
-            foreach (var c in FindObjectsByType<Canvas>(FindObjectsSortMode.InstanceID)) if (c.isActiveAndEnabled) list.Add(c);
+            var list = Registry<Canvas>.Live();
             var ordered = list.ToArray();
             Array.Sort(ordered, (a, b) => a.sortingOrder != b.sortingOrder ? a.sortingOrder.CompareTo(b.sortingOrder) : list.IndexOf(a).CompareTo(list.IndexOf(b)));
             return ordered;
@@ -97,7 +82,6 @@ namespace UnityEngine
             s_Updating = true;
             try
             {
-                preWillRenderCanvases?.Invoke();
                 foreach (var c in ActiveCanvases()) c.SyncRoot();
                 CanvasUpdateRegistry.PerformUpdate();
                 willRenderCanvases?.Invoke();
@@ -121,17 +105,27 @@ namespace UnityEngine
 
         internal static string Plain(string s) => RichTag.Replace(s ?? "", "").Replace("\n", " ").Trim();
 
-        /// <summary>Shown: active, with some alpha left after the canvas groups above it.</summary>
+        /// <summary>Shown: active, with some alpha left after the canvas groups above it, and not clipped away by a mask above it.</summary>
         static bool Visible(Transform t)
         {
             if (!t.gameObject.activeInHierarchy) return false;
+            bool groups = true;
             for (var p = t; p != null; p = p.parent)
             {
                 var g = p.GetComponent<CanvasGroup>();
-                if (g && g.enabled && g.alpha <= 0f) return false;
-                if (g && g.enabled && g.ignoreParentGroups) break;
+                if (groups && g && g.enabled && g.alpha <= 0f) return false;
+                if (g && g.enabled && g.ignoreParentGroups) groups = false;
+                if (p != t && t is RectTransform rt && p is RectTransform clip && (p.GetComponent<Mask>() is Mask m && m.MaskEnabled() || p.GetComponent<RectMask2D>() is RectMask2D r && r.IsActive())
+                    && !WorldRect(clip).Overlaps(WorldRect(rt))) return false;
             }
             return true;
+        }
+
+        static Rect WorldRect(RectTransform rt)
+        {
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            return Rect.MinMaxRect(Mathf.Min(c[0].x, c[2].x), Mathf.Min(c[0].y, c[2].y), Mathf.Max(c[0].x, c[2].x), Mathf.Max(c[0].y, c[2].y));
         }
 
         static string Label(Selectable s)
@@ -245,30 +239,13 @@ namespace UnityEngine
         private Rect m_ClipRect;
 
         public bool cull { get; set; }
-        public bool cullTransparentMesh { get; set; }
-        public bool hasMoved => false;
-        public bool hasPopInstruction { get; set; }
         public bool hasRectClipping { get; private set; }
-        public Vector2 clippingSoftness { get; set; }
-        public int absoluteDepth => -1;
-        public int relativeDepth => -1;
         public int materialCount { get => m_Materials.Count; set { while (m_Materials.Count < value) m_Materials.Add(null); if (m_Materials.Count > value) m_Materials.RemoveRange(value, m_Materials.Count - value); } }
-        public int popMaterialCount { get; set; }
 
         public void SetColor(Color color) => m_Color = color;
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
         public float GetAlpha() => m_Color.a;
-        public float GetInheritedAlpha()
-        {
-            float a = m_Color.a;
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var g = t.GetComponent<CanvasGroup>();
-                if (g && g.enabled) { a *= g.alpha; if (g.ignoreParentGroups) break; }
-            }
-            return a;
-        }
         public void SetMesh(Mesh mesh)
         {
             if (!m_Mesh) m_Mesh = new Mesh { name = "CanvasRenderer mesh", hideFlags = HideFlags.HideAndDontSave };
@@ -279,13 +256,8 @@ namespace UnityEngine
             m_Mesh.uv = mesh.uv;
             m_Mesh.triangles = mesh.triangles;
         }
-        public Mesh GetMesh() => m_Mesh;
         public void SetMaterial(Material material, int index) { if (materialCount <= index) materialCount = index + 1; m_Materials[index] = material; }
-        public void SetMaterial(Material material, Texture texture) { SetMaterial(material, 0); m_Texture = texture; }
-        public Material GetMaterial() => GetMaterial(0);
-        public Material GetMaterial(int index) => index < m_Materials.Count ? m_Materials[index] : null;
         public void SetTexture(Texture texture) => m_Texture = texture;
-        public void SetAlphaTexture(Texture texture) { }
         public void EnableRectClipping(Rect rect) { m_ClipRect = rect; hasRectClipping = true; }
         public void DisableRectClipping() => hasRectClipping = false;
         public void Clear() { if (m_Mesh) m_Mesh.Clear(); m_Materials.Clear(); m_Texture = null; }
@@ -379,29 +351,6 @@ namespace UnityEngine
             var max = PixelAdjustPoint(r.max, rectTransform, canvas);
             return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
         }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform root, Transform child)
-        {
-            var corners = new Vector3[4];
-            var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
-            var max = -min;
-            foreach (var rt in child.GetComponentsInChildren<RectTransform>())
-            {
-                rt.GetWorldCorners(corners);
-                foreach (var c in corners)
-                {
-                    var p = root.InverseTransformPoint(c);
-                    min = Vector3.Min(min, p);
-                    max = Vector3.Max(max, p);
-                }
-            }
-            if (min.x > max.x) return new Bounds(Vector3.zero, Vector3.zero);
-            var b = new Bounds(min, Vector3.zero);
-            b.Encapsulate(max);
-            return b;
-        }
-
-        public static Bounds CalculateRelativeRectTransformBounds(Transform trans) => CalculateRelativeRectTransformBounds(trans, trans);
     }
 }
 
@@ -414,7 +363,6 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
         public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
-        public enum Unit { Centimeters, Millimeters, Inches, Points, Picas }
 
         public ScaleMode uiScaleMode { get; set; } = ScaleMode.ConstantPixelSize;
         public float referencePixelsPerUnit { get; set; } = 100f;
@@ -422,10 +370,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get; set; }
-        public Unit physicalUnit { get; set; } = Unit.Points;
-        public float fallbackScreenDPI { get; set; } = 96f;
-        public float defaultSpriteDPI { get; set; } = 96f;
-        public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         protected override void OnEnable() { base.OnEnable(); Handle(); }
         protected virtual void Update() => Handle();
@@ -435,7 +379,7 @@ namespace UnityEngine.UI
         {
             var canvas = GetComponent<Canvas>();
             if (!canvas || !canvas.isRootCanvas) return;
-            if (canvas.renderMode == RenderMode.WorldSpace) { canvas.scaleFactor = dynamicPixelsPerUnit; canvas.referencePixelsPerUnit = referencePixelsPerUnit; return; }
+            if (canvas.renderMode == RenderMode.WorldSpace) { canvas.scaleFactor = 1f; canvas.referencePixelsPerUnit = referencePixelsPerUnit; return; }
             float scale = scaleFactor;
             if (uiScaleMode == ScaleMode.ScaleWithScreenSize)
             {
@@ -454,14 +398,10 @@ namespace UnityEngine.UI
                         break;
                 }
             }
-            else if (uiScaleMode == ScaleMode.ConstantPhysicalSize)
-            {
-                float dpi = Screen.dpi > 0f ? Screen.dpi : fallbackScreenDPI;
-                float target = physicalUnit == Unit.Centimeters ? 2.54f : physicalUnit == Unit.Millimeters ? 25.4f : physicalUnit == Unit.Inches ? 1f : physicalUnit == Unit.Points ? 72f : 6f;
-                scale = dpi / target;
-            }
+            else if (uiScaleMode == ScaleMode.ConstantPhysicalSize) scale = (Screen.dpi > 0f ? Screen.dpi : 96f) / 72f;
             if (scale > 0f) canvas.scaleFactor = scale;
-            canvas.referencePixelsPerUnit = uiScaleMode == ScaleMode.ConstantPhysicalSize ? referencePixelsPerUnit * defaultSpriteDPI / 72f : referencePixelsPerUnit;
+            canvas.referencePixelsPerUnit = uiScaleMode == ScaleMode.ConstantPhysicalSize ? referencePixelsPerUnit * 96f / 72f : referencePixelsPerUnit;
+            canvas.SyncRoot();
         }
     }
 
@@ -469,10 +409,7 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public partial class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None = 0, TwoD = 1, ThreeD = 2, All = 3 }
         public bool ignoreReversedGraphics { get; set; } = true;
-        public BlockingObjects blockingObjects { get; set; } = BlockingObjects.None;
-        public LayerMask blockingMask { get; set; } = -1;
 
         private Canvas canvas => GetComponent<Canvas>();
         public override int sortOrderPriority => canvas && canvas.renderMode == RenderMode.ScreenSpaceOverlay ? canvas.sortingOrder : base.sortOrderPriority;
@@ -521,9 +458,8 @@ namespace UnityEngine.UI
                 resultAppendList.Add(new RaycastResult
                 {
                     gameObject = g.gameObject, module = this, distance = distance, screenPosition = position,
-                    index = resultAppendList.Count, depth = depth, sortingLayer = c.sortingLayerID, sortingOrder = c.sortingOrder,
+                    index = resultAppendList.Count, depth = depth, sortingOrder = c.sortingOrder,
                     worldPosition = cam == null ? new Vector3(position.x, position.y, t.position.z) : cam.ScreenPointToRay(position).GetPoint(distance),
-                    worldNormal = -forward,
                 });
             }
         }

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
-using UnityEngine.Events;
 
 namespace UnityEngine.UI
 {
@@ -22,27 +21,23 @@ namespace UnityEngine.UI
     public interface IClippable
     {
         GameObject gameObject { get; }
-        void RecalculateClipping();
         RectTransform rectTransform { get; }
         void Cull(Rect clipRect, bool validRect);
         void SetClipRect(Rect value, bool validRect);
-        void SetClipSoftness(Vector2 clipSoftness);
     }
 
-    public interface IMaskable { void RecalculateMasking(); }
-    public interface IMaterialModifier { Material GetModifiedMaterial(Material baseMaterial); }
-    public interface IMeshModifier { void ModifyMesh(Mesh mesh); void ModifyMesh(VertexHelper verts); }
+    public interface IMeshModifier { void ModifyMesh(VertexHelper verts); }
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
 
     /// <summary>The graphics waiting for a rebuild; run once a frame and by Canvas.ForceUpdateCanvases.</summary>
-    public static partial class CanvasUpdateRegistry
+    internal static class CanvasUpdateRegistry
     {
         static readonly List<ICanvasElement> layout = new List<ICanvasElement>();
         static readonly List<ICanvasElement> graphics = new List<ICanvasElement>();
 
-        public static void RegisterCanvasElementForLayoutRebuild(ICanvasElement element) { if (!layout.Contains(element)) layout.Add(element); }
-        public static void RegisterCanvasElementForGraphicRebuild(ICanvasElement element) { if (!graphics.Contains(element)) graphics.Add(element); }
-        public static void UnRegisterCanvasElementForRebuild(ICanvasElement element) { layout.Remove(element); graphics.Remove(element); }
+        internal static void RegisterCanvasElementForLayoutRebuild(ICanvasElement element) { if (!layout.Contains(element)) layout.Add(element); }
+        internal static void RegisterCanvasElementForGraphicRebuild(ICanvasElement element) { if (!graphics.Contains(element)) graphics.Add(element); }
+        internal static void UnRegisterCanvasElementForRebuild(ICanvasElement element) { layout.Remove(element); graphics.Remove(element); }
 
         /// <summary>Layout first (every enabled layout controller, then the registered elements through pre-layout, layout and post-layout), then the graphics.</summary>
         internal static void PerformUpdate()
@@ -78,7 +73,7 @@ namespace UnityEngine.UI
         protected static Mesh s_Mesh;
         static readonly VertexHelper s_VertexHelper = new VertexHelper();
 
-        public static Material defaultGraphicMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default"));
+        internal static Material defaultGraphicMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default"));
 
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;
@@ -104,19 +99,7 @@ namespace UnityEngine.UI
             }
         }
         public Canvas canvas => m_Canvas ? m_Canvas : (m_Canvas = GetComponentInParent<Canvas>());
-        /// <summary>The drawing order within the canvas: the index of this graphic in a depth-first walk, -1 when not drawn.</summary>
-        public int depth => canvas && IsActive() ? Array.IndexOf(canvas.GetComponentsInChildren<Graphic>(), this) : -1;
-        public virtual Material defaultMaterial => defaultGraphicMaterial;
-        public virtual Material material { get => m_Material ? m_Material : defaultMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
-        public virtual Material materialForRendering
-        {
-            get
-            {
-                var current = material;
-                foreach (var c in GetComponents<Component>()) if (c is IMaterialModifier m && (!(c is Behaviour b) || b.isActiveAndEnabled)) current = m.GetModifiedMaterial(current);
-                return current;
-            }
-        }
+        public virtual Material material { get => m_Material ? m_Material : defaultGraphicMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
         public virtual Texture mainTexture => s_WhiteTexture ??= Texture2D.whiteTexture;
         protected static Mesh workerMesh => s_Mesh ??= new Mesh { name = "Shared UI Mesh", hideFlags = HideFlags.HideAndDontSave };
 
@@ -138,7 +121,7 @@ namespace UnityEngine.UI
         {
             if (!IsActive()) return;
             canvasRenderer.materialCount = 1;
-            canvasRenderer.SetMaterial(materialForRendering, 0);
+            canvasRenderer.SetMaterial(material, 0);
             canvasRenderer.SetTexture(mainTexture);
         }
 
@@ -170,8 +153,6 @@ namespace UnityEngine.UI
             vh.AddTriangle(0, 1, 2);
             vh.AddTriangle(2, 3, 0);
         }
-
-        public virtual void SetNativeSize() { }
 
         protected override void OnEnable()
         {
@@ -230,36 +211,19 @@ namespace UnityEngine.UI
             return RectTransformUtility.PixelAdjustRect(rectTransform, c);
         }
 
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha) => CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha, true);
-
-        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB)
+        /// <summary>Tweens the canvas renderer's colour (not the graphic's) to the target, keeping its alpha unless useAlpha.</summary>
+        public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha)
         {
-            if (!useRGB && !useAlpha) return;
             var from = canvasRenderer.GetColor();
-            var to = useRGB ? targetColor : new Color(from.r, from.g, from.b, targetColor.a);
+            var to = targetColor;
             if (!useAlpha) to.a = from.a;
             canvasRenderer.Fade(from, to, duration, ignoreTimeScale);
         }
 
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => CrossFadeColor(new Color(1f, 1f, 1f, alpha), duration, ignoreTimeScale, true, false);
-
     }
 
-    public abstract partial class MaskableGraphic : Graphic, IClippable, IMaskable, IMaterialModifier
+    public abstract partial class MaskableGraphic : Graphic, IClippable
     {
-        [Serializable] public class CullStateChangedEvent : UnityEvent<bool> { }
-
-        private bool m_Maskable = true;
-        private Rect m_ClipRect;
-        private bool m_ValidClipRect;
-        private Vector2 m_ClipSoftness;
-        public CullStateChangedEvent onCullStateChanged { get; set; } = new CullStateChangedEvent();
-        public bool maskable { get => m_Maskable; set { if (m_Maskable == value) return; m_Maskable = value; SetMaterialDirty(); } }
-        public bool isMaskingGraphic { get; set; }
-
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-        public virtual void RecalculateClipping() { }
-        public virtual void RecalculateMasking() => SetMaterialDirty();
 
         /// <summary>Culled when the clip rect is valid and the graphic's canvas rect lies wholly outside it.</summary>
         public virtual void Cull(Rect clipRect, bool validRect)
@@ -284,19 +248,14 @@ namespace UnityEngine.UI
             else cull = !validRect;
             if (canvasRenderer.cull == cull) return;
             canvasRenderer.cull = cull;
-            onCullStateChanged.Invoke(cull);
             if (!cull) SetVerticesDirty();
         }
 
         public virtual void SetClipRect(Rect clipRect, bool validRect)
         {
-            m_ClipRect = clipRect;
-            m_ValidClipRect = validRect;
             if (validRect) canvasRenderer.EnableRectClipping(clipRect);
             else canvasRenderer.DisableRectClipping();
         }
-
-        public virtual void SetClipSoftness(Vector2 clipSoftness) { m_ClipSoftness = clipSoftness; canvasRenderer.clippingSoftness = clipSoftness; }
     }
 
     public partial struct UIVertex
@@ -310,7 +269,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>The mesh a graphic builds: vertex streams and a triangle list.</summary>
-    public partial class VertexHelper : IDisposable
+    public partial class VertexHelper
     {
         readonly List<Vector3> m_Positions = new List<Vector3>();
         readonly List<Color32> m_Colors = new List<Color32>();
@@ -319,37 +278,13 @@ namespace UnityEngine.UI
         readonly List<Vector4> m_Tangents = new List<Vector4>();
         readonly List<int> m_Indices = new List<int>();
 
-        public VertexHelper() { }
-        public VertexHelper(Mesh m)
-        {
-            var v = m.vertices; var c = m.colors32; var n = m.normals; var t = m.tangents;
-            var uvs = new List<Vector4>[] { m_Uv0, m_Uv1, m_Uv2, m_Uv3 };
-            m_Positions.AddRange(v);
-            for (int i = 0; i < v.Length; i++)
-            {
-                m_Colors.Add(i < c.Length ? c[i] : (Color32)Color.white);
-                m_Normals.Add(i < n.Length ? n[i] : Vector3.back);
-                m_Tangents.Add(i < t.Length ? t[i] : new Vector4(1f, 0f, 0f, -1f));
-            }
-            for (int ch = 0; ch < 4; ch++)
-            {
-                var list = new List<Vector4>();
-                m.GetUVs(ch, list);
-                for (int i = 0; i < v.Length; i++) uvs[ch].Add(i < list.Count ? list[i] : Vector4.zero);
-            }
-            m_Indices.AddRange(m.GetIndices(0));
-        }
-
         public int currentVertCount => m_Positions.Count;
-        public int currentIndexCount => m_Indices.Count;
 
         public void Clear()
         {
             m_Positions.Clear(); m_Colors.Clear(); m_Uv0.Clear(); m_Uv1.Clear(); m_Uv2.Clear(); m_Uv3.Clear();
             m_Normals.Clear(); m_Tangents.Clear(); m_Indices.Clear();
         }
-
-        public void Dispose() => Clear();
 
         public void PopulateUIVertex(ref UIVertex vertex, int i)
         {
@@ -365,16 +300,19 @@ namespace UnityEngine.UI
             m_Normals[i] = vertex.normal; m_Tangents[i] = vertex.tangent;
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector4 uv2, Vector4 uv3, Vector3 normal, Vector4 tangent)
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0)
         {
-            m_Positions.Add(position); m_Colors.Add(color);
-            m_Uv0.Add(uv0); m_Uv1.Add(uv1); m_Uv2.Add(uv2); m_Uv3.Add(uv3);
-            m_Normals.Add(normal); m_Tangents.Add(tangent);
+            var v = UIVertex.simpleVert;
+            v.position = position; v.color = color; v.uv0 = uv0;
+            AddVert(v);
         }
 
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0, Vector4 uv1, Vector3 normal, Vector4 tangent) => AddVert(position, color, uv0, uv1, Vector4.zero, Vector4.zero, normal, tangent);
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => AddVert(position, color, uv0, Vector4.zero, UIVertex.simpleVert.normal, UIVertex.simpleVert.tangent);
-        public void AddVert(UIVertex v) => AddVert(v.position, v.color, v.uv0, v.uv1, v.uv2, v.uv3, v.normal, v.tangent);
+        public void AddVert(UIVertex v)
+        {
+            m_Positions.Add(v.position); m_Colors.Add(v.color);
+            m_Uv0.Add(v.uv0); m_Uv1.Add(v.uv1); m_Uv2.Add(v.uv2); m_Uv3.Add(v.uv3);
+            m_Normals.Add(v.normal); m_Tangents.Add(v.tangent);
+        }
 
         public void AddTriangle(int idx0, int idx1, int idx2) { m_Indices.Add(idx0); m_Indices.Add(idx1); m_Indices.Add(idx2); }
 
@@ -384,13 +322,6 @@ namespace UnityEngine.UI
             for (int i = 0; i < 4; i++) AddVert(verts[i]);
             AddTriangle(start, start + 1, start + 2);
             AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            int start = currentVertCount;
-            if (verts != null) foreach (var v in verts) AddVert(v);
-            if (indices != null) foreach (var i in indices) m_Indices.Add(start + i);
         }
 
         public void AddUIVertexTriangleStream(List<UIVertex> verts)
@@ -431,11 +362,6 @@ namespace UnityEngine.UI
 
         protected override void OnEnable() { base.OnEnable(); if (graphic) graphic.SetVerticesDirty(); }
         protected override void OnDisable() { if (graphic) graphic.SetVerticesDirty(); base.OnDisable(); }
-
-        public virtual void ModifyMesh(Mesh mesh)
-        {
-            using (var vh = new VertexHelper(mesh)) { ModifyMesh(vh); vh.FillMesh(mesh); }
-        }
 
         public abstract void ModifyMesh(VertexHelper vh);
     }

@@ -3,78 +3,32 @@ using System;
 
 namespace UnityEngine.UI
 {
-    public partial class Image : MaskableGraphic, ICanvasRaycastFilter
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
-        public enum FillMethod { Horizontal = 0, Vertical = 1, Radial90 = 2, Radial180 = 3, Radial360 = 4 }
 
-        private Sprite m_Sprite, m_OverrideSprite;
+        private Sprite m_Sprite;
         private Type m_Type = Type.Simple;
-        private bool m_PreserveAspect, m_FillCenter = true, m_FillClockwise = true, m_UseSpriteMesh;
-        private FillMethod m_FillMethod = FillMethod.Radial360;
-        private float m_FillAmount = 1f, m_PixelsPerUnitMultiplier = 1f;
-        private int m_FillOrigin;
+        private bool m_PreserveAspect;
+        private float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get => m_Sprite; set { if (m_Sprite == value) return; m_Sprite = value; SetAllDirty(); } }
-        public Sprite overrideSprite { get => activeSprite; set { if (m_OverrideSprite == value) return; m_OverrideSprite = value; SetAllDirty(); } }
-        private Sprite activeSprite => m_OverrideSprite ? m_OverrideSprite : m_Sprite;
         public Type type { get => m_Type; set { if (m_Type == value) return; m_Type = value; SetVerticesDirty(); } }
         public bool preserveAspect { get => m_PreserveAspect; set { if (m_PreserveAspect == value) return; m_PreserveAspect = value; SetVerticesDirty(); } }
-        public bool fillCenter { get => m_FillCenter; set { m_FillCenter = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; SetVerticesDirty(); } }
-        public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get => m_FillClockwise; set { m_FillClockwise = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get => m_UseSpriteMesh; set { m_UseSpriteMesh = value; SetVerticesDirty(); } }
-        public float alphaHitTestMinimumThreshold { get; set; }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set { m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); SetVerticesDirty(); } }
-        public float pixelsPerUnit
-        {
-            get
-            {
-                float spritePixelsPerUnit = activeSprite ? activeSprite.pixelsPerUnit : 100f;
-                float referencePixelsPerUnit = canvas ? canvas.referencePixelsPerUnit : 100f;
-                return spritePixelsPerUnit / referencePixelsPerUnit * m_PixelsPerUnitMultiplier;
-            }
-        }
-        public bool hasBorder => activeSprite && activeSprite.border.sqrMagnitude > 0f;
-        public override Texture mainTexture => activeSprite ? activeSprite.texture : base.mainTexture;
-        public override Material material { get => m_Material ? m_Material : defaultMaterial; set => base.material = value; }
+        /// <summary>Sprite pixels per canvas unit: the sprite's over the canvas's reference, times the multiplier.</summary>
+        public float pixelsPerUnit => (m_Sprite ? m_Sprite.pixelsPerUnit : 100f) / (canvas ? canvas.referencePixelsPerUnit : 100f) * m_PixelsPerUnitMultiplier;
+        public override Texture mainTexture => m_Sprite ? m_Sprite.texture : base.mainTexture;
 
-        public virtual bool IsRaycastLocationValid(Vector2 screenPoint, Camera eventCamera) => alphaHitTestMinimumThreshold <= 0f || activeSprite;
-
-        public override void SetNativeSize()
-        {
-            if (!activeSprite) return;
-            var r = activeSprite.rect;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(r.width / pixelsPerUnit, r.height / pixelsPerUnit);
-            SetAllDirty();
-        }
-
+        /// <summary>A sliced sprite with a border gives nine quads; otherwise one quad over the rect (fitted to the sprite's aspect when preserveAspect).</summary>
         protected override void OnPopulateMesh(VertexHelper toFill)
         {
-            var s = activeSprite;
+            var s = m_Sprite;
             if (!s) { base.OnPopulateMesh(toFill); return; }
-            if (m_Type == Type.Sliced && hasBorder) { GenerateSliced(toFill, s); return; }
+            if (m_Type == Type.Sliced && s.border.sqrMagnitude > 0f) { GenerateSliced(toFill, s); return; }
             var r = GetPixelAdjustedRect();
             if (m_PreserveAspect) r = PreserveAspect(r, s.rect.size);
             var uv = s.OuterUV();
-            if (m_Type == Type.Filled && (m_FillMethod == FillMethod.Horizontal || m_FillMethod == FillMethod.Vertical))
-            {
-                bool horizontal = m_FillMethod == FillMethod.Horizontal;
-                float amount = m_FillAmount;
-                if (horizontal)
-                {
-                    float w = r.width * amount, u = (uv.z - uv.x) * amount;
-                    if (m_FillOrigin == 1) { r.xMin = r.xMax - w; uv.x = uv.z - u; } else { r.width = w; uv.z = uv.x + u; }
-                }
-                else
-                {
-                    float h = r.height * amount, v = (uv.w - uv.y) * amount;
-                    if (m_FillOrigin == 1) { r.yMin = r.yMax - h; uv.y = uv.w - v; } else { r.height = h; uv.w = uv.y + v; }
-                }
-            }
             toFill.Clear();
             Quad(toFill, new Vector2(r.xMin, r.yMin), new Vector2(r.xMax, r.yMax), color, new Vector2(uv.x, uv.y), new Vector2(uv.z, uv.w));
         }
@@ -119,7 +73,6 @@ namespace UnityEngine.UI
             {
                 for (int y = 0; y < 3; y++)
                 {
-                    if (!m_FillCenter && x == 1 && y == 1) continue;
                     Quad(toFill, new Vector2(xs[x], ys[y]), new Vector2(xs[x + 1], ys[y + 1]), color, new Vector2(us[x], vs[y]), new Vector2(us[x + 1], vs[y + 1]));
                 }
             }
@@ -144,14 +97,6 @@ namespace UnityEngine.UI
         public Texture texture { get => m_Texture; set { if (m_Texture == value) return; m_Texture = value; SetVerticesDirty(); SetMaterialDirty(); } }
         public Rect uvRect { get => m_UVRect; set { if (m_UVRect == value) return; m_UVRect = value; SetVerticesDirty(); } }
         public override Texture mainTexture => m_Texture ? m_Texture : (material && material.mainTexture ? material.mainTexture : base.mainTexture);
-
-        public override void SetNativeSize()
-        {
-            var tex = mainTexture;
-            if (!tex) return;
-            rectTransform.anchorMax = rectTransform.anchorMin;
-            rectTransform.sizeDelta = new Vector2(tex.width * uvRect.width, tex.height * uvRect.height);
-        }
 
         protected override void OnPopulateMesh(VertexHelper vh)
         {

@@ -167,7 +167,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get; set; } = true;
         public bool childControlWidth { get; set; } = true;
         public bool childControlHeight { get; set; } = true;
-        public bool reverseArrangement { get; set; }
 
         private void GetChildSizes(RectTransform child, int axis, bool controlSize, bool forceExpand, out float min, out float preferred, out float flexible)
         {
@@ -198,8 +197,7 @@ namespace UnityEngine.UI
             bool controlSize = axis == 0 ? childControlWidth : childControlHeight;
             bool forceExpand = axis == 0 ? childForceExpandWidth : childForceExpandHeight;
             float alignment = GetAlignmentOnAxis(axis);
-            var children = new List<RectTransform>(rectChildren);
-            if (reverseArrangement) children.Reverse();
+            var children = rectChildren;
             if (isVertical ^ (axis == 1))
             {
                 foreach (var child in children)

@@ -16,7 +16,7 @@ namespace UnityEngine.UI
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
 
         private RectTransform m_Content, m_Viewport;
-        private Scrollbar m_HorizontalScrollbar, m_VerticalScrollbar;
+        private Scrollbar m_VerticalScrollbar;
         private Vector2 m_PointerStartLocalCursor, m_ContentStartPosition, m_Velocity, m_PrevPosition;
         private Bounds m_ContentBounds, m_ViewBounds, m_PrevContentBounds, m_PrevViewBounds;
         private bool m_Dragging, m_HasRebuiltLayout;
@@ -30,24 +30,9 @@ namespace UnityEngine.UI
         public float decelerationRate { get; set; } = 0.135f;
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public ScrollbarVisibility horizontalScrollbarVisibility { get; set; }
         public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
-        public float horizontalScrollbarSpacing { get; set; }
-        public float verticalScrollbarSpacing { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
         protected RectTransform viewRect => m_Viewport ? m_Viewport : (RectTransform)transform;
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_HorizontalScrollbar) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
 
         public Scrollbar verticalScrollbar
         {
@@ -63,7 +48,6 @@ namespace UnityEngine.UI
         public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { SetNormalizedPosition(value.x, 0); SetNormalizedPosition(value.y, 1); } }
         public float horizontalNormalizedPosition { get => NormalizedPosition(0); set => SetNormalizedPosition(value, 0); }
         public float verticalNormalizedPosition { get => NormalizedPosition(1); set => SetNormalizedPosition(value, 1); }
-        private void SetHorizontalNormalizedPosition(float value) => SetNormalizedPosition(value, 0);
         private void SetVerticalNormalizedPosition(float value) => SetNormalizedPosition(value, 1);
 
         /// <summary>0 when the content's low edge meets the view's, 1 at the other end; a content no larger than the view gives 0 or 1.</summary>
@@ -201,11 +185,6 @@ namespace UnityEngine.UI
 
         private void UpdateScrollbars(Vector2 offset)
         {
-            if (m_HorizontalScrollbar)
-            {
-                m_HorizontalScrollbar.size = m_ContentBounds.size.x > 0 ? Mathf.Clamp01((m_ViewBounds.size.x - Mathf.Abs(offset.x)) / m_ContentBounds.size.x) : 1;
-                m_HorizontalScrollbar.SetValueWithoutNotify(horizontalNormalizedPosition);
-            }
             if (m_VerticalScrollbar)
             {
                 m_VerticalScrollbar.size = m_ContentBounds.size.y > 0 ? Mathf.Clamp01((m_ViewBounds.size.y - Mathf.Abs(offset.y)) / m_ContentBounds.size.y) : 1;
@@ -215,15 +194,9 @@ namespace UnityEngine.UI
 
         private void UpdateScrollbarVisibility()
         {
-            Visibility(m_HorizontalScrollbar, horizontalScrollbarVisibility, horizontal, m_ContentBounds.size.x > m_ViewBounds.size.x + 0.01f);
-            Visibility(m_VerticalScrollbar, verticalScrollbarVisibility, vertical, m_ContentBounds.size.y > m_ViewBounds.size.y + 0.01f);
-        }
-
-        private static void Visibility(Scrollbar bar, ScrollbarVisibility mode, bool axisEnabled, bool needed)
-        {
-            if (!bar) return;
-            bool show = mode == ScrollbarVisibility.Permanent ? axisEnabled || bar.gameObject.activeSelf : needed;
-            if (mode == ScrollbarVisibility.Permanent && !axisEnabled) return;
+            var bar = m_VerticalScrollbar;
+            if (!bar || (verticalScrollbarVisibility == ScrollbarVisibility.Permanent && !vertical)) return;
+            bool show = verticalScrollbarVisibility == ScrollbarVisibility.Permanent || m_ContentBounds.size.y > m_ViewBounds.size.y + 0.01f;
             if (bar.gameObject.activeSelf != show) bar.gameObject.SetActive(show);
         }
 
@@ -279,7 +252,7 @@ namespace UnityEngine.UI
     /// <summary>Clips its children to its graphic's shape; a point outside its rect hits nothing below it.</summary>
     [RequireComponent(typeof(RectTransform))]
     [DisallowMultipleComponent]
-    public partial class Mask : UIBehaviour, ICanvasRaycastFilter, IMaterialModifier
+    public partial class Mask : UIBehaviour, ICanvasRaycastFilter
     {
         private bool m_ShowMaskGraphic = true;
         private Graphic m_Graphic;
@@ -288,9 +261,6 @@ namespace UnityEngine.UI
         public bool showMaskGraphic { get => m_ShowMaskGraphic; set { if (m_ShowMaskGraphic == value) return; m_ShowMaskGraphic = value; if (graphic) graphic.SetMaterialDirty(); } }
         public virtual bool MaskEnabled() => IsActive() && graphic != null;
         public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
-        public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
-        protected override void OnEnable() { base.OnEnable(); if (graphic) { graphic.canvasRenderer.hasPopInstruction = true; graphic.SetMaterialDirty(); } }
-        protected override void OnDisable() { if (graphic) { graphic.canvasRenderer.hasPopInstruction = false; graphic.SetMaterialDirty(); } base.OnDisable(); }
     }
 
     /// <summary>Clips its children to its rect, less the padding; a point outside that rect hits nothing below it.</summary>
@@ -299,7 +269,6 @@ namespace UnityEngine.UI
     public partial class RectMask2D : UIBehaviour, ICanvasRaycastFilter
     {
         public Vector4 padding { get; set; }
-        public Vector2Int softness { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
 
         /// <summary>The padded rect in the root canvas's space.</summary>

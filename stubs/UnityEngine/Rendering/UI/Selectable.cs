@@ -25,11 +25,6 @@ namespace UnityEngine.UI
     {
         [Flags] public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
@@ -127,7 +122,7 @@ namespace UnityEngine.UI
         public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; OnSetProperty(); }
     }
 
-    public partial class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class Button : Selectable, IPointerClickHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         private ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
@@ -144,8 +139,6 @@ namespace UnityEngine.UI
             if (eventData.button != PointerEventData.InputButton.Left) return;
             Press();
         }
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     /// <summary>Its handle covers the part of the track that size gives, at the place value gives; dragging the handle sets value.</summary>
@@ -157,18 +150,12 @@ namespace UnityEngine.UI
         private RectTransform m_HandleRect;
         private Direction m_Direction;
         private float m_Value, m_Size = 0.2f;
-        private int m_NumberOfSteps;
         private Vector2 m_Offset;
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
         public RectTransform handleRect { get => m_HandleRect; set { m_HandleRect = value; UpdateVisuals(); } }
         public Direction direction { get => m_Direction; set { m_Direction = value; UpdateVisuals(); } }
         public float size { get => m_Size; set { m_Size = Mathf.Clamp01(value); UpdateVisuals(); } }
-        public int numberOfSteps { get => m_NumberOfSteps; set { m_NumberOfSteps = value; Set(m_Value, true); } }
-        public float value
-        {
-            get => m_NumberOfSteps > 1 ? Mathf.Round(m_Value * (m_NumberOfSteps - 1)) / (m_NumberOfSteps - 1) : m_Value;
-            set => Set(value, true);
-        }
+        public float value { get => m_Value; set => Set(value, true); }
         public virtual void SetValueWithoutNotify(float input) => Set(input, false);
 
         private int axis => m_Direction == Direction.LeftToRight || m_Direction == Direction.RightToLeft ? 0 : 1;
@@ -219,57 +206,40 @@ namespace UnityEngine.UI
     }
 
     /// <summary>A text field: its text (cut to the character limit) shows in its text component; a selected field has the focus, and losing it ends the edit.</summary>
-    public partial class InputField : Selectable, IPointerClickHandler, ISubmitHandler
+    public partial class InputField : Selectable, IPointerClickHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
-        [Serializable] public class EndEditEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        public delegate char OnValidateInput(string text, int charIndex, char addedChar);
 
         private string m_Text = "";
         private Text m_TextComponent;
         private int m_CharacterLimit;
-        public Graphic placeholder { get; set; }
         public LineType lineType { get; set; }
-        public ContentType contentType { get; set; }
-        public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public EndEditEvent onEndEdit { get; set; } = new EndEditEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public OnValidateInput onValidateInput { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); text = m_Text; } }
-        public string text { get => m_Text; set => SetText(value, true); }
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
-
-        private void SetText(string value, bool sendCallback)
+        /// <summary>A single-line field drops line breaks; the text is cut to the limit and shown in the text component.</summary>
+        public string text
         {
-            value ??= "";
-            if (!multiLine) value = value.Replace("\n", "").Replace("\r", "");
-            if (onValidateInput != null)
+            get => m_Text;
+            set
             {
-                var sb = new System.Text.StringBuilder();
-                foreach (char c in value) { char v = onValidateInput(sb.ToString(), sb.Length, c); if (v != 0) sb.Append(v); }
-                value = sb.ToString();
+                value ??= "";
+                if (lineType == LineType.SingleLine) value = value.Replace("\n", "").Replace("\r", "");
+                if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
+                bool changed = m_Text != value;
+                m_Text = value;
+                UpdateLabel();
+                if (changed) onValueChanged.Invoke(m_Text);
             }
-            if (m_CharacterLimit > 0 && value.Length > m_CharacterLimit) value = value.Substring(0, m_CharacterLimit);
-            if (m_Text == value) { UpdateLabel(); return; }
-            m_Text = value;
-            UpdateLabel();
-            if (sendCallback) onValueChanged.Invoke(m_Text);
         }
 
-        private void UpdateLabel()
-        {
-            if (placeholder) placeholder.enabled = m_Text.Length == 0;
-            if (m_TextComponent) m_TextComponent.text = contentType == ContentType.Password || contentType == ContentType.Pin ? new string('*', m_Text.Length) : m_Text;
-        }
+        private void UpdateLabel() { if (m_TextComponent) m_TextComponent.text = m_Text; }
 
-        public void ActivateInputField() { if (!isActiveAndEnabled || readOnly) return; isFocused = true; }
+        public void ActivateInputField() { if (isActiveAndEnabled) isFocused = true; }
 
         public void DeactivateInputField()
         {
@@ -281,7 +251,6 @@ namespace UnityEngine.UI
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
         public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
-        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable() && !isFocused) ActivateInputField(); else if (isFocused) { onSubmit.Invoke(m_Text); DeactivateInputField(); } }
         protected override void OnDisable() { DeactivateInputField(); base.OnDisable(); }
 
         /// <summary>The player's `type NAME TEXT` on a field: focus it, set the text, end the edit.</summary>
@@ -311,10 +280,6 @@ namespace UnityEngine.UI
         [Serializable]
         public class OptionData
         {
-            public OptionData() { }
-            public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
             public string text { get; set; }
             public Sprite image { get; set; }
         }

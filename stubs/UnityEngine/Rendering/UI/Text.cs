@@ -12,7 +12,6 @@ namespace UnityEngine
 {
     public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
     public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum TextAlignment { Left = 0, Center = 1, Right = 2 }
     public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
     public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
 
@@ -26,22 +25,15 @@ namespace UnityEngine
         public Vector2 uvBottomLeft, uvBottomRight, uvTopRight, uvTopLeft;
     }
 
-    public partial struct UICharInfo { public Vector2 cursorPos; public float charWidth; }
-    public partial struct UILineInfo { public int startCharIdx; public int height; public float topY; public float leading; }
-
     public partial class Font
     {
-        public static event Action<Font> textureRebuilt;
         private Material m_Material;
         public Material material { get => m_Material ??= new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" }; set => m_Material = value; }
-        public string[] fontNames { get; set; } = new string[0];
         public bool dynamic => true;
         public int fontSize => 16;
-        public int ascent => 15;
         public int lineHeight => 18;
 
         public bool HasCharacter(char c) => true;
-        public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal) { }
 
         /// <summary>A glyph of the estimate: its advance and its own cell in a virtual 256x256 atlas.</summary>
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal)
@@ -58,8 +50,6 @@ namespace UnityEngine
             };
             return true;
         }
-
-        internal static void RaiseTextureRebuilt(Font font) => textureRebuilt?.Invoke(font);
     }
 
     public partial struct TextGenerationSettings
@@ -72,16 +62,13 @@ namespace UnityEngine
         public float scaleFactor;
         public FontStyle fontStyle;
         public TextAnchor textAnchor;
-        public bool alignByGeometry;
         public bool resizeTextForBestFit;
         public int resizeTextMinSize;
         public int resizeTextMaxSize;
-        public bool updateBounds;
         public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
         public Vector2 generationExtents;
         public Vector2 pivot;
-        public bool generateOutOfBounds;
     }
 
     /// <summary>Lays text out in lines with the estimated advances and emits four vertices for each visible glyph.</summary>
@@ -89,26 +76,9 @@ namespace UnityEngine
     {
         static readonly Regex RichTag = new Regex(@"</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.Compiled);
         readonly List<UIVertex> m_Verts = new List<UIVertex>();
-        readonly List<UICharInfo> m_Characters = new List<UICharInfo>();
-        readonly List<UILineInfo> m_Lines = new List<UILineInfo>();
-
-        public TextGenerator() { }
-        public TextGenerator(int initialCapacity) { }
-
         public IList<UIVertex> verts => m_Verts;
-        public IList<UICharInfo> characters => m_Characters;
-        public IList<UILineInfo> lines => m_Lines;
         public Rect rectExtents { get; private set; }
-        public int vertexCount => m_Verts.Count;
-        public int characterCount => m_Characters.Count;
-        public int characterCountVisible => m_Verts.Count / 4;
-        public int lineCount => m_Lines.Count;
         public int fontSizeUsedForBestFit { get; private set; }
-
-        public UIVertex[] GetVerticesArray() => m_Verts.ToArray();
-        public UICharInfo[] GetCharactersArray() => m_Characters.ToArray();
-        public UILineInfo[] GetLinesArray() => m_Lines.ToArray();
-        public void Invalidate() { m_Verts.Clear(); m_Characters.Clear(); m_Lines.Clear(); rectExtents = default; }
 
         internal static float Advance(char c, float px)
         {
@@ -121,7 +91,6 @@ namespace UnityEngine
         {
             settings.horizontalOverflow = HorizontalWrapMode.Overflow;
             settings.verticalOverflow = VerticalWrapMode.Overflow;
-            settings.updateBounds = true;
             Populate(str, settings);
             return rectExtents.width;
         }
@@ -129,7 +98,6 @@ namespace UnityEngine
         public float GetPreferredHeight(string str, TextGenerationSettings settings)
         {
             settings.verticalOverflow = VerticalWrapMode.Overflow;
-            settings.updateBounds = true;
             Populate(str, settings);
             return rectExtents.height;
         }
@@ -143,7 +111,8 @@ namespace UnityEngine
 
         public bool Populate(string str, TextGenerationSettings settings)
         {
-            Invalidate();
+            m_Verts.Clear();
+            rectExtents = default;
             fontSizeUsedForBestFit = settings.fontSize;
             if (settings.font == null) return false;
             string plain = settings.richText ? RichTag.Replace(str ?? "", "") : (str ?? "");
@@ -180,17 +149,13 @@ namespace UnityEngine
             float left = -settings.pivot.x * W, top = (1f - settings.pivot.y) * H - (H - height) * vAlign;
             rectExtents = new Rect(left + (W - width) * hAlign, top - height, width, height);
             Color32 color = settings.color;
-            int charIndex = 0;
             for (int l = 0; l < lines.Count; l++)
             {
                 float y = top - l * lineHeight;
                 float x = left + (W - LineWidth(lines[l], px)) * hAlign;
-                m_Lines.Add(new UILineInfo { startCharIdx = charIndex, height = Mathf.RoundToInt(px * 1.15f), topY = y, leading = lineHeight - px * 1.15f });
                 foreach (char c in lines[l])
                 {
                     float adv = Advance(c, px);
-                    m_Characters.Add(new UICharInfo { cursorPos = new Vector2(x, y), charWidth = adv });
-                    charIndex++;
                     if (!char.IsWhiteSpace(c))
                     {
                         settings.font.GetCharacterInfo(c, out var info, Mathf.RoundToInt(px), settings.fontStyle);
@@ -202,7 +167,6 @@ namespace UnityEngine
                     }
                     x += adv;
                 }
-                charIndex++;
             }
             return true;
         }
@@ -278,13 +242,8 @@ namespace UnityEngine
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
-        public float offsetZ { get; set; }
-        public TextAlignment alignment { get; set; }
         public TextAnchor anchor { get; set; }
         public float characterSize { get; set; } = 1f;
-        public float lineSpacing { get; set; } = 1f;
-        public float tabSize { get; set; } = 4f;
-        public bool richText { get; set; } = true;
         public Color color { get; set; } = Color.white;
     }
 }
@@ -309,7 +268,7 @@ namespace UnityEngine.UI
         private Font m_Font;
         private int m_FontSize = 14, m_MinSize = 10, m_MaxSize = 40;
         private FontStyle m_FontStyle;
-        private bool m_BestFit, m_RichText = true, m_AlignByGeometry;
+        private bool m_BestFit, m_RichText = true;
         private TextAnchor m_Alignment = TextAnchor.UpperLeft;
         private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
@@ -332,7 +291,6 @@ namespace UnityEngine.UI
         public int resizeTextMinSize { get => m_MinSize; set { if (m_MinSize == value) return; m_MinSize = value; Changed(); } }
         public int resizeTextMaxSize { get => m_MaxSize; set { if (m_MaxSize == value) return; m_MaxSize = value; Changed(); } }
         public TextAnchor alignment { get => m_Alignment; set { if (m_Alignment == value) return; m_Alignment = value; Changed(); } }
-        public bool alignByGeometry { get => m_AlignByGeometry; set { m_AlignByGeometry = value; SetVerticesDirty(); } }
         public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set { if (m_HorizontalOverflow == value) return; m_HorizontalOverflow = value; Changed(); } }
         public VerticalWrapMode verticalOverflow { get => m_VerticalOverflow; set { if (m_VerticalOverflow == value) return; m_VerticalOverflow = value; Changed(); } }
         public float lineSpacing { get => m_LineSpacing; set { if (m_LineSpacing == value) return; m_LineSpacing = value; Changed(); } }
@@ -358,7 +316,6 @@ namespace UnityEngine.UI
                 resizeTextMinSize = m_MinSize,
                 resizeTextMaxSize = m_MaxSize,
                 textAnchor = m_Alignment,
-                alignByGeometry = m_AlignByGeometry,
                 scaleFactor = pixelsPerUnit,
                 color = color,
                 font = font,
@@ -367,13 +324,10 @@ namespace UnityEngine.UI
                 lineSpacing = m_LineSpacing,
                 fontStyle = m_FontStyle,
                 resizeTextForBestFit = m_BestFit,
-                updateBounds = false,
                 horizontalOverflow = m_HorizontalOverflow,
                 verticalOverflow = m_VerticalOverflow,
             };
         }
-
-        public static Vector2 GetTextAnchorPivot(TextAnchor anchor) => new Vector2((int)anchor % 3 * 0.5f, 1f - (int)anchor / 3 * 0.5f);
 
         protected override void OnPopulateMesh(VertexHelper toFill)
         {
@@ -411,7 +365,5 @@ namespace UnityEngine.UI
         public virtual float preferredHeight => cachedTextGeneratorForLayout.GetPreferredHeight(m_Text, GetGenerationSettings(new Vector2(GetPixelAdjustedRect().size.x, 0f))) / pixelsPerUnit;
         public virtual float flexibleHeight => -1f;
         public virtual int layoutPriority => 0;
-
-        public override string ToString() => text;
     }
 }
