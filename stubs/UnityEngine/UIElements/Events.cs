@@ -103,14 +103,16 @@ namespace UnityEngine.UIElements
         public bool tricklesDown { get; protected set; } = true;
         public bool isPropagationStopped { get; private set; }
         public bool isImmediatePropagationStopped { get; private set; }
+        public bool isDefaultPrevented { get; private set; }
         internal virtual bool reachesDisabled => true;
+        public void PreventDefault() => isDefaultPrevented = true;
         public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
         protected virtual void Init()
         {
             timestamp = Scheduler.Now;
             target = null; currentTarget = null; propagationPhase = PropagationPhase.None;
-            isPropagationStopped = isImmediatePropagationStopped = false;
+            isPropagationStopped = isImmediatePropagationStopped = isDefaultPrevented = false;
         }
         public virtual void Dispose() { }
     }

@@ -272,7 +272,8 @@ namespace UnityEngine.UIElements
 
         /// <summary>`click NAME|TEXT`: presses and releases the pointer on the first visible element
         /// with that name or text, whose nearest enabled clickable element (itself or an ancestor)
-        /// gets PointerDown, PointerUp (to the capturing element, if any) and ClickEvent.</summary>
+        /// gets PointerDown (and MouseDown), PointerUp (to the capturing element, if any) and ClickEvent;
+        /// the focus moves to the nearest focusable element under the pointer.</summary>
         static bool Click(string what)
         {
             foreach (var e in Visible())
@@ -289,8 +290,10 @@ namespace UnityEngine.UIElements
                 for (var f = target; f != null && focused == null; f = f.hierarchy.parent) if (f.focusable && f.canGrabFocus) focused = f;
                 focus.SwitchFocus(focused);
                 int id = PointerId.mousePointerId;
-                using (var down = PointerDownEvent.GetPooled(at, id, 0, 1)) target.SendEvent(down);
-                using (var down = new MouseDownEvent { mousePosition = at, pressedButtons = 1 }) target.SendEvent(down);
+                bool prevented;
+                using (var down = PointerDownEvent.GetPooled(at, id, 0, 1)) { target.SendEvent(down); prevented = down.isDefaultPrevented; }
+                // As in Unity, a pointer press whose default is prevented sends no mouse press.
+                if (!prevented) using (var down = new MouseDownEvent { mousePosition = at, pressedButtons = 1 }) target.SendEvent(down);
                 var receiver = PointerCaptureHelper.captures.TryGetValue(id, out var captured) ? captured : target;
                 using (var up = PointerUpEvent.GetPooled(at, id, 0, 0)) receiver.SendEvent(up);
                 PointerCaptureHelper.ReleasePointer(id);

@@ -65,6 +65,7 @@ namespace UnityEngine.UIElements
     internal static class Uxml
     {
         static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
+        static List<Type> elementTypes;
 
         internal static VisualTreeAsset Read(string text, string path)
         {
@@ -142,7 +143,8 @@ namespace UnityEngine.UIElements
             var key = tag.NamespaceName + "|" + tag.LocalName;
             if (types.TryGetValue(key, out var found)) return found;
             var full = tag.NamespaceName == "" ? tag.LocalName : tag.NamespaceName + "." + tag.LocalName;
-            var all = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+            var all = elementTypes ??= AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !a.FullName.StartsWith("System") && !a.FullName.StartsWith("Microsoft"))
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
                 .Where(t => typeof(VisualElement).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
             found = all.FirstOrDefault(t => t.FullName == full)
                 ?? all.FirstOrDefault(t => t.GetCustomAttribute<UxmlElementAttribute>()?.name == tag.LocalName)
