@@ -85,25 +85,25 @@ namespace BrineTix.UI
             float wo = tr + Gap;
             float ws = wo + Inner;
 
-            Fill(p, w, h, 0f, Vertical(h, new[] { 0f, 1f }, new[]
+            Fill(p, w, h, 0f, Vertical(h, new[] { 0f, 1f }, new Color[]
             {
                 (Color)new Color32(4, 12, 18, 230), new Color32(4, 12, 18, 230),
             }));
 
-            Fill(p, w, h, tl, Vertical(h, new[] { 0f, 0.12f, 0.5f, 0.88f, 1f }, new[]
+            Fill(p, w, h, tl, Vertical(h, new[] { 0f, 0.12f, 0.5f, 0.88f, 1f }, new Color[]
             {
                 (Color)new Color32(236, 226, 196, 255), new Color32(214, 196, 150, 255),
                 new Color32(132, 104, 62, 255), new Color32(190, 168, 122, 255),
                 new Color32(212, 194, 150, 255),
             }));
 
-            Fill(p, w, h, tr, Vertical(h, new[] { 0f, 0.5f, 1f }, new[]
+            Fill(p, w, h, tr, Vertical(h, new[] { 0f, 0.5f, 1f }, new Color[]
             {
                 (Color)new Color32(98, 78, 42, 255), new Color32(88, 70, 38, 255),
                 new Color32(66, 50, 20, 255),
             }));
 
-            Fill(p, w, h, wo, Vertical(h, new[] { 0f, 0.5f, 1f }, new[]
+            Fill(p, w, h, wo, Vertical(h, new[] { 0f, 0.5f, 1f }, new Color[]
             {
                 (Color)new Color32(152, 130, 90, 255), new Color32(114, 94, 60, 255),
                 new Color32(118, 100, 66, 255),
