@@ -81,7 +81,6 @@ namespace UnityEngine.UI
         private Vector4 m_RaycastPadding;
         private RectTransform m_RectTransform;
         private CanvasRenderer m_CanvasRenderer;
-        private Canvas m_Canvas;
         private bool m_VertsDirty, m_MaterialDirty;
         protected bool useLegacyMeshGeneration { get; set; } = true;
 
@@ -98,7 +97,7 @@ namespace UnityEngine.UI
                 return m_CanvasRenderer;
             }
         }
-        public Canvas canvas => m_Canvas ? m_Canvas : (m_Canvas = GetComponentInParent<Canvas>());
+        public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual Material material { get => m_Material ? m_Material : defaultGraphicMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
         public virtual Texture mainTexture => s_WhiteTexture ??= Texture2D.whiteTexture;
         protected static Mesh workerMesh => s_Mesh ??= new Mesh { name = "Shared UI Mesh", hideFlags = HideFlags.HideAndDontSave };
@@ -157,7 +156,6 @@ namespace UnityEngine.UI
         protected override void OnEnable()
         {
             base.OnEnable();
-            m_Canvas = null;
             SetAllDirty();
         }
 
@@ -168,9 +166,6 @@ namespace UnityEngine.UI
             base.OnDisable();
         }
 
-        protected override void OnRectTransformDimensionsChange() => SetVerticesDirty();
-        protected override void OnTransformParentChanged() { m_Canvas = null; SetAllDirty(); }
-        protected virtual void OnCanvasHierarchyChanged() => m_Canvas = null;
 
         /// <summary>Unity's test: the graphic and every ICanvasRaycastFilter above it (canvas groups, masks) accept the point.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)

@@ -91,7 +91,6 @@ namespace UnityEngine.UI
         protected override void Awake() { base.Awake(); if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
         protected override void OnEnable() { base.OnEnable(); if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); DoStateTransition(currentSelectionState, true); }
         protected override void OnDisable() { isPointerInside = isPointerDown = hasSelection = false; DoStateTransition(SelectionState.Normal, true); base.OnDisable(); }
-        protected override void OnCanvasGroupChanged() => OnSetProperty();
 
         protected virtual void DoStateTransition(SelectionState state, bool instant)
         {
