@@ -212,9 +212,12 @@ namespace UnityEngine
         {
             var system = EventSystem.current;
             var data = new PointerEventData(system) { pointerId = PointerInputModule.kMouseLeftId, eligibleForClick = true, clickCount = 1, clickTime = Time.unscaledTime };
-            var corners = new Vector3[4];
-            ((RectTransform)go.transform).GetWorldCorners(corners);
-            data.position = data.pressPosition = (corners[0] + corners[2]) / 2f;
+            if (go.transform is RectTransform rt)
+            {
+                var corners = new Vector3[4];
+                rt.GetWorldCorners(corners);
+                data.position = data.pressPosition = (corners[0] + corners[2]) / 2f;
+            }
             data.pointerPress = data.pointerClick = data.rawPointerPress = go;
             ExecuteEvents.Execute(go, data, ExecuteEvents.pointerClickHandler);
         }
