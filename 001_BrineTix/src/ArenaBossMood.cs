@@ -66,7 +66,7 @@ namespace BrineTix
             // BossAlive reports this eligibility, not the raw flag. The mood needs a lighting
             // profile or arena reactions that ask for it, and the pulse setting must not be Off.
             bool eligible = bossAlive && ((lighting && lighting.bossMood) || ArenaReactions.WantsBossMood)
-                            && GraphicsQuality.RiftPulse != ArenaLighting.FrameRate.Off;
+                            && GraphicsQuality.RiftPulse != GraphicsQuality.RiftPulseOff;
             if (eligible != BossAlive)
             {
                 BossAlive = eligible;

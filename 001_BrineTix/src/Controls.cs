@@ -38,15 +38,15 @@ public static class Controls {
       case HotkeyAction.Pause:         return KeyCode.P;
       case HotkeyAction.SpeedUp:       return KeyCode.Equals;
       case HotkeyAction.SpeedDown:     return KeyCode.Minus;
-      // Hero actions follow PlayerFirst in the enum: PlayerFirst maps to "1", and PlayerFirst + 2
+      // Hero actions follow Player1 in the enum: Player1 maps to "1", and Player1 + 2
       // maps to "3".
-      default:                         return (KeyCode)(KeyCode.Alpha1 + ((int)action - (int)HotkeyAction.PlayerFirst));
+      default:                         return (KeyCode)(KeyCode.Alpha1 + ((int)action - (int)HotkeyAction.Player1));
     }
   }
 
   // -1 for non-hero actions; 0 and up for the hero actions.
   public static int PlayerIndex(HotkeyAction action) =>
-    action >= HotkeyAction.PlayerFirst ? (int)action - (int)HotkeyAction.PlayerFirst : -1;
+    action >= HotkeyAction.Player1 ? (int)action - (int)HotkeyAction.Player1 : -1;
 
   static readonly Dictionary<HotkeyAction, KeyCode> cache = new();
   // The defaults are cached too, so PlayerPrefs is read once per action.

@@ -41,7 +41,7 @@ public sealed class ElionRootsVisual : MonoBehaviour {
         float boost = 1f + 0.6f * Mathf.Exp(-age * 9f);
         // The glow circle: emerald at the feet with a soft brighter core.
         rune.Ring(feet + Vector3.up * 0.05f, 0.62f, 0.24f, RunePairs,
-            u => UltFx.A(Color.Lerp(tint, Color.white, 0.15f * boost), (alpha * Mathf.Min(1f, 0.8f * boost))), spin: age * 0.8f);
+            u => UltFx.A(Color.Lerp(tint, Color.white, 0.15f * boost), (alpha * Mathf.Min(1f, 0.8f * boost))), startAngle: age * 0.8f);
         rune.Apply();
         // The six leaves of light turning slowly around the wearer (leaf shape: a lens pointed along the rotation).
         for (int i = 0; i < Glyphs; i++) {

@@ -44,6 +44,14 @@ namespace BrineTix
         static bool QuestRowIsTall(QuestDeltaInfo q)
             => RiftText.Content("quest." + q.id, "title", q.title).Length > 32;
 
+        /// <summary>A click on the result's empty space plays the guardian column to its end at once.</summary>
+        private void ResultSkip()
+        {
+            if (!guardianAnimator) return;
+            guardianAnimStart = Time.unscaledTime - guardianAnimator.Length;
+            guardianAnimator.Apply();
+        }
+
         private string GuardianReasonText(GuardianXpResult g)
         {
             switch (g.reason)
@@ -102,7 +110,7 @@ namespace BrineTix
                 }
                 // Unscaled time keeps the animation running when the time scale is changed or
                 // zero.
-                anim.Since = () => Time.unscaledTime - guardianAnimStart;
+                anim.Since = () => guardianAnimStart;
             }
             var g = block?.guardianXp;
             if (live)
@@ -226,7 +234,7 @@ namespace BrineTix
                             {
                                 // The flag makes the level-up sound play once per card, even
                                 // though the step runs every frame past p = 0.12.
-                                if (!sounded) { Sound.Play(Sound.Activation); sounded = true; }
+                                if (!sounded) { GameAudio.Play("ui_activation"); sounded = true; }
                             }
                         });
                         if (!last) anim.Add(start + 1.2f, 0, p =>

@@ -82,10 +82,10 @@ namespace BrineTix {
         var skill = SkillPresentation.Get(def, SkillSlot.Ultimate);
         // The charge bar appears only once the hero's stars reach the ultimate's unlock level.
         var charged = skill != null && hero.stars >= SkillPresentation.UnlockStars(def, SkillSlot.Ultimate);
-        var chargeWidth = Mathf.Max(12, ultimateChargeSize.x), chargeHeight = Mathf.Max(2, ultimateChargeSize.y);
+        float chargeWidth = Mathf.Max(12, ultimateChargeSize.x), chargeHeight = Mathf.Max(2, ultimateChargeSize.y);
         // With ultimateChargeSize (40, 3) and a charged hero: width = max(9 + 3 × step, 44),
         // height = 22 + 3 + 5 = 30.
-        var width = Mathf.Max(9 + TutorialPlateTextMinSize * count, charged ? chargeWidth + 4 : 0), height = 22 + (charged ? chargeHeight + 5 : 0);
+        float width = Mathf.Max(9 + TutorialPlateTextMinSize * count, charged ? chargeWidth + 4 : 0), height = 22 + (charged ? chargeHeight + 5 : 0);
         badge.rect.sizeDelta = new Vector2(width, height);
         // Stars are centred. Since width ≥ step × count + 9, the left margin is at least 4.5.
         for (var starIndex = 0; starIndex < 4; starIndex++) {
@@ -264,7 +264,7 @@ namespace BrineTix {
         if (world) world.gameObject.SetActive(false);
         if (homeBackdrop) homeBackdrop.SetActive(false);
         if (!mainScreen) {
-          mainScreen = PhoneLayout.Spawn(Resources.Load<GameObject>("UI/Toolkit/Home/HomeScreen"), transform).GetComponent<BrineTix.UI.HomeScreenController>();
+          mainScreen = BrineTix.UI.PhoneLayout.Spawn(Resources.Load<GameObject>("UI/Toolkit/Home/HomeScreen"), transform).GetComponent<BrineTix.UI.HomeScreenController>();
           mainScreen.Initialize(account,
             (index, ai, difficulty, count) => { mapIndex = index; trainingWithAI = ai; trainingBotDifficulty = difficulty; trainingPlayerCount = count; Training(); }, OpenHomeCodex, OpenHomeEmail, () => { ClearSearchPenalty(); entryGate = true; BuildHome(); }, LeavePrivateLobby, QueueMatch, CancelQueue, SkinPortrait, SkinActor);
           mainScreen.AccountDeleted += OnAccountDeleted; mainScreen.CancelGroupSearch = CancelGroupSearch;
@@ -288,7 +288,7 @@ namespace BrineTix {
       home = true; HideMainScreen();
       if (!loginScreen || !loginScreen.gameObject.activeSelf) {
         ApplyPresentation(); ClearUI(); if (world) world.gameObject.SetActive(false); if (homeBackdrop) homeBackdrop.SetActive(false);
-        if (!loginScreen) loginScreen = PhoneLayout.Spawn(Resources.Load<GameObject>("UI/Toolkit/Login/LoginScreen"), transform).GetComponent<BrineTix.UI.LoginScreenController>();
+        if (!loginScreen) loginScreen = BrineTix.UI.PhoneLayout.Spawn(Resources.Load<GameObject>("UI/Toolkit/Login/LoginScreen"), transform).GetComponent<BrineTix.UI.LoginScreenController>();
         else loginScreen.gameObject.SetActive(true);
         loginScreen.Initialize(account, EnterMainMenu);
       }

@@ -357,8 +357,8 @@ namespace BrineTix
 
         void UpdatePlayerRowHint(PlayerRow row, int index)
         {
-            HotkeyAction action = HotkeyAction.Seat1 + index;
-            // Only the first eight rows have seat hotkeys; Seat1 + index relies on the seat
+            HotkeyAction action = HotkeyAction.Player1 + index;
+            // Only the first eight rows have seat hotkeys; Player1 + index relies on the seat
             // actions being consecutive.
             bool shown = index < 8 && Controls.HintsShown && Controls.Get(action) != KeyCode.None;
             string caption = shown ? Controls.Caption(action) : "";

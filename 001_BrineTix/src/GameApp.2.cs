@@ -48,7 +48,7 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
     bool selected = bookMarkKind == 0 && i == bookAllianceRace;
     Color emblem = WorldArt.RaceColor(i);
     var tile = BookButton("Book alliance " + i, list, 0, 70 + i * 108, listW, EmoteBubbleSize, selected ? Color.Lerp(BookLine, emblem, 0.6f) : BookLine,
-      () => SelectBookAlliance(race), edge: 8);
+      () => SelectBookAlliance(race), radius: 8);
     if (selected) {
       var face = tile.GetComponent<HeroCardSurface>();
       face.top = face.bottom = Color.Lerp(BookPanel, emblem, 0.13f); face.stroke = 1.5f;
@@ -140,7 +140,7 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   for (int i = 0; i < heroes.Length; i++) {
     var hero = heroes[i];
     var card = BookButton("Book alliance hero " + hero.id, pg, i % 4 * (allianceCardW + 12f), 448 + i / 4 * 136, allianceCardW, PlayerRowHeight, BookLine,
-      () => { bookHero = hero.id; bookRaces.Clear(); bookRaces.Add(hero.race); bookStars = 1; bookHeroScroll = bookInfoScroll = 1; bookTab = 0; RenderHeroBook(); }, edge: 8);
+      () => { bookHero = hero.id; bookRaces.Clear(); bookRaces.Add(hero.race); bookStars = 1; bookHeroScroll = bookInfoScroll = 1; bookTab = 0; RenderHeroBook(); }, radius: 8);
     // The portrait is capped at 96 or 40% of the card width, whichever is smaller.
     float dim = Mathf.Min(96f, allianceCardW * 0.4f), textX = dim + 8f;
     var frame = CardRect("Book alliance portrait bounds " + hero.id, card.transform, 3f, (PlayerRowHeight - dim) * 0.5f, dim, dim);

@@ -411,7 +411,7 @@ public sealed partial class GameApp : MonoBehaviour {
             if (serif && !created.GetComponentInParent<Button>()) LocalizedUGUIFont.SetRole(created, RiftFontRole.Heading);
             created.verticalOverflow = VerticalWrapMode.Overflow; return created;
         }
-        private void ResultTitle(Transform parent, string title, float y, float width, int size) {
+        private void ResultTitle(Transform parent, string title, float y, float width = ResultWindowWidth, int size = 52) {
             Text text = ResultText(parent, title, ResultRowsTail, y, width - 80, size + 36, size, Color.white, true);
             text.gameObject.AddComponent<ResultGoldText>();
             Shadow shadow = text.gameObject.AddComponent<Shadow>(); shadow.effectColor = new Color(.08f, .025f, 0, LootFlightSeconds); shadow.effectDistance = new Vector2(0, -2);

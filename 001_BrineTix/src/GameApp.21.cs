@@ -158,7 +158,7 @@ namespace BrineTix
                     // so it never matches.
                     bool riftRow = rewardRow++ == riftCoinRow;
                     var rewardValue = ResultText(window, value, riftRow ? 460 : 700, rowY, riftRow ? 520 : 280, 30, 21,
-                        colour, alignment: TextAnchor.MiddleRight);
+                        colour, align: TextAnchor.MiddleRight);
                     if (riftRow)
                     {
                         rewardValue.name = "Result rift coins";

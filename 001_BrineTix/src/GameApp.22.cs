@@ -170,7 +170,7 @@ namespace BrineTix
             // and restored at the end if its badge was rebuilt.
             string preservedBadge = guildTipBadge, preservedTip = guildTip;
             guildBadges.Clear();
-            RectTransform root = Modal("", "", modal: true);
+            RectTransform root = Modal("", "", custom: true);
             tavernOpen = true; inventoryOpen = false; selected = -1; openAlliance = -1;
             var window = HudBox("Tavern window", root, 140, 38, 1320, 824, new Color(.018f, .035f, .06f));
             TavernFrame("Tavern outer frame", window, 0f, 0f, 1320f, 824f, Gold);

@@ -465,8 +465,10 @@ namespace BrineTix
                 return;
             }
             if (linkLostSince < 0) linkLostSince = now;
-            // A reconnect already scheduled, after a local link error, is left to Update.
-            if (nextReconnect > 0 || silence < (resumePending ? ResumeRetrySeconds : LinkSilenceSeconds)) return;
+            // A reconnect already asked for, after a local link error or a silence noticed a
+            // frame ago, is left to Update.
+            if (linkSilent || nextReconnect > 0
+                || silence < (resumePending ? ResumeRetrySeconds : LinkSilenceSeconds)) return;
             linkSilent = true;
             nextReconnect = now;
         }

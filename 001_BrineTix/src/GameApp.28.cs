@@ -475,7 +475,7 @@ namespace BrineTix
         }
         private RectTransform Box(Transform parent, float x, float y, float w, float h, Color color, string name = "Panel")
         {
-            var rt = Rect(name, parent, x, y, w, h);
+            var rt = LayoutRect(name, parent, x, y, w, h);
             rt.gameObject.AddComponent<Image>().color = color;
             return rt;
         }

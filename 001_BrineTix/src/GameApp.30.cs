@@ -230,8 +230,8 @@ public sealed partial class GameApp : MonoBehaviour
     /// version from the start.
     /// </summary>
     SavedCamera savedCamera = new SavedCamera { version = 2 };
-    readonly Dictionary<int, (Color, bool, float)> stopSources = new Dictionary<int, (Color, bool, float)>();
-    readonly Dictionary<int, (Func<bool>, float)> markHolds = new Dictionary<int, (Func<bool>, float)>();
+    readonly Dictionary<int, (Color color, bool roots, float born)> stopSources = new Dictionary<int, (Color color, bool roots, float born)>();
+    readonly Dictionary<int, (Func<bool> landed, float until)> markHolds = new Dictionary<int, (Func<bool> landed, float until)>();
     sealed class BossBadge
     {
         public RectTransform rect; public Image fill;

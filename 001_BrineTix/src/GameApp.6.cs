@@ -171,7 +171,7 @@ namespace BrineTix
             HudText(section, hint, ResultRowsTop, 12f, 818f, 32f, WaveClockMinFont, White,
                 TextAnchor.MiddleRight);
             CardDivider(section, "Section divider", 18f, EmoteStripCells, 1280f, 1f);
-            var viewport = HudBox(name + " viewport", section, EmoteStripCells, 64f, 1212f, height - 76f);
+            var viewport = HudBox(name + " viewport", section, EmoteStripCells, 64f, 1212f, height - 76f, Color.clear);
             viewport.gameObject.AddComponent<RectMask2D>();
             var scroll = viewport.gameObject.AddComponent<ScrollRect>();
             scroll.viewport = viewport;

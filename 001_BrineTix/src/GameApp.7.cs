@@ -147,7 +147,7 @@ namespace BrineTix
             var reserved = backpackSelectedOrder >= 0 ? ViewedPlayer.OrderFor(backpackSelectedOrder) : null;
             // A reservation only counts when it equips this same item from the inventory. Unequip
             // orders, other sources and a different item are treated as no reservation.
-            if (reserved != null && (reserved.unequip || reserved.source != ItemOrder.Inventory ||
+            if (reserved != null && (reserved.unequip || reserved.source != 0 ||
                 reserved.item != backpackSelectedItem))
                 reserved = null;
             var reservedHero = reserved == null ? null : ViewedPlayer.heroes.Find(h => h.uid == reserved.uid);
@@ -361,9 +361,9 @@ namespace BrineTix
                                     if (actors.TryGetValue(fx.target, out var hurt))
                                         HeldBurstVisual.Begin(hurt, color, false, accent);
                                     break;
-                                case "vespa": VespaPlagueShotVisual.Begin(actor, color); break;
+                                case "vespa": actors.TryGetValue(fx.target, out var sick); VespaPlagueShotVisual.Begin(actor, sick, WorldArt.V(fx.to, .15f), (Catalog.Hero(hero.id).attack?.radius ?? .5f) * 1.25f, false, color); break;
                                 // A default accent falls back to the main colour.
-                                case "nox": NoxReapVisual.Begin(actor, NoxReapShotTravelSeconds, accent != default ? accent : color); break;
+                                case "nox": actors.TryGetValue(fx.target, out var reaped); NoxReapVisual.Begin(actor, reaped, WorldArt.V(fx.to, .45f), false, accent != default ? accent : color); break;
                             }
                         });
                     }

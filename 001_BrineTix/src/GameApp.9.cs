@@ -216,7 +216,7 @@ namespace BrineTix
             ResultTitle(panel, RiftText.Get("battle.damage.title"), 18f, ResultWindowWidth);
             ResultRule(panel, 103f, ResultRowsTop);
             var close = BattleClose("Close damage", panel, 1048f, 24f, EmoteCell, CloseDamage);
-            TouchArea(close);
+            TouchArea(close, 88f, 76f);
             ResultText(panel, RiftText.Get("battle.damage.explanation"), 60f, 121f, 1000f,
                 ResultRowStep, TutorialPlateTextMinSize, Muted, false, TextAnchor.MiddleCenter);
             damageUnavailableLabel = ResultText(panel, RiftText.Get("battle.damage.unsupported"),
@@ -337,17 +337,19 @@ namespace BrineTix
                 ? RiftText.Get("battle.damage.wave_number", clearedWave)
                 : RiftText.Get("battle.damage.wave");
             var rows = DamageStats.Rows(player, damageWholeMatch).ToList();
+            // A row's amount is its whole-match total or its damage in the shown wave.
+            double Amount(DamageRecord record) => damageWholeMatch ? record.total : record.wave;
             // Position sorts by uid. Amount ties are always broken by uid ascending, whatever the
             // direction, so equal rows keep a fixed order between refreshes.
             if (damageSortPosition)
                 rows = (damageSortAscending ? rows.OrderBy(x => x.uid)
                     : rows.OrderByDescending(x => x.uid))
                     .ThenBy(x => x.uid).ToList();
-            else rows = (damageSortAscending ? rows.OrderBy(x => x.damage)
-                : rows.OrderByDescending(x => x.damage)).ThenBy(x => x.uid).ToList();
+            else rows = (damageSortAscending ? rows.OrderBy(x => Amount(x))
+                : rows.OrderByDescending(x => Amount(x))).ThenBy(x => x.uid).ToList();
             // The total covers every row, not just the current page.
             damageTotalLabel.text = RiftText.Get("battle.damage.total",
-                rows.Sum(x => x.damage).ToString("N0", RiftText.Culture));
+                rows.Sum(x => Amount(x)).ToString("N0", RiftText.Culture));
             damageScopeLabel.text = damageWholeMatch
                 ? RiftText.Get("battle.damage.since_start")
                 : RiftText.Get("battle.damage.wave_number", clearedWave)
@@ -416,7 +418,7 @@ namespace BrineTix
                     : unit == null ? RiftText.Get("battle.damage.outside_squad")
                     : unit.bench ? RiftText.Get("battle.damage.bench_slot", unit.slot + 1)
                     : FieldPlaceText(unit.slot);
-                row.amount.text = record.damage.ToString("N0", RiftText.Culture);
+                row.amount.text = Amount(record).ToString("N0", RiftText.Culture);
                 row.amount.name = "Damage amount " + record.uid;
             }
             damagePageLabel.text = (damagePage + 1) + " / " + pageCount;

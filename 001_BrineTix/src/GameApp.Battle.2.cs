@@ -492,7 +492,7 @@ namespace BrineTix
             modal = scrim.gameObject; settingsOpen = true;
             EnsureSettingsOverlay();
             var place = IsTraining ? BrineTix.UI.SettingsPlace.Training
-                : BrineTix.UI.SettingsPlace.Battle;
+                : BrineTix.UI.SettingsPlace.OnlineMatch;
             if (opening) settingsOverlay.Open(place);
             else settingsOverlay.Window.SetPlace(place);
         }

@@ -1479,7 +1479,7 @@ namespace BrineTix
                 }
                 if (spec.inclined == null || !spec.inclined.texture) continue;
                 // Each side is at least 0.05, so a zero size still builds a rect.
-                var halfX = Mathf.Max(0.05f, spec.size.x) * 0.5f, halfZ = Mathf.Max(0.05f, spec.size.y) * 0.5f;
+                float halfX = Mathf.Max(0.05f, spec.size.x) * 0.5f, halfZ = Mathf.Max(0.05f, spec.size.y) * 0.5f;
                 PaintedPile.BuildRect(holder, name, spec.centre.x - halfX, spec.centre.x + halfX,
                     spec.centre.z - halfZ, spec.centre.z + halfZ, spec.centre.y, spec.inclined,
                     spec.top != null && spec.top.texture ? spec.top : null);

@@ -47,14 +47,14 @@ namespace BrineTix
             // The 0.4 floor keeps puff, eye and rim sizes visible when visualHeight is zero or
             // tiny.
             v.height = Mathf.Max(0.4f, actor.visualHeight);
-            v.smoke = UltFx.Object("Shadow smoke", actor.transform).Quads(Puffs, 11f).Over();
-            v.eyes = UltFx.Object("Shadow eyes", actor.transform).Quads(2);
+            v.smoke = FxMesh.Quads(UltFx.Object("Shadow smoke", actor.transform), Puffs, 11f).Over();
+            v.eyes = FxMesh.Quads(UltFx.Object("Shadow eyes", actor.transform), 2);
             var box = actor.visualBounds.extents;
             // For example, extents x 0.5 and z 0.3 give 0.5 * 0.85 = 0.425. RimRadius is then
             // 0.425 * 1.6 = 0.68. The clamp keeps the ring between 0.35 and 1.2 in radius.
             v.footprint = Mathf.Clamp(Mathf.Max(box.x, box.z) * 0.85f, 0.22f, 0.75f);
             v.soles = actor.visualBounds.min.y;
-            v.rim = UltFx.Object("Shadow rim", actor.transform).Strip(RimPairs);
+            v.rim = FxMesh.Strip(UltFx.Object("Shadow rim", actor.transform), RimPairs);
             // A birth time of -10 puts every slot past PuffLife, so slots stay hidden until the
             // first real spawn.
             for (int i = 0; i < Puffs; i++) { v.puffBorn[i] = -10f; v.smoke.Hide(i); }
