@@ -91,6 +91,10 @@ namespace BrineTix.Core
         /// </summary>
         public int rarity = -1;
         public bool owned;
+        /// <summary>How many the offer holds (a bundle); 0 or 1 shows no count.</summary>
+        public int count;
+        /// <summary>An icon that replaces the offer's own art, such as "coins".</summary>
+        public string icon = "";
     }
 
     [Serializable]
