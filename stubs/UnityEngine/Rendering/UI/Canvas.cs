@@ -98,7 +98,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The player's view of the canvases: visible texts and buttons, and clicks by name or label.</summary>
+    /// <summary>The player's view of the canvases: visible texts and controls (with their centre in screen pixels, for tap), and clicks by name or label.</summary>
     internal static class CanvasScreen
     {
         static readonly Regex RichTag = new Regex(@"</?(b|i|color|size|material|quad)(=[^>]*)?>");
@@ -164,7 +164,8 @@ namespace UnityEngine
                 {
                     string kind = selectable is Button ? "button" : selectable is InputField ? "field" : selectable is Scrollbar ? "scrollbar" : "selectable";
                     string value = input ? " = \"" + input.text + "\"" : "";
-                    w.WriteLine(pad + kind + " " + child.name + (input ? "" : " \"" + Label(selectable) + "\"") + value + (selectable.IsInteractable() ? "" : " (disabled)"));
+                    var at = child is RectTransform rt ? WorldRect(rt).center : Vector2.zero;
+                    w.WriteLine(pad + kind + " " + child.name + (input ? "" : " \"" + Label(selectable) + "\"") + value + (selectable.IsInteractable() ? "" : " (disabled)") + $" @{at.x:0},{at.y:0}");
                     next = selectable;
                     childDepth++;
                 }
