@@ -1,7 +1,6 @@
 // Stand-in for Unity's engine: audio and legacy animation with their clocks and no output. A playing source
 // reports isPlaying until its clip's length has passed in unscaled time (forever when looping); an animation
 // state runs its clip's length by its wrap mode. No sound is made and no pose is evaluated.
-using System;
 using System.Collections;
 using System.Collections.Generic;
 

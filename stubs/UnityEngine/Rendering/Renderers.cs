@@ -2,7 +2,6 @@
 // the mesh and transform), skinning by bones for BakeMesh, trails that record their path, lines, lights, LOD
 // groups, reflection probes, render and quality settings, gradients and curves. There is no renderer: these
 // keep their values for the game to read back.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
 

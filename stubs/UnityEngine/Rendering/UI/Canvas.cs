@@ -191,7 +191,7 @@ namespace UnityEngine
                 {
                     var b = buttons[i];
                     if (!b.IsActive() || !b.IsInteractable() || !Visible(b.transform)) continue;
-                    if (b.name == target || Label(b) == target || Plain(target) == Label(b))
+                    if (b.name == target || Label(b) == Plain(target))
                     {
                         Press(b.gameObject);
                         return true;
@@ -233,14 +233,12 @@ namespace UnityEngine
         public bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera) => blocksRaycasts;
     }
 
-    /// <summary>Holds what a graphic hands to the renderer: mesh, materials, texture, colour, clipping, culling.</summary>
+    /// <summary>Takes what a graphic hands to the renderer. There is no renderer: it keeps the colour (which the tweens and
+    /// Selectable tints drive), the culling and clipping state and the materials, and lets the mesh go.</summary>
     public sealed partial class CanvasRenderer : Component
     {
         private Color m_Color = Color.white;
         private readonly List<Material> m_Materials = new List<Material>();
-        private Mesh m_Mesh;
-        private Texture m_Texture;
-        private Rect m_ClipRect;
 
         public bool cull { get; set; }
         public bool hasRectClipping { get; private set; }
@@ -250,21 +248,10 @@ namespace UnityEngine
         public Color GetColor() => m_Color;
         public void SetAlpha(float alpha) => m_Color.a = alpha;
         public float GetAlpha() => m_Color.a;
-        public void SetMesh(Mesh mesh)
-        {
-            if (!m_Mesh) m_Mesh = new Mesh { name = "CanvasRenderer mesh", hideFlags = HideFlags.HideAndDontSave };
-            m_Mesh.Clear();
-            if (!mesh) return;
-            m_Mesh.SetVertices(mesh.vertices);
-            m_Mesh.colors32 = mesh.colors32;
-            m_Mesh.uv = mesh.uv;
-            m_Mesh.triangles = mesh.triangles;
-        }
         public void SetMaterial(Material material, int index) { if (materialCount <= index) materialCount = index + 1; m_Materials[index] = material; }
-        public void SetTexture(Texture texture) => m_Texture = texture;
-        public void EnableRectClipping(Rect rect) { m_ClipRect = rect; hasRectClipping = true; }
+        public void EnableRectClipping(Rect rect) => hasRectClipping = true;
         public void DisableRectClipping() => hasRectClipping = false;
-        public void Clear() { if (m_Mesh) m_Mesh.Clear(); m_Materials.Clear(); m_Texture = null; }
+        public void Clear() => m_Materials.Clear();
 
         static readonly List<(CanvasRenderer r, Color from, Color to, float duration, float start, bool unscaled)> s_Fades = new List<(CanvasRenderer, Color, Color, float, float, bool)>();
 

@@ -1,6 +1,6 @@
 // Stand-in for Unity's UGUI package (com.unity.ugui), UnityEngine.UI: graphics and their meshes. There is no
 // renderer: a dirty graphic rebuilds its mesh (OnPopulateMesh, then the mesh effects) once a frame before the
-// canvases render, and the canvas renderer keeps the result.
+// canvases render, and nothing draws it.
 using System;
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -70,7 +70,6 @@ namespace UnityEngine.UI
     {
         static Material s_DefaultUI;
         protected static Texture2D s_WhiteTexture;
-        protected static Mesh s_Mesh;
         static readonly VertexHelper s_VertexHelper = new VertexHelper();
 
         internal static Material defaultGraphicMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default"));
@@ -100,7 +99,6 @@ namespace UnityEngine.UI
         public Canvas canvas => GetComponentInParent<Canvas>();
         public virtual Material material { get => m_Material ? m_Material : defaultGraphicMaterial; set { if (m_Material == value) return; m_Material = value; SetMaterialDirty(); } }
         public virtual Texture mainTexture => s_WhiteTexture ??= Texture2D.whiteTexture;
-        protected static Mesh workerMesh => s_Mesh ??= new Mesh { name = "Shared UI Mesh", hideFlags = HideFlags.HideAndDontSave };
 
         public virtual void SetAllDirty() { SetVerticesDirty(); SetMaterialDirty(); }
         public virtual void SetVerticesDirty() { if (!IsActive()) return; m_VertsDirty = true; CanvasUpdateRegistry.RegisterCanvasElementForGraphicRebuild(this); }
@@ -121,7 +119,6 @@ namespace UnityEngine.UI
             if (!IsActive()) return;
             canvasRenderer.materialCount = 1;
             canvasRenderer.SetMaterial(material, 0);
-            canvasRenderer.SetTexture(mainTexture);
         }
 
         protected virtual void UpdateGeometry()
@@ -134,8 +131,6 @@ namespace UnityEngine.UI
             {
                 if (c is IMeshModifier m) m.ModifyMesh(vh);
             }
-            vh.FillMesh(workerMesh);
-            canvasRenderer.SetMesh(workerMesh);
         }
 
         /// <summary>One quad over the pixel-adjusted rect in the graphic's color.</summary>
@@ -333,19 +328,6 @@ namespace UnityEngine.UI
             stream.Clear();
             var v = new UIVertex();
             foreach (var i in m_Indices) { PopulateUIVertex(ref v, i); stream.Add(v); }
-        }
-
-        public void FillMesh(Mesh mesh)
-        {
-            mesh.Clear();
-            if (m_Positions.Count >= 65000) throw new ArgumentException("Mesh can not have more than 65000 vertices");
-            mesh.SetVertices(m_Positions);
-            mesh.SetColors(m_Colors);
-            mesh.SetUVs(0, m_Uv0); mesh.SetUVs(1, m_Uv1); mesh.SetUVs(2, m_Uv2); mesh.SetUVs(3, m_Uv3);
-            mesh.SetNormals(m_Normals);
-            mesh.SetTangents(m_Tangents);
-            mesh.SetTriangles(m_Indices, 0);
-            mesh.RecalculateBounds();
         }
     }
 

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UGUI package (com.unity.ugui), UnityEngine.UI: Image and RawImage with their meshes.
-using System;
 
 namespace UnityEngine.UI
 {

@@ -1,7 +1,6 @@
 // Stand-in for Unity's UGUI package (com.unity.ugui), UnityEngine.UI: the selectable controls (Selectable,
 // Button, Scrollbar, InputField, and the Slider and Dropdown types) with Unity's state tints and events.
 using System;
-using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
 

@@ -2,7 +2,6 @@
 // TextGenerator, TextGenerationSettings, CharacterInfo and TextMesh. No font is rasterised: a glyph's advance
 // is estimated from the font size (wide for CJK, narrow for spaces), and each character has its own cell in
 // a virtual atlas, so sizes, line breaks, best fit and glyph quads follow from the text and the settings.
-using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
