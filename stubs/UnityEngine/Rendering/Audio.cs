@@ -124,6 +124,7 @@ namespace UnityEngine
         public bool legacy { get; set; }
     }
 
+    [System.Serializable]
     public partial class AnimationState
     {
         public string name { get; set; }
