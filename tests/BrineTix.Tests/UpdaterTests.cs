@@ -1,3 +1,4 @@
+extern alias updater;
 using System;
 using System.IO;
 using System.Linq;
@@ -5,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
-using BrineTix.Core;
+using updater::BrineTix.Core;
 using Xunit;
 
 namespace BrineTix.Tests
@@ -69,7 +70,7 @@ namespace BrineTix.Tests
             var output = new StringWriter();
             var before = Console.Out;
             Console.SetOut(output);
-            try { Assert.Equal(0, Program.Main(new[] { "--version" })); }
+            try { Assert.Equal(0, updater::Program.Main(new[] { "--version" })); }
             finally { Console.SetOut(before); }
             Assert.Contains("Updater 1.1.0", output.ToString());
         }
@@ -82,7 +83,7 @@ namespace BrineTix.Tests
             new Random(7).NextBytes(bytes);
             File.WriteAllBytes(big, bytes);
             var output = Path.Combine(root, "chunks.json");
-            Assert.Equal(0, Program.Main(new[] { "--chunks", output, big, Path.Combine(root, "gone.txt") }));
+            Assert.Equal(0, updater::Program.Main(new[] { "--chunks", output, big, Path.Combine(root, "gone.txt") }));
             var manifest = JsonSerializer.Deserialize(File.ReadAllText(output), UpdaterJson.Default.PcManifest);
             Assert.Equal("chunks", manifest.version);
             Assert.Equal(Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), manifest.files[0].sha256);
@@ -94,7 +95,7 @@ namespace BrineTix.Tests
         [Fact]
         public void ApplySwapsTheStagedFilesAndRelaunchesTheGame()
         {
-            Assert.Equal(0, Program.Main(new[] { "--apply", StagePlan() }));
+            Assert.Equal(0, updater::Program.Main(new[] { "--apply", StagePlan() }));
             Assert.Equal("new a", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(root, "data", "sub", "b.txt")));
             Assert.False(File.Exists(Path.Combine(root, "gone.txt")));
@@ -107,7 +108,7 @@ namespace BrineTix.Tests
         public void ApplyRollsBackWhenAStepFails()
         {
             Environment.SetEnvironmentVariable("CYRITOR_UPDATER_TEST", "fail-after:3");
-            Assert.Equal(1, Program.Main(new[] { "--apply", StagePlan() }));
+            Assert.Equal(1, updater::Program.Main(new[] { "--apply", StagePlan() }));
             Assert.Equal("old a", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
             Assert.True(File.Exists(Path.Combine(root, "gone.txt")));
             Assert.False(File.Exists(Path.Combine(root, "data", "sub", "b.txt")));
@@ -124,7 +125,7 @@ namespace BrineTix.Tests
             File.WriteAllText(Path.Combine(root, "data", "a.txt"), "new a");
             var journal = new PcJournal { state = "swapping", version = "1.2.0", files = new[] { new PcPlanEntry { path = "data/a.txt", sha256 = Sha("new a"), size = 5, hadOriginal = true } } };
             File.WriteAllText(Path.Combine(Staging, "journal.json"), JsonSerializer.Serialize(journal, UpdaterJson.Default.PcJournal));
-            Assert.Equal(0, Program.Main(new[] { "--recover", "--relaunch", "--install", root, "-x" }));
+            Assert.Equal(0, updater::Program.Main(new[] { "--recover", "--relaunch", "--install", root, "-x" }));
             Assert.Equal("old a", File.ReadAllText(Path.Combine(root, "data", "a.txt")));
             Assert.False(File.Exists(Path.Combine(Staging, "journal.json")));
             Assert.True(Result().rolledBack);
@@ -134,7 +135,7 @@ namespace BrineTix.Tests
         [Fact]
         public void SeedCacheHashesTheInstalledFiles()
         {
-            Assert.Equal(0, Program.Main(new[] { "--seed-cache", "--install", root }));
+            Assert.Equal(0, updater::Program.Main(new[] { "--seed-cache", "--install", root }));
             var cache = JsonSerializer.Deserialize(File.ReadAllText(Path.Combine(Staging, "hashes.json")), UpdaterJson.Default.PcHashCache);
             Assert.Equal(Sha("old a"), cache.files.Single(f => f.path == "data/a.txt").sha256);
         }
@@ -142,7 +143,7 @@ namespace BrineTix.Tests
         [Fact]
         public void LaunchStartsTheGameWithTheRestOfTheArguments()
         {
-            Assert.Equal(0, Program.Main(new[] { "--launch", "--install", root, "-windowed", "--version" }));
+            Assert.Equal(0, updater::Program.Main(new[] { "--launch", "--install", root, "-windowed", "--version" }));
             Assert.Equal("-windowed --version", Launched());
         }
     }
