@@ -1,5 +1,3 @@
-// A level gained in a match is a ladder cell; its callers keep the name they were written with.
-global using GuardianLevelGain = BrineTix.GuardianLevelCell;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -141,7 +141,7 @@ namespace BrineTix
             var before = g.before ?? g.after;
             var after = g.after;
             // Null and skipped levels get no card and no time on the timeline.
-            var levels = (g.levels ?? new GuardianLevelGain[0]).Where(l => l != null && !l.skipped).ToArray();
+            var levels = (g.levels ?? new GuardianLevelCell[0]).Where(l => l != null && !l.skipped).ToArray();
             float fracBefore = Fraction(before.xpInLevel, before.xpToNext);
             float fracAfter = Fraction(after.xpInLevel, after.xpToNext);
             string reason = GuardianReasonText(g);
@@ -476,7 +476,7 @@ namespace BrineTix
         /// battle-pass unlock, and 6. One reward, three unlock lines and a battle pass give 46 + 58
         /// + 52 + 46 + 6 = 208.
         /// </summary>
-        private static float GuardianCardHeight(GuardianLevelGain gain)
+        private static float GuardianCardHeight(GuardianLevelCell gain)
         {
             int rewards = Math.Min(2, AccountClient.Rewards(gain).Length);
             int unlocks = Math.Min(2, GuardianText.UnlockLines(AccountClient.Unlocks(gain)).Count);

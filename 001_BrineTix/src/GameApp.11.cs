@@ -12,7 +12,7 @@ namespace BrineTix
 {
     public sealed partial class GameApp : MonoBehaviour
     {
-        void BuildGuardianCard(RectTransform card, GuardianLevelGain gain, float w, bool last)
+        void BuildGuardianCard(RectTransform card, GuardianLevelCell gain, float w, bool last)
         {
             var back = HeroSurface("Guardian card backdrop", card, 0, 0, w, GuardianCardHeight(gain), new Color(Gold.r, Gold.g, Gold.b, .55f), 8);
             var surface = back.GetComponent<HeroCardSurface>();

@@ -153,7 +153,7 @@ namespace BrineTix
         public int earlyExitWave;
         public GuardianXpPartInfo[] parts;
         public GuardianStandingInfo before, after;
-        public GuardianLevelGain[] levels;
+        public GuardianLevelCell[] levels;
         public GuardianGoalInfo next;
         public GuardianUnlockInfo[] unlocks;
     }
