@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BrineTix.Content;
+using BrineTix.Core;
+using UnityEngine;
+using Xunit;
+
+namespace BrineTix.Tests
+{
+    /// <summary>The match rules of BrineTix.Core on the shipped data, loaded as GameApp.Start loads it.</summary>
+    [Collection("game statics")]
+    public sealed class CoreRulesTests
+    {
+        public CoreRulesTests()
+        {
+            BalanceAssetLibrary.Reload();
+            MapAssetLibrary.Reload();
+            _ = MapAssetLibrary.All;
+        }
+
+        /// <summary>
+        /// A training match played to its end, the human's accepted commands recorded with their ticks as
+        /// GameApp records them, and the replay of its JSON reaching the same final state.
+        /// </summary>
+        [Fact]
+        public void TrainingReplayReproducesTheMatch()
+        {
+            var replay = new TrainingReplay
+            {
+                id = "replay-test", balanceVersion = Balance.Version, mapVersion = MapCatalog.Version, map = 1,
+                withAi = true, playerCount = 4, difficulty = BotDifficulty.Medium,
+                treasurer = true, sack = new TreasurerSack(), relic = Relics.All[0].id
+            };
+            var match = replay.CreateSimulation();
+            var state = match.State;
+            match.CommandApplied += (id, command) =>
+            {
+                if (id == TrainingReplay.PlayerId)
+                    replay.actions.Add(new TrainingAction { tick = state.tick, command = JsonUtility.FromJson<Command>(JsonUtility.ToJson(command)) });
+            };
+            var me = state.players[0];
+            Assert.Equal(Relics.All[0].id, me.relic);
+            Assert.Equal(3, state.players.Count(p => p.bot && p.botDifficulty == BotDifficulty.Medium));
+            Assert.True(match.TreasurerEnabled);
+
+            // The human buys what it can, fields the bench, picks the first augment and readies; at the first
+            // wave's preparation it shortens the preparation.
+            while (state.phase != "ended" && state.tick < 200000)
+            {
+                if (state.phase == "prep" && !me.ready && me.hp > 0)
+                {
+                    if (state.wave == 1 && match.PreparationSeconds != 10 && match.SetPreparationSeconds(10))
+                        replay.actions.Add(new TrainingAction { tick = state.tick, preparation = 10 });
+                    if (me.augmentOffers.Length > 0) match.Act("you", new Command { type = "augment", index = 0 });
+                    if (me.gold >= 40) match.Act("you", new Command { type = "reroll" });
+                    for (int i = 0; i < 3; i++)
+                    {
+                        int field = match.FreeField(me);
+                        match.Act("you", new Command { type = "buy", index = i, slot = field >= 0 ? field : match.FreeBench(me), bench = field < 0 });
+                    }
+                    foreach (var hero in me.heroes.Where(h => h.bench).ToArray())
+                        if (match.FreeField(me) >= 0) match.Act("you", new Command { type = "move", uid = hero.uid, slot = match.FreeField(me) });
+                    match.Act("you", new Command { type = "ready" });
+                }
+                match.Step(0.1f);
+            }
+            replay.ticks = state.tick;
+            Assert.Equal("ended", state.phase);
+            Assert.Contains(replay.actions, a => a.command?.type == "augment");
+
+            var copy = JsonUtility.FromJson<TrainingReplay>(JsonUtility.ToJson(replay));
+            var again = copy.CreateSimulation();
+            int next = 0;
+            while (true)
+            {
+                for (; next < copy.actions.Count && copy.actions[next].tick == again.State.tick; next++)
+                {
+                    var action = copy.actions[next];
+                    if (action.preparation > 0) again.SetPreparationSeconds(action.preparation);
+                    else if (!string.IsNullOrEmpty(action.command?.type)) Assert.Equal("", again.Act("you", action.command));
+                }
+                if (again.State.tick >= copy.ticks || again.State.phase == "ended") break;
+                again.Step(0.1f);
+            }
+            Assert.Equal(copy.actions.Count, next);
+            Assert.Equal(JsonUtility.ToJson(state), JsonUtility.ToJson(again.State));
+        }
+
+        /// <summary>1, 2 and 4 distinct fielded heroes of a race reach the race's three bonus tiers; copies and
+        /// bench heroes add nothing.</summary>
+        [Fact]
+        public void RaceBonusFollowsDistinctFieldedHeroes()
+        {
+            const int race = 1;
+            var bonuses = Balance.Data.races[race].bonuses;
+            var ids = Catalog.Heroes.Where(h => h.race == race).Select(h => h.id).ToArray();
+            var p = new Player();
+            void Add(string id, int slot, bool bench = false) => p.heroes.Add(new Hero { uid = slot + (bench ? 100 : 1), id = id, slot = slot, bench = bench });
+            Assert.Equal(0f, p.Bonus(race));
+            Add(ids[0], 0);
+            Add(ids[0], 1);
+            Add(ids[1], 0, true);
+            Assert.Equal(bonuses[0], p.Bonus(race));
+            Add(ids[1], 2);
+            Add(ids[2], 3);
+            Assert.Equal(bonuses[1], p.Bonus(race));
+            Add(ids[3], 4);
+            Assert.Equal(bonuses[2], p.Bonus(race));
+        }
+
+        /// <summary>A High bot weighs its field by HighBotEvaluation.Strength and moves a hero off the cell
+        /// farthest from the road within its first pass.</summary>
+        [Fact]
+        public void HighBotMovesAHeroTowardTheRoad()
+        {
+            var match = new Simulation(7, 0);
+            match.AddPlayer("you", "You");
+            var bot = match.AddPlayer("bot-1", null, true, BotDifficulty.High);
+            // Without gold the bot can only rearrange its field.
+            bot.gold = 0;
+            var ranking = match.Map.RoadRanking;
+            var hero = new Hero { uid = match.State.nextId++, id = Catalog.Heroes[0].id, slot = ranking[ranking.Length - 1] };
+            bot.heroes.Add(hero);
+            for (int i = 0; i < 5; i++) match.Step(0.1f);
+            Assert.True(Array.IndexOf(ranking, hero.slot) < ranking.Length / 2, "hero stayed on cell " + hero.slot);
+        }
+
+        /// <summary>Balance.Validate refuses class thresholds out of order, a pair naming an unknown hero and an
+        /// unknown bonus type of a class or a pair.</summary>
+        [Fact]
+        public void BalanceRefusesABadMarksSection()
+        {
+            Balance.Validate(BalanceAssetLibrary.Read());
+            var spoilers = new Action<BalanceDocument>[]
+            {
+                d => d.classes[0].thresholds = d.classes[0].thresholds.Reverse().ToArray(),
+                d => d.pairs[0].heroes = new[] { d.pairs[0].heroes[0], "nobody" },
+                d => d.classes[0].bonusType = "nonsense",
+                d => d.pairs[0].bonusType = "nonsense",
+            };
+            foreach (var spoil in spoilers)
+            {
+                var document = BalanceAssetLibrary.Read();
+                spoil(document);
+                Assert.Throws<ArgumentException>(() => Balance.Validate(document));
+            }
+        }
+
+        /// <summary>SkinCatalog on the shipped list: ownership, the craft price by rarity, the document's
+        /// problems, and the choices Normalize keeps and a match takes.</summary>
+        [Fact]
+        public void SkinCatalogOwnershipCraftAndChoices()
+        {
+            SkinCatalog.AutoLoad = SkinCatalogSource.BuiltIn;
+            SkinCatalog.Unload();
+
+            var p = new ProfileProgress();
+            Assert.False(SkinCatalog.Owns(p, "lira_autumn"));
+            SkinCatalog.Own(p, "lira_autumn");
+            SkinCatalog.Own(p, "lira_autumn");
+            SkinCatalog.Own(p, "morr_ember");
+            SkinCatalog.Own(p, "nobody_skin");
+            Assert.True(SkinCatalog.Owns(p, "lira_autumn"));
+            Assert.False(SkinCatalog.Owns(p, "nobody_skin"));
+            Assert.Equal(3, p.skins.Count);
+
+            // Rare and above are crafted from fragments of their rarity, dearer with each rarity; below has none.
+            Assert.Null(SkinCatalog.Fragment(1));
+            Assert.Equal(0, SkinCatalog.Cost(1));
+            for (int rarity = 2; rarity <= 4; rarity++)
+            {
+                Assert.Equal(rarity, CollectionCatalog.Resources.Single(r => r.id == SkinCatalog.Fragment(rarity)).rarity);
+                Assert.True(SkinCatalog.Cost(rarity) > SkinCatalog.Cost(rarity - 1));
+                Assert.True(SkinCatalog.CoinCost(rarity) > SkinCatalog.CoinCost(rarity - 1));
+            }
+
+            var good = new SkinCatalogEntry { id = "lira_test", hero = "lira", name = "Test", rarity = 2 };
+            SkinCatalogDocument Document(params SkinCatalogEntry[] skins) => new SkinCatalogDocument { skins = skins.ToList() };
+            Assert.Empty(SkinCatalog.Validate(Document(good)));
+            Assert.Single(SkinCatalog.Validate(Document(good, new SkinCatalogEntry { id = "base_lira", hero = "lira", name = "Base", rarity = 2 })));
+            Assert.Single(SkinCatalog.Validate(Document(good, good)));
+            Assert.Single(SkinCatalog.Validate(Document(good, new SkinCatalogEntry { id = "lira_plain", hero = "lira", name = "Plain", rarity = 1, craftable = true })));
+
+            p.heroSkins = new List<HeroSkinChoice>
+            {
+                new HeroSkinChoice { hero = "lira", skin = "lira_autumn" },
+                new HeroSkinChoice { hero = "lira", skin = "lira_autumn" },
+                new HeroSkinChoice { hero = "morr", skin = "lira_autumn" },
+                new HeroSkinChoice { hero = "vespa", skin = "vespa_bloom" },
+                new HeroSkinChoice { hero = "morr", skin = "morr_ember" },
+            };
+            var expected = new[] { "lira:lira_autumn", "morr:morr_ember" };
+            Assert.Equal(expected, SkinCatalog.MatchChoices(p).Select(c => c.hero + ":" + c.skin));
+            SkinCatalog.Normalize(p);
+            Assert.Equal(expected, p.heroSkins.Select(c => c.hero + ":" + c.skin));
+        }
+    }
+}
