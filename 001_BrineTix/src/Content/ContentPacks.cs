@@ -344,8 +344,8 @@ namespace BrineTix.Content
                 Changed?.Invoke();
         }
 
-        /// Applies the mobile-data choice to preview, skin and unrequested
-        /// music jobs.
+        /// Applies the mobile-data choice to preview, skin, card picture and
+        /// unrequested music jobs.
         static void ApplyMobilePolicy()
         {
             // Music jobs in wantedMusic keep the mobile setting they were given on request. Locale
@@ -354,6 +354,7 @@ namespace BrineTix.Content
             foreach (var job in ContentDownloader.Instance.Jobs)
                 if (job.Id.StartsWith("preview:", System.StringComparison.Ordinal)
                     || job.Id.StartsWith("skin:", System.StringComparison.Ordinal)
+                    || job.Id.StartsWith("art:", System.StringComparison.Ordinal)
                     || (IsMusicJob(job) && !wantedMusic.Contains(job.Id)))
                     job.AllowMobileData = allowed;
         }
