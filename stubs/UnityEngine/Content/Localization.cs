@@ -10,6 +10,8 @@
 //   In a string table the value is the text; arguments format it as string.Format does ({0}, {1:N0}), in the locale's
 //   culture. In an asset table the value is the asset's Resources path (a font with no file is a blank placeholder
 //   named after the path's last part). A missing string entry reads "No translation found for 'KEY' in TABLE".
+//   A table with no file there is read from the content bundles (a downloaded locale pack): the TextAsset at the
+//   address "<Table>_<code>" in the Addressables catalogs, holding the same JSON.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,6 +22,7 @@ using UnityEngine.AddressableAssets;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Localization.Tables;
 using UnityEngine.ResourceManagement.AsyncOperations;
+using UnityEngine.ResourceManagement.Util;
 
 namespace UnityEngine.Localization
 {
@@ -453,8 +456,9 @@ namespace UnityEngine.Localization.Settings
             string code = locale.Identifier.Code;
             if (s_Tables.TryGetValue((table, code), out var cached)) return cached as T;
             T result = null;
-            var file = Resources.Load<TextAsset>(TablesPath + "/" + table + "_" + code);
-            if (file != null)
+            bool located = false;
+            string text = Resources.Load<TextAsset>(TablesPath + "/" + table + "_" + code)?.text ?? BundledTable(table + "_" + code, out located);
+            if (text != null)
             {
                 result = CreateInstance<T>();
                 result.name = table + "_" + code;
@@ -462,15 +466,34 @@ namespace UnityEngine.Localization.Settings
                 result.LocaleIdentifier = locale.Identifier;
                 try
                 {
-                    using var document = JsonDocument.Parse(file.text);
+                    using var document = JsonDocument.Parse(text);
                     if (document.RootElement.TryGetProperty("entries", out var entries))
                         foreach (var entry in entries.EnumerateArray())
                             result.m_Values[entry.GetProperty("key").GetString()] = entry.TryGetProperty("value", out var value) ? value.GetString() : "";
                 }
                 catch (Exception e) { Debug.LogError("Localization table " + result.name + " is unreadable: " + e.Message); }
             }
-            s_Tables[(table, code)] = result;
+            // A table a catalog names but whose pack is not downloaded yet is looked for again next time.
+            if (result != null || !located) s_Tables[(table, code)] = result;
             return result;
+        }
+
+        /// <summary>The text of the table a content bundle carries under the address "Table_code" (a downloaded locale
+        /// pack, labelled Locale-code), or null; located: a catalog names it. Only a bundle on this machine is read.</summary>
+        static string BundledTable(string address, out bool located)
+        {
+            located = false;
+            foreach (var locator in Addressables.ResourceLocators)
+            {
+                if (!locator.Locate(address, typeof(TextAsset), out var locations)) continue;
+                located = true;
+                if (locations[0].Dependencies.Any(d => ResourceManagerConfig.ShouldPathUseWebRequest(Addressables.ResourceManager.TransformInternalId(d)))) return null;
+                var handle = Addressables.LoadAssetAsync<TextAsset>(address);
+                string text = handle.IsDone && handle.Status == AsyncOperationStatus.Succeeded ? handle.Result.text : null;
+                handle.Release();
+                return text;
+            }
+            return null;
         }
 
         /// <summary>The asset an asset table entry names, loaded from Resources (the same object each time).</summary>
