@@ -194,14 +194,19 @@ namespace BrineTix.Server
 
         static readonly Dictionary<string, int> s_Told = new Dictionary<string, int>();
 
-        /// <summary>Tells the players how many have accepted; when all have, the room begins.</summary>
+        /// <summary>Tells the players how many have accepted, when that changes and as the queue's heartbeat while they
+        /// choose; when all have accepted, the room begins.</summary>
         static void Progress(Found found, DateTime now)
         {
             int accepted = found.Accepted(now);
-            if (!s_Told.TryGetValue(found.Id, out var told) || told != accepted)
+            if (!s_Told.TryGetValue(found.Id, out var told) || told != accepted || found.Humans.Any(h => (now - h.BeatAt).TotalSeconds >= Rules.queueHeartbeatSeconds))
             {
                 s_Told[found.Id] = accepted;
-                foreach (var h in found.Humans) h.Connection.Send(new Response { type = "match.progress", match = found.Id, accepted = accepted });
+                foreach (var h in found.Humans)
+                {
+                    h.BeatAt = now;
+                    h.Connection.Send(new Response { type = "match.progress", match = found.Id, accepted = accepted });
+                }
             }
             if (accepted < found.Capacity) return;
             s_Told.Remove(found.Id);

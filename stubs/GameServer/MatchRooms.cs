@@ -215,15 +215,17 @@ namespace BrineTix.Server
             foreach (var room in s_Rooms.ToList())
             {
                 var state = room.Sim.State;
-                if (state.phase == "ended")
+                if (room.EndedAt != DateTime.MaxValue)
                 {
                     if ((now - room.EndedAt).TotalMinutes > 5 || room.Seats.All(s => s.Connection == null) && (now - room.EndedAt).TotalSeconds > 30)
                         s_Rooms.Remove(room);
                     continue;
                 }
-                room.Sim.Tick();
+                if (state.phase != "ended") room.Sim.Tick();
                 Settle(room);
-                if (state.phase == "ended") room.EndedAt = now;
+                // The last snapshot goes out once the match has ended (in this tick or by a command); once every human
+                // has their result and none is watching any more, the bots' match is not played out.
+                if (state.phase == "ended" || room.Seats.All(s => s.Result != null && s.Connection == null)) room.EndedAt = now;
                 var message = new Response { type = "state", state = state, started = true, mode = room.Mode, balanceVersion = Balance.Version };
                 string plain = null;
                 foreach (var seat in room.Seats.Where(s => s.Connection != null))

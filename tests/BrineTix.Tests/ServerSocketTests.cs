@@ -56,6 +56,52 @@ namespace BrineTix.Tests
             Assert.True(played.GetProperty("coins").GetInt32() > 0);
         }
 
+        /// <summary>The ranked queue as two players' clients meet it: outdated rules are refused, a cancel leaves the
+        /// queue, a decline sends the decliner away and the other back to searching; the duel then played is settled
+        /// by the ranked rules, the surrender's penalty included, with the progress block beside the result.</summary>
+        [Fact]
+        public void RankedQueueCancelsDeclinesAndSettlesTheDuel()
+        {
+            using var server = new ServerProcess();
+            var ann = Player.Guest(server, "Annie");
+            var bob = Player.Guest(server, "Bobby");
+            using (var stale = ann.Open("/", Queue(ann, "ranked").Replace(ann.BalanceVersion, "old")))
+                Assert.Equal("balance_outdated", Text(stale.Next(m => Type(m) == "error"), "reason"));
+            using (var early = ann.Open("/", Queue(ann, "ranked")))
+            {
+                early.Next(m => Type(m) == "queued");
+                early.Send("{\"type\":\"cancel\"}");
+                Assert.Equal("cancelled", Text(early.Next(m => Type(m) == "queue_cancelled"), "reason"));
+            }
+            using var a = ann.Open("/", Queue(ann, "ranked"));
+            using (var declining = bob.Open("/", Queue(bob, "ranked")))
+            {
+                var offered = declining.Next(m => Type(m) == "match.found");
+                declining.Send("{\"type\":\"match.decline\",\"match\":\"" + Text(offered, "match") + "\"}");
+                Assert.Equal("declined", Text(declining.Next(m => Type(m) == "queue_cancelled"), "reason"));
+            }
+            Assert.Equal("requeued", Text(a.Next(m => Type(m) == "match.cancelled"), "reason"));
+            using var b = bob.Open("/", Queue(bob, "ranked"));
+            a.Next(m => Type(m) == "match.found");
+            var found = b.Next(m => Type(m) == "match.found");
+            foreach (var s in new[] { a, b }) s.Send("{\"type\":\"match.accept\",\"match\":\"" + Text(found, "match") + "\"}");
+            Assert.True(a.Next(m => Type(m) == "welcome").GetProperty("ranked").GetBoolean());
+            b.Next(m => Type(m) == "welcome");
+            b.Send("{\"type\":\"surrender\"}");
+            b.Next(m => Type(m) == "left");
+
+            var won = a.Next(m => Type(m) == "state" && Text(m.GetProperty("result"), "id") != "").GetProperty("result");
+            Assert.Equal(1, won.GetProperty("placement").GetInt32());
+            Assert.Equal(10, won.GetProperty("ratingDelta").GetInt32());
+            Assert.True(won.GetProperty("guardianXp").GetProperty("after").GetProperty("level").GetInt32() > 0);
+            Assert.Equal(10, server.Call("/api/bootstrap", ann.Token).GetProperty("profile").GetProperty("rating").GetInt32());
+            var lost = server.Call("/api/bootstrap", bob.Token).GetProperty("progress").GetProperty("recentMatches")[0].GetProperty("breakdown");
+            Assert.Equal("surrender", Text(lost, "reason"));
+            Assert.Equal(5, lost.GetProperty("penalty").GetInt32());
+            Assert.Equal(-15, lost.GetProperty("delta").GetInt32());
+            Assert.Equal(0, lost.GetProperty("ratingAfter").GetInt32());
+        }
+
         /// <summary>The game quits in the middle of a match (its link drops); started again it resumes the seat the
         /// server kept, then leaves the match, which the server takes as a surrender: the loss is on the account.</summary>
         [Fact]
