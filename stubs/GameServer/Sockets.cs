@@ -30,6 +30,10 @@ namespace BrineTix.Server
             if (double.TryParse(app.Configuration["bot-wait"], System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out var wait)) BotWait = wait;
             app.Map("/notify", context => Serve(context, link => new NotifySession(link)));
+            Http.Notify = (account, json) =>
+            {
+                lock (Store.Gate) foreach (var s in NotifyHub.Of(account.profile.uid)) s.Link.Send(json);
+            };
             app.Map("/", context => Serve(context, link => new MatchConnection(link)));
             _ = Task.Run(Clock);
         }
@@ -87,13 +91,10 @@ namespace BrineTix.Server
 
         public Link(WebSocket socket) { this.socket = socket; }
 
-        public bool Open => socket.State == WebSocketState.Open;
         public void Send(string json) => outbox.Writer.TryWrite(json);
         public void Send(object message) => Send(JsonUtility.ToJson(message));
         /// <summary>Closes the socket once what was sent before has been written.</summary>
         public void Close() => outbox.Writer.TryComplete();
-        /// <summary>Cuts the connection at once, as a lost network would.</summary>
-        public void Drop() => socket.Abort();
 
         public async Task Run(Action<string> receive)
         {
