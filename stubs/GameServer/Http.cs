@@ -29,6 +29,10 @@ namespace BrineTix.Server
         /// <summary>A reply in the client's own class, written as JsonUtility writes it.</summary>
         public static IResult Json(object reply, int status = 200) => Raw(JsonUtility.ToJson(reply), status);
 
+        /// <summary>A reply whose class leaves "error" without an initializer: the key is left out, as the client tells
+        /// success by that field staying null.</summary>
+        public static IResult NoError(object reply) => Raw(JsonUtility.ToJson(reply).Replace(",\"error\":\"\"", "").Replace("\"error\":\"\",", ""));
+
         public static IResult Raw(string json, int status = 200) => Results.Text(json, "application/json", Encoding.UTF8, status);
 
         /// <summary>A refusal as the client reads it: AccountReply's error text, and a code where the client looks for one.</summary>

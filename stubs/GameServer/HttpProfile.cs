@@ -20,7 +20,7 @@ namespace BrineTix.Server
         public EventRules @event = new EventRules();
 
         [Serializable] public sealed class Wallet { public long coins, crystals, xp; }
-        [Serializable] public sealed class TrainingXp { public long battle, wave, win; }
+        [Serializable] public sealed class TrainingXp { public long battle, wave, win; public int minWaves; }
         [Serializable] public sealed class Level { public int level; public long xp; public GuardianRewardInfo[] rewards = new GuardianRewardInfo[0]; public GuardianUnlockInfo[] unlocks = new GuardianUnlockInfo[0]; }
         [Serializable]
         public sealed class GuardianRules
@@ -54,6 +54,7 @@ namespace BrineTix.Server
         public static bool Give(Account a, string type, string id, long amount, int arena, string source)
         {
             var p = a.progress;
+            if (Shards.Is(id)) { Shards.Set(p, id, Shards.Count(p, id) + amount); return false; }
             switch (type)
             {
                 case "coins": a.profile.coins += amount; return false;
@@ -64,7 +65,6 @@ namespace BrineTix.Server
                 case "music": if (MusicCatalog.Owns(p, id)) return true; MusicCatalog.Grant(p, id); return false;
                 case "emotion": return ProfileCatalog.OwnsEmote(p, id) || !ProfileCatalog.Grant(p, id);
                 default:
-                    if (Shards.Is(id)) { Shards.Set(p, id, Shards.Count(p, id) + amount); return false; }
                     return ProfileCatalog.Cosmetic(type, id)?.Unlocked(p) == true || !ProfileCatalog.Grant(p, id);
             }
         }

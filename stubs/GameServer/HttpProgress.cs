@@ -275,8 +275,8 @@ namespace BrineTix.Server
             }
         }
 
-        /// <summary>What a replayed training earns: the training record (AI wins, endless wave) and guardian XP for a
-        /// finished match below the ladder's training level.</summary>
+        /// <summary>What a replayed training earns: the training record (AI wins, endless wave), and guardian XP below
+        /// the ladder's training level once the player has held minWaves waves, whether the match ended or was left.</summary>
         static MatchProgressBlock SettleTraining(Account a, TrainingReplay replay, Simulation simulation)
         {
             var state = simulation.State;
@@ -287,7 +287,7 @@ namespace BrineTix.Server
             a.progress.RecordTraining(replay.withAi, replay.difficulty, won, waves);
             var t = Ladder.training;
             GuardianXpResult xp;
-            if (!ended) xp = AddGuardianXp(a, new GuardianXpPartInfo[0], "early_exit");
+            if (waves < t.minWaves) xp = AddGuardianXp(a, new GuardianXpPartInfo[0], ended ? "few_waves" : "early_exit");
             else if (GuardianLevel(a.guardianXp) >= Ladder.trainingUntilLevel) xp = AddGuardianXp(a, new GuardianXpPartInfo[0], "training_level");
             else
             {
@@ -296,18 +296,19 @@ namespace BrineTix.Server
                 if (won) parts.Add(new GuardianXpPartInfo { kind = "win", xp = t.win });
                 xp = AddGuardianXp(a, parts.ToArray());
             }
-            xp.earlyExitWave = ended ? 0 : state.wave;
+            xp.earlyExitWave = waves < t.minWaves ? state.wave : 0;
             return new MatchProgressBlock { guardianXp = xp };
         }
 
         /// <summary>What an online match brings besides its rating and coins: pass XP for the place, quests advanced by
-        /// the match, and guardian XP for the battle and a top-half finish (Rules.json's guardian match section).</summary>
+        /// a ranked match, and guardian XP for the battle and a top-half finish (Rules.json's guardian match section).</summary>
         public static MatchProgressBlock MatchProgress(Account a, ProfileMatch match, DateTime now)
         {
             var pass = AwardPass(a, match.players, match.placement);
             match.passXp = (int)pass.added;
             match.passXpLimited = pass.limited;
-            var quests = AdvanceQuests(a, QuestEvent.FromMatch(match).Treasurers(match.treasurerKills, match.goldenTreasurerQuarters / TreasurerRules.Quarters));
+            // Only ranked battles count for quests, as the quest screen tells the player.
+            var quests = match.mode == "ranked" ? AdvanceQuests(a, QuestEvent.FromMatch(match).Treasurers(match.treasurerKills, match.goldenTreasurerQuarters / TreasurerRules.Quarters)) : null;
             var x = Ladder.match;
             var parts = new List<GuardianXpPartInfo> { new GuardianXpPartInfo { kind = "battle", xp = x.battle } };
             if (match.waveReached > 0 && x.wave > 0) parts.Add(new GuardianXpPartInfo { kind = "waves", xp = x.wave * match.waveReached });

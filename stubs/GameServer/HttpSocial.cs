@@ -78,7 +78,7 @@ namespace BrineTix.Server
             Post<FriendUidRequest>(app, "/api/friends/find", (a, r) =>
             {
                 var other = Store.ByUid((r.uid ?? "").Trim());
-                return other == null ? Fail(404, "Игрок не найден") : Json(new FriendLookup { player = Info(other), relation = Relation(a, other.profile.uid) });
+                return other == null ? Fail(404, "Игрок не найден") : NoError(new FriendLookup { player = Info(other), relation = Relation(a, other.profile.uid) });
             });
 
             // Only a friend's profile is open.
@@ -88,7 +88,7 @@ namespace BrineTix.Server
                 if (other == null) return Fail(404, "Игрок не найден");
                 if (!a.friends.Contains(other.profile.uid)) return Fail(403, "Профиль открыт только друзьям");
                 var achievements = AchievementState(other);
-                return Json(new FriendProfileReply
+                return NoError(new FriendProfileReply
                 {
                     uid = other.profile.uid, nickname = other.profile.nickname, rating = other.profile.rating, progress = other.progress,
                     achievements = achievements.claimed, achievementsTotal = achievements.total, guardianLevel = GuardianLevel(other.guardianXp)
