@@ -301,10 +301,10 @@ namespace BrineTix
         }
 
         /// <summary>A world bound mapped through the battle camera into layer space; null
-        /// without a camera or when a corner of the bound is behind it.</summary>
+        /// without the layer or a camera, or when a corner of the bound is behind it.</summary>
         private Rect? TutorialWorldRect(Bounds bounds)
         {
-            if (!camera3d)
+            if (!tutorialRoot || !camera3d)
                 return null;
             var min = new Vector2(float.MaxValue, float.MaxValue);
             var max = new Vector2(float.MinValue, float.MinValue);
