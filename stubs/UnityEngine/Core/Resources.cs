@@ -4,8 +4,8 @@
 //   - GameObject: a .prefab file (format below), built once as a prefab asset (no messages until instantiated);
 //   - ScriptableObject subclasses: a .json (or .asset) file of their serialized fields as JsonUtility writes them;
 //   - TextAsset: any file, its text and bytes;
-//   - no file: Texture, Texture2D, Sprite, Font, Material, Shader, Mesh, AudioClip, and GameObject (a model): a blank
-//     placeholder named for the path (art is not shipped); any other type: null.
+//   - no file: Texture, Texture2D, Sprite, Font, Material, Shader, Mesh, AudioClip, and GameObject (a model, a unit cube): a
+//     blank placeholder named for the path (art is not shipped); any other type: null.
 // Each asset is loaded once; later loads return the same object.
 //
 // Prefab file (.prefab), a JSON object:
@@ -90,7 +90,19 @@ namespace UnityEngine
             if (type.IsAssignableFrom(typeof(TextAsset)) && (file = FindFile(path)) != null)
                 return new TextAsset(File.ReadAllBytes(file)) { name = Path.GetFileNameWithoutExtension(file) };
             var name = path.Substring(path.LastIndexOf('/') + 1);
-            return type == typeof(GameObject) ? AssetObject(name, false) : Placeholder(type, name);
+            return type == typeof(GameObject) ? ModelPlaceholder(name) : Placeholder(type, name);
+        }
+
+        /// <summary>A blank model: a unit cube body (MeshFilter with the built-in cube, MeshRenderer), so a model's
+        /// renderers and bounds exist as they do for real art.</summary>
+        static GameObject ModelPlaceholder(string name)
+        {
+            var go = AssetObject(name, false);
+            var asm = typeof(GameObject).Assembly;
+            var filter = asm.GetType("UnityEngine.MeshFilter") is Type mf ? go.AddComponent(mf) : null;
+            if (asm.GetType("UnityEngine.MeshRenderer") is Type mr) go.AddComponent(mr);
+            filter?.GetType().GetProperty("sharedMesh")?.SetValue(filter, Mesh.Builtin("Cube"));
+            return go;
         }
 
         static int Depth(Type t) { int d = 0; for (; t != null; t = t.BaseType) d++; return d; }
