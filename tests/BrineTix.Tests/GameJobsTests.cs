@@ -1,0 +1,156 @@
+using System.IO;
+using Xunit;
+
+namespace BrineTix.Tests
+{
+    /// <summary>
+    /// The jobs a player runs without a server, from the game's start (001_BrineTix/Start.cs), through typed commands.
+    /// </summary>
+    public sealed class GameJobsTests
+    {
+        /// <summary>First start to the home screen: language, consent, guest nickname (offline), tutorial skipped.</summary>
+        const string ToHome = "wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; "
+            + "click chooseGuest; type guestNickname Tester; click submitGuest; wait 2; click Skip tutorial; wait 0.3; click Skip; wait 1";
+
+        [Fact]
+        public void FirstStartAsksLanguageAndConsentBeforeTheLoginScreen()
+        {
+            using var game = new GameProcess();
+            var screens = GameProcess.Screens(game.Play("wait 0.05; screen; wait 2; screen; click confirmLanguage; wait 0.3; screen; "
+                + "click consentContinue; click consentRead; wait 0.3; screen; click privacyClose; click consentPrivacy; click consentContinue; wait 0.5; screen"));
+            Assert.Contains("canvas Boot canvas", screens[0]);
+            Assert.Contains("RiftLanguagePrompt #firstLanguagePrompt", screens[1]);
+            Assert.Contains("Button #confirmLanguage \"Confirm\"", screens[1]);
+            // Continue stays disabled until the policy is accepted.
+            Assert.Contains("PrimaryButton #consentContinue \"Continue\" [disabled]", screens[2]);
+            Assert.Contains("RiftPrivacyViewer #privacyViewer", screens[3]);
+            Assert.Contains("\"What we collect\"", screens[3]);
+            Assert.DoesNotContain("#consentPrompt", screens[4]);
+            Assert.Contains("Button #chooseGuest \"Play as guest\"", screens[4]);
+            Assert.Contains("Label #connectionText \"No connection\"", screens[4]);
+
+            // The choices are kept: the next start goes straight to the login screen.
+            var again = GameProcess.Screens(game.Play("wait 2; screen"));
+            Assert.DoesNotContain("#firstLanguagePrompt", again[0]);
+            Assert.DoesNotContain("#consentPrompt", again[0]);
+            Assert.Contains("Button #chooseGuest", again[0]);
+        }
+
+        [Fact]
+        public void HomeScreenOfflineOpensWhatNeedsNoServer()
+        {
+            using var game = new GameProcess();
+            var screens = GameProcess.Screens(game.Play(ToHome + "; screen; click navShop; wait 0.3; screen; click closeDialog; click arenaInfo; wait 0.3; screen; "
+                + "click closeDialog; click settingsButton; wait 0.3; click settingsTab_account; wait 0.3; screen; click settingsClose; wait 0.3; "
+                + "click playButton; wait 0.5; screen; click groupChangeMode; wait 0.5; screen"));
+            Assert.Contains("Label #connectionStatus \"Offline\"", screens[0]);
+            Assert.Contains("Label #connectionHint \"Offline: only training is available.\"", screens[0]);
+            Assert.Contains("Label #dialogTitle \"Needs a connection\"", screens[1]);
+            Assert.Contains("Button #messageAction \"Reconnect\"", screens[1]);
+            Assert.Contains("VisualElement #arenaPanel", screens[2]);
+            Assert.Contains("Label #arenaDetails \"A ruined outpost by the salt bay.", screens[2]);
+            Assert.Contains("Label #accountName \"Tester\"", screens[3]);
+            Assert.Contains("Label #accountStatus \"No connection\"", screens[3]);
+            Assert.Contains("Button #groupMain", screens[4]);
+            Assert.Contains("Label #cardName \"Tester\"", screens[4]);
+            Assert.Contains("VisualElement #modePanel", screens[5]);
+            Assert.Contains("Button #trainingFormat4 \"You and 3 bots\"", screens[5]);
+            Assert.Contains("Label #mapName \"Heart of the Rift\"", screens[5]);
+        }
+
+        /// <summary>
+        /// A solo training chosen in the modes, sped up to ×4; the tavern, moving, inspecting and selling a hero, the
+        /// hero book and the pause; the waves then run through the crystal to the result, and the result goes home.
+        /// </summary>
+        [Fact]
+        public void TrainingFromTheHomeScreenIsPlayedToItsResult()
+        {
+            using var game = new GameProcess();
+            // The first hero goes to cell 22, at (920, 470) on screen; bench slot 0 is at (401, 142).
+            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click withoutAI; click confirmMode; wait 0.5; click groupMain; wait 1.5; "
+                + "click Guild basket; wait 0.3; click Tavern refresh; wait 0.2; click Tavern freeze; wait 0.2; screen; click Tavern freeze; wait 0.2; "
+                + "click Tavern buy 0; wait 0.3; click Tavern close; wait 0.3; screen; "
+                + "drag 920 470 401 142; wait 0.5; screen; drag 401 142 920 470; wait 0.5; tap 920 470; wait 0.3; screen; click Close hero; wait 0.2; "
+                + "click Hero book; wait 0.5; screen; click Close hero book; wait 0.3; click Training pause; wait 0.3; screen; click Training pause; wait 0.2; "
+                + "key Equals; wait 0.1; key Equals; wait 0.1; click Ready for wave";
+            // Once the first wave is over the hero is sold; every wave after it leaks into the crystal.
+            for (var i = 0; i < 20; i++) commands += "; wait 2; tap 920 470; wait 0.1; click Sell hero; click Ready for wave";
+            var screens = GameProcess.Screens(game.Play(commands + "; wait 1; screen; click Result main menu; wait 1; screen"));
+
+            Assert.Contains("button Tavern freeze \"Locked\"", screens[0]);
+            Assert.Contains("text \"400\"", screens[0]);
+            Assert.Contains("text \"1/6\"", screens[1]);
+            Assert.Contains("text \"0/6\"", screens[2]);
+            Assert.DoesNotContain("button Bench slot 0 \"+\"", screens[2]);
+            Assert.Contains("button Sell hero \"Sell\"", screens[3]);
+            Assert.Contains("button Book tab 1 \"Alliances\"", screens[4]);
+            Assert.Contains("text \"Paused\"", screens[5]);
+            Assert.Contains("text \"Defeat\"", screens[6]);
+            Assert.Contains("button Result main menu \"Main menu\"", screens[6]);
+            Assert.Contains("Button #playButton \"Play\"", screens[7]);
+        }
+
+        [Fact]
+        public void TutorialStartsAfterSignInAndSkippedStaysSkipped()
+        {
+            using var game = new GameProcess();
+            var screens = GameProcess.Screens(game.Play("wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; "
+                + "click chooseGuest; type guestNickname Tester; click submitGuest; wait 2; screen; click Skip tutorial; wait 0.3; screen; click Skip; wait 1; screen"));
+            Assert.Contains("text \"1/33\"", screens[0]);
+            Assert.Contains("text \"Welcome! Let's learn to defend the crystal.\"", screens[0]);
+            Assert.Contains("button Tutorial button Skip \"Skip\"", screens[1]);
+            Assert.Contains("Button #playButton", screens[2]);
+
+            // The next start enters the home screen from the login splash, with no tutorial.
+            var again = GameProcess.Screens(game.Play("wait 2; screen; click welcomeText; wait 1; screen"));
+            Assert.Contains("Label #welcomeText \"Welcome, Tester!\"", again[0]);
+            Assert.Contains("Button #playButton", again[1]);
+            Assert.DoesNotContain("/33\"", again[1]);
+        }
+
+        [Fact]
+        public void SettingsChangedAreKeptAcrossARestart()
+        {
+            using var game = new GameProcess();
+            var screens = GameProcess.Screens(game.Play("wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; click loginSettings; wait 0.3; "
+                + "click pingSwitch; click settingsTab_sound; type soundMaster 2; click settingsTab_controls; wait 0.2; click controlsKey_Guild; wait 0.2; key G; wait 0.2; "
+                + "click settingsTab_training; type trainingPreparation 0; click settingsTab_display; wait 0.2; click displayMode3; wait 0.3; click displayConfirmKeep; "
+                + "type displayResolution 0; wait 1; screen; click displayConfirmRevert; wait 0.3; screen"));
+            Assert.Contains("Label #displayConfirmText \"Keep these display settings?", screens[0]);
+            Assert.Contains("Label #displayResolutionValue \"1280×720\"", screens[0]);
+            Assert.Contains("Label #displayResolutionValue \"1600×900\"", screens[1]);
+
+            var again = GameProcess.Screens(game.Play("wait 2; click loginSettings; wait 0.3; screen; click settingsTab_sound; screen; click settingsTab_controls; screen; "
+                + "click settingsTab_training; screen; click settingsTab_display; screen"));
+            Assert.Contains("Label #pingSwitchCaption \"On\"", again[0]);
+            Assert.Contains("SliderInt #soundMaster = 2", again[1]);
+            Assert.Contains("Button #controlsKey_Guild \"G\"", again[2]);
+            Assert.Contains("SliderInt #trainingPreparation = 0", again[3]);
+            Assert.Contains("Label #displayResolutionValue \"1600×900\"", again[4]);
+            Assert.Contains("\"display.mode\": 3", File.ReadAllText(Path.Combine(game.DataPath, "PlayerPrefs.json")));
+        }
+
+        [Fact]
+        public void DemoSwitchStartsItsBattleAndCaptureSwitchWritesTheScreen()
+        {
+            using var game = new GameProcess();
+            var capture = Path.Combine(game.DataPath, "capture.png");
+            var screens = GameProcess.Screens(game.Play("wait 6; screen", "-td-demo", "-td-capture", capture));
+            Assert.Contains("canvas Mobile interface", screens[0]);
+            Assert.Contains("text \"6/6\"", screens[0]);
+            var png = File.ReadAllBytes(capture);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, png[..4]);
+        }
+
+        [Fact]
+        public void PhoneLayoutAndContentEndpointSwitches()
+        {
+            using var game = new GameProcess();
+            var screens = GameProcess.Screens(game.Play("wait 2; screen", "-phone-layout", "-content-endpoint", "http://127.0.0.1:9"));
+            Assert.Contains("panel LoginPanelSettings (phone)", screens[0]);
+            Assert.Contains("[Content] content host http://127.0.0.1:9 (-content-endpoint)", game.Log);
+            // Unreachable, the host leaves the built-in catalog in place.
+            Assert.Contains("the built-in catalog stays", game.Log);
+        }
+    }
+}
