@@ -185,7 +185,7 @@ namespace BrineTix.Tests
         }
 
         [Fact]
-        public void FriendsAcceptARequestAndSendOne()
+        public void FriendsAcceptARequestSendOneAndRemoveOne()
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
@@ -194,10 +194,12 @@ namespace BrineTix.Tests
             string askerUid = UidOf(server, asker), foundUid = UidOf(server, found);
             server.Call("/api/friends/request", asker, new { uid = me });
             var screens = Play(game, Resume + "; click friendsButton; wait 2; click friendsTabRequests; wait 1; click friendAccept_" + askerUid + "; wait 2; "
-                + "click friendsTabAdd; wait 1; type addFriendUid " + foundUid + "; click findFriend; wait 2; click foundFriendAction; wait 2; click friendsTabList; wait 1; screen");
+                + "click friendsTabAdd; wait 1; type addFriendUid " + foundUid + "; click findFriend; wait 2; click foundFriendAction; wait 2; click friendsTabList; wait 1; screen; "
+                + "click friendRow_" + askerUid + "; wait 1; click friendMenuRemove; wait 1; click friendRemoveYes; wait 2; screen");
             Assert.Contains("#friendName \"Asker\"", screens[0]);
-            Assert.True(Lists(server.Call("/api/friends", asker), "friends", me));
             Assert.True(Lists(server.Call("/api/friends", found), "incoming", me));
+            Assert.DoesNotContain("#friendName \"Asker\"", screens[1]);
+            Assert.False(Lists(server.Call("/api/friends", asker), "friends", me));
         }
 
         /// <summary>A friend's line over the notify socket, as that friend's client sends it.</summary>

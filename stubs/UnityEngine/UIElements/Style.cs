@@ -450,7 +450,8 @@ namespace UnityEngine.UIElements
         public DisplayStyle display => Value(DisplayStyle.Flex);
         public FlexDirection flexDirection => Value(FlexDirection.Column);
         public float fontSize => Computed(e, "fontSize") == null ? 12 : Px();
-        public float height => e.fill && Computed(e, "height") == null ? e.hierarchy.parent?.resolvedStyle.height ?? 0 : Math.Max(Px("minHeight"), Px());
+        public float height => e.fill && Computed(e, "height") == null ? e.hierarchy.parent?.resolvedStyle.height ?? 0
+            : e is TemplateContainer && Computed(e, "height") == null ? Content(c => c.height + c.marginTop + c.marginBottom, true) : Math.Max(Px("minHeight"), Px());
         public float left => Px();
         public float marginBottom => Px();
         public float marginLeft => Px();
@@ -469,6 +470,16 @@ namespace UnityEngine.UIElements
         public FontDefinition unityFontDefinition => Value(default(FontDefinition));
         public Visibility visibility => Value(Visibility.Visible);
         public WhiteSpace whiteSpace => Value(WhiteSpace.Normal);
-        public float width => e.fill && Computed(e, "width") == null ? e.hierarchy.parent?.resolvedStyle.width ?? 0 : Math.Max(Px("minWidth"), Px());
+        public float width => e.fill && Computed(e, "width") == null ? e.hierarchy.parent?.resolvedStyle.width ?? 0
+            : e is TemplateContainer && Computed(e, "width") == null ? Content(c => c.width + c.marginLeft + c.marginRight, false) : Math.Max(Px("minWidth"), Px());
+
+        /// <summary>A template instance of auto size takes its content's: its shown children stacked in a column.</summary>
+        float Content(Func<IResolvedStyle, float> size, bool stacked)
+        {
+            float total = 0;
+            foreach (var c in e.hierarchy.Children())
+                if (c.resolvedStyle.display != DisplayStyle.None) total = stacked ? total + size(c.resolvedStyle) : Math.Max(total, size(c.resolvedStyle));
+            return total;
+        }
     }
 }
