@@ -160,7 +160,7 @@ namespace BrineTix.Tests
         /// the game makes a group that the friend joins by its code.
         /// </summary>
         [Fact]
-        public void GroupMadeByTwoClientsGoesIntoAMatch()
+        public void GroupMadeByTwoClientsGoesIntoAMatchPromotesAndKicks()
         {
             using var server = new ServerProcess("--bot-wait", "0", "--match-tick", "50");
             var bob = Player.Guest(server, "Bobby");
@@ -172,7 +172,9 @@ namespace BrineTix.Tests
                 + "click groupMain; wait 4; click matchAccept; wait 10; screen; click Match flag; wait 1; click Leave; wait 4; "
                 + "click groupSide; wait 1; click messageAction; wait 4; click inviteAccept; wait 4; screen; click messageAction; wait 2; "
                 + "click playButton; wait 1; click groupChangeMode; wait 1; click categoryCasual; click format4; click confirmMode; wait 1; "
-                + "click groupInvite; wait 6; screen"));
+                + "click groupInvite; wait 6; screen; "
+                + "click cardMore; wait 1; click groupMenuPromote; wait 1; click messageAction; wait 4; "
+                + "click cardMore; wait 1; click groupMenuKick; wait 1; click messageAction; wait 3"));
             var ann = bob.Befriend(server, game);
             using var notify = bob.Open("/notify", "{\"type\":\"hello\",\"accessToken\":\"" + bob.Token + "\",\"activity\":\"menu\"}");
 
@@ -213,6 +215,12 @@ namespace BrineTix.Tests
                 var code = Text(annElsewhere.Next(m => Type(m) == "group.state" && m.GetProperty("inGroup").GetBoolean(), 40).GetProperty("group"), "code");
                 notify.Send("{\"type\":\"group.joinCode\",\"id\":\"j1\",\"code\":\"" + code + "\"}");
                 Assert.Equal("group.ack", Type(notify.Next(m => Text(m, "id") == "j1")));
+                // The game, leading, makes Bob leader through its member menu; Bob hands it back, and the game removes him.
+                notify.Next(m => Type(m) == "group.state" && m.GetProperty("event").TryGetProperty("kind", out var k) && k.GetString() == "leader"
+                    && Text(m.GetProperty("event"), "uid") == bob.Uid, 40);
+                notify.Send("{\"type\":\"group.promote\",\"id\":\"p1\",\"uid\":\"" + ann + "\"}");
+                Assert.Equal("group.ack", Type(notify.Next(m => Text(m, "id") == "p1")));
+                notify.Next(m => Type(m) == "group.state" && !m.GetProperty("inGroup").GetBoolean() && Text(m, "reason") == "kicked", 40);
             }
 
             var screens = Shown(play.Result);
