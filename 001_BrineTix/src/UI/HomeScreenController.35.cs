@@ -335,7 +335,7 @@ namespace BrineTix.UI
             container.Q<Image>("previewAvatar").image = CosmeticTexture(appearance.avatar);
             container.Q<Image>("previewFrame").image = CosmeticTexture(appearance.frame);
             container.Q<Image>("previewBanner").image = CosmeticTexture(appearance.banner);
-            container.Q<Label>("previewNickname").text = account.Nickname;
+            container.Q<Label>("previewNickname").text = ProfileNickname;
             container.Q<Label>("previewTitle").text = ProfileTitle(appearance.title);
         }
 
