@@ -56,6 +56,25 @@ namespace BrineTix.Tests
             Assert.True(played.GetProperty("coins").GetInt32() > 0);
         }
 
+        /// <summary>Matched with the second player, the game declines with its own button: it leaves the queue for the
+        /// home screen, and the other player is told the match is off and searches on.</summary>
+        [Fact]
+        public void OnlineMatchFoundIsDeclinedWithTheGamesButton()
+        {
+            using var server = new ServerProcess();
+            var bob = Player.Guest(server, "Bobby");
+            using var match = bob.Open("/", Queue(bob, "casual"));
+            using var game = new GameProcess().PointAt(server.Url);
+            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "wait 3; screen; click matchDecline; wait 2; screen"));
+
+            match.Next(m => Type(m) == "match.found", 60);
+            Assert.Equal("requeued", Text(match.Next(m => Type(m) == "match.cancelled", 60), "reason"));
+            var screens = Shown(play.Result);
+            Assert.Contains("#matchDecline", screens[^2]);
+            Assert.DoesNotContain("#matchDecline", screens[^1]);
+            Assert.Contains("#playButton", screens[^1]);
+        }
+
         /// <summary>The ranked queue as two players' clients meet it: outdated rules are refused, a cancel leaves the
         /// queue, a decline sends the decliner away and the other back to searching; the duel then played is settled
         /// by the ranked rules, the surrender's penalty included, with the progress block beside the result.</summary>
