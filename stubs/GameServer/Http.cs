@@ -140,7 +140,7 @@ namespace BrineTix.Server
         [Serializable]
         sealed class Versions
         {
-            public string rulesKey = BalanceAssetLibrary.BuiltIn.rulesKey;
+            public string rulesKey = Balance.RulesKey;
             public MaintenanceInfo maintenance = Program.Maintenance;
         }
 

@@ -140,10 +140,11 @@ namespace BrineTix.Server
 
             Get(app, "/api/bootstrap", (a, q) => Raw(Join(Bootstrap(a), new Versions())));
 
-            // The balance this server plays by, in the client's balance file form; no notes are published for it.
+            // The balance this server plays by, in the client's balance file form, and its patch notes when published.
             app.MapGet("/api/balance/{hash}", (string hash) => hash == Balance.Version
                 ? Results.Bytes(BalanceBinary.Encode(Balance.Data), "application/octet-stream") : Fail(404, "Нет такого баланса"));
-            app.MapGet("/api/balance/{hash}/notes", (string hash) => Fail(404, "Нет заметок к балансу"));
+            app.MapGet("/api/balance/{hash}/notes", (string hash) => hash == Balance.Version && Program.Notes != null
+                ? Json(Program.Notes) : Fail(404, "Нет заметок к балансу"));
 
             Get(app, "/api/match/active", (a, q) => Json(a.seat ?? new AccountClient.ActiveMatchSeat()));
         }

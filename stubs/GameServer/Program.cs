@@ -11,6 +11,11 @@
 //                           before the start and its maintenance screen during it
 //   --maintenance-note TEXT the note shown with it
 //   --dev-tools true        offers the client's developer tools (capability devTools: daily series, grant chest)
+//   --balance FILE          a balance update this server plays by and publishes: FILE holds the fields that differ from
+//                           the shipped balance, in its document's JSON form (e.g. {"economy":{"startGold":600}}); the
+//                           client downloads it from /api/balance/{hash}
+//   --balance-notes FILE    the patch notes published with that balance, in the client's BalanceNotes form
+//                           ({"publishedAt":"...","notes":[{"locale":"en","text":"..."}]}); the home screen shows them once
 // An email code can't be mailed: it is written to standard output as "email code for ADDRESS: CODE".
 using System;
 using System.IO;
@@ -32,6 +37,8 @@ namespace BrineTix.Server
         public static int ApiVersion = AccountClient.ApiVersion;
         public static MaintenanceInfo Maintenance = new MaintenanceInfo();
         public static bool DevTools;
+        /// <summary>The patch notes of the balance played by (--balance-notes), or null.</summary>
+        public static BalanceNotes Notes;
 
         static void Main(string[] args)
         {
@@ -52,7 +59,8 @@ namespace BrineTix.Server
                 };
             }
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
-            LoadRules();
+            LoadRules(settings["balance"]);
+            if (settings["balance-notes"] is string notes) Notes = JsonUtility.FromJson<BalanceNotes>(File.ReadAllText(notes));
             var app = builder.Build();
             if (string.IsNullOrEmpty(settings["urls"])) app.Urls.Add("http://127.0.0.1:8788");
             app.UseWebSockets();
@@ -63,11 +71,17 @@ namespace BrineTix.Server
         }
 
         /// <summary>The rules the client ships, configured through the game's own loaders in the order their
-        /// cross-checks need: balance and maps, ranked, chest loot, skins, music, shop, seasons, pass, quests,
+        /// cross-checks need: balance (with the --balance update over it) and maps, ranked, chest loot, skins, music, shop, seasons, pass, quests,
         /// achievements, match coins.</summary>
-        static void LoadRules()
+        static void LoadRules(string balance)
         {
             BalanceAssetLibrary.Reload();
+            if (balance != null)
+            {
+                var document = BalanceAssetLibrary.Read();
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(balance), document);
+                Balance.Configure(document);
+            }
             MapAssetLibrary.Reload();
             _ = MapAssetLibrary.Definitions;
             RankedLibrary.Load();
