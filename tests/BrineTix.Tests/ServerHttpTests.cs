@@ -48,13 +48,19 @@ namespace BrineTix.Tests
             Assert.Contains("#coinBalance \"1,000\"", screens[1]);
         }
 
+        /// <summary>A code is asked for, sent again once the form allows it, and refused when wrong; the code last
+        /// sent signs in.</summary>
         [Fact]
-        public void EmailSignInRefusesAWrongCodeThenEnters()
+        public void EmailSignInResendsRefusesAWrongCodeThenEnters()
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseEmail; wait 1; "
-                + "type emailNickname Mailer; type emailAddress mailer@example.com; click requestCode; wait 2");
+            var sent = Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseEmail; wait 1; "
+                + "type emailNickname Mailer; type emailAddress mailer@example.com; click requestCode; wait 2; screen; wait 29; screen; click resendCode; wait 2; screen");
+            Assert.Contains("Button #resendCode \"Send again\" [disabled]", sent[0]);
+            Assert.Contains("Button #resendCode \"Send again\"\n", sent[1]);
+            Assert.Contains("Label #resendTimer \"Send again in 29 s\"", sent[2]);
+            Assert.Equal(2, server.Lines.Count(l => l.StartsWith("email code for mailer@example.com: ", StringComparison.Ordinal)));
             // The code form comes back at the next start, with the code the server wrote out.
             var screens = Play(game, "wait 3; type emailCode 000000; click verifyCode; wait 2; screen; type emailCode " + server.EmailCode("mailer@example.com")
                 + "; click verifyCode; wait 4; click Tutorial skip; wait 1; click Tutorial button Skip; wait 3; screen");
@@ -62,20 +68,52 @@ namespace BrineTix.Tests
             Assert.Contains("#profileName \"Mailer\"", screens[1]);
         }
 
+        /// <summary>A guest links an email from the home screen's account settings; on another device a guest switches
+        /// to that account with the emailed code.</summary>
         [Fact]
-        public void DeletedAccountIsRestoredThenLoggedOut()
+        public void EmailLinkedFromTheHomeScreenIsSwitchedToOnAnotherDevice()
+        {
+            using var server = new ServerProcess();
+            using var linker = new GameProcess().PointAt(server.Url);
+            const string Account = "; click settingsButton; wait 1; click settingsTab_account; wait 1";
+            var form = Play(linker, FirstStart("Linker") + Account + "; click linkEmail; wait 1; screen; type emailAddress linker@example.com; click requestCode; wait 2");
+            Assert.Contains("Label #emailTitle \"Link email\"", form[0]);
+            Assert.Contains("RiftInput #emailNickname = Linker [disabled]", form[0]);
+            var linked = Play(linker, "wait 3; type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode; wait 4" + Account + "; screen")[0];
+            Assert.Contains("Label #accountEmail \"Email: lin******@example.com\"", linked);
+            Assert.Contains("Button #linkEmail \"Email linked\" [disabled]", linked);
+
+            using var other = new GameProcess().PointAt(server.Url);
+            Play(other, FirstStart("Switcher") + Account + "; click switchAccount; wait 1; type emailAddress linker@example.com; click requestCode; wait 2");
+            var switched = Play(other, "wait 3; type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode; wait 4; screen")[0];
+            Assert.Contains("#profileName \"Linker\"", switched);
+            Assert.Equal(UidOf(server, TokenOf(linker)), UidOf(server, TokenOf(other)));
+        }
+
+        /// <summary>
+        /// A deleted account waits: the next start offers to restore it; deleted again, the guest key the device kept
+        /// resumes it from the login screen's guest choice, and starting over makes a new guest, who then logs out.
+        /// </summary>
+        [Fact]
+        public void DeletedAccountIsRestoredOrStartedOverFromTheKeptGuest()
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var deleted = Play(game, FirstStart("Leaving") + "; click settingsButton; wait 1; click settingsTab_account; wait 1; click deleteAccount; wait 1; "
-                + "type deleteConfirm Leaving; click confirmDelete; wait 3; screen");
+            const string Delete = "click settingsButton; wait 1; click settingsTab_account; wait 1; click deleteAccount; wait 1; "
+                + "type deleteConfirm Leaving; click confirmDelete; wait 3; screen";
+            var deleted = Play(game, FirstStart("Leaving") + "; " + Delete);
             Assert.Contains("#deletionNotice", deleted[0]);
-            var screens = Play(game, "wait 3; screen; click restoreAccount; wait 3; screen; click settingsButton; wait 1; click settingsTab_account; wait 1; "
-                + "click logout; wait 1; click confirmLogout; wait 3; screen");
+            var screens = Play(game, "wait 3; screen; click restoreAccount; wait 3; screen; " + Delete + "; click chooseGuest; wait 3; screen; "
+                + "click startOver; wait 1; click confirmRestart; wait 3; screen; type guestNickname Newcomer; click submitGuest; wait 4; screen; "
+                + "click settingsButton; wait 1; click settingsTab_account; wait 1; click logout; wait 1; click confirmLogout; wait 3; screen");
             Assert.Contains("#restoreAccount", screens[0]);
             Assert.Contains("#profileName \"Leaving\"", screens[1]);
             Assert.Contains("#chooseGuest", screens[2]);
-            Assert.DoesNotContain("#profileName", screens[2]);
+            Assert.Contains("#restoreAccount", screens[3]);
+            Assert.Contains("RiftInput #guestNickname = \n", screens[4]);
+            Assert.Contains("#profileName \"Newcomer\"", screens[5]);
+            Assert.Contains("#chooseGuest", screens[6]);
+            Assert.DoesNotContain("#profileName", screens[6]);
         }
 
         [Fact]
@@ -117,6 +155,23 @@ namespace BrineTix.Tests
             using (var server = new ServerProcess("--maintenance", "-1"))
             using (var game = new GameProcess().PointAt(server.Url))
                 Assert.Contains("#maintenanceTitle \"Maintenance\"", Play(game, FirstStart("Waiting") + "; screen")[0]);
+        }
+
+        /// <summary>A server that plays by a balance update downloads it to the client, whose home screen then shows the
+        /// update's patch notes once.</summary>
+        [Fact]
+        public void PatchNotesOfABalanceUpdateShowOnceOnTheHomeScreen()
+        {
+            var update = Directory.CreateTempSubdirectory("brinetix-balance-").FullName;
+            File.WriteAllText(Path.Combine(update, "balance.json"), "{\"economy\":{\"startGold\":600}}");
+            File.WriteAllText(Path.Combine(update, "notes.json"), "{\"publishedAt\":\"2026-12-01T00:00:00Z\",\"notes\":[{\"locale\":\"en\",\"text\":\"Guilds start with 600 gold.\"}]}");
+            using var server = new ServerProcess("--balance", Path.Combine(update, "balance.json"), "--balance-notes", Path.Combine(update, "notes.json"));
+            using var game = new GameProcess().PointAt(server.Url);
+            var shown = Play(game, FirstStart("Reader") + "; screen; click patchNotesClose")[0];
+            Assert.Contains("Label #patchNotesText \"Guilds start with 600 gold.\"", shown);
+            Assert.Contains("[Balance] applied", game.Log);
+            Assert.DoesNotContain("#patchNotes", Play(game, Resume + "; screen")[0]);
+            Directory.Delete(update, true);
         }
 
         [Fact]
