@@ -16,6 +16,7 @@
 //                           client downloads it from /api/balance/{hash}
 //   --balance-notes FILE    the patch notes published with that balance, in the client's BalanceNotes form
 //                           ({"publishedAt":"...","notes":[{"locale":"en","text":"..."}]}); the home screen shows them once
+//   --match-tick MS, --bot-wait SECONDS: the online matches' pace and bots (Sockets.cs)
 // An email code can't be mailed: it is written to standard output as "email code for ADDRESS: CODE".
 using System;
 using System.IO;
