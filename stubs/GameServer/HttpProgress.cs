@@ -23,8 +23,9 @@ namespace BrineTix.Server
                 a.normsClaimed.Contains(QuestRules.WeeklyPeriod(ShopRules.Current, now)));
 
         /// <summary>Advances the account's running quests by an event (a match, a chest, a login, a weekly norm) with
-        /// QuestRules.Advance, and tells what changed as the match result shows it.</summary>
-        public static QuestDeltaBlock AdvanceQuests(Account a, QuestEvent e)
+        /// QuestRules.Advance, and tells what changed as the match result shows it; only the quests that count it when
+        /// a filter is given.</summary>
+        public static QuestDeltaBlock AdvanceQuests(Account a, QuestEvent e, Func<QuestView, bool> counts = null)
         {
             var now = DateTime.UtcNow;
             var doc = QuestRules.Current;
@@ -33,6 +34,7 @@ namespace BrineTix.Server
             var changed = new List<QuestDeltaInfo>();
             foreach (var view in state.daily.Concat(state.weekly).Concat(state.season))
             {
+                if (counts != null && !counts(view)) continue;
                 var key = (view.period, view.id);
                 if (!a.quests.TryGetValue(key, out var row)) row = new QuestProgress();
                 var before = row.progress;
@@ -300,15 +302,38 @@ namespace BrineTix.Server
             return new MatchProgressBlock { guardianXp = xp };
         }
 
+        /// <summary>A quest the quest screen counts casual battles for, as it tells the player: one of the event's (with
+        /// an end day or the treasurer's icon).</summary>
+        static bool EventQuest(QuestView q) => !string.IsNullOrEmpty(q.endsAt) || q.icon == "treasurer";
+
+        /// <summary>Rift coins of the running event for the treasurers a ranked or casual match caught, on the event's
+        /// rates as the battle counts them (TreasurerRules.RiftCoins, a golden catch for each golden treasurer's four
+        /// quarters), credited within the daily allowance; the catches count for the event's goal.</summary>
+        static void CreditRiftCoins(Account a, ProfileMatch match, DateTime now)
+        {
+            var e = EventState(a, now);
+            if (!e.active || (match.mode != "ranked" && match.mode != "casual")) return;
+            int golden = Math.Min(match.treasurerKills, match.goldenTreasurerQuarters / TreasurerRules.Quarters);
+            long coins = TreasurerRules.RiftCoins(e.coinsByQuarter, Math.Max(1, e.goldenMultiplier), e.sack, match.treasurerLoot, match.treasurerQuarters,
+                match.goldenTreasurerLoot, match.goldenTreasurerQuarters, match.treasurerSacks, match.goldenTreasurerSacks, match.treasurerKills - golden, golden);
+            match.treasurerEvent = e.id;
+            match.riftCoins = EarnRiftCoins(a, (int)Math.Min(int.MaxValue, coins));
+            match.riftCoinsCut = (int)Math.Min(int.MaxValue, coins - match.riftCoins);
+            a.progress.riftEvent.kills += match.treasurerKills - golden;
+            a.progress.riftEvent.goldenKills += golden;
+        }
+
         /// <summary>What an online match brings besides its rating and coins: pass XP for the place, quests advanced by
-        /// a ranked match, and guardian XP for the battle and a top-half finish (Rules.json's guardian match section).</summary>
+        /// a ranked match (a casual one only for the event's quests), the event's rift coins, and guardian XP for the
+        /// battle and a top-half finish (Rules.json's guardian match section).</summary>
         public static MatchProgressBlock MatchProgress(Account a, ProfileMatch match, DateTime now)
         {
             var pass = AwardPass(a, match.players, match.placement);
             match.passXp = (int)pass.added;
             match.passXpLimited = pass.limited;
-            // Only ranked battles count for quests, as the quest screen tells the player.
-            var quests = match.mode == "ranked" ? AdvanceQuests(a, QuestEvent.FromMatch(match).Treasurers(match.treasurerKills, match.goldenTreasurerQuarters / TreasurerRules.Quarters)) : null;
+            CreditRiftCoins(a, match, now);
+            var caught = QuestEvent.FromMatch(match).Treasurers(match.treasurerKills, match.goldenTreasurerQuarters / TreasurerRules.Quarters);
+            var quests = match.mode == "ranked" ? AdvanceQuests(a, caught) : match.mode == "casual" ? AdvanceQuests(a, caught, EventQuest) : null;
             var x = Ladder.match;
             var parts = new List<GuardianXpPartInfo> { new GuardianXpPartInfo { kind = "battle", xp = x.battle } };
             if (match.waveReached > 0 && x.wave > 0) parts.Add(new GuardianXpPartInfo { kind = "waves", xp = x.wave * match.waveReached });

@@ -52,6 +52,18 @@ namespace BrineTix.Server
         static DateTime EventStart => DateTime.TryParseExact(EventRules.start, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var d)
             ? d + DailyClock.Reset : DateTime.ParseExact(DailyClock.Day(Started), "yyyy-MM-dd", CultureInfo.InvariantCulture) + DailyClock.Reset;
 
+        /// <summary>The event's status at a time: upcoming, active, its shop alone, or ended.</summary>
+        static string EventStatus(DateTime now)
+        {
+            DateTime starts = EventStart, ends = starts.AddDays(EventRules.days), closes = ends.AddDays(EventRules.shopDays);
+            return now < starts ? "upcoming" : now < ends ? AccountClient.EventActive : now < closes ? AccountClient.EventShopOnly : "ended";
+        }
+
+        /// <summary>While the event runs, an online battle has its treasurer, as the training has it; ranked and casual
+        /// battles pay its rift coins (CreditRiftCoins).</summary>
+        public static void Treasurer(Simulation simulation) =>
+            simulation.SetTreasurer(!string.IsNullOrEmpty(EventRules.id) && EventStatus(DateTime.UtcNow) == AccountClient.EventActive);
+
         static bool EventOwned(Account a, RiftEventOffer o) =>
             o.category == AccountClient.EventEmotion ? ProfileCatalog.OwnsEmote(a.progress, o.id) : AccountClient.EventCosmetic(o) && ProfileCatalog.Cosmetic(o.category, o.id)?.Unlocked(a.progress) == true;
 
@@ -74,7 +86,7 @@ namespace BrineTix.Server
             var rules = EventRules;
             if (string.IsNullOrEmpty(rules.id)) return new RiftEventState();
             DateTime starts = EventStart, ends = starts.AddDays(rules.days), closes = ends.AddDays(rules.shopDays);
-            var status = now < starts ? "upcoming" : now < ends ? AccountClient.EventActive : now < closes ? AccountClient.EventShopOnly : "ended";
+            var status = EventStatus(now);
             var mine = a.progress.riftEvent.id == rules.id ? a.progress.riftEvent : new RiftEventProgress();
             var goal = rules.goal;
             long Caught(RiftEventProgress p) => p.id == rules.id ? p.kills + goal.goldenWeight * p.goldenKills : 0;

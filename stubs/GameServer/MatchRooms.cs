@@ -99,6 +99,7 @@ namespace BrineTix.Server
             var room = new Room { Mode = found.Mode, Capacity = found.Capacity, Tier = found.Tier, Sim = new Simulation((uint)s_Random.Next(), found.Map) };
             do room.Code = s_Random.Next(100000, 1000000).ToString(); while (s_Rooms.Any(r => r.Code == room.Code));
             room.Sim.SetReconnectSeconds(rules.reconnectSeconds);
+            Http.Treasurer(room.Sim);
             foreach (var seeker in found.Humans)
             {
                 var a = seeker.Account;
