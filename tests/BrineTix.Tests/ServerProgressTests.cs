@@ -107,5 +107,97 @@ namespace BrineTix.Tests
             Assert.Contains("text \"Wave 2\"", screens[0]);
             Assert.Contains("\"75/150 XP\"", screens[1]);
         }
+
+        /// <summary>Three ranked duels won fill the day's series, whose chest the daily card opens; two more open the
+        /// quests, and a daily quest done by the matches or the chest is claimed for its pass XP.</summary>
+        [Fact]
+        public void DailySeriesChestIsOpenedAndADailyQuestClaimed()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess().PointAt(server.Url);
+            Play(game, FirstStart("Winner"));
+            WinDuels(server, TokenOf(game), 5);
+            var screens = Play(game, Resume + "; screen; click dailyCard; wait 3; click chestSkipAll; wait 3; screen; click chestCollect; wait 2; "
+                + "click navTasks; wait 2; screen; click Claim; wait 2; screen");
+            Assert.Contains("#dailyReady \"Ready\"", screens[0]);
+            Assert.Contains("#chestOpenTitle \"Rewards\"", screens[1]);
+            Assert.DoesNotContain(server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress").GetProperty("resources").EnumerateArray(),
+                r => r.GetProperty("source").GetString() == "daily");
+            Assert.Matches("#questClaim_d_\\w+ \"Owned\" \\[disabled\\]", screens[3]);
+            // Five duels won give 300 pass XP each; the claimed daily quest adds its 150.
+            Assert.Equal(1650, server.Call("/api/pass", TokenOf(game)).GetProperty("xp").GetInt64());
+        }
+
+        /// <summary>Seven ranked duels won bring the pass to level 2: the first level's reward is claimed from its cell, the
+        /// rest with "Claim all"; the guardian, past level 3, carries the relic it opened.</summary>
+        [Fact]
+        public void PassRewardsAreClaimedAndARelicChosen()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess().PointAt(server.Url);
+            Play(game, FirstStart("Victor"));
+            WinDuels(server, TokenOf(game), 7);
+            var screens = Play(game, Resume + "; click navPass; wait 2; screen; click passCell_free_1; wait 2; screen; click messageAction; wait 1; click passClaimAll; wait 2; screen; "
+                + "click messageAction; wait 1; screen; click navHome; wait 1; click guardianShield; wait 2; click guardianRelic_coin_purse; wait 1; click guardianRelicChoose; wait 2; screen");
+            Assert.Contains("#passClaimAll \"Claim all (2)\"", screens[0]);
+            Assert.Contains("#messageText \"• 100 coins\"", screens[1]);
+            Assert.Contains("#passClaimAll \"Claim all\" [disabled]", screens[3]);
+            Assert.Matches("#guardianRelic_coin_purse\\s+Label \"Treasurer's Purse\"\\s+Label \"Chosen\"", screens[4]);
+            var token = TokenOf(game);
+            Assert.All(server.Call("/api/pass", token).GetProperty("free").EnumerateArray().Take(2), v => Assert.True(v.GetProperty("claimed").GetBoolean()));
+            Assert.Equal("coin_purse", server.Call("/api/level", token).GetProperty("relic").GetString());
+        }
+
+        /// <summary>Ranked duels the account wins, played over the match socket as other players' clients play them: a new
+        /// guest meets it in the queue, both accept, and the guest surrenders.</summary>
+        static void WinDuels(ServerProcess server, string token, int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                using var won = new MatchLink(server, token);
+                using var lost = new MatchLink(server, server.Guest("Rival" + (char)('a' + i)));
+                var accept = "{\"type\":\"match.accept\",\"match\":\"" + won.Next("match.found").GetProperty("match").GetString() + "\"}";
+                lost.Next("match.found");
+                won.Send(accept);
+                lost.Send(accept);
+                won.Next("welcome");
+                lost.Next("welcome");
+                lost.Send("{\"type\":\"surrender\"}");
+                while (won.Next("state").GetProperty("result").GetProperty("id").GetString() == "") { }
+            }
+        }
+
+        /// <summary>An account's match socket, queued for a ranked duel; its messages read in order.</summary>
+        sealed class MatchLink : IDisposable
+        {
+            readonly ClientWebSocket socket = new ClientWebSocket();
+
+            public MatchLink(ServerProcess server, string token)
+            {
+                var boot = server.Call("/api/bootstrap", token);
+                socket.ConnectAsync(new Uri(server.Url.Replace("http", "ws") + "/"), CancellationToken.None).Wait();
+                Send("{\"type\":\"queue\",\"capacity\":2,\"mode\":\"ranked\",\"group\":\"\",\"mapVersion\":\"" + boot.GetProperty("mapVersion").GetString()
+                    + "\",\"balanceVersion\":\"" + boot.GetProperty("balanceVersion").GetString() + "\",\"accessToken\":\"" + token + "\"}");
+            }
+
+            public void Send(string json) => socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+
+            /// <summary>The next message of this type; the ones before it are passed over.</summary>
+            public JsonElement Next(string type)
+            {
+                var buffer = new byte[1 << 16];
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+                while (true)
+                {
+                    using var message = new MemoryStream();
+                    WebSocketReceiveResult r;
+                    do { r = socket.ReceiveAsync(buffer, timeout.Token).Result; message.Write(buffer, 0, r.Count); } while (!r.EndOfMessage);
+                    var m = JsonDocument.Parse(message.ToArray()).RootElement.Clone();
+                    if (m.TryGetProperty("type", out var t) && t.GetString() == type) return m;
+                }
+            }
+
+            public void Dispose() => socket.Dispose();
+        }
     }
 }
