@@ -77,11 +77,14 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Hunter") + "; click eventButton; wait 2; screen");
-            Assert.Contains("#eventAllowance \"Today: 300 left\"", screens[0]);
-            Assert.Contains("#eventItem_rift_chest", screens[0]);
-            Assert.Contains("\"Left: 2\"", screens[0]);
-            Assert.Contains("#eventGoalMine \"Catch 1 more to take part.\"", screens[0]);
+            var screens = Play(game, FirstStart("Hunter") + "; screen; click eventButton; wait 2; screen");
+            // The home card of the running event shows its days left, not the note that events are coming.
+            Assert.Contains("#eventCardLeft", screens[0]);
+            Assert.DoesNotContain("#loc_homescreen_home_events_soon", screens[0]);
+            Assert.Contains("#eventAllowance \"Today: 300 left\"", screens[1]);
+            Assert.Contains("#eventItem_rift_chest", screens[1]);
+            Assert.Contains("\"Left: 2\"", screens[1]);
+            Assert.Contains("#eventGoalMine \"Catch 1 more to take part.\"", screens[1]);
         }
 
         [Fact]
