@@ -195,5 +195,87 @@ namespace BrineTix.Tests
             SkinCatalog.Normalize(p);
             Assert.Equal(expected, p.heroSkins.Select(c => c.hero + ":" + c.skin));
         }
+
+        /// <summary>The progress rules loaded from the shipped documents in the order the server stand-in loads them.</summary>
+        static void LoadProgressRules()
+        {
+            T Document<T>(string path) => JsonUtility.FromJson<T>(Resources.Load<TextAsset>(path).text);
+            RankedLibrary.Load();
+            ChestLootLibrary.Load();
+            SkinCatalog.Configure(SkinCatalogSource.BuiltIn());
+            MusicCatalog.Configure(Document<MusicCatalogDocument>("Audio/music-catalog"));
+            ShopRules.Configure(Document<ShopDocument>("Shop"));
+            SeasonRules.Configure(Document<SeasonDocument>("Seasons"));
+            BattlePassRules.Configure(Document<BattlePassDocument>("BattlePass"), ShopRules.Current);
+            QuestRules.Configure(Document<QuestDocument>("Quests"));
+        }
+
+        /// <summary>The weekly norm (QuestRules.State) counts only the quests this week picked, done in this week's
+        /// period: reached at 3 of 4, it adds a claim until it is claimed; its claim advances the season's weekly_norms
+        /// quest, which a match doesn't.</summary>
+        [Fact]
+        public void WeeklyNormCountsThisWeeksQuests()
+        {
+            LoadProgressRules();
+            var quests = QuestRules.Current;
+            var shop = ShopRules.Current;
+            var now = new DateTime(2026, 11, 18, 12, 0, 0, DateTimeKind.Utc);
+            var week = QuestRules.WeeklyPeriod(shop, now);
+            var picked = QuestRules.WeeklyQuests(quests, shop, now);
+            var rows = new Dictionary<(string period, string id), QuestProgress>();
+            void Done(string period, QuestDef q) => rows[(period, q.id)] = new QuestProgress { progress = q.target, done = true };
+            QuestState State(bool claimed) => QuestRules.State(quests, shop, BattlePassRules.At(now), "test", now, rows, claimed);
+            Done(week, picked[0]);
+            Done(week, picked[1]);
+            Done(week, quests.weekly.pool.First(q => !picked.Contains(q)));
+            Done(QuestRules.WeeklyPeriod(shop, now.AddDays(-7)), picked[2]);
+            var norm = State(false).norm;
+            Assert.Equal((3, 4, 2, false), (norm.required, norm.total, norm.completed, norm.reached));
+
+            Done(week, picked[2]);
+            var state = State(false);
+            Assert.True(state.norm.reached);
+            Assert.Equal(4, state.claimable);
+            Assert.Equal(4, QuestRules.Summary(state).weeklyClaimable);
+            state = State(true);
+            Assert.True(state.norm.claimed);
+            Assert.Equal(3, state.claimable);
+
+            var norms = quests.season.quests.Single(q => q.type == "weekly_norms");
+            var row = new QuestProgress();
+            Assert.False(QuestRules.Advance(norms, new QuestEvent { kind = QuestEvent.Match, players = 2, placement = 1 }, row));
+            Assert.True(QuestRules.Advance(norms, new QuestEvent { kind = QuestEvent.Norm }, row));
+            Assert.Equal(1, row.progress);
+        }
+
+        /// <summary>A season closes when the next one starts (SeasonRules.Open); its reward (SeasonRules.Reward as the
+        /// server settles it, with no League place) needs the minimum of counted matches, takes the base rating for an
+        /// unconfirmed rank, else the rating's range with the chest of its arena, or in the League its last row and the
+        /// season's title; the next season keeps part of the rating above the League, within its cap.</summary>
+        [Fact]
+        public void ClosedSeasonRewardFollowsItsRating()
+        {
+            LoadProgressRules();
+            var d = SeasonRules.Current;
+            var second = SeasonRules.StartsAt(SeasonRules.Find(d, 2));
+            Assert.Equal(1, SeasonRules.Open(d, second.AddSeconds(-1)).number);
+            Assert.Equal(2, SeasonRules.Open(d, second).number);
+            Assert.Equal(SeasonRules.Ended, SeasonRules.Status(SeasonRules.Find(d, 1), second));
+
+            int min = d.rewards.minMatches, league = RankedRules.LeagueThreshold(RankedRules.Current);
+            Assert.False(SeasonRules.Eligible(d, min - 1));
+            Assert.True(SeasonRules.Eligible(d, min));
+            Assert.Empty(SeasonRules.Reward(d, 1, 1200, true, false, 0, 0));
+            string Reward(int rating, bool confirmed) =>
+                string.Join(" ", SeasonRules.Reward(d, 2, rating, confirmed, true, 0, 0).Select(g => $"{g.type}:{g.id}:{g.amount}@{g.arena}"));
+            Assert.Equal("coins::500@0 chest:chest_common:1@1", Reward(1200, false));
+            Assert.Equal("coins::1500@0 chest:chest_rare:1@3 fragments:fragment_rare:2@0", Reward(1200, true));
+            Assert.Equal("crystals::100@0 chest:chest_epic:1@4 title:league_s2:1@0", Reward(league + 100, true));
+
+            var keep = new SeasonRecalculation { keepPercent = 50, startCap = league + 1000 };
+            Assert.Equal(league - 600, SeasonRules.StartRating(league - 600, league, keep));
+            Assert.Equal(league + 167, SeasonRules.StartRating(league + 333, league, keep));
+            Assert.Equal(league + 1000, SeasonRules.StartRating(league + 5000, league, keep));
+        }
     }
 }
