@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace BrineTix.Tests
@@ -106,6 +107,37 @@ namespace BrineTix.Tests
             Assert.Contains("Label #welcomeText \"Welcome, Tester!\"", again[0]);
             Assert.Contains("Button #playButton", again[1]);
             Assert.DoesNotContain("/33\"", again[1]);
+        }
+
+        /// <summary>
+        /// The scripted first battle played through its steps against the server: hires, the merge and Mira moved,
+        /// an emote, the camera, the damage window, alliances, the hero book, the opponent's field, a guild upgrade,
+        /// three waves and the boss's item put on Bran. The finish is reported, and the server grants its reward.
+        /// </summary>
+        [Fact]
+        public void TutorialPlayedToItsFinishIsReportedToTheServer()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess().PointAt(server.Url);
+            // The seed is fixed: Mira stands at (680, 591), the free scripted cell at (760, 292); the item card is
+            // taken at its lower edge, so the drag onto Bran goes up more than sideways, as an item drag must.
+            var steps = string.Join("; wait 0.5; ", "wait 2; click confirmLanguage; wait 1; click consentPrivacy; click consentContinue; wait 1; "
+                + "click chooseGuest; type guestNickname Pupil; click submitGuest; wait 4; click Tutorial shade",
+                "click Guild basket", "click Tavern buy 0", "click Tutorial shade", "click Guild basket", "click Tavern buy 1", "click Tutorial shade",
+                "click Player you", "click Battle emotion slot 0", "click Camera mode", "click Camera mode", "click Ready for wave; wait 30",
+                "click Tutorial shade", "click Hero damage", "click Close damage", "click Guild basket", "click Tavern buy 0", "click Tutorial shade",
+                "click Guild basket", "click Tavern buy 1", "drag 680 591 760 292", "click Tutorial shade", "click Alliance overlay", "click Alliance overlay",
+                "click Hero book", "click Book sort 1", "click Book tab 1", "click Close hero book", "click Ready for wave; wait 32",
+                "click Player tutorial-ai", "click Return to own field", "click Guild basket", "click Tavern upgrade", "click Ready for wave; wait 36",
+                "click Tutorial shade", "click Backpack button", "drag 335 160 643 568; wait 1; screen; click Tutorial button Main menu; wait 2; screen");
+            var screens = GameProcess.Screens(game.Play(steps));
+            Assert.Contains("text \"Tutorial complete\"", screens[0]);
+            Assert.Contains("text \"Reward: 50 coins\"", screens[0]);
+            Assert.Contains("text \"Reward: Winter Watch\"", screens[0]);
+            Assert.Contains("Button #playButton", screens[1]);
+            var progress = server.Call("/api/bootstrap", ServerHttpTests.TokenOf(game)).GetProperty("progress");
+            Assert.Equal("done", progress.GetProperty("tutorial").GetString());
+            Assert.Contains("bran_winter", progress.GetProperty("skins").EnumerateArray().Select(s => s.GetString()));
         }
 
         [Fact]
