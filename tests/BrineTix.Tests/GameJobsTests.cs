@@ -91,6 +91,26 @@ namespace BrineTix.Tests
             Assert.Contains("Button #playButton \"Play\"", screens[7]);
         }
 
+        /// <summary>
+        /// A solo training at ×4 with every offered hero hired for three waves: the wave-3 boss drops an item into the
+        /// backpack. An item to wear is dragged up onto the first hero and is then worn (its details offer to take it
+        /// off); a consumable (a few drops in a hundred) is used from its details, its hero joining the bench.
+        /// </summary>
+        [Fact]
+        public void TrainingBossItemIsPutOnAHeroOrUsed()
+        {
+            using var game = new GameProcess();
+            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click withoutAI; click confirmMode; wait 0.5; click groupMain; wait 1.5; "
+                + "key Equals; wait 0.1; key Equals; wait 0.1";
+            for (var wave = 0; wave < 3; wave++)
+                commands += "; click Guild basket; wait 0.3; click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 0.3; click Tavern close; wait 0.3; click Ready for wave; wait 15";
+            var screens = GameProcess.Screens(game.Play(commands + "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; click Backpack item 0; wait 0.3; screen; "
+                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; screen"));
+            Assert.Contains("button Backpack item 0", screens[0]);
+            Assert.True(screens[1].Contains("button Backpack unequip \"Unequip\"")
+                || screens[1].Contains("button Backpack use \"Use\"") && screens[2].Contains("button Backpack button \"0/15\""), screens[1]);
+        }
+
         [Fact]
         public void TutorialStartsAfterSignInAndSkippedStaysSkipped()
         {
