@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BrineTix.Tests
@@ -104,11 +105,14 @@ namespace BrineTix.Tests
                 + "key Equals; wait 0.1; key Equals; wait 0.1";
             for (var wave = 0; wave < 3; wave++)
                 commands += "; click Guild basket; wait 0.3; click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 0.3; click Tavern close; wait 0.3; click Ready for wave; wait 15";
-            var screens = GameProcess.Screens(game.Play(commands + "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; click Backpack item 0; wait 0.3; screen; "
-                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; screen"));
+            // A worn item moves behind those still in the backpack, so both places are opened.
+            var screens = GameProcess.Screens(game.Play(commands + "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; "
+                + "click Backpack item 1; wait 0.3; screen; click Close item details; click Backpack item 0; wait 0.3; screen; "
+                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; click Backpack button; wait 0.3; screen"));
             Assert.Contains("button Backpack item 0", screens[0]);
-            Assert.True(screens[1].Contains("button Backpack unequip \"Unequip\"")
-                || screens[1].Contains("button Backpack use \"Use\"") && screens[2].Contains("button Backpack button \"0/15\""), screens[1]);
+            int Packed(string screen) => int.Parse(Regex.Match(screen, "Backpack button \"(\\d+)/15\"").Groups[1].Value);
+            Assert.True(screens[1].Contains("button Backpack unequip") || screens[2].Contains("button Backpack unequip")
+                || screens[2].Contains("button Backpack use") && Packed(screens[3]) == Packed(screens[0]) - 1, screens[2]);
         }
 
         [Fact]
