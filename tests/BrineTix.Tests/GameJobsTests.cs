@@ -159,6 +159,7 @@ namespace BrineTix.Tests
             Assert.Contains("text \"Reward: 50 coins\"", screens[0]);
             Assert.Contains("text \"Reward: Winter Watch\"", screens[0]);
             Assert.Contains("Button #playButton", screens[1]);
+            Assert.Contains("#coinBalance \"1,050\"", screens[1]);
             var progress = server.Call("/api/bootstrap", ServerHttpTests.TokenOf(game)).GetProperty("progress");
             Assert.Equal("done", progress.GetProperty("tutorial").GetString());
             Assert.Contains("bran_winter", progress.GetProperty("skins").EnumerateArray().Select(s => s.GetString()));
