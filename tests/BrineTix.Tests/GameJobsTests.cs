@@ -93,26 +93,45 @@ namespace BrineTix.Tests
         }
 
         /// <summary>
-        /// A solo training at ×4 with every offered hero hired for three waves: the wave-3 boss drops an item into the
-        /// backpack. An item to wear is dragged up onto the first hero and is then worn (its details offer to take it
-        /// off); a consumable (a few drops in a hundred) is used from its details, its hero joining the bench.
+        /// A training against one bot, started by choosing its arena, at ×4 with every offered hero hired: the wave-3
+        /// boss drops an item into the backpack. An item to wear is dragged up onto the first hero and is then worn (its
+        /// details offer to take it off); a consumable (a few drops in a hundred) is used from its details, its hero
+        /// joining the bench. The guild is then upgraded, and after wave 5 an augment is chosen from the offered cards.
         /// </summary>
         [Fact]
         public void TrainingBossItemIsPutOnAHeroOrUsed()
         {
             using var game = new GameProcess();
-            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click withoutAI; click confirmMode; wait 0.5; click groupMain; wait 1.5; "
+            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click trainingFormat2; click Old Fort; wait 1.5; "
                 + "key Equals; wait 0.1; key Equals; wait 0.1";
-            for (var wave = 0; wave < 3; wave++)
-                commands += "; click Guild basket; wait 0.3; click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 0.3; click Tavern close; wait 0.3; click Ready for wave; wait 15";
+            const string HireAll = "; click Guild basket; wait 0.3; click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 0.3; click Tavern close; wait 0.3; click Ready for wave; wait 15";
+            for (var wave = 0; wave < 3; wave++) commands += HireAll;
             // A worn item moves behind those still in the backpack, so both places are opened.
-            var screens = GameProcess.Screens(game.Play(commands + "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; "
+            commands += "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; "
                 + "click Backpack item 1; wait 0.3; screen; click Close item details; click Backpack item 0; wait 0.3; screen; "
-                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; click Backpack button; wait 0.3; screen"));
+                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; click Backpack button; wait 0.3; screen; "
+                + "click Close backpack; click Guild basket; wait 0.3; screen; click Tavern upgrade; wait 0.3; screen" + HireAll + HireAll + "; screen";
+            // A card that needs a class or race asks for it; a recruit with no free place is refused, so the next is taken.
+            const string Pick = "wait 0.3; click Augment class guardians; click Augment race humans; wait 0.3";
+            var screens = GameProcess.Screens(game.Play(commands + "; click Augment card 0; " + Pick + "; click Augment card 1; " + Pick
+                + "; click Top augments; wait 0.3; screen"));
+            Assert.Contains("button Player bot-1", screens[0]);
+            Assert.Contains("text \"Old fort\"", screens[0]);
             Assert.Contains("button Backpack item 0", screens[0]);
             int Packed(string screen) => int.Parse(Regex.Match(screen, "Backpack button \"(\\d+)/15\"").Groups[1].Value);
             Assert.True(screens[1].Contains("button Backpack unequip") || screens[2].Contains("button Backpack unequip")
                 || screens[2].Contains("button Backpack use") && Packed(screens[3]) == Packed(screens[0]) - 1, screens[2]);
+
+            Assert.Contains("text \"Guild level 1\"", screens[4]);
+            Assert.Contains("text \"Guild level 2\"", screens[5]);
+            Assert.Contains("button Player you \"Guild 2\"", screens[5]);
+
+            Assert.Contains("text \"Choose an augment\"", screens[6]);
+            Assert.Contains("button Top augments \"0\"", screens[6]);
+            string Card(int index) => Regex.Match(screens[6], "button Augment card " + index + " \"([^\"]+)\"").Groups[1].Value;
+            Assert.Contains("button Top augments \"1\"", screens[7]);
+            Assert.Contains("text \"Your augments\"", screens[7]);
+            Assert.True(screens[7].Contains("text \"" + Card(0) + "\"") || screens[7].Contains("text \"" + Card(1) + "\""), screens[6] + screens[7]);
         }
 
         [Fact]
