@@ -26,9 +26,19 @@ namespace BrineTix.Tests
 
         internal static string[] Play(GameProcess game, string commands) => GameProcess.Screens(game.Play(commands));
 
-        /// <summary>The access token the game keeps for its account.</summary>
-        internal static string TokenOf(GameProcess game) =>
-            JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(Path.Combine(game.DataPath, "accounts"), "*.json").Single())).RootElement.GetProperty("token").GetString();
+        /// <summary>The token the game keeps for its account, once it has signed in.</summary>
+        internal static string TokenOf(GameProcess game)
+        {
+            for (var waited = 0; waited < 600; waited++)
+            {
+                var dir = Path.Combine(game.DataPath, "accounts");
+                var file = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json").FirstOrDefault() : null;
+                try { if (file != null && JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("token").GetString() is { Length: > 0 } t) return t; }
+                catch (Exception e) when (e is IOException || e is JsonException) { }
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("the game did not sign in");
+        }
 
         internal static string UidOf(ServerProcess server, string token) => server.Call("/api/bootstrap", token).GetProperty("profile").GetProperty("uid").GetString();
 

@@ -1,10 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Text;
 using System.Text.Json;
-using System.Threading;
 using Xunit;
 using static BrineTix.Tests.ServerHttpTests;
 
@@ -155,52 +151,21 @@ namespace BrineTix.Tests
         /// guest meets it in the queue, both accept, and the guest surrenders.</summary>
         static void WinDuels(ServerProcess server, string token, int count)
         {
+            var winner = ServerSocketTests.Player.Of(server, token);
             for (var i = 0; i < count; i++)
             {
-                using var won = new MatchLink(server, token);
-                using var lost = new MatchLink(server, server.Guest("Rival" + (char)('a' + i)));
-                var accept = "{\"type\":\"match.accept\",\"match\":\"" + won.Next("match.found").GetProperty("match").GetString() + "\"}";
-                lost.Next("match.found");
+                var loser = ServerSocketTests.Player.Guest(server, "Rival" + (char)('a' + i));
+                using var won = winner.Open("/", ServerSocketTests.Queue(winner, "ranked"));
+                using var lost = loser.Open("/", ServerSocketTests.Queue(loser, "ranked"));
+                var accept = "{\"type\":\"match.accept\",\"match\":\"" + won.Next(m => ServerSocketTests.Type(m) == "match.found", 60).GetProperty("match").GetString() + "\"}";
+                lost.Next(m => ServerSocketTests.Type(m) == "match.found", 60);
                 won.Send(accept);
                 lost.Send(accept);
-                won.Next("welcome");
-                lost.Next("welcome");
+                won.Next(m => ServerSocketTests.Type(m) == "welcome", 60);
+                lost.Next(m => ServerSocketTests.Type(m) == "welcome", 60);
                 lost.Send("{\"type\":\"surrender\"}");
-                while (won.Next("state").GetProperty("result").GetProperty("id").GetString() == "") { }
+                won.Next(m => ServerSocketTests.Type(m) == "state" && m.GetProperty("result").GetProperty("id").GetString() != "", 60);
             }
-        }
-
-        /// <summary>An account's match socket, queued for a ranked duel; its messages read in order.</summary>
-        sealed class MatchLink : IDisposable
-        {
-            readonly ClientWebSocket socket = new ClientWebSocket();
-
-            public MatchLink(ServerProcess server, string token)
-            {
-                var boot = server.Call("/api/bootstrap", token);
-                socket.ConnectAsync(new Uri(server.Url.Replace("http", "ws") + "/"), CancellationToken.None).Wait();
-                Send("{\"type\":\"queue\",\"capacity\":2,\"mode\":\"ranked\",\"group\":\"\",\"mapVersion\":\"" + boot.GetProperty("mapVersion").GetString()
-                    + "\",\"balanceVersion\":\"" + boot.GetProperty("balanceVersion").GetString() + "\",\"accessToken\":\"" + token + "\"}");
-            }
-
-            public void Send(string json) => socket.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
-
-            /// <summary>The next message of this type; the ones before it are passed over.</summary>
-            public JsonElement Next(string type)
-            {
-                var buffer = new byte[1 << 16];
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-                while (true)
-                {
-                    using var message = new MemoryStream();
-                    WebSocketReceiveResult r;
-                    do { r = socket.ReceiveAsync(buffer, timeout.Token).Result; message.Write(buffer, 0, r.Count); } while (!r.EndOfMessage);
-                    var m = JsonDocument.Parse(message.ToArray()).RootElement.Clone();
-                    if (m.TryGetProperty("type", out var t) && t.GetString() == type) return m;
-                }
-            }
-
-            public void Dispose() => socket.Dispose();
         }
     }
 }

@@ -51,7 +51,7 @@ namespace BrineTix.Tests
             var shown = Shown(play.Result).Last();
             Assert.Contains("Victory", shown);
             Assert.Contains("place 1 of 2", shown);
-            var played = server.Call("/api/bootstrap", Player.TokenOf(game)).GetProperty("progress").GetProperty("recentMatches")[0];
+            var played = server.Call("/api/bootstrap", ServerHttpTests.TokenOf(game)).GetProperty("progress").GetProperty("recentMatches")[0];
             Assert.Equal(1, played.GetProperty("placement").GetInt32());
             Assert.True(played.GetProperty("coins").GetInt32() > 0);
         }
@@ -130,7 +130,7 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             var first = Shown(game.Play(SignIn + CasualDuel + "wait 3; click matchAccept; wait 10; screen")).Last();
             Assert.Contains("Players 2/2", first);
-            var token = Player.TokenOf(game);
+            var token = ServerHttpTests.TokenOf(game);
             Thread.Sleep(1000);
             var seat = server.Call("/api/match/active", token);
             Assert.True(seat.GetProperty("active").GetBoolean());
@@ -249,45 +249,33 @@ namespace BrineTix.Tests
             Assert.Contains("\"Bobby\"", screens[^1]);
         }
 
-        static string Queue(Player p, string mode, string group = "") =>
+        internal static string Queue(Player p, string mode, string group = "") =>
             "{\"type\":\"queue\",\"capacity\":2,\"mode\":\"" + mode + "\",\"group\":\"" + group + "\",\"mapVersion\":\"" + p.MapVersion
             + "\",\"balanceVersion\":\"" + p.BalanceVersion + "\",\"accessToken\":\"" + p.Token + "\"}";
 
         static string[] Shown(string output) => GameProcess.Screens(output).Where(s => s.Trim() != "").ToArray();
-        static string Type(JsonElement m) => Text(m, "type");
+        internal static string Type(JsonElement m) => Text(m, "type");
         static string Text(JsonElement m, string name) => m.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
 
         /// <summary>A second player's client: a guest made over HTTP, and the sockets it opens.</summary>
-        sealed class Player
+        internal sealed class Player
         {
             public string Token, Uid, MapVersion, BalanceVersion, Url;
 
-            public static Player Guest(ServerProcess server, string nickname)
+            public static Player Guest(ServerProcess server, string nickname) => Of(server, server.Guest(nickname));
+
+            /// <summary>The player whose account holds this token.</summary>
+            public static Player Of(ServerProcess server, string token)
             {
-                var token = server.Guest(nickname);
                 var boot = server.Call("/api/bootstrap", token);
                 return new Player { Token = token, Url = server.Url, Uid = Text(boot.GetProperty("profile"), "uid"), MapVersion = Text(boot, "mapVersion"), BalanceVersion = Text(boot, "balanceVersion") };
-            }
-
-            /// <summary>The token the game keeps for its account, once it has signed in.</summary>
-            public static string TokenOf(GameProcess game)
-            {
-                for (var waited = 0; waited < 600; waited++)
-                {
-                    var dir = Path.Combine(game.DataPath, "accounts");
-                    var file = Directory.Exists(dir) ? Directory.GetFiles(dir, "*.json").FirstOrDefault() : null;
-                    try { if (file != null && JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("token").GetString() is { Length: > 0 } t) return t; }
-                    catch (Exception e) when (e is IOException || e is JsonException) { }
-                    Thread.Sleep(100);
-                }
-                throw new TimeoutException("the game did not sign in");
             }
 
             /// <summary>This player and the game's account become friends (a request and its acceptance over HTTP); the
             /// game's uid.</summary>
             public string Befriend(ServerProcess server, GameProcess game)
             {
-                var token = TokenOf(game);
+                var token = ServerHttpTests.TokenOf(game);
                 var uid = Text(server.Call("/api/bootstrap", token).GetProperty("profile"), "uid");
                 server.Call("/api/friends/request", Token, new { uid });
                 server.Call("/api/friends/accept", token, new { uid = Uid });
@@ -298,11 +286,11 @@ namespace BrineTix.Tests
 
             /// <summary>The game's own account on another device.</summary>
             public Socket OpenAs(GameProcess game, string path) =>
-                new Socket(Url.Replace("http", "ws") + path, "{\"type\":\"hello\",\"accessToken\":\"" + TokenOf(game) + "\",\"activity\":\"menu\"}");
+                new Socket(Url.Replace("http", "ws") + path, "{\"type\":\"hello\",\"accessToken\":\"" + ServerHttpTests.TokenOf(game) + "\",\"activity\":\"menu\"}");
         }
 
         /// <summary>A socket whose messages are kept in order; Next takes the first one not taken yet that matches.</summary>
-        sealed class Socket : IDisposable
+        internal sealed class Socket : IDisposable
         {
             readonly ClientWebSocket socket = new ClientWebSocket();
             readonly List<JsonElement> messages = new List<JsonElement>();
