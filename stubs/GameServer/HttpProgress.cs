@@ -18,9 +18,13 @@ namespace BrineTix.Server
 
         // --- quests ---
 
-        public static QuestState QuestState(Account a, DateTime now) =>
-            QuestRules.State(QuestRules.Current, ShopRules.Current, BattlePassRules.At(now), QuestRules.Version, now, a.quests,
+        public static QuestState QuestState(Account a, DateTime now)
+        {
+            var state = QuestRules.State(QuestRules.Current, ShopRules.Current, BattlePassRules.At(now), QuestRules.Version, now, a.quests,
                 a.normsClaimed.Contains(QuestRules.WeeklyPeriod(ShopRules.Current, now)));
+            state.pass = BattlePassRules.Summary(PassState(a, now));
+            return state;
+        }
 
         /// <summary>Advances the account's running quests by an event (a match, a chest, a login, a weekly norm) with
         /// QuestRules.Advance, and tells what changed as the match result shows it; only the quests that count it when
