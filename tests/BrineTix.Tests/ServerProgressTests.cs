@@ -18,7 +18,7 @@ namespace BrineTix.Tests
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
             var screens = Play(game, FirstStart("Shopper") + "; click navShop; wait 2; screen; click shopBuy; wait 2; screen");
-            Assert.Contains("#shopLimit \"[RiftUI/menu.shop.sbc30e684cb/en]: 3 / 3\"", screens[0]);
+            Assert.Contains("#shopLimit \"Daily: 3 / 3\"", screens[0]);
             Assert.Contains("#coinBalance \"850\"", screens[1]);
             Assert.Contains(": 2 / 3\"", screens[1]);
         }
@@ -44,6 +44,18 @@ namespace BrineTix.Tests
             var screens = Play(game, FirstStart("Quester") + "; click navTasks; wait 2; click questsTab_season; wait 1; screen");
             Assert.Contains("#questRow_s_login", screens[0]);
             Assert.Contains("\"1/14\"", screens[0]);
+        }
+
+        [Fact]
+        public void QuestsPageShowsThePassLevelAndXp()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess().PointAt(server.Url);
+            var screens = Play(game, FirstStart("Questpass") + "; click navTasks; wait 2; screen; click navPass; wait 2; screen");
+            Assert.Contains("#questsPassLevel \"0\"", screens[0]);
+            Assert.Contains("#questsPassXp \"0 / 1,000\"", screens[0]);
+            Assert.Contains("#passLevel \"0\"", screens[1]);
+            Assert.Contains("#passXpValue \"0 / 1,000\"", screens[1]);
         }
 
         [Fact]
