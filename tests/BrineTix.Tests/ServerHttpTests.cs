@@ -53,7 +53,7 @@ namespace BrineTix.Tests
             var screens = Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseGuest; wait 1; "
                 + "type guestNickname takenname; click submitGuest; wait 2; screen; type guestNickname Freshname; click submitGuest; wait 4; "
                 + "click Tutorial skip; wait 1; click Tutorial button Skip; wait 3; screen");
-            Assert.Contains("#guestError \"Это имя уже занято\"", screens[0]);
+            Assert.Contains("#guestError \"This name is already taken.\"", screens[0]);
             Assert.Contains("#profileName \"Freshname\"", screens[1]);
             Assert.Contains("#coinBalance \"1,000\"", screens[1]);
         }

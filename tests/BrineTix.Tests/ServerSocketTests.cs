@@ -245,7 +245,7 @@ namespace BrineTix.Tests
             var screens = Shown(play.Result);
             Assert.Contains("\"hi from Bob\"", screens[^4]);
             Assert.Contains("Players 3/4", screens[^3]);
-            Assert.Contains("Вас исключили из группы", screens[^2]);
+            Assert.Contains("\"You were removed from the group\"", screens[^2]);
             Assert.Contains("\"Bobby\"", screens[^1]);
         }
 

@@ -328,7 +328,7 @@ namespace BrineTix.UI
             soloLobby = false;
             if (root == null) return;
             if (WaitForTexts(() => OnGroupKicked(title))) return;
-            ShowMessage(title, RiftText.Get("menu.group.sb4c0dac8d9"), RiftText.Get("menu.group.saf68030a99"));
+            ShowMessage(RiftText.Error(title), RiftText.Get("menu.group.sb4c0dac8d9"), RiftText.Get("menu.group.saf68030a99"));
         }
         private void BindGroupChat()
         {
