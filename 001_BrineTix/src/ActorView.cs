@@ -86,7 +86,7 @@ namespace BrineTix
                 if (skinned != null)
                 {
                     bakedMesh = new Mesh();
-                    skinned.BakeMesh(bakedMesh, true);
+                    skinned.BakeMesh(bakedMesh, false);
                     ownsBakedMesh = true;
                     // Keeps skinned bounds following the animated pose so a scaled model is not
                     // culled on stale bounds.
@@ -148,7 +148,8 @@ namespace BrineTix
                 Debug.Log("ACTOR " + modelName + ": bounds " + allBounds + ", scale " + scale
                     + ", renderers " + renderers.Length);
             foreach (Renderer r in renderers) r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On;
-            animationPlayer = instance.GetComponent<Animation>() ?? instance.GetComponentInChildren<Animation>();
+            animationPlayer = instance.GetComponent<Animation>();
+            if (animationPlayer == null) animationPlayer = instance.GetComponentInChildren<Animation>();
             if (animationPlayer != null)
             {
                 System.Collections.Generic.List<string> names = new System.Collections.Generic.List<string>();

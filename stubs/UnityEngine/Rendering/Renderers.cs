@@ -98,7 +98,7 @@ namespace UnityEngine
         public float GetBlendShapeWeight(int index) => m_BlendShapeWeights.TryGetValue(index, out var w) ? w : 0f;
         public void SetBlendShapeWeight(int index, float value) => m_BlendShapeWeights[index] = value;
 
-        /// <summary>The mesh skinned by the bones' current poses (linear blend of bone * bindpose), in this renderer's space; without scale unless useScale.</summary>
+        /// <summary>The mesh skinned by the bones' current poses (linear blend of bone * bindpose), in this renderer's space; with the renderer's scale applied when useScale.</summary>
         public void BakeMesh(Mesh mesh, bool useScale)
         {
             mesh.Clear();
@@ -106,10 +106,10 @@ namespace UnityEngine
             sharedMesh.CopyTo(mesh);
             var weights = sharedMesh.boneWeights;
             var poses = sharedMesh.bindposes;
-            var toLocal = useScale ? transform.worldToLocalMatrix : Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+            var toLocal = useScale ? Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse : transform.worldToLocalMatrix;
             if (weights.Length == 0 || bones == null || bones.Length == 0)
             {
-                if (!useScale) { var v0 = mesh.vertices; var s = transform.lossyScale; for (int i = 0; i < v0.Length; i++) v0[i] = Vector3.Scale(v0[i], s); mesh.vertices = v0; }
+                if (useScale) { var v0 = mesh.vertices; var s = transform.lossyScale; for (int i = 0; i < v0.Length; i++) v0[i] = Vector3.Scale(v0[i], s); mesh.vertices = v0; }
                 return;
             }
             var skin = new Matrix4x4[bones.Length];
