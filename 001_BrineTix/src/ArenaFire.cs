@@ -155,7 +155,7 @@ namespace BrineTix
                 if (on == s.visible) continue;
                 s.visible = on;
                 s.live.SetActive(on);
-                s.glow.SetActive(on && mode == Mode2);
+                s.glow.SetActive(on && mode == Mode2 && glowMat);
             }
             if (mode == Mode2) Emit(Time.deltaTime);
         }
