@@ -73,6 +73,7 @@ namespace BrineTix
                 var main = splash.main;
                 var emission = splash.emission;
                 bool ultra = level >= 3;
+                emission.enabled = level >= 2;
                 // On Ultra with the defaults this gives 26 × 2 = 52 splashes per second and at
                 // most 24 × 2 = 48 particles.
                 emission.rateOverTime = splashRate * (ultra ? ultraDensity : 1f);
