@@ -13,8 +13,8 @@ namespace BrineTix
         [Tooltip("Столбы дыма и их частота частиц на «Высоком» (записываются построителем).")]
         public ParticleSystem[] columns;
         /// <summary>
-        /// Matched to columns by index. Where an entry is missing, the emitter's current constant
-        /// rate is taken as the base.
+        /// Matched to columns by index. Where an entry is missing, the emitter's constant rate
+        /// as first read is taken as the base.
         /// </summary>
         public float[] rates;
         /// <summary>
@@ -44,6 +44,7 @@ namespace BrineTix
         float appliedBoss;
         ArenaEnvironment environment;
         Vector3[] drift;
+        float[] fallbackRates;
         static readonly int Wind0 = Shader.PropertyToID("_RgWind0");
 
         /// <summary>Сколько дыма сейчас: 0 — нет, 1 — облегчённо, 2 — полностью.</summary>
@@ -145,12 +146,18 @@ namespace BrineTix
         {
             // Stopped columns keep their rates; Apply handles them.
             if (mode == 0) return;
+            if (fallbackRates == null || fallbackRates.Length != columns.Length)
+            {
+                fallbackRates = new float[columns.Length];
+                for (int j = 0; j < fallbackRates.Length; j++) fallbackRates[j] = float.NaN;
+            }
             for (int i = 0; i < columns.Length; i++)
             {
                 ParticleSystem p = columns[i];
                 if (!p) continue;
                 var em = p.emission;
-                float baseRate = rates != null && i < rates.Length ? rates[i] : em.rateOverTime.constant;
+                if (float.IsNaN(fallbackRates[i])) fallbackRates[i] = em.rateOverTime.constant;
+                float baseRate = rates != null && i < rates.Length ? rates[i] : fallbackRates[i];
                 // Lite mode ignores the boss extra: at the default 0.3, a 20 particles/s column
                 // emits 6.
                 em.rateOverTime = baseRate * (mode == 2 ? 1f + appliedBoss : liteRate);
