@@ -170,10 +170,11 @@ namespace BrineTix.Content
                 // Foreground jobs run in the order they were asked for; background work waits for all of them.
                 foreach (var j in jobs)
                 {
-                    // List order is the run order, so the first runnable job wins.
+                    // List order is the run order, so the first runnable job wins; a job held only for mobile data
+                    // lets a later job that may use it go first.
                     if (j.Finished || j.Paused) continue;
-                    next = j;
-                    break;
+                    if (next == null) next = j;
+                    if (WaitReason(j) != ContentWait.MobileData) { next = j; break; }
                 }
                 // The coroutine ends when nothing is runnable; Add and Resume start it again.
                 if (next == null) break;
@@ -224,6 +225,11 @@ namespace BrineTix.Content
                         job.Recount(); job.Notify();
                         yield break;
                     }
+                    if (wait == ContentWait.MobileData && OtherCanRun(job))
+                    {
+                        job.Wait = wait; job.State = ContentJobState.Waiting; job.BytesPerSecond = 0; job.Notify();
+                        yield break;
+                    }
                     if (wait != ContentWait.None)
                     {
                         // Changed is raised only when the reason changes, not on every one-second
@@ -261,11 +267,17 @@ namespace BrineTix.Content
                     // result at 60: 2, 4, 8, 16, 32, then 60 s. A foreground job fails at its
                     // third error, so it waits at most 4 s.
                     float until = Time.realtimeSinceStartup + Mathf.Min(60f, Mathf.Pow(2f, Mathf.Min(job.Failures, 6)));
-                    while (Time.realtimeSinceStartup < until && !job.cancelRequested && WaitReason(job) == ContentWait.None) yield return null;
+                    while (Time.realtimeSinceStartup < until && !job.cancelRequested && WaitReason(job) == ContentWait.None && !Preempted(job)) yield return null;
                 }
             }
 
             Finish(job, ContentJobState.Done);
+        }
+
+        private bool OtherCanRun(ContentJob job)
+        {
+            foreach (var j in jobs) if (j != job && !j.Finished && !j.Paused && WaitReason(j) != ContentWait.MobileData) return true;
+            return false;
         }
 
         private bool HasForeground()
@@ -285,7 +297,7 @@ namespace BrineTix.Content
             {
                 // Only jobs ahead of this one in the queue can take the link from it.
                 if (j == job) return false;
-                if (j.Finished || j.Paused) continue;
+                if (j.Finished || j.Paused || WaitReason(j) == ContentWait.MobileData) continue;
                 if (!j.Background || (j.Priority && !job.Priority)) return true;
             }
             // Reached only when the job is not in the list.
