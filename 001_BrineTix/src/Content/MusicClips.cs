@@ -190,7 +190,8 @@ namespace BrineTix.Content
             entry.installed = ContentPacks.MusicInstalled(track.clip);
             if (entry.installed)
             {
-                if (load) LoadRemote(track, entry);
+                if (entry.loadFailed) entry.state = MusicClipState.Failed;
+                else if (load) LoadRemote(track, entry);
                 else entry.state = MusicClipState.Ready;
                 return;
             }
