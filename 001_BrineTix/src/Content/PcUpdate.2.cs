@@ -375,9 +375,12 @@ namespace BrineTix.Content
         Dictionary<string, PcLocalFile> Scan(string root) {
             // Ordinal, ignoring case, as paths compare on Windows.
             var cached = new Dictionary<string, PcHashEntry>(StringComparer.OrdinalIgnoreCase);
+            // Built from root, since the staging properties read the data path, which is main-thread only.
+            var staging = Path.Combine(root, ".slamkeep-update");
+            var hashesFile = Path.Combine(staging, "hashes.json");
             try {
                 // An unreadable or corrupt cache is dropped, so every file is hashed again.
-                if (File.Exists(HashesFile)) foreach (var entry in JsonUtility.FromJson<PcHashCache>(File.ReadAllText(HashesFile)).files ?? new PcHashEntry[0])
+                if (File.Exists(hashesFile)) foreach (var entry in JsonUtility.FromJson<PcHashCache>(File.ReadAllText(hashesFile)).files ?? new PcHashEntry[0])
                     if (entry != null && entry.path != null) cached[entry.path] = entry;
             } catch (Exception) { cached.Clear(); }
 
@@ -414,14 +417,14 @@ namespace BrineTix.Content
                 if (hash != null) fresh.Add(new PcHashEntry { path = entry.path, size = entry.info.Length, ticks = ticks, sha256 = hash });
             }
             try {
-                Directory.CreateDirectory(Staging);
+                Directory.CreateDirectory(staging);
                 // The cache is written to a temporary file first. If writing fails, or the process
                 // stops between the delete and the move, the next scan finds no cache and rehashes
                 // everything.
-                var temp = HashesFile + ".tmp";
+                var temp = hashesFile + ".tmp";
                 File.WriteAllText(temp, JsonUtility.ToJson(new PcHashCache { files = fresh.ToArray() }));
-                if (File.Exists(HashesFile)) File.Delete(HashesFile);
-                File.Move(temp, HashesFile);
+                if (File.Exists(hashesFile)) File.Delete(hashesFile);
+                File.Move(temp, hashesFile);
             } catch (Exception error) {
                 Debug.LogWarning("[PcUpdate] hash cache not written: " + error.Message);
             }
