@@ -538,6 +538,7 @@ namespace BrineTix.Core
                     if (!use.consumable) return "Этот предмет надевается на героя";
                     // The slot is checked before the random hero is rolled. A random roll always
                     // matches the rarity, while a named hero must match it.
+                    if (State.phase != "prep" && !c.bench) return "Перемещение на поле — между волнами";
                     if (!Vacant(p, c.bench, c.slot)) return "Нет свободного места";
                     HeroDef target = Catalog.Hero(c.hero);
                     int rarity = use.heroRarity;
