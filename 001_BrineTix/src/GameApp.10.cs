@@ -243,12 +243,18 @@ namespace BrineTix
                             xpLabel.text = GuardianText.Number(before.xpToNext) + " / " + GuardianText.Number(before.xpToNext);
                         });
                         float to = last ? fracAfter : 1;
-                        int toXp = last ? after.xpInLevel : 0;
+                        int toXp = last ? after.xpInLevel : before.xpToNext;
+                        int ofXp = last ? after.xpToNext : before.xpToNext;
                         anim.Add(start + 1.2f, last ? 0.6f : 0.35f, p =>
                         {
                             fill.sizeDelta = new Vector2(barWidth * to * p, 14);
-                            xpLabel.text = GuardianText.Number(Mathf.RoundToInt(before.xpToNext + (toXp - before.xpToNext) * p))
-                                + " / " + GuardianText.Number(before.xpToNext);
+                            xpLabel.text = GuardianText.Number(Mathf.RoundToInt(toXp * p))
+                                + " / " + GuardianText.Number(ofXp);
+                            if (last)
+                            {
+                                shieldNumber.text = after.level.ToString();
+                                levelLabel.text = GuardianLevelText(after);
+                            }
                         });
                     }
                     // Each level takes 1.2 s plus 0.35 s, or 0.6 s for the last one. Two levels
