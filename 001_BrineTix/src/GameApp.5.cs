@@ -270,6 +270,7 @@ namespace BrineTix
                 bright ? Color.white : new Color(0.62f, 0.57f, 0.47f),
                 true, TextAnchor.MiddleCenter);
             name.name = "Augment name";
+            name.raycastTarget = false;
             Localized.SetRole(name, RiftFontRole.Heading);
             FitLine(name, width - 24f, size, 13);
             if (!bright) return;
@@ -423,6 +424,7 @@ namespace BrineTix
 
             var emblem = SkinPicture("Augment picture", shell, AugmentIcon(a.id),
                 centerX - seal * 0.5f, Px(32f), seal, seal);
+            emblem.raycastTarget = false;
             if (!ready) emblem.color = new Color(0.4f, 0.4f, 0.44f, 1f);
 
             AugmentCardName(shell, a, Px(302f), width, 30, ready);
@@ -431,6 +433,7 @@ namespace BrineTix
                 Px(50f), Px(332f), width - Px(100f), Px(110f), 20,
                 ready ? Cream : AugmentDim, false, TextAnchor.UpperCenter);
             flavor.lineSpacing = 1.1f;
+            flavor.raycastTarget = false;
             flavor.name = "Augment description";
             if (!ready) AugmentNoRoom(shell, width - Px(172f), Px(30f));
         }
