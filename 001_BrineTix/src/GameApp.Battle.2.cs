@@ -486,6 +486,7 @@ namespace BrineTix
                 if (!modal) GameAudio.Play("ui_open");
                 CloseModal();
             }
+            else if (modal) Destroy(modal);
             var scrim = HudBox("Settings window", ui, 0f, 0f, ui.rect.width, ui.rect.height,
                 Color.clear);
             FullScreenModalShade(scrim, Color.clear);
