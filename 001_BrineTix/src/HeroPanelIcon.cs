@@ -216,7 +216,8 @@ namespace BrineTix
                     Line(P(0.37f,0.68f), P(0.88f,0.13f), 0.023f, new Color(1,1,1,color.a*0.5f));
                     break;
                 case Symbol.Speed:
-                    Polygon(color, new[] { P(0.40f,0.15f), P(0.92f,0.10f), P(0.87f,0.62f), P(0.70f,0.46f), P(0.35f,0.83f), P(0.18f,0.66f), P(0.56f,0.31f) });
+                    Polygon(color, new[] { P(0.40f,0.15f), P(0.92f,0.10f), P(0.87f,0.62f), P(0.70f,0.46f), P(0.56f,0.31f) });
+                    Polygon(color, new[] { P(0.70f,0.46f), P(0.35f,0.83f), P(0.18f,0.66f), P(0.56f,0.31f) });
                     Line(P(0.04f,0.76f), P(0.24f,0.96f), 0.06f, color);
                     Line(P(0.15f,0.53f), P(0.36f,0.75f), 0.05f, color);
                     break;
