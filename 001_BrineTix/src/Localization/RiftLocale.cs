@@ -169,18 +169,21 @@ namespace BrineTix.Localization
             // The first-launch prompt owns the case where nothing has been confirmed yet.
             if (PlayerPrefs.GetInt(ConfirmedKey, 0) != 1 && NeedsInitialSelection) return;
             await ReadyAsync();
-            var code = Desired();
-            if (LocalizationSettings.SelectedLocale?.Identifier.Code == code) return;
+            var pending = Pending;
+            bool pendingSystem = PendingIsSystem;
+            var code = pending ?? Desired();
+            if (pending == null && LocalizationSettings.SelectedLocale?.Identifier.Code == code) return;
             // A failure is only logged; the current locale stays active.
             try { await InstallAsync(code); }
             catch (Exception error) { Debug.LogWarning("[Content] language pack " + code + " still missing: " + error.Message); return; }
             // The player may have switched away while it downloaded. Never yank that choice back;
             // the next start resumes whatever pending intent then stands.
-            if (Desired() != code) return;
+            if ((Pending ?? Desired()) != code) return;
             var locale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier(code));
             // A missing locale asset is skipped without selecting anything.
             if (locale != null) LocalizationSettings.SelectedLocale = locale;
-            PreferenceChanged?.Invoke();
+            if (locale != null && pending != null) SaveWithoutApplying(pendingSystem ? null : code);
+            else PreferenceChanged?.Invoke();
         }
 
         public static async Task ReadyAsync()
