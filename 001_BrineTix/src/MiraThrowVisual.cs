@@ -198,7 +198,8 @@ public sealed class MiraThrowVisual : MonoBehaviour
             locomotionTime += Time.deltaTime;
             // The modulo loops locomotion by hand. The clip is held at ClampForever and never
             // wraps by itself.
-            Sample(clip, locomotionTime % Mathf.Max(0.001f, character[clip].length));
+            float length = character != null && character[clip] != null ? character[clip].length : 0f;
+            Sample(clip, locomotionTime % Mathf.Max(0.001f, length));
         }
     }
 
