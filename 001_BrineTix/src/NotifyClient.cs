@@ -43,6 +43,7 @@ public sealed class NotifyClient : IDisposable
         // all paths.
         try
         {
+            ended = false;
             socket = new ClientWebSocket();
             // Keep-alive at the same period the ping timeout uses.
             socket.Options.KeepAliveInterval = TimeSpan.FromSeconds(PingLostAfter);
