@@ -181,7 +181,7 @@ namespace BrineTix.UI {
                 // is measured against the previous column instead of the next.
                 bool sideRows = target.y + target.height > track.resolvedStyle.height * .72f;
                 var first1 = columns.Children().FirstOrDefault(c => c.name == "passColumn_" + first);
-                var first2 = columns.Children().FirstOrDefault(c => c.name == "passColumn_" + (sideRows ? Math.Max(1, first - 1) : Math.Min(s.levels, first + 1)));
+                var first2 = columns.Children().FirstOrDefault(c => c.name == "passColumn_" + (sideRows ? Math.Max(1, first - 1) : Math.Min(passMaxLevel, first + 1)));
                 // If either measuring column is missing, the callback gives up and leaves the
                 // width and scroll unchanged.
                 if (first1 == null || first2 == null) return;
