@@ -88,9 +88,9 @@ namespace BrineTix
                 // read.
                 if (!r.sharedMesh.isReadable) continue;
                 var baked = new Mesh();
-                // Baking with scale gives the vertices of the current pose. They share indices
+                // Baking without scale gives the vertices of the current pose in the renderer's local space. They share indices
                 // with the source mesh, so the source triangles index them directly.
-                r.BakeMesh(baked, true);
+                r.BakeMesh(baked, false);
                 var verts = baked.vertices;
                 var source = r.sharedMesh;
                 // The mesh is copied so the shared asset is left untouched, and each renderer gets
