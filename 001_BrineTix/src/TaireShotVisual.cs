@@ -255,7 +255,8 @@ namespace BrineTix
                 string clip = moving ? walkClip : idleClip;
                 locomotionTime += Time.deltaTime;
                 // The 0.001 floor avoids a modulo by zero on an empty clip.
-                Sample(clip, locomotionTime % Mathf.Max(0.001f, character[clip].length));
+                float length = character && character[clip] != null ? character[clip].length : 0f;
+                Sample(clip, locomotionTime % Mathf.Max(0.001f, length));
                 ShowArrow(false);
             }
         }
