@@ -51,6 +51,23 @@ namespace BrineTix.Tests
             Assert.Contains("#chooseGuest \"Играть как гость\"", screen);
         }
 
+        /// <summary>A language picked in a start that ended before its pack came is fetched and applied at the next start.</summary>
+        [Fact]
+        public void PendingLanguagePickIsAppliedAtTheNextStart()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess();
+            var prefs = Path.Combine(game.DataPath, "PlayerPrefs.json");
+            File.WriteAllText(prefs, "{\"ints\":{\"ui.locale.confirmed\":1},\"strings\":{\"accounts.endpoint\":\"" + server.Url
+                + "\",\"ui.locale\":\"en\",\"ui.locale.pending\":\"ru\"}}");
+
+            var screen = game.Play("wait 3; screen");
+
+            Assert.Contains("[Content] downloaded locale-ru", game.Log);
+            Assert.Contains("#chooseGuest \"Играть как гость\"", screen);
+            Assert.Contains("\"ui.locale\": \"ru\"", File.ReadAllText(prefs));
+        }
+
         [Fact]
         public void UltraOnThePcPlayerTakesNoHdDownload()
         {

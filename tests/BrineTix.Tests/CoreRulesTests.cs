@@ -126,6 +126,22 @@ namespace BrineTix.Tests
             Assert.True(Array.IndexOf(ranking, hero.slot) < ranking.Length / 2, "hero stayed on cell " + hero.slot);
         }
 
+        /// <summary>A summoning scroll used during a wave puts its hero on the bench only: the field changes between waves.</summary>
+        [Fact]
+        public void ScrollHeroGoesOnTheFieldOnlyBetweenWaves()
+        {
+            var match = new Simulation(7, 0);
+            var me = match.AddPlayer("you", "You");
+            match.AddPlayer("bot-1", null, true);
+            me.inventory.Add("summon");
+            for (int i = 0; i < 3000 && match.State.phase != "combat"; i++) { match.Act("you", new Command { type = "ready" }); match.Step(0.1f); }
+            Assert.Equal("combat", match.State.phase);
+
+            Assert.Equal("Перемещение на поле — между волнами", match.Act("you", new Command { type = "use", index = 0, slot = match.FreeField(me) }));
+            Assert.Equal("", match.Act("you", new Command { type = "use", index = 0, bench = true, slot = match.FreeBench(me) }));
+            Assert.True(me.heroes.Single().bench);
+        }
+
         /// <summary>Balance.Validate refuses class thresholds out of order, a pair naming an unknown hero and an
         /// unknown bonus type of a class or a pair.</summary>
         [Fact]
