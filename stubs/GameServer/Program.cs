@@ -1,5 +1,5 @@
 // Stand-in for the game's server (the real one can't be had): an ASP.NET Core minimal API answering the paths and
-// sockets the client calls, with the game's own rules (BrineTix.Core) on the rule documents in 001_BrineTix/Resources.
+// sockets the client calls, with the game's own rules (BrineTix.Core) on the rule documents in BrineTix/Resources.
 // What the client leaves to its server (a new account's wallet, the tutorial's reward, the guardian ladder, the event) is
 // in Rules.json beside this binary. State is in memory. Start: dotnet GameServer.dll [settings]
 //   --urls URL              where it listens (default http://127.0.0.1:8788, the client's development address)

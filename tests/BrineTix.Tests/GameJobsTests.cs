@@ -6,7 +6,7 @@ using Xunit;
 namespace BrineTix.Tests
 {
     /// <summary>
-    /// The jobs a player runs without a server, from the game's start (001_BrineTix/Start.cs), through typed commands.
+    /// The jobs a player runs without a server, from the game's start (BrineTix/Start.cs), through typed commands.
     /// </summary>
     public sealed class GameJobsTests
     {

@@ -6,7 +6,7 @@ using System.Text;
 namespace BrineTix.Tests
 {
     /// <summary>
-    /// Runs the game as a player starts it (001_BrineTix/Start.cs on the engine stand-in's player), in its own data
+    /// Runs the game as a player starts it (BrineTix/Start.cs on the engine stand-in's player), in its own data
     /// folder, with typed commands on its standard input; returns what it printed.
     /// </summary>
     public sealed class GameProcess : IDisposable
