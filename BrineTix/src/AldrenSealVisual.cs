@@ -86,7 +86,7 @@ namespace BrineTix {
             visual.age = -1f;  // -1 = pre-impact
             visual.count = 0;
             // Without a target the extents are 0.3 on each axis, which gives a radius of 0.315.
-            Vector3 box = target ? target.visualBounds.extents : Vector3.one * SealFade;
+            Vector3 box = target ? target.visualBounds.extents : Vector3.one * 0.3f;
             // The radius stays within [0.3, 0.6]; extents of x 0.4 and z 0.25 give 0.42.
             visual.SealRadius = Mathf.Clamp(Mathf.Max(box.x, box.z) * 1.05f, 0.3f, 0.6f);
             visual.Clear();
@@ -242,7 +242,7 @@ namespace BrineTix {
             // Grows from 70% to 100% of SealRadius.
             float radius = SealRadius * (0.7f + (1f - 0.7f) * expand);
             if (alpha > 0f) {
-                ring.Ring(seal + Vector3.up * 0.012f, radius, TrailSeconds, RingPairs,
+                ring.Ring(seal + Vector3.up * 0.012f, radius, 0.13f, RingPairs,
                           u => UltFx.A(Color.Lerp(tint * 0.95f, Color.white, 0.05f * boost),
                                         alpha * Mathf.Min(1f, 0.8f * boost)), age * 1.4f);
                 sun.Quad(0, seal + Vector3.up * 0.008f, new Vector3(radius * 1.25f, 0f, 0f),

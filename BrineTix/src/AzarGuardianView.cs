@@ -129,7 +129,7 @@ public sealed class AzarGuardianView : MonoBehaviour {
                     (passive ? 0.7f : 0.95f) * k));
             // Ring alpha is 1 while boost exceeds about 1.54, then settles to 0.65. The ring turns
             // against the glyphs' orbit.
-            sigil.Ring(spot + Vector3.up * 0.055f, RiseSeconds, 0.09f, 49, u =>
+            sigil.Ring(spot + Vector3.up * 0.055f, 0.3f, 0.09f, 49, u =>
                     UltFx.A(Color.Lerp(tint, Color.white, 0.10f * boost), k * Mathf.Min(1f, 0.65f * boost)),
                     -clock * 0.9f);
             for (var i = 0; i < GlyphCount; i++) {
@@ -199,7 +199,7 @@ public sealed class AzarGuardianView : MonoBehaviour {
                 // The ends start at 0.25 alpha and reach full alpha at u ≈ 0.125.
                 float fade = Mathf.Clamp01(Mathf.Min(u, 1f - u) * 6f + 0.25f);
                 link.Pair(i, centre - bow * half, centre + bow * half,
-                        UltFx.A(Color.Lerp(tint, Color.white, 0.20f), SigilSeconds * thread * fade));
+                        UltFx.A(Color.Lerp(tint, Color.white, 0.20f), 0.75f * thread * fade));
             }
             link.Phase(clock * 1.4f);
         } else link.Ring(spot, 0, 0, ThreadPairs, u => Color.clear, 0);

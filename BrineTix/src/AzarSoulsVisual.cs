@@ -231,7 +231,7 @@ namespace BrineTix
                 Color core = Color.Lerp(tint * 0.35f, tint * 0.7f, t);
                 ghost.Pair(i, point, root, UltFx.A(core, 0.85f * f));
                 // The bright edge is a thin cut around the blade root.
-                Vector3 offset = (root - point) * TrailFade;
+                Vector3 offset = (root - point) * 0.16f;
                 // The edge runs from 16% of the way toward the point to 4.8% (0.16 × 0.3) past the
                 // root on the other side.
                 edge.Pair(i, root - offset, root + offset * TrailClip, UltFx.A(tint * 0.75f, 0.75f * f * t));
@@ -528,7 +528,7 @@ namespace BrineTix
             float skullAlpha = age < SkullIn ? age / SkullIn : 1f - Mathf.Clamp01((age - SkullIn - SkullHold) / SkullFade);
             SkullLevel = skullAlpha;
             float scale = 0.65f + 0.35f * UltDraw.EaseOut(age / SkullIn);
-            Vector3 headAt = ShotDraw.Front(spot + Vector3.up * (chest * 0.7f + 0.1f + SkullIn * UltDraw.EaseOut(age / 0.4f)), 0.4f);
+            Vector3 headAt = ShotDraw.Front(spot + Vector3.up * (chest * 0.7f + 0.1f + 0.08f * UltDraw.EaseOut(age / 0.4f)), 0.4f);
             // The skull size is 26% of chest height, held to 0.15..0.28. A 1.4 chest gives 0.364,
             // which is held at 0.28.
             float editionOf = Mathf.Clamp(chest * 0.26f, 0.15f, 0.28f) * scale;

@@ -48,9 +48,9 @@ public sealed class ElionRootsVisual : MonoBehaviour {
             float a = i * Mathf.PI * 2f / Glyphs - age * 0.8f;
             var radial = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
             glyphs.Quad(i, feet + Vector3.up * 0.055f + radial * 0.36f, radial * 0.13f,
-                new Vector3(-radial.z, 0f, radial.x) * 0.06f, UltFx.A(tint, alpha * RuneSeconds));
+                new Vector3(-radial.z, 0f, radial.x) * 0.06f, UltFx.A(tint, alpha * 0.9f));
         }
-        glyphs.Quad(Glyphs, feet + Vector3.up * 0.06f, new Vector3(WaveSeconds, 0f, 0f), new Vector3(0f, 0f, 0.12f), UltFx.A(tint, 0f));
+        glyphs.Quad(Glyphs, feet + Vector3.up * 0.06f, new Vector3(0.55f, 0f, 0f), new Vector3(0f, 0f, 0.12f), UltFx.A(tint, 0f));
         glyphs.Hide(Glyphs);
         glyphs.Apply();
         // The rolling road: a wavefront that slides along the map with a trailing curtain of small hills behind it (base-free
@@ -147,7 +147,7 @@ public sealed class NoxSoulVisual : MonoBehaviour {
         age += Time.deltaTime;
         float bodyHeight = target ? target.visualHeight : 0.8f;
         Vector3 body = UltDraw.Body(target, ref at, 0.55f);
-        Vector3 skullAt = body + Vector3.up * (bodyHeight * 0.45f + WispStart);
+        Vector3 skullAt = body + Vector3.up * (bodyHeight * 0.45f + 0.32f);
         if (hero) heroAt = hero.transform.position + Vector3.up * hero.visualHeight * 0.6f;
         UltFx.Facing(out var side, out var up);
         // The mask fades from WispStart to 0.75 s, which is SkullOut.

@@ -107,7 +107,7 @@ namespace BrineTix {
                     float lead = anim && anim.AttackSequence == sequence
                         ? Mathf.Clamp01(1f - (release - anim.ClipTime) / SparkLead) : 0f;
                     if (lead > 0f) {
-                        add.Quad(AHand, ShotDraw.Front(hand, 0.15f), cr * (0.05f + Rise * lead), cu * (0.05f + Rise * lead),
+                        add.Quad(AHand, ShotDraw.Front(hand, 0.15f), cr * (0.05f + 0.1f * lead), cu * (0.05f + 0.1f * lead),
                                  UltFx.A(tint, 0.35f + 0.5f * lead));
                         add.Quad(ACore, ShotDraw.Front(hand, 0.16f), cr * 0.035f * (1f + lead), cu * 0.035f * (1f + lead),
                                  UltFx.A(Color.Lerp(tint, Color.white, 0.6f), 0.5f + 0.5f * lead));
@@ -127,7 +127,7 @@ namespace BrineTix {
         private void Draw(Vector3 cr, Vector3 cu) {
             float sparkAge = age / SparkFlash;   // release flash at the palm
             if (sparkAge < 1f) {
-                add.Quad(AFlash, ShotDraw.Front(hand, 0.16f), cr * (0.12f + Rise * sparkAge), cu * (0.12f + Rise * sparkAge),
+                add.Quad(AFlash, ShotDraw.Front(hand, 0.16f), cr * (0.12f + 0.1f * sparkAge), cu * (0.12f + 0.1f * sparkAge),
                     UltFx.A(Color.Lerp(Color.white, tint, sparkAge), 1f - sparkAge));
                 add.Quad(AHand, ShotDraw.Front(hand, 0.15f), cr * Hold, cu * Hold, UltFx.A(tint, (1f - sparkAge) * 0.6f));
             } else { add.Hide(AFlash); add.Hide(AHand); }

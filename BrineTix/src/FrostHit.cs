@@ -64,13 +64,13 @@ namespace BrineTix
                 // The shards are spread 72° apart, plus a jitter of at most ±0.3 rad (about 17°).
                 // That is under half the spacing, so neighbouring shards never cross.
                 var theta = seed + i * Mathf.PI * 2f / Splinters
-                            + SplinterSeconds * Mathf.Sin(i * 2.7f + seed); // decorrelate the ring
+                            + 0.3f * Mathf.Sin(i * 2.7f + seed); // decorrelate the ring
                 var radial = right * Mathf.Cos(theta) + up * Mathf.Sin(theta);
                 // The result lies in the screen plane at right angles to radial, so it gives each
                 // shard its thin width.
                 var tangent = Vector3.Cross(radial, Vector3.Cross(right, up)).normalized;
                 // Each shard's centre travels from 0.08 to 0.38 units out from the hit.
-                var along = 0.08f + SplinterSeconds * UltDraw.EaseOut(burst);
+                var along = 0.08f + 0.3f * UltDraw.EaseOut(burst);
                 m.Quad(q + 2 + i, at + radial * along,
                     radial * 0.08f, tangent * 0.025f,
                     UltFx.A(Color.Lerp(ice, Color.white, 0.25f), 1f - burst));

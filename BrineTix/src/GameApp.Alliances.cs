@@ -43,13 +43,13 @@ namespace BrineTix
             var header = MeasuredText(badge, label, 24f, height * 0.5f, 20, Cream);
             header.fontStyle = FontStyle.Normal;
             header.rectTransform.sizeDelta = new Vector2(Mathf.Ceil(header.preferredWidth) + 2f, header.rectTransform.sizeDelta.y);
-            float badgeW = Mathf.Max(header.rectTransform.sizeDelta.x + GuildBadgeStep, 210f);
+            float badgeW = Mathf.Max(header.rectTransform.sizeDelta.x + 66f, 210f);
             // Centres the header in the space left of the 36-wide chevron. Badge 210 and header
             // 100 give x 37.
             header.rectTransform.anchoredPosition = new Vector2((badgeW - 36f - header.rectTransform.sizeDelta.x) * 0.5f, header.rectTransform.anchoredPosition.y);
             badge.sizeDelta = new Vector2(badgeW, height);
             badge.anchoredPosition = new Vector2(-16f - badgeW, -width);
-            HudText(badge, tiles.Count > 0 && !alliancesCollapsed ? "‹" : "›", badgeW - 36f, 0f, RelicTipPadding, height - 2f, 28, Gold, TextAnchor.MiddleCenter).name = "Alliance chevron";
+            HudText(badge, tiles.Count > 0 && !alliancesCollapsed ? "‹" : "›", badgeW - 36f, 0f, 20f, height - 2f, 28, Gold, TextAnchor.MiddleCenter).name = "Alliance chevron";
             // Collapsed or empty shows only the badge, and alliancePanel stays null.
             // BuildAllianceTip then anchors to the badge.
             if (tiles.Count == 0 || alliancesCollapsed) return;
@@ -60,11 +60,11 @@ namespace BrineTix
             float maxListBottom = ui.rect.height - (DockReservedHeight + 206f) - 10f;
             // rows is tiles divided by 4, rounded up, so 9 tiles make 3 rows. The 8 removes the
             // gap after the last row.
-            float listH = rows * PlayerRelicTop - 8f;
+            float listH = rows * 72f - 8f;
             // The card is never taller than the list or below 64, and otherwise stops above the
             // dock and footer.
-            float cardH = Mathf.Min(listH, Mathf.Max(64f, maxListBottom - tilesTop - 8f - 6f - MarkTilesHeight));
-            float panelH = 8f + cardH + 6f + MarkTilesHeight;
+            float cardH = Mathf.Min(listH, Mathf.Max(64f, maxListBottom - tilesTop - 8f - 6f - 50f));
+            float panelH = 8f + cardH + 6f + 50f;
             alliancePanel = ModernPanel("Alliance list", overlay, -286f, tilesTop, 270f, panelH, SurfaceLine, 12f, Vector2.one);
             alliancePanel.GetComponent<HeroCardSurface>().stroke = 1.5f;
             float listLeft = 8f;
@@ -73,8 +73,8 @@ namespace BrineTix
             // Scrolls only when the list doesn't fit. The 0.5 absorbs float error.
             if (listH > cardH + .5f)
             {
-                var sr = BookScroll("Alliance tiles scroll", alliancePanel, listLeft, listTop, WaveClockMinWidth, cardH, listH, allianceScroll, delegate(float v) { allianceScroll = v; });
-                sr.Item1.verticalScrollbar.transform.GetChild(0).GetChild(0).GetComponent<Image>().color = new Color(Gold.r, Gold.g, Gold.b, JackpotFlashSeconds);
+                var sr = BookScroll("Alliance tiles scroll", alliancePanel, listLeft, listTop, 260f, cardH, listH, allianceScroll, delegate(float v) { allianceScroll = v; });
+                sr.Item1.verticalScrollbar.transform.GetChild(0).GetChild(0).GetComponent<Image>().color = new Color(Gold.r, Gold.g, Gold.b, 0.55f);
                 sr.Item1.verticalScrollbar.GetComponent<Image>().color = new Color(1f, 1f, 1f, .06f);
                 grid = sr.Item2;
             }
@@ -87,17 +87,17 @@ namespace BrineTix
                 // A tile is highlighted only when its tip was opened from this rail, not from the
                 // hero card.
                 bool open = allianceTip == id && !allianceTipCard;
-                Button b = ModernButton(PanelTileName(id), grid, i % 4 * BarHeight, i / 4 * PlayerRelicTop, 60f, 64f, delegate { ToggleAllianceTip(id, false); }, open ? Gold : SurfaceLineFaint, 6f, true);
+                Button b = ModernButton(PanelTileName(id), grid, i % 4 * 62f, i / 4 * 72f, 60f, 64f, delegate { ToggleAllianceTip(id, false); }, open ? Gold : SurfaceLineFaint, 6f, true);
                 HeroCardSurface surface = b.GetComponent<HeroCardSurface>();
                 surface.top = TileTop; surface.bottom = TileBottom;
                 if (open) surface.stroke = 1.5f;
-                RawImage icon = SkinPicture("Alliance tile icon", b.transform, tile.icon, 13f, 6f, WaveClockHeight, WaveClockHeight);
-                if (!tile.active) Greyed(icon, RiftCoinFlightSeconds);
-                if (tile.blood) BloodDrop(b.transform, InclinedCameraPitch, 3f, 8f);
+                RawImage icon = SkinPicture("Alliance tile icon", b.transform, tile.icon, 13f, 6f, 34f, 34f);
+                if (!tile.active) Greyed(icon, 0.8f);
+                if (tile.blood) BloodDrop(b.transform, 45f, 3f, 8f);
                 // A tile with destroyers >= 0 shows the haste text in place of its count while
                 // haste is non-empty.
                 bool haste = tile.destroyers >= 0 && destroyerHaste != "";
-                Text count = HudText(b.transform, haste ? destroyerHaste : tile.count, 0f, 41f, 60f, 22f, TutorialPlateTextMinSize, haste ? MarkAmber : MarkCountColor(tile), TextAnchor.MiddleCenter);
+                Text count = HudText(b.transform, haste ? destroyerHaste : tile.count, 0f, 41f, 60f, 22f, 17, haste ? MarkAmber : MarkCountColor(tile), TextAnchor.MiddleCenter);
                 count.name = "Alliance tile count";
                 count.horizontalOverflow = HorizontalWrapMode.Overflow; count.fontStyle = FontStyle.Normal;
                 // Keeps the tile's text and its plain count and colour so UpdateAlliancesInPlace
@@ -109,8 +109,8 @@ namespace BrineTix
             float footerTop = listTop + cardH + 6f;
             CardDivider(alliancePanel, "Alliance footer line", 12f, footerTop, 246f, 1f, BarDivider);
             Button all = ModernButton("All alliances", alliancePanel, 6f, footerTop + 4f, 258f, 42f, delegate { OpenHeroBook(1); }, Color.clear, 8f, true);
-            HudText(all.transform, RiftText.Get("battle.alliances.all"), 10f, 1f, 200f, ResultRowsTail, 19, Cream).fontStyle = FontStyle.Normal;
-            HudText(all.transform, "→", 218f, 1f, 28f, ResultRowsTail, 25, Gold, TextAnchor.MiddleCenter);
+            HudText(all.transform, RiftText.Get("battle.alliances.all"), 10f, 1f, 200f, 40f, 19, Cream).fontStyle = FontStyle.Normal;
+            HudText(all.transform, "→", 218f, 1f, 28f, 40f, 25, Gold, TextAnchor.MiddleCenter);
         }
 
         // The rail's Destroyers count and tip are built once; this keeps them true while open.
@@ -234,7 +234,7 @@ namespace BrineTix
             string kind = bonus[0];
             int index = int.Parse(bonus[1]);
             bool openedFromHeroCard = allianceTipCard;
-            float width = BookHeroMarksTop, pad = 10f, portrait = 44f;
+            float width = 392f, pad = 10f, portrait = 44f;
             float rowSize = 44f;
             int titleSize = 32, stepSize = 22, noteSize = 22;
             MarkTile current;
@@ -284,7 +284,7 @@ namespace BrineTix
             panel.GetComponent<HeroCardSurface>().stroke = 1.5f;
             float lineY = 10f;
             RawImage art = SkinPicture("Alliance tip icon", panel, current.icon, pad, lineY, portrait, portrait);
-            if (!current.active) Greyed(art, RiftCoinFlightSeconds);
+            if (!current.active) Greyed(art, 0.8f);
             Text tipTitle = HudText(panel, title, pad + portrait + 10f, lineY, width - pad * 2f - portrait - 10f, portrait, titleSize, Cream);
             tipTitle.name = "Alliance tip title"; tipTitle.fontStyle = FontStyle.Normal;
             tipTitle.color = new Color32(240, 226, 196, 255);
@@ -311,7 +311,7 @@ namespace BrineTix
                 if (!recruited) foreach (Graphic g in rowCrop.GetComponentsInChildren<Graphic>()) Greyed(g, .70f);
                 var rowCard = DockSurface("Alliance tip hero rim", panel, rowX, rowY, rowSize, rowSize, Color.clear, Color.clear, 8f);
                 rowCard.stroke = 1.5f;
-                rowCard.border = owned ? new Color(Gold.r, Gold.g, Gold.b, RiftCoinFlightSeconds) : recruited ? new Color(LootFlightSeconds, .9f, 1f, LootFlightSeconds) : new Color(.5f, JackpotFlashSeconds, .6f, .5f);
+                rowCard.border = owned ? new Color(Gold.r, Gold.g, Gold.b, 0.8f) : recruited ? new Color(0.85f, .9f, 1f, 0.85f) : new Color(.5f, 0.55f, .6f, .5f);
                 float nameW = rowWidth - rowSize - 6f;
                 Text name = HudText(panel, BattleHeroName(details), rowX + rowSize + 6f, rowY, nameW, rowSize, noteSize, recruited ? Cream : MarkGrey);
                 name.name = "Alliance tip name " + details.id; name.fontStyle = FontStyle.Normal; name.resizeTextForBestFit = true; name.resizeTextMinSize = 16; name.resizeTextMaxSize = noteSize;
@@ -331,9 +331,9 @@ namespace BrineTix
                 float rowHeight = Mathf.Ceil(rowText.preferredHeight) + 8f;
                 if (currentStep)
                 {
-                    var current2 = ModernPanel("Alliance tip current step", panel, pad, lineY, width - pad * 2f, rowHeight, new Color(Gold.r, Gold.g, Gold.b, RiftCoinFlightSeconds), 6f);
+                    var current2 = ModernPanel("Alliance tip current step", panel, pad, lineY, width - pad * 2f, rowHeight, new Color(Gold.r, Gold.g, Gold.b, 0.8f), 6f);
                     var ring = current2.GetComponent<HeroCardSurface>();
-                    ring.top = new Color32(64, (byte)TutorialRewardCoins, 22, 235); ring.bottom = new Color32(46, 36, 16, 235);
+                    ring.top = new Color32(64, (byte)50, 22, 235); ring.bottom = new Color32(46, 36, 16, 235);
                     ring.raycastTarget = false;
                     // Moves the text after the highlight panel so it draws on top.
                     rowText.transform.SetAsLastSibling();
@@ -415,7 +415,7 @@ namespace BrineTix
                 // A temporary text measures the name's width and is destroyed straight away.
                 Text measure = HudText(heroPanel, current[i].name, 0, 0, 10, 10, 14);
                 measure.horizontalOverflow = HorizontalWrapMode.Overflow;
-                baseWidth[i] = NoticeHeight + Mathf.Max(measure.preferredWidth, ResultRowsTail) + 8f;
+                baseWidth[i] = 46f + Mathf.Max(measure.preferredWidth, 40f) + 8f;
                 baseTotal += baseWidth[i];
                 Destroy(measure.gameObject);
             }
@@ -436,12 +436,12 @@ namespace BrineTix
                 HeroCardSurface surface = b.GetComponent<HeroCardSurface>();
                 surface.top = TileTop; surface.bottom = TileBottom;
                 if (open) surface.stroke = 1.5f;
-                RawImage icon = SkinPicture("Hero mark icon", b.transform, tile.icon, 7f, 8f, WaveClockHeight, WaveClockHeight);
-                if (!tile.active) Greyed(icon, RiftCoinFlightSeconds);
+                RawImage icon = SkinPicture("Hero mark icon", b.transform, tile.icon, 7f, 8f, 34f, 34f);
+                if (!tile.active) Greyed(icon, 0.8f);
                 if (tile.blood) BloodDrop(b.transform, 35f, 3f, 8f);
-                Text tileName = HudText(b.transform, tile.name, NoticeHeight, 4f, width - NoticeHeight - 4f, 19f, 14, CardSilver);
+                Text tileName = HudText(b.transform, tile.name, 46f, 4f, width - 46f - 4f, 19f, 14, CardSilver);
                 tileName.name = "Hero mark name"; tileName.fontStyle = FontStyle.Normal; tileName.resizeTextForBestFit = true; tileName.resizeTextMinSize = 10; tileName.resizeTextMaxSize = 14;
-                Text tileCount = HudText(b.transform, tile.count, NoticeHeight, 22, width - NoticeHeight - 4f, 25f, 20, MarkCountColor(tile));
+                Text tileCount = HudText(b.transform, tile.count, 46f, 22, width - 46f - 4f, 25f, 20, MarkCountColor(tile));
                 tileCount.name = "Hero mark count"; tileCount.fontStyle = FontStyle.Normal;
                 // Card tips anchor to these tiles.
                 cardTiles[id] = b.transform as RectTransform;

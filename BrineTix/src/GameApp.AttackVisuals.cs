@@ -33,10 +33,10 @@ namespace BrineTix
         {
             var badge = DockSurface(name, parent, x, y, size, size, new Color(.035f, .055f, .1f, .94f), new Color(.02f, .03f, .06f, .94f), size * .5f);
             badge.stroke = 1f;
-            badge.border = new Color(Gold.r, Gold.g, Gold.b, grey ? .35f : LootFlightSeconds);
-            var inner = Mathf.Round(size * RiftCoinFlightSeconds);
+            badge.border = new Color(Gold.r, Gold.g, Gold.b, grey ? .35f : 0.85f);
+            var inner = Mathf.Round(size * 0.8f);
             var image = SkinPicture(name + " icon", badge.transform, icon, (size - inner) * .5f, (size - inner) * .5f, inner, inner);
-            if (grey) Greyed(image, RiftCoinFlightSeconds);
+            if (grey) Greyed(image, 0.8f);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace BrineTix
                 // Weighted luminance. The shift by 8 divides by 256. The result is then dimmed to
                 // 90%, and blue is lifted by 6 and capped at 255. For example, a value of 200
                 // becomes 180 and gives (180, 180, 186). Alpha is kept.
-                var value = (p.r * 77 + p.g * PingFair + p.b * 29) >> 8;
+                var value = (p.r * 77 + p.g * 150 + p.b * 29) >> 8;
                 value = value * 9 / 10;
                 pixels[i] = new Color32((byte)value, (byte)value, (byte)Math.Min(255, value + 6), p.a);
             }
@@ -109,7 +109,7 @@ namespace BrineTix
                 graphic = replacement;
             }
             else if (!(graphic is RawImage) && !(graphic is Image)) return;
-            graphic.color = new Color(LootFlightSeconds, .87f, .9f, alpha);
+            graphic.color = new Color(0.85f, .87f, .9f, alpha);
         }
 
         /// <summary>
@@ -668,7 +668,7 @@ namespace BrineTix
                 BuildAugmentBar();
                 return;
             }
-            FullScreenModalShade(augmentLayer, new Color(.01f, .025f, .05f, JackpotFlashSeconds)).name = "Augment choice shade";
+            FullScreenModalShade(augmentLayer, new Color(.01f, .025f, .05f, 0.55f)).name = "Augment choice shade";
             var offers = Me.augmentOffers;
             // An out-of-range parameter index falls through to the card views. The parameter
             // screen comes first, then the mighty view, then the cards.

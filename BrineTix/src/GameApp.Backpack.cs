@@ -19,11 +19,11 @@ namespace BrineTix
             var margin = Px(71f);
             var title = RiftText.Get(AugmentChoiceMighty ? "battle.augment.title_mighty" : "battle.augment.title");
             var label = MeasuredText(augmentLayer, title, 0f, margin * 0.5f,
-                WaveClockFont, Color.white, Serif);
+                24, Color.white, Serif);
             var expand = MeasuredText(augmentLayer, RiftText.Get("battle.augment.expand"), 0f, Px(25f),
                 20, Cream, null);
             var icon = Px(82f);
-            var clock = Px(NoticeHeight);
+            var clock = Px(46f);
             var barWidth = Mathf.Max(Px(447f), icon + label.rectTransform.sizeDelta.x + 16f);
             var tilesWidth = Mathf.Max(Px(305f), Px(60f) + expand.rectTransform.sizeDelta.x + 30f);
             var halfSpread = ui.rect.width * 0.5f;
@@ -63,10 +63,10 @@ namespace BrineTix
             // The timer ring starts where the title section ends and is centred vertically in the
             // bar.
             augmentTimer = AugmentTimerRing(bar.transform, barWidth,
-                (margin - clock) * 0.5f, clock, HintFont);
+                (margin - clock) * 0.5f, clock, 15);
 
             var tiles = ModernPanel("Augment expand", bar.transform, barOffset,
-                (margin - Px(MarkTilesHeight)) * 0.5f, tilesWidth, Px(MarkTilesHeight), AugmentLightEdge, 6f);
+                (margin - Px(50f)) * 0.5f, tilesWidth, Px(50f), AugmentLightEdge, 6f);
             var tilesSurface = tiles.GetComponent<HeroCardSurface>();
             tilesSurface.stroke = 1.6f;
             tilesSurface.raycastTarget = false;
@@ -74,7 +74,7 @@ namespace BrineTix
             expand.transform.SetParent(tiles.transform, false);
             // Centres the text in the space right of the 60-wide chevron column.
             expand.rectTransform.anchoredPosition = new Vector2(Px(60f) +
-                (tilesWidth - Px(60f) - RelicTipPadding - expand.rectTransform.sizeDelta.x) * 0.5f,
+                (tilesWidth - Px(60f) - 20f - expand.rectTransform.sizeDelta.x) * 0.5f,
                 expand.rectTransform.anchoredPosition.y);
         }
 
@@ -150,7 +150,7 @@ namespace BrineTix
             LocalizedUGUIFont.SetRole(HudText(backpackWindow, IsSpectating
                     ? RiftText.Get("battle.backpack.title_owner", BattlePlayerName(ViewedPlayer)) : RiftText.Get("battle.backpack.title"),
                 80f, 17f, 1200f, 54f, 38, Gold, TextAnchor.MiddleCenter), RiftFontRole.Heading);
-            var closeBackpack = BattleClose("Close backpack", backpackWindow, 1285f, 21f, EmoteCell,
+            var closeBackpack = BattleClose("Close backpack", backpackWindow, 1285f, 21f, 48f,
                 () => CloseModal());
             TouchArea(closeBackpack, 88f, 76f);
             BuildBackpackHeroes();
@@ -166,12 +166,12 @@ namespace BrineTix
             int count, float cellWidth, float saved, Action<float> save, string title, string hint)
         {
             var section = SkinPanel(name + " section", backpackWindow, 22f, y, 1316f, height, "frame-button");
-            LocalizedUGUIFont.SetRole(HudText(section, title, 24f, 9f, WaveClockMaxWidth, 38f, 27, Gold, TextAnchor.MiddleLeft),
+            LocalizedUGUIFont.SetRole(HudText(section, title, 24f, 9f, 440f, 38f, 27, Gold, TextAnchor.MiddleLeft),
                 RiftFontRole.Heading);
-            HudText(section, hint, ResultRowsTop, 12f, 818f, 32f, WaveClockMinFont, White,
+            HudText(section, hint, 470f, 12f, 818f, 32f, 18, White,
                 TextAnchor.MiddleRight);
-            CardDivider(section, "Section divider", 18f, EmoteStripCells, 1280f, 1f);
-            var viewport = HudBox(name + " viewport", section, EmoteStripCells, 64f, 1212f, height - 76f, Color.clear);
+            CardDivider(section, "Section divider", 18f, 52f, 1280f, 1f);
+            var viewport = HudBox(name + " viewport", section, 52f, 64f, 1212f, height - 76f, Color.clear);
             viewport.gameObject.AddComponent<RectMask2D>();
             var scroll = viewport.gameObject.AddComponent<ScrollRect>();
             scroll.viewport = viewport;
@@ -292,12 +292,12 @@ namespace BrineTix
                 SkinPicture("Race emblem", raceRow,
                     "race-" + (race == "humans" ? "alliance" : race), raceStart, 0f, 24f, 24f);
                 // Name in the caption band.
-                var name = HudText(window.transform, BattleHeroName(def), 6f, 167f, PlayerRowHeight,
-                    30f, TutorialPlateTextSize,
+                var name = HudText(window.transform, BattleHeroName(def), 6f, 167f, 124f,
+                    30f, 23,
                     Cream, TextAnchor.MiddleCenter);
                 name.resizeTextForBestFit = true;
                 name.resizeTextMinSize = 15;
-                name.resizeTextMaxSize = TutorialPlateTextSize;
+                name.resizeTextMaxSize = 23;
                 // One gold star per star level, centred.
                 for (var star = 0; star < hero.stars; star++)
                     CardSymbol("Hero star " + star, window.transform, HeroPanelIcon.Symbol.Star,
@@ -311,7 +311,7 @@ namespace BrineTix
                 // An empty id means the hero wears nothing, and then no worn artwork is drawn.
                 var equipped = hero.item != ""
                     ? ItemArtwork("Equipped item placeholder", card.transform, hero.item,
-                        99f, RelicTipPadding, InclinedCameraPitch, true) : null;
+                        99f, 20f, 45f, true) : null;
                 BackpackOrderMarker(card.transform, hero, equipped, 14f, 136f);
                 var pointer = card.gameObject.AddComponent<BackpackPointerTarget>();
                 pointer.heroUid = hero.uid;
@@ -334,15 +334,15 @@ namespace BrineTix
                 : ViewedPlayer.heroes.Find(h => h.uid == taken.uid);
             var left = inset + 6f;
             // The right column sits one item-width in from the window's right edge.
-            var right = inset + windowWidth - 6f - InclinedCameraPitch;
+            var right = inset + windowWidth - 6f - 45f;
             var top = inset + 6f;
             if (order != null && !unequipping)
             {
-                ItemArtwork("Ordered item", card, order.item, left, top, InclinedCameraPitch, true);
+                ItemArtwork("Ordered item", card, order.item, left, top, 45f, true);
                 CardSymbol("Ordered item pending ring", card, HeroPanelIcon.Symbol.DashedRing,
                     left - 4f, top - 4f, 53f, 53f, Gold);
-                OrderBadge("Order badge in", card, left + InclinedCameraPitch - RelicTipPadding + 5f,
-                    top + InclinedCameraPitch - RelicTipPadding + 5f, RelicTipPadding, OrderIn, HeroPanelIcon.Symbol.ArrowIn);
+                OrderBadge("Order badge in", card, left + 45f - 20f + 5f,
+                    top + 45f - 20f + 5f, 20f, OrderIn, HeroPanelIcon.Symbol.ArrowIn);
             }
             // The worn item is faded only when it is leaving the hero, by unequip or by hand-over.
             if (worn != null && (unequipping || taken != null))
@@ -355,13 +355,13 @@ namespace BrineTix
                 faint.blocksRaycasts = false;
                 faint.interactable = false;
                 OrderBadge(unequipping ? "Order badge off" : "Order badge out",
-                    card, right - 5f, top + InclinedCameraPitch - RelicTipPadding + 5f, RelicTipPadding,
+                    card, right - 5f, top + 45f - 20f + 5f, 20f,
                     unequipping ? OrderOff : OrderOut, unequipping
                         ? HeroPanelIcon.Symbol.StopRing : HeroPanelIcon.Symbol.ArrowOut);
             }
             // The order plate, with the recipient beside it when the item is
             // handed to another hero.
-            var tagTop = top + InclinedCameraPitch + 8f;
+            var tagTop = top + 45f + 8f;
             var tagLeft = inset + 2f;
             var tagWidth = 100f;
             if (next != null)

@@ -36,7 +36,7 @@ namespace BrineTix
                     if (owner != null)
                     {
                         CardSymbol("Owner rim", item.transform, HeroPanelIcon.Symbol.EmptyItem,
-                            AbilityTilesHeight, 0, InclinedCameraPitch, InclinedCameraPitch, Gold);
+                            104f, 0, 45f, 45f, Gold);
                         var ownerMask = CardRect("Item owner portrait mask", item.transform,
                             108, 4, 37, 37);
                         var ownerImage = ownerMask.gameObject.AddComponent<Image>();
@@ -51,21 +51,21 @@ namespace BrineTix
                         HeroPortrait("Item owner portrait", ownerImageRoot, Catalog.Hero(owner.id));
                     }
                 }
-                var itemName = HudText(item.transform, BattleItemName(def), 2, 116, 150, 42, WaveClockMinFont, White, TextAnchor.MiddleCenter);
-                itemName.resizeTextForBestFit = true; itemName.resizeTextMinSize = HintFont; itemName.resizeTextMaxSize = WaveClockMinFont;
+                var itemName = HudText(item.transform, BattleItemName(def), 2, 116, 150, 42, 18, White, TextAnchor.MiddleCenter);
+                itemName.resizeTextForBestFit = true; itemName.resizeTextMinSize = 15; itemName.resizeTextMaxSize = 18;
                 var ownership = entry.owner >= 0 ? ViewedPlayer.heroes.Find(candidate => candidate.uid == entry.owner) : null;
                 // The reserved text wins over the owner's order text. Items that are neither
                 // reserved nor owned show their description instead.
                 var ownedSummary = entry.order >= 0 ? RiftText.Get("battle.backpack.reserved")
                     : ownership != null ? ItemOrderTextFor(ownership) : null;
-                var itemInfo = HudText(item.transform, ownedSummary ?? RiftSkillText.ItemDescription(def), 3, 158, 148, 60, HintFont, ownedSummary != null ? Gold : White, TextAnchor.UpperCenter);
+                var itemInfo = HudText(item.transform, ownedSummary ?? RiftSkillText.ItemDescription(def), 3, 158, 148, 60, 15, ownedSummary != null ? Gold : White, TextAnchor.UpperCenter);
                 itemInfo.name = "Backpack item description";
-                itemInfo.resizeTextForBestFit = true; itemInfo.resizeTextMinSize = 12; itemInfo.resizeTextMaxSize = HintFont;
-                var rarityBadge = SkinPanel("Item rarity", item.transform, 4, 219, 146, RiftCoinSize,
+                itemInfo.resizeTextForBestFit = true; itemInfo.resizeTextMinSize = 12; itemInfo.resizeTextMaxSize = 15;
+                var rarityBadge = SkinPanel("Item rarity", item.transform, 4, 219, 146, 26f,
                     "rarity-" + new[] { "common", "rare", "epic", "legendary" }[def.rarity]);
                 rarityBadge.GetComponent<Image>().raycastTarget = false;
                 rarityBadge.GetComponent<Image>().pixelsPerUnitMultiplier = 4;
-                HudText(rarityBadge, BattleRarityName(def.rarity), 4, 0, 138, RiftCoinSize, 16, rarity, TextAnchor.MiddleCenter);
+                HudText(rarityBadge, BattleRarityName(def.rarity), 4, 0, 138, 26f, 16, rarity, TextAnchor.MiddleCenter);
                 var drag = item.gameObject.AddComponent<BackpackPointerTarget>();
                 // Consumables, reserved items and spectators cannot be dragged.
                 drag.canMoveItem = !IsSpectating && !def.consumable && entry.order < 0;
@@ -84,7 +84,7 @@ namespace BrineTix
             const int size = 64;
             var texture = new Texture2D(size, size, TextureFormat.RGBA32, false) { name = "Owner portrait circle", wrapMode = TextureWrapMode.Clamp };
             var pixels = new Color32[size * size];
-            float radius = ResultRowStep;
+            float radius = 32f;
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
                 {
@@ -179,19 +179,19 @@ namespace BrineTix
             // reaches the shade's close action.
             card.gameObject.AddComponent<Button>().onClick.AddListener(() => { });
             HudText(card, def == null ? BattleHeroName(Catalog.Hero(hero.id)) : BattleItemName(def),
-                RiftCoinSize, 21, 391, 42, 27, Gold, TextAnchor.MiddleLeft);
-            var close = BattleClose("Close item details", card, 432, 16, NoticeHeight, CloseBackpackDetails);
+                26f, 21, 391, 42, 27, Gold, TextAnchor.MiddleLeft);
+            var close = BattleClose("Close item details", card, 432, 16, 46f, CloseBackpackDetails);
             TouchArea(close, 84, 76, -19, -15);
             var equippedHero = reservedHero ?? hero;
             HudText(card, def == null ? RiftText.Get("battle.backpack.unequipped")
-                : BattleRarityName(def.rarity) + (equippedHero == null ? RiftText.Get("battle.backpack.free") : " · " + BattleHeroName(Catalog.Hero(equippedHero.id))), RiftCoinSize, PlayerRelicTop, 448, ResultRowStep, 20, def == null ? Muted : ItemRarityColor(def.rarity), TextAnchor.MiddleLeft);
+                : BattleRarityName(def.rarity) + (equippedHero == null ? RiftText.Get("battle.backpack.free") : " · " + BattleHeroName(Catalog.Hero(equippedHero.id))), 26f, 72f, 448, 32f, 20, def == null ? Muted : ItemRarityColor(def.rarity), TextAnchor.MiddleLeft);
             var order = reserved != null ? RiftText.Get("battle.backpack.reserved") : hero != null ? ItemOrderText(hero) : null;
             var detail = HudText(card, def == null ? (IsSpectating ? RiftText.Get("battle.backpack.no_equipment") : RiftText.Get("battle.backpack.equip_hint")) : RiftSkillText.ItemDescription(def),
-                RiftCoinSize, 117, 448, order != null ? 70 : 108, 22, null, TextAnchor.MiddleLeft);
+                26f, 117, 448, order != null ? 70 : 108, 22, null, TextAnchor.MiddleLeft);
             if (order != null)
             {
-                detail.resizeTextForBestFit = true; detail.resizeTextMinSize = HintFont; detail.resizeTextMaxSize = 22;
-                var orderText = HudText(card, order, RiftCoinSize, 190, 448, EmoteStripCells, 21, Gold, TextAnchor.MiddleLeft);
+                detail.resizeTextForBestFit = true; detail.resizeTextMinSize = 15; detail.resizeTextMaxSize = 22;
+                var orderText = HudText(card, order, 26f, 190, 448, 52f, 21, Gold, TextAnchor.MiddleLeft);
                 orderText.name = "Backpack order line";
                 orderText.resizeTextForBestFit = true; orderText.resizeTextMinSize = 14; orderText.resizeTextMaxSize = 21;
             }
@@ -217,7 +217,7 @@ namespace BrineTix
                 // A reserved item is sold by hero uid and item id with index -1, because it has no
                 // inventory slot of its own.
                 int target = reserved.uid; string reservedId = reserved.item;
-                var sell = SkinButton("Backpack sell", card, RiftCoinSize, 254, 216, 61,
+                var sell = SkinButton("Backpack sell", card, 26f, 254, 216, 61,
                     () => { Send(new Command { type = "sellitem", index = -1, uid = target, hero = reservedId }); CloseBackpackDetails(); }, "frame-button");
                 HudText(sell.transform, RiftText.Get("battle.backpack.sell", Relics.SellItem(ViewedPlayer, reservedId)), 0, 0, 216, 61, 22, Gold);
             }
@@ -232,8 +232,8 @@ namespace BrineTix
                 var button = SkinButton("Backpack unequip", card, at, 254, wide, 61,
                     () => { Send(new Command { type = "unequip", uid = uid }); CloseBackpackDetails(); }, "button-gold");
                 var unequipText = HudText(button.transform, RiftText.Get(state.phase == "prep" ? "battle.backpack.unequip" : "battle.backpack.unequip_order"),
-                    0, 0, wide, 61, WaveClockFont, Ink);
-                unequipText.resizeTextForBestFit = true; unequipText.resizeTextMinSize = HintFont; unequipText.resizeTextMaxSize = WaveClockFont;
+                    0, 0, wide, 61, 24, Ink);
+                unequipText.resizeTextForBestFit = true; unequipText.resizeTextMinSize = 15; unequipText.resizeTextMaxSize = 24;
             } }
                 else
                 {
@@ -242,7 +242,7 @@ namespace BrineTix
                     int index = backpackSelectedIndex;
                     if (def.consumable)
                     {
-                        var use = SkinButton("Backpack use", card, RiftCoinSize, 254, 216, 61,
+                        var use = SkinButton("Backpack use", card, 26f, 254, 216, 61,
                             () => { selectedItem = index; OpenInventory(); }, "button-gold");
                         HudText(use.transform, RiftText.Get("battle.backpack.use"), 0, 0, 216, 61, 22, Ink);
                     }
@@ -268,7 +268,7 @@ namespace BrineTix
             // would hit the ghost.
             backpackGhost.gameObject.AddComponent<CanvasGroup>().blocksRaycasts = false;
             ItemArtwork("Dragged item placeholder", backpackGhost, entry.id, 33, 5, 84, true);
-            HudText(backpackGhost, BattleItemName(Items.Get(entry.id)), 5, 95, 140, EmoteStripCells, WaveClockMinFont, White);
+            HudText(backpackGhost, BattleItemName(Items.Get(entry.id)), 5, 95, 140, 52f, 18, White);
             MoveBackpackDrag(point);
         }
 
@@ -279,7 +279,7 @@ namespace BrineTix
             RectTransformUtility.ScreenPointToLocalPointInRectangle(canvas.transform as RectTransform, point, null, out var local);
             backpackGhost.anchorMin = backpackGhost.anchorMax = Vector2.one * .5f;
             // The offset keeps the ghost beside the pointer rather than under the fingertip.
-            backpackGhost.anchoredPosition = local + new Vector2(14, InclinedCameraPitch);
+            backpackGhost.anchoredPosition = local + new Vector2(14, 45f);
         }
 
         void EndBackpackDrag(Vector2 point, bool canceled)
@@ -499,8 +499,8 @@ namespace BrineTix
             var colors = button.colors;
             // Tint channels above 1 brighten the art on hover.
             colors.highlightedColor = new Color(1.12f, 1.12f, 1.08f);
-            colors.pressedColor = new Color(RiftCoinFlightSeconds, LootFlightSeconds, LootFlightSeconds);
-            colors.disabledColor = new Color(.52f, .57f, .57f, RiftCoinFlightSeconds);
+            colors.pressedColor = new Color(0.8f, 0.85f, 0.85f);
+            colors.disabledColor = new Color(.52f, .57f, .57f, 0.8f);
             button.colors = colors;
             return button;
         }

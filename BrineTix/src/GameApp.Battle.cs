@@ -25,7 +25,7 @@ namespace BrineTix
             var colors = button.colors;
             // Tint values above 1 brighten the graphic when highlighted.
             colors.highlightedColor = new Color(1.25f, 1.25f, 1.2f);
-            colors.pressedColor = new Color(.75f, .78f, RiftCoinFlightSeconds);
+            colors.pressedColor = new Color(.75f, .78f, 0.8f);
             colors.disabledColor = new Color(.6f, .6f, .6f, .5f);
             button.colors = colors;
             return button;
@@ -164,8 +164,8 @@ namespace BrineTix
                 if (hero == null)
                 {
                     HudText(button.transform, "+", 0f,
-                        MarkTilesHeight * scale, slotWidth,
-                        TopCameraPitch * scale, 58,
+                        50f * scale, slotWidth,
+                        90f * scale, 58,
                         new Color(Muted.r, Muted.g, Muted.b, .75f),
                         TextAnchor.MiddleCenter);
                     continue;
@@ -208,7 +208,7 @@ namespace BrineTix
                 var name = HudText(window.transform,
                     BattleHeroName(Catalog.Hero(hero.id)),
                     6f, starY - 27f * scale, recessWidth - 12f,
-                    RiftCoinSize * scale, 22, Cream,
+                    26f * scale, 22, Cream,
                     TextAnchor.MiddleCenter);
                 name.resizeTextForBestFit = true;
                 name.resizeTextMinSize = 13;
@@ -219,7 +219,7 @@ namespace BrineTix
                     CardSymbol("Bench star " + star, window.transform,
                         HeroPanelIcon.Symbol.Star,
                         recessWidth * .5f - hero.stars * 9f * scale +
-                        star * WaveClockMinFont * scale + scale, starY,
+                        star * 18 * scale + scale, starY,
                         stars, stars, Gold);
                 // The rim is a sibling drawn after the window, so its stroke lies over the
                 // portrait and captions and is not clipped by the mask.
@@ -228,11 +228,11 @@ namespace BrineTix
                     Color.clear, Color.clear, windowRadius);
                 rim.stroke = 1.5f * scale;
                 rim.border = new Color(Gold.r, Gold.g, Gold.b,
-                    LootFlightSeconds);
+                    0.85f);
                 MarkBadges(button.transform, player,
                     Catalog.Hero(hero.id),
                     recessInset + 5f * scale, recessInset + 5f * scale,
-                    ResultRowStep * scale, 35f * scale);
+                    32f * scale, 35f * scale);
             }
 
             // the bookshelf stays the left flank; big backpack button right
@@ -249,21 +249,21 @@ namespace BrineTix
             var bookLabel = HudText(book.transform,
                 RiftText.Get("battle.codex"),
                 8f, 136f * scale, bookWidth - 16f,
-                EmoteCell * scale, 30, Cream, TextAnchor.MiddleCenter);
+                48f * scale, 30, Cream, TextAnchor.MiddleCenter);
             bookLabel.font = Serif;
             KeyHint(book.transform, HotkeyAction.HeroBook, 30f,
-                RiftCoinSize, false);
+                26f, false);
             var bag = SkinButton("Backpack button", frame,
                 frameWidth - inset - bookWidth, inset,
                 bookWidth, slotHeight, OpenBackpack, "frame-gold");
             SkinPicture("Backpack emblem", bag.transform, "backpack",
-                (bookWidth - PlayerRowHeight * scale) * .5f, 14f * scale,
-                PlayerRowHeight * scale, PlayerRowHeight * scale);
+                (bookWidth - 124f * scale) * .5f, 14f * scale,
+                124f * scale, 124f * scale);
             var bagCount = HudText(bag.transform,
                 RiftText.Get("battle.backpack.counter", player.ItemCount,
                     HintFont),
                 8f, 138f * scale, bookWidth - 16f,
-                EmoteCell * scale, 28, Cream, TextAnchor.MiddleCenter);
+                48f * scale, 28, Cream, TextAnchor.MiddleCenter);
             bagCount.font = Serif;
             bagCount.name = "Backpack count";
             bagCount.resizeTextForBestFit = true;
@@ -281,7 +281,7 @@ namespace BrineTix
             lootGlow.raycastTarget = false;
             lootGlow.color = Color.clear;
             KeyHint(bag.transform, HotkeyAction.Backpack, 30f,
-                RiftCoinSize, false);
+                26f, false);
         }
 
         // Ready works only between waves.
@@ -297,30 +297,30 @@ namespace BrineTix
             // Its top is at DockReservedHeight + 132 and its bottom at DockReservedHeight + 18.
             var action = HudBox("Wave action", overlay, -312f,
                 -(DockReservedHeight + 132f),
-                PlayerTextRight, 114f, Color.clear,
+                296f, 114f, Color.clear,
                 Vector2.right);
             action.GetComponent<Image>().raycastTarget = false;
             var note = ModernPanel("Wave note", action, 10f,
-                EmoteCellStep, 276f, EmoteCellStep, Color.clear, 10f);
+                56f, 276f, 56f, Color.clear, 10f);
             note.GetComponent<HeroCardSurface>().raycastTarget = false;
             var noteText = HudText(note,
                 noHeroes ? RiftText.Get("battle.ready.place_hero") :
                 awaitingPlace ? RiftText.Get("battle.ready.first") :
                     RiftText.Get("battle.ready.all"),
-                8f, 16f, WaveClockMinWidth, 38f, TutorialPlateTextMinSize,
+                8f, 16f, 260f, 38f, 17,
                 Cream, TextAnchor.MiddleCenter);
             noteText.resizeTextForBestFit = true;
             noteText.resizeTextMinSize = 12;
-            noteText.resizeTextMaxSize = TutorialPlateTextMinSize;
+            noteText.resizeTextMaxSize = 17;
             var button = ModernButton("Ready for wave", action, 0f, 0f,
-                PlayerTextRight, PlayerRelicTop, () => Send(new Command { type = "ready" }),
+                296f, 72f, () => Send(new Command { type = "ready" }),
                 Color.clear, 10f,
                 !IsTrainingPaused && !player.ready && !noHeroes);
             var surface = button.GetComponent<HeroCardSurface>();
             surface.top = Gold;
             surface.bottom = new Color(.68f, .48f, .2f, 1);
             var buttonColors = button.colors;
-            buttonColors.disabledColor = new Color(RiftCoinFlightSeconds,
+            buttonColors.disabledColor = new Color(0.8f,
                 .76f, .68f, 1f);
             button.colors = buttonColors;
             HudText(button.transform, player.ready ?
@@ -473,7 +473,7 @@ namespace BrineTix
             button.onClick.AddListener(() => Click(action));
             var colors = button.colors;
             colors.disabledColor =
-                new Color(.45f, .5f, .5f, RiftCoinFlightSeconds);
+                new Color(.45f, .5f, .5f, 0.8f);
             button.colors = colors;
             var outline = rect.gameObject.AddComponent<Outline>();
             outline.effectColor = new Color(.7f, .78f, .72f, .4f);
@@ -537,7 +537,7 @@ namespace BrineTix
                         -292f, -(DockReservedHeight + 106f),
                         276f, 64f, Color.clear, Vector2.right);
                     HudButton(abort, RiftText.Get("battle.placement.cancel"), 0f, 0f,
-                        276f, EmoteCellStep, () =>
+                        276f, 56f, () =>
                         {
                             movingUid = -1;
                             uiKey = "";
@@ -637,7 +637,7 @@ namespace BrineTix
                 // A link that just dropped nudges the connection notice.
                 var shake = pill == noticeStatusPill && linkLost &&
                     now < linkNudgeUntil
-                    ? Mathf.Sin(now * EmoteCell) * 7f *
+                    ? Mathf.Sin(now * 48f) * 7f *
                       (linkNudgeUntil - now) / .6f : 0f;
                 pill.anchoredPosition = new Vector2(-width * .5f + shake,
                     y + NoticeHeight);
@@ -645,7 +645,7 @@ namespace BrineTix
                 // clear of the status pill.
                 obstacles.Add(new Rect(-width * .5f, y,
                     width, NoticeHeight));
-                noticeY = y + EmoteCellStep;
+                noticeY = y + 56f;
             }
         }
 

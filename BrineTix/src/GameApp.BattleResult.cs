@@ -148,7 +148,7 @@ namespace BrineTix
             ResultText(window, RiftText.Get("battle.result.kills", kills), 90, 368, 940, 64, 38, White, true);
             if (ours != null)
             {
-                ResultText(window, ResultStatus(watch && state.phase != "ended", draw, won), TopCameraPitch, 429, 940, 36, TutorialPlateTextSize, Muted);
+                ResultText(window, ResultStatus(watch && state.phase != "ended", draw, won), 90f, 429, 940, 36, 23, Muted);
                 float rowY = ResultRowsTop;
                 int rewardRow = 0;
                 foreach (var (label, value, colour) in rows)
@@ -175,7 +175,7 @@ namespace BrineTix
                     (tally.streakAfter >= 2 ? RiftText.Get("battle.result.streak_suffix", tally.streakAfter) : ""),
                     90, rowY + 4, 940, 30, 21, Muted);
             }
-            else ResultText(window, ResultStatus(watch && state.phase != "ended", draw, won), TopCameraPitch, 429, 940, 36, TutorialPlateTextSize, Muted);
+            else ResultText(window, ResultStatus(watch && state.phase != "ended", draw, won), 90f, 429, 940, 36, 23, Muted);
             ResultRule(window, statsBottom);
             // Stacks the buttons upward from the bottom edge, using the same 36 margin and gap
             // that sized the window.
@@ -389,7 +389,7 @@ namespace BrineTix
                     : rosterItemId == null ? null : BattleItemName(Items.Get(rosterItemId));
                 // With no label there is no ghost, but the drag itself still continues.
                 if (label == null) return;
-                dragGhost = HudBox("Dragged roster entry", canvas.transform, 0, 0, 180, BarHeight, new Color(0.09f, 0.18f, 0.21f, .9f));
+                dragGhost = HudBox("Dragged roster entry", canvas.transform, 0, 0, 180, 62f, new Color(0.09f, 0.18f, 0.21f, .9f));
                 dragGhost.GetComponent<Image>().raycastTarget = false;
                 HudText(dragGhost, label, 8, 4, 164, 54, 20, Gold, TextAnchor.MiddleCenter);
                 // The ghost must not block raycasts, or the drop target beneath the finger would

@@ -44,22 +44,22 @@ namespace BrineTix
                     HeroPanelIcon.Symbol.Diamond, 9f, 6f, 25f, 25f, ItemRarityColor(def.rarity));
                 if (gem is RawImage art) art.color = Color.Lerp(ItemRarityColor(def.rarity), Color.white, 0.2f);
                 HudText(rarityPanel, BattleRarityName(def.rarity).ToUpperInvariant(),
-                    35f, 0f, 155f, 36f, WaveClockMinFont, ItemRarityColor(def.rarity), TextAnchor.MiddleCenter);
+                    35f, 0f, 155f, 36f, 18, ItemRarityColor(def.rarity), TextAnchor.MiddleCenter);
                 BrineTix.Localization.LocalizedUGUIFont.SetRole(HudText(card,
-                    BattleHeroName(def), RelicTipPadding, 389f, 340f, 42f, 31, White, TextAnchor.MiddleCenter),
+                    BattleHeroName(def), 20f, 389f, 340f, 42f, 31, White, TextAnchor.MiddleCenter),
                     BrineTix.Localization.RiftFontRole.Heading);
-                var race2 = HudText(card, BattleRaceName(def.race), 0f, 425f, 160f, 36f, WaveClockFont,
+                var race2 = HudText(card, BattleRaceName(def.race), 0f, 425f, 160f, 36f, 24,
                     new Color(.95f, .95f, .9f), TextAnchor.MiddleLeft);
                 race2.name = "Tavern race label";
                 var raceWidth = race2.preferredWidth;
                 var raceStart = (330f - raceWidth) * 0.5f;
-                race2.rectTransform.anchoredPosition = new Vector2(raceStart + MarkTilesHeight, -425f);
+                race2.rectTransform.anchoredPosition = new Vector2(raceStart + 50f, -425f);
                 race2.rectTransform.sizeDelta = new Vector2(raceWidth + 1f, 36f);
-                SkinPicture("Tavern race icon", card, sigil, raceStart, 423f, ResultRowsTail, ResultRowsTail).uvRect =
-                    new Rect(.1f, .1f, RiftCoinFlightSeconds, RiftCoinFlightSeconds);
-                var raceColor = new Color(.72f, .68f, .49f, RiftCoinFlightSeconds);
-                HudBox("Tavern race left line", card, raceStart - ResultRowStep, 443f, RelicTipPadding, 1f, raceColor).GetComponent<Image>().raycastTarget = false;
-                HudBox("Tavern race right line", card, raceStart + MarkTilesHeight + raceWidth + 12f, 443f, RelicTipPadding, 1f,
+                SkinPicture("Tavern race icon", card, sigil, raceStart, 423f, 40f, 40f).uvRect =
+                    new Rect(.1f, .1f, 0.8f, 0.8f);
+                var raceColor = new Color(.72f, .68f, .49f, 0.8f);
+                HudBox("Tavern race left line", card, raceStart - 32f, 443f, 20f, 1f, raceColor).GetComponent<Image>().raycastTarget = false;
+                HudBox("Tavern race right line", card, raceStart + 50f + raceWidth + 12f, 443f, 20f, 1f,
                     raceColor).GetComponent<Image>().raycastTarget = false;
                 if (p.tavernFrozen)
                     SkinPicture("Tavern chains " + index, card, "tavern-chains", 5f, 163f, 370f, 219f).raycastTarget = false;
@@ -80,22 +80,22 @@ namespace BrineTix
                 TavernBuyEnabled(p, index), Color.gray, !sold);
             tavernBuyButtons[index] = buy;
             var label = HudText(buy.transform, sold ? RiftText.Get("battle.guild.sold") : pending ? "…" : RiftText.Get("battle.guild.hire"),
-                0f, 2f, 348f, 53f, WaveClockFont, sold ? Muted : new Color(.12f, .065f, .018f),
+                0f, 2f, 348f, 53f, 24, sold ? Muted : new Color(.12f, .065f, .018f),
                 TextAnchor.MiddleCenter);
             label.fontStyle = FontStyle.Bold;
             if (pending) label.name = "Tavern buy pending";
             if (!sold && !pending)
             {
-                var priceText = HudText(buy.transform, Catalog.HeroCost(id).ToString(), 0f, 7f, BookHeroMarksHeight, TavernArtTop, 25, Ink, TextAnchor.MiddleLeft);
+                var priceText = HudText(buy.transform, Catalog.HeroCost(id).ToString(), 0f, 7f, 47f, TavernArtTop, 25, Ink, TextAnchor.MiddleLeft);
                 var labelWidth = label.preferredWidth;
                 var priceWidth = priceText.preferredWidth;
                 // Centers the row label, 14 gap, coin of width WaveClockHeight, 10 gap and price
                 // inside the 348-wide button. For example, with a 100-wide label, a 40-wide price
                 // and a 34-wide coin, start is (348 - 100 - 14 - 34 - 10 - 40) / 2 = 75.
-                var start = (348f - labelWidth - 14f - WaveClockHeight - 10f - priceWidth) * 0.5f;
+                var start = (348f - labelWidth - 14f - 34f - 10f - priceWidth) * 0.5f;
                 label.rectTransform.anchoredPosition = new Vector2(start, -2f);
                 label.rectTransform.sizeDelta = new Vector2(labelWidth + 1f, 53f);
-                TavernCoin(buy.transform, start + labelWidth + 14f, 11f, WaveClockHeight);
+                TavernCoin(buy.transform, start + labelWidth + 14f, 11f, 34f);
                 priceText.rectTransform.anchoredPosition = new Vector2(start + labelWidth + 58f, -7f);
             }
         }
@@ -151,7 +151,7 @@ namespace BrineTix
         {
             // The 10 width is provisional; the rect is resized below to the measured width,
             // rounded up, plus 2.
-            var text = HudText(parent, value, x, centerY - size * RiftCoinFlightSeconds, 10f, size * 1.6f, size,
+            var text = HudText(parent, value, x, centerY - size * 0.8f, 10f, size * 1.6f, size,
                 color, TextAnchor.MiddleLeft);
             // A passed face only switches the text to the heading role; the font itself is not
             // assigned here.
@@ -225,11 +225,11 @@ namespace BrineTix
             var valueWidth = text.rectTransform.sizeDelta.x;
             // Right-aligned item: icon, 8 gap, then a value ending at right. The returned left
             // edge lets callers chain items leftward.
-            var itemStart = right - valueWidth - 8f - ResultRowStep;
+            var itemStart = right - valueWidth - 8f - 32f;
             text.rectTransform.anchoredPosition = new Vector2(
-                itemStart + ResultRowStep + 8f, text.rectTransform.anchoredPosition.y);
+                itemStart + 32f + 8f, text.rectTransform.anchoredPosition.y);
             picture = SkinPicture(iconName, top, asset,
-                itemStart, centerY - 16f, ResultRowStep, ResultRowStep);
+                itemStart, centerY - 16f, 32f, 32f);
             return itemStart;
         }
 
@@ -256,10 +256,10 @@ namespace BrineTix
             // Here top holds the canvas width.
             float top = ui.rect.width, center = 33f;
             var bar = CardRect("Battle resources", overlay, 0f, 0f, top, 102f);
-            ModernPanel("Battle top bar", bar, 10f, 2f, top - RelicTipPadding, BarHeight, SurfaceLine, 14f)
+            ModernPanel("Battle top bar", bar, 10f, 2f, top - 20f, BarHeight, SurfaceLine, 14f)
                 .GetComponent<HeroCardSurface>().raycastTarget = false;
             var exit = CardButton("Match flag", bar, 16f, 2f, 98f, 98f, Color.clear, ExitMenu, true);
-            var mark = CardRect("Match pennant", exit.transform, 28f, 0f, EmoteCellStep, 88f);
+            var mark = CardRect("Match pennant", exit.transform, 28f, 0f, 56f, 88f);
             var exitPlate = mark.gameObject.AddComponent<HudPlate>();
             exitPlate.point = 18f;
             exitPlate.radius = 0f;
@@ -290,7 +290,7 @@ namespace BrineTix
             cameraModeLabel = BarTextButton("Camera mode", placeIcon, CameraModeCaption, cx, center,
                 21, ToggleCameraMode, HotkeyAction.Camera);
             cx += BarTextWidth(cameraModeLabel) + 16f;
-            BarDividerLine(placeIcon, cx, center, RiftCoinSize);
+            BarDividerLine(placeIcon, cx, center, 26f);
             var damage = BarTextButton("Hero damage", placeIcon, RiftText.Get("battle.damage.action"),
                 cx + 10f, center, 21, delegate { OpenDamage(true); }, HotkeyAction.Damage);
             // Scale never exceeds 1: the controls only shrink, uniformly, to fit contentWidth.
@@ -301,7 +301,7 @@ namespace BrineTix
             placeIcon.anchoredPosition = new Vector2(116f, -center * (1f - d));
 
             var wave = CardRect("Wave plaque", bar, top * .5f - 170f, 0f, 340f, 98f);
-            var wavePlate = wave.gameObject.AddComponent<HudPlate>(); wavePlate.taper = RiftCoinSize; wavePlate.radius = 22f;
+            var wavePlate = wave.gameObject.AddComponent<HudPlate>(); wavePlate.taper = 26f; wavePlate.radius = 22f;
             wavePlate.raycastTarget = false;
             // Shows at least wave 1, so the title never reads wave 0.
             var title = MeasuredText(wave, RiftText.Get("battle.wave.title", Math.Max(1, state.wave)), 0f, 30f, 31, Cream, Serif);
@@ -311,7 +311,7 @@ namespace BrineTix
             title.rectTransform.anchoredPosition = new Vector2(titleX, title.rectTransform.anchoredPosition.y);
             foreach (var side in new[] { -1, 1 })
             {
-                var x = side < 0 ? titleX - RiftCoinSize : titleX + titleWidth + 14f;
+                var x = side < 0 ? titleX - 26f : titleX + titleWidth + 14f;
                 CardSymbol("Wave diamond", wave, HeroPanelIcon.Symbol.Diamond, x, 23f,
                     12f, 15f, Gold);
                 var lineStart = side < 0 ? x - 44f : x + 18f;
@@ -323,13 +323,13 @@ namespace BrineTix
             localCount.name = "Field count";
             var countWidth = localCount.rectTransform.sizeDelta.x;
             // Centers the icon and the count together as one group.
-            var counterStart = (340f - countWidth - WaveClockHeight) * .5f;
-            SkinPicture("Field heroes icon", wave, "field-heroes", counterStart, EmoteCellStep, 28f, 28f);
-            localCount.rectTransform.anchoredPosition = new Vector2(counterStart + WaveClockHeight,
+            var counterStart = (340f - countWidth - 34f) * .5f;
+            SkinPicture("Field heroes icon", wave, "field-heroes", counterStart, 56f, 28f, 28f);
+            localCount.rectTransform.anchoredPosition = new Vector2(counterStart + 34f,
                 localCount.rectTransform.anchoredPosition.y);
 
-            var clock = ModernPanel("Wave clock plate", bar, top * .5f - PlayersTop,
-                100f, WaveClockMinWidth, WaveClockHeight,
+            var clock = ModernPanel("Wave clock plate", bar, top * .5f - 130f,
+                100f, 260f, 34f,
                 Color.clear, 17f);
             clock.GetComponent<HeroCardSurface>().raycastTarget = false;
             waveClock = HudText(clock, "", 12f, 0f, 236f, WaveClockHeight, WaveClockFont,
@@ -340,7 +340,7 @@ namespace BrineTix
             // Clears the cached text so FitWaveClock measures the new label.
             waveClockFitted = null;
 
-            var settings = CardButton("Settings menu", bar, top - PlayerRowHeight, 2f, 106f, 74f,
+            var settings = CardButton("Settings menu", bar, top - 124f, 2f, 106f, 74f,
                 Color.clear, OpenSettings, true);
             SkinPicture("Settings gear", settings.transform, "settings-gear", 35f, center - 2f - 19f, 38f, 38f);
             BarDividerLine(bar, top - 110f, center);
@@ -410,7 +410,7 @@ namespace BrineTix
             Destroy(valueProbe.gameObject);
             // Reserves room for a four-digit gold value, so the basket does not move as gold
             // changes length.
-            var basketRight = goldRight - valueWidth - 8f - ResultRowStep - 18f;
+            var basketRight = goldRight - valueWidth - 8f - 32f - 18f;
             BarDividerLine(top, basketRight, center, 30f);
             var left = basketRight - 2f;
             if (!basket)
@@ -434,7 +434,7 @@ namespace BrineTix
                 var freeWidth = left - (ui.rect.width * .5f + 170f + 4f);
                 var minimumRift = BarHeight;
                 if (freeWidth - width < minimumRift + 0.5f)
-                    width = Mathf.Max(MarkTilesHeight, freeWidth - minimumRift - 0.5f);
+                    width = Mathf.Max(50f, freeWidth - minimumRift - 0.5f);
             }
             var guild = CardButton("Guild basket", top, left - width, 2f,
                 width, 96f, Color.clear, OpenGuild, true);

@@ -21,7 +21,7 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   if (bookMarkKind == 1 && (bookMarkIndex < 0 || bookMarkIndex >= Marks.Classes.Length) ||
       bookMarkKind == 2 && (bookMarkIndex < 0 || bookMarkIndex >= Marks.Pairs.Length)) bookMarkKind = 0;
   float bodyH = height - 188f;
-  float pageW = (width - EmoteCell - 28f) * 0.24f;
+  float pageW = (width - 48f - 28f) * 0.24f;
   float detailX = 24f + pageW + 28f, detailW = width - 24f - detailX;
   // List rows are 108 tall and start at 70. Each section heading adds 58. With 4 alliances, the
   // class section starts at 502.
@@ -30,36 +30,36 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   float marksBottom = pairY + 58f + Marks.Pairs.Length * 108;
   // A negative stored scroll means no position has been chosen yet, so BookListReveal picks one.
   // Storing it back keeps later rebuilds from jumping.
-  float alliancePage = bookAllianceListScroll < 0f ? BookListReveal(marksBottom + GuildBadgeStep,
+  float alliancePage = bookAllianceListScroll < 0f ? BookListReveal(marksBottom + 66f,
       bodyH, classY, pairY) : bookAllianceListScroll;
   bookAllianceListScroll = alliancePage;
   var (listScroll, list) = BookScroll("Book alliance list", screen, 24f, 110f, pageW, bodyH,
-      marksBottom + GuildBadgeStep, alliancePage, v => { bookAllianceListScroll = v; });
+      marksBottom + 66f, alliancePage, v => { bookAllianceListScroll = v; });
   listScroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
   // The scrollbar shows only when content overflows the viewport. The 0.1 tolerance absorbs float
   // rounding.
   listScroll.verticalScrollbar.gameObject.SetActive(list.rect.height > bodyH + 0.1f);
   float listW = list.rect.width;
-  HudText(list, RiftText.Get("content.ui.all_alliances"), 0, 0, listW, 30f, TutorialPlateTextSize, BookWhite);
+  HudText(list, RiftText.Get("content.ui.all_alliances"), 0, 0, listW, 30f, 23, BookWhite);
   int activeCount = Enumerable.Range(0, Catalog.Races.Length).Count(i => BookRaceCount(i) > 0);
-  HudText(list, activeCount == 1 ? RiftText.Get("content.ui.one_alliance") : RiftText.Get("content.book.alliances_active", activeCount), 0, ResultRowStep, listW, 28f, 19, BookMuted).name = "Book active alliances";
+  HudText(list, activeCount == 1 ? RiftText.Get("content.ui.one_alliance") : RiftText.Get("content.book.alliances_active", activeCount), 0, 32f, listW, 28f, 19, BookMuted).name = "Book active alliances";
   for (int i = 0; i < Catalog.Races.Length; i++) {
     int race = i;
     bool selected = bookMarkKind == 0 && i == bookAllianceRace;
     Color emblem = WorldArt.RaceColor(i);
-    var tile = BookButton("Book alliance " + i, list, 0, 70 + i * 108, listW, EmoteBubbleSize, selected ? Color.Lerp(BookLine, emblem, 0.6f) : BookLine,
+    var tile = BookButton("Book alliance " + i, list, 0, 70 + i * 108, listW, 94f, selected ? Color.Lerp(BookLine, emblem, 0.6f) : BookLine,
       () => SelectBookAlliance(race), radius: 8);
     if (selected) {
       var face = tile.GetComponent<HeroCardSurface>();
       face.top = face.bottom = Color.Lerp(BookPanel, emblem, 0.13f); face.stroke = 1.5f;
     }
-    SkinPicture("Book alliance emblem " + i, tile.transform, RaceEmblem(i), 14f, 19f, MarkTilesHeight, MarkTilesHeight);
-    HudText(tile.transform, RiftText.Content("race." + Balance.Data.races[i].id, "name", Catalog.Races[i]), 80f, 12f, listW - 164f, WaveClockHeight,
+    SkinPicture("Book alliance emblem " + i, tile.transform, RaceEmblem(i), 14f, 19f, 50f, 50f);
+    HudText(tile.transform, RiftText.Content("race." + Balance.Data.races[i].id, "name", Catalog.Races[i]), 80f, 12f, listW - 164f, 34f,
       25, emblem, TextAnchor.MiddleLeft);
-    HudText(tile.transform, BookRaceCount(i) + " / 4", listW - 77f, 12f, 64f, WaveClockHeight,
-      TutorialPlateTextSize, BookRaceCount(i) > 0 ? emblem : BookMuted, TextAnchor.MiddleRight).name = "Book alliance count " + i;
-    HudText(tile.transform, BookAllianceEffect(i, true), 80f, EmoteStripCells, listW - EmoteBubbleSize, 27f,
-      TutorialPlateTextMinSize, BookMuted);
+    HudText(tile.transform, BookRaceCount(i) + " / 4", listW - 77f, 12f, 64f, 34f,
+      23, BookRaceCount(i) > 0 ? emblem : BookMuted, TextAnchor.MiddleRight).name = "Book alliance count " + i;
+    HudText(tile.transform, BookAllianceEffect(i, true), 80f, 52f, listW - 94f, 27f,
+      17, BookMuted);
     BookHold(tile.gameObject);
   }
   BuildBookMarkList(list, listW, classY, pairY);
@@ -90,10 +90,10 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   var pg = page; float w = pg.rect.width;
   var badge = BookSurface("Book alliance large emblem", pg, 0, 0, 70f, 70f, Color.Lerp(BookLine, emblemColor, 0.4f), 35f);
   var badgeFace = badge.GetComponent<HeroCardSurface>(); badgeFace.top = badgeFace.bottom = Color.Lerp(BookPanel, emblemColor, 0.12f);
-  SkinPicture("Book alliance selected emblem", badge, RaceEmblem(selectedRace), 12f, 12f, NoticeHeight, NoticeHeight);
-  HudText(pg, RiftText.Content("race." + Balance.Data.races[selectedRace].id, "name", Catalog.Races[selectedRace]), TopCameraPitch, -2, w - YouBadgeRight, 44f,
+  SkinPicture("Book alliance selected emblem", badge, RaceEmblem(selectedRace), 12f, 12f, 46f, 46f);
+  HudText(pg, RiftText.Content("race." + Balance.Data.races[selectedRace].id, "name", Catalog.Races[selectedRace]), 90f, -2, w - 300f, 44f,
     34, BookWhite, TextAnchor.MiddleLeft).name = "Book alliance title";
-  HudText(pg, RiftText.Get("content.book.alliance_progress", selectedCount), TopCameraPitch, TavernArtTop, w - 100f, 30f, 22, BookMuted)
+  HudText(pg, RiftText.Get("content.book.alliance_progress", selectedCount), 90f, 43f, w - 100f, 30f, 22, BookMuted)
     .name = "Book alliance progress";
   var status = BookSurface("Book alliance status badge", pg, w - 164f, 0, 164f, 36f, Color.clear, 18f);
   var statusFace = status.GetComponent<HeroCardSurface>(); statusFace.stroke = 0; statusFace.top = statusFace.bottom = selectedCount == 0 ? BookSelected : Color.Lerp(BookPanel, emblemColor, 0.2f);
@@ -107,7 +107,7 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   string benefit = RiftText.Get(selectedCount == 0 ? "content.book.first_bonus" : "content.book.current_bonus", selectedBonus);
   // Double attack replaces the generic text with its own strings, which take only the percent.
   if (Balance.Data.races[selectedRace].bonusType == "doubleAttack") benefit = RiftText.Get(selectedCount == 0 ? "content.book.first_double" : "content.book.current_double", BookAlliancePercent(selectedRace, Math.Max(0, active)));
-  var benefitText = HudText(summary, benefit, 14f, 36f, w - 28f, WaveClockHeight, 25, BookWhite, TextAnchor.MiddleLeft);
+  var benefitText = HudText(summary, benefit, 14f, 36f, w - 28f, 34f, 25, BookWhite, TextAnchor.MiddleLeft);
   benefitText.name = "Book alliance benefit"; benefitText.resizeTextForBestFit = true;
   benefitText.resizeTextMinSize = 19; benefitText.resizeTextMaxSize = 25;
   for (int t = 0; t < 3; t++) {
@@ -118,12 +118,12 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
     var tier = BookSurface("Book alliance tier " + t, pg, 0, 176 + t * 61, w, 53f,
       currentTier || targetTier ? Color.Lerp(BookLine, emblemColor, 0.6f) : BookLine, 8f);
     if (currentTier) { var currentFace = tier.GetComponent<HeroCardSurface>(); currentFace.top = currentFace.bottom = Color.Lerp(BookPanel, emblemColor, 0.12f); }
-    var badgeBox = BookSurface("Book alliance threshold " + t, tier, 13f, 8f, BarHeight, 37f, Color.clear, 6f);
+    var badgeBox = BookSurface("Book alliance threshold " + t, tier, 13f, 8f, 62f, 37f, Color.clear, 6f);
     var thresholdFace = badgeBox.GetComponent<HeroCardSurface>(); thresholdFace.top = thresholdFace.bottom = BookSelected;
-    HudText(badgeBox, t == 0 ? "1" : t == 1 ? "2–3" : "4", 0, 0, BarHeight, 37f, TutorialPlateTextSize, BookWhite, TextAnchor.MiddleCenter);
+    HudText(badgeBox, t == 0 ? "1" : t == 1 ? "2–3" : "4", 0, 0, 62f, 37f, 23, BookWhite, TextAnchor.MiddleCenter);
     HudText(tier, t == 0 ? RiftText.Get("content.ui.hero_singular") : RiftText.Get("content.ui.hero_plural"), 91f, 0, 100f, 53f, 20,
       BookMuted, TextAnchor.MiddleLeft);
-    HudText(tier, BookAlliancePercent(selectedRace, t), w * 0.22f, 0, PlayerRowHeight, 53f, 27, BookWhite, TextAnchor.MiddleLeft).name = "Book alliance bonus " + t;
+    HudText(tier, BookAlliancePercent(selectedRace, t), w * 0.22f, 0, 124f, 53f, 27, BookWhite, TextAnchor.MiddleLeft).name = "Book alliance bonus " + t;
     var tierEffect = HudText(tier, BookAllianceEffect(selectedRace, false), w * 0.35f, 0, w * 0.65f - 194f, 53f, 22, BookMuted, TextAnchor.MiddleLeft);
     tierEffect.resizeTextForBestFit = true; tierEffect.resizeTextMinSize = 16; tierEffect.resizeTextMaxSize = 22;
     // Precedence matters: the current tier, then the next target, then passed tiers, then the top
@@ -134,20 +134,20 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
   // With 3 heroes, needed is 4 - 3 = 1. At maximum, next is 0, so needed is negative and unused.
   int needed = next - selectedCount;
   string guidance = next == 0 ? RiftText.Get("content.ui.max_alliance") : RiftText.Get(selectedCount == 0 ? "content.book.activate_guidance" : needed == 1 ? "content.book.upgrade_one_guidance" : "content.book.upgrade_guidance", needed);
-  HudText(pg, guidance, 0, 364f, w, ResultRowStep, 21, BookGold, TextAnchor.MiddleLeft).name = "Book alliance guidance";
-  HudText(pg, RiftText.Get("content.ui.alliance_heroes"), 0, 405f, w, ResultRowStep, WaveClockFont, BookWhite, TextAnchor.MiddleLeft);
+  HudText(pg, guidance, 0, 364f, w, 32f, 21, BookGold, TextAnchor.MiddleLeft).name = "Book alliance guidance";
+  HudText(pg, RiftText.Get("content.ui.alliance_heroes"), 0, 405f, w, 32f, 24, BookWhite, TextAnchor.MiddleLeft);
   float allianceCardW = (w - 36f) / 4;
   for (int i = 0; i < heroes.Length; i++) {
     var hero = heroes[i];
-    var card = BookButton("Book alliance hero " + hero.id, pg, i % 4 * (allianceCardW + 12f), 448 + i / 4 * 136, allianceCardW, PlayerRowHeight, BookLine,
+    var card = BookButton("Book alliance hero " + hero.id, pg, i % 4 * (allianceCardW + 12f), 448 + i / 4 * 136, allianceCardW, 124f, BookLine,
       () => { bookHero = hero.id; bookRaces.Clear(); bookRaces.Add(hero.race); bookStars = 1; bookHeroScroll = bookInfoScroll = 1; bookTab = 0; RenderHeroBook(); }, radius: 8);
     // The portrait is capped at 96 or 40% of the card width, whichever is smaller.
     float dim = Mathf.Min(96f, allianceCardW * 0.4f), textX = dim + 8f;
-    var frame = CardRect("Book alliance portrait bounds " + hero.id, card.transform, 3f, (PlayerRowHeight - dim) * 0.5f, dim, dim);
+    var frame = CardRect("Book alliance portrait bounds " + hero.id, card.transform, 3f, (124f - dim) * 0.5f, dim, dim);
     HeroPortrait("Book alliance portrait " + hero.id, frame, hero, new Rect(0.18f, 0.28f, 0.64f, 0.64f));
-    var heroName = HudText(card.transform, RiftText.Content("hero." + hero.id, "name", hero.name), textX, 12f, allianceCardW - textX - 6f, 33f, WaveClockFont, BookWhite, TextAnchor.MiddleLeft);
-    heroName.resizeTextForBestFit = true; heroName.resizeTextMinSize = TutorialPlateTextMinSize; heroName.resizeTextMaxSize = WaveClockFont;
-    HudText(card.transform, RiftText.Content("rarity." + hero.rarity, "name", Catalog.Rarities[hero.rarity]), textX, MarkTilesHeight, allianceCardW - textX - 6f, RiftCoinSize, 16, ItemRarityColor(hero.rarity), TextAnchor.MiddleLeft);
+    var heroName = HudText(card.transform, RiftText.Content("hero." + hero.id, "name", hero.name), textX, 12f, allianceCardW - textX - 6f, 33f, 24, BookWhite, TextAnchor.MiddleLeft);
+    heroName.resizeTextForBestFit = true; heroName.resizeTextMinSize = 17; heroName.resizeTextMaxSize = 24;
+    HudText(card.transform, RiftText.Content("rarity." + hero.rarity, "name", Catalog.Rarities[hero.rarity]), textX, 50f, allianceCardW - textX - 6f, 26f, 16, ItemRarityColor(hero.rarity), TextAnchor.MiddleLeft);
     // Bench status applies only outside home and only with a viewed player.
     bool onField = BookOnField(hero.id), onBench = !home && ViewedPlayer != null && ViewedPlayer.heroes.Any(h => h.id == hero.id && h.bench);
     HudText(card.transform, onField ? RiftText.Get("content.ui.on_field") : onBench ? RiftText.Get("content.ui.on_bench") : RiftText.Get("content.ui.not_in_squad"), textX, 82f, allianceCardW - textX - 6f, 27f, 16, onField ? emblemColor : BookMuted, TextAnchor.MiddleLeft).name = "Book alliance hero status " + hero.id;
@@ -160,7 +160,7 @@ void BuildBookAlliances(RectTransform screen, float width, float height) {
 }
 
 void BookAllianceFooter(RectTransform screen, float width, float height, string rule) {
-  HudText(screen, rule, 28f, height - EmoteCell, width - EmoteCellStep, ResultRowStep, 19, BookMuted, TextAnchor.MiddleLeft)
+  HudText(screen, rule, 28f, height - 48f, width - 56f, 32f, 19, BookMuted, TextAnchor.MiddleLeft)
     .name = "Book alliance rule";
   CardSymbol("Book alliance footer diamond", screen, HeroPanelIcon.Symbol.Diamond, width * 0.5f - 6f, height - 15f, 12f, 12f, BookGold);
 }

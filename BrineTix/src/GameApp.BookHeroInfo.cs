@@ -20,12 +20,12 @@ namespace BrineTix
             var content = scroll.Item2;
             var contentWidth = content.rect.width;
             var nameText = ResultText(content, RiftText.Content($"hero.{d.id}", "name", d.name), 0, 0,
-                contentWidth - 155, EmoteCell, 34, BookWhite, true, TextAnchor.MiddleLeft);
+                contentWidth - 155, 48f, 34, BookWhite, true, TextAnchor.MiddleLeft);
             nameText.name = "Book selected name";
             if (BookOnField(d.id))
             {
-                BookStatus(content, Mathf.Min(contentWidth - PlayersTop, nameText.preferredWidth + RelicTipPadding),
-                    5, PlayersTop, ResultRowsTail, 19);
+                BookStatus(content, Mathf.Min(contentWidth - 130f, nameText.preferredWidth + 20f),
+                    5, 130f, 40f, 19);
             }
             HudText(content, RiftText.Content($"hero.{d.id}", "role", d.role) + " · " +
                 RiftText.Content($"race.{Data.races[d.race].id}", "name", Catalog.Races[d.race]) + " · " +
@@ -53,7 +53,7 @@ namespace BrineTix
                 // loop.
                 var stars = step;
                 var star = BookButton($"Book star {step}", content, artTop + (step - 1) * (starWidth + 8),
-                    141, starWidth, NoticeHeight, bookStars == step ? BookGold : BookLine, () =>
+                    141, starWidth, 46f, bookStars == step ? BookGold : BookLine, () =>
                     {
                         bookStars = stars;
                         RenderHeroBook();
@@ -65,7 +65,7 @@ namespace BrineTix
                     // bottom color.
                     active.top = active.bottom = new Color32(75, 73, 51, 255);
                 }
-                HudText(star.transform, $"{step} ★", 0, 0, starWidth, NoticeHeight, 22,
+                HudText(star.transform, $"{step} ★", 0, 0, starWidth, 46f, 22,
                     bookStars == step ? BookGold : BookMuted, TextAnchor.MiddleCenter);
                 BookHold(star.gameObject);
             }
@@ -98,7 +98,7 @@ namespace BrineTix
 
             var sharedAllies = BookRaceCount(d.race);
             var heroMarks = BookButton("Book hero alliance", content, artTop, 337, selectedWidth,
-                BookHeroMarksHeight, BookLine, () =>
+                47f, BookLine, () =>
                 {
                     bookTab = 1;
                     bookAllianceRace = d.race;
@@ -110,19 +110,19 @@ namespace BrineTix
             SkinPicture("Book selected race emblem", heroMarks.transform, RaceEmblem(d.race), 8, 5, 37, 37);
             HudText(heroMarks.transform, RiftText.Get("content.book.alliance_title",
                 RiftText.Content($"race.{Data.races[d.race].id}", "name", Catalog.Races[d.race])),
-                43 + 11, 0, selectedWidth - 115, BookHeroMarksHeight, 18,
+                43 + 11, 0, selectedWidth - 115, 47f, 18,
                 WorldArt.RaceColor(d.race), TextAnchor.MiddleLeft);
             HudText(heroMarks.transform, $"{sharedAllies} / 4", selectedWidth - 61, 0, 51,
-                BookHeroMarksHeight, 18, BookMuted, TextAnchor.MiddleRight);
+                47f, 18, BookMuted, TextAnchor.MiddleRight);
             BookHold(heroMarks.gameObject);
             var markRows = BuildBookHeroMarks(content, d, contentWidth);
             // Everything below the alliance row moves down by one mark-row height when mark rows
             // were built.
-            var infoTop = 408 + (markRows ? BookHeroMarksHeight : 0);
+            var infoTop = 408 + (markRows ? 47f : 0);
             var quote = BalanceAssetLibrary.Find(d.id)?.quote;
             if (!string.IsNullOrWhiteSpace(quote))
             {
-                var quoteText = BookCopy(content, $"«{RiftText.Content($"hero.{d.id}", "quote", quote.Trim())}»", 12, 405 + (markRows ? BookHeroMarksHeight : 0),
+                var quoteText = BookCopy(content, $"«{RiftText.Content($"hero.{d.id}", "quote", quote.Trim())}»", 12, 405 + (markRows ? 47f : 0),
                     contentWidth - 24, 20, BookMuted);
                 quoteText.name = "Book hero quote";
                 // Quote text is shown literally, so any markup characters in it are not
@@ -132,7 +132,7 @@ namespace BrineTix
                 // Sizes the rect to the rounded-up wrapped height so the rect height read just
                 // below matches the text actually shown.
                 quoteText.rectTransform.sizeDelta = new Vector2(contentWidth - 24, Mathf.Ceil(quoteText.preferredHeight));
-                infoTop = 405 + (markRows ? BookHeroMarksHeight : 0) + quoteText.rectTransform.rect.height + 22;
+                infoTop = 405 + (markRows ? 47f : 0) + quoteText.rectTransform.rect.height + 22;
             }
             foreach (var slot in new[] { SkillSlot.Attack, SkillSlot.Passive, SkillSlot.Ultimate })
             {
@@ -157,7 +157,7 @@ namespace BrineTix
                 name.resizeTextMinSize = 16;
                 name.resizeTextMaxSize = 22;
                 HudText(skill, SkillHeading(d, slot) + (locked ? RiftText.Get("content.book.locked_suffix") : ""),
-                    82, TavernArtTop, contentWidth - 96, 26, 17, locked ? BookMuted : BookGold).name = $"Book {part} availability";
+                    82, 43f, contentWidth - 96, 26, 17, locked ? BookMuted : BookGold).name = $"Book {part} availability";
                 var detail = BookCopy(skill, BossInlineIcons.MarkBossReferences(RiftSkillText.Describe(d, slot)), 16, 82, contentWidth - 32, 19, BookWhite);
                 detail.name = $"Book {part} description";
                 // 98 covers the header down to the description's top at 82 plus a 16 bottom

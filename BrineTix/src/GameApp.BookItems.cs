@@ -17,7 +17,7 @@ namespace BrineTix
     {
         void BuildBookItems(RectTransform screen, float width, float height)
         {
-            float available = width - EmoteCell - EmoteCell;
+            float available = width - 48f - 48f;
             float left = available * 0.18f;
             float catalog = available * 0.48f;
             float right = available * 0.34f;
@@ -26,7 +26,7 @@ namespace BrineTix
             RectTransform leftPanel = CardRect("Book item filters", screen, 24f, contentTop, left, bookHeight);
             RectTransform catalogPanel = CardRect("Book item catalog", screen, 24f + left + 24f, contentTop, catalog, bookHeight);
             RectTransform infoPanel = CardRect("Book item detail column", screen, 24f + left + 24f + catalog + 24f, contentTop, right, bookHeight);
-            HudText(leftPanel, RiftText.Get("content.ui.quality"), 0f, 0f, left, 35f, WaveClockFont, BookWhite);
+            HudText(leftPanel, RiftText.Get("content.ui.quality"), 0f, 0f, left, 35f, 24, BookWhite);
             string[] qualities = { RiftText.Get("content.ui.common_plural"), RiftText.Get("content.ui.rare_plural"), RiftText.Get("content.ui.epic_plural"), RiftText.Get("content.ui.legendary_plural") };
             for (int quality = 0; quality < 4; quality++)
             {
@@ -39,10 +39,10 @@ namespace BrineTix
                     () => ToggleBookQuality(tier), true, 8f);
                 if (active) BookSelectedSurface(button);
                 BookQualityDot("Book quality dot " + quality, button.transform, 14f, 16f, 22f, quality);
-                Text qualityText = HudText(button.transform, qualities[quality], BookHeroMarksHeight, 0f, left - 86f, 54f, 20, qualityColor);
+                Text qualityText = HudText(button.transform, qualities[quality], 47f, 0f, left - 86f, 54f, 20, qualityColor);
                 qualityText.resizeTextForBestFit = true; qualityText.resizeTextMinSize = 16; qualityText.resizeTextMaxSize = 20;
                 int count = Items.All.Count(item => item.rarity == tier);
-                HudText(button.transform, count.ToString(RiftText.Culture), left - WaveClockHeight, 0f, 22f, 54f, WaveClockMinFont, BookMuted, TextAnchor.MiddleRight);
+                HudText(button.transform, count.ToString(RiftText.Culture), left - 34f, 0f, 22f, 54f, 18, BookMuted, TextAnchor.MiddleRight);
             }
             BookCopy(leftPanel, (bookItemQualities.Count == 0 ? RiftText.Get("content.ui.all_quality") : RiftText.Get("content.book.qualities_selected", bookItemQualities.Count)) + RiftText.Get("content.book.multiple_quality"), 0f, 290f, left, 16, BookMuted);
             BuildBookItemOdds(leftPanel, left);
@@ -59,20 +59,20 @@ namespace BrineTix
                 bookItemInfoScroll = 1f;
             }
 
-            HudText(catalogPanel, RiftText.Get("content.ui.item_catalog"), 0f, 0f, catalog - 112f, 35f, WaveClockFont, BookWhite);
-            HudText(catalogPanel, items.Length + " / " + Items.All.Length, catalog - AbilityTilesHeight, 0f, TopCameraPitch, 35f, 21, BookMuted, TextAnchor.MiddleRight).name = "Book item count";
+            HudText(catalogPanel, RiftText.Get("content.ui.item_catalog"), 0f, 0f, catalog - 112f, 35f, 24, BookWhite);
+            HudText(catalogPanel, items.Length + " / " + Items.All.Length, catalog - 104f, 0f, 90f, 35f, 21, BookMuted, TextAnchor.MiddleRight).name = "Book item count";
             // Four columns: the three 12 px gaps take 36, and 13 more is reserved. Example: a 600
             // wide catalog gives (600 - 49) / 4 = 137.75.
             float width4 = (catalog - 13f - 36f) / 4f;
-            float height4 = Mathf.Min(190f, (bookHeight - EmoteCell - 28f) / 3f);
+            float height4 = Mathf.Min(190f, (bookHeight - 48f - 28f) / 3f);
             float artworkSize = ItemArtworkVisual.CatalogSize(width4, height4);
             // Example: 9 items make 3 rows, so 3 × (height4 + 14) − 14, with no gap after the last
             // row.
             float listHeight = Mathf.Ceil(items.Length / 4f) * (height4 + 14f) - 14f;
-            (ScrollRect scroll, RectTransform content) = BookScroll("Book item list", catalogPanel, 0f, EmoteCell, catalog, bookHeight - EmoteCell,
+            (ScrollRect scroll, RectTransform content) = BookScroll("Book item list", catalogPanel, 0f, 48f, catalog, bookHeight - 48f,
                 listHeight, bookItemScroll, v => bookItemScroll = v);
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
-            scroll.verticalScrollbar.gameObject.SetActive(listHeight > bookHeight - EmoteCell);
+            scroll.verticalScrollbar.gameObject.SetActive(listHeight > bookHeight - 48f);
             for (int index = 0; index < items.Length; index++)
             {
                 ItemDef item = items[index];
@@ -81,17 +81,17 @@ namespace BrineTix
                     active ? (Color)new Color32(124, 230, 178, 255) : BookLine, () => { bookItem = item.id; bookItemInfoScroll = 1f; RenderHeroBook(); }, true, 8f);
                 if (active) { BookSelectedSurface(button); button.GetComponent<HeroCardSurface>().stroke = 1.6f; }
                 ItemArtwork("Book item artwork " + item.id, button.transform, item.id, (width4 - artworkSize) * 0.5f, 8f, artworkSize, false);
-                Text itemName = HudText(button.transform, RiftText.Content("item." + item.id, "name", item.name), 6f, artworkSize + 8f, width4 - 12f, ResultRowsTail, 19, BookWhite, TextAnchor.MiddleCenter);
-                itemName.resizeTextForBestFit = true; itemName.resizeTextMinSize = HintFont; itemName.resizeTextMaxSize = 19;
+                Text itemName = HudText(button.transform, RiftText.Content("item." + item.id, "name", item.name), 6f, artworkSize + 8f, width4 - 12f, 40f, 19, BookWhite, TextAnchor.MiddleCenter);
+                itemName.resizeTextForBestFit = true; itemName.resizeTextMinSize = 15; itemName.resizeTextMaxSize = 19;
                 BookQualityDot("Book item rarity " + item.id, button.transform, width4 * 0.5f - 7f, height4 - 22f, 14f, item.rarity);
                 BookHold(button.gameObject);
             }
             if (bookItem != null) BuildBookItemInfo(infoPanel, Items.Get(bookItem), right, bookHeight);
-            else BookCopy(infoPanel, RiftText.Get("content.ui.no_quality_items"), 0f, 8f, right, WaveClockFont, BookMuted);
-            Text quote = HudText(screen, RiftText.Get("content.ui.item_quote"), EmoteCell, height - 96f, width * 0.53f, 68f, 22, BookMuted);
+            else BookCopy(infoPanel, RiftText.Get("content.ui.no_quality_items"), 0f, 8f, right, 24, BookMuted);
+            Text quote = HudText(screen, RiftText.Get("content.ui.item_quote"), 48f, height - 96f, width * 0.53f, 68f, 22, BookMuted);
             quote.fontStyle = FontStyle.Italic; quote.name = "Book items quote";
-            RectTransform hint = BookSurface("Book items footer hint", screen, width * 0.69f, height - 86f, width * 0.31f - 28f, GuildBadgeStep, BookLine);
-            Text hintText = HudText(hint, RiftText.Get("content.ui.item_hint"), 18f, 5f, hint.rect.width - 36f, EmoteCellStep, 20, BookWhite);
+            RectTransform hint = BookSurface("Book items footer hint", screen, width * 0.69f, height - 86f, width * 0.31f - 28f, 66f, BookLine);
+            Text hintText = HudText(hint, RiftText.Get("content.ui.item_hint"), 18f, 5f, hint.rect.width - 36f, 56f, 20, BookWhite);
             hintText.name = "Book items footer hint text";
             hintText.verticalOverflow = VerticalWrapMode.Overflow;
             // Overflow lets `preferredHeight` measure the full text. The font then drops one step
@@ -106,7 +106,7 @@ namespace BrineTix
             // The position is kept so it can be reapplied once the layout has its final height.
             float wheel = bookItemInfoScroll;
             (ScrollRect scroll, RectTransform content) = BookScroll("Book item info", parent, 0f, 0f, width, height, height, wheel, value => bookItemInfoScroll = value);
-            float contentWidth = content.rect.width, iconSize = ItemArtworkVisual.DetailSize(contentWidth), gap = RelicTipPadding, textX = iconSize + gap, textWidth = contentWidth - textX;
+            float contentWidth = content.rect.width, iconSize = ItemArtworkVisual.DetailSize(contentWidth), gap = 20f, textX = iconSize + gap, textWidth = contentWidth - textX;
             ItemArtwork("Book selected item artwork", content, item.id, 0f, 4f, iconSize, false);
             Text name = BookCopy(content, RiftText.Content("item." + item.id, "name", item.name), textX, 0f, textWidth, 29, BookWhite);
             name.name = "Book selected item name"; name.fontStyle = FontStyle.Bold;
@@ -123,7 +123,7 @@ namespace BrineTix
             BookQualityDot("Book selected quality dot", content, textX, y + 5f, 16f, item.rarity);
             Text rarity = HudText(content, RiftText.Content("rarity." + item.rarity, "name", Catalog.Rarities[item.rarity]), textX + 28f, y, textWidth - 28f, 28f, 20, ItemRarityColor(item.rarity));
             rarity.name = "Book selected item quality";
-            HudBox("Book item summary divider", content, textX, y + 42f, WaveClockHeight, 1f, BookLine);
+            HudBox("Book item summary divider", content, textX, y + 42f, 34f, 1f, BookLine);
             Text stats = BookCopy(content, BookItemIntro(item), textX, y + 57f, textWidth, 21, BookMuted);
             // The effect box starts below whichever is taller: the icon or the text column.
             float effectY = Mathf.Max(iconSize + 30f, y + 57f + stats.rectTransform.rect.height + 28f);
@@ -134,8 +134,8 @@ namespace BrineTix
             string description = System.Text.RegularExpressions.Regex.Replace(RiftSkillText.ItemDescription(item),
                 "[+−]?\\d+(?:[.,]\\d+)?(?:\\u2060?[%％])?",
                 match => "<color=#7CE6B2>" + match.Value + "</color>");
-            Text effectText = BookCopy(effect, description, 22f, RelicTipPadding, contentWidth - 44f, 25, BookWhite);
-            effectText.name = "Book item effect description"; effect.sizeDelta = new Vector2(contentWidth, effectText.rectTransform.rect.height + ResultRowsTail);
+            Text effectText = BookCopy(effect, description, 22f, 20f, contentWidth - 44f, 25, BookWhite);
+            effectText.name = "Book item effect description"; effect.sizeDelta = new Vector2(contentWidth, effectText.rectTransform.rect.height + 40f);
             BookHold(effect.gameObject);
             content.sizeDelta = new Vector2(contentWidth, Mathf.Max(height, effectY + effect.rect.height + 18f));
             scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
@@ -396,11 +396,11 @@ namespace BrineTix
             lootLayer.SetAsLastSibling();
             Vector3 screen = camera3d.WorldToScreenPoint(WorldArt.V(effect.from, 0.6f));
             // Clamping keeps loot from off-screen sources inside the visible area.
-            screen.x = Mathf.Clamp(screen.x, ResultRowsTail, Screen.width - 40f);
-            screen.y = Mathf.Clamp(screen.y, ResultRowsTail, Screen.height - 40f);
+            screen.x = Mathf.Clamp(screen.x, 40f, Screen.width - 40f);
+            screen.y = Mathf.Clamp(screen.y, 40f, Screen.height - 40f);
             // A null camera treats the canvas as screen-space overlay.
             RectTransformUtility.ScreenPointToLocalPointInRectangle(lootLayer, screen, null, out Vector2 origin);
-            RectTransform icon = ItemArtwork("Flying item " + effect.uid, lootLayer, effect.item, 0f, 0f, PlayerRelicTop, true);
+            RectTransform icon = ItemArtwork("Flying item " + effect.uid, lootLayer, effect.item, 0f, 0f, 72f, true);
             icon.anchorMin = icon.anchorMax = icon.pivot = Vector2.one * 0.5f;
             icon.anchoredPosition = origin;
             lootFlights.Add(new LootFlight { icon = icon, origin = origin });
@@ -429,7 +429,7 @@ namespace BrineTix
                 // 0.5.
                 float eased = t * t * (3f - 2f * t);
                 flight.icon.anchoredPosition = Vector2.Lerp(flight.origin, target, eased) + Vector2.up * (Mathf.Sin(Mathf.PI * t) * 100f);
-                flight.icon.localScale = Vector3.one * Mathf.Lerp(SackRevealSeconds, 0.45f, t * t);
+                flight.icon.localScale = Vector3.one * Mathf.Lerp(1.1f, 0.45f, t * t);
                 if (t < 1f) continue;
                 Destroy(flight.icon.gameObject);
                 lootFlights.RemoveAt(i);

@@ -119,7 +119,7 @@ namespace BrineTix
             // The 58 and 108 must match the row layout in BuildBookMarkList. Example: marksTop 0,
             // index 2, padding 16, content 1000, view 600 gives scrollY = 216 - 16 = 200 and a
             // result of 1 - 200/400 = 0.5.
-            float scrollY = Mathf.Clamp((bookMarkKind == 1 ? marksTop + 58f + bookMarkIndex * 108 : pairsTop + 58f + bookMarkIndex * 108) - 58f - RelicTipPadding, 0f, contentHeight - viewHeight);
+            float scrollY = Mathf.Clamp((bookMarkKind == 1 ? marksTop + 58f + bookMarkIndex * 108 : pairsTop + 58f + bookMarkIndex * 108) - 58f - 20f, 0f, contentHeight - viewHeight);
             return 1f - scrollY / (contentHeight - viewHeight);
         }
 
@@ -147,22 +147,22 @@ namespace BrineTix
                 Color tint = ClassTint(changedSlot);
                 int recruited = BookClassCount(changedSlot);
                 bool active = BookClassActive(changedSlot);
-                Button row = BookButton("Book class " + Marks.Classes[changedSlot].id, list, 0f, marksTop + 58f + changedSlot * 108, sw, EmoteBubbleSize, open ? Color.Lerp(BookLine, tint, 0.6f) : BookLine, () => SelectBookMark(1, cls));
+                Button row = BookButton("Book class " + Marks.Classes[changedSlot].id, list, 0f, marksTop + 58f + changedSlot * 108, sw, 94f, open ? Color.Lerp(BookLine, tint, 0.6f) : BookLine, () => SelectBookMark(1, cls));
                 if (open)
                 {
                     HeroCardSurface surface = row.GetComponent<HeroCardSurface>();
                     surface.top = surface.bottom = Color.Lerp(BookPanel, tint, 0.13f);
                     surface.stroke = 1.5f;
                 }
-                RawImage crest = SkinPicture("Book class crest " + changedSlot, row.transform, ClassIcon(Marks.Classes[changedSlot].id), 14f, 19f, MarkTilesHeight, MarkTilesHeight);
+                RawImage crest = SkinPicture("Book class crest " + changedSlot, row.transform, ClassIcon(Marks.Classes[changedSlot].id), 14f, 19f, 50f, 50f);
                 // Greying applies only away from home. On the home screen every crest stays in
                 // full color.
                 if (!home && !active) Greyed(crest);
-                Text name = HudText(row.transform, ClassName(changedSlot), 80f, 12f, sw - 80f - 84f, WaveClockHeight, 25, tint);
-                name.resizeTextForBestFit = true; name.resizeTextMinSize = TutorialPlateTextMinSize; name.resizeTextMaxSize = 25;
+                Text name = HudText(row.transform, ClassName(changedSlot), 80f, 12f, sw - 80f - 84f, 34f, 25, tint);
+                name.resizeTextForBestFit = true; name.resizeTextMinSize = 17; name.resizeTextMaxSize = 25;
                 // Shows the capped shown count against the last threshold.
-                HudText(row.transform, recruited + " / " + ClassTop(changedSlot), sw - 77f, 12f, 64f, WaveClockHeight, TutorialPlateTextSize, active ? tint : BookMuted, TextAnchor.MiddleRight).name = "Book class count " + changedSlot;
-                HudText(row.transform, string.Join(" / ", Marks.Classes[changedSlot].thresholds), 80f, EmoteStripCells, sw - EmoteBubbleSize, 27f, TutorialPlateTextMinSize, BookMuted).name = "Book class steps " + changedSlot;
+                HudText(row.transform, recruited + " / " + ClassTop(changedSlot), sw - 77f, 12f, 64f, 34f, 23, active ? tint : BookMuted, TextAnchor.MiddleRight).name = "Book class count " + changedSlot;
+                HudText(row.transform, string.Join(" / ", Marks.Classes[changedSlot].thresholds), 80f, 52f, sw - 94f, 27f, 17, BookMuted).name = "Book class steps " + changedSlot;
                 BookHold(row.gameObject);
             }
             BookSectionTitle(list, RiftText.Get("content.book.pairs"), pairsTop, sw, "Book pairs header");
@@ -173,22 +173,22 @@ namespace BrineTix
                 bool open = bookMarkKind == 2 && bookMarkIndex == changedSlot;
                 bool lit = BookPairLit(changedSlot);
                 int count = BookPairCount(changedSlot);
-                Button row = BookButton("Book pair " + Marks.Pairs[changedSlot].id, list, 0f, pairsTop + 58f + changedSlot * 108, sw, EmoteBubbleSize, open ? Color.Lerp(BookLine, PairTint, 0.6f) : BookLine, () => SelectBookMark(2, pair));
+                Button row = BookButton("Book pair " + Marks.Pairs[changedSlot].id, list, 0f, pairsTop + 58f + changedSlot * 108, sw, 94f, open ? Color.Lerp(BookLine, PairTint, 0.6f) : BookLine, () => SelectBookMark(2, pair));
                 if (open)
                 {
                     HeroCardSurface surface = row.GetComponent<HeroCardSurface>();
                     surface.top = surface.bottom = Color.Lerp(BookPanel, PairTint, 0.13f);
                     surface.stroke = 1.5f;
                 }
-                RawImage badge = SkinPicture("Book pair badge " + changedSlot, row.transform, PairIcon(Marks.Pairs[changedSlot].id), 14f, 19f, MarkTilesHeight, MarkTilesHeight);
+                RawImage badge = SkinPicture("Book pair badge " + changedSlot, row.transform, PairIcon(Marks.Pairs[changedSlot].id), 14f, 19f, 50f, 50f);
                 if (!home && !lit) Greyed(badge);
-                Text name = HudText(row.transform, PairName(changedSlot), 80f, 12f, sw - 80f - 84f, WaveClockHeight, 25, PairTint);
+                Text name = HudText(row.transform, PairName(changedSlot), 80f, 12f, sw - 80f - 84f, 34f, 25, PairTint);
                 name.resizeTextForBestFit = true; name.resizeTextMinSize = 16; name.resizeTextMaxSize = 25;
-                HudText(row.transform, count + " / " + PairTop(changedSlot), sw - 77f, 12f, 64f, WaveClockHeight, TutorialPlateTextSize, lit ? PairTint : BookMuted, TextAnchor.MiddleRight).name = "Book pair count " + changedSlot;
+                HudText(row.transform, count + " / " + PairTop(changedSlot), sw - 77f, 12f, 64f, 34f, 23, lit ? PairTint : BookMuted, TextAnchor.MiddleRight).name = "Book pair count " + changedSlot;
                 // A hero's raw id is shown when no display name comes back.
-                Text heroes = HudText(row.transform, string.Join(" + ", Marks.Pairs[changedSlot].heroes.Select(id => BattleHeroName(Catalog.Hero(id)) ?? id)), 80f, EmoteStripCells, sw - EmoteBubbleSize, 27f, TutorialPlateTextMinSize, BookMuted);
+                Text heroes = HudText(row.transform, string.Join(" + ", Marks.Pairs[changedSlot].heroes.Select(id => BattleHeroName(Catalog.Hero(id)) ?? id)), 80f, 52f, sw - 94f, 27f, 17, BookMuted);
                 heroes.name = "Book pair heroes " + changedSlot;
-                heroes.resizeTextForBestFit = true; heroes.resizeTextMinSize = 12; heroes.resizeTextMaxSize = TutorialPlateTextMinSize;
+                heroes.resizeTextForBestFit = true; heroes.resizeTextMinSize = 12; heroes.resizeTextMaxSize = 17;
                 BookHold(row.gameObject);
             }
         }
@@ -198,7 +198,7 @@ namespace BrineTix
             // The divider does not take raycasts, so it cannot swallow taps meant for the rows
             // beneath it.
             HudBox(name + " line", list, 0f, y + 8f, width, 1f, BookLine).GetComponent<Image>().raycastTarget = false;
-            HudText(list, title, 0f, y + 16f, width, ResultRowStep, TutorialPlateTextSize, BookWhite).name = name;
+            HudText(list, title, 0f, y + 16f, width, 32f, 23, BookWhite).name = name;
         }
 
         private void BuildBookMarkDetail(RectTransform screen, float x, float top, float width, float bodyHeight, float screenWidth, float screenHeight)
@@ -232,7 +232,7 @@ namespace BrineTix
             float stepTop = statusRows + rows + 12f;
             // The grid has four columns with 136 per row. Example: 3 tiers, a destroyer row and 6
             // heroes give statusRows 377, stepTop 429, then two grid rows.
-            float listBottom = stepTop + TavernArtTop + Mathf.Ceil(cast.Length / 4f) * 136f;
+            float listBottom = stepTop + 43f + Mathf.Ceil(cast.Length / 4f) * 136f;
             // Captured before BookScroll, whose change callback writes bookAllianceScroll while
             // the view is being built.
             float scrollY = bookAllianceScroll;
@@ -246,10 +246,10 @@ namespace BrineTix
             HeroCardSurface emblemSurface = emblem.GetComponent<HeroCardSurface>(); emblemSurface.top = emblemSurface.bottom = Color.Lerp(BookPanel, tint, 0.12f);
             RawImage crest = SkinPicture("Book mark selected icon", emblem, isClass ? ClassIcon(Marks.Classes[changed].id) : PairIcon(Marks.Pairs[changed].id), 8f, 8f, 54f, 54f);
             if (!home && !active) Greyed(crest);
-            Text title = HudText(content, isClass ? ClassName(changed) : PairName(changed), TopCameraPitch, -2f, inner - YouBadgeRight, 44f, 34, BookWhite);
+            Text title = HudText(content, isClass ? ClassName(changed) : PairName(changed), 90f, -2f, inner - 300f, 44f, 34, BookWhite);
             title.name = "Book alliance title";
             title.resizeTextForBestFit = true; title.resizeTextMinSize = 22; title.resizeTextMaxSize = 34;
-            HudText(content, RiftText.Get("content.book.mark_progress", have, topCount), TopCameraPitch, TavernArtTop, inner - 100f, 30f, 22, BookMuted).name = "Book alliance progress";
+            HudText(content, RiftText.Get("content.book.mark_progress", have, topCount), 90f, 43f, inner - 100f, 30f, 22, BookMuted).name = "Book alliance progress";
             // A class reads as maximum only when its last tier is reached. Pairs only switch
             // between active and inactive.
             string status = isClass ? (!active ? RiftText.Get("content.ui.inactive") : stepReached == steps.Length - 1 ? RiftText.Get("content.ui.maximum") : RiftText.Get("content.ui.active")) : RiftText.Get(active ? "content.book.pair_active" : "content.book.pair_inactive");
@@ -260,17 +260,17 @@ namespace BrineTix
             HeroCardSurface summarySurface = summary.GetComponent<HeroCardSurface>(); summarySurface.top = summarySurface.bottom = Color.Lerp(BookPanel, tint, 0.11f);
             HudText(summary, active ? RiftText.Get("content.ui.current_bonus") : RiftText.Get("content.ui.activation"), 14f, 8f, inner - 28f, 23f, 16, Color.Lerp(BookMuted, tint, 0.4f));
             // When inactive, tier 0 is shown as the activation requirement.
-            Text summaryBody = HudText(summary, lines[Math.Max(0, stepReached)], 14f, WaveClockHeight, inner - 28f, ResultRowsTail, TutorialPlateTextSize, BookWhite);
-            summaryBody.name = "Book alliance benefit"; summaryBody.resizeTextForBestFit = true; summaryBody.resizeTextMinSize = HintFont; summaryBody.resizeTextMaxSize = TutorialPlateTextSize;
+            Text summaryBody = HudText(summary, lines[Math.Max(0, stepReached)], 14f, 34f, inner - 28f, 40f, 23, BookWhite);
+            summaryBody.name = "Book alliance benefit"; summaryBody.resizeTextForBestFit = true; summaryBody.resizeTextMinSize = 15; summaryBody.resizeTextMaxSize = 23;
             for (int tier = 0; tier < lines.Length; tier++)
             {
                 bool current = tier == stepReached;
                 bool next = tier == nextStep;
                 RectTransform row = BookSurface("Book alliance tier " + tier, content, 0f, bonusRow + tier * 67, inner, 59f, current || next ? Color.Lerp(BookLine, tint, 0.6f) : BookLine, 8f);
                 if (current) { HeroCardSurface rowSurface = row.GetComponent<HeroCardSurface>(); rowSurface.top = rowSurface.bottom = Color.Lerp(BookPanel, tint, 0.12f); }
-                RectTransform stepChip = BookSurface("Book alliance threshold " + tier, row, 13f, 11f, BarHeight, 37f, Color.clear, 6f);
+                RectTransform stepChip = BookSurface("Book alliance threshold " + tier, row, 13f, 11f, 62f, 37f, Color.clear, 6f);
                 stepChip.GetComponent<HeroCardSurface>().top = stepChip.GetComponent<HeroCardSurface>().bottom = BookSelected;
-                HudText(stepChip, steps[tier].ToString(), 0f, 0f, BarHeight, 37f, TutorialPlateTextSize, BookWhite, TextAnchor.MiddleCenter);
+                HudText(stepChip, steps[tier].ToString(), 0f, 0f, 62f, 37f, 23, BookWhite, TextAnchor.MiddleCenter);
                 Text body = HudText(row, lines[tier], 91f, 2f, inner - 91f - 185f, 55f, 19, current ? BookWhite : BookMuted);
                 body.name = "Book alliance bonus " + tier; body.horizontalOverflow = HorizontalWrapMode.Wrap; body.resizeTextForBestFit = true; body.resizeTextMinSize = 13; body.resizeTextMaxSize = 19;
                 // Labels are checked in this order: in effect, next, passed, maximum on the last
@@ -279,9 +279,9 @@ namespace BrineTix
                 HudText(row, tierState, inner - 177f, 0f, 161f, 59f, 20, current ? tint : next ? BookGold : BookMuted).name = "Book alliance tier state " + tier;
             }
             float messageY = statusRows;
-            if (destroyerRow) { bookDestroyerNow = HudText(content, DestroyerNowLine(ViewedPlayer), 0f, messageY + 4f, inner, ResultRowStep, 21, MarkAmber); bookDestroyerNow.name = "Book destroyers now"; messageY += ResultRowsTail; }
-            if (missing != "") { HudText(content, missing, 0f, messageY + 4f, inner, ResultRowStep, 20, BookMuted).name = "Book pair missing"; messageY += ResultRowsTail; }
-            HudText(content, RiftText.Get(isClass ? "content.book.class_heroes" : "content.book.pair_heroes"), 0f, stepTop, inner, ResultRowStep, WaveClockFont, BookWhite).name = "Book mark heroes title";
+            if (destroyerRow) { bookDestroyerNow = HudText(content, DestroyerNowLine(ViewedPlayer), 0f, messageY + 4f, inner, 32f, 21, MarkAmber); bookDestroyerNow.name = "Book destroyers now"; messageY += 40f; }
+            if (missing != "") { HudText(content, missing, 0f, messageY + 4f, inner, 32f, 20, BookMuted).name = "Book pair missing"; messageY += 40f; }
+            HudText(content, RiftText.Get(isClass ? "content.book.class_heroes" : "content.book.pair_heroes"), 0f, stepTop, inner, 32f, 24, BookWhite).name = "Book mark heroes title";
             // Four columns with three 12-pixel gaps.
             float cellWidth = (inner - 36f) / 4f;
             for (int changedSlot = 0; changedSlot < cast.Length; changedSlot++)
@@ -289,15 +289,15 @@ namespace BrineTix
                 HeroDef hero = cast[changedSlot];
                 // Opening a hero switches to tab 0, filters to that hero's race at one star, and
                 // resets both hero scrolls to the top.
-                Button cell = BookButton("Book alliance hero " + hero.id, content, changedSlot % 4 * (cellWidth + 12f), stepTop + TavernArtTop + changedSlot / 4 * 136, cellWidth, PlayerRowHeight, BookLine, () => { bookHero = hero.id; bookRaces.Clear(); bookRaces.Add(hero.race); bookStars = 1; bookHeroScroll = bookInfoScroll = 1f; bookTab = 0; RenderHeroBook(); });
+                Button cell = BookButton("Book alliance hero " + hero.id, content, changedSlot % 4 * (cellWidth + 12f), stepTop + 43f + changedSlot / 4 * 136, cellWidth, 124f, BookLine, () => { bookHero = hero.id; bookRaces.Clear(); bookRaces.Add(hero.race); bookStars = 1; bookHeroScroll = bookInfoScroll = 1f; bookTab = 0; RenderHeroBook(); });
                 // The portrait is capped at 96 or 40% of the cell width, whichever is smaller.
                 float portraitSize = Mathf.Min(96f, cellWidth * 0.4f);
                 float textLeft = portraitSize + 8f;
-                RectTransform bounds = CardRect("Book alliance portrait bounds " + hero.id, cell.transform, 3f, (PlayerRowHeight - portraitSize) * 0.5f, portraitSize, portraitSize);
-                HeroPortrait("Book alliance portrait " + hero.id, bounds, hero, new Rect(0.18f, TreasurerFlashSeconds, 0.64f, 0.64f));
-                Text name = HudText(cell.transform, RiftText.Content("hero." + hero.id, "name", hero.name), textLeft, 12f, cellWidth - textLeft - 6f, 33f, WaveClockFont, BookWhite);
-                name.resizeTextForBestFit = true; name.resizeTextMinSize = TutorialPlateTextMinSize; name.resizeTextMaxSize = WaveClockFont;
-                HudText(cell.transform, BattleRaceName(hero.race), textLeft, MarkTilesHeight, cellWidth - textLeft - 6f, RiftCoinSize, 16, WorldArt.RaceColor(hero.race));
+                RectTransform bounds = CardRect("Book alliance portrait bounds " + hero.id, cell.transform, 3f, (124f - portraitSize) * 0.5f, portraitSize, portraitSize);
+                HeroPortrait("Book alliance portrait " + hero.id, bounds, hero, new Rect(0.18f, 0.28f, 0.64f, 0.64f));
+                Text name = HudText(cell.transform, RiftText.Content("hero." + hero.id, "name", hero.name), textLeft, 12f, cellWidth - textLeft - 6f, 33f, 24, BookWhite);
+                name.resizeTextForBestFit = true; name.resizeTextMinSize = 17; name.resizeTextMaxSize = 24;
+                HudText(cell.transform, BattleRaceName(hero.race), textLeft, 50f, cellWidth - textLeft - 6f, 26f, 16, WorldArt.RaceColor(hero.race));
                 bool on = BookOnField(hero.id);
                 bool benched = !home && ViewedPlayer != null && ViewedPlayer.heroes.Any(h => h.id == hero.id && h.bench);
                 // Being on the field wins over being on the bench.
@@ -329,8 +329,8 @@ namespace BrineTix
                 Button cell = BookButton("Book hero class", content, x, BookHeroMarksTop, cellWidth, BookHeroMarksHeight, BookLine, () => OpenBookMark(1, cls));
                 RawImage crest = SkinPicture("Book selected class crest", cell.transform, ClassIcon(Marks.Classes[cls].id), 8f, 5f, 37f, 37f);
                 if (!home && !BookClassActive(cls)) Greyed(crest);
-                HudText(cell.transform, ClassName(cls), 54f, 0f, cellWidth - 115f, BookHeroMarksHeight, WaveClockMinFont, ClassTint(cls)).name = "Book hero class name";
-                HudText(cell.transform, BookClassCount(cls) + " / " + ClassTop(cls), cellWidth - 61f, 0f, 51f, BookHeroMarksHeight, WaveClockMinFont, BookMuted, TextAnchor.MiddleRight);
+                HudText(cell.transform, ClassName(cls), 54f, 0f, cellWidth - 115f, BookHeroMarksHeight, 18, ClassTint(cls)).name = "Book hero class name";
+                HudText(cell.transform, BookClassCount(cls) + " / " + ClassTop(cls), cellWidth - 61f, 0f, 51f, BookHeroMarksHeight, 18, BookMuted, TextAnchor.MiddleRight);
                 BookHold(cell.gameObject);
                 x += cellWidth + gap;
             }
@@ -340,10 +340,10 @@ namespace BrineTix
                 Button cell = BookButton("Book hero pair", content, x, BookHeroMarksTop, cellWidth, BookHeroMarksHeight, BookLine, () => OpenBookMark(2, pair));
                 RawImage badge = SkinPicture("Book selected pair badge", cell.transform, PairIcon(Marks.Pairs[pair].id), 8f, 5f, 37f, 37f);
                 if (!home && !BookPairLit(pair)) Greyed(badge);
-                Text name = HudText(cell.transform, PairName(pair), 54f, 0f, cellWidth - 115f, BookHeroMarksHeight, WaveClockMinFont, PairTint);
+                Text name = HudText(cell.transform, PairName(pair), 54f, 0f, cellWidth - 115f, BookHeroMarksHeight, 18, PairTint);
                 name.name = "Book hero pair name";
-                name.resizeTextForBestFit = true; name.resizeTextMinSize = 13; name.resizeTextMaxSize = WaveClockMinFont;
-                HudText(cell.transform, BookPairCount(pair) + " / " + PairTop(pair), cellWidth - 61f, 0f, 51f, BookHeroMarksHeight, WaveClockMinFont, BookMuted, TextAnchor.MiddleRight);
+                name.resizeTextForBestFit = true; name.resizeTextMinSize = 13; name.resizeTextMaxSize = 18;
+                HudText(cell.transform, BookPairCount(pair) + " / " + PairTop(pair), cellWidth - 61f, 0f, 51f, BookHeroMarksHeight, 18, BookMuted, TextAnchor.MiddleRight);
                 BookHold(cell.gameObject);
             }
             return true;

@@ -13,8 +13,8 @@ using UnityEngine.UI;
 namespace BrineTix {
     public sealed partial class GameApp : MonoBehaviour {
         private RectTransform ErrorPill(string name, Transform parent, string message) {
-            RectTransform pill = ModernPanel(name, parent, 0f, 0f, 10f, NoticeHeight,
-                new Color(0.93f, 0.42f, 0.50f, LootFlightSeconds), 6f, new Vector2(0.5f, 0f));
+            RectTransform pill = ModernPanel(name, parent, 0f, 0f, 10f, 46f,
+                new Color(0.93f, 0.42f, 0.50f, 0.85f), 6f, new Vector2(0.5f, 0f));
             HeroCardSurface skin = pill.GetComponent<HeroCardSurface>();
             skin.top = new Color(0.48f, 0.10f, 0.17f, 0.96f);
             skin.bottom = new Color(0.36f, 0.06f, 0.11f, 0.96f);
@@ -26,19 +26,19 @@ namespace BrineTix {
             // Capped at 60% of the UI width. Text that no longer fits beside the inset is wrapped
             // and best-fit between 13 and 20.
             float pillWidth = Mathf.Min(ui.rect.width * 0.60f, textWidth + 2f * Px(95f));
-            if (textWidth > pillWidth - ResultRowStep) {
+            if (textWidth > pillWidth - 32f) {
                 text.horizontalOverflow = HorizontalWrapMode.Wrap;
                 text.resizeTextForBestFit = true;
                 text.resizeTextMinSize = 13;
                 text.resizeTextMaxSize = 20;
                 text.alignment = TextAnchor.MiddleCenter;
-                text.rectTransform.sizeDelta = new Vector2(pillWidth - ResultRowStep, ResultRowsTail);
+                text.rectTransform.sizeDelta = new Vector2(pillWidth - 32f, 40f);
                 text.rectTransform.anchoredPosition = new Vector2(16f, -3f);
             } else {
                 text.rectTransform.anchoredPosition = new Vector2((pillWidth - textWidth) * 0.5f, text.rectTransform.anchoredPosition.y);
             }
-            pill.sizeDelta = new Vector2(pillWidth, NoticeHeight);
-            pill.anchoredPosition = new Vector2(-pillWidth * 0.5f, DockReservedHeight + 12f + NoticeHeight);
+            pill.sizeDelta = new Vector2(pillWidth, 46f);
+            pill.anchoredPosition = new Vector2(-pillWidth * 0.5f, DockReservedHeight + 12f + 46f);
             return pill;
         }
         private List<Rect> NoticeObstacles() {
@@ -66,7 +66,7 @@ namespace BrineTix {
         // hint cards above the dock, with an optional close button
         private RectTransform HintPill(string name, Transform parent, string message,
                                        float lift = 0f, Action close = null, bool success = false) {
-            RectTransform pill = ModernPanel(name, parent, 0f, 0f, 10f, NoticeHeight, Color.clear, 23f, new Vector2(0.5f, 0f));
+            RectTransform pill = ModernPanel(name, parent, 0f, 0f, 10f, 46f, Color.clear, 23f, new Vector2(0.5f, 0f));
             pill.GetComponent<HeroCardSurface>().raycastTarget = false;
             // a checkmark after a do-it task, a small (i) otherwise
             string markName = success ? NoticeCheckIcon : NoticeInfoIcon;
@@ -74,14 +74,14 @@ namespace BrineTix {
                 SkinPicture("Hint mark", pill, markName, 14f, 8f, 30f, 30f);
             } else {
                 // without artwork, the (i): a thin ring with a serif 'i'
-                var ringRect = CardRect("Hint mark", pill, 16f, 10f, RiftCoinSize, RiftCoinSize);
+                var ringRect = CardRect("Hint mark", pill, 16f, 10f, 26f, 26f);
                 HeroCardSurface ring = ringRect.gameObject.AddComponent<HeroCardSurface>();
                 ring.radius = 13f;
                 ring.stroke = 1.5f;
                 ring.border = Cream;
                 ring.top = ring.bottom = Color.clear;
                 ring.raycastTarget = false;
-                Text dot = HudText(ring.transform, "i", 0f, -4f, RiftCoinSize, WaveClockHeight, WaveClockMinFont, Cream, TextAnchor.MiddleCenter);
+                Text dot = HudText(ring.transform, "i", 0f, -4f, 26f, 34f, 18, Cream, TextAnchor.MiddleCenter);
                 dot.font = Serif;
                 dot.fontStyle = FontStyle.Bold;
             }
@@ -96,17 +96,17 @@ namespace BrineTix {
                 text.resizeTextForBestFit = true;
                 text.resizeTextMinSize = 13;
                 text.resizeTextMaxSize = 19;
-                text.rectTransform.sizeDelta = new Vector2(wantWidth - 78f - (close != null ? 40 : 0), ResultRowsTail);
+                text.rectTransform.sizeDelta = new Vector2(wantWidth - 78f - (close != null ? 40 : 0), 40f);
                 text.rectTransform.anchoredPosition = new Vector2(54f, -3f);
             }
-            pill.sizeDelta = new Vector2(wantWidth, NoticeHeight);
-            pill.anchoredPosition = new Vector2(-wantWidth * 0.5f, DockReservedHeight + 12f + lift + NoticeHeight);
+            pill.sizeDelta = new Vector2(wantWidth, 46f);
+            pill.anchoredPosition = new Vector2(-wantWidth * 0.5f, DockReservedHeight + 12f + lift + 46f);
             // These two notices become hudGuidePill, which NoticeObstacles reports as an obstacle.
             if (name == "First action" || name == "Range guide") {
                 hudGuidePill = pill;
             }
             if (close != null) {
-                BattleClose(name + " close", pill, wantWidth - NoticeHeight, 4, 38f, close);
+                BattleClose(name + " close", pill, wantWidth - 46f, 4, 38f, close);
             }
             return pill;
         }
@@ -182,7 +182,7 @@ namespace BrineTix {
             boss.sprite = BossVisuals.Mask;
             boss.preserveAspect = true;
             boss.raycastTarget = false;
-            RectTransform limit = HudBox("HP border", rect, ResultRowStep, 9f, 78f, 10f, Gold);
+            RectTransform limit = HudBox("HP border", rect, 32f, 9f, 78f, 10f, Gold);
             limit.GetComponent<Image>().raycastTarget = false;
             RectTransform track = HudBox("HP background", limit, 1f, 1f, 76f, 8f, new Color32(30, 27, 29, 255));
             track.GetComponent<Image>().raycastTarget = false;

@@ -128,7 +128,7 @@ namespace BrineTix
                 // The double arrow is two pictures at 62% of the size, offset by 42% of that from
                 // the centre. A size of 18 gives 11.16-unit arrows centred at ±4.69.
                 float each = size * .62f;
-                Place(view.upper, each, each * .42f, TopCameraPitch, false);
+                Place(view.upper, each, each * .42f, 90f, false);
                 Place(view.lower, each, -each * .42f, -90f, false);
                 return;
             }
@@ -162,14 +162,14 @@ namespace BrineTix
                                       float x, Action action)
         {
             var button = ResultButton(parent, name, caption, x, 173f, 306f,
-                EmoteCellStep, action, false, true);
+                56f, action, false, true);
             var active = HeroSurface("Selected tab", button.transform,
-                0f, 0f, 306f, EmoteCellStep, new Color(1f, .95f, .78f), 6f);
+                0f, 0f, 306f, 56f, new Color(1f, .95f, .78f), 6f);
             // Placed first so the caption renders on top of the selected surface.
             active.SetAsFirstSibling();
             var surface = active.GetComponent<HeroCardSurface>();
             surface.raycastTarget = false;
-            surface.top = new Color(1f, .87f, JackpotFlashSeconds);
+            surface.top = new Color(1f, .87f, 0.55f);
             surface.bottom = new Color(.88f, .68f, .32f);
             return new DamageTabView
             {
@@ -214,17 +214,17 @@ namespace BrineTix
             damageFromResult = fromResult;
 
             ResultTitle(panel, RiftText.Get("battle.damage.title"), 18f, ResultWindowWidth);
-            ResultRule(panel, 103f, ResultRowsTop);
-            var close = BattleClose("Close damage", panel, 1048f, 24f, EmoteCell, CloseDamage);
+            ResultRule(panel, 103f, 470f);
+            var close = BattleClose("Close damage", panel, 1048f, 24f, 48f, CloseDamage);
             TouchArea(close, 88f, 76f);
             ResultText(panel, RiftText.Get("battle.damage.explanation"), 60f, 121f, 1000f,
-                ResultRowStep, TutorialPlateTextMinSize, Muted, false, TextAnchor.MiddleCenter);
+                32f, 17, Muted, false, TextAnchor.MiddleCenter);
             damageUnavailableLabel = ResultText(panel, RiftText.Get("battle.damage.unsupported"),
                 100f, 330f, 920f, 100f, 27, White, false, TextAnchor.MiddleCenter);
 
             damageContent = CardRect("Damage content", panel, 0f, 0f, ResultWindowWidth, ResultWindowHeight);
             damageWaveTab = CreateDamageTab(damageContent, "Damage current wave",
-                RiftText.Get("battle.damage.wave"), ResultRowsTail, () =>
+                RiftText.Get("battle.damage.wave"), 40f, () =>
                 {
                     damageWholeMatch = false;
                     OpenDamage();
@@ -235,11 +235,11 @@ namespace BrineTix
                     damageWholeMatch = true;
                     OpenDamage();
                 });
-            damageTotalLabel = ResultText(damageContent, "", 710f, 169f, 366f, BarHeight, 33, Gold,
+            damageTotalLabel = ResultText(damageContent, "", 710f, 169f, 366f, 62f, 33, Gold,
                 false, TextAnchor.MiddleRight);
             damageTotalLabel.name = "Damage total";
             damageScopeLabel = ResultText(damageContent, "", 44f, 237f, 600f, 27f,
-                TutorialPlateTextMinSize, Muted, false, TextAnchor.MiddleLeft);
+                17, Muted, false, TextAnchor.MiddleLeft);
 
             var header = HeroSurface("Damage table header", damageContent, 36f, 272f, 1048f, 38f,
                 new Color(.25f, .44f, .51f, .45f), 3f);
@@ -247,7 +247,7 @@ namespace BrineTix
                 false, TextAnchor.MiddleLeft);
             var positionButton = CardButton("Sort damage position", header,
                 460f, 0f, 285f, 38f, Color.clear, () => SortDamage(true), true);
-            damagePositionLabel = ResultText(positionButton.transform, "", 12f, 0f, WaveClockMinWidth,
+            damagePositionLabel = ResultText(positionButton.transform, "", 12f, 0f, 260f,
                 38f, 20, Muted, false, TextAnchor.MiddleLeft);
             var sortButton = CardButton("Sort damage amount", header,
                 870f, 0f, 162f, 38f, Color.clear, () => SortDamage(false), true);
@@ -255,9 +255,9 @@ namespace BrineTix
                 false, TextAnchor.MiddleRight);
             damagePositionMark = CreateDamageArrow("Damage position sort mark",
                 positionButton.transform, 0f, 10f, 12f, 18f,
-                RelicTipPadding, DamageArrow.Both);
+                20f, DamageArrow.Both);
             damageSortMark = CreateDamageArrow("Damage amount sort mark",
-                sortButton.transform, 142f, 10f, 12f, 18f, RelicTipPadding, DamageArrow.Down);
+                sortButton.transform, 142f, 10f, 12f, 18f, 20f, DamageArrow.Down);
 
             damageEmptyLabel = ResultText(damageContent, RiftText.Get("battle.damage.empty"),
                 100f, 430f, 920f, 70f, 27, Muted, false, TextAnchor.MiddleCenter);
@@ -267,7 +267,7 @@ namespace BrineTix
             for (int i = 0; i < damageRows.Length; ++i)
             {
                 var card = HeroSurface("Damage row", damageContent,
-                    36f, 315 + i * 54, 1048f, MarkTilesHeight, new Color(.28f, .48f, .57f, .54f), 3f);
+                    36f, 315 + i * 54, 1048f, 50f, new Color(.28f, .48f, .57f, .54f), 3f);
                 var table = card.GetComponent<HeroCardSurface>();
                 table.top = new Color(.032f, .085f, .12f, .96f);
                 table.bottom = new Color(.008f, .03f, .05f, .96f);
@@ -281,17 +281,17 @@ namespace BrineTix
                 var row = new DamageRowView
                 {
                     root = card,
-                    portrait = CardRect("Damage portrait bounds", mask, -2f, -2f, EmoteCell, EmoteCell),
-                    name = ResultText(card, "", 66f, 0f, 240f, MarkTilesHeight, 25, White,
+                    portrait = CardRect("Damage portrait bounds", mask, -2f, -2f, 48f, 48f),
+                    name = ResultText(card, "", 66f, 0f, 240f, 50f, 25, White,
                         true, TextAnchor.MiddleLeft),
                     stars = new GameObject[4]
                 };
                 for (int star = 0; star < row.stars.Length; ++star)
                     row.stars[star] = CardSymbol("Damage star", card, HeroPanelIcon.Symbol.Star,
-                        300 + star * 22, 14f, RelicTipPadding, RelicTipPadding, Gold).gameObject;
-                row.location = ResultText(card, "", 472f, 0f, 320f, MarkTilesHeight, 20, Muted,
+                        300 + star * 22, 14f, 20f, 20f, Gold).gameObject;
+                row.location = ResultText(card, "", 472f, 0f, 320f, 50f, 20, Muted,
                     false, TextAnchor.MiddleLeft);
-                row.amount = ResultText(card, "", 805f, 0f, 224f, MarkTilesHeight, 29, Gold,
+                row.amount = ResultText(card, "", 805f, 0f, 224f, 50f, 29, Gold,
                     true, TextAnchor.MiddleRight);
                 damageRows[i] = row;
             }
@@ -299,7 +299,7 @@ namespace BrineTix
             damagePrevious = ResultButton(damageContent, "Previous damage page", "", 54f, 716f, 84f, 44f,
                 () => { --damagePage; OpenDamage(false); }, false, true);
             damagePreviousMark = CreateDamageArrow("Previous damage page chevron",
-                damagePrevious.transform, ResultRowStep, 10f, RelicTipPadding, 24f, 28f,
+                damagePrevious.transform, 32f, 10f, 20f, 24f, 28f,
                 DamageArrow.Left);
             damagePageLabel = ResultText(damageContent, "", 155f, 716f, 100f, 44f, 24, White,
                 false, TextAnchor.MiddleCenter);
@@ -307,10 +307,10 @@ namespace BrineTix
             damageNext = ResultButton(damageContent, "Next damage page", "", 274f, 716f, 84f, 44f,
                 () => { ++damagePage; OpenDamage(false); }, false, true);
             damageNextMark = CreateDamageArrow("Next damage page chevron",
-                damageNext.transform, ResultRowStep, 10f, RelicTipPadding, 24f, 28f,
+                damageNext.transform, 32f, 10f, 20f, 24f, 28f,
                 DamageArrow.Right);
             ResultText(damageContent, RiftText.Get("battle.damage.kept_contribution"), 410f, 715f,
-                665f, EmoteCell, TutorialPlateTextMinSize, Muted, false, TextAnchor.MiddleRight);
+                665f, 48f, 17, Muted, false, TextAnchor.MiddleRight);
             RefreshDamageContents();
             uiKey = Key();
         }

@@ -52,7 +52,7 @@ namespace BrineTix {
         battleEmoteArt[slot] = id != "" ? EmoteArt(button.transform, id, 5,
           108) : null;
         if (id == "") HudText(button.transform, RiftText.Get("battle.emote.empty"), 4,
-          ResultRowsTail, 110, 36, TutorialPlateTextMinSize, Muted,
+          40f, 110, 36, 17, Muted,
           TextAnchor.MiddleCenter);
       }
       UpdateBattleEmotes();
@@ -238,7 +238,7 @@ namespace BrineTix {
       var openLatest = frame.gameObject.AddComponent<Button>();
       openLatest.transition = Selectable.Transition.None;
       openLatest.onClick.AddListener(() => ScrollToPlayerRow(newest));
-      var pointer = CardRect("Emotion strip arrow", frame, 14, RelicTipPadding,
+      var pointer = CardRect("Emotion strip arrow", frame, 14, 20f,
         24, 18).gameObject.AddComponent<BattleEmotePointer>();
       pointer.SetSide(strip.side); pointer.raycastTarget = false;
       // On overflow the last cell holds the "+N" count. For example, 4 cells and 6 emotes show 3
@@ -258,7 +258,7 @@ namespace BrineTix {
         openSender.onClick.AddListener(() => ScrollToPlayerRow(sender));
         EmoteArt(item, bubble.id, 3, 42);
         EmoteSenderPortrait(item, state.players.FirstOrDefault(p => p.id == sender),
-          -8, RiftCoinSize, 24);
+          -8, 26f, 24);
       }
       if (shown < hidden.Count)
         HudText(frame, "+" + (hidden.Count - shown), EmoteStripCells + shown * EmoteCellStep,

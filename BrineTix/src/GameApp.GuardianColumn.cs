@@ -88,8 +88,8 @@ namespace BrineTix
                 // space reach the skip button.
                 skip.SetSiblingIndex(Mathf.Min(2, panel.childCount - 1));
                 skip.gameObject.AddComponent<Button>().onClick.AddListener(ResultSkip);
-                var plate = HeroSurface("Guardian column plate", panel, windowWidth + 10, RiftCoinSize, 490,
-                    height - EmoteStripCells, new Color(Gold.r, Gold.g, Gold.b, 0.5f), 10);
+                var plate = HeroSurface("Guardian column plate", panel, windowWidth + 10, 26f, 490,
+                    height - 52f, new Color(Gold.r, Gold.g, Gold.b, 0.5f), 10);
                 plate.GetComponent<HeroCardSurface>().top = new Color(0.03f, 0.08f, 0.12f, 0.97f);
                 plate.GetComponent<HeroCardSurface>().bottom = new Color(0.01f, 0.04f, 0.07f, 0.98f);
                 plate.GetComponent<HeroCardSurface>().stroke = 1.5f;
@@ -115,13 +115,13 @@ namespace BrineTix
             var g = block?.guardianXp;
             if (live)
             {
-                ResultText(panel, RiftText.Get("battle.guardian.title"), x, y, width - PlayerPortraitFrameSize,
-                    ResultRowsTail, 27, Gold, true, TextAnchor.MiddleLeft).name = "Guardian title";
+                ResultText(panel, RiftText.Get("battle.guardian.title"), x, y, width - 120f,
+                    40f, 27, Gold, true, TextAnchor.MiddleLeft).name = "Guardian title";
                 if (g != null && g.xp > 0)
-                    ResultText(panel, "+" + GuardianText.Number(g.xp), x + width - PlayerPortraitFrameSize, y,
-                        PlayerPortraitFrameSize, ResultRowsTail, 27, Gold, false, TextAnchor.MiddleRight).name = "Guardian xp gained";
+                    ResultText(panel, "+" + GuardianText.Number(g.xp), x + width - 120f, y,
+                        120f, 40f, 27, Gold, false, TextAnchor.MiddleRight).name = "Guardian xp gained";
             }
-            y += EmoteStripCells;
+            y += 52f;
             if (kind != ProgressColumn.Block || g == null)
             {
                 string note = kind == ProgressColumn.Pending ? RiftText.Get("battle.guardian.pending")
@@ -134,7 +134,7 @@ namespace BrineTix
                 }
                 y += 74;
                 y = GuardianCoins(panel, coins, x, width, y, anim, 0);
-                return y + RelicTipPadding;
+                return y + 20f;
             }
             // A missing before-state falls back to the after-state, so the bar starts where it
             // ends and does not move.
@@ -148,7 +148,7 @@ namespace BrineTix
             Text levelLabel = null, xpLabel = null, shieldNumber = null;
             RawImage shield = null;
             RectTransform fill = null;
-            float barWidth = width - GuildBadgeStep;
+            float barWidth = width - 66f;
             if (live)
             {
                 shield = CardRect("Guardian shield", panel, x - 6, y - 6, 64, 64)
@@ -159,13 +159,13 @@ namespace BrineTix
                     20, Cream, true, TextAnchor.MiddleCenter);
                 shieldNumber.name = "Guardian shield level";
                 shieldNumber.fontStyle = FontStyle.Bold;
-                levelLabel = ResultText(panel, GuardianLevelText(before), x + GuildBadgeStep, y - 2,
-                    width - GuildBadgeStep - 150, ResultRowStep, 22, White, false, TextAnchor.MiddleLeft);
+                levelLabel = ResultText(panel, GuardianLevelText(before), x + 66f, y - 2,
+                    width - 66f - 150, 32f, 22, White, false, TextAnchor.MiddleLeft);
                 levelLabel.name = "Guardian level";
-                xpLabel = ResultText(panel, "", x + width - 150, y - 2, 150, ResultRowStep, 19,
+                xpLabel = ResultText(panel, "", x + width - 150, y - 2, 150, 32f, 19,
                     Muted, false, TextAnchor.MiddleRight);
                 xpLabel.name = "Guardian level xp";
-                var bar = HudBox("Guardian bar", panel, x + GuildBadgeStep, y + 36, barWidth, 14,
+                var bar = HudBox("Guardian bar", panel, x + 66f, y + 36, barWidth, 14,
                     new Color(0.02f, 0.07f, 0.1f, 0.9f));
                 bar.GetComponent<Image>().raycastTarget = false;
                 fill = HudBox("Guardian bar fill", bar, 0, 0, barWidth * fracBefore, 14, Gold);
@@ -176,13 +176,13 @@ namespace BrineTix
             if (live)
             {
                 var reasons = ResultText(panel, reason != "" ? reason : GuardianText.Parts(g.parts),
-                    x, y, width, NoticeHeight, reason != "" ? 19 : TutorialPlateTextMinSize,
+                    x, y, width, 46f, reason != "" ? 19 : 17,
                     reason != "" ? Gold : Muted, false, TextAnchor.UpperLeft);
                 reasons.name = reason != "" ? "Guardian reason" : "Guardian breakdown";
                 reasons.horizontalOverflow = HorizontalWrapMode.Wrap;
             }
-            y += EmoteStripCells;
-            float t = PingTextRefresh;
+            y += 52f;
+            float t = 0.25f;
             if (live)
             {
                 // With any level gained, the first fill runs to a full bar; otherwise it runs
@@ -214,7 +214,7 @@ namespace BrineTix
                         group.alpha = 0;
                         group.blocksRaycasts = false;
                         BuildGuardianCard(card, gain, width, last);
-                        var flash = HudBox("Guardian level flash", card, -10, -6, width + RelicTipPadding, cardH + 12,
+                        var flash = HudBox("Guardian level flash", card, -10, -6, width + 20f, cardH + 12,
                             new Color(1, 0.86f, 0.5f, 0));
                         flash.GetComponent<Image>().raycastTarget = false;
                         flash.SetAsFirstSibling();
@@ -277,9 +277,9 @@ namespace BrineTix
                     if (pass.locked)
                     {
                         // Without an account, the unlock level shown falls back to 5.
-                        var locked = ResultText(card, RiftText.Get("battle.guardian.pass_locked", pass.added, account?.GuardianGateLevel("battlePass") ?? 5), 0, 0, width, WaveClockHeight, WaveClockMinFont, Muted, false, TextAnchor.MiddleLeft);
+                        var locked = ResultText(card, RiftText.Get("battle.guardian.pass_locked", pass.added, account?.GuardianGateLevel("battlePass") ?? 5), 0, 0, width, 34f, 18, Muted, false, TextAnchor.MiddleLeft);
                         locked.horizontalOverflow = HorizontalWrapMode.Wrap;
-                        locked.resizeTextForBestFit = true; locked.resizeTextMinSize = 14; locked.resizeTextMaxSize = WaveClockMinFont;
+                        locked.resizeTextForBestFit = true; locked.resizeTextMinSize = 14; locked.resizeTextMaxSize = 18;
                     }
                     else
                     {
@@ -343,7 +343,7 @@ namespace BrineTix
                 // The claim hint shows only if a shown quest is completed, and it adds 32 px to
                 // the card.
                 bool claim = !quests.locked && shown.Any(q => q.completed);
-                float questsHeight = quests.locked ? WaveClockHeight : shown.Sum(q => QuestRowIsTall(q) ? 46f : 28f) + (claim ? 32 : 0);
+                float questsHeight = quests.locked ? 34f : shown.Sum(q => QuestRowIsTall(q) ? 46f : 28f) + (claim ? 32 : 0);
                 if (live)
                 {
                     var card = CardRect("Guardian quests", panel, x, y, width, questsHeight);
@@ -351,7 +351,7 @@ namespace BrineTix
                     group.alpha = 0;
                     anim.Add(t, 0.3f, p => { group.alpha = p; });
                     if (quests.locked)
-                        ResultText(card, RiftText.Get("battle.guardian.quests_locked", quests.completed, account?.GuardianGateLevel("quests") ?? 5), 0, 0, width, WaveClockHeight, WaveClockMinFont, Muted, false, TextAnchor.MiddleLeft);
+                        ResultText(card, RiftText.Get("battle.guardian.quests_locked", quests.completed, account?.GuardianGateLevel("quests") ?? 5), 0, 0, width, 34f, 18, Muted, false, TextAnchor.MiddleLeft);
                     else
                     {
                         float qy = 0;
@@ -368,7 +368,7 @@ namespace BrineTix
                             qTitle.resizeTextMinSize = 12;
                             qTitle.resizeTextMaxSize = 16;
                             ResultText(card, q.before + "/" + q.target + " → " + q.after + "/" + q.target + (q.done ? " ✓" : ""),
-                                width - 150, qy, 150, rowHeight, TutorialPlateTextMinSize, q.done ? Gold : Muted, false,
+                                width - 150, qy, 150, rowHeight, 17, q.done ? Gold : Muted, false,
                                 TextAnchor.MiddleRight);
                             qy += rowHeight + 2;
                         }
@@ -422,26 +422,26 @@ namespace BrineTix
                                 icon.texture = GuardianText.RewardTexture(nextReward);
                                 icon.raycastTarget = false;
                             }
-                            var targetText = ResultText(card, reward, iconWidth, gy, width - iconWidth, rewardHeight, WaveClockMinFont, Cream, false,
+                            var targetText = ResultText(card, reward, iconWidth, gy, width - iconWidth, rewardHeight, 18, Cream, false,
                                 TextAnchor.MiddleLeft);
                             targetText.name = "Guardian goal reward";
                             targetText.horizontalOverflow = HorizontalWrapMode.Wrap;
                             targetText.verticalOverflow = VerticalWrapMode.Truncate;
                             targetText.resizeTextForBestFit = true;
                             targetText.resizeTextMinSize = 12;
-                            targetText.resizeTextMaxSize = WaveClockMinFont;
+                            targetText.resizeTextMaxSize = 18;
                             gy += rewardHeight + 6;
                         }
                         if (soon)
                         {
-                            var unlockText = ResultText(card, unlock, 0, gy, width, unlockHeight, TutorialPlateTextMinSize, Muted, false,
+                            var unlockText = ResultText(card, unlock, 0, gy, width, unlockHeight, 17, Muted, false,
                                 TextAnchor.MiddleLeft);
                             unlockText.name = "Guardian goal unlock";
                             unlockText.horizontalOverflow = HorizontalWrapMode.Wrap;
                             unlockText.verticalOverflow = VerticalWrapMode.Truncate;
                             unlockText.resizeTextForBestFit = true;
                             unlockText.resizeTextMinSize = 12;
-                            unlockText.resizeTextMaxSize = TutorialPlateTextMinSize;
+                            unlockText.resizeTextMaxSize = 17;
                         }
                     }
                     y += goalHeight + 12;
@@ -449,7 +449,7 @@ namespace BrineTix
             }
             // Apply runs only after every step of the timeline has been queued.
             if (live) anim.Apply();
-            return y + RelicTipPadding;
+            return y + 20f;
         }
 
         /// <summary>
@@ -462,19 +462,19 @@ namespace BrineTix
             if (coins == null) return y;
             if (panel != null)
             {
-                var card = CardRect("Guardian coins", panel, x, y, w, ResultRowStep);
+                var card = CardRect("Guardian coins", panel, x, y, w, 32f);
                 var group = card.gameObject.AddComponent<CanvasGroup>();
                 if (anim != null)
                 {
                     group.alpha = 0;
                     anim.Add(t, 0.3f, p => { group.alpha = p; });
                 }
-                ResultText(card, coins.Value.Item1, 0, 0, w - 220, ResultRowStep, 19, Muted, false, TextAnchor.MiddleLeft);
-                var value = ResultText(card, coins.Value.Item2, w - 220, 0, 220, ResultRowStep, 19,
+                ResultText(card, coins.Value.Item1, 0, 0, w - 220, 32f, 19, Muted, false, TextAnchor.MiddleLeft);
+                var value = ResultText(card, coins.Value.Item2, w - 220, 0, 220, 32f, 19,
                     coins.Value.Item3, false, TextAnchor.MiddleRight);
                 value.name = "Guardian coins value";
             }
-            return y + ResultRowsTail;
+            return y + 40f;
         }
 
         /// <summary>

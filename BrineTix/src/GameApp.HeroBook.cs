@@ -96,26 +96,26 @@ namespace BrineTix
             bookMatchStatus = bookMatchPhase = null;
             bookMatchNotice = null;
             bookMatchDot = null;
-            float topHeight = inMatch ? 88 : WaveClockFont;
+            float topHeight = inMatch ? 88 : 24;
             float panelWidth = width - 100;
             float panelHeight = height - topHeight - 24;
             if (inMatch)
             {
-                HudText(screen, RiftText.Get("brand.wordmark"), 64, 20, YouBadgeRight, 35, WaveClockMinFont, new Color32(106, 144, 157, 255), TextAnchor.MiddleLeft).name = "Book brand wordmark";
-                bookMatchStatus = HudText(screen, "", width / 2 - YouBadgeRight, 1, 600, 36, 25, BookGold, TextAnchor.MiddleCenter);
+                HudText(screen, RiftText.Get("brand.wordmark"), 64, 20, 300f, 35, 18, new Color32(106, 144, 157, 255), TextAnchor.MiddleLeft).name = "Book brand wordmark";
+                bookMatchStatus = HudText(screen, "", width / 2 - 300f, 1, 600, 36, 25, BookGold, TextAnchor.MiddleCenter);
                 bookMatchStatus.fontStyle = FontStyle.Bold;
                 bookMatchStatus.name = "Book match status";
-                bookMatchPhase = HudText(screen, "", width / 2 - YouBadgeRight, 37, 600, 34, 22, new Color32(202, 223, 229, 255), TextAnchor.MiddleCenter);
+                bookMatchPhase = HudText(screen, "", width / 2 - 300f, 37, 600, 34, 22, new Color32(202, 223, 229, 255), TextAnchor.MiddleCenter);
                 bookMatchPhase.name = "Book match phase";
                 float dotX = width - 340;
                 bookMatchDot = BookSurface("Book match dot", screen, dotX, 39, 8, 8, Color.clear, 4).GetComponent<HeroCardSurface>();
                 bookMatchDot.stroke = 0;
-                bookMatchNotice = HudText(screen, "", dotX + 17, 26, 270, WaveClockHeight, 20, BookMuted, TextAnchor.MiddleLeft);
+                bookMatchNotice = HudText(screen, "", dotX + 17, 26, 270, 34f, 20, BookMuted, TextAnchor.MiddleLeft);
                 bookMatchNotice.name = "Book match notice";
                 UpdateBookClock();
             }
             var card = BookSurface("Book frame", screen,
-                MarkTilesHeight, topHeight, panelWidth, panelHeight, BookGold, 22);
+                50f, topHeight, panelWidth, panelHeight, BookGold, 22);
             var bookFrame = card.GetComponent<HeroCardSurface>();
             bookFrame.top = bookFrame.bottom = BookPanel;
             bookFrame.stroke = 1.4f;
@@ -125,7 +125,7 @@ namespace BrineTix
             innerFrame.top = innerFrame.bottom = BookPanel; innerFrame.stroke = .7f;
             innerFrame.raycastTarget = false;
             CardIcon("Book header emblem", card, "codex-book", HeroPanelIcon.Symbol.BookOutline, 24, 19, 48, 48, BookGold);
-            ResultText(card, RiftText.Get("content.ui.world_codex"), 86, 18, 330, EmoteCellStep, 36, BookGold, true, TextAnchor.MiddleLeft).name = "Book title";
+            ResultText(card, RiftText.Get("content.ui.world_codex"), 86, 18, 330, 56f, 36, BookGold, true, TextAnchor.MiddleLeft).name = "Book title";
             // Tabs start at x 420 or further right on wide panels. With a panel width of 1500,
             // that is (900 * .5) + 100 = 550.
             float topContentY = Mathf.Max(420f, (panelWidth - 600) * .5f + 100);
@@ -145,10 +145,10 @@ namespace BrineTix
             // Escape is polled only outside a match.
             backNavigation.close = CloseHeroBook; backNavigation.pollEscape = !inMatch;
             HudBox("Book header divider", card, 1, 89, panelWidth - 2, 1, BookLine);
-            if (!inMatch && bookTab == 0) HudText(card, RiftText.Get("content.ui.codex_hint"), 24, panelHeight - BookHeroMarksHeight, panelWidth - RelicTipWidth, 29, 16, BookMuted, TextAnchor.MiddleLeft);
+            if (!inMatch && bookTab == 0) HudText(card, RiftText.Get("content.ui.codex_hint"), 24, panelHeight - 47f, panelWidth - 390f, 29, 16, BookMuted, TextAnchor.MiddleLeft);
             if (bookTab == 0)
                 HudText(card, RiftText.Get("content.ui.codex_reference"), panelWidth - 335, panelHeight - 47, 310, 29, 16, BookMuted, TextAnchor.MiddleRight);
-            HudBox("Book footer divider", card, 24, panelHeight - (bookTab == 2 ? 105 : 58), panelWidth - EmoteCell, 1, BookLine);
+            HudBox("Book footer divider", card, 24, panelHeight - (bookTab == 2 ? 105 : 58), panelWidth - 48f, 1, BookLine);
             if (bookTab == 0) BuildBookHeroes(card, panelWidth, panelHeight);
             else if (bookTab == 1) BuildBookAlliances(card, panelWidth, panelHeight);
             else BuildBookItems(card, panelWidth, panelHeight);
@@ -202,7 +202,7 @@ namespace BrineTix
         /// </summary>
         private void BuildBookHeroes(RectTransform screen, float width, float height)
         {
-            float usable = width - EmoteCell - 36;
+            float usable = width - 48f - 36;
             float raceWidth = usable * .2f;
             float catalogWidth = usable * .3f;
             float infoWidth = usable * .5f;
@@ -212,13 +212,13 @@ namespace BrineTix
             var races = CardRect("Book races column", screen, 24, 115, raceWidth, columnHeight);
             var catalog = CardRect("Book catalog column", screen, catalogX, 115, catalogWidth, columnHeight);
             var info = CardRect("Book info column", screen, infoX, 115, infoWidth, columnHeight);
-            HudText(races, RiftText.Get("content.ui.races"), 8, 0, raceWidth - 16, 36, TutorialPlateTextSize, BookWhite, TextAnchor.MiddleLeft);
+            HudText(races, RiftText.Get("content.ui.races"), 8, 0, raceWidth - 16, 36, 23, BookWhite, TextAnchor.MiddleLeft);
             // The race list is capped at 284 tall and always leaves 240 below it for the sort and
             // reset controls.
             float raceListHeight = Mathf.Min(284f, columnHeight - 240);
             // The race list position is neither restored nor saved, so it opens at the top after
             // every rebuild.
-            var raceList = BookScroll("Book race list", races, 0, BookHeroMarksHeight, raceWidth, raceListHeight, Catalog.Races.Length * 66, 1f, _ => { }).content;
+            var raceList = BookScroll("Book race list", races, 0, 47f, raceWidth, raceListHeight, Catalog.Races.Length * 66, 1f, _ => { }).content;
             for (int i = 0; i < Catalog.Races.Length; i++)
             {
                 int race = i;
@@ -230,18 +230,18 @@ namespace BrineTix
                 BookHold(button.gameObject);
             }
             float sortY = raceListHeight + 71;
-            HudText(races, RiftText.Get("content.ui.sort"), 8, sortY, raceWidth - 16, ResultRowStep, WaveClockMinFont, BookMuted, TextAnchor.MiddleLeft);
+            HudText(races, RiftText.Get("content.ui.sort"), 8, sortY, raceWidth - 16, 32f, 18, BookMuted, TextAnchor.MiddleLeft);
             for (int i = 0; i < 2; i++)
             {
                 int sort = i;
                 // Changing the sort jumps the hero list back to the top.
-                var button = BookButton("Book sort " + i, races, 3, sortY + 42 + i * 52, raceWidth - 19, TavernArtTop, bookSort == i ? BookGold : BookLine, () => { bookSort = sort; bookHeroScroll = 1f; RenderHeroBook(); }, true, 8f);
+                var button = BookButton("Book sort " + i, races, 3, sortY + 42 + i * 52, raceWidth - 19, 43f, bookSort == i ? BookGold : BookLine, () => { bookSort = sort; bookHeroScroll = 1f; RenderHeroBook(); }, true, 8f);
                 if (bookSort == i) BookSelectedSurface(button);
-                HudText(button.transform, i == 0 ? RiftText.Get("content.ui.sort_rarity") : RiftText.Get("content.ui.sort_race"), 15, 0, raceWidth - 49, TavernArtTop, 19, bookSort == i ? BookGold : BookMuted, TextAnchor.MiddleLeft);
+                HudText(button.transform, i == 0 ? RiftText.Get("content.ui.sort_rarity") : RiftText.Get("content.ui.sort_race"), 15, 0, raceWidth - 49, 43f, 19, bookSort == i ? BookGold : BookMuted, TextAnchor.MiddleLeft);
             }
             // Clearing the race set means no filter, so all races are shown.
-            var reset = CardButton("Book reset races", races, 3, sortY + 158, raceWidth - 19, WaveClockHeight, Color.clear, () => { bookRaces.Clear(); bookHeroScroll = bookInfoScroll = 1f; RenderHeroBook(); }, true);
-            HudText(reset.transform, RiftText.Get("content.ui.reset_races"), 7, 0, raceWidth - WaveClockHeight, WaveClockHeight, TutorialPlateTextMinSize, BookMuted, TextAnchor.MiddleLeft);
+            var reset = CardButton("Book reset races", races, 3, sortY + 158, raceWidth - 19, 34f, Color.clear, () => { bookRaces.Clear(); bookHeroScroll = bookInfoScroll = 1f; RenderHeroBook(); }, true);
+            HudText(reset.transform, RiftText.Get("content.ui.reset_races"), 7, 0, raceWidth - 34f, 34f, 17, BookMuted, TextAnchor.MiddleLeft);
             BookCopy(races, bookRaces.Count == 0 ? RiftText.Get("content.ui.all_races") : RiftText.Get("content.book.races_selected", bookRaces.Count), 8, sortY + 207, raceWidth - 27, 16, BookMuted);
 
             var heroes = BookHeroes();
@@ -254,7 +254,7 @@ namespace BrineTix
                 bookStars = 1;
                 bookInfoScroll = 1f;
             }
-            HudText(catalog, RiftText.Get("content.ui.catalog"), 0, 0, catalogWidth - 110, 36, TutorialPlateTextSize, BookWhite, TextAnchor.MiddleLeft);
+            HudText(catalog, RiftText.Get("content.ui.catalog"), 0, 0, catalogWidth - 110, 36, 23, BookWhite, TextAnchor.MiddleLeft);
             HudText(catalog, heroes.Length + " / " + Catalog.Heroes.Length, catalogWidth - 100, 0, 87, 36, 19, BookMuted, TextAnchor.MiddleRight).name = "Book catalog count";
             // Two cards per row with a 12 gap, after 13 is reserved for the rail. A catalog width
             // of 400 gives cards 187.5 wide and 263.5 tall.
@@ -262,7 +262,7 @@ namespace BrineTix
             float cardHeight = cardWidth + 76;
             // Height is rows * (card + gap) minus the trailing gap. For example, 5 heroes make 3
             // rows, so 3 * 275.5 - 12 = 814.5.
-            var list = BookScroll("Book hero list", catalog, 0, BookHeroMarksHeight, catalogWidth, columnHeight - BookHeroMarksHeight, Mathf.Ceil(heroes.Length / 2f) * (cardHeight + 12) - 12, bookHeroScroll, v => bookHeroScroll = v);
+            var list = BookScroll("Book hero list", catalog, 0, 47f, catalogWidth, columnHeight - 47f, Mathf.Ceil(heroes.Length / 2f) * (cardHeight + 12) - 12, bookHeroScroll, v => bookHeroScroll = v);
             for (int i = 0; i < heroes.Length; i++)
             {
                 var hero = heroes[i];
@@ -277,14 +277,14 @@ namespace BrineTix
                 bool onField = BookOnField(hero.id);
                 // The name is narrowed by 84 to make room for the on-field badge, but never below
                 // 55.
-                float nameWidth = cardWidth - RelicTipPadding - (onField ? 84 : 0);
+                float nameWidth = cardWidth - 20f - (onField ? 84 : 0);
                 var heroName = HudText(button.transform, RiftText.Content("hero." + hero.id, "name", hero.name), 10, cardWidth, Mathf.Max(55f, nameWidth), 30, 22, BookWhite, TextAnchor.MiddleLeft);
                 heroName.name = "Book name " + hero.id;
                 heroName.resizeTextForBestFit = true;
-                heroName.resizeTextMinSize = HintFont;
+                heroName.resizeTextMinSize = 15;
                 heroName.resizeTextMaxSize = 22;
                 if (onField) BookStatus(button.transform, cardWidth - 88, cardWidth, 82, 30, 13);
-                HudText(button.transform, RiftText.Content("rarity." + hero.rarity, "name", Catalog.Rarities[hero.rarity]), 10, cardWidth + WaveClockHeight, cardWidth - RelicTipPadding, 25, TutorialPlateTextMinSize, ItemRarityColor(hero.rarity), TextAnchor.MiddleLeft);
+                HudText(button.transform, RiftText.Content("rarity." + hero.rarity, "name", Catalog.Rarities[hero.rarity]), 10, cardWidth + 34f, cardWidth - 20f, 25, 17, ItemRarityColor(hero.rarity), TextAnchor.MiddleLeft);
                 BookHold(button.gameObject);
             }
             if (bookHero != null)

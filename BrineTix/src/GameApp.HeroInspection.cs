@@ -48,35 +48,35 @@ namespace BrineTix
             float detailFitScale = Mathf.Min(ui.rect.height / 853f, ui.rect.width / 1600f);
             // Caps the scale so a 650-tall or 620-tall layout plus the 68 margin fits above the
             // dock. The LootFlightSeconds floor is applied last, so it wins over the dock fit.
-            detailFitScale = Mathf.Max(LootFlightSeconds, Mathf.Min(detailFitScale,
+            detailFitScale = Mathf.Max(0.85f, Mathf.Min(detailFitScale,
                 Mathf.Min((focusAreaHeight - 10f - 68f) / 650f,
-                    (focusAreaHeight - ResultRowsTail - 68f) / 620f)));
+                    (focusAreaHeight - 40f - 68f) / 620f)));
             // Top margin is the room left once the scaled panel is placed, capped at 68 and never
             // negative. With focusAreaHeight 800 and scale 1 the first term gives 800 - 10 - 650 =
             // 140, so 68 is used.
             float detailVerticalMargin = Mathf.Max(0f, Mathf.Min(68f,
                 Mathf.Min(focusAreaHeight - 10f - 650f * detailFitScale,
-                    focusAreaHeight - ResultRowsTail - 620f * detailFitScale)));
-            heroPanel = SkinPanel("Hero details", ui, MarkTilesHeight * detailFitScale, detailVerticalMargin,
+                    focusAreaHeight - 40f - 620f * detailFitScale)));
+            heroPanel = SkinPanel("Hero details", ui, 50f * detailFitScale, detailVerticalMargin,
                 400f, 650f, "frame-gold");
             heroPanel.localScale = Vector3.one * detailFitScale;
             Text name = HudText(heroPanel,
-                RiftText.Content("hero." + d.id, "name", d.name), MarkTilesHeight, 14f, 150f, ResultRowsTail,
+                RiftText.Content("hero." + d.id, "name", d.name), 50f, 14f, 150f, 40f,
                 31, Gold, TextAnchor.MiddleLeft);
             name.name = "Hero name";
             LocalizedUGUIFont.SetRole(name, RiftFontRole.Heading);
             // Caps the name at 150, with 3 spare for rounding; the stars start right after the
             // measured width.
             float nameWidth = Mathf.Min(150f, name.preferredWidth + 3f);
-            name.rectTransform.sizeDelta = new Vector2(nameWidth, ResultRowsTail);
+            name.rectTransform.sizeDelta = new Vector2(nameWidth, 40f);
             name.resizeTextForBestFit = true;
             name.resizeTextMinSize = 22;
             name.resizeTextMaxSize = 31;
-            float starX = MarkTilesHeight + nameWidth + 16f;
+            float starX = 50f + nameWidth + 16f;
             // Four stars share the width from starX to 304, each at most 33; a starX of 200 gives
             // 26 each.
             float starSize = Mathf.Min(33f, (304f - starX) / 4f);
-            RectTransform stars = CardRect("Hero stars", heroPanel, starX, RelicTipPadding, starSize * 4f, 28f);
+            RectTransform stars = CardRect("Hero stars", heroPanel, starX, 20f, starSize * 4f, 28f);
             for (int star = 0; star < 4; star++)
             {
                 // Stars below h.stars are gold, and at most four are drawn.
@@ -87,13 +87,13 @@ namespace BrineTix
             Text lineage = HudText(heroPanel, RiftText.Content("race." + Balance.Data.races[d.race].id, "name",
                 Catalog.Races[d.race]) + " / " + RiftText.Content("rarity." + d.rarity, "name", Catalog.Rarities[d.rarity])
                 + " / " + RiftText.Content("hero." + d.id, "role", d.role),
-                24f, 55f, 352f, 24f, HintFont, Cream, TextAnchor.MiddleLeft);
+                24f, 55f, 352f, 24f, 15, Cream, TextAnchor.MiddleLeft);
             lineage.resizeTextForBestFit = true;
             lineage.resizeTextMinSize = 12;
-            lineage.resizeTextMaxSize = HintFont;
+            lineage.resizeTextMaxSize = 15;
             CardDivider(heroPanel, "Header portrait divider", 22f, 83f, 128f, 1f, BarDivider);
             CardDivider(heroPanel, "Header stats divider", 160f, 83f, 218f, 1f, BarDivider);
-            HeroCardSurface portraitFrame = DockSurface("Hero portrait frame", heroPanel, 22f, TopCameraPitch, 128f,
+            HeroCardSurface portraitFrame = DockSurface("Hero portrait frame", heroPanel, 22f, 90f, 128f,
                 166f, BenchWindowTop, BenchWindowBottom, 12f); // keep the portrait inside the panel's display lane
             // The mask clips the oversized portrait to the frame.
             portraitFrame.gameObject.AddComponent<Mask>().showMaskGraphic = true;
@@ -110,9 +110,9 @@ namespace BrineTix
             HeroPortrait("Hero portrait", portraitContent, d, new Rect(0.08f, 0.08f, 0.84f, 0.84f)); // let the art be trimmed by the enclosing card rather than turned into a square thumbnail
             // Created after the masked frame, so its gold stroke draws above the portrait rather
             // than under it.
-            HeroCardSurface bust = DockSurface("Hero portrait rim", heroPanel, 22f, TopCameraPitch, 128f,
+            HeroCardSurface bust = DockSurface("Hero portrait rim", heroPanel, 22f, 90f, 128f,
                 166f, Color.clear, Color.clear, 12f);
-            bust.stroke = 1.5f; bust.border = new Color(Gold.r, Gold.g, Gold.b, LootFlightSeconds);
+            bust.stroke = 1.5f; bust.border = new Color(Gold.r, Gold.g, Gold.b, 0.85f);
             statSilver = CardSilver;
             // The last number is the row index, and health shows no bonus.
             StatRow(RiftText.Get("content.ui.health"), shown.health, 0, "stat-health", HeroPanelIcon.Symbol.Heart, 0);
@@ -147,7 +147,7 @@ namespace BrineTix
                     // Copied into a local so each button's lambda captures its own id.
                     string targetId = buffRows[i].id; bool targetOpen = heroBuffView == targetId;
                     Button buff = ModernButton("Hero buff " + targetId, heroPanel, 160 + i * 46f, 216f,
-                        WaveClockHeight, WaveClockHeight, () => InspectHeroBuff(targetId), targetOpen ? Gold : SurfaceLineFaint, 8f);
+                        34f, 34f, () => InspectHeroBuff(targetId), targetOpen ? Gold : SurfaceLineFaint, 8f);
                     if (targetOpen) { buff.GetComponent<HeroCardSurface>().stroke = 1.5f; }
                     BuffIcon(targetId, "Buff " + targetId + " icon", buff.transform, 5f, 5f, 24f);
                 }
@@ -155,18 +155,18 @@ namespace BrineTix
             if (buffRows.Count > 0 && HeroBuffLayout == HeroBuffLayoutVariant.A)
             {
                 bool readingSummary = heroBuffView == BuffSummaryView;
-                Button buff = ModernButton("Hero buffs button", heroPanel, 160f, 216f, 218f, WaveClockHeight,
+                Button buff = ModernButton("Hero buffs button", heroPanel, 160f, 216f, 218f, 34f,
                     InspectHeroBuffSummary, readingSummary ? SurfaceLine : SurfaceLineFaint, 10f);
                 for (int i = 0; i < buffRows.Count; i++) // small source marks first, then a terse caption owns the lane
                 {
-                    BuffIcon(buffRows[i].id, "Hero buffs icon " + buffRows[i].id, buff.transform, 8 + i * 32, 4f, RiftCoinSize);
+                    BuffIcon(buffRows[i].id, "Hero buffs icon " + buffRows[i].id, buff.transform, 8 + i * 32, 4f, 26f);
                 }
                 // The caption starts after the icons; three icons leave 216 - 8 - 104 = 104 for
                 // the text.
                 float captionWidth = 8 + buffRows.Count * 32;
                 string title = RiftText.Get("content.ui.buffs").TrimEnd(':', '：', ' ');
                 Text caption = HudText(buff.transform, title + " · " + buffRows.Count, captionWidth, 0f,
-                    216f - 8f - captionWidth, WaveClockHeight, HintFont,
+                    216f - 8f - captionWidth, 34f, 15,
                     readingSummary ? Gold : Muted, TextAnchor.MiddleRight);
                 caption.name = "Hero buffs caption";
                 caption.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -177,23 +177,23 @@ namespace BrineTix
             HeroSection("Ability section", RiftText.Get("content.ui.abilities"), 310f, 376f);
             AbilityTile(SkillSlot.Attack, 25);
             AbilityTile(SkillSlot.Passive, 145f);
-            AbilityTile(SkillSlot.Ultimate, TavernFadeTop);
+            AbilityTile(SkillSlot.Ultimate, 265f);
             HeroSection("Item section", RiftText.Get("content.ui.item"), 438f, 376f);
 
             bool hasRelic = h.item != "";
             RectTransform itemT = hasRelic ? (RectTransform)CardButton("Hero item", heroPanel, 22f, 459f, 356f, 80f,
                 Color.clear, () => InspectHeroItem()).transform : CardRect("Hero item", heroPanel, 22f, 459f, 356f, 80f);
             if (hasRelic) { ItemArtwork("Item icon frame", itemT, h.item, 0f, -3f, 86f, true); }
-            float itemDescriptionCameraLead = hasRelic ? TopCameraPitch : 0f;
+            float itemDescriptionCameraLead = hasRelic ? 90f : 0f;
             RectTransform bulletin = ModernPanel("Item description frame", itemT, itemDescriptionCameraLead, 0f,
                 356f - itemDescriptionCameraLead, 80f, SurfaceLineFaint, 10f);
             bulletin.GetComponent<HeroCardSurface>().raycastTarget = false;
             Text itemTitle = HudText(bulletin, hasRelic ? RiftText.Content(
                 "item." + h.item, "name", Items.Get(h.item).name) : RiftText.Get("content.ui.item_empty"),
-                12f, 2f, 332f - itemDescriptionCameraLead, 22f, TutorialPlateTextMinSize, White, TextAnchor.MiddleLeft);
+                12f, 2f, 332f - itemDescriptionCameraLead, 22f, 17, White, TextAnchor.MiddleLeft);
             itemTitle.name = "Hero item name";
             itemTitle.resizeTextForBestFit = true;
-            itemTitle.resizeTextMinSize = 13; itemTitle.resizeTextMaxSize = TutorialPlateTextMinSize;
+            itemTitle.resizeTextMinSize = 13; itemTitle.resizeTextMaxSize = 17;
             // An empty slot explains itself. A full one starts terse, then expands on inspection.
             string itemLore = (!hasRelic ? RiftText.Get("content.ui.item_empty_hint")
                 : heroItemDescription ? RiftSkillText.ItemDescription(Items.Get(h.item))
@@ -209,12 +209,12 @@ namespace BrineTix
             // expanded description.
             bool coinLead = itemOrder == null && (!hasRelic || !heroItemDescription);
             Text relicDesc = HudText(bulletin, itemLore,
-                12f, coinLead ? 25 : TutorialPlateTextSize, 332f - itemDescriptionCameraLead - 6f, coinLead ? 52 : 27,
+                12f, coinLead ? 25 : 23, 332f - itemDescriptionCameraLead - 6f, coinLead ? 52 : 27,
                 coinLead ? 22 : 13, itemOrder != null ? Gold : Muted, TextAnchor.MiddleLeft);
             relicDesc.name = "Hero item description";
             relicDesc.lineSpacing = coinLead ? 0.82f : 0.9f;
             relicDesc.resizeTextForBestFit = true;
-            relicDesc.resizeTextMinSize = coinLead ? WaveClockMinFont : 9; relicDesc.resizeTextMaxSize = coinLead ? 22 : 13;
+            relicDesc.resizeTextMinSize = coinLead ? 18 : 9; relicDesc.resizeTextMaxSize = coinLead ? 22 : 13;
 
             CardDivider(heroPanel, "Sale divider", 22f, 546.75f, 356f, 1.5f, BarDivider);
             if (!IsSpectating)
@@ -225,14 +225,14 @@ namespace BrineTix
             if (!IsSpectating)
             {
                 // Selling is open during preparation, and during combat only for heroes on the bench.
-                Button sell = SkinButton("Sell hero", heroPanel, MarkTilesHeight, 556f, YouBadgeRight,
+                Button sell = SkinButton("Sell hero", heroPanel, 50f, 556f, 300f,
                     64f, () => HeroSell(), "badge-red", (Me != null && Me.hp > 0) && (state.phase == "prep" || (state.phase == "combat" && h.bench)));
                 sell.GetComponent<Image>().pixelsPerUnitMultiplier = 3f;
                 Text sellLabel = HudText(sell.transform, RiftText.Get("content.ui.sell"), 0f, 0f, 10f, 64f,
-                    WaveClockFont, White, TextAnchor.MiddleLeft);
+                    24, White, TextAnchor.MiddleLeft);
                 sellLabel.name = "Hero sale label";
                 Text sellPrice = HudText(sell.transform, "+ " + Relics.SellGold(ViewedPlayer, h), 0f, 0f, 10f, 64f,
-                    WaveClockFont, White, TextAnchor.MiddleLeft);
+                    24, White, TextAnchor.MiddleLeft);
                 sellPrice.name = "Hero sale price";
                 sellLabel.horizontalOverflow = sellPrice.horizontalOverflow = HorizontalWrapMode.Overflow;
                 float saleTextCluster = 177f;
@@ -240,7 +240,7 @@ namespace BrineTix
                 // width of 236 gives floor(24 * 177 / 236) = 18, never below WaveClockMinFont.
                 if (sellLabel.preferredWidth + sellPrice.preferredWidth > saleTextCluster)
                 {
-                    int resizedPrice = sellPrice.fontSize = Mathf.Max(WaveClockMinFont,
+                    int resizedPrice = sellPrice.fontSize = Mathf.Max(18,
                         Mathf.FloorToInt(24f * saleTextCluster
                             / (sellLabel.preferredWidth + sellPrice.preferredWidth)));
                     sellLabel.fontSize = resizedPrice;
@@ -252,7 +252,7 @@ namespace BrineTix
                 sellPrice.rectTransform.sizeDelta = new Vector2(coinWidth, 64f);
                 // Measure before positioning, so a larger platform font cannot be clipped by a
                 // stale estimate; the coin is therefore anchored from the measured width it follows.
-                float saleStart = (YouBadgeRight - (41f + priceWidth + 16f + coinWidth + 8f + RiftCoinSize)) * 0.5f;
+                float saleStart = (300f - (41f + priceWidth + 16f + coinWidth + 8f + 26f)) * 0.5f;
                 // The cluster is trash 29, gap 12, label, gap 16, price, gap 8, coin, and
                 // saleStart centres it in the button width.
                 CardIcon("Trash icon", sell.transform, "card-trash", HeroPanelIcon.Symbol.Trash,
@@ -260,11 +260,11 @@ namespace BrineTix
                 sellLabel.rectTransform.anchoredPosition = new Vector2(saleStart + 29f + 12f, 0f);
                 sellPrice.rectTransform.anchoredPosition = new Vector2(saleStart + 29f + 12f + priceWidth + 16f, 0f);
                 CardIcon("Sale coin", sell.transform, "tavern-coin", HeroPanelIcon.Symbol.Coin,
-                    saleStart + 29f + 12f + priceWidth + 16f + coinWidth + 8f, 19f, RiftCoinSize, RiftCoinSize, Gold);
+                    saleStart + 29f + 12f + priceWidth + 16f + coinWidth + 8f, 19f, 26f, 26f, Gold);
             }
             else
             {
-                HudText(heroPanel, RiftText.Get("content.ui.spectate_view"), 22f, 556f, 356f, 64f, WaveClockMinFont, Muted, TextAnchor.MiddleCenter);
+                HudText(heroPanel, RiftText.Get("content.ui.spectate_view"), 22f, 556f, 356f, 64f, 18, Muted, TextAnchor.MiddleCenter);
             }
             // Only one tooltip is built. The alliance tip comes first, then an ability, then the
             // layout-A summary, then a single layout-B buff.
@@ -300,10 +300,10 @@ namespace BrineTix
         }
         void BuildHeroBuffTooltip(string source, string detail)
         {
-            heroAbilityTooltip = SkinPanel("Hero buff tooltip", heroPanel, 414f, 0f, RelicTipWidth, 100f, "frame-quiet");
-            HudText(heroAbilityTooltip, BuffTitle(source), RelicTipPadding, 13f, 350f, ResultRowStep, 22,
+            heroAbilityTooltip = SkinPanel("Hero buff tooltip", heroPanel, 414f, 0f, 390f, 100f, "frame-quiet");
+            HudText(heroAbilityTooltip, BuffTitle(source), 20f, 13f, 350f, 32f, 22,
                 Gold, TextAnchor.MiddleLeft).name = "Hero buff title";
-            Text body = HudText(heroAbilityTooltip, detail, RelicTipPadding, 53f, 350f, 1f,
+            Text body = HudText(heroAbilityTooltip, detail, 20f, 53f, 350f, 1f,
                 19, White, TextAnchor.UpperLeft);
             body.name = "Hero buff description";
             // The body is capped at 480 tall, and best fit shrinks longer text into it down to 14.
@@ -314,7 +314,7 @@ namespace BrineTix
             body.resizeTextMaxSize = 19;
             // The body starts at 53 and 20 is left below it.
             float tipHeight = bodyHeight + 73f;
-            heroAbilityTooltip.sizeDelta = new Vector2(RelicTipWidth, tipHeight);
+            heroAbilityTooltip.sizeDelta = new Vector2(390f, tipHeight);
             float panelScale = heroPanel.localScale.x;
             // Screen distances are divided by the panel scale because the tooltip is a child of
             // the scaled panel. The results are in panel units, measured from the panel's left and
@@ -325,7 +325,7 @@ namespace BrineTix
             // clamped between 8 and the bottom limit. The Max keeps that range valid when the
             // tooltip is taller than the room, and then the top edge wins.
             heroAbilityTooltip.anchoredPosition = new Vector2(
-                Mathf.Min(414f, rightLimit - RelicTipWidth),
+                Mathf.Min(414f, rightLimit - 390f),
                 -Mathf.Clamp(BuffRowCentre - tipHeight / 2f, 8f,
                     Mathf.Max(8f, tooltipBottomLimit - tipHeight)));
         }
@@ -333,8 +333,8 @@ namespace BrineTix
         {
             float panelScale = heroPanel.localScale.x;
             float tooltipBottomLimit = (ui.rect.height + heroPanel.anchoredPosition.y - 16f) / panelScale;
-            heroAbilityTooltip = SkinPanel("Hero buff tooltip", heroPanel, 414f, 0f, RelicTipWidth, 100f, "frame-quiet");
-            RectTransform entries = CardRect("Hero buff entries", heroAbilityTooltip, 0f, 0f, RelicTipWidth, 1f);
+            heroAbilityTooltip = SkinPanel("Hero buff tooltip", heroPanel, 414f, 0f, 390f, 100f, "frame-quiet");
+            RectTransform entries = CardRect("Hero buff entries", heroAbilityTooltip, 0f, 0f, 390f, 1f);
             List<Text> titles = new List<Text>();
             List<Text> bodies = new List<Text>();
             // Measures and places with the same code, so the heights found while trying sizes
@@ -347,16 +347,16 @@ namespace BrineTix
                 {
                     if (i > 0)
                     {
-                        if (place) { CardDivider(entries, "Hero buff divider", RelicTipPadding, y + 10f, 350f, 1f, CardLine); }
+                        if (place) { CardDivider(entries, "Hero buff divider", 20f, y + 10f, 350f, 1f, CardLine); }
                         y += 21f;
                     }
-                    if (place) { titles[i].rectTransform.anchoredPosition = new Vector2(RelicTipPadding, -y); }
-                    y += ResultRowStep;
+                    if (place) { titles[i].rectTransform.anchoredPosition = new Vector2(20f, -y); }
+                    y += 32f;
                     bodies[i].fontSize = size;
                     float bodyHeight = Mathf.Ceil(bodies[i].preferredHeight);
                     if (place)
                     {
-                        bodies[i].rectTransform.anchoredPosition = new Vector2(RelicTipPadding, -y);
+                        bodies[i].rectTransform.anchoredPosition = new Vector2(20f, -y);
                         bodies[i].rectTransform.sizeDelta = new Vector2(350f, bodyHeight);
                     }
                     y += bodyHeight;
@@ -365,17 +365,17 @@ namespace BrineTix
             }
             foreach ((string id, string detail) in sources)
             {
-                Text title = HudText(entries, BuffTitle(id), RelicTipPadding, 0f, 350f, 28f, 20, Gold, TextAnchor.MiddleLeft);
+                Text title = HudText(entries, BuffTitle(id), 20f, 0f, 350f, 28f, 20, Gold, TextAnchor.MiddleLeft);
                 title.name = "Hero buff title " + id;
                 title.resizeTextForBestFit = true;
-                title.resizeTextMinSize = HintFont;
+                title.resizeTextMinSize = 15;
                 title.resizeTextMaxSize = 20;
-                Text body = HudText(entries, detail, RelicTipPadding, 0f, 350f, 1f, TutorialPlateTextMinSize, White, TextAnchor.UpperLeft);
+                Text body = HudText(entries, detail, 20f, 0f, 350f, 1f, 17, White, TextAnchor.UpperLeft);
                 body.name = "Hero buff description " + id;
                 titles.Add(title);
                 bodies.Add(body);
             }
-            int size = TutorialPlateTextMinSize;
+            int size = 17;
             float height = Layout(size, false);
             // Steps the body size down by one, to no less than 13, until the stacked entries fit
             // above the bottom limit. Only the last call places anything.
@@ -392,7 +392,7 @@ namespace BrineTix
             // If even size 13 is too tall, the tooltip is clipped to the room left and the entries
             // scroll inside it.
             float viewportHeight = Mathf.Min(tooltipBottomLimit - 8f, height);
-            entries.sizeDelta = new Vector2(RelicTipWidth, height);
+            entries.sizeDelta = new Vector2(390f, height);
             if (height > viewportHeight)
             {
                 (ScrollRect scroll, RectTransform content) = BookScroll("Hero buff scroll", heroAbilityTooltip,
@@ -405,10 +405,10 @@ namespace BrineTix
                 Canvas.ForceUpdateCanvases();
                 scroll.verticalNormalizedPosition = 1f;
             }
-            heroAbilityTooltip.sizeDelta = new Vector2(RelicTipWidth, viewportHeight);
+            heroAbilityTooltip.sizeDelta = new Vector2(390f, viewportHeight);
             float rightLimit = (ui.rect.width - heroPanel.anchoredPosition.x - 16f) / panelScale;
             heroAbilityTooltip.anchoredPosition = new Vector2(
-                Mathf.Min(414f, rightLimit - RelicTipWidth),
+                Mathf.Min(414f, rightLimit - 390f),
                 -Mathf.Clamp(BuffRowCentre - viewportHeight / 2f, 8f,
                     Mathf.Max(8f, tooltipBottomLimit - viewportHeight)));
         }
@@ -435,18 +435,18 @@ namespace BrineTix
             Color panelColor = new Color(SurfaceTop.r, SurfaceTop.g, SurfaceTop.b, 1f);
             float panelScale = heroPanel.localScale.x;
             float tooltipBottomLimit = (ui.rect.height + heroPanel.anchoredPosition.y - 16f) / panelScale;
-            heroAbilityTooltip = HudBox("Hero ability tooltip", heroPanel, 0f, 0f, RelicTipWidth, 1f, panelColor);
-            Text title = HudText(heroAbilityTooltip, RiftSkillText.Name(definition, slot), RelicTipPadding,
-                12f, 350f, WaveClockHeight, 22, Gold, TextAnchor.MiddleLeft);
+            heroAbilityTooltip = HudBox("Hero ability tooltip", heroPanel, 0f, 0f, 390f, 1f, panelColor);
+            Text title = HudText(heroAbilityTooltip, RiftSkillText.Name(definition, slot), 20f,
+                12f, 350f, 34f, 22, Gold, TextAnchor.MiddleLeft);
             title.name = "Hero ability title";
             title.resizeTextForBestFit = true;
             title.resizeTextMinSize = 16; title.resizeTextMaxSize = 22;
             // Locked while the hero's stars are below the slot's unlock level.
             bool locked = hero.stars < SkillPresentation.UnlockStars(definition, slot);
             HudText(heroAbilityTooltip, SkillHeading(definition, slot) + (locked ? RiftText.Get("content.book.locked_suffix") : ""),
-                RelicTipPadding, 49f, 350f, 28f, 16, Muted, TextAnchor.MiddleLeft).name = "Hero ability availability";
+                20f, 49f, 350f, 28f, 16, Muted, TextAnchor.MiddleLeft).name = "Hero ability availability";
             string abilityBody = BossInlineIcons.MarkBossReferences(RiftSkillText.Describe(definition, slot));
-            Text body = HudText(heroAbilityTooltip, abilityBody, RelicTipPadding, 89f, 350f, 1f, 19, White, TextAnchor.UpperLeft);
+            Text body = HudText(heroAbilityTooltip, abilityBody, 20f, 89f, 350f, 1f, 19, White, TextAnchor.UpperLeft);
             body.name = "Hero ability description";
             float bodyHeight = Mathf.Ceil(body.preferredHeight);
             // 107 is the body top at 89 plus 18 below. The tooltip is capped to the room above the
@@ -457,7 +457,7 @@ namespace BrineTix
             if (bodyHeight > bodyViewport)
             {
                 (ScrollRect scroll, RectTransform content) = BookScroll("Hero ability scroll", heroAbilityTooltip,
-                    RelicTipPadding, 89f, 350f, bodyViewport, bodyHeight, 1f, _ => { });
+                    20f, 89f, 350f, bodyViewport, bodyHeight, 1f, _ => { });
                 body.rectTransform.SetParent(content, false);
                 body.rectTransform.anchoredPosition = Vector2.zero;
                 // Height is reset to 1 and remeasured at the content width, since preferred height
@@ -473,17 +473,17 @@ namespace BrineTix
             {
                 body.rectTransform.sizeDelta = new Vector2(350f, bodyHeight);
             }
-            heroAbilityTooltip.sizeDelta = new Vector2(RelicTipWidth, tipHeight);
+            heroAbilityTooltip.sizeDelta = new Vector2(390f, tipHeight);
             float rightLimit = (ui.rect.width - heroPanel.anchoredPosition.x - 16f) / panelScale;
-            float tipX = Mathf.Min(414f, rightLimit - RelicTipWidth);
+            float tipX = Mathf.Min(414f, rightLimit - 390f);
             float tipY = Mathf.Clamp(AbilityTilesCentre - tipHeight / 2f,
                 8f, Mathf.Max(8f, tooltipBottomLimit - tipHeight));
             heroAbilityTooltip.anchoredPosition = new Vector2(tipX, -tipY);
-            CardBorder(heroAbilityTooltip, RelicTipWidth, tipHeight, SurfaceLine); // hairline rim
+            CardBorder(heroAbilityTooltip, 390f, tipHeight, SurfaceLine); // hairline rim
             // A pointer on the tooltip's left edge marks the ability tiles it explains.
             float pointerY = Mathf.Clamp(AbilityTilesCentre - tipY, 16f, tipHeight - 16f);
             CardSymbol("Tooltip pointer", heroAbilityTooltip, HeroPanelIcon.Symbol.TooltipPointer,
-                -10f, pointerY - 10f, 12f, RelicTipPadding, panelColor).raycastTarget = true;
+                -10f, pointerY - 10f, 12f, 20f, panelColor).raycastTarget = true;
         }
 
         /// <summary>The colour of the stat icons and labels, set before the stat rows are built.</summary>
@@ -497,7 +497,7 @@ namespace BrineTix
         void StatRow(string label, float value, float bonus, string icon, HeroPanelIcon.Symbol symbol, int row,
             string suffix = "")
         {
-            float y = TopCameraPitch + row * 30f;
+            float y = 90f + row * 30f;
             CardIcon("Stat icon " + icon, heroPanel, icon, symbol, 160f, y + 2f, 24f, 24f, statSilver);
             Text name = HudText(heroPanel, label, 192f, y, 96f, 28f, 16, statSilver, TextAnchor.MiddleLeft);
             name.name = "Stat label " + icon;

@@ -26,10 +26,10 @@ namespace BrineTix {
       // Badges sit over heroes and must not take clicks meant for the board.
       barRect.GetComponent<Image>().raycastTarget = false;
       var barOutline = barRect.gameObject.AddComponent<Outline>();
-      barOutline.effectColor = new Color(RiftCoinFlightSeconds, .68f, .4f, .5f);
+      barOutline.effectColor = new Color(0.8f, .68f, .4f, .5f);
       barOutline.effectDistance = new Vector2(1, -1);
       var badge = new HeroStarBadge { rect = barRect };
-      for (var i = 0; i < badge.stars.Length; i++) badge.stars[i] = CardSymbol("World star " + i, barRect, HeroPanelIcon.Symbol.Star, 5 + i * TutorialPlateTextMinSize, 3, 16, 16, Gold).gameObject;
+      for (var i = 0; i < badge.stars.Length; i++) badge.stars[i] = CardSymbol("World star " + i, barRect, HeroPanelIcon.Symbol.Star, 5 + i * 17, 3, 16, 16, Gold).gameObject;
       badge.charge = HudBox("Ultimate charge", barRect, 0, 0, 44, 5, new Color32(41, 51, 58, 255));
       badge.charge.GetComponent<Image>().raycastTarget = false;
       badge.chargeFill = HudBox("Ultimate charge fill", badge.charge, 0, 0, 0, 5, new Color32(216, 184, 90, 255));
@@ -85,12 +85,12 @@ namespace BrineTix {
         float chargeWidth = Mathf.Max(12, ultimateChargeSize.x), chargeHeight = Mathf.Max(2, ultimateChargeSize.y);
         // With ultimateChargeSize (40, 3) and a charged hero: width = max(9 + 3 × step, 44),
         // height = 22 + 3 + 5 = 30.
-        float width = Mathf.Max(9 + TutorialPlateTextMinSize * count, charged ? chargeWidth + 4 : 0), height = 22 + (charged ? chargeHeight + 5 : 0);
+        float width = Mathf.Max(9 + 17 * count, charged ? chargeWidth + 4 : 0), height = 22 + (charged ? chargeHeight + 5 : 0);
         badge.rect.sizeDelta = new Vector2(width, height);
         // Stars are centred. Since width ≥ step × count + 9, the left margin is at least 4.5.
         for (var starIndex = 0; starIndex < 4; starIndex++) {
           badge.stars[starIndex].SetActive(starIndex < count);
-          ((RectTransform)badge.stars[starIndex].transform).anchoredPosition = new Vector2((width - TutorialPlateTextMinSize * count) * .5f + starIndex * TutorialPlateTextMinSize, -3);
+          ((RectTransform)badge.stars[starIndex].transform).anchoredPosition = new Vector2((width - 17 * count) * .5f + starIndex * 17, -3);
         }
         badge.charge.gameObject.SetActive(charged);
         if (charged) {
@@ -234,7 +234,7 @@ namespace BrineTix {
       var skin = EffectiveSkin(definition, skinId);
       var actor = new GameObject("Skin preview " + heroId + "|" + skin).AddComponent<ActorView>();
       var preview = PreviewModels.Loaded(SkinPreviewAddress(heroId, skinId));
-      actor.Setup(preview ?? HeroModel(definition, skin), WorldArt.RaceColor(definition.race), TreasurerPlateSeconds, false); Decorate(actor, definition, 1);
+      actor.Setup(preview ?? HeroModel(definition, skin), WorldArt.RaceColor(definition.race), 1.8f, false); Decorate(actor, definition, 1);
       if (preview) actor.skin = skin; else ApplySkinMaterials(actor, definition, skin); return actor;
     }
     string SkinPreviewAddress(string heroId, string skinId) {

@@ -400,7 +400,7 @@ namespace BrineTix
             RectTransform panel = CardRect("Book item drop odds", parent, 0, 333, width, 218);
             HudBox("Book odds divider", panel, 0, 0, width, 1, BookLine);
             HudText(panel, RiftText.Get("content.ui.drop_odds"), 0, 8, width, 27, 21, BookWhite, TextAnchor.MiddleLeft).verticalOverflow = VerticalWrapMode.Overflow;
-            float labelW = EmoteCell, colW = (width - labelW) / 4f;
+            float labelW = 48f, colW = (width - labelW) / 4f;
             OddsHeader(panel, RiftText.Get("content.ui.wave"), 0, labelW, BookMuted, TextAnchor.MiddleLeft).name = "Book item odds wave header";
             string[] names = {RiftText.Get("content.ui.common_short"), RiftText.Get("content.ui.rare_short"),
                 RiftText.Get("content.ui.epic_short"), RiftText.Get("content.ui.legendary_short")};
@@ -435,16 +435,16 @@ namespace BrineTix
                 OddsCell(panel, ranges[tier], 0, y, labelW, 16, BookMuted, TextAnchor.MiddleLeft);
                 for (int quality = 0; quality < 4; quality++)
                     OddsCell(panel, (100f * odds[quality] / sum).ToString("0.#", RiftText.Culture) + "%",
-                        labelW + quality * colW, y, colW, TutorialPlateTextMinSize, ItemRarityColor(quality), TextAnchor.MiddleCenter).name = "Book item odds " + tier + " " + quality;
+                        labelW + quality * colW, y, colW, 17, ItemRarityColor(quality), TextAnchor.MiddleCenter).name = "Book item odds " + tier + " " + quality;
             }
-            BookCopy(panel, RiftText.Get("content.ui.odds_note"), 0, 179, width, HintFont, BookMuted).name = "Book item odds note";
+            BookCopy(panel, RiftText.Get("content.ui.odds_note"), 0, 179, width, 15, BookMuted).name = "Book item odds note";
         }
 
         // A column heading of the odds table, level with the fallback dots at 44 to 56. It does not
         // wrap, so its preferred width tells whether it fits the column.
         Text OddsHeader(Transform parent, string text, float x, float width, Color color, TextAnchor align)
         {
-            Text header = HudText(parent, text, x, 38, width, 24, HintFont, color, align);
+            Text header = HudText(parent, text, x, 38, width, 24, 15, color, align);
             header.horizontalOverflow = HorizontalWrapMode.Overflow;
             return header;
         }

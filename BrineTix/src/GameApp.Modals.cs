@@ -15,7 +15,7 @@ namespace BrineTix
             var rect = Box(parent, x, y, w, h, primary ? Gold : Panel, "Button • " + title);
             var button = rect.gameObject.AddComponent<UnityEngine.UI.Button>(); button.interactable = enabled;
             button.onClick.AddListener(() => Click(action));
-            var colors = button.colors; colors.highlightedColor = new Color(1.15f, 1.15f, 1.15f); colors.pressedColor = new Color(RiftCoinFlightSeconds,RiftCoinFlightSeconds,RiftCoinFlightSeconds); colors.disabledColor = new Color(.5f,.5f,.5f,.65f); button.colors = colors;
+            var colors = button.colors; colors.highlightedColor = new Color(1.15f, 1.15f, 1.15f); colors.pressedColor = new Color(0.8f,0.8f,0.8f); colors.disabledColor = new Color(.5f,.5f,.5f,.65f); button.colors = colors;
             var bevel = rect.gameObject.AddComponent<Outline>(); bevel.effectColor = primary ? new Color(1,1,.85f,.3f) : new Color(.55f,.7f,.7f,.3f); bevel.effectDistance = new Vector2(1,-1);
             var label = new GameObject("Caption", typeof(RectTransform), typeof(RiftUGUIText)); label.transform.SetParent(rect, false);
             var rt = label.GetComponent<RectTransform>(); rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = new Vector2(10, 3); rt.offsetMax = new Vector2(-10, -3);
@@ -76,9 +76,9 @@ namespace BrineTix
                 return root;
             Box(root, 230f, 118f, 1140f, 666f, new Color(.055f,.115f,.145f,.97f), "Panel");
             Box(root, 230f, 118f, 1140f, 3f, Gold, "Panel");
-            Label(root, title, 266f, 141f, 970f, MarkTilesHeight, 32, Gold);
-            Label(root, subtitle, 266f, 196f, 990f, InclinedCameraPitch, 18, Muted);
-            TouchArea(BattleClose("Modal close", root, 1298f, 137f, NoticeHeight, CloseModal), 88f,84f);
+            Label(root, title, 266f, 141f, 970f, 50f, 32, Gold);
+            Label(root, subtitle, 266f, 196f, 990f, 45f, 18, Muted);
+            TouchArea(BattleClose("Modal close", root, 1298f, 137f, 46f, CloseModal), 88f,84f);
             return root;
         }
         void BuildHome()
@@ -135,7 +135,7 @@ namespace BrineTix
             // is stable, so on a tie the lower slot index wins.
             return Enumerable.Range(0, map.slots.Length).Where(i => !Me.heroes.Any(h => !h.bench && h.slot == i)).OrderByDescending(
                         i => Enumerable.Range(0, Mathf.Max(1, (int)(map.length * 5))).Count(j =>
-                            Vec.Distance(map.slots[i], map.At(j * .2f)) < TouchSlopMillimetres)).DefaultIfEmpty(-1)
+                            Vec.Distance(map.slots[i], map.At(j * .2f)) < 2.5f)).DefaultIfEmpty(-1)
                         .First();
         }
 
@@ -229,16 +229,16 @@ namespace BrineTix
                 }
                 if (pages > 1)
                 {
-                    Button(root, RiftText.Get("battle.inventory.previous"), 480, 586, 180, EmoteCell,
+                    Button(root, RiftText.Get("battle.inventory.previous"), 480, 586, 180, 48f,
                         () => { inventoryChoicePage--; OpenInventory(); }, false, inventoryChoicePage > 0);
-                    Label(root, $"{inventoryChoicePage + 1} / {pages}", 680, 586, 220, EmoteCell, 22, Muted, TextAnchor.MiddleCenter);
-                    Button(root, RiftText.Get("battle.inventory.next"), 920, 586, 180, EmoteCell,
+                    Label(root, $"{inventoryChoicePage + 1} / {pages}", 680, 586, 220, 48f, 22, Muted, TextAnchor.MiddleCenter);
+                    Button(root, RiftText.Get("battle.inventory.next"), 920, 586, 180, 48f,
                         () => { inventoryChoicePage++; OpenInventory(); }, false, inventoryChoicePage < pages - 1);
                 }
             }
             else
             {
-                Label(root, state.phase == "prep" ? RiftText.Get("battle.inventory.choose_hero") : state.phase == "combat" ? RiftText.Get("battle.inventory.after_wave") : RiftText.Get("battle.inventory.between_waves"), 283, 268, 1015, ResultRowsTail, 20, Gold);
+                Label(root, state.phase == "prep" ? RiftText.Get("battle.inventory.choose_hero") : state.phase == "combat" ? RiftText.Get("battle.inventory.after_wave") : RiftText.Get("battle.inventory.between_waves"), 283, 268, 1015, 40f, 20, Gold);
                 int c = 0;
                 foreach (var ownedHero in me.heroes)
                 {
@@ -260,7 +260,7 @@ namespace BrineTix
             var input = rect.gameObject.AddComponent<InputField>();
             var textObject = new GameObject("Input text", typeof(RectTransform), typeof(Text)); textObject.transform.SetParent(rect, false);
             var rt = textObject.GetComponent<RectTransform>(); rt.anchorMin = Vector2.zero; rt.anchorMax = Vector2.one; rt.offsetMin = new Vector2(15, 5); rt.offsetMax = new Vector2(-15, -5);
-            var text = textObject.GetComponent<Text>(); text.font = font; LocalizedUGUIFont.Attach(text); text.fontSize = TutorialPlateTextSize; text.color = White; text.supportRichText = false;
+            var text = textObject.GetComponent<Text>(); text.font = font; LocalizedUGUIFont.Attach(text); text.fontSize = 23; text.color = White; text.supportRichText = false;
             input.textComponent = text; input.text = value; input.characterLimit = 200;
             return input;
         }

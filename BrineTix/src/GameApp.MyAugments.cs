@@ -163,7 +163,7 @@ namespace BrineTix {
             Graphic line = CardRect("Result separator", parent, (windowWidth - width) * 0.5f, y, width, 4f).gameObject.AddComponent<PlayerDividerSurface>();
             line.color = new Color(1f, 0.81f, 0.43f);
             line.raycastTarget = false;
-            CardSymbol("Result separator jewel", parent, HeroPanelIcon.Symbol.Diamond, (windowWidth - RelicTipPadding) * 0.5f, y - 8f, RelicTipPadding, RelicTipPadding, Gold);
+            CardSymbol("Result separator jewel", parent, HeroPanelIcon.Symbol.Diamond, (windowWidth - 20f) * 0.5f, y - 8f, 20f, 20f, Gold);
         }
         // The picked augment's name, followed by the class, race or hero it was taken for.
         private static string AugmentPickTitle(AugmentPick pick) {
@@ -218,7 +218,7 @@ namespace BrineTix {
                 float spread = ring * 2.2f;
                 HeroCardSurface halo = CardRect("Top augments glow ring", glow, -spread, -spread, 58f + 2f * spread, 58f + 2f * spread).gameObject.AddComponent<HeroCardSurface>();
                 halo.top = halo.bottom = new Color(1f, 0.78f, 0.36f, ring == 1 ? 0.16f : 0f);
-                halo.border = new Color(1f, RiftCoinFlightSeconds, 0.4f, JackpotFlashSeconds * Mathf.Pow(0.7f, ring - 1));
+                halo.border = new Color(1f, 0.8f, 0.4f, 0.55f * Mathf.Pow(0.7f, ring - 1));
                 halo.radius = 12f + spread;
                 halo.stroke = 2.4f;
                 halo.raycastTarget = false;
@@ -240,20 +240,20 @@ namespace BrineTix {
                 new Color(0.06f, 0.1f, 0.18f), new Color(0.02f, 0.04f, 0.09f), 12f);
             countPlate.stroke = 1.4f;
             countPlate.border = AugmentGoldEdge;
-            topAugmentsCount = HudText(countPlate.transform, "", -4f, 0f, ResultRowStep, 24f,
-                TutorialPlateTextMinSize, Gold, TextAnchor.MiddleCenter);
+            topAugmentsCount = HudText(countPlate.transform, "", -4f, 0f, 32f, 24f,
+                17, Gold, TextAnchor.MiddleCenter);
             topAugmentsCount.name = "Top augments count";
             topAugmentsCount.fontStyle = FontStyle.Bold;
             topAugmentsCount.horizontalOverflow = HorizontalWrapMode.Overflow;
             // The countdown rides under the tile in a dark plate with a gold border, no wider
             // than the tile.
             float plateWidth = Mathf.Min(width, 64f);
-            float plateHeight = RiftCoinSize;
+            float plateHeight = 26f;
             HeroCardSurface timerPlate = DockSurface("Top augments timer", b.transform,
                 (width - plateWidth) * 0.5f, iconY + 42f + 6f, plateWidth, plateHeight, new Color(0.05f, 0.09f, 0.16f, 0.96f), new Color(0.02f, 0.04f, 0.09f, 0.96f), plateHeight * 0.5f);
             timerPlate.stroke = 1.6f;
             timerPlate.border = AugmentGoldEdge;
-            topAugmentsTimer = HudText(timerPlate.transform, "", 0f, 0f, plateWidth, plateHeight, WaveClockMinFont, Cream, TextAnchor.MiddleCenter);
+            topAugmentsTimer = HudText(timerPlate.transform, "", 0f, 0f, plateWidth, plateHeight, 18, Cream, TextAnchor.MiddleCenter);
             topAugmentsTimer.name = "Top augments timer text";
             topAugmentsTimer.horizontalOverflow = HorizontalWrapMode.Overflow;
             topAugmentsTimerPlate = (RectTransform)timerPlate.transform;
@@ -290,7 +290,7 @@ namespace BrineTix {
                 if (glow) {
                     // Driven by unscaled time, so the pulse keeps going when time is scaled. At
                     // 4.2 rad/s one cycle takes about 1.5 s.
-                    float pulse = (0.72f + TreasurerFlashSeconds * Mathf.Sin(Time.unscaledTime * 4.2f));
+                    float pulse = (0.72f + 0.28f * Mathf.Sin(Time.unscaledTime * 4.2f));
                     topAugmentsGlow.localScale = Vector3.one * (0.97f + 0.05f * pulse);
                     topAugmentsGlow.GetComponent<CanvasGroup>().alpha = pulse;
                     // Rounding up shows 1 with 0.2 s left and reaches 0 only once time is out.
@@ -330,7 +330,7 @@ namespace BrineTix {
 
             myAugmentsKey = MyAugmentsKey();
             float windowWidth = MyAugmentsWidth;
-            float detailTop = AbilityTilesHeight;
+            float detailTop = 104f;
             float textLeft = 128f;
             float textWidth = windowWidth - textLeft - 28f - 18f;
             // Rows are laid out first with a placeholder height, because the window's height
@@ -339,11 +339,11 @@ namespace BrineTix {
             float y = 0f;
             // An empty list gets one message row of TopCameraPitch height.
             if (p.augments.Count == 0) {
-                Text empty = HudText(rows, RiftText.Get("battle.augment.none"), 28f, 0f, windowWidth - EmoteCellStep,
-                    TopCameraPitch, WaveClockFont, Muted, TextAnchor.MiddleCenter);
+                Text empty = HudText(rows, RiftText.Get("battle.augment.none"), 28f, 0f, windowWidth - 56f,
+                    90f, 24, Muted, TextAnchor.MiddleCenter);
                 empty.name = "My augments empty";
                 empty.fontStyle = FontStyle.Normal;
-                y = TopCameraPitch;
+                y = 90f;
             }
             for (int i = 0; i < p.augments.Count; i++) {
                 AugmentPick pick = p.augments[i];
@@ -363,8 +363,8 @@ namespace BrineTix {
                 desc.rectTransform.sizeDelta = new Vector2(textWidth, 10f);
                 float descHeight = Mathf.Ceil(desc.preferredHeight) + 2f;
                 // Rows are at least 88 tall.
-                float rowHeight = Mathf.Max(88f, EmoteCell + descHeight + 14f);
-                RectTransform row = CardRect("My augment " + i, rows, 28f, y, windowWidth - EmoteCellStep, rowHeight);
+                float rowHeight = Mathf.Max(88f, 48f + descHeight + 14f);
+                RectTransform row = CardRect("My augment " + i, rows, 28f, y, windowWidth - 56f, rowHeight);
                 HeroCardSurface rowSurface = row.gameObject.AddComponent<HeroCardSurface>();
                 rowSurface.top = new Color(0.06f, 0.12f, 0.21f, 0.96f);
                 rowSurface.bottom = new Color(0.03f, 0.07f, 0.14f, 0.96f);
@@ -374,17 +374,17 @@ namespace BrineTix {
                 rowSurface.raycastTarget = false;
                 float iconY = (rowHeight - 64f) * 0.5f;
                 if (a.tier > 0) {
-                    HeroCardSurface spine = DockSurface("My augment mighty frame", row, 12f, iconY - 4f, PlayerRelicTop, PlayerRelicTop,
+                    HeroCardSurface spine = DockSurface("My augment mighty frame", row, 12f, iconY - 4f, 72f, 72f,
                         MightyEdgeTop, MightyEdgeBottom, 7f);
                     spine.stroke = 2f;
                     spine.border = Gold;
                 }
                 SkinPicture("My augment picture", row, AugmentIcon(a.id), 16f, iconY, 64f, 64f);
                 Text name = HudText(row, AugmentPickTitle(pick), textLeft - 28f, 12f,
-                    textWidth, WaveClockHeight, WaveClockFont, a.tier > 0 ? new Color(1f, 0.86f, JackpotFlashSeconds) : Color.white, TextAnchor.MiddleLeft);
+                    textWidth, 34f, 24, a.tier > 0 ? new Color(1f, 0.86f, 0.55f) : Color.white, TextAnchor.MiddleLeft);
                 name.name = "My augment name";
                 BrineTix.Localization.LocalizedUGUIFont.SetRole(name, BrineTix.Localization.RiftFontRole.Heading);
-                FitLine(name, textWidth, WaveClockFont, 16);
+                FitLine(name, textWidth, 24, 16);
                 desc.transform.SetParent(row, false);
                 desc.rectTransform.anchoredPosition = new Vector2(textLeft - 28f, -48f);
                 desc.rectTransform.sizeDelta = new Vector2(textWidth, descHeight);
@@ -399,7 +399,7 @@ namespace BrineTix {
             // 0.8, so the window draws 860 tall.
             float fit = Mathf.Min(1f, 860f / containerHeight);
             RectTransform win = OrnateWindow("My augments window", m, (1600f - windowWidth * fit) * 0.5f,
-                Mathf.Max(RelicTipPadding, (900f - containerHeight * fit) * 0.5f), windowWidth, containerHeight, fit);
+                Mathf.Max(20f, (900f - containerHeight * fit) * 0.5f), windowWidth, containerHeight, fit);
             myAugmentsWindow = win;
             HeroCardSurface innerBg = CardRect("My augments veil", win, 0f, 0f, windowWidth, containerHeight).gameObject.AddComponent<HeroCardSurface>();
             innerBg.top = new Color(0.035f, 0.075f, 0.14f, 0.86f);
@@ -412,9 +412,9 @@ namespace BrineTix {
             bool mine = p.id == playerId;
             // Another player's list names its owner in the heading.
             AugmentTitle(win, mine ? RiftText.Get("battle.augment.taken") : RiftText.Get("battle.augment.taken_of", BattlePlayerName(p)),
-                TopCameraPitch, windowWidth - TopCameraPitch, EmoteCell, 32);
+                90f, windowWidth - 90f, 48f, 32);
             OrnateRule(win, 86f, windowWidth, 420f);
-            Button close = BattleClose("Close my augments", win, windowWidth - 24f - EmoteCell, 22f, EmoteCell, CloseModal);
+            Button close = BattleClose("Close my augments", win, windowWidth - 24f - 48f, 22f, 48f, CloseModal);
             TouchArea(close, 88f, 80f);
             rows.SetParent(win, false);
             rows.anchoredPosition = new Vector2(0f, -detailTop);
@@ -500,7 +500,7 @@ namespace BrineTix {
             pingLayer.anchoredPosition = new Vector2(right - width, 0f);
             pingLayer.sizeDelta = new Vector2(width, height);
             // The font is clamped between 14 and WaveClockFont.
-            pingText.fontSize = Mathf.Clamp(Mathf.RoundToInt(19f * scale), 14, WaveClockFont);
+            pingText.fontSize = Mathf.Clamp(Mathf.RoundToInt(19f * scale), 14, 24);
         }
     }
 }

@@ -169,13 +169,13 @@ public sealed partial class GameApp : MonoBehaviour {
             ArenaGrass3D.Cover = playersPanel; // board greenery sits behind this card, never atop its text
             playersTitle = HudText(playersPanel, "", 16f, 8f, 292f, 44f, 25, Cream, TextAnchor.MiddleCenter);
             LocalizedUGUIFont.SetRole(playersTitle, RiftFontRole.Heading);
-            BuildPlayerDivider("Players header divider", playersPanel, EmoteCellStep);
+            BuildPlayerDivider("Players header divider", playersPanel, 56f);
             playersTitle.name = "Players count";
             RectTransform viewport = HudBox("Players scroll", playersPanel, 0, 60f, PlayersWidth, 200f, Color.clear);
             playersScroll = viewport.gameObject.AddComponent<ScrollRect>();
             playersScroll.horizontal = false; playersScroll.vertical = true;
             playersScroll.movementType = ScrollRect.MovementType.Clamped;
-            playersScroll.scrollSensitivity = ResultRowStep;
+            playersScroll.scrollSensitivity = 32f;
             playersViewport = HudBox("Players viewport", viewport, 0, 0, PlayersWidth, 200f, Color.white);
             // The mask clips the rows without drawing its own white graphic.
             playersViewport.gameObject.AddComponent<Mask>().showMaskGraphic = false;
@@ -228,18 +228,18 @@ public sealed partial class GameApp : MonoBehaviour {
         CanvasGroup outerGroup = opponentRect.gameObject.AddComponent<CanvasGroup>(); outerGroup.ignoreParentGroups = true;
         outerGroup.blocksRaycasts = false; outerGroup.interactable = false;
         HeroCardSurface defeatMark = opponentRect.gameObject.AddComponent<HeroCardSurface>();
-        defeatMark.radius = 12f; defeatMark.stroke = TouchSlopMillimetres; defeatMark.border = WorldArt.Hex("F17970");
+        defeatMark.radius = 12f; defeatMark.stroke = 2.5f; defeatMark.border = WorldArt.Hex("F17970");
         defeatMark.top = new Color(.95f, .47f, .44f, .09f); defeatMark.bottom = new Color(.95f, .47f, .44f, .02f);
         defeatMark.raycastTarget = false;
         RectTransform avatar = CardRect("Player portrait", row.rect, 6, 2, 120, 120);
-        const float AvatarSize = 80f, AvatarInset = RelicTipPadding;
+        const float AvatarSize = 80f, AvatarInset = 20f;
         // Portrait stays in its own square crop
         const float petalInset = AvatarInset;
         row.portraitMask = CardRect("Avatar crop", avatar, petalInset, petalInset, AvatarSize, AvatarSize)
             .gameObject.AddComponent<HeroCardSurface>();
         row.portraitMask.top = row.portraitMask.bottom = Color.white;
         row.portraitMask.stroke = 0f; row.portraitMask.raycastTarget = false;
-        row.portraitMask.radius = ResultRowsTail;
+        row.portraitMask.radius = 40f;
         row.portraitMask.gameObject.AddComponent<Mask>().showMaskGraphic = false;
         RectTransform portraitRect = CardRect("Avatar image", row.portraitMask.transform, 0, 0, AvatarSize, AvatarSize);
         portraitRect.anchorMin = Vector2.zero; portraitRect.anchorMax = Vector2.one; portraitRect.offsetMin = portraitRect.offsetMax = Vector2.zero;
@@ -269,9 +269,9 @@ public sealed partial class GameApp : MonoBehaviour {
         row.name.supportRichText = false;
         row.name.horizontalOverflow = HorizontalWrapMode.Wrap;
         row.name.resizeTextForBestFit = true; row.name.resizeTextMinSize = 14; row.name.resizeTextMaxSize = 21;
-        row.hp = HudText(row.rect, "", 132, MarkTilesHeight, 164, 24, 17, White, TextAnchor.MiddleLeft);
+        row.hp = HudText(row.rect, "", 132, 50f, 164, 24, 17, White, TextAnchor.MiddleLeft);
         row.hp.resizeTextForBestFit = true; row.hp.resizeTextMinSize = 12; row.hp.resizeTextMaxSize = 17;
-        HeroCardSurface youBadge = CardRect("You badge", row.rect, MarkTilesTop, 24, 44, 26)
+        HeroCardSurface youBadge = CardRect("You badge", row.rect, 256f, 24, 44, 26)
             .gameObject.AddComponent<HeroCardSurface>();
         youBadge.radius = 6f; youBadge.stroke = 0f; youBadge.top = WorldArt.Hex("4FE8C0");
         youBadge.bottom = WorldArt.Hex("2FB896"); youBadge.raycastTarget = false;

@@ -24,7 +24,7 @@ public sealed partial class GameApp : MonoBehaviour {
             // The visible list is the smallest of the full roster, 496 units, and the height left
             // after the dock, the top offset, the 60-unit title and the relic tip. It never drops
             // below one row.
-            float visibleRoster = Mathf.Min(rosterHeight, Mathf.Min(496f, ui.rect.height - DockReservedHeight - PlayersTop - 60f - RelicTipPadding));
+            float visibleRoster = Mathf.Min(rosterHeight, Mathf.Min(496f, ui.rect.height - DockReservedHeight - PlayersTop - 60f - 20f));
             visibleRoster = Mathf.Max(PlayerRowHeight, visibleRoster);
             // The panel adds the 60-unit title and 8 units of padding to the list height.
             playersPanel.sizeDelta = new Vector2(PlayersWidth, visibleRoster + 60 + 8);
@@ -126,7 +126,7 @@ public sealed partial class GameApp : MonoBehaviour {
             Button b = SkinButton(finished ? "Show battle result" : "Return to own field", holder, 0, 0, width, height, () => {
                 if (finished) OpenBattleResult(); else WatchPlayer(playerId);
             }, "button-gold", true);
-            HudText(b.transform, finished ? RiftText.Get("battle.player.results") : RiftText.Get("battle.player.return_field"), 16f, 0, width - ResultRowStep, height, 26, Ink, TextAnchor.MiddleCenter);
+            HudText(b.transform, finished ? RiftText.Get("battle.player.results") : RiftText.Get("battle.player.return_field"), 16f, 0, width - 32f, height, 26, Ink, TextAnchor.MiddleCenter);
         }
         private Rect BattleCameraField(Rect safe) {
             // uiScale converts canvas units to pixels. A 1080-pixel safe height over a 720-unit
@@ -213,7 +213,7 @@ public sealed partial class GameApp : MonoBehaviour {
                     heroPoints.Add(inverse * new Vector3(waypoint.x, sampleY, waypoint.z));
             var clearance = new Rect(safe.x + 16 * uiScale,
                 safe.y + DockReservedHeight * uiScale,
-                safe.width - ResultRowStep * uiScale,
+                safe.width - 32f * uiScale,
                 safe.height - (DockReservedHeight + 128) * uiScale);
             // Screen rectangles held by HUD sidecars. No hero or path point may fall inside any of
             // them.
@@ -414,7 +414,7 @@ public sealed partial class GameApp : MonoBehaviour {
         private void ResultTitle(Transform parent, string title, float y, float width = ResultWindowWidth, int size = 52) {
             Text text = ResultText(parent, title, ResultRowsTail, y, width - 80, size + 36, size, Color.white, true);
             text.gameObject.AddComponent<ResultGoldText>();
-            Shadow shadow = text.gameObject.AddComponent<Shadow>(); shadow.effectColor = new Color(.08f, .025f, 0, LootFlightSeconds); shadow.effectDistance = new Vector2(0, -2);
+            Shadow shadow = text.gameObject.AddComponent<Shadow>(); shadow.effectColor = new Color(.08f, .025f, 0, 0.85f); shadow.effectDistance = new Vector2(0, -2);
         }
         private RawImage ResultArtwork(Transform parent, string asset, float x, float y, float width, float height, bool contain = false) {
             RawImage image = SkinPicture(asset, parent, asset, x, y, width, height);

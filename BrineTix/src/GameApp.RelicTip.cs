@@ -23,7 +23,7 @@ namespace BrineTix
             var head = ResultText(card, level, 12, 4, w - 24, 42, 30, Gold, true, TextAnchor.MiddleCenter);
             head.name = "Guardian level up";
             head.gameObject.AddComponent<ResultGoldText>();
-            var y = MarkTilesHeight;
+            var y = 50f;
             // At most two rewards are shown, splitting the inner width evenly. With w = 424 and
             // two rewards, each cell is 200 wide, starting at x = 12 and x = 212.
             var rewards = AccountClient.Rewards(gain).Take(2).ToArray();
@@ -38,27 +38,27 @@ namespace BrineTix
                     float start = 0;
                     if (icon)
                     {
-                        var view = CardRect("Guardian reward icon", card, x, y, MarkTilesHeight, MarkTilesHeight).gameObject.AddComponent<RawImage>();
+                        var view = CardRect("Guardian reward icon", card, x, y, 50f, 50f).gameObject.AddComponent<RawImage>();
                         view.texture = icon; view.raycastTarget = false;
-                        start = MarkTilesHeight + 8;
+                        start = 50f + 8;
                     }
-                    var text = ResultText(card, GuardianText.RewardName(reward), x + start, y, cell - start - 6, MarkTilesHeight, 18, White, false, TextAnchor.MiddleLeft);
+                    var text = ResultText(card, GuardianText.RewardName(reward), x + start, y, cell - start - 6, 50f, 18, White, false, TextAnchor.MiddleLeft);
                     text.name = "Guardian reward";
                     text.horizontalOverflow = HorizontalWrapMode.Wrap;
                     text.resizeTextForBestFit = true;
                     text.resizeTextMinSize = 13;
                     text.resizeTextMaxSize = 18;
                 }
-                y += MarkTilesHeight + 8;
+                y += 50f + 8;
             }
             foreach (var item in GuardianText.UnlockLines(AccountClient.Unlocks(gain)).Take(2))
             {
-                var row = ResultText(card, item, 12, y, w - 24, RiftCoinSize, 18, Cream, false, TextAnchor.MiddleLeft);
+                var row = ResultText(card, item, 12, y, w - 24, 26f, 18, Cream, false, TextAnchor.MiddleLeft);
                 row.name = "Guardian unlock";
                 row.resizeTextForBestFit = true;
                 row.resizeTextMinSize = 13;
                 row.resizeTextMaxSize = 18;
-                y += RiftCoinSize;
+                y += 26f;
             }
             // This scans every unlock, not only the two listed above, so the pass button can
             // appear for an unlock whose line was cut off.
@@ -123,7 +123,7 @@ namespace BrineTix
             var relic = Relics.Get(p.relic) != null;
             // Example: a 900-wide UI gives a 450-wide plate; the width never exceeds 560.
             var width = Mathf.Min(560, ui.rect.width * .5f);
-            var plate = HudBox("Watched player plate", overlay, -width * .5f, -(above + EmoteCell + 8), width, EmoteCell, Color.clear, new Vector2(.5f, 0));
+            var plate = HudBox("Watched player plate", overlay, -width * .5f, -(above + 48f + 8), width, 48f, Color.clear, new Vector2(.5f, 0));
             // A GameObject holds only one Graphic, so the Image must be gone before
             // HeroCardSurface is added. A deferred Destroy would still be attached when
             // AddComponent runs.
@@ -137,11 +137,11 @@ namespace BrineTix
                 var icon = CardRect("Watched guardian shield", plate, left - 2, 2, 44, 44).gameObject.AddComponent<RawImage>();
                 icon.texture = GuardianText.Shield; icon.raycastTarget = false;
                 HudText(icon.transform, p.level.ToString(), 0, -1, 44, 44, 14, Cream, TextAnchor.MiddleCenter).fontStyle = FontStyle.Bold;
-                left += NoticeHeight;
+                left += 46f;
             }
             // 230 is reserved for the relic button (214 wide, 8 from the right edge) when there is
             // one.
-            var text = HudText(plate, BattlePlayerName(p), left, 0, width - left - (relic ? 230 : 12), EmoteCell, 21, Cream);
+            var text = HudText(plate, BattlePlayerName(p), left, 0, width - left - (relic ? 230 : 12), 48f, 21, Cream);
             // Tags in a player name are shown as typed instead of formatting the text.
             text.supportRichText = false;
             text.resizeTextForBestFit = true; text.resizeTextMinSize = 14; text.resizeTextMaxSize = 21;
@@ -155,7 +155,7 @@ namespace BrineTix
                 anchor = (RectTransform)button.transform;
                 var icon = CardRect("Watched relic icon", button.transform, 0, 1, 42, 42).gameObject.AddComponent<RawImage>();
                 icon.texture = GuardianText.RelicTexture(p.relic); icon.raycastTarget = false;
-                var name = HudText(button.transform, GuardianText.RelicName(p.relic), EmoteCell, 0, 166, 44, 17, Gold);
+                var name = HudText(button.transform, GuardianText.RelicName(p.relic), 48f, 0, 166, 44, 17, Gold);
                 name.resizeTextForBestFit = true; name.resizeTextMinSize = 12; name.resizeTextMaxSize = 17;
                 // The plate is rebuilt with a new button, so an open plate tooltip for this player
                 // is re-pointed at it. Otherwise UpdateRelicTip sees a destroyed anchor and closes
@@ -200,13 +200,13 @@ namespace BrineTix
             // The height starts at 1 and is set once the description has been measured.
             relicTip = HudBox("Relic tooltip", ui, 0, 0, RelicTipWidth, 1, surface);
             var textWidth = RelicTipWidth - RelicTipPadding * 2;
-            var title = HudText(relicTip, GuardianText.RelicName(p.relic), RelicTipPadding, 12, textWidth, WaveClockHeight, 22, Gold);
+            var title = HudText(relicTip, GuardianText.RelicName(p.relic), RelicTipPadding, 12, textWidth, 34f, 22, Gold);
             title.name = "Relic tooltip title"; title.resizeTextForBestFit = true; title.resizeTextMinSize = 16; title.resizeTextMaxSize = 22;
             var kind = HudText(relicTip, RiftText.Get("menu.guardian.relic") + " · " + BattlePlayerName(p), RelicTipPadding, 49, textWidth, 28, 16, Muted);
             kind.name = "Relic tooltip kind"; kind.supportRichText = false; kind.resizeTextForBestFit = true; kind.resizeTextMinSize = 12; kind.resizeTextMaxSize = 16;
             var body = HudText(relicTip, GuardianText.RelicDescription(p.relic), RelicTipPadding, 89, textWidth, 1000, 19, White, TextAnchor.UpperLeft);
             body.name = "Relic tooltip description";
-            var room = ui.rect.height - BarHeight - 16f;
+            var room = ui.rect.height - 62f - 16f;
             var bodyHeight = Mathf.Ceil(body.preferredHeight);
             // The body starts at y = 89 and needs 10 below, so the tooltip is bodyHeight + 107.
             // Example: a 120-high body gives 227. If that exceeds the room, the body shrinks

@@ -49,7 +49,7 @@ void BuildPauseAction(RectTransform overlay)
     var button = CardButton("Training pause", r, 0f, 0f, BarHeight, BarHeight, Color.clear, ToggleTrainingPause);
     CardSymbol("Pause symbol", button.transform, IsTrainingPaused ? HeroPanelIcon.Symbol.PlayCircle : HeroPanelIcon.Symbol.PauseCircle, 0f, 0f, BarHeight, BarHeight, Gold);
     TouchArea(button, 92f, 68f, -15f, 0f);
-    KeyHint(button.transform, HotkeyAction.Pause, -6f, RelicTipPadding);
+    KeyHint(button.transform, HotkeyAction.Pause, -6f, 20f);
 }
 void ApplyTrainingSpeed() => UpdateTrainingClock();
 
@@ -164,7 +164,7 @@ void NoteTreasurer(Player viewed)
          treasurerUids.Remove(fx.target);
          // The sack's Remove result tells the scatter whether this treasurer was sacked. It also
          // clears the entry in the same step.
-         if (world) TreasurerScatter.Spawn(world, WorldArt.V(fx.to, JackpotFlashSeconds), gold, fx.uid, treasurerSacked.Remove(fx.target));
+         if (world) TreasurerScatter.Spawn(world, WorldArt.V(fx.to, 0.55f), gold, fx.uid, treasurerSacked.Remove(fx.target));
          treasurerQuartersShown.Remove(fx.target);
          return false; // Dev: let the normal death flash/farewell play on top of the scatter.
      }
@@ -199,9 +199,9 @@ TreasurerBadge CreateTreasurerBadge(int uid, bool golden)
     var badge = new TreasurerBadge { rect = rect };
     for (var i = 0; i < 4; i++)
     {
-        var frame = HudBox("HP part " + i, rect, i * 25f, 0f, RiftCoinSize, subHeight + 4f, golden ? TreasurerViolet : new Color32(120, 92, 36, 255));
+        var frame = HudBox("HP part " + i, rect, i * 25f, 0f, 26f, subHeight + 4f, golden ? TreasurerViolet : new Color32(120, 92, 36, 255));
         frame.GetComponent<Image>().raycastTarget = false;
-        var back = HudBox("HP part back", frame, 1.5f, 1.5f, 23f, subHeight + 1f, new Color32(30, (byte)WaveClockFont, 14, 255));
+        var back = HudBox("HP part back", frame, 1.5f, 1.5f, 23f, subHeight + 1f, new Color32(30, (byte)24, 14, 255));
         back.GetComponent<Image>().raycastTarget = false;
         var part = HudBox("HP part fill", back, 0f, 0f, 23f, subHeight + 1f, TreasurerGold).GetComponent<Image>();
         part.raycastTarget = false;
@@ -266,7 +266,7 @@ float BuildRiftCounter(RectTransform top, float center, float right)
     probe.gameObject.SetActive(false);
     Destroy(probe.gameObject);
     var shown = RiftCoinsOf(ViewedPlayer);
-    riftCounterValue = HudText(top, shown.ToString(), right - width, center - RelicTipPadding, width, ResultRowsTail, 25, TreasurerGold, TextAnchor.MiddleRight);
+    riftCounterValue = HudText(top, shown.ToString(), right - width, center - 20f, width, 40f, 25, TreasurerGold, TextAnchor.MiddleRight);
     riftCounterValue.name = "Rift coins value";
     riftCounterValue.horizontalOverflow = HorizontalWrapMode.Overflow;
     riftCounterShown = shown;
@@ -353,7 +353,7 @@ void StartRiftCoinBurst(Vector3 from, int count, int seed)
         // A zero scale hides each chip until its staggered delay has run out.
         icon.localScale = Vector3.zero;
         var angle = (float)(rng.NextDouble() * Mathf.PI * 2);
-        var spread = RiftCoinSize + (float)rng.NextDouble() * WaveClockHeight;
+        var spread = RiftCoinSize + (float)rng.NextDouble() * 34f;
         riftCoinFlights.Add(new RiftCoinFlight
         {
             icon = icon,
@@ -372,7 +372,7 @@ void UpdateRiftCoins()
     if (riftCounterIcon && riftCounterPulse >= 0f)
     {
         riftCounterPulse += Time.unscaledDeltaTime;
-        var t = Mathf.Clamp01(riftCounterPulse / PingTextRefresh);
+        var t = Mathf.Clamp01(riftCounterPulse / 0.25f);
         riftCounterIcon.rectTransform.localScale = Vector3.one * (1f + 0.35f * Mathf.Sin(t * Mathf.PI));
         // A value of -1 marks the pulse as idle.
         if (t >= 1f) riftCounterPulse = -1f;
@@ -425,8 +425,8 @@ bool TreasurerScreenPoint(Vector3 world, out Vector2 local)
     if (!treasurerRevealLayer) treasurerRevealLayer = ScreenLayer("Treasurer catch", canvas.transform, false);
     treasurerRevealLayer.SetAsLastSibling();
     var screen = camera3d.WorldToScreenPoint(world);
-    screen.x = Mathf.Clamp(screen.x, TopCameraPitch, Screen.width - 90f);
-    screen.y = Mathf.Clamp(screen.y, TopCameraPitch, Screen.height - 120f);
+    screen.x = Mathf.Clamp(screen.x, 90f, Screen.width - 90f);
+    screen.y = Mathf.Clamp(screen.y, 90f, Screen.height - 120f);
     RectTransformUtility.ScreenPointToLocalPointInRectangle(treasurerRevealLayer, screen, null, out local);
     return true;
 }
@@ -454,7 +454,7 @@ void StartTreasurerFlash(Vector3 world, bool golden, bool big)
     flash.radius = side * 0.5f;
     flash.stroke = 0f;
     flash.raycastTarget = false;
-    flash.top = new Color(1f, 0.93f, 0.62f, LootFlightSeconds);
+    flash.top = new Color(1f, 0.93f, 0.62f, 0.85f);
     flash.bottom = new Color(1f, 0.72f, 0.2f, JackpotFlashSeconds);
     AddReveal(flash.rectTransform, at, TreasurerFlashSeconds, 0f, false, true);
 }

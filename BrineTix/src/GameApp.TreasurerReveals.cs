@@ -71,7 +71,7 @@ namespace BrineTix
             // Width is icon, 16 gap, measured text, then 18 padding. A 42 icon with 120 of text
             // gives 196.
             card.sizeDelta = new Vector2(icon + 16f + text.rectTransform.sizeDelta.x + 18f, pill);
-            AddReveal(card, at, SackRevealSeconds, WaveClockHeight, true, false);
+            AddReveal(card, at, SackRevealSeconds, 34f, true, false);
             if (!spectating && RiftCounterShown)
             {
                 // The extra is the multiplier minus one, so gain is base times multiplier. A base
@@ -243,7 +243,7 @@ namespace BrineTix
             portrait.raycastTarget = false;
             var text = MeasuredText(card,
                 RiftText.Get(golden ? "battle.treasurer.announce_golden" : "battle.treasurer.announce"),
-                BarHeight, 27f, 21, golden ? TreasurerGold : Cream);
+                62f, 27f, 21, golden ? TreasurerGold : Cream);
             text.name = "Treasurer plate text";
             // Плашка встаёт под цифру волны и не должна лезть за экран: длинный текст ужимается.
             var availableText = Mathf.Min(ui.rect.width * 0.42f, 560f) - 44f - 18f - 22f;
@@ -252,12 +252,12 @@ namespace BrineTix
                 // The font shrinks in proportion but never below HintFont. A 420-wide caption with
                 // 336 available gets floor(21·336/420) = 16. Width is then remeasured from
                 // preferredWidth, plus 2.
-                text.fontSize = Mathf.Max(HintFont,
+                text.fontSize = Mathf.Max(15,
                     Mathf.FloorToInt(21f * availableText / text.rectTransform.sizeDelta.x));
                 text.rectTransform.sizeDelta = new Vector2(
                     Mathf.Ceil(text.preferredWidth) + 2f, text.rectTransform.sizeDelta.y);
             }
-            card.sizeDelta = new Vector2(BarHeight + text.rectTransform.sizeDelta.x + 22f, 54f);
+            card.sizeDelta = new Vector2(62f + text.rectTransform.sizeDelta.x + 22f, 54f);
             return card;
         }
 

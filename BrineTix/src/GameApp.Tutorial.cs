@@ -155,7 +155,7 @@ namespace BrineTix
             // The plate takes no raycasts. Only its close button is meant to react.
             tutorialPlate.GetComponent<Image>().raycastTarget = false;
             var portraitFrame = HudBox("Tutorial portrait frame", tutorialPlate,
-                20f, 22f, PlayerRowHeight, PlayerRowHeight, WorldArt.Hex("071219"));
+                20f, 22f, 124f, 124f, WorldArt.Hex("071219"));
             portraitFrame.GetComponent<Image>().raycastTarget = false;
             var portrait = CardRect("Tutorial portrait", portraitFrame, 4f, 4f, 116f, 116f)
                 .gameObject.AddComponent<RawImage>();
@@ -165,7 +165,7 @@ namespace BrineTix
             if (bran != null)
                 portrait.texture = SkinPortrait(bran, "");
             var rim = CardRect("Tutorial portrait rim", portraitFrame, 0f, 0f,
-                PlayerRowHeight, PlayerRowHeight).gameObject.AddComponent<TutorialGlow>();
+                124f, 124f).gameObject.AddComponent<TutorialGlow>();
             rim.radius = 8f;
             rim.stroke = 2.5f;
             rim.glow = 7f;
@@ -174,11 +174,11 @@ namespace BrineTix
             // Guide name and progress count share the top row of the text column, right of the
             // portrait; the body sits below the rule.
             tutorialPlateName = HudText(tutorialPlate, RiftText.Get("tutorial.bran_title"),
-                166f, 16f, YouBadgeRight, RiftCoinSize,
+                166f, 16f, 300f, 26f,
                 17, Gold, TextAnchor.MiddleLeft);
             tutorialPlateName.font = TutorialSerif;
             tutorialPlateCount = HudText(tutorialPlate, "", 400f, 16f,
-                200f, RiftCoinSize, HintFont, Muted, TextAnchor.MiddleRight);
+                200f, 26f, 15, Muted, TextAnchor.MiddleRight);
             tutorialPlateCount.font = TutorialSerif;
             // The count may run past its 200-unit box instead of wrapping.
             tutorialPlateCount.horizontalOverflow = HorizontalWrapMode.Overflow;
@@ -191,7 +191,7 @@ namespace BrineTix
             tutorialPlateText.alignment = TextAnchor.UpperLeft;
             tutorialPlateText.lineSpacing = 1.05f;
             tutorialPlateFooter = HudText(tutorialPlate, "", 166f, 132f,
-                YouBadgeRight, RiftCoinSize, 16, Muted, TextAnchor.MiddleLeft);
+                300f, 26f, 16, Muted, TextAnchor.MiddleLeft);
             tutorialPlateFooter.font = TutorialSerif;
             tutorialPlateFooter.fontStyle = FontStyle.Italic;
             var close = BattleClose("Tutorial hint close", tutorialPlate, 608f,

@@ -415,7 +415,7 @@ namespace BrineTix
             // One model under the pedestal, a camera straight on it; nothing else
             // on the portrait layer. The scene is parked out of view until the shot is done.
             var pod = new GameObject("Portrait studio " + key);
-            pod.transform.position = new Vector3(100, RelicTipPadding, 0);
+            pod.transform.position = new Vector3(100, 20f, 0);
             var actor = pod.AddComponent<ActorView>();
             actor.Setup(HeroModel(d, skin), WorldArt.RaceColor(d.race), 1.8f, false);
             Decorate(actor, d);

@@ -213,7 +213,7 @@ namespace BrineTix
             // The radius eases from 0.25 out to 1.2.
             float dustR = 0.25f + 0.95f * (1f - (1f - dustU) * (1f - dustU));
             Color dustColor = Color.Lerp(new Color(0.85f, 0.62f, 0.36f), tint, 0.35f);
-            dust.Ring(centre + Vector3.up * 0.01f, dustR, HoldSeconds * (1f - dustU * 0.5f), 49, delegate(float t)
+            dust.Ring(centre + Vector3.up * 0.01f, dustR, 0.32f * (1f - dustU * 0.5f), 49, delegate(float t)
             {
                 return UltFx.A(dustColor, 0.75f * Mathf.Pow(1f - dustU, 1.5f)
                     * (0.75f + 0.25f * Mathf.Sin(t * 41f)));

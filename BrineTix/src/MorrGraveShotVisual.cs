@@ -115,8 +115,8 @@ namespace BrineTix
                 if (untilRelease <= FlashLead && muzzle && !plain)
                 {
                     float charge = 1f - Mathf.Clamp01(untilRelease / FlashLead);
-                    flash.Quad(0, muzzle.position, right * (BoltSeconds + 0.12f * charge),
-                        up * (BoltSeconds + 0.12f * charge), UltFx.A(tint, WaveSeconds + 0.5f * charge));
+                    flash.Quad(0, muzzle.position, right * (0.18f + 0.12f * charge),
+                        up * (0.18f + 0.12f * charge), UltFx.A(tint, 0.45f + 0.5f * charge));
                     flash.Quad(1, muzzle.position, right * 0.07f, up * 0.07f,
                         UltFx.A(Color.Lerp(tint, Color.white, 0.6f), 0.7f + 0.3f * charge));
                 }
@@ -127,7 +127,7 @@ namespace BrineTix
             {
                 // The after-flash fades out over 0.12 s.
                 float fade = age / 0.12f;
-                flash.Quad(0, muzzle.position, right * 0.32f, up * 0.32f, UltFx.A(tint, (1 - fade) * FogSeconds));
+                flash.Quad(0, muzzle.position, right * 0.32f, up * 0.32f, UltFx.A(tint, (1 - fade) * 0.9f));
                 flash.Hide(1);
             }
             else
@@ -168,7 +168,7 @@ namespace BrineTix
                 wave.Ring(target + 0.05f * Vector3.up, 0.15f + 1.15f * (1 - (1 - t) * (1 - t)),
                     0.28f * (1 - t * 0.5f), 65,
                     u => UltFx.A(Color.Lerp(tint, new Color(0.85f, 1, 0.95f), 0.35f),
-                        t >= 1 ? 0 : (1 - t) * FogSeconds));
+                        t >= 1 ? 0 : (1 - t) * 0.9f));
                 wave.Apply();
 
                 if (HasFog && map != null)
@@ -192,7 +192,7 @@ namespace BrineTix
                         // The half-width runs perpendicular to the road in the ground plane and
                         // widens from 0.5 to 0.6 as the fog ages.
                         var beam = new Vector3(-dir.y, 0, dir.x) * (0.5f + 0.1f * fogT);
-                        var p = WorldArt.V(center, FlashLead);
+                        var p = WorldArt.V(center, 0.2f);
                         // The sheet ramps in over the outer 20% at each end, so f = 0.1 gives 0.5.
                         float wall = Mathf.Clamp01(Mathf.Min(f, 1 - f) * 5);
                         var fogTint = tint * 1.35f;
@@ -230,7 +230,7 @@ namespace BrineTix
             trail.time = 0.34f; trail.minVertexDistance = 0.03f; trail.startWidth = 0.3f;
             trail.endWidth = 0.04f; trail.numCapVertices = 2;
             trail.alignment = LineAlignment.View; trail.textureMode = LineTextureMode.Stretch;
-            trail.startColor = UltFx.A(tint, FogSeconds); trail.endColor = UltFx.A(tint, 0);
+            trail.startColor = UltFx.A(tint, 0.9f); trail.endColor = UltFx.A(tint, 0);
             trail.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             trail.receiveShadows = false;
         }

@@ -28,7 +28,7 @@ public sealed class NoxReapVisual : MonoBehaviour
     public Vector3 ImpactPoint => impact;
     public ActorView Target => target;
     ActorView hero, target; Color tint; FxMesh fx, slash;
-    public float WispSize => doubled ? .2f : SlashSeconds;
+    public float WispSize => doubled ? .2f : 0.12f;
     /// <summary>
     /// Covers flight plus the puff (0.22 = PuffSeconds) or, when doubled, the slash sweep and fade
     /// (0.12 + 0.22 = 0.34). For example, a 0.2 s flight lasts 0.44 s, or 0.56 s when doubled.
@@ -116,7 +116,7 @@ public sealed class NoxReapVisual : MonoBehaviour
                 // The serial offsets the wobble phase, so wisps flying at the same time do not
                 // move in step.
                 var p = ShotDraw.Front(flath, 0.3f * t) + up * (0.025f * Mathf.Sin(t * 14 + Serial));
-                fx.Quad(QTail + k, p, right * size * (Lift + 0.6f * w), up * size * (Lift + 0.6f * w), UltFx.A(tint, 0.75f * w));
+                fx.Quad(QTail + k, p, right * size * (0.25f + 0.6f * w), up * size * (0.25f + 0.6f * w), UltFx.A(tint, 0.75f * w));
             }
             fx.Hide(QPuff); fx.Hide(QFlash);
         }
@@ -160,7 +160,7 @@ public sealed class NoxReapVisual : MonoBehaviour
                     float width = 0.075f * Mathf.Sin(Mathf.PI * k) + 0.006f;
                     var p = centre + dir * radius;
                     slash.Pair(i, p - dir * width, p + dir * width, lit
-                        ? UltFx.A(Color.Lerp(tint, Color.white, Lift + 0.45f * Mathf.Exp(-(g - k) * 8)), fade * (0.4f + 0.6f * k))
+                        ? UltFx.A(Color.Lerp(tint, Color.white, 0.25f + 0.45f * Mathf.Exp(-(g - k) * 8)), fade * (0.4f + 0.6f * k))
                         : Color.clear);
                 }
                 // When not doubled, the slash is never written and stays cleared from Clear.

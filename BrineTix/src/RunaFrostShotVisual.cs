@@ -272,8 +272,8 @@ namespace BrineTix
                     // from 0.14 to 0.36.
                     var flashT = (hitT - ArcSeconds) / EchoFlashSeconds;
                     if (flashT >= 0f && flashT < 1f)
-                        fx.Quad(QEcho + i, end, right * (0.14f + EchoFlashSeconds * flashT),
-                            up * (0.14f + EchoFlashSeconds * flashT), UltFx.A(ice, (1f - flashT) * 0.9f));
+                        fx.Quad(QEcho + i, end, right * (0.14f + 0.22f * flashT),
+                            up * (0.14f + 0.22f * flashT), UltFx.A(ice, (1f - flashT) * 0.9f));
                     else
                         fx.Hide(QEcho + i);
                 }

@@ -109,7 +109,7 @@ namespace BrineTix
             {
                 float flight = age / FlightSeconds; Vector3 nose = Vector3.Lerp(from, aim, flight);
                 Vector3 dir = (aim - from).normalized;
-                UltDraw.Segment(glow, 0, nose - dir * 0.55f, nose, 0.06f, UltFx.A(tint, LifeSeconds));  // the streak behind the arrow
+                UltDraw.Segment(glow, 0, nose - dir * 0.55f, nose, 0.06f, UltFx.A(tint, 0.8f));  // the streak behind the arrow
                 glow.Quad(1, nose, right * 0.13f, up * 0.13f, UltFx.A(Color.Lerp(tint, Color.white, 0.5f), 1f));
                 glow.Hide(2); glow.Hide(3);
             }
@@ -311,7 +311,7 @@ namespace BrineTix
                     float charge = Mathf.Clamp01(cast.ClipTime / Mathf.Max(0.01f, cast.releaseTime));
                     Vector3 tip = StaffTip();
                     flash.Quad(0, tip, right * (0.16f + 0.14f * charge), up * (0.16f + 0.14f * charge),
-                        UltFx.A(tint, SpreadSeconds + 0.5f * charge));
+                        UltFx.A(tint, 0.45f + 0.5f * charge));
                     flash.Quad(1, tip, right * 0.06f, up * 0.06f, UltFx.A(Color.Lerp(tint, Color.white, FadeSeconds), 0.7f + 0.3f * charge));
                 }
             }
@@ -360,7 +360,7 @@ namespace BrineTix
             }
             puffs.Phase(fog);
             puffs.Apply();
-            edge.Ring(point + Vector3.up * 0.05f, holding * 0.92f, holding * SpreadSeconds, EdgePairs,
+            edge.Ring(point + Vector3.up * 0.05f, holding * 0.92f, holding * 0.45f, EdgePairs,
                 u => UltFx.A(thick, 0.8f * alpha), 0f);  // the rolling edge
             edge.Phase(fog * 1.5f);
             edge.Apply();
@@ -420,7 +420,7 @@ namespace BrineTix
                 hammer.Quad(1, head, r * 0.32f, blade * 0.16f, UltFx.A(iron, alpha));   // shaft
                 hammer.Quad(2, head + blade * 0.05f, r * 0.27f, blade * 0.05f, UltFx.A(Color.Lerp(iron, Color.white, 0.55f), alpha * 0.9f));  // head
                 hammer.Quad(3, head + blade * 0.78f, r * 0.09f, blade * 0.05f, UltFx.A(iron, alpha));   // pommel
-                halo.Quad(0, head + blade * 0.25f, r * 0.75f, blade * 0.75f, UltFx.A(tint, alpha * FlashSeconds));
+                halo.Quad(0, head + blade * 0.25f, r * 0.75f, blade * 0.75f, UltFx.A(tint, alpha * 0.3f));
             }
             else
             {
@@ -436,19 +436,19 @@ namespace BrineTix
             {
                 // The flash runs from 0 to 1 over FlashSeconds after landing.
                 float q = Mathf.Clamp01(done / FlashSeconds);
-                sun.Quad(0, body + Vector3.up * 0.15f, right * (RingSeconds + 0.65f * q), up * (RingSeconds + 0.65f * q),
+                sun.Quad(0, body + Vector3.up * 0.15f, right * (0.45f + 0.65f * q), up * (0.45f + 0.65f * q),
                     UltFx.A(Color.Lerp(Color.white, tint, q * 0.7f), (1f - q) * (1f - q)));
                 sun.Quad(1, ground + Vector3.up * 0.03f, new Vector3(radius * 1.3f, 0f, 0f), new Vector3(0f, 0f, radius * 1.3f),
                     UltFx.A(tint, (1f - q) * 0.6f));   // the burst disc
                 for (int i = 0; i < Rays; i++)
                 {
-                    float a = i * Mathf.PI * 2f / Rays + FadeSeconds;
+                    float a = i * Mathf.PI * 2f / Rays + 0.2f;
                     Vector3 d = new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a));
                     // Odd rays are 0.12 longer, so the burst alternates long and short rays.
                     float length = (0.35f + 0.12f * (i % 2)) * UltDraw.EaseOut(q * 2f);
                     sun.Quad(2 + i, ground + Vector3.up * 0.04f + d * (radius * 0.35f + length),
                         d * length, new Vector3(-d.z, 0f, d.x) * 0.05f,
-                        UltFx.A(Color.Lerp(tint, Color.white, FlashSeconds), (1f - q) * 0.9f));
+                        UltFx.A(Color.Lerp(tint, Color.white, 0.3f), (1f - q) * 0.9f));
                 }
                 float w = Mathf.Clamp01(done / RingSeconds);
                 ring.Ring(ground + Vector3.up * 0.035f, Mathf.Lerp(0.12f, radius, UltDraw.EaseOut(w * 1.6f)),

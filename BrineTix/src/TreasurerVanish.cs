@@ -83,7 +83,7 @@ namespace BrineTix
                 // i % 3 puts the puffs at three heights: 0.6, 0.72 and 0.84 of the current rise.
                 var centre = ShotDraw.Front(at + new Vector3(Mathf.Cos(angle) * spread, rise * (0.6f + 0.12f * (i % 3)),
                     Mathf.Sin(angle) * spread), 0.1f);
-                smoke.Quad(i, centre, right * size, up * size * Seconds,
+                smoke.Quad(i, centre, right * size, up * size * 0.8f,
                     UltFx.A(Smoke, Mathf.Sin(k * Mathf.PI) * 0.85f));
             }
             smoke.Apply();

@@ -294,7 +294,7 @@ namespace BrineTix.UI
                     chestFx.glow = BurstSeconds + 0.08f * Mathf.Sin(chestClock * 2.6f);
                     chestFx.rays = 0.5f;
                     chestHint.style.opacity = CardSeconds + 0.45f * Mathf.Sin(chestClock * 3f);
-                    ApplyChestTransform(1f, 1f, Mathf.Sin(chestClock * ShardListScale) * 1.5f, shake);
+                    ApplyChestTransform(1f, 1f, Mathf.Sin(chestClock * 1.3f) * 1.5f, shake);
                     break;
 
                 case ChestPhase.Shake:
@@ -312,7 +312,7 @@ namespace BrineTix.UI
                     chestFx.glow = BurstSeconds + 0.5f * waiting;
                     chestFx.rays = 0.5f + 0.5f * waiting;
                     chestFx.rayLength = 420f + 120f * waiting;
-                    chestFx.spawnRate = 5f + PhoneFragmentsChrome * waiting;
+                    chestFx.spawnRate = 5f + 25f * waiting;
                     chestSprite.open = pulse == 0 ? 0f : Mathf.Abs(Mathf.Sin(phase * Mathf.PI * 5f)) * (pulse == 1 ? 0.025f : 0.05f);
                     ApplyChestTransform(1f + lunge + 0.04f * pulse, 1f + lunge + 0.04f * pulse, Mathf.Sin(phase * Mathf.PI * 6f) * wind, shake);
                     // The shake always runs at least 1.08 s, and beyond that it waits for the

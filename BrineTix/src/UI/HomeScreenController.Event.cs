@@ -397,7 +397,7 @@ namespace BrineTix.UI
         /// </summary>
         private static float EventTextWidth(TextElement label, string text) =>
             label.MeasureTextSize(text, 0f, VisualElement.MeasureMode.Undefined, 0f, VisualElement.MeasureMode.Undefined).x
-            * PhoneCollectionTabFont / label.resolvedStyle.fontSize;
+            * 22f / label.resolvedStyle.fontSize;
         private EventExchangeConfirm controlsPopup;
         // Asked before a big typed exchange amount gives way to the whole balance.
         private EventExchangeConfirm ControlsPopup => controlsPopup ??= new EventExchangeConfirm(this);
@@ -467,7 +467,7 @@ namespace BrineTix.UI
             }
             var title = Find<Label>("eventTitle");
             Find<Label>("eventEyebrow").text = RiftText.Get("menu.event.eyebrow");
-            FitEventHeading(title, EventTitle(), 440f, 36f, PhoneCollectionTabFont);
+            FitEventHeading(title, EventTitle(), 440f, 36f, 22f);
             Find<Button>("eventInfo").tooltip = RiftText.Get("menu.event.rules_title");
             Find<Button>("eventBack").tooltip = RiftText.Get("common.back");
             Find<Label>("eventBalance").text = Number(e.riftCoins);

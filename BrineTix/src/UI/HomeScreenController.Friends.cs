@@ -311,7 +311,7 @@ namespace BrineTix.UI
             // viewport 400, row 320–380, plate 100 tall gives y 368; 468 > 400, so y becomes 320 -
             // 100 + 12 = 232.
             if (y + height > bottom) y = Mathf.Max(top, body.layout.yMin - height + 12f);
-            plate.style.left = Mathf.Clamp(friendMenuX - PhoneHeroFilterGrowMost, 6f,
+            plate.style.left = Mathf.Clamp(friendMenuX - 28f, 6f,
                 Mathf.Max(6f, content.contentContainer.layout.width - width - 6f));
             plate.style.top = y;
             plate.style.visibility = Visibility.Visible;

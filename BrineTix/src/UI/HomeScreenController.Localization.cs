@@ -519,7 +519,7 @@ public sealed partial class HomeScreenController : MonoBehaviour {
         foreach (var ch in text)
             width += ch switch { '\u2060' or '\u200b' => 0f,   // zero-width marks take no room
                                  ' ' or '\u00a0' => .3f,
-                                 < (char)0x2e80 => CardSeconds,    // Latin, ~.55-.6 em
+                                 < (char)0x2e80 => 0.55f,    // Latin, ~.55-.6 em
                                  _ => 1f };                        // CJK is a full em wide
         return width;
     }

@@ -99,7 +99,7 @@ namespace BrineTix.UI
                 if (chatScroll.scrollOffset.y < bottom - 8f && !chatJumpEnd) return;
                 // Only opens a pin window; PhoneChatTick does the scrolling while the window
                 // lasts.
-                phoneChatPinUntil = Time.unscaledTime + BurstSeconds;
+                phoneChatPinUntil = Time.unscaledTime + 0.6f;
             });
 
             // Список подбора и переписка: скрытые полосы прокрутки; у списка подбора — подсказка прокрутки
@@ -122,7 +122,7 @@ namespace BrineTix.UI
             peerStatus.parent.Insert(peerStatus.parent.IndexOf(peerStatus), statusLine);
             statusLine.Add(peerDot);
             statusLine.Add(peerStatus);
-            peerName.RegisterCallback<GeometryChangedEvent>(_ => PhoneFitText(peerName, PhoneChipsCoverWidth, 16f));
+            peerName.RegisterCallback<GeometryChangedEvent>(_ => PhoneFitText(peerName, 26f, 16f));
 
             // Кнопка «Пригласить» — позолоченная плашка
             var peerParent = Find<Button>("chatPeerMore").parent;
@@ -317,7 +317,7 @@ namespace BrineTix.UI
             // Имя ужимается после обновления
             var peerName = Find<Label>("chatPeerName");
             // Deferred so the fit runs after the new name text has been laid out.
-            peerName.schedule.Execute(() => PhoneFitText(peerName, PhoneChipsCoverWidth, 16f));
+            peerName.schedule.Execute(() => PhoneFitText(peerName, 26f, 16f));
         }
 
         // Состояние кнопки смайликов и место наборника над строкой ввода
@@ -342,7 +342,7 @@ namespace BrineTix.UI
                 {
                     chatJumpEnd = true;
                     chatLastView = -1f;
-                    phoneChatPinUntil = Time.unscaledTime + BurstSeconds;
+                    phoneChatPinUntil = Time.unscaledTime + 0.6f;
                 }
             }
         }
@@ -424,7 +424,7 @@ namespace BrineTix.UI
                 image.AddToClassList("phone-chat-emote-image");
                 // Locked emotes are darkened with the same value on all three channels, keeping
                 // full alpha.
-                if (!owned) image.tintColor = new Color(CardGap, CardGap, CardGap, 1f);
+                if (!owned) image.tintColor = new Color(0.42f, 0.42f, 0.42f, 1f);
                 cell.Add(image);
                 if (!owned)
                 {

@@ -187,7 +187,7 @@ float contentWidth = 0f;
                     if (float.IsNaN(iconSpace)) return;
                     // Each chip counts at least 60 px plus the gap; chipEnds holds the running
                     // right edges.
-                    contentWidth += Mathf.Max(60f, Mathf.Ceil(labelWidth + iconSpace + PhoneCollectionTabFont)) + gap;
+                    contentWidth += Mathf.Max(60f, Mathf.Ceil(labelWidth + iconSpace + 22f)) + gap;
                     chipEnds.Add(contentWidth);
             }
             float coverWidth = -1f;

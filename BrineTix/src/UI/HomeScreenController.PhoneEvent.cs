@@ -186,7 +186,7 @@ namespace BrineTix.UI
             var eyebrow = phoneEventTileEyebrow;
             eyebrow.RegisterCallback<GeometryChangedEvent>(_ => PhoneEventFitTextLater(eyebrow, 16f, 13f));
             var title = phoneEventTileTitle;
-            title.RegisterCallback<GeometryChangedEvent>(_ => PhoneEventFitTextLater(title, PhoneCollectionTabFont, 15f));
+            title.RegisterCallback<GeometryChangedEvent>(_ => PhoneEventFitTextLater(title, 22f, 15f));
             var left = phoneEventTileLeft;
             left.RegisterCallback<GeometryChangedEvent>(_ => PhoneEventFitTextLater(left, 18f, 14f));
         }
@@ -208,7 +208,7 @@ namespace BrineTix.UI
             phoneEventTileTitle.text = RiftText.Get("menu.event.title");
             phoneEventTileCoins.text = Number(e.riftCoins);
             PhoneFitText(phoneEventTileEyebrow, 16f, 13f);
-            PhoneFitText(phoneEventTileTitle, PhoneCollectionTabFont, 15f);
+            PhoneFitText(phoneEventTileTitle, 22f, 15f);
         }
 
         void PhoneEventTileLeft(string text)

@@ -46,7 +46,7 @@ namespace BrineTix.UI
             buy.text = PhoneEventCaption(buy.text);
             var limit = Find<Label>("eventLimit");
             limit.EnableInClassList("phone-event-limit--empty", string.IsNullOrEmpty(limit.text));
-            PhoneEventRibbonWatch(Find<VisualElement>("eventDetailArt"), PhoneCollectionTabFont, 18);
+            PhoneEventRibbonWatch(Find<VisualElement>("eventDetailArt"), 22f, 18);
             PhoneShopFitLater(name, 27, 20);
             PhoneEventFitLater();
         }
@@ -369,14 +369,14 @@ namespace BrineTix.UI
             if (phoneEventScroll == null || !eventOpen) return;
             var title = Find<Label>("eventTitle"); var info = Find<Button>("eventInfo");
             if (title?.parent != null && info != null)
-                PhoneEventFitBeside(title, title.parent.contentRect.width - info.layout.width - info.resolvedStyle.marginLeft - info.resolvedStyle.marginRight, 32, PhoneCollectionTabFont);
+                PhoneEventFitBeside(title, title.parent.contentRect.width - info.layout.width - info.resolvedStyle.marginLeft - info.resolvedStyle.marginRight, 32, 22f);
             var buy = Find<Button>("eventBuy"); var buyText = Find<Label>("eventBuyText"); var coin = Find<VisualElement>("eventBuyCoin");
             if (buy != null && buyText != null && buy.resolvedStyle.display != DisplayStyle.None)
             {
                 var room = buy.contentRect.width;
                 // Leave out the coin's footprint while it is shown.
                 if (coin != null && coin.resolvedStyle.display != DisplayStyle.None) room -= coin.layout.width + coin.resolvedStyle.marginLeft + coin.resolvedStyle.marginRight;
-                PhoneEventFitBeside(buyText, room, PhoneFragmentsChrome, 18);
+                PhoneEventFitBeside(buyText, room, 25f, 18);
             }
             PhoneEventFitGrid();
             PhoneEventFitStage();

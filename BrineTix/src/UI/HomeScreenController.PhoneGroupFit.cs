@@ -81,7 +81,7 @@ namespace BrineTix.UI
         void PhoneGroupFitMode()
         {
             if (phoneGroupModeLine == null) return;
-            PhoneFitText(this.Find<Label>("groupModeTitle"), PhoneCollectionTabFont, 15f);
+            PhoneFitText(this.Find<Label>("groupModeTitle"), 22f, 15f);
             // the mode line keeps as many parts as fit, dropping them from the end
             var line = phoneGroupModeLine;
             var available = line.contentRect.width;

@@ -307,13 +307,13 @@ namespace BrineTix.UI
             rule.AddToClassList(className);
             // The left line fades from alpha 0 to 0.85 toward the diamond, and the right line
             // mirrors it back out.
-            var left = new RiftGradient { horizontal = true, startColor = new Color(0.84f, PhoneChestOpenScale, 0.33f, 0f), endColor = new Color(0.89f, 0.76f, 0.45f, 0.85f) };
+            var left = new RiftGradient { horizontal = true, startColor = new Color(0.84f, 0.67f, 0.33f, 0f), endColor = new Color(0.89f, 0.76f, 0.45f, 0.85f) };
             left.AddToClassList("phone-gold-line");
             rule.Add(left);
             var diamond = new VisualElement { pickingMode = PickingMode.Ignore };
             diamond.AddToClassList("phone-gold-diamond");
             rule.Add(diamond);
-            var right = new RiftGradient { horizontal = true, startColor = new Color(0.89f, 0.76f, 0.45f, 0.85f), endColor = new Color(0.84f, PhoneChestOpenScale, 0.33f, 0f) };
+            var right = new RiftGradient { horizontal = true, startColor = new Color(0.89f, 0.76f, 0.45f, 0.85f), endColor = new Color(0.84f, 0.67f, 0.33f, 0f) };
             right.AddToClassList("phone-gold-line");
             rule.Add(right);
             return rule;

@@ -39,7 +39,7 @@ namespace BrineTix.UI
                     break;
                 }
             }
-            float ideal = narrow ? 19f : PhoneCollectionTabFont;
+            float ideal = narrow ? 19f : 22f;
             const float floor = 15f;
             float current = name.resolvedStyle.fontSize;
             var margin = name.resolvedStyle;

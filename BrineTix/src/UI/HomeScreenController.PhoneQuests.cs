@@ -349,7 +349,7 @@ namespace BrineTix.UI
             }
             QuestNormView norm = s.norm;
             // The ladder holds at most PhoneCjkLongestJa diamonds.
-            int total = Mathf.Clamp(norm.total, 1, PhoneCjkLongestJa);
+            int total = Mathf.Clamp(norm.total, 1, 12);
             int completed = Mathf.Clamp(norm.completed, 0, total);
             PhoneQuestsDiamondCount(total);
             for (int i = 0; i < total; i++)

@@ -318,17 +318,17 @@ namespace BrineTix.UI
             // 10 px.
             if (float.IsNaN(width) || width < 10 || float.IsNaN(size) || size < 1) return;
             // Returns early when the width and text match the last fit.
-            if (PhoneFitKept(label, width, label.text, PhoneFragmentsChrome, 18)) return;
+            if (PhoneFitKept(label, width, label.text, 25f, 18)) return;
             var natural = label.MeasureTextSize(label.text, 0, VisualElement.MeasureMode.Undefined, 0, VisualElement.MeasureMode.Undefined).x;
             if (float.IsNaN(natural) || natural < 1) return;
             // Scales the width measured at the current size to PhoneFragmentsChrome. For example,
             // with a natural width of 150 at size 20 and PhoneFragmentsChrome at 24, measured is
             // 180.
-            var measured = natural * PhoneFragmentsChrome / size;
+            var measured = natural * 25f / size;
             // The font is shrunk in half-point steps, never below 18. For example, with measured
             // 180 and width 160, floor(24 × 157 / 180 × 2) / 2 gives 20.5.
-            var next = measured <= width - 2 ? PhoneFragmentsChrome : Mathf.Max(18, Mathf.Floor(PhoneFragmentsChrome * (width - 3) / measured * 2f) / 2f);
-            PhoneFitKeep(label, width, label.text, PhoneFragmentsChrome, 18);
+            var next = measured <= width - 2 ? 25f : Mathf.Max(18, Mathf.Floor(25f * (width - 3) / measured * 2f) / 2f);
+            PhoneFitKeep(label, width, label.text, 25f, 18);
             // Writing only changes above 0.25 keeps the style write from triggering another
             // geometry event with no real change.
             if (Mathf.Abs(next - size) > 0.25f) label.style.fontSize = next;

@@ -141,8 +141,8 @@ namespace BrineTix.UI
             if (light > 1.001f)
                 Fill(p, w, h, tl, Vertical(h, new[] { 0f, 1f }, new[]
                 {
-                    new Color(1f, 0.93f, Edge, (light - 1f) * 0.7f),
-                    new Color(1f, 0.93f, Edge, (light - 1f) * 0.7f),
+                    new Color(1f, 0.93f, 0.75f, (light - 1f) * 0.7f),
+                    new Color(1f, 0.93f, 0.75f, (light - 1f) * 0.7f),
                 }));
             else if (light < 0.999f)
                 Fill(p, w, h, tl, Vertical(h, new[] { 0f, 1f }, new[]
