@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Runtime.InteropServices; using BrineTix.Localization; using UnityEngine; using UnityEngine.SceneManagement; using UEImage = UnityEngine.UI.Image; using UEButton = UnityEngine.UI.Button; using UEText = UnityEngine.UI.Text; using UEScrollbar = UnityEngine.UI.Scrollbar;
-using Vector2 = UnityEngine.Vector2; using System.Diagnostics; using Object = UnityEngine.Object;using UICanvas=UnityEngine.UI.CanvasScaler;using UICount=UnityEngine.UI.Text;using UIScroller=UnityEngine.UI.ScrollRect;using UIScrollbar=UnityEngine.UI.Graphic;using UIScrollbarMask=UnityEngine.UI.Mask;using UISlider=UnityEngine.UI.Slider;using UISliderLevel=UnityEngine.UI.Mask;using UISelectable=UnityEngine.UI.Dropdown;using UISelectOption=UnityEngine.UI.Dropdown.OptionData;using UISelectTarget=UnityEngine.UI.Dropdown.DropdownEvent;using UIFieldLines=UnityEngine.UI.InputField;using UIInputLine=UnityEngine.UI.InputField.LineType;
+using Vector2 = UnityEngine.Vector2; using System.Diagnostics; using Object = UnityEngine.Object;
 namespace BrineTix{public sealed partial class GameApp:MonoBehaviour{
 enum DamageArrow {Up,Down,Both,Left,Right}
 public enum HeroBuffLayoutVariant {A,B}

@@ -1,5 +1,5 @@
 // Stand-in for Unity's UGUI package (com.unity.ugui), UnityEngine.UI: the selectable controls (Selectable,
-// Button, Scrollbar, InputField, and the Slider and Dropdown types) with Unity's state tints and events.
+// Button, Scrollbar, InputField) with Unity's state tints and events.
 using System;
 using UnityEngine.EventSystems;
 using UnityEngine.Events;
@@ -269,19 +269,5 @@ namespace UnityEngine.UI
                 return false;
             });
         }
-    }
-
-    public partial class Slider : Selectable { }
-
-    public partial class Dropdown : Selectable
-    {
-        [Serializable]
-        public class OptionData
-        {
-            public string text { get; set; }
-            public Sprite image { get; set; }
-        }
-
-        [Serializable] public class DropdownEvent : UnityEvent<int> { }
     }
 }
