@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using BrineTix.Core;
-using Localized = BrineTix.Localization.LocalizedUGUIFont;
+using LocalizedUGUIFont = BrineTix.Localization.LocalizedUGUIFont;
 using RiftFontRole = BrineTix.Localization.RiftFontRole;
 using RiftText = BrineTix.Localization.RiftText;
 
@@ -112,7 +112,7 @@ namespace BrineTix
             // and descenders are not clipped.
             var text = ResultText(parent, title, left, centerY - (size + 36) * 0.5f,
                 right - left, size + 36, size, Color.white, true, TextAnchor.MiddleCenter);
-            Localized.SetRole(text, RiftFontRole.Heading);
+            LocalizedUGUIFont.SetRole(text, RiftFontRole.Heading);
             FitLine(text, right - left, size, 13);
             text.gameObject.AddComponent<ResultGoldText>();
             var shadow = text.gameObject.AddComponent<Shadow>();
@@ -271,7 +271,7 @@ namespace BrineTix
                 true, TextAnchor.MiddleCenter);
             name.name = "Augment name";
             name.raycastTarget = false;
-            Localized.SetRole(name, RiftFontRole.Heading);
+            LocalizedUGUIFont.SetRole(name, RiftFontRole.Heading);
             FitLine(name, width - 24f, size, 13);
             if (!bright) return;
             name.gameObject.AddComponent<ResultGoldText>();
@@ -668,7 +668,7 @@ namespace BrineTix
                 var plate = ResultText(caption.transform, BattleHeroName(hero),
                     4f, Px(193f) - 18f, cardW - 8f, 36f, 20,
                     Color.white, true, TextAnchor.MiddleCenter);
-                Localized.SetRole(plate, RiftFontRole.Heading);
+                LocalizedUGUIFont.SetRole(plate, RiftFontRole.Heading);
                 FitLine(plate, cardW - 8f, 20, 12);
                 plate.gameObject.AddComponent<ResultGoldText>();
                 ResultText(caption.transform, string.Join(" ",

@@ -17,8 +17,8 @@ namespace BrineTix
         void BuildBackpackItems()
         {
             var entries = BackpackEntries();
-            var itemsGrid = BackpackList("Backpack items", 429, 329, Math.Max(HintFont, entries.Count),
-                166, backpackItemScroll, x => backpackItemScroll = x, RiftText.Get("battle.backpack.items", ViewedPlayer.ItemCount, HintFont),
+            var itemsGrid = BackpackList("Backpack items", 429, 329, Math.Max(Items.Capacity, entries.Count),
+                166, backpackItemScroll, x => backpackItemScroll = x, RiftText.Get("battle.backpack.items", ViewedPlayer.ItemCount, Items.Capacity),
                 IsSpectating ? RiftText.Get("battle.backpack.spectating") : state.phase == "prep" ? RiftText.Get("battle.backpack.drag_hint") : RiftText.Get("battle.backpack.orders_hint"));
             for (int i = 0; i < entries.Count; i++)
             {

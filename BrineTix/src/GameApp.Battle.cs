@@ -261,7 +261,7 @@ namespace BrineTix
                 124f * scale, 124f * scale);
             var bagCount = HudText(bag.transform,
                 RiftText.Get("battle.backpack.counter", player.ItemCount,
-                    HintFont),
+                    Items.Capacity),
                 8f, 138f * scale, bookWidth - 16f,
                 48f * scale, 28, Cream, TextAnchor.MiddleCenter);
             bagCount.font = Serif;

@@ -110,12 +110,12 @@ public sealed class NoxReapVisual : MonoBehaviour
                 // until its point has left the start, so the last one shows from 0.525.
                 var t = e - (k + 1) * 0.075f;
                 if (t <= 0) { fx.Hide(QTail + k); continue; }
-                var flath = Path(t, to);
+                var tailFlat = Path(t, to);
                 // Tail weight falls from 7/8 to 1/8, shrinking and fading the far end.
                 var w = 1 - (k + 1) / (float)(Tail + 1);
                 // The serial offsets the wobble phase, so wisps flying at the same time do not
                 // move in step.
-                var p = ShotDraw.Front(flath, 0.3f * t) + up * (0.025f * Mathf.Sin(t * 14 + Serial));
+                var p = ShotDraw.Front(tailFlat, 0.3f * t) + up * (0.025f * Mathf.Sin(t * 14 + Serial));
                 fx.Quad(QTail + k, p, right * size * (0.25f + 0.6f * w), up * size * (0.25f + 0.6f * w), UltFx.A(tint, 0.75f * w));
             }
             fx.Hide(QPuff); fx.Hide(QFlash);
@@ -140,7 +140,7 @@ public sealed class NoxReapVisual : MonoBehaviour
             else { fx.Hide(QPuff); fx.Hide(QFlash); }
             if (doubled)
             {
-                var g = (float)UltDraw.EaseOut(since / SlashSeconds);
+                var g = UltDraw.EaseOut(since / SlashSeconds);
                 // Holds at 1 for SlashSeconds, then drops to 0 over SlashFade. It is gone 0.34 s
                 // after impact, which matches LifeSeconds.
                 var fade = 1 - Mathf.Clamp01((since - SlashSeconds) / SlashFade);

@@ -111,8 +111,7 @@ namespace BrineTix.Core
         public static float Damage(Player p, Hero h)
         {
             if (h.bench) return 0;
-            float sum = Sum(p, "battleCry");
-            return sum;
+            return Sum(p, "battleCry");
         }
 
         public static float Rate(Player p, Hero h) => h.bench ? 0 : Sum(p, "quickHands");
@@ -161,7 +160,7 @@ namespace BrineTix.Core
         /// <summary>
         /// Only lowercase ASCII letters, digits and underscore are accepted.
         /// </summary>
-        static bool Id(string s) => !string.IsNullOrEmpty(s) && s.All(c => c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '_');
+        static bool ValidId(string s) => !string.IsNullOrEmpty(s) && s.All(c => c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '_');
 
         public static void Validate(BalanceDocument d)
         {
@@ -182,7 +181,7 @@ namespace BrineTix.Core
             for (int i = 0; i < d.augments.Length; i++)
             {
                 var a = d.augments[i]; var path = $"augments[{i}]";
-                Require(a != null && Id(a.id), path + ".id");
+                Require(a != null && ValidId(a.id), path + ".id");
                 Require(!string.IsNullOrWhiteSpace(a.name) && !string.IsNullOrWhiteSpace(a.description), path + ".name/description");
                 Require(Kinds.Contains(a.kind), path + ".kind");
                 Require(a.tier >= 0 && a.tier < r.cards.Length, path + ".tier");

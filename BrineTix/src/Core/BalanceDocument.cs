@@ -199,7 +199,7 @@ namespace BrineTix.Core
 
         private static void Require(bool ok, string path) { if (!ok) throw new ArgumentException("Каталог баланса: некорректное поле " + path); }
         private static bool Finite(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
-        private static bool Id(string s) { return !string.IsNullOrEmpty(s) && s.All(c => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_'); }
+        private static bool ValidId(string s) { return !string.IsNullOrEmpty(s) && s.All(c => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_'); }
         private static void Floats(float[] a, int length, float min, string path, float max = 100000f) { Require(a != null && a.Length == length && a.All(f => Finite(f) && f >= min && f <= max), path); }
         public static void Validate(BalanceDocument d)
         {
@@ -226,7 +226,7 @@ namespace BrineTix.Core
             for (int i = 0; i < d.races.Length; i++)
             {
                 var r = d.races[i]; string p = "races[" + i + "]";
-                Require(r != null && Id(r.id), p + ".id"); if (i < 4) Require(r.id == legacy[i], p + ".id (исходные расы остаются на своих местах)"); Require(!string.IsNullOrWhiteSpace(r.name) && !string.IsNullOrWhiteSpace(r.bonusDescription), p + ".name/bonusDescription");
+                Require(r != null && ValidId(r.id), p + ".id"); if (i < 4) Require(r.id == legacy[i], p + ".id (исходные расы остаются на своих местах)"); Require(!string.IsNullOrWhiteSpace(r.name) && !string.IsNullOrWhiteSpace(r.bonusDescription), p + ".name/bonusDescription");
                 Require(r.color != null && r.color.Length == 6 && r.color.All(Uri.IsHexDigit), p + ".color (6 hex-символов)");
                 Require(new[] { "attackSpeed", "damage", "lowHealthDamage", "doubleAttack", "none" }.Contains(r.bonusType), p + ".bonusType");
                 Require(Finite(r.lowHealthThreshold) && r.lowHealthThreshold >= 0 && r.lowHealthThreshold <= 1, p + ".lowHealthThreshold (0–1)");
@@ -240,7 +240,7 @@ namespace BrineTix.Core
             Require(d.heroes != null && d.heroes.Length > 0, "heroes");
             foreach (var h in d.heroes)
             {
-                Require(h != null && Id(h.id), "heroes.id");
+                Require(h != null && ValidId(h.id), "heroes.id");
                 string p = "heroes." + h.id;
                 Require(d.races.Any(r => r.id == h.raceId), p + ".raceId"); Require(h.rarity >= 0 && h.rarity <= 3, p + ".rarity (0–3)");
                 Require(Finite(h.damage) && h.damage > 0 && h.damage <= 100000, p + ".damage"); Require(h.stars != null, p + ".stars");

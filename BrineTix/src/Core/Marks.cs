@@ -298,7 +298,7 @@ namespace BrineTix.Core
             for (int i = 0; i < classes.Length; i++)
             {
                 var c = classes[i]; string p = "classes[" + i + "]";
-                Require(c != null && Id(c.id), p + ".id");
+                Require(c != null && ValidId(c.id), p + ".id");
                 Require(!string.IsNullOrWhiteSpace(c.name) && !string.IsNullOrWhiteSpace(c.bonusDescription), p + ".name/bonusDescription");
                 Require(c.color != null && c.color.Length == 6 && c.color.All(Uri.IsHexDigit), p + ".color (6 hex-символов)");
                 Require(ClassTypes.Contains(c.bonusType), p + ".bonusType");
@@ -313,7 +313,7 @@ namespace BrineTix.Core
             for (int i = 0; i < pairs.Length; i++)
             {
                 var x = pairs[i]; string p = "pairs[" + i + "]";
-                Require(x != null && Id(x.id), p + ".id");
+                Require(x != null && ValidId(x.id), p + ".id");
                 Require(!string.IsNullOrWhiteSpace(x.name) && !string.IsNullOrWhiteSpace(x.bonusDescription), p + ".name/bonusDescription");
                 Require(PairTypes.Contains(x.bonusType), p + ".bonusType");
                 Require(x.heroes != null && x.heroes.Length >= 2 && x.heroes.Distinct().Count() == x.heroes.Length &&
@@ -330,7 +330,7 @@ namespace BrineTix.Core
 
         static bool Finite(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
 
-        static bool Id(string s)
+        static bool ValidId(string s)
         {
             // Only lowercase ASCII letters, digits and underscore; null and empty fail.
             return !string.IsNullOrEmpty(s) && s.All(c => (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '_');

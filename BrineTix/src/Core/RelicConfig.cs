@@ -101,7 +101,7 @@ namespace BrineTix.Core
             // Stops at the first bad field. The message names the index and the field.
             if (!ok) throw new ArgumentException("Каталог баланса: некорректное поле " + path);
         }
-        static bool Id(string s) => !string.IsNullOrEmpty(s) && s.All(c => c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '_');
+        static bool ValidId(string s) => !string.IsNullOrEmpty(s) && s.All(c => c >= 'a' && c <= 'z' || c >= '0' && c <= '9' || c == '_');
         public static void Validate(BalanceDocument d)
         {
             // A null array throws. An empty array passes, and Relics.Enabled is then false.
@@ -112,7 +112,7 @@ namespace BrineTix.Core
                 var here = "relics[" + i + "]";
                 // Only lowercase ASCII letters, digits and '_' are accepted. The id "none" is
                 // rejected.
-                Require(r != null && Id(r.id) && r.id != "none", here + ".id");
+                Require(r != null && ValidId(r.id) && r.id != "none", here + ".id");
                 Require(!string.IsNullOrWhiteSpace(r.name) && !string.IsNullOrWhiteSpace(r.description), here + ".name/description");
                 Require(r.startGold >= -1 && r.startGold <= 1000, here + ".startGold (-1…1000)");
                 Require(r.crystalHp == -1 || r.crystalHp >= 1 && r.crystalHp <= 1000, here + ".crystalHp (-1 или 1…1000)");

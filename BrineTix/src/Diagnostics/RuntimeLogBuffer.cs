@@ -101,7 +101,7 @@ namespace BrineTix.Diagnostics
             lock (gate)
             {
                 for (int i = 0; i < count; i++)
-                    copy.Add(lines[(next - 1 - i + LineLimit) % Capacity]);
+                    copy.Add(lines[(next - 1 - i + Capacity) % Capacity]);
             }
             int used = 0; int keep = 0;
             // Walks newest to oldest, counting one extra byte per newline. With a 100-byte budget

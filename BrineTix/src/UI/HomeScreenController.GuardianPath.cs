@@ -217,8 +217,8 @@ namespace BrineTix.UI
             int total = cells.Length; 
             // total counts level cells only, not the star cell. The scroller value is offset by
             // one before LaneRange gets it.
-            lane.horizontalScroller.valueChanged += value => LaneRange.setup(scrollThumb, scrollRangeText, 1 + value, total, state.level);
-            lane.RegisterCallback<GeometryChangedEvent>(_ => LaneRange.setup(scrollThumb, scrollRangeText, 1 + lane.horizontalScroller.value, total, state.level));
+            lane.horizontalScroller.valueChanged += value => LaneRange.Refresh(scrollThumb, scrollRangeText, 1 + value, total, state.level);
+            lane.RegisterCallback<GeometryChangedEvent>(_ => LaneRange.Refresh(scrollThumb, scrollRangeText, 1 + lane.horizontalScroller.value, total, state.level));
             int current = state.level;
             // Centring the current level must not be a one-shot: the viewport and content
             // widths land a frame or two after the first build, so the lane centres again
@@ -371,7 +371,7 @@ namespace BrineTix.UI
         static class LaneRange
         {
             const float Lead = 28f, Pitch = 220f - 28f;
-            public static void setup(VisualElement thumb, Label caption, float position, int total, int current)
+            public static void Refresh(VisualElement thumb, Label caption, float position, int total, int current)
             {
                 if (total <= 0 || float.IsNaN(position)) return;
                 int first = Mathf.Clamp(1 + Mathf.FloorToInt(Mathf.Max(0f, position - 1f - Lead) / Pitch), 1, total);

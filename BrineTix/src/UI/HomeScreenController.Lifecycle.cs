@@ -3,7 +3,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Core = BrineTix.Core;
-using Rg = BrineTix.Localization.RiftText;
+using RiftText = BrineTix.Localization.RiftText;
 using BrineTix.UI;
 
 namespace BrineTix.UI
@@ -159,16 +159,16 @@ namespace BrineTix.UI
             BindLocalization();
             Find<Label>("homeVersion").text = LoginScreenController.BuildVersionText;
             Click("navHome", ShowHomePage);
-            Click("profileButton", () => OnlineFeature(Rg.Get("profile.title"), ShowProfile));
+            Click("profileButton", () => OnlineFeature(RiftText.Get("profile.title"), ShowProfile));
             Click("settingsButton", () => ShowSettings(null));
-            Click("coinsShop", () => OnlineFeature(Rg.Get("home.nav.exchange"), ShowExchange));
-            Click("crystalsShop", () => OnlineFeature(Rg.Get("shop.title"), null));
-            Click("navCodex", () => OnlineFeature(Rg.Get("home.nav.codex"), () => codex?.Invoke()));
+            Click("coinsShop", () => OnlineFeature(RiftText.Get("home.nav.exchange"), ShowExchange));
+            Click("crystalsShop", () => OnlineFeature(RiftText.Get("shop.title"), null));
+            Click("navCodex", () => OnlineFeature(RiftText.Get("home.nav.codex"), () => codex?.Invoke()));
             Click("eventButton", EventCardClicked);
             Click("dailyCard", DailyCardClicked);
-            Click("mailButton", () => OnlineFeature(Rg.Get("chat.title"), ShowChat));
+            Click("mailButton", () => OnlineFeature(RiftText.Get("chat.title"), ShowChat));
             Click("notificationsButton", () =>
-                OnlineFeature(Rg.Get("home.nav.notifications")));
+                OnlineFeature(RiftText.Get("home.nav.notifications")));
             BindMenuDetails();
             BindProfile();
             BindSeasons();
@@ -200,7 +200,7 @@ namespace BrineTix.UI
             Click("linkEmail", () => { if (account.Ready) email?.Invoke(true); });
             Click("switchAccount", () => email?.Invoke(false));
             Click("logout", () => ShowDialog("logoutPanel",
-                Rg.Get("home.logout.title"), Rg.Get("home.logout.subtitle")));
+                RiftText.Get("home.logout.title"), RiftText.Get("home.logout.subtitle")));
             Click("cancelLogout", ShowAccount);
             Click("confirmLogout", () => account.Logout(() => loggedOut?.Invoke()));
             Click("applyServer", ApplyServer);
@@ -247,7 +247,7 @@ namespace BrineTix.UI
                 var mapIndex = index;
                 var element = template.Instantiate();
                 element.Q<Label>("mapName").text = MapName(index);
-                element.Q<Label>("mapDescription").text = Rg.Get("home.training.map.number", index + 1);
+                element.Q<Label>("mapDescription").text = RiftText.Get("home.training.map.number", index + 1);
                 element.Q<Button>("chooseMap").clicked += () =>
                 {
                     // A locked map shows the arena info for that map instead of starting training.
@@ -367,21 +367,21 @@ namespace BrineTix.UI
             if (mode != "ranked" && mode != "casual" && !ArenaOpen(arenaIndex)) { ShowArenaInfo(); return; }
             if (mode == "training") { CloseDialog(); train?.Invoke(arenaIndex, withAI, (Core.BotDifficulty)difficulty, trainingFormat); return; }
             if (mode == "private") { ShowPrivateRoom(); return; }
-            if (mode == "ranked") { OnlineFeature(Rg.Get("profile.statistics.ranked"), () =>
+            if (mode == "ranked") { OnlineFeature(RiftText.Get("profile.statistics.ranked"), () =>
                 {
-                    if (!account.CanRanked) { ShowError(Rg.Get("menu.home.sc984c49a45")); return; }
+                    if (!account.CanRanked) { ShowError(RiftText.Get("menu.home.sc984c49a45")); return; }
                     // The cancelling flag is reset so the new search can be cancelled. The start
                     // time drives the search timer.
                     queueCancelling = false; queueStartedAt = Time.unscaledTime;
                     queueMatch?.Invoke(format); RefreshGroup();
                 }); return; }
-            if (mode == "casual") { OnlineFeature(Rg.Get("term.casual"), () =>
+            if (mode == "casual") { OnlineFeature(RiftText.Get("term.casual"), () =>
                 {
-                    if (!account.CanCasual) { ShowError(Rg.Get("menu.home.s491f763719")); return; }
+                    if (!account.CanCasual) { ShowError(RiftText.Get("menu.home.s491f763719")); return; }
                     queueCancelling = false; queueStartedAt = Time.unscaledTime;
                     QueueCasual?.Invoke(format); RefreshGroup();
                 }); return; }
-            OnlineFeature(Rg.Get("menu.home.s65ca0ff1ef"), null);
+            OnlineFeature(RiftText.Get("menu.home.s65ca0ff1ef"), null);
         }
 
         public void SoloQueued(int waited)
@@ -420,19 +420,19 @@ namespace BrineTix.UI
             {
                 if (duelTimeout <= 0)
                 {
-                    return Rg.Get("menu.queue.duel_human");
+                    return RiftText.Get("menu.queue.duel_human");
                 }
 
                 if (duelTimeout % 60 != 0)
                 {
-                    return Rg.Get("menu.queue.duel_seconds", duelTimeout);
+                    return RiftText.Get("menu.queue.duel_seconds", duelTimeout);
                 }
 
-                return Rg.Get("menu.queue.duel_minutes", duelTimeout / 60);
+                return RiftText.Get("menu.queue.duel_minutes", duelTimeout / 60);
             }
             if (need >= players)
             {
-                return Rg.Get("menu.queue.all_humans", players);
+                return RiftText.Get("menu.queue.all_humans", players);
             }
 
             if (need <= 1)
@@ -440,13 +440,13 @@ namespace BrineTix.UI
                 // A wait of zero, or one that is not whole minutes, is shown in seconds.
                 if (wait <= 0 || wait % 60 != 0)
                 {
-                    return Rg.Get("menu.queue.fill_seconds", wait);
+                    return RiftText.Get("menu.queue.fill_seconds", wait);
                 }
 
-                return Rg.Get("menu.queue.fill_minutes", wait / 60);
+                return RiftText.Get("menu.queue.fill_minutes", wait / 60);
             }
 
-            return Rg.Get("menu.queue.bots", wait, need, players - 1);
+            return RiftText.Get("menu.queue.bots", wait, need, players - 1);
         }
 
         void DismissDialog()
@@ -461,14 +461,14 @@ namespace BrineTix.UI
             // Offline, every online feature shows a reconnect prompt instead of running.
             if (!account.Ready)
             {
-                ShowMessage(Rg.Get("home.feature.connection"), title, Rg.Get("menu.home.s8fe42fcf86"),
-                    () => { account.Reconnect(); CloseDialog(); }, Rg.Get("home.feature.reconnect"));
+                ShowMessage(RiftText.Get("home.feature.connection"), title, RiftText.Get("menu.home.s8fe42fcf86"),
+                    () => { account.Reconnect(); CloseDialog(); }, RiftText.Get("home.feature.reconnect"));
                 return;
             }
             // With no action, the feature shows a placeholder message.
             if (available != null) { available(); return; }
-            ShowMessage(title, Rg.Get("menu.home.s18ee78ce8d"),
-                Rg.Get("menu.home.s6e4a170bf3"));
+            ShowMessage(title, RiftText.Get("menu.home.s18ee78ce8d"),
+                RiftText.Get("menu.home.s6e4a170bf3"));
         }
 
         public void ShowMessage(string title, string subtitle, string text, Action action = null, string button = null, bool cancel = false)
@@ -479,7 +479,7 @@ namespace BrineTix.UI
             Find<Label>("messageText").text = text; Find<Label>("messageText").EnableInClassList("is-hidden", text == "");
             // With no action, OK just closes the dialog.
             messageAction = action ?? CloseDialog;
-            var ok = Find<Button>("messageAction"); ok.text = button ?? Rg.Get("common.ok"); var no = Find<Button>("messageCancel");
+            var ok = Find<Button>("messageAction"); ok.text = button ?? RiftText.Get("common.ok"); var no = Find<Button>("messageCancel");
             no.EnableInClassList("is-hidden", !cancel);
             ok.EnableInClassList("rg-button--primary", !cancel); ok.EnableInClassList("rg-button--standard", cancel);
             Find<VisualElement>("messageButtons").EnableInClassList("dialog-button-row", cancel); ok.EnableInClassList("half-button", cancel);
@@ -539,7 +539,7 @@ namespace BrineTix.UI
             // Server switching is available only in development builds.
             if (!AccountClient.Development) return;
             if (!account.SetEndpoint(Find<RiftInput>("serverAddress").value))
-            { Find<Label>("accountError").text = Rg.Get("menu.home.sa48cffee50"); return; }
+            { Find<Label>("accountError").text = RiftText.Get("menu.home.sa48cffee50"); return; }
             Content.ContentLocation.FollowServer(account.Endpoint);
             // Without a nickname there is no session to reconnect, so the logout flow runs
             // instead.
@@ -548,14 +548,14 @@ namespace BrineTix.UI
         }
 
         public void ShowError(string text) { GameAudio.Play("ui_error", 1f); ShowNotice(text); }
-        static string Err(string text) { GameAudio.Play("ui_error", 1f); return Rg.Error(text); }
+        static string Err(string text) { GameAudio.Play("ui_error", 1f); return RiftText.Error(text); }
         public void ShowNotice(string text)
         {
             if (root == null) return;
             // A notice ends a pending connection attempt and redraws the account state.
             if (connecting) { connecting = false; RefreshAccount(); }
             var notice = Find<Label>("homeNotice");
-            notice.text = Rg.Error(text);
+            notice.text = RiftText.Error(text);
             notice.RemoveFromClassList("is-hidden");
             // The notice hides after 4 s of unscaled time, so a changed time scale does not affect
             // it.
@@ -566,7 +566,7 @@ namespace BrineTix.UI
         {
             if (account == null || root == null) return;
             // Nothing ticks while the language is switching.
-            if (Rg.Switching) return;
+            if (RiftText.Switching) return;
             RunPendingTexts();
             // MenuBack is called only for its effect. The result is ignored here.
             if (EscapeKey.Down && MenuBack()) { }

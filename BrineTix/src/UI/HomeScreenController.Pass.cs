@@ -66,8 +66,8 @@ namespace BrineTix.UI {
         TickPassTimer(true);
         var aw = s.access.Select(a => PassRewardName(a.type, a.id, a.amount, a.coins)).ToList();
         var plusRows = new[] { RiftText.Get("menu.battlepass.s6ce0427d5b") }.Concat(aw.Select(a => RiftText.Get("menu.battlepass.sa45ea2302e", a)))
-            .Concat(new[] { RiftText.Get("menu.battlepass.s4719742336") }).Concat(ave(s.plus)).ToList();
-        var premiumRows = new[] { RiftText.Get("menu.battlepass.sbd1f39a61d") }.Concat(ave(s.premium)).ToList();
+            .Concat(new[] { RiftText.Get("menu.battlepass.s4719742336") }).Concat(AccessPerks(s.plus)).ToList();
+        var premiumRows = new[] { RiftText.Get("menu.battlepass.sbd1f39a61d") }.Concat(AccessPerks(s.premium)).ToList();
         // The phone perk lists replace the desktop rows only when they are non-null.
         plusRows = PhonePassPerks(s, false) ?? plusRows;
         premiumRows = PhonePassPerks(s, true) ?? premiumRows;
@@ -203,7 +203,7 @@ namespace BrineTix.UI {
         } else track.scrollOffset = keep;
     }
     // A paid track's own perks: its bonus levels and its XP bonus, each only when it has one.
-    static IEnumerable<string> ave(BattlePassAccess access) {
+    static IEnumerable<string> AccessPerks(BattlePassAccess access) {
         if (access == null) yield break;
         if (access.bonusLevels > 0) yield return RiftText.Get("menu.battlepass.bonus_levels", access.bonusLevels);
         if (access.xpBonusPercent > 0) yield return RiftText.Get("menu.battlepass.xp_bonus_short", access.xpBonusPercent);

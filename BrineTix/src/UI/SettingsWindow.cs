@@ -451,7 +451,7 @@ namespace BrineTix.UI
             // example, five moves within 300 ms give a single apply, 500 ms after the last move.
             if (resolutionApply == null)
                 resolutionApply = schedule.Execute(ApplyPendingResolution);
-            resolutionApply.ExecuteLater((long)(ResolutionDelayMs));
+            resolutionApply.ExecuteLater(ResolutionDelayMs);
         }
 
         /// <summary>Applies the size the reader stopped on. Also called directly by tests.</summary>
@@ -677,7 +677,7 @@ namespace BrineTix.UI
                 Refresh();
             }
 
-            void Refresh2()
+            void RefreshCounter()
             {
                 // Counts UTF-16 characters, the same unit as maxLength, e.g. "1999 / 2000".
                 counter.text = text.value.Length + " / " + 2000;
@@ -686,12 +686,12 @@ namespace BrineTix.UI
             // The draft is restored without raising the change callback, so opening the page never
             // clears a status line.
             text.SetValueWithoutNotify(feedbackDraft);
-            Refresh2();
+            RefreshCounter();
             text.RegisterValueChangedCallback(evt =>
             {
                 // A null value is stored as an empty draft, never as null.
                 feedbackDraft = evt.newValue ?? "";
-                Refresh2();
+                RefreshCounter();
                 // A new edit clears a stale result line.
                 if (statusKey == "settings.feedback.sent" || statusKey == "settings.feedback.error_invalid")
                     SetStatus("", false);
@@ -708,7 +708,7 @@ namespace BrineTix.UI
                         // The draft is cleared only on Sent; every other outcome keeps the text.
                         feedbackDraft = "";
                         text.SetValueWithoutNotify("");
-                        Refresh2();
+                        RefreshCounter();
                         SetStatus("settings.feedback.sent", false);
                         GameAudio.Play("ui_notify", 1f);
                         break;
