@@ -127,7 +127,7 @@ namespace BrineTix
         public ArenaDetailTrimEntry[] detailTrims;
         [Tooltip("Palette ids (MapPropType.id) whose blocked cells keep plain slabs instead of the rubble bed (arena 2: the environment's market fountain stands on the plaza slabs).")]
         public string[] kitSlabsUnderProps;
-        [Tooltip("No grass-and-pebble foot dressing at painted piles (arena 2: the street piles stand straight on the paving, as approved at stage 3).")]
+        [Tooltip("No grass-and-pebble foot dressing at painted piles (arena 2: the street piles stand straight on the paving).")]
         public bool kitNoPileFoot;
         [Tooltip("No kerb stones along the road and its ramps (arena 2, owner 16.11.2026): the cobbles meet the slabs across a seam; a dark skirt closes the step.")]
         public bool kitNoKerb;

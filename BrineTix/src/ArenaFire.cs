@@ -10,7 +10,7 @@ namespace BrineTix
     {
         [Tooltip("Настройки огня (Bastion/Arena 1 fire.asset). Правки видны сразу в Play.")]
         public ArenaFireSettings settings;
-        [Tooltip("Настроение на волне босса (ArenaBossMood, арена 2 — этап 7): живое пламя ярче на эту долю и выше на её половину, пока босс жив («Высокое»/«Ультра»). 0 — не реагирует (арены 1 и 3)."), Range(0f, 1f)]
+        [Tooltip("Настроение на волне босса (ArenaBossMood, арена 2): живое пламя ярче на эту долю и выше на её половину, пока босс жив («Высокое»/«Ультра»). 0 — не реагирует (арены 1 и 3)."), Range(0f, 1f)]
         public float bossFlare;
 
         /// <summary>

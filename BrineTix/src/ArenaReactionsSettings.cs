@@ -97,7 +97,7 @@ namespace BrineTix
         /// The defaults leave the pulse as on the High level with no decor pulsing, so assets that
         /// never touch this block look the same.
         /// </summary>
-        [Header("Нарисованный разлом и уровни (арена 2, этап 7 — 22.11.2026; значения по умолчанию ничего не меняют)")]
+        [Header("Нарисованный разлом и уровни (арена 2; значения по умолчанию ничего не меняют)")]
         [Tooltip("Доля силы удара ниже «Высокого» (на уровнях от Pulse Minimum Level до «Среднего»): 1 — как на «Высоком», 0,5 — облегчённо.")]
         [Range(0f, 1f)] public float mediumPulse = 1f;
         [Tooltip("Нарисованный декор доски (ArenaBoardStyle.paintedDecor, id), чьё свечение по маске (_GlowStrength) пульсирует в ударе: на арене 2 — кристаллы пролома «landmark_breach». Пусто — нет.")]

@@ -33,7 +33,7 @@ namespace BrineTix
         [Range(0f, 4f)] public float gustPush = 0.04f;
         [Tooltip("Время сглаживания сноса, с (порыв без рывков).")]
         [Range(0f, 5f)] public float driftSmoothing = 1.5f;
-        [Tooltip("На волне босса (ArenaBossMood, этап 7 — 22.11.2026) дыма больше на эту долю («Высокое»+; клуб живёт ≈ 30 с, так что столб густеет постепенно).")]
+        [Tooltip("На волне босса (ArenaBossMood) дыма больше на эту долю («Высокое»+; клуб живёт ≈ 30 с, так что столб густеет постепенно).")]
         [Range(0f, 1f)] public float bossRate = 0.35f;
 
         /// <summary>

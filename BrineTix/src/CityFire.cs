@@ -42,7 +42,7 @@ public sealed class CityFire : MonoBehaviour {
   public float emberWind = 0.35f;
 
   // Boss mood: inactive unless ArenaBossMood is raised.
-  [Header("Этап 7 (22.11.2026): настроение на волне босса и тлеющий пепел")]
+  [Header("Настроение на волне босса и тлеющий пепел")]
   [Tooltip("На волне босса (ArenaBossMood) пламя ярче на эту долю и выше на её половину («Высокое»+; 10 с туда и обратно)."),
    Range(0f, 1f)]
   public float bossFlare = 0.25f;

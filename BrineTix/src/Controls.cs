@@ -40,7 +40,7 @@ public static class Controls {
       case HotkeyAction.SpeedDown:     return KeyCode.Minus;
       // Hero actions follow Player1 in the enum: Player1 maps to "1", and Player1 + 2
       // maps to "3".
-      default:                         return (KeyCode)(KeyCode.Alpha1 + ((int)action - (int)HotkeyAction.Player1));
+      default:                         return KeyCode.Alpha1 + ((int)action - (int)HotkeyAction.Player1);
     }
   }
 

@@ -119,7 +119,7 @@ public sealed class GarrBoltVisual : MonoBehaviour
             var fade = 1 - Mathf.Clamp01((age - RingSeconds) / RingFade);
             // The ring expands from 0.12 to the full radius over RingSeconds, then fades out over
             // RingFade.
-            var r = Mathf.Lerp(0.12f, radius, (float)UltDraw.EaseOut(g));
+            var r = Mathf.Lerp(0.12f, radius, UltDraw.EaseOut(g));
             // Exposes the ring radius currently drawn.
             RingShown = r;
             if (fade > 0) ring.Ring(centre, r, 0.07f * (1 + 0.5f * fade), RingPairs,

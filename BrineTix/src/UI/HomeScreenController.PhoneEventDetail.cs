@@ -196,7 +196,7 @@ namespace BrineTix.UI
 
         private float PhoneEventKeyboardTop()
         {
-            var pixel = (float?)root.panel?.visualTree.layout.height ?? float.NaN;
+            var pixel = root.panel?.visualTree.layout.height ?? float.NaN;
             if (float.IsNaN(pixel) || pixel <= 0 || Screen.height <= 0) return -1;
             // ReviewKeyboard is a fraction of Screen.height and takes precedence over the real
             // keyboard area.

@@ -72,7 +72,7 @@ namespace BrineTix.UI {
                 var tavern = CardArt.Resolve(hero?.tavernArtwork);
                 var portrait = CardArt.Resolve(hero?.portrait);
                 primary = IsSkinArt(tavern) ? tavern : null;
-                chosen = primary ?? (IsSkinArt(portrait) ? (UnityEngine.Object)portrait : null);
+                chosen = primary ?? (IsSkinArt(portrait) ? portrait : null);
             } else {
                 var skin = BalanceAssetLibrary.FindSkin(entry.id);
                 // The art is requested when it is not available yet, and this pass falls back to
@@ -81,7 +81,7 @@ namespace BrineTix.UI {
                 var authored = CardArt.Resolve(skin?.card);
                 var portrait = CardArt.Resolve(skin?.portrait);
                 primary = IsSkinArt(authored) ? authored : null;
-                chosen = primary ?? (IsSkinArt(portrait) ? (UnityEngine.Object)portrait : null);
+                chosen = primary ?? (IsSkinArt(portrait) ? portrait : null);
             }
             var sprite = chosen as Sprite;
             // The skinPortrait callback is used only when neither Sprite nor Texture2D art was
