@@ -131,17 +131,6 @@ namespace BrineTix
         }
 
         /// <summary>
-        /// Returns the first of bench slots 0 to 4 with no hero in it, or -1 when all five are
-        /// taken.
-        /// </summary>
-        int EnumerableFreeBench()
-        {
-            for (int slot = 0; slot < 5; slot++)
-                if (!Me.heroes.Exists(h => h.bench && h.slot == slot)) return slot;
-            return -1;
-        }
-
-        /// <summary>
         /// Falls back to TutorialSerif when no localized heading font is loaded.
         /// </summary>
         UnityEngine.Font Serif => BrineTix.Localization.LocalizedUGUIFont.CurrentHeadingFont ? BrineTix.Localization.LocalizedUGUIFont.CurrentHeadingFont : TutorialSerif;

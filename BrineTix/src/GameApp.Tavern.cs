@@ -355,7 +355,7 @@ namespace BrineTix
             // then bench with slot -1 when both are full.
             int freeField = prep ? FreeFieldUI() : -1;
             if (freeField >= 0) { targetBench = false; targetSlot = freeField; return; }
-            int freeBench = EnumerableFreeBench();
+            int freeBench = FreeBenchUI();
             if (freeBench >= 0) { targetBench = true; targetSlot = freeBench; return; }
             targetBench = true; targetSlot = -1;
         }

@@ -85,7 +85,7 @@ namespace BrineTix
         public void Attack(Vector3 destination, float interval, bool projectile = true)
         {
             // Visual-only clips cannot consume a second move in the frame where the shared attack hook fires. Later callers in
-            // the same frame and later frames retarget nothing while the bow clip owns the hands.
+            // the same frame retarget nothing while the bow clip owns the hands.
             if (StartedThisFrame || Duration <= 0f)
                 return;
             ResetAim();
