@@ -23,6 +23,20 @@ namespace BrineTix.Tests
             Assert.Contains(": 2 / 3\"", screens[1]);
         }
 
+        /// <summary>Skin cards show the skin's picture, only chests carry a period, and the phone layout gives each card its
+        /// phone form (the short name and the rarity tag).</summary>
+        [Fact]
+        public void ShopCardsShowTheirPictureNameAndPhoneForm()
+        {
+            using var server = new ServerProcess();
+            using var game = new GameProcess().PointAt(server.Url);
+            var screens = Play(game, FirstStart("Looker") + "; click navShop; wait 2; click shopTab_skin; wait 1; screen; click shopTab_emotion; wait 1; screen");
+            var phone = GameProcess.Screens(game.Play(Resume + "; click navShop; wait 2; click shopTab_chests; wait 2; screen", "-phone-layout"));
+            Assert.DoesNotContain("#shopItemImage", screens[0]);
+            Assert.Contains("#shopCardName \"Garr · Rage\"\n", screens[1]);
+            Assert.Matches("#shopCardName \"Common chest\"\\s+Label \"COMMON\"", phone[0]);
+        }
+
         [Fact]
         public void ChestOpensWithItsLoot()
         {

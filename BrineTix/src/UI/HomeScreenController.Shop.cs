@@ -383,8 +383,8 @@ namespace BrineTix.UI
                 var view = template.CloneTree();
                 view.Query<VisualElement>(className: "shop-card-top").First().AddToClassList("non-interactable");
                 view.Q<VisualElement>("shopCardArt").AddToClassList("non-interactable");
-                // "forever" offers get no period suffix.
-                view.Q<Label>("shopCardName").text = ShopName(offer) + (offer.period == "forever" ? "" : " · " + PeriodPhrase(offer).ToUpperInvariant());
+                // Offers without a period get no period suffix.
+                view.Q<Label>("shopCardName").text = ShopName(offer) + (string.IsNullOrEmpty(offer.period) ? "" : " · " + PeriodPhrase(offer).ToUpperInvariant());
                 var type = ShopTypeName(offer);
                 // Only chests show the count in the meta line; other items show it in the caption.
                 // For example, a chest with count 3 and price 1200 reads "<type> ×3 • 1,200" in an
@@ -402,7 +402,7 @@ namespace BrineTix.UI
                 // when the catalogue knows the skin, and everything else gets a plain image.
                 if (offer.icon == "coins")
                     art.Add(new VisualElement { name = "shopCoinIcon", pickingMode = PickingMode.Ignore });
-                else if (offer.kind == "skin" && SkinCatalog.Find(offer.id) is { } skin)
+                else if (offer.category == "skin" && SkinCatalog.Find(offer.id) is { } skin)
                     art.Add(new SkinPreview(skin) { pickingMode = PickingMode.Ignore });
                 else
                 {
@@ -424,6 +424,7 @@ namespace BrineTix.UI
                 }
                 else caption.text = ShopName(offer).ToUpperInvariant();
                 card.Add(caption);
+                PhoneShopCard(card, offer, featured);
                 return card;
             }
             if (featured)
