@@ -120,12 +120,14 @@ namespace BrineTix.Tests
             var good = File.ReadAllBytes(notes);
             File.WriteAllText(notes, "What changed in 1.0.X");
 
-            var broken = pc.Play(server.Url, Home("Broken") + "; wait 2; click pcUpdateInstall; wait 12; screen");
+            var broken = pc.Play(server.Url, Home("Broken") + "; wait 2; click pcUpdateInstall; wait 12; screen; key Escape; wait 0.5; screen");
 
             Assert.Contains("[PcUpdate] failed: downloaded files are damaged (1)", broken);
             Assert.Contains("#pcUpdateText \"The update could not be finished.\"", broken);
             Assert.Contains("#pcUpdateInstall \"Retry\"", broken);
             Assert.DoesNotContain("the updater installs", broken);
+            // Esc closes the offer, not opening the settings under it.
+            Assert.DoesNotContain("#settingsWindow", broken);
             Assert.False(File.Exists(Path.Combine(pc.Install, "patch-notes.txt")));
 
             // The right piece, and an updater that fails in the middle of the swap: it puts the old build back and

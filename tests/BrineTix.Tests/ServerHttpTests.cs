@@ -177,8 +177,11 @@ namespace BrineTix.Tests
             File.WriteAllText(Path.Combine(update, "notes.json"), "{\"publishedAt\":\"2026-12-01T00:00:00Z\",\"notes\":[{\"locale\":\"en\",\"text\":\"Guilds start with 600 gold.\"}]}");
             using var server = new ServerProcess("--balance", Path.Combine(update, "balance.json"), "--balance-notes", Path.Combine(update, "notes.json"));
             using var game = new GameProcess().PointAt(server.Url);
-            var shown = Play(game, FirstStart("Reader") + "; screen; click patchNotesClose")[0];
-            Assert.Contains("Label #patchNotesText \"Guilds start with 600 gold.\"", shown);
+            var shown = Play(game, FirstStart("Reader") + "; screen; key Escape; wait 0.5; screen");
+            Assert.Contains("Label #patchNotesText \"Guilds start with 600 gold.\"", shown[0]);
+            // Esc closes the notes alone: the settings stay shut.
+            Assert.DoesNotContain("#patchNotes", shown[1]);
+            Assert.DoesNotContain("#settingsWindow", shown[1]);
             Assert.Contains("[Balance] applied", game.Log);
             Assert.DoesNotContain("#patchNotes", Play(game, Resume + "; screen")[0]);
             Directory.Delete(update, true);

@@ -40,6 +40,8 @@ namespace BrineTix.UI
             // The update gate is not dismissed with back.
             if (updateScreen != null || MatchFoundOpen) return true;
             if (playUpdateOffer != null) { playUpdateOffer.Close(); return true; }
+            if (pcUpdateOffer != null) { pcUpdateOffer.Close(); return true; }
+            if (patchNotes != null) { patchNotes.Close(); return true; }
             if (RiftPrivacyViewer.Current != null) { RiftPrivacyViewer.Current.Close(); return true; }
             if (settingsWindow != null && settingsWindow.IsOpen)
             {
