@@ -922,13 +922,7 @@ namespace BrineTix.UI
             hdConfirm.AddToClassList("settings-dialog-confirm");
             buttons.Add(hdConfirm);
 
-            hdCancel.clicked += () =>
-            {
-                // Closing the dialog stops the transfer with it — a download the reader
-                // walked away from must not spend their connection in the background.
-                if (hdStage == HdStage.Downloading) HdPack.Cancel();
-                CloseHdDialog();
-            };
+            hdCancel.clicked += CancelHdDialog;
             hdConfirm.clicked += () =>
             {
                 // The stage moves to Downloading before the first update, so the bar shows at
@@ -959,6 +953,14 @@ namespace BrineTix.UI
                 hdTicker = hdShade.schedule.Execute(UpdateHdDialog).Every(200);
             hdTicker.Resume();
             hdConfirm.Focus();
+        }
+
+        void CancelHdDialog()
+        {
+            // Closing the dialog stops the transfer with it — a download the reader
+            // walked away from must not spend their connection in the background.
+            if (hdStage == HdStage.Downloading) HdPack.Cancel();
+            CloseHdDialog();
         }
 
         /// <summary>Hides the dialog.</summary>
@@ -1578,6 +1580,7 @@ namespace BrineTix.UI
             // Esc always steps back one level; the dialogs outrank the window itself.
             if (DisplayConfirmOpen || DisplaySettings.Confirming) { RevertDisplay(); return; }
             if (QuitConfirmOpen) { CloseQuitConfirm(); return; }
+            if (HdDialogOpen) { CancelHdDialog(); return; }
             Close();
         }
 
@@ -1585,11 +1588,12 @@ namespace BrineTix.UI
         {
             if (!IsOpen) return;
             // Everything is undone in this order: the rebind in progress, an unconfirmed display
-            // change, then the quit question. Closed is raised only after IsOpen is false and the
-            // window is hidden.
+            // change, then the quit question and the HD dialog. Closed is raised only after IsOpen
+            // is false and the window is hidden.
             StopKeyCapture();
             CloseDisplayConfirm();
             if (QuitConfirmOpen) quitShade.AddToClassList("is-hidden");
+            if (HdDialogOpen) CancelHdDialog();
             IsOpen = false;
             AddToClassList("is-hidden");
             Closed?.Invoke();
