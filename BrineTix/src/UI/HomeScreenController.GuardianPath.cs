@@ -219,7 +219,7 @@ namespace BrineTix.UI
             // one before LaneRange gets it.
             lane.horizontalScroller.valueChanged += value => LaneRange.Refresh(scrollThumb, scrollRangeText, 1 + value, total, state.level);
             lane.RegisterCallback<GeometryChangedEvent>(_ => LaneRange.Refresh(scrollThumb, scrollRangeText, 1 + lane.horizontalScroller.value, total, state.level));
-            int current = state.level;
+            int current = state.level - 1;   // levels start at 1: level L is child L - 1
             // Centring the current level must not be a one-shot: the viewport and content
             // widths land a frame or two after the first build, so the lane centres again
             // on every content size change.
