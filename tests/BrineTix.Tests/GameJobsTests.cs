@@ -124,7 +124,7 @@ namespace BrineTix.Tests
 
             Assert.Contains("text \"Guild level 1\"", screens[4]);
             Assert.Contains("text \"Guild level 2\"", screens[5]);
-            Assert.Contains("button Player you \"Guild 2\"", screens[5]);
+            Assert.Contains("button Player you \"Level 2\"", screens[5]);
 
             Assert.Contains("text \"Choose an augment\"", screens[6]);
             Assert.Contains("button Top augments \"0\"", screens[6]);
