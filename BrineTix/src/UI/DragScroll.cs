@@ -160,8 +160,8 @@ namespace BrineTix.UI
             float actual = scroll.scrollOffset.x;
             if (mode == Mode.Idle || float.IsNaN(written) || Mathf.Abs(actual - written) > 0.5f)
             {
-                // Adds the open band back, so the overscroll on screen is kept.
-                x = actual + overscroll;
+                // Set keeps the open band as clamped - x, so taking it off keeps the overscroll on screen.
+                x = actual - overscroll;
                 written = actual;
             }
         }
