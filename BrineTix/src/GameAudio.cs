@@ -86,10 +86,15 @@ namespace BrineTix
         /// <summary>Кнопка звучания на самом экране настройки: пользователь сразу слышит выбранный уровень.</summary>
         public static void Preview(Group group)
         {
+            // Mix picks the group of ui_toggle from InMatch, so the Interface and Battle sliders
+            // set it for this one play and are heard at their own level.
+            bool inMatch = InMatch;
+            if (group == Group.Interface || group == Group.Battle) InMatch = group == Group.Battle;
             // Falls back to ui_toggle when the catalog has no ult_bran; the music groups get no
             // sound here.
             if (group == Group.Characters) Play(Has("ult_bran") ? "ult_bran" : "ui_toggle");
             else if (group != Group.MenuMusic && group != Group.BattleMusic) Play("ui_toggle");
+            InMatch = inMatch;
         }
         public static bool Has(string id)
         {
