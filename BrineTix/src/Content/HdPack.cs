@@ -176,10 +176,9 @@ namespace BrineTix.Content
             var job = Job;
             if (job != null)
             {
-                // Cancel is followed by Pause for a job that is still unfinished.
+                // Only Process reads the cancel flag, so a job paused by Cancel is resumed to end it.
                 job.Cancel();
-                if (!job.Finished)
-                    ContentDownloader.Instance.Pause(job);
+                ContentDownloader.Instance.Resume(job);
             }
             // Textures are unloaded before their bundles are deleted.
             HdTextures.Unload();
