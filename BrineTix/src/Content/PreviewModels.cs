@@ -97,9 +97,9 @@ namespace BrineTix.Content
             var job = ContentPacks.PreviewJob(address);
             if (job == null)
             {
-                // With no handle and no job, an installed pack only waits for its load to start.
-                // Otherwise it is reported as failed.
-                return ContentPacks.PreviewInstalled(address) ? PreviewState.Loading : PreviewState.Failed;
+                // With no handle and no job, an installed pack only waits for its load to start,
+                // unless its one retry is spent. Otherwise it is reported as failed.
+                return ContentPacks.PreviewInstalled(address) && !retried.Contains(address) ? PreviewState.Loading : PreviewState.Failed;
             }
             progress = job.Progress;
             if (job.State == ContentJobState.Failed) return PreviewState.Failed;
