@@ -672,7 +672,7 @@ namespace BrineTix.Content
                 // A download of the picture is already queued.
                 if (ContentDownloader.Instance.Find(JobId(name)) != null) return;
                 ContentDownloader.Instance
-                    .Enqueue(JobId(name), bundles, true, true, false, true)
+                    .Enqueue(JobId(name), bundles, true, ContentPacks.MobileAllowed, false, true)
                     .Changed += finished =>
                     {
                         // Calling Request again after the download finds the bundles present and
