@@ -140,6 +140,27 @@ namespace BrineTix.Tests
             Assert.False(File.Exists(Path.Combine(pc.Install, "patch-notes.txt")));
         }
 
+        /// <summary>A file of the new build whose content an installed file held when the hash cache was written is copied
+        /// from it; a copy that proves damaged (the file changed since, size and time kept) is downloaded instead.</summary>
+        [Fact]
+        public void PcUpdateDownloadsADamagedLocalCopy()
+        {
+            using var pc = new PcBuilds();
+            using var server = new ServerProcess("--content", pc.Content);
+            var old = Path.Combine(pc.Install, "old-notes.txt");
+            File.WriteAllText(old, "What changed in 1.0.X");
+            Directory.CreateDirectory(Path.Combine(pc.Install, ".slamkeep-update"));
+            File.WriteAllText(Path.Combine(pc.Install, ".slamkeep-update", "hashes.json"), JsonUtility.ToJson(new PcHashCache { files = new[] {
+                new PcHashEntry { path = "old-notes.txt", size = new FileInfo(old).Length, ticks = File.GetLastWriteTimeUtc(old).Ticks, sha256 = pc.Sha("patch-notes.txt") } } }));
+
+            var log = pc.Play(server.Url, Home("Copier") + "; wait 2; click pcUpdateInstall; wait 30");
+
+            Assert.Contains("local copies 1,", log);
+            Assert.Contains("[PcUpdate] damaged download patch-notes.txt", log);
+            Assert.Contains("[PcUpdate] last update 1.0.0 -> 1.0.1: installed", log);
+            Assert.Equal("What changed in 1.0.1", File.ReadAllText(Path.Combine(pc.Install, "patch-notes.txt")));
+        }
+
         /// <summary>An install folder of the built game, version 1.0.0, laid out as the Windows player's (Slamkeep.exe,
         /// Slamkeep.Updater.exe and slamkeep-build.json in the root, here launcher scripts), and a copy of the served
         /// content with build 1.0.1 published: latest.json, its manifest and a piece for each of its files.</summary>

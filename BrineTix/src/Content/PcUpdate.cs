@@ -623,6 +623,9 @@ namespace BrineTix.Content
                     // A built file that fails this check gets all its pieces downloaded next
                     // round, not only the missing chunks.
                     if (diff.Assembled.ContainsKey(sha)) PcUpdatePlan.DownloadAllPieces(diff, sha);
+                    // A local copy that fails it is downloaded next round: its installed source no
+                    // longer holds that content.
+                    if (diff.LocalSources.Remove(sha)) diff.DownloadBytes += diff.Downloads[sha] = manifest.files.First(file => file.sha256 == sha).size;
                     Debug.LogWarning("[PcUpdate] damaged download " + (names.TryGetValue(sha, out var path) ? path : sha) + ": fetched again");
                 }
                 // Three rounds at most, as for building.
