@@ -52,8 +52,9 @@ namespace BrineTix {
                 }
                 rect.GetWorldCorners(corners);
                 // GetWorldCorners gives bottom-left first and top-right third, which span the
-                // rectangle.
-                noticeObstacles.Add(Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y));
+                // rectangle; both are turned into the notice layer's space, where the pills sit.
+                Vector3 min = noticeLayer.InverseTransformPoint(corners[0]), max = noticeLayer.InverseTransformPoint(corners[2]);
+                noticeObstacles.Add(Rect.MinMaxRect(min.x, min.y, max.x, max.y));
             }
             Add(hudGuidePill);
             // The tutorial plate counts as an obstacle only while the tutorial root is shown.
