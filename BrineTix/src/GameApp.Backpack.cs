@@ -232,12 +232,13 @@ namespace BrineTix
             // items.
             var heroes = ViewedPlayer.heroes.OrderBy(h => h.bench).ThenBy(h => h.slot).ToArray();
             // Eleven slots = the player's whole team (battle + bench), in its
-            // own scroll.
-            var (scroll, content) = BackpackList("Backpack heroes", 83f, 333f, 11, 184f,
+            // own scroll; a larger team (the seventh seat) gets a slot for each hero.
+            var slots = Math.Max(11, heroes.Length);
+            var (scroll, content) = BackpackList("Backpack heroes", 83f, 333f, slots, 184f,
                 backpackHeroScroll, value => backpackHeroScroll = value,
                 RiftText.Get("battle.backpack.heroes", heroes.Length),
                 RiftText.Get("battle.backpack.hero_hint"));
-            for (var slot = 0; slot < 11; slot++)
+            for (var slot = 0; slot < slots; slot++)
             {
                 if (slot >= heroes.Length)
                 {
