@@ -27,7 +27,7 @@ namespace BrineTix
                 if (es.kind == AbilityKind.Slow && es.expires > state.time
                     && (best == null || es.power > best.power)) best = es;
             if (best == null) return UltFx.Ice;
-            var hero = p.heroes.Find(q => q.uid == best.slot);
+            var hero = p.heroes.Find(q => q.uid == best.source);
             if (hero == null) return UltFx.Ice;
             // best.slot also selects the sheen for runa and whether vespa tints at all.
             bool active = best.slot == 2;
