@@ -250,9 +250,9 @@ namespace BrineTix
                     var shot = RunaFrostShotVisual.Begin(actor, target, WorldArt.V(fx.to, .45f), echoActors, UltimateColor(p, hero, UltFx.Moon));
                     var serial = shot.Serial;
                     // Marks stay held only while the shot still carries the serial captured at
-                    // start. Once its Serial changes, the holds lapse.
-                    HoldMarks(new[] { fx.target }, () => shot != null && shot.Serial == serial);
-                    HoldMarks(echoes, () => shot != null && shot.Serial == serial);
+                    // start and has not landed. Once it lands or its Serial changes, the holds lapse.
+                    HoldMarks(new[] { fx.target }, () => shot == null || shot.Serial != serial || shot.Impacted);
+                    HoldMarks(echoes, () => shot == null || shot.Serial != serial || shot.Impacted);
                     return true;
                 }
                 case "vespa":
@@ -272,7 +272,7 @@ namespace BrineTix
                     actors.TryGetValue(fx.target, out var target);
                     var arrow = TaireFrostArrowVisual.Begin(actor, target, WorldArt.V(fx.to, .7f), UltimateColor(p, hero, UltFx.Ice));
                     var serial = arrow.Serial;
-                    HoldMarks(new[] { fx.target }, () => arrow != null && arrow.Serial == serial);
+                    HoldMarks(new[] { fx.target }, () => arrow == null || arrow.Serial != serial || arrow.Impacted);
                     return true;
                 }
                 case "aldren":
@@ -280,7 +280,7 @@ namespace BrineTix
                     actors.TryGetValue(fx.target, out var target);
                     var seal = AldrenSealVisual.Begin(actor, target, WorldArt.V(fx.to, .15f), UltimateColor(p, hero, UltFx.Sun));
                     var serial = seal.Serial;
-                    HoldMarks(new[] { fx.target }, () => seal != null && seal.Serial == serial);
+                    HoldMarks(new[] { fx.target }, () => seal == null || seal.Serial != serial || seal.Impacted);
                     return true;
                 }
                 case "elion":
@@ -294,7 +294,7 @@ namespace BrineTix
                     actors.TryGetValue(fx.target, out var target);
                     var reap = NoxReapVisual.Begin(actor, target, WorldArt.V(fx.to, .45f), ExecuteDoubled(p, hero, fx), UltimateColor(p, hero, UltFx.Soul));
                     var serial = reap.Serial;
-                    HoldMarks(new[] { fx.target }, () => reap != null && reap.Serial == serial);
+                    HoldMarks(new[] { fx.target }, () => reap == null || reap.Serial != serial || reap.Impacted);
                     return true;
                 }
                 case "gar":

@@ -75,17 +75,17 @@ namespace BrineTix
                 case "taire":
                     var fan = TaireFanVisual.Begin(actor, WorldArt.V(fx.to, 0.7f), range,
                         UltimateColor(p, hero, UltFx.Ice));
-                    HoldMarks(FreshlySlowed(p, hero), () => fan);
+                    HoldMarks(FreshlySlowed(p, hero), () => fan.Impacted);
                     break;
                 case "runa":
                     var moon = RunaMoonVisual.Begin(actor, focus, WorldArt.V(fx.to, 0.45f), range,
                         UltimateColor(p, hero, UltFx.Moon));
-                    HoldMarks(FreshlySlowed(p, hero), () => moon);
+                    HoldMarks(FreshlySlowed(p, hero), () => moon.Impacted);
                     break;
                 case "vespa":
                     var fog = VespaFogVisual.Begin(actor, WorldArt.V(fx.to, 0.15f), range,
                         ability != null ? ability.duration : 3f, UltimateColor(p, hero, UltFx.Plague));
-                    HoldMarks(FreshlySlowed(p, hero), () => fog);
+                    HoldMarks(FreshlySlowed(p, hero), () => fog.Released);
                     break;
                 case "aldren":
                     var sun = UltimateColor(p, hero, UltFx.Sun);
@@ -93,7 +93,7 @@ namespace BrineTix
                     var aldrenVictims = UltimateVictimIds(p, fx);
                     foreach (var uid in aldrenVictims)
                         NoteStop(uid, sun, false);
-                    HoldMarks(aldrenVictims, () => hammer);
+                    HoldMarks(aldrenVictims, () => hammer.Impacted);
                     break;
                 case "elion":
                     var elionRoots = UltimateColor(p, hero, UltFx.Root);
