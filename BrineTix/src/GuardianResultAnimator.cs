@@ -12,8 +12,8 @@ namespace BrineTix { public sealed class GuardianResultAnimator:MonoBehaviour{
  void Update(){Apply();}
  void OnEnable(){Apply();}
  /// <summary>
- /// A zero-length step jumps from 0 to 1 at its start. A step that throws is logged and removed,
+ /// A step runs only from its start on; a zero-length step jumps to 1 there. A step that throws is logged and removed,
  /// and i-- keeps the next step from being skipped.
  /// </summary>
- public void Apply(){if(Since==null)return;float t=Time.unscaledTime-Since();for(int i=0;i<steps.Count;i++){var step=steps[i];float progress=step.Item2<=0?(t>=step.Item1?1:0):Mathf.Clamp01((t-step.Item1)/step.Item2);try{step.Item3(progress);}catch(Exception e){Debug.LogException(e);steps.RemoveAt(i--);}}}
+ public void Apply(){if(Since==null)return;float t=Time.unscaledTime-Since();for(int i=0;i<steps.Count;i++){var step=steps[i];if(t<step.Item1)continue;float progress=step.Item2<=0?1:Mathf.Clamp01((t-step.Item1)/step.Item2);try{step.Item3(progress);}catch(Exception e){Debug.LogException(e);steps.RemoveAt(i--);}}}
 }}
