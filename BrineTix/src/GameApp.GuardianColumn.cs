@@ -311,7 +311,7 @@ namespace BrineTix
                         passFill.GetComponent<Image>().raycastTarget = false;
                         float b = Fraction(inBefore, per), a = Fraction(inAfter, per);
                         anim.Add(t + 0.1f, up ? 0.4f : 0.6f, p =>
-                            passFill.sizeDelta = new Vector2(width * (up ? p : b + (a - b) * p), 10));
+                            passFill.sizeDelta = new Vector2(width * (b + ((up ? 1 : a) - b) * p), 10));
                         if (up)
                         {
                             anim.Add(t + 0.5f, 0.3f, p =>
