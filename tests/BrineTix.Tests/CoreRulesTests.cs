@@ -126,6 +126,23 @@ namespace BrineTix.Tests
             Assert.True(Array.IndexOf(ranking, hero.slot) < ranking.Length / 2, "hero stayed on cell " + hero.slot);
         }
 
+        /// <summary>A High bot values a boss-only bonus (the seal) by the bosses' share of the waves' health: a boss on
+        /// every bossEveryWaves-th wave and, as Simulation draws it, the random chance on the other waves only.</summary>
+        [Fact]
+        public void HighBotWeighsABossBonusByTheBossesShare()
+        {
+            var w = Balance.Data.enemies.waves;
+            float every = 1f / w.bossEveryWaves, share = (every + (1f - every) * w.randomBossChance) * w.bossHealthMultiplier / (w.baseCount - 1 + w.bossHealthMultiplier);
+            var map = new Simulation(7, 0).Map;
+            var type = typeof(Simulation).Assembly.GetType("BrineTix.Core.HighBotEvaluation");
+            var evaluation = Activator.CreateInstance(type, map);
+            var hero = new Hero { uid = 1, id = Catalog.Heroes[0].id, slot = map.RoadRanking[0] };
+            float Strength() => (float)type.GetMethod("Strength").Invoke(evaluation, new object[] { new[] { hero } });
+            float plain = Strength();
+            hero.item = "seal";
+            Assert.Equal(1f + share * Items.Get("seal").damageBonus, Strength() / plain, 4);
+        }
+
         /// <summary>A summoning scroll used during a wave puts its hero on the bench only: the field changes between waves.</summary>
         [Fact]
         public void ScrollHeroGoesOnTheFieldOnlyBetweenWaves()

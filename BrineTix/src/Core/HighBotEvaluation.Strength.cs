@@ -23,7 +23,8 @@ namespace BrineTix.Core
         private static float BossShare()
         {
             var w = Balance.Data.enemies.waves;
-            float often = Math.Min(1f, (w.bossEveryWaves > 0 ? 1f / w.bossEveryWaves : 0f) + w.randomBossChance);
+            float every = w.bossEveryWaves > 0 ? 1f / w.bossEveryWaves : 0f;
+            float often = Math.Min(1f, every + (1f - every) * w.randomBossChance);
             return often * w.bossHealthMultiplier / Math.Max(1f, w.baseCount - 1 + w.bossHealthMultiplier);
         }
 
