@@ -402,7 +402,7 @@ namespace BrineTix
         }
         public void OnEndDrag(UnityEngine.EventSystems.PointerEventData data) {
             if (data.pointerId != pointer) return; bool drop = moving; moving = false;
-            if (scrolling && scroll) scroll.OnEndDrag(data); scrolling = false; ReleaseHold();
+            if (!drop && scroll) scroll.OnEndDrag(data); scrolling = false; ReleaseHold();
             // False marks a normal drop; Cancel passes Vector2.zero and true.
             if (drop) endItem?.Invoke(data.position, false);
         }
