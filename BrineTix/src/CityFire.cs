@@ -101,9 +101,10 @@ public sealed class CityFire : MonoBehaviour {
   public float FlareNow => Mathf.Max(0f, appliedFlare);
 
   void Flare(float k) {
-    // Changes under 0.002 are ignored so flame sizes are not rewritten every frame. appliedFlare
-    // starts at -1, so the first call always applies.
-    if (Mathf.Abs(k - appliedFlare) < 0.002f)
+    // Changes under 0.002 are ignored so flame sizes are not rewritten every frame, except a return
+    // to 0, which snaps the flames back to their base size. appliedFlare starts at -1, so the
+    // first call always applies.
+    if (Mathf.Abs(k - appliedFlare) < 0.002f && (k != 0f || appliedFlare == 0f))
       return;
     appliedFlare = k;
     Shader.SetGlobalFloat(BoostId, k);
