@@ -96,8 +96,8 @@ namespace BrineTix
 
         private void OnDestroy()
         {
-            // Glow meshes are created in code with DontSave and must be destroyed here. In edit
-            // mode only DestroyImmediate is allowed.
+            // Glow meshes are created in code with DontSave and must be destroyed here and on each
+            // rebuild (ClearReeds). In edit mode only DestroyImmediate is allowed.
             foreach (var mesh in glowMeshes)
             {
                 if (!mesh) continue;
@@ -311,6 +311,8 @@ namespace BrineTix
 
         private void ClearReeds()
         {
+            // The glow meshes go with the reeds they lit.
+            OnDestroy();
             // A destroyed root also reads as false; the stale reference is dropped.
             if (!reedRoot)
             {
