@@ -64,8 +64,8 @@ namespace BrineTix
             if (taireShot) taireShot.InitializePose();
             // Samples the first clip at time 0 so bounds are measured in that pose rather than the
             // import pose.
-            Animation posePlayer = instance.GetComponent<Animation>()
-                                   ?? instance.GetComponentInChildren<Animation>();
+            Animation posePlayer = instance.GetComponent<Animation>();
+            if (posePlayer == null) posePlayer = instance.GetComponentInChildren<Animation>();
             if (posePlayer != null && posePlayer.clip != null)
             {
                 posePlayer.Play(posePlayer.clip.name);
