@@ -134,13 +134,11 @@ namespace BrineTix.Tests
             var w = Balance.Data.enemies.waves;
             float every = 1f / w.bossEveryWaves, share = (every + (1f - every) * w.randomBossChance) * w.bossHealthMultiplier / (w.baseCount - 1 + w.bossHealthMultiplier);
             var map = new Simulation(7, 0).Map;
-            var type = typeof(Simulation).Assembly.GetType("BrineTix.Core.HighBotEvaluation");
-            var evaluation = Activator.CreateInstance(type, map);
+            var evaluation = new HighBotEvaluation(map);
             var hero = new Hero { uid = 1, id = Catalog.Heroes[0].id, slot = map.RoadRanking[0] };
-            float Strength() => (float)type.GetMethod("Strength").Invoke(evaluation, new object[] { new[] { hero } });
-            float plain = Strength();
+            float plain = evaluation.Strength(new[] { hero });
             hero.item = "seal";
-            Assert.Equal(1f + share * Items.Get("seal").damageBonus, Strength() / plain, 4);
+            Assert.Equal(1f + share * Items.Get("seal").damageBonus, evaluation.Strength(new[] { hero }) / plain, 4);
         }
 
         /// <summary>A summoning scroll used during a wave puts its hero on the bench only: the field changes between waves.</summary>
