@@ -75,7 +75,7 @@ namespace BrineTix.Tests
         [Fact]
         public void RefusedGuestShowsTheErrorAndKeepsNoNewIdentity()
         {
-            var (screens, sent, _) = PlayGuest("click submitGuest; wait 2; screen; click submitGuest; wait 2; screen; click submitGuest; wait 2",
+            var (screens, sent, _) = PlayGuest("click submitGuest; until Name taken; screen; click submitGuest; until Key refused; screen; click submitGuest; wait 2",
                 (409, "{\"error\":\"Name taken in the test\"}"), (401, "{\"error\":\"Key refused in the test\"}"));
             Assert.Equal(new[] { "Name taken in the test", "Key refused in the test" },
                 screens.Take(2).Select(s => Regex.Match(s, "Label #guestError \"([^\"]*)\"").Groups[1].Value));
@@ -87,7 +87,7 @@ namespace BrineTix.Tests
         [Fact]
         public void ServerFailureKeepsTheGuestSecret()
         {
-            var (_, sent, stored) = PlayGuest("click submitGuest; wait 2", (503, "{}"));
+            var (_, sent, stored) = PlayGuest("click submitGuest; until Tutorial skip", (503, "{}"));
             Assert.Equal(Assert.Single(sent), Assert.Single(stored));
         }
 
@@ -133,7 +133,7 @@ namespace BrineTix.Tests
                 }
             });
             using var game = new GameProcess().PointAt($"http://127.0.0.1:{port}");
-            var output = game.Play("wait 5; click confirmLanguage; wait 1; click consentPrivacy; click consentContinue; wait 1; "
+            var output = game.Play("click confirmLanguage; click consentPrivacy; click consentContinue; "
                 + "click chooseGuest; type guestNickname Tester; " + commands);
             server.Stop();
             Assert.DoesNotContain("no such element", output);

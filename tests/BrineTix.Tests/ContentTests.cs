@@ -15,11 +15,11 @@ namespace BrineTix.Tests
     public sealed class ContentTests
     {
         /// <summary>The first start's language prompt (English) and privacy consent.</summary>
-        const string Prompts = "wait 2; click confirmLanguage; wait 1; click consentPrivacy; click consentContinue; wait 1";
+        const string Prompts = "click confirmLanguage; click consentPrivacy; click consentContinue";
 
         /// <summary>Past the prompts, a new guest who skips the tutorial reaches the home screen.</summary>
-        static string Home(string nickname) => Prompts + "; click chooseGuest; wait 1; type guestNickname " + nickname
-            + "; click submitGuest; wait 4; click Tutorial skip; wait 1; click Tutorial button Skip; wait 4";
+        static string Home(string nickname) => Prompts + "; click chooseGuest; type guestNickname " + nickname
+            + "; click submitGuest; click Tutorial skip; click Tutorial button Skip; until #playButton";
 
         static string Served => Path.Combine(AppContext.BaseDirectory, "Content");
 
@@ -42,7 +42,7 @@ namespace BrineTix.Tests
             var cache = Directory.CreateDirectory(Path.Combine(game.DataPath, "content")).FullName;
             File.WriteAllBytes(Path.Combine(cache, file + ".part"), bytes[..(bytes.Length / 2)]);
 
-            var screen = game.Play("wait 2; type languageSelect ru; wait 1; click confirmLanguage; wait 3; screen");
+            var screen = game.Play("type languageSelect ru; click confirmLanguage; until Играть как гость; screen");
 
             Assert.Contains("[Content] catalog updated to", game.Log);
             Assert.Contains("[Content] downloaded locale-ru", game.Log);
@@ -61,7 +61,7 @@ namespace BrineTix.Tests
             File.WriteAllText(prefs, "{\"ints\":{\"ui.locale.confirmed\":1},\"strings\":{\"accounts.endpoint\":\"" + server.Url
                 + "\",\"ui.locale\":\"en\",\"ui.locale.pending\":\"ru\"}}");
 
-            var screen = game.Play("wait 3; screen");
+            var screen = game.Play("until Играть как гость; screen");
 
             Assert.Contains("[Content] downloaded locale-ru", game.Log);
             Assert.Contains("#chooseGuest \"Играть как гость\"", screen);
@@ -74,7 +74,7 @@ namespace BrineTix.Tests
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
 
-            var screen = game.Play(Prompts + "; click loginSettings; wait 1; click settingsTab_graphics; click graphicsQuality3; wait 2; screen");
+            var screen = game.Play(Prompts + "; click loginSettings; click settingsTab_graphics; click graphicsQuality3; wait 2; screen");
 
             Assert.Contains("\"graphics.quality\": 3", File.ReadAllText(Path.Combine(game.DataPath, "PlayerPrefs.json")));
             Assert.DoesNotContain("#hdDialog", screen);
@@ -88,7 +88,7 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             var music = Directory.GetFiles(Path.Combine(Served, "bundles"), "music-*").Select(f => Bundle(Path.GetFileNameWithoutExtension(f)).file).ToList();
 
-            var screens = GameProcess.Screens(game.Play(Home("Listener") + "; screen; click messageAction; wait 5; screen", "-content-simulate-mobile"));
+            var screens = GameProcess.Screens(game.Play(Home("Listener") + "; until Download models; screen; click messageAction; until !#downloadsBadge; screen", "-content-simulate-mobile"));
 
             // Asked on mobile data, nothing has come yet; allowed, every track of the pack comes.
             Assert.Contains("#messageAction \"Download\"", screens[0]);
@@ -102,7 +102,7 @@ namespace BrineTix.Tests
             using var pc = new PcBuilds();
             using var server = new ServerProcess("--content", pc.Content);
 
-            var log = pc.Play(server.Url, Home("Updater") + "; wait 2; click pcUpdateInstall; wait 30");
+            var log = pc.Play(server.Url, Home("Updater") + "; click pcUpdateInstall; wait 30");
 
             Assert.Contains("[PcUpdate] diff to 1.0.1: 2 files", log);
             Assert.Contains("[PcUpdate] the updater installs 1.0.1; quitting", log);
@@ -120,7 +120,7 @@ namespace BrineTix.Tests
             var good = File.ReadAllBytes(notes);
             File.WriteAllText(notes, "What changed in 1.0.X");
 
-            var broken = pc.Play(server.Url, Home("Broken") + "; wait 2; click pcUpdateInstall; wait 12; screen");
+            var broken = pc.Play(server.Url, Home("Broken") + "; click pcUpdateInstall; until \"Retry\"; screen");
 
             Assert.Contains("[PcUpdate] failed: downloaded files are damaged (1)", broken);
             Assert.Contains("#pcUpdateText \"The update could not be finished.\"", broken);
@@ -131,7 +131,7 @@ namespace BrineTix.Tests
             // The right piece, and an updater that fails in the middle of the swap: it puts the old build back and
             // starts it again, which reads the result.
             File.WriteAllBytes(notes, good);
-            var failed = pc.Play(server.Url, Home("Rolled") + "; wait 2; click pcUpdateInstall; wait 30", "fail-after:2");
+            var failed = pc.Play(server.Url, Home("Rolled") + "; click pcUpdateInstall; wait 30", "fail-after:2");
 
             Assert.Contains("[PcUpdate] the updater installs 1.0.1; quitting", failed);
             Assert.Contains("[PcUpdate] last update 1.0.0 -> 1.0.1: failed (", failed);

@@ -11,15 +11,15 @@ namespace BrineTix.Tests
     public sealed class GameJobsTests
     {
         /// <summary>First start to the home screen: language, consent, guest nickname (offline), tutorial skipped.</summary>
-        const string ToHome = "wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; "
-            + "click chooseGuest; type guestNickname Tester; click submitGuest; wait 2; click Skip tutorial; wait 0.3; click Skip; wait 1";
+        const string ToHome = "click confirmLanguage; click consentPrivacy; click consentContinue; "
+            + "click chooseGuest; type guestNickname Tester; click submitGuest; click Skip tutorial; click Skip; until #playButton";
 
         [Fact]
         public void FirstStartAsksLanguageAndConsentBeforeTheLoginScreen()
         {
             using var game = new GameProcess();
-            var screens = GameProcess.Screens(game.Play("wait 0.05; screen; wait 2; screen; click confirmLanguage; wait 0.3; screen; "
-                + "click consentContinue; click consentRead; wait 0.3; screen; click privacyClose; click consentPrivacy; click consentContinue; wait 0.5; screen"));
+            var screens = GameProcess.Screens(game.Play("until Boot canvas; screen; until #confirmLanguage; screen; click confirmLanguage; until #consentContinue; screen; "
+                + "click? consentContinue; click consentRead; until What we collect; screen; click privacyClose; click consentPrivacy; click consentContinue; screen"));
             Assert.Contains("canvas Boot canvas", screens[0]);
             Assert.Contains("RiftLanguagePrompt #firstLanguagePrompt", screens[1]);
             Assert.Contains("Button #confirmLanguage \"Confirm\"", screens[1]);
@@ -32,7 +32,7 @@ namespace BrineTix.Tests
             Assert.Contains("Label #connectionText \"No connection\"", screens[4]);
 
             // The choices are kept: the next start goes straight to the login screen.
-            var again = GameProcess.Screens(game.Play("wait 2; screen"));
+            var again = GameProcess.Screens(game.Play("until #chooseGuest; screen"));
             Assert.DoesNotContain("#firstLanguagePrompt", again[0]);
             Assert.DoesNotContain("#consentPrompt", again[0]);
             Assert.Contains("Button #chooseGuest", again[0]);
@@ -42,9 +42,9 @@ namespace BrineTix.Tests
         public void HomeScreenOfflineOpensWhatNeedsNoServer()
         {
             using var game = new GameProcess();
-            var screens = GameProcess.Screens(game.Play(ToHome + "; screen; click navShop; wait 0.3; screen; click closeDialog; click arenaInfo; wait 0.3; screen; "
-                + "click closeDialog; click settingsButton; wait 0.3; click settingsTab_account; wait 0.3; screen; click settingsClose; wait 0.3; "
-                + "click playButton; wait 0.5; screen; click groupChangeMode; wait 0.5; screen"));
+            var screens = GameProcess.Screens(game.Play(ToHome + "; until only training; screen; click navShop; until #messageAction; screen; click closeDialog; click arenaInfo; until #arenaDetails; screen; "
+                + "click closeDialog; click settingsButton; click settingsTab_account; until #accountStatus; screen; click settingsClose; "
+                + "click playButton; until #cardName; screen; click groupChangeMode; until #mapName; screen"));
             Assert.Contains("Label #connectionStatus \"Offline\"", screens[0]);
             Assert.Contains("Label #connectionHint \"Offline: only training is available.\"", screens[0]);
             Assert.Contains("Label #dialogTitle \"Needs a connection\"", screens[1]);
@@ -69,15 +69,15 @@ namespace BrineTix.Tests
         {
             using var game = new GameProcess();
             // The first hero goes to cell 22, at (920, 470) on screen; bench slot 0 is at (401, 142).
-            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click withoutAI; click confirmMode; wait 0.5; click groupMain; wait 1.5; "
-                + "click Guild basket; wait 0.3; click Tavern refresh; wait 0.2; click Tavern freeze; wait 0.2; screen; click Tavern freeze; wait 0.2; "
-                + "click Tavern buy 0; wait 0.3; click Tavern close; wait 0.3; screen; "
-                + "drag 920 470 401 142; wait 0.5; screen; drag 401 142 920 470; wait 0.5; tap 920 470; wait 0.3; screen; click Close hero; wait 0.2; "
-                + "click Hero book; wait 0.5; screen; click Close hero book; wait 0.3; click Training pause; wait 0.3; screen; click Training pause; wait 0.2; "
+            var commands = ToHome + "; click playButton; click groupChangeMode; click withoutAI; click confirmMode; click groupMain; "
+                + "click Guild basket; click Tavern refresh; click Tavern freeze; until Locked; screen; click Tavern freeze; "
+                + "click Tavern buy 0; click Tavern close; until \"1/6\"; screen; "
+                + "drag 920 470 401 142; until \"0/6\"; screen; drag 401 142 920 470; until \"1/6\"; tap 920 470; until Sell hero; screen; click Close hero; "
+                + "click Hero book; until Book tab 1; screen; click Close hero book; click Training pause; until Paused; screen; click Training pause; wait 0.2; "
                 + "key Equals; wait 0.1; key Equals; wait 0.1; click Ready for wave";
             // Once the first wave is over the hero is sold; every wave after it leaks into the crystal.
-            for (var i = 0; i < 20; i++) commands += "; wait 2; tap 920 470; wait 0.1; click Sell hero; click Ready for wave";
-            var screens = GameProcess.Screens(game.Play(commands + "; wait 1; screen; click Result main menu; wait 1; screen"));
+            for (var i = 0; i < 20; i++) commands += "; wait 2; tap 920 470; wait 0.1; click? Sell hero; click? Ready for wave";
+            var screens = GameProcess.Screens(game.Play(commands + "; until \"Defeat\"; screen; click Result main menu; until #playButton; screen"));
 
             Assert.Contains("button Tavern freeze \"Locked\"", screens[0]);
             Assert.Contains("text \"400\"", screens[0]);
@@ -102,19 +102,19 @@ namespace BrineTix.Tests
         public void TrainingBossItemIsPutOnAHeroOrUsed()
         {
             using var game = new GameProcess();
-            var commands = ToHome + "; click playButton; wait 0.5; click groupChangeMode; wait 0.5; click trainingFormat2; click Old Fort; wait 1.5; "
+            var commands = ToHome + "; click playButton; click groupChangeMode; click trainingFormat2; click Old Fort; until Guild basket; "
                 + "key Equals; wait 0.1; key Equals; wait 0.1";
-            const string HireAll = "; click Guild basket; wait 0.3; click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 0.3; click Tavern close; wait 0.3; click Ready for wave; wait 15";
+            const string HireAll = "; click Guild basket; click Tavern buy 0; click? Tavern buy 1; click? Tavern buy 2; click Tavern close; click Ready for wave; wait 15";
             for (var wave = 0; wave < 3; wave++) commands += HireAll;
             // A worn item moves behind those still in the backpack, so both places are opened.
-            commands += "; click Backpack button; wait 0.5; screen; drag 269 222 274 568; wait 0.5; "
-                + "click Backpack item 1; wait 0.3; screen; click Close item details; click Backpack item 0; wait 0.3; screen; "
-                + "click Backpack use; wait 0.3; click Random hero; click Vespa; wait 0.5; click Backpack button; wait 0.3; screen; "
-                + "click Close backpack; click Guild basket; wait 0.3; screen; click Tavern upgrade; wait 0.3; screen" + HireAll + HireAll + "; screen";
+            commands += "; click Backpack button; until Backpack item 0; screen; drag 269 222 274 568; wait 0.5; "
+                + "click? Backpack item 1; wait 0.3; screen; click? Close item details; click Backpack item 0; until Backpack item details; screen; "
+                + "click? Backpack use; wait 0.3; click? Random hero; click? Vespa; wait 0.5; click Backpack button; until Backpack items; screen; "
+                + "click Close backpack; click Guild basket; until Guild level 1; screen; click Tavern upgrade; until you \"Guild 2\"; screen" + HireAll + HireAll + "; until Choose an augment; screen";
             // A card that needs a class or race asks for it; a recruit with no free place is refused, so the next is taken.
-            const string Pick = "wait 0.3; click Augment class guardians; click Augment race humans; wait 0.3";
-            var screens = GameProcess.Screens(game.Play(commands + "; click Augment card 0; " + Pick + "; click Augment card 1; " + Pick
-                + "; click Top augments; wait 0.3; screen"));
+            const string Pick = "wait 0.3; click? Augment class guardians; click? Augment race humans; wait 0.3";
+            var screens = GameProcess.Screens(game.Play(commands + "; click Augment card 0; " + Pick + "; click? Augment card 1; " + Pick
+                + "; click Top augments; until Your augments; screen"));
             Assert.Contains("button Player bot-1", screens[0]);
             Assert.Contains("text \"Old fort\"", screens[0]);
             Assert.Contains("button Backpack item 0", screens[0]);
@@ -138,15 +138,15 @@ namespace BrineTix.Tests
         public void TutorialStartsAfterSignInAndSkippedStaysSkipped()
         {
             using var game = new GameProcess();
-            var screens = GameProcess.Screens(game.Play("wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; "
-                + "click chooseGuest; type guestNickname Tester; click submitGuest; wait 2; screen; click Skip tutorial; wait 0.3; screen; click Skip; wait 1; screen"));
+            var screens = GameProcess.Screens(game.Play("click confirmLanguage; click consentPrivacy; click consentContinue; "
+                + "click chooseGuest; type guestNickname Tester; click submitGuest; until Welcome!; screen; click Skip tutorial; until Tutorial button Skip; screen; click Skip; until #playButton; screen"));
             Assert.Contains("text \"1/33\"", screens[0]);
             Assert.Contains("text \"Welcome! Let's learn to defend the crystal.\"", screens[0]);
             Assert.Contains("button Tutorial button Skip \"Skip\"", screens[1]);
             Assert.Contains("Button #playButton", screens[2]);
 
             // The next start enters the home screen from the login splash, with no tutorial.
-            var again = GameProcess.Screens(game.Play("wait 2; screen; click welcomeText; wait 1; screen"));
+            var again = GameProcess.Screens(game.Play("until Welcome, Tester; screen; click welcomeText; until #playButton; screen"));
             Assert.Contains("Label #welcomeText \"Welcome, Tester!\"", again[0]);
             Assert.Contains("Button #playButton", again[1]);
             Assert.DoesNotContain("/33\"", again[1]);
@@ -163,16 +163,17 @@ namespace BrineTix.Tests
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
             // The seed is fixed: Mira stands at (680, 591), the free scripted cell at (760, 292); the item card is
-            // taken at its lower edge, so the drag onto Bran goes up more than sideways, as an item drag must.
-            var steps = string.Join("; wait 0.5; ", "wait 2; click confirmLanguage; wait 1; click consentPrivacy; click consentContinue; wait 1; "
-                + "click chooseGuest; type guestNickname Pupil; click submitGuest; wait 4; click Tutorial shade",
+            // taken at its lower edge, so the drag onto Bran goes up more than sideways, as an item drag must. A step
+            // ignores taps in its first 0.45 s; a wave's step comes once it is over, the boss's item in the last wave.
+            var steps = string.Join("; wait 0.5; ", "click confirmLanguage; click consentPrivacy; click consentContinue; "
+                + "click chooseGuest; type guestNickname Pupil; click submitGuest; until Welcome!; wait 0.5; click Tutorial shade",
                 "click Guild basket", "click Tavern buy 0", "click Tutorial shade", "click Guild basket", "click Tavern buy 1", "click Tutorial shade",
-                "click Player you", "click Battle emotion slot 0", "click Camera mode", "click Camera mode", "click Ready for wave; wait 30",
+                "click Player you", "click Battle emotion slot 0", "click Camera mode", "click Camera mode", "click Ready for wave; until \"12/33\"",
                 "click Tutorial shade", "click Hero damage", "click Close damage", "click Guild basket", "click Tavern buy 0", "click Tutorial shade",
                 "click Guild basket", "click Tavern buy 1", "drag 680 591 760 292", "click Tutorial shade", "click Alliance overlay", "click Alliance overlay",
-                "click Hero book", "click Book sort 1", "click Book tab 1", "click Close hero book", "click Ready for wave; wait 32",
-                "click Player tutorial-ai", "click Return to own field", "click Guild basket", "click Tavern upgrade", "click Ready for wave; wait 36",
-                "click Tutorial shade", "click Backpack button", "drag 335 160 643 568; wait 1; screen; click Tutorial button Main menu; wait 2; screen");
+                "click Hero book", "click Book sort 1", "click Book tab 1", "click Close hero book", "click Ready for wave; until \"27/33\"",
+                "click Player tutorial-ai", "click Return to own field", "click Guild basket", "click Tavern upgrade", "click Ready for wave; until \"31/33\"; until Ready for wave",
+                "click Tutorial shade", "click Backpack button", "drag 335 160 643 568; until Winter Watch; screen; click Tutorial button Main menu; until 1,050; screen");
             var screens = GameProcess.Screens(game.Play(steps));
             Assert.Contains("text \"Tutorial complete\"", screens[0]);
             Assert.Contains("text \"Reward: 50 coins\"", screens[0]);
@@ -188,15 +189,15 @@ namespace BrineTix.Tests
         public void SettingsChangedAreKeptAcrossARestart()
         {
             using var game = new GameProcess();
-            var screens = GameProcess.Screens(game.Play("wait 2; click confirmLanguage; click consentPrivacy; click consentContinue; wait 0.5; click loginSettings; wait 0.3; "
-                + "click pingSwitch; click settingsTab_sound; type soundMaster 2; click settingsTab_controls; wait 0.2; click controlsKey_Guild; wait 0.2; key G; wait 0.2; "
-                + "click settingsTab_training; type trainingPreparation 0; click settingsTab_display; wait 0.2; click displayMode3; wait 0.3; click displayConfirmKeep; "
-                + "type displayResolution 0; wait 1; screen; click displayConfirmRevert; wait 0.3; screen"));
+            var screens = GameProcess.Screens(game.Play("click confirmLanguage; click consentPrivacy; click consentContinue; click loginSettings; "
+                + "click pingSwitch; click settingsTab_sound; type soundMaster 2; click settingsTab_controls; click controlsKey_Guild; wait 0.2; key G; wait 0.2; "
+                + "click settingsTab_training; type trainingPreparation 0; click settingsTab_display; click displayMode3; click displayConfirmKeep; "
+                + "type displayResolution 0; until #displayConfirmText; screen; click displayConfirmRevert; until 1600×900; screen"));
             Assert.Contains("Label #displayConfirmText \"Keep these display settings?", screens[0]);
             Assert.Contains("Label #displayResolutionValue \"1280×720\"", screens[0]);
             Assert.Contains("Label #displayResolutionValue \"1600×900\"", screens[1]);
 
-            var again = GameProcess.Screens(game.Play("wait 2; click loginSettings; wait 0.3; screen; click settingsTab_sound; screen; click settingsTab_controls; screen; "
+            var again = GameProcess.Screens(game.Play("click loginSettings; until #pingSwitchCaption; screen; click settingsTab_sound; screen; click settingsTab_controls; screen; "
                 + "click settingsTab_training; screen; click settingsTab_display; screen"));
             Assert.Contains("Label #pingSwitchCaption \"On\"", again[0]);
             Assert.Contains("SliderInt #soundMaster = 2", again[1]);
@@ -211,7 +212,7 @@ namespace BrineTix.Tests
         {
             using var game = new GameProcess();
             var capture = Path.Combine(game.DataPath, "capture.png");
-            var screens = GameProcess.Screens(game.Play("wait 6; screen", "-td-demo", "-td-capture", capture));
+            var screens = GameProcess.Screens(game.Play("until \"6/6\"; wait 4.5; screen", "-td-demo", "-td-capture", capture));
             Assert.Contains("canvas Mobile interface", screens[0]);
             Assert.Contains("text \"6/6\"", screens[0]);
             var png = File.ReadAllBytes(capture);
@@ -222,7 +223,7 @@ namespace BrineTix.Tests
         public void PhoneLayoutAndContentEndpointSwitches()
         {
             using var game = new GameProcess();
-            var screens = GameProcess.Screens(game.Play("wait 2; screen", "-phone-layout", "-content-endpoint", "http://127.0.0.1:9"));
+            var screens = GameProcess.Screens(game.Play("until #chooseGuest; screen", "-phone-layout", "-content-endpoint", "http://127.0.0.1:9"));
             Assert.Contains("panel LoginPanelSettings (phone)", screens[0]);
             Assert.Contains("[Content] content host http://127.0.0.1:9 (-content-endpoint)", game.Log);
             // Unreachable, the host leaves the built-in catalog in place.

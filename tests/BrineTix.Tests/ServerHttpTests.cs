@@ -18,11 +18,11 @@ namespace BrineTix.Tests
     {
         /// <summary>The first start: language, privacy consent, a guest with this nickname, the tutorial skipped.</summary>
         internal static string FirstStart(string nickname) =>
-            "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseGuest; wait 1; "
-            + "type guestNickname " + nickname + "; click submitGuest; wait 4; click Tutorial skip; wait 1; click Tutorial button Skip; wait 3";
+            "click confirmLanguage; click consentPrivacy; click consentContinue; click chooseGuest; "
+            + "type guestNickname " + nickname + "; click submitGuest; click Tutorial skip; click Tutorial button Skip; until #playButton";
 
         /// <summary>A later start of the same game: a tap on the splash enters the kept account.</summary>
-        internal const string Resume = "wait 3; click loginTapHint; wait 3";
+        internal const string Resume = "click loginTapHint; until #playButton";
 
         internal static string[] Play(GameProcess game, string commands) => GameProcess.Screens(game.Play(commands));
 
@@ -50,9 +50,9 @@ namespace BrineTix.Tests
             using var server = new ServerProcess();
             server.Guest("Takenname");
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseGuest; wait 1; "
-                + "type guestNickname takenname; click submitGuest; wait 2; screen; type guestNickname Freshname; click submitGuest; wait 4; "
-                + "click Tutorial skip; wait 1; click Tutorial button Skip; wait 3; screen");
+            var screens = Play(game, "click confirmLanguage; click consentPrivacy; click consentContinue; click chooseGuest; "
+                + "type guestNickname takenname; click submitGuest; until already taken; screen; type guestNickname Freshname; click submitGuest; "
+                + "click Tutorial skip; click Tutorial button Skip; until #profileName; screen");
             Assert.Contains("#guestError \"This name is already taken.\"", screens[0]);
             Assert.Contains("#profileName \"Freshname\"", screens[1]);
             Assert.Contains("#coinBalance \"1,000\"", screens[1]);
@@ -65,15 +65,15 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var sent = Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 2; click chooseEmail; wait 1; "
-                + "type emailNickname Mailer; type emailAddress mailer@example.com; click requestCode; wait 2; screen; wait 29; screen; click resendCode; wait 2; screen");
+            var sent = Play(game, "click confirmLanguage; click consentPrivacy; click consentContinue; click chooseEmail; "
+                + "type emailNickname Mailer; type emailAddress mailer@example.com; click requestCode; until #resendCode; screen; wait 31; screen; click resendCode; until in 29 s; screen");
             Assert.Contains("Button #resendCode \"Send again\" [disabled]", sent[0]);
             Assert.Contains("Button #resendCode \"Send again\"\n", sent[1]);
             Assert.Contains("Label #resendTimer \"Send again in 29 s\"", sent[2]);
             Assert.Equal(2, server.Lines.Count(l => l.StartsWith("email code for mailer@example.com: ", StringComparison.Ordinal)));
             // The code form comes back at the next start, with the code the server wrote out.
-            var screens = Play(game, "wait 3; type emailCode 000000; click verifyCode; wait 2; screen; type emailCode " + server.EmailCode("mailer@example.com")
-                + "; click verifyCode; wait 4; click Tutorial skip; wait 1; click Tutorial button Skip; wait 3; screen");
+            var screens = Play(game, "type emailCode 000000; click verifyCode; until Wrong code; screen; type emailCode " + server.EmailCode("mailer@example.com")
+                + "; click verifyCode; click Tutorial skip; click Tutorial button Skip; until #profileName; screen");
             Assert.Contains("#codeError \"Wrong code.\"", screens[0]);
             Assert.Contains("#profileName \"Mailer\"", screens[1]);
         }
@@ -85,17 +85,17 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var linker = new GameProcess().PointAt(server.Url);
-            const string Account = "; click settingsButton; wait 1; click settingsTab_account; wait 1";
-            var form = Play(linker, FirstStart("Linker") + Account + "; click linkEmail; wait 1; screen; type emailAddress linker@example.com; click requestCode; wait 2");
+            const string Account = "; click settingsButton; click settingsTab_account";
+            var form = Play(linker, FirstStart("Linker") + Account + "; click linkEmail; until #emailTitle; screen; type emailAddress linker@example.com; click requestCode; until #emailCode");
             Assert.Contains("Label #emailTitle \"Link email\"", form[0]);
             Assert.Contains("RiftInput #emailNickname = Linker [disabled]", form[0]);
-            var linked = Play(linker, "wait 3; type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode; wait 4" + Account + "; screen")[0];
+            var linked = Play(linker, "type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode" + Account + "; until Email linked; screen")[0];
             Assert.Contains("Label #accountEmail \"Email: lin******@example.com\"", linked);
             Assert.Contains("Button #linkEmail \"Email linked\" [disabled]", linked);
 
             using var other = new GameProcess().PointAt(server.Url);
-            Play(other, FirstStart("Switcher") + Account + "; click switchAccount; wait 1; type emailAddress linker@example.com; click requestCode; wait 2");
-            var switched = Play(other, "wait 3; type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode; wait 4; screen")[0];
+            Play(other, FirstStart("Switcher") + Account + "; click switchAccount; type emailAddress linker@example.com; click requestCode; until #emailCode");
+            var switched = Play(other, "type emailCode " + server.EmailCode("linker@example.com") + "; click verifyCode; until \"Linker\"; screen")[0];
             Assert.Contains("#profileName \"Linker\"", switched);
             Assert.Equal(UidOf(server, TokenOf(linker)), UidOf(server, TokenOf(other)));
         }
@@ -109,13 +109,13 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            const string Delete = "click settingsButton; wait 1; click settingsTab_account; wait 1; click deleteAccount; wait 1; "
-                + "type deleteConfirm Leaving; click confirmDelete; wait 3; screen";
+            const string Delete = "click settingsButton; click settingsTab_account; click deleteAccount; "
+                + "type deleteConfirm Leaving; click confirmDelete; until #deletionNotice; screen";
             var deleted = Play(game, FirstStart("Leaving") + "; " + Delete);
             Assert.Contains("#deletionNotice", deleted[0]);
-            var screens = Play(game, "wait 3; screen; click restoreAccount; wait 3; screen; " + Delete + "; click chooseGuest; wait 3; screen; "
-                + "click startOver; wait 1; click confirmRestart; wait 3; screen; type guestNickname Newcomer; click submitGuest; wait 4; screen; "
-                + "click settingsButton; wait 1; click settingsTab_account; wait 1; click logout; wait 1; click confirmLogout; wait 3; screen");
+            var screens = Play(game, "until #restoreAccount; screen; click restoreAccount; until #profileName; screen; " + Delete + "; click chooseGuest; until #restoreAccount; screen; "
+                + "click startOver; click confirmRestart; until #guestNickname; screen; type guestNickname Newcomer; click submitGuest; until \"Newcomer\"; screen; "
+                + "click settingsButton; click settingsTab_account; click logout; click confirmLogout; until #chooseGuest; screen");
             Assert.Contains("#restoreAccount", screens[0]);
             Assert.Contains("#profileName \"Leaving\"", screens[1]);
             Assert.Contains("#chooseGuest", screens[2]);
@@ -131,8 +131,8 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Critic") + "; click settingsButton; wait 1; click settingsTab_feedback; wait 1; click feedbackCategory1; "
-                + "type feedbackText The fort could use a second gate; wait 1; click feedbackSend; wait 3; screen");
+            var screens = Play(game, FirstStart("Critic") + "; click settingsButton; click settingsTab_feedback; click feedbackCategory1; "
+                + "type feedbackText The fort could use a second gate; click feedbackSend; until Thank you; screen");
             Assert.Contains("#feedbackStatus \"Thank you! Your message was sent.\"", screens[0]);
         }
 
@@ -141,7 +141,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            Play(game, FirstStart("Pupil"));
+            Play(game, FirstStart("Pupil") + "; wait 3");
             Assert.Equal("skipped", server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress").GetProperty("tutorial").GetString());
         }
 
@@ -161,10 +161,10 @@ namespace BrineTix.Tests
         {
             using (var server = new ServerProcess("--maintenance", "30"))
             using (var game = new GameProcess().PointAt(server.Url))
-                Assert.Contains("#maintenanceBannerText \"Maintenance in 30 min for 60 min.\"", Play(game, FirstStart("Waiting") + "; screen")[0]);
+                Assert.Contains("#maintenanceBannerText \"Maintenance in 30 min for 60 min.\"", Play(game, FirstStart("Waiting") + "; until #maintenanceBannerText; screen")[0]);
             using (var server = new ServerProcess("--maintenance", "-1"))
             using (var game = new GameProcess().PointAt(server.Url))
-                Assert.Contains("#maintenanceTitle \"Maintenance\"", Play(game, FirstStart("Waiting") + "; screen")[0]);
+                Assert.Contains("#maintenanceTitle \"Maintenance\"", Play(game, FirstStart("Waiting") + "; until #maintenanceTitle; screen")[0]);
         }
 
         /// <summary>A server that plays by a balance update downloads it to the client, whose home screen then shows the
@@ -177,10 +177,10 @@ namespace BrineTix.Tests
             File.WriteAllText(Path.Combine(update, "notes.json"), "{\"publishedAt\":\"2026-12-01T00:00:00Z\",\"notes\":[{\"locale\":\"en\",\"text\":\"Guilds start with 600 gold.\"}]}");
             using var server = new ServerProcess("--balance", Path.Combine(update, "balance.json"), "--balance-notes", Path.Combine(update, "notes.json"));
             using var game = new GameProcess().PointAt(server.Url);
-            var shown = Play(game, FirstStart("Reader") + "; screen; click patchNotesClose")[0];
+            var shown = Play(game, FirstStart("Reader") + "; until #patchNotesText; screen; click patchNotesClose")[0];
             Assert.Contains("Label #patchNotesText \"Guilds start with 600 gold.\"", shown);
             Assert.Contains("[Balance] applied", game.Log);
-            Assert.DoesNotContain("#patchNotes", Play(game, Resume + "; screen")[0]);
+            Assert.DoesNotContain("#patchNotes", Play(game, Resume + "; wait 3; screen")[0]);
             Directory.Delete(update, true);
         }
 
@@ -189,7 +189,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess("--api-version", "2");
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, "wait 2; click confirmLanguage; wait 1; click consentPrivacy; wait 1; click consentContinue; wait 3; screen");
+            var screens = Play(game, "click confirmLanguage; click consentPrivacy; click consentContinue; until Update required; screen");
             Assert.Contains("#updateRequiredTitle \"Update required\"", screens[0]);
         }
     }

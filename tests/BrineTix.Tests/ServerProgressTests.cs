@@ -17,7 +17,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Shopper") + "; click navShop; wait 2; screen; click shopBuy; wait 2; screen");
+            var screens = Play(game, FirstStart("Shopper") + "; click navShop; until Daily: 3 / 3; screen; click shopBuy; until \"850\"; screen");
             Assert.Contains("#shopLimit \"Daily: 3 / 3\"", screens[0]);
             Assert.Contains("#coinBalance \"850\"", screens[1]);
             Assert.Contains(": 2 / 3\"", screens[1]);
@@ -28,7 +28,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Opener") + "; click navShop; wait 2; click shopBuy; wait 2; click messageAction; wait 3; click chestSkipAll; wait 3; screen");
+            var screens = Play(game, FirstStart("Opener") + "; click navShop; click shopBuy; click messageAction; click chestSkipAll; until #chestCollect; screen");
             Assert.Contains("#chestOpenTitle \"Rewards\"", screens[0]);
             Assert.Contains("rare shard", screens[0]);
             var progress = server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress");
@@ -41,7 +41,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Quester") + "; click navTasks; wait 2; click questsTab_season; wait 1; screen");
+            var screens = Play(game, FirstStart("Quester") + "; click navTasks; click questsTab_season; until 1/14; screen");
             Assert.Contains("#questRow_s_login", screens[0]);
             Assert.Contains("\"1/14\"", screens[0]);
         }
@@ -51,7 +51,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Questpass") + "; click navTasks; wait 2; screen; click navPass; wait 2; screen");
+            var screens = Play(game, FirstStart("Questpass") + "; click navTasks; until #questsPassXp \"0; screen; click navPass; until #passXpValue \"0; screen");
             Assert.Contains("#questsPassLevel \"0\"", screens[0]);
             Assert.Contains("#questsPassXp \"0 / 1,000\"", screens[0]);
             Assert.Contains("#passLevel \"0\"", screens[1]);
@@ -63,8 +63,8 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Claimer") + "; click navShop; wait 2; click shopBuy; wait 2; click closeDialog; wait 1; click navAchievements; wait 2; "
-                + "screen; click achievementClaim_shopper; wait 3; screen");
+            var screens = Play(game, FirstStart("Claimer") + "; click navShop; click shopBuy; click closeDialog; click navAchievements; until achievementClaim_shopper; "
+                + "screen; click achievementClaim_shopper; until \"950\"; screen");
             Assert.Contains("#coinBalance \"850\"", screens[0]);
             Assert.Contains("#coinBalance \"950\"", screens[1]);
         }
@@ -74,7 +74,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Passer") + "; click navPass; wait 2; screen");
+            var screens = Play(game, FirstStart("Passer") + "; click navPass; until #passCell_free_40; screen");
             Assert.Contains("#passSeasonTitle \"Season 1 · Rift Awakening\"", screens[0]);
             Assert.Contains("#passXpValue \"0 / 1,000\"", screens[0]);
             Assert.Contains("#passCell_free_40", screens[0]);
@@ -85,7 +85,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Hunter") + "; screen; click eventButton; wait 2; screen");
+            var screens = Play(game, FirstStart("Hunter") + "; until #eventCardLeft; screen; click eventButton; until Catch 1 more; screen");
             // The home card of the running event shows its days left, not the note that events are coming.
             Assert.Contains("#eventCardLeft", screens[0]);
             Assert.DoesNotContain("#loc_homescreen_home_events_soon", screens[0]);
@@ -100,7 +100,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Guardian") + "; click guardianShield; wait 2; screen");
+            var screens = Play(game, FirstStart("Guardian") + "; click guardianShield; until Opens at level 3; screen");
             Assert.Contains("\"0/150 XP\"", screens[0]);
             Assert.Contains("#guardianRelic_coin_purse", screens[0]);
             Assert.Contains("\"Opens at level 3\"", screens[0]);
@@ -113,8 +113,8 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             // A hero hired and placed, the first wave held, then the battle left: the replay is played again on the
             // server and the wave it held counts.
-            var screens = Play(game, FirstStart("Trainee") + "; click playButton; wait 1; click groupMain; wait 4; click Bench slot 0; wait 1; click Tavern buy 0; "
-                + "wait 1; click Tavern close; wait 1; click Ready for wave; wait 70; screen; click Match flag; wait 1; click Leave; wait 4; click guardianShield; wait 2; screen");
+            var screens = Play(game, FirstStart("Trainee") + "; click playButton; click groupMain; click Bench slot 0; click Tavern buy 0; "
+                + "click Tavern close; click Ready for wave; until \"Wave 2\"; screen; click Match flag; click Leave; click guardianShield; until 75/150 XP; screen");
             Assert.Contains("text \"Wave 2\"", screens[0]);
             Assert.Contains("\"75/150 XP\"", screens[1]);
         }
@@ -128,8 +128,8 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             Play(game, FirstStart("Winner"));
             WinDuels(server, TokenOf(game), 5);
-            var screens = Play(game, Resume + "; screen; click dailyCard; wait 3; click chestSkipAll; wait 3; screen; click chestCollect; wait 2; "
-                + "click navTasks; wait 2; screen; click Claim; wait 2; screen");
+            var screens = Play(game, Resume + "; until #dailyReady \"Ready; screen; click dailyCard; click chestSkipAll; until #chestCollect; screen; click chestCollect; "
+                + "click navTasks; screen; click Claim; until Owned; screen");
             Assert.Contains("#dailyReady \"Ready\"", screens[0]);
             Assert.Contains("#chestOpenTitle \"Rewards\"", screens[1]);
             Assert.DoesNotContain(server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress").GetProperty("resources").EnumerateArray(),
@@ -148,8 +148,8 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             Play(game, FirstStart("Victor"));
             WinDuels(server, TokenOf(game), 7);
-            var screens = Play(game, Resume + "; click navPass; wait 2; screen; click passCell_free_1; wait 2; screen; click messageAction; wait 1; click passClaimAll; wait 2; screen; "
-                + "click messageAction; wait 1; screen; click navHome; wait 1; click guardianShield; wait 2; click guardianRelic_coin_purse; wait 1; click guardianRelicChoose; wait 2; screen");
+            var screens = Play(game, Resume + "; click navPass; until Claim all (2); screen; click passCell_free_1; until 100 coins; screen; click messageAction; click passClaimAll; until #messageAction; screen; "
+                + "click messageAction; until Claim all\" [disabled]; screen; click navHome; click guardianShield; click guardianRelic_coin_purse; click guardianRelicChoose; until !#guardianRelicPicker; screen");
             Assert.Contains("#passClaimAll \"Claim all (2)\"", screens[0]);
             Assert.Contains("#messageText \"• 100 coins\"", screens[1]);
             Assert.Contains("#passClaimAll \"Claim all\" [disabled]", screens[3]);

@@ -22,11 +22,11 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Firstname") + "; click navShop; wait 1; click shopTab_avatar; wait 1; click NOX; wait 1; click shopBuy; wait 2; "
-                + "click shopTab_emotion; wait 1; click GARR · RAGE; wait 1; click shopBuy; wait 2; click navProfile; wait 1; click renameProfile; wait 1; "
-                + "type newNickname Secondname; wait 1; click confirmRename; wait 3; click chooseAvatar; wait 1; click Nox; wait 1; click applyCosmetic; wait 2; "
-                + "click closeDialog; wait 1; click chooseEmotes; wait 1; click emoteSlot_1; click chooseEmote_garr_angry; click saveEmotes; wait 2; screen; "
-                + "click Season 1; wait 1; screen");
+            var screens = Play(game, FirstStart("Firstname") + "; click navShop; click shopTab_avatar; click NOX; click shopBuy; until In your collection; "
+                + "click shopTab_emotion; click GARR · RAGE; click shopBuy; until In your collection; click navProfile; click renameProfile; "
+                + "type newNickname Secondname; click confirmRename; until \"Secondname\"; click chooseAvatar; click Nox; click applyCosmetic; "
+                + "click closeDialog; click chooseEmotes; click emoteSlot_1; click chooseEmote_garr_angry; click saveEmotes; until 2 / 4; screen; "
+                + "click Season 1; until #seasonDetail; screen");
             Assert.Contains("#profileName \"Secondname\"", screens[0]);
             Assert.Contains("#profileEmoteCount \"2 / 4\"", screens[0]);
             Assert.Contains("#dialogTitle \"Season 1\"", screens[1]);
@@ -43,8 +43,8 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Shopper") + "; click coinsShop; wait 1; click confirmExchange; wait 2; click navShop; wait 1; "
-                + "click shopOddsLink; wait 1; screen; click closeDialog; click shopTab_chests; wait 1; click shopPlus; click shopBuy; wait 2; screen");
+            var screens = Play(game, FirstStart("Shopper") + "; click coinsShop; click confirmExchange; until \"40\"; click navShop; "
+                + "click shopOddsLink; until #shopOddsTable; screen; click closeDialog; click shopTab_chests; click shopPlus; click shopBuy; until 1,700; screen");
             Assert.Contains("#shopOddsTable", screens[0]);
             Assert.Contains("\"100%\"", screens[0]);
             Assert.Contains("#coinBalance \"1,700\"", screens[1]);
@@ -59,11 +59,11 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Collector") + "; click coinsShop; wait 1; click confirmExchange; wait 2; click navShop; wait 1; "
-                + "click shopTab_skin; wait 1; click Autumn Leaves; wait 1; click shopBuy; wait 1; click messageAction; wait 2; click navCollection; wait 2; "
-                + "click collectionItem_lira_autumn; wait 1; click collectionApply; wait 2; screen; click collectionPreview; wait 1; click skinPreviewAttack; wait 1; screen; "
-                + "click closeDialog; click collectionHeroFilter; wait 1; click collectionHero_morr; wait 1; screen; click collectionMusic; wait 1; "
-                + "click musicSlot_menu_battle_main; wait 1; screen");
+            var screens = Play(game, FirstStart("Collector") + "; click coinsShop; click confirmExchange; until \"40\"; click navShop; "
+                + "click shopTab_skin; click Autumn Leaves; click shopBuy; click messageAction; until \"500\"; click navCollection; "
+                + "click collectionItem_lira_autumn; click collectionApply; until Remove; screen; click collectionPreview; click skinPreviewAttack; until #skinPreviewPanel; screen; "
+                + "click closeDialog; click collectionHeroFilter; click collectionHero_morr; until collectionItem_morr_ember; screen; click collectionMusic; "
+                + "click musicSlot_menu_battle_main; until Frontline; screen");
             Assert.Contains("#coinBalance \"500\"", screens[0]);
             Assert.Contains("#collectionApply \"Remove\"", screens[0]);
             Assert.Contains("#skinPreviewPanel", screens[1]);
@@ -84,9 +84,9 @@ namespace BrineTix.Tests
             using var game = new GameProcess().PointAt(server.Url);
             Play(game, FirstStart("Crafter"));
             for (var i = 0; i < 6; i++) server.Call("/api/dev/grant-chest", TokenOf(game), new { quality = "legendary", arena = 1 });
-            var screens = Play(game, Resume + "; click navCollection; wait 2; click collectionResources; wait 1; click collectionItem_chest_legendary; "
-                + "click collectionApply; wait 1; click chestSkipAll; wait 3; click chestCollect; wait 1; click collectionRecolors; wait 1; "
-                + "click collectionItem_morr_ember; wait 1; click collectionApply; wait 1; click messageAction; wait 2; screen");
+            var screens = Play(game, Resume + "; click navCollection; click collectionResources; click collectionItem_chest_legendary; "
+                + "click collectionApply; click chestSkipAll; click chestCollect; click collectionRecolors; "
+                + "click collectionItem_morr_ember; click collectionApply; click messageAction; until Crafted; screen");
             Assert.Contains("#collectionDetailCount \"Crafted\"", screens[0]);
             Assert.Contains("#coinBalance \"500\"", screens[0]);
             Assert.Contains(server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress").GetProperty("skins").EnumerateArray(), s => s.GetString() == "morr_ember");
@@ -104,11 +104,11 @@ namespace BrineTix.Tests
             string askerUid = UidOf(server, asker), pestUid = UidOf(server, pest), foundUid = UidOf(server, found);
             server.Call("/api/friends/request", asker, new { uid = me });
             server.Call("/api/friends/request", pest, new { uid = me });
-            var screens = Play(game, Resume + "; click friendsButton; wait 2; click friendsTabRequests; wait 1; click friendAccept_" + askerUid + "; wait 2; "
-                + "click friendDecline_" + pestUid + "; wait 2; click friendsTabAdd; wait 1; type addFriendUid " + foundUid + "; click findFriend; wait 2; "
-                + "click foundFriendAction; wait 2; click friendsTabRequests; wait 1; screen; click friendCancel_" + foundUid + "; wait 2; click friendsTabList; wait 1; screen; "
-                + "click friendRow_" + askerUid + "; wait 1; click friendMenuProfile; wait 2; screen; click profileBackToFriends; wait 1; "
-                + "click friendRow_" + askerUid + "; wait 1; click friendMenuRemove; wait 1; click friendRemoveYes; wait 2; screen");
+            var screens = Play(game, Resume + "; click friendsButton; click friendsTabRequests; click friendAccept_" + askerUid + "; "
+                + "click friendDecline_" + pestUid + "; click friendsTabAdd; type addFriendUid " + foundUid + "; click findFriend; "
+                + "click foundFriendAction; click friendsTabRequests; until friendCancel_" + foundUid + "; screen; click friendCancel_" + foundUid + "; click friendsTabList; until \"Asker\"; screen; "
+                + "click friendRow_" + askerUid + "; click friendMenuProfile; until #playerDisplayName; screen; click profileBackToFriends; "
+                + "click friendRow_" + askerUid + "; click friendMenuRemove; click friendRemoveYes; until !#friendName \"Asker\"; screen");
             Assert.Contains("#friendCancel_" + foundUid, screens[0]);
             Assert.DoesNotContain("#friendRow_" + pestUid, screens[0]);
             Assert.False(Lists(server.Call("/api/friends", pest), "outgoing", me));
@@ -156,10 +156,10 @@ namespace BrineTix.Tests
             server.Call("/api/friends/request", friend, new { uid = me });
             server.Call("/api/friends/accept", mine, new { uid = friendUid });
             SendChat(server, friend, me, "Hello from the fort");
-            var screens = Play(game, Resume + "; click mailButton; wait 2; screen; click chatReadAll; wait 2; screen; click Writer; wait 2; "
-                + "type chatInput Hello from the gate; click chatSend; wait 2; click Hello from the fort; wait 1; click chatReportItem; wait 1; click chatReasonSpam; wait 2; screen; "
-                + "click chatReportSkip; wait 1; click chatPeerMore; wait 1; click chatBlockItem; wait 1; click chatBlockYes; wait 2; click chatClose; wait 1; "
-                + "click friendsButton; wait 2; click friendsTabRequests; wait 1; screen; click friendUnblock_" + friendUid + "; wait 2");
+            var screens = Play(game, Resume + "; click mailButton; until #chatRowUnread; screen; click chatReadAll; until !#chatRowUnread; screen; click Writer; "
+                + "type chatInput Hello from the gate; click chatSend; click Hello from the fort; click chatReportItem; click chatReasonSpam; until #chatReportDone; screen; "
+                + "click chatReportSkip; click chatPeerMore; click chatBlockItem; click chatBlockYes; click chatClose; "
+                + "click friendsButton; click friendsTabRequests; until friendUnblock_; screen; click friendUnblock_" + friendUid + "; until !friendUnblock_");
             Assert.Contains("#chatRowUnread \"1\"", screens[0]);
             Assert.DoesNotContain("#chatRowUnread", screens[1]);
             Assert.Contains("#chatBubbleText \"Hello from the fort\"", screens[2]);

@@ -17,9 +17,9 @@ namespace BrineTix.Tests
     /// </summary>
     public sealed class ServerSocketTests
     {
-        const string SignIn = "wait 2; click confirmLanguage; wait 1; click consentPrivacy; click consentContinue; wait 1; click chooseGuest; "
-            + "type guestNickname Annie; click submitGuest; wait 4; click Tutorial skip; wait 1; click Tutorial button Skip; wait 2; ";
-        const string CasualDuel = "click playButton; wait 1; click groupChangeMode; wait 1; click categoryCasual; click format2; click confirmMode; wait 1; click groupMain; ";
+        const string SignIn = "click confirmLanguage; click consentPrivacy; click consentContinue; click chooseGuest; "
+            + "type guestNickname Annie; click submitGuest; click Tutorial skip; click Tutorial button Skip; ";
+        const string CasualDuel = "click playButton; click groupChangeMode; click categoryCasual; click format2; click confirmMode; click groupMain; ";
 
         /// <summary>Queued for a casual duel, the game meets the second player, accepts, hires a hero, sends an emote and
         /// readies; the other player sees the hero, the ready and the emote, surrenders, and the game shows its win.</summary>
@@ -30,9 +30,9 @@ namespace BrineTix.Tests
             var bob = Player.Guest(server, "Bobby");
             using var match = bob.Open("/", Queue(bob, "casual"));
             using var game = new GameProcess().PointAt(server.Url);
-            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "wait 3; click matchAccept; wait 3; click Guild basket; wait 1; "
-                + "click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; wait 1; click Tavern close; wait 1; key T; wait 1; "
-                + "click Battle emotion slot 0; wait 1; click Ready for wave; wait 5; screen"));
+            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "click matchAccept; click Guild basket; "
+                + "click Tavern buy 0; click Tavern buy 1; click Tavern buy 2; click Tavern close; wait 0.5; key T; "
+                + "click Battle emotion slot 0; click Ready for wave; until place 1 of 2; screen"));
 
             Assert.Equal("queued", Type(match.Next(m => true)));
             var found = match.Next(m => Type(m) == "match.found", 60);
@@ -65,7 +65,7 @@ namespace BrineTix.Tests
             var bob = Player.Guest(server, "Bobby");
             using var match = bob.Open("/", Queue(bob, "casual"));
             using var game = new GameProcess().PointAt(server.Url);
-            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "wait 3; screen; click matchDecline; wait 2; screen"));
+            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "until #matchDecline; screen; click matchDecline; until #playButton; screen"));
 
             match.Next(m => Type(m) == "match.found", 60);
             Assert.Equal("requeued", Text(match.Next(m => Type(m) == "match.cancelled", 60), "reason"));
@@ -128,7 +128,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess("--bot-wait", "0");
             using var game = new GameProcess().PointAt(server.Url);
-            var first = Shown(game.Play(SignIn + CasualDuel + "wait 3; click matchAccept; wait 10; screen")).Last();
+            var first = Shown(game.Play(SignIn + CasualDuel + "click matchAccept; until Players 2/2; screen")).Last();
             Assert.Contains("Players 2/2", first);
             var token = ServerHttpTests.TokenOf(game);
             Thread.Sleep(1000);
@@ -136,7 +136,7 @@ namespace BrineTix.Tests
             Assert.True(seat.GetProperty("active").GetBoolean());
             Assert.False(seat.GetProperty("connected").GetBoolean());
 
-            var screens = Shown(game.Play("wait 3; click loginTapHint; wait 5; screen; click Match flag; wait 1; click Leave; wait 4; screen"));
+            var screens = Shown(game.Play("click loginTapHint; until Players 2/2; screen; click Match flag; click Leave; until #playButton; screen"));
             Assert.Contains("You", screens[^2]);
             Assert.Contains("Players 2/2", screens[^2]);
             Assert.Contains("playButton", screens[^1]);
@@ -154,8 +154,8 @@ namespace BrineTix.Tests
             using var server = new ServerProcess();
             var bob = Player.Guest(server, "Bobby");
             using var game = new GameProcess().PointAt(server.Url);
-            var play = Task.Run(() => game.Play(SignIn + "wait 2; click mailButton; wait 2; click chatCompose; wait 2; click friendRow; wait 2; "
-                + "type chatInput hello Bob; click chatSend; wait 3; screen"));
+            var play = Task.Run(() => game.Play(SignIn + "click mailButton; click chatCompose; click friendRow; "
+                + "type chatInput hello Bob; click chatSend; until hi Ann; screen"));
             var ann = bob.Befriend(server, game);
             using var notify = bob.Open("/notify", "{\"type\":\"hello\",\"accessToken\":\"" + bob.Token + "\",\"activity\":\"menu\"}");
             Assert.Equal("ready", Type(notify.Next(m => true)));
@@ -184,16 +184,16 @@ namespace BrineTix.Tests
             using var server = new ServerProcess("--bot-wait", "0", "--match-tick", "50");
             var bob = Player.Guest(server, "Bobby");
             using var game = new GameProcess().PointAt(server.Url);
-            var play = Task.Run(() => game.Play(SignIn + "wait 2; click mailButton; wait 2; click chatCompose; wait 2; click friendRow; wait 2; "
-                + "click chatPeerInvite; wait 3; click chatClose; wait 1; click playButton; wait 2; "
-                + "click groupChangeMode; wait 1; click groupCatCasual; click groupFormat4; click groupModeConfirm; wait 2; "
-                + "type groupChatInput hello group; click groupChatSend; wait 2; screen; "
-                + "click groupMain; wait 4; click matchAccept; wait 10; screen; click Match flag; wait 1; click Leave; wait 4; "
-                + "click groupSide; wait 1; click messageAction; wait 4; click inviteAccept; wait 4; screen; click messageAction; wait 2; "
-                + "click playButton; wait 1; click groupChangeMode; wait 1; click categoryCasual; click format4; click confirmMode; wait 1; "
-                + "click groupInvite; wait 6; screen; "
-                + "click cardMore; wait 1; click groupMenuPromote; wait 1; click messageAction; wait 4; "
-                + "click cardMore; wait 1; click groupMenuKick; wait 1; click messageAction; wait 3"));
+            var play = Task.Run(() => game.Play(SignIn + "click mailButton; click chatCompose; click friendRow; "
+                + "click chatPeerInvite; until joined the group; click playButton; "
+                + "click groupChangeMode; click groupCatCasual; click groupFormat4; click groupModeConfirm; "
+                + "type groupChatInput hello group; click groupChatSend; until hi from Bob; screen; "
+                + "click groupMain; click matchAccept; until Players 3/4; screen; click Match flag; click Leave; "
+                + "click groupSide; click messageAction; click inviteAccept; until You were removed; screen; click messageAction; "
+                + "click playButton; click groupChangeMode; click categoryCasual; click format4; click confirmMode; "
+                + "click groupInvite; until #cardName \"Bobby; screen; "
+                + "click cardMore; click groupMenuPromote; click messageAction; until You are now the group leader; "
+                + "click cardMore; click groupMenuKick; click messageAction; until Bobby was removed"));
             var ann = bob.Befriend(server, game);
             using var notify = bob.Open("/notify", "{\"type\":\"hello\",\"accessToken\":\"" + bob.Token + "\",\"activity\":\"menu\"}");
 

@@ -3,15 +3,19 @@
 // SynchronizationContext, and typed commands read from standard input, one a line, run between frames:
 //   screen                  prints what is shown (through PlayerHooks.Screen), then a line "---"
 //   click NAME|TEXT         clicks the first element with that name or text (PlayerHooks.Click)
+//   click? NAME|TEXT        the same if there is one now, without waiting (a click that may find nothing)
 //   type NAME TEXT          sets a text field's value; TEXT is the rest of the line (PlayerHooks.Type)
+//   until TEXT, until !TEXT runs the loop until what screen prints holds TEXT, or no longer holds it
 //   key KEYCODE             that key is down for one frame (Input.GetKeyDown, GetKey)
 //   tap X Y                 pointer down, then up on the next frame, at screen pixel (X, Y)
 //   drag X1 Y1 X2 Y2        pointer down at (X1, Y1), moved over a few frames to (X2, Y2), then up
 //   wait SECONDS            runs the loop that long before the next command
 //   quit                    quits after the frame
 // Pointer positions are Unity screen pixels (origin bottom-left, as Input.mousePosition); the pointer is the mouse, as
-// on the Windows player (no touches). End of input quits once the last command and its wait are done. Errors
-// ("unknown command: ...", "no such element: X") go to standard output; output is flushed after each command.
+// on the Windows player (no touches). click, type and until wait for their element or text, running the loop, up to
+// WaitLimit seconds after the command was read; the next command follows in the frame it is there. End of input quits
+// once the last command and its wait are done. Errors ("unknown command: ...", "no such element: X", "not shown: TEXT",
+// "still shown: TEXT") go to standard output; output is flushed after each command.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -71,6 +75,10 @@ namespace UnityEngine.StandIn
         static readonly BlockingCollection<string> s_Commands = new BlockingCollection<string>();
         static readonly Queue<PointerStep> s_PointerSteps = new Queue<PointerStep>();
         static double s_WaitUntil;
+        /// <summary>How long click, type and until wait for what they need, in seconds of real time.</summary>
+        const double WaitLimit = 60;
+        static string s_Waiting;
+        static double s_GiveUp;
         static bool s_InputEnded;
         internal static bool s_Quit;
 
@@ -148,14 +156,27 @@ namespace UnityEngine.StandIn
 
         static void NextCommand()
         {
-            if (!s_Commands.TryTake(out var line))
+            var line = s_Waiting;
+            s_Waiting = null;
+            if (line == null)
             {
-                if (s_InputEnded && s_Commands.Count == 0) Application.Quit();
-                return;
+                if (!s_Commands.TryTake(out line))
+                {
+                    if (s_InputEnded && s_Commands.Count == 0) Application.Quit();
+                    return;
+                }
+                s_GiveUp = Time.realtimeSinceStartupAsDouble + WaitLimit;
             }
             try { Execute(line.Trim()); }
             catch (Exception e) { Console.Out.WriteLine("error: " + e.Message); }
             Console.Out.Flush();
+        }
+
+        /// <summary>What the command needs is not there: it runs again next frame, until WaitLimit has passed.</summary>
+        static void NotThere(string line, string error)
+        {
+            if (Time.realtimeSinceStartupAsDouble < s_GiveUp) s_Waiting = line;
+            else Console.Out.WriteLine(error);
         }
 
         static float F(string s) => float.Parse(s, NumberStyles.Float, CultureInfo.InvariantCulture);
@@ -172,6 +193,9 @@ namespace UnityEngine.StandIn
                     Console.Out.WriteLine("---");
                     break;
                 case "click":
+                    if (!PlayerHooks.Click.ToArray().Any(c => c(arg))) NotThere(line, "no such element: " + arg);
+                    break;
+                case "click?":
                     if (!PlayerHooks.Click.ToArray().Any(c => c(arg))) Console.Out.WriteLine("no such element: " + arg);
                     break;
                 case "type":
@@ -179,7 +203,7 @@ namespace UnityEngine.StandIn
                         string name = parts.Length > 1 ? parts[1] : "";
                         int at = line.IndexOf(name, parts[0].Length, StringComparison.Ordinal) + name.Length;
                         string text = at < line.Length ? line.Substring(at).TrimStart(' ', '\t') : "";
-                        if (!PlayerHooks.Type.ToArray().Any(t => t(name, text))) Console.Out.WriteLine("no such element: " + name);
+                        if (!PlayerHooks.Type.ToArray().Any(t => t(name, text))) NotThere(line, "no such element: " + name);
                         break;
                     }
                 case "key":
@@ -200,6 +224,15 @@ namespace UnityEngine.StandIn
                         s_PointerSteps.Enqueue(new PointerStep { position = a, phase = 0 });
                         for (int i = 1; i <= moves; i++) s_PointerSteps.Enqueue(new PointerStep { position = Vector2.Lerp(a, b, i / (float)moves), phase = 1 });
                         s_PointerSteps.Enqueue(new PointerStep { position = b, phase = 2 });
+                        break;
+                    }
+                case "until":
+                    {
+                        bool gone = arg.StartsWith("!");
+                        string text = gone ? arg.Substring(1) : arg;
+                        var shown = new StringWriter();
+                        foreach (var s in PlayerHooks.Screen.ToArray()) s(shown);
+                        if (shown.ToString().Contains(text) == gone) NotThere(line, (gone ? "still shown: " : "not shown: ") + text);
                         break;
                     }
                 case "wait":

@@ -177,7 +177,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The front-most active, interactable button named NAME or labelled TEXT; else a click handler on an object named NAME.</summary>
+        /// <summary>The front-most active, interactable button named NAME or labelled TEXT; else a click handler on an object named NAME
+        /// that is not a disabled control.</summary>
         internal static bool Click(string target)
         {
             Canvas.ForceUpdateCanvases();
@@ -201,7 +202,8 @@ namespace UnityEngine
                 var all = canvas.GetComponentsInChildren<Transform>();
                 for (int i = all.Length - 1; i >= 0 && !handler; i--)
                 {
-                    if (all[i].name == target && Visible(all[i])) handler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(all[i].gameObject);
+                    if (all[i].name == target && Visible(all[i]) && !(all[i].GetComponent<Selectable>() is Selectable s && !s.IsInteractable()))
+                        handler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(all[i].gameObject);
                 }
             }
             if (!handler) return false;
