@@ -131,7 +131,8 @@ namespace BrineTix.Tests
             string Card(int index) => Regex.Match(screens[6], "button Augment card " + index + " \"([^\"]+)\"").Groups[1].Value;
             Assert.Contains("button Top augments \"1\"", screens[7]);
             Assert.Contains("text \"Your augments\"", screens[7]);
-            Assert.True(screens[7].Contains("text \"" + Card(0) + "\"") || screens[7].Contains("text \"" + Card(1) + "\""), screens[6] + screens[7]);
+            // A card that asked for a class or race is listed with it ("Banner · Guardians").
+            Assert.True(screens[7].Contains("text \"" + Card(0)) || screens[7].Contains("text \"" + Card(1)), screens[6] + screens[7]);
         }
 
         [Fact]
