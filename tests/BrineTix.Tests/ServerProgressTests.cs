@@ -114,7 +114,7 @@ namespace BrineTix.Tests
             // A hero hired and placed, the first wave held, then the battle left: the replay is played again on the
             // server and the wave it held counts.
             var screens = Play(game, FirstStart("Trainee") + "; click playButton; click groupMain; click Bench slot 0; click Tavern buy 0; "
-                + "click Tavern close; click Ready for wave; until \"Wave 2\"; screen; click Match flag; click Leave; click guardianShield; until 75/150 XP; screen");
+                + "click Tavern close; click Ready for wave; wait 30; until \"Wave 2\"; screen; click Match flag; click Leave; click guardianShield; until 75/150 XP; screen");
             Assert.Contains("text \"Wave 2\"", screens[0]);
             Assert.Contains("\"75/150 XP\"", screens[1]);
         }
