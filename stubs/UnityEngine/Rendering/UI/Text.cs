@@ -234,7 +234,8 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>3D text: kept values only.</summary>
+    /// <summary>3D text: kept values only. As in Unity, it comes with the MeshRenderer that draws it.</summary>
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed partial class TextMesh : Component
     {
         public string text { get; set; } = "";
