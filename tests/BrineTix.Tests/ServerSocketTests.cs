@@ -65,7 +65,7 @@ namespace BrineTix.Tests
             var bob = Player.Guest(server, "Bobby");
             using var match = bob.Open("/", Queue(bob, "casual"));
             using var game = new GameProcess().PointAt(server.Url);
-            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "until #matchDecline; screen; click matchDecline; until #playButton; screen"));
+            var play = Task.Run(() => game.Play(SignIn + CasualDuel + "until #matchDecline; screen; click matchDecline; until !#matchDecline; screen"));
 
             match.Next(m => Type(m) == "match.found", 60);
             Assert.Equal("requeued", Text(match.Next(m => Type(m) == "match.cancelled", 60), "reason"));
