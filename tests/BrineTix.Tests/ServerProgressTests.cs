@@ -17,7 +17,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Shopper") + "; click navShop; until Daily: 3 / 3; screen; click shopBuy; until \"850\"; screen");
+            var screens = Play(game, FirstStart("Shopper") + "; click navShop; click shopTab_chests; until Daily: 3 / 3; screen; click shopBuy; until \"850\"; screen");
             Assert.Contains("#shopLimit \"Daily: 3 / 3\"", screens[0]);
             Assert.Contains("#coinBalance \"850\"", screens[1]);
             Assert.Contains(": 2 / 3\"", screens[1]);
@@ -42,7 +42,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Opener") + "; click navShop; click shopBuy; click messageAction; click chestSkipAll; until #chestCollect; screen");
+            var screens = Play(game, FirstStart("Opener") + "; click navShop; click shopTab_chests; click shopBuy; click messageAction; click chestSkipAll; until #chestCollect; screen");
             Assert.Contains("#chestOpenTitle \"Rewards\"", screens[0]);
             Assert.Contains("rare shard", screens[0]);
             var progress = server.Call("/api/bootstrap", TokenOf(game)).GetProperty("progress");
@@ -77,7 +77,7 @@ namespace BrineTix.Tests
         {
             using var server = new ServerProcess();
             using var game = new GameProcess().PointAt(server.Url);
-            var screens = Play(game, FirstStart("Claimer") + "; click navShop; click shopBuy; click closeDialog; click navAchievements; until achievementClaim_shopper; "
+            var screens = Play(game, FirstStart("Claimer") + "; click navShop; click shopTab_chests; click shopBuy; click closeDialog; click navAchievements; until achievementClaim_shopper; "
                 + "screen; click achievementClaim_shopper; until \"950\"; screen");
             Assert.Contains("#coinBalance \"850\"", screens[0]);
             Assert.Contains("#coinBalance \"950\"", screens[1]);
